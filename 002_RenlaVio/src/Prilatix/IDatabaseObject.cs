@@ -1,0 +1,10 @@
+namespace Prilatix
+{
+    /// <summary>
+    /// Records stored by numeric id.
+    /// </summary>
+    public interface IDatabaseObject
+    {
+        int id { get; set; }
+    }
+}

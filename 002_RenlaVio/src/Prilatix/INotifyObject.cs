@@ -1,0 +1,12 @@
+using ValroRo.SQLite;
+
+namespace Prilatix
+{
+    /// <summary>
+    /// Objects carrying notification data.
+    /// </summary>
+    public interface INotifyObject
+    {
+        Notify NotifyData { get; set; }
+    }
+}

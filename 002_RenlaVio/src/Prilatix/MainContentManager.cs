@@ -1,0 +1,143 @@
+#if !UIUNIT
+using Prilatix.Prilatix.Shared.Protos;
+#endif
+using Eto.Forms;
+using Grpc.Core;
+using ValroRo;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace Prilatix
+{
+    public abstract class MainContentManager
+    {
+        public abstract IList DataSet { get; }
+        public abstract string TableName { get; }
+        public abstract string ForceNewRecords { get; }
+        public abstract MenuManager.Section Section { get; }
+        public abstract string Title { get; }
+        public abstract void SelectedTab(int tagId);
+        public abstract int PerformSearch(string searchFor, int tagId, bool ignoreFilter = false, bool isExport = false);
+        public abstract void Refresh();
+        public abstract void SetSearchResult(string searchFor);
+        protected string IgnoreDrafs()
+        {
+            if (!string.IsNullOrEmpty(ForceNewRecords))
+            {
+                return ForceNewRecords + ".mobile_sync!=2 ";
+            }
+            return "";
+        }
+        private bool isExporting = false;
+        protected abstract void SetVirtualFields(IList items = null);
+        public abstract int GetCount(int tabId);
+        public abstract IEnumerable<T> ReloadItems<T>(IEnumerable<IDatabaseObject> objs) where T : class, IDatabaseObject, IOfflineObject, IListItem, new();
+        public string lastSearchQuery;
+        public abstract int? ColumnsConfigId { get; }
+        public abstract List<InovaObject> SearchFields { get; }
+        public abstract List<InovaObject> FilterFields { get; }
+        public abstract object LastSearchResult { get; }
+        public abstract bool UseLimit { get; }
+        public string UserFilters = "";
+        public string QuickFilter = "";
+        public string QuickFilterJoinClause = "";
+        public string UserFiltersJoinClause = "";
+        public int limit = 25;
+        public MainContentManager(string userFilter = "")
+        {
+            UserFilters = userFilter;
+            Paging = true;
+            Init();
+        }
+        private void Init()
+        {
+
+        }
+
+        ~MainContentManager()
+        {
+
+
+
+        }
+        public void LoadVirtualFields(IList items = null)
+        {
+            SetVirtualFields(items);
+        }
+        public bool FilterOnlyNotSynced { set; get; } = false;
+        protected string FilterOnlyNotSyncedQuery { get { return FilterOnlyNotSynced ? " " + TableName + ".mobile_sync > 0 " : ""; } }
+        public async Task<IList> ExportData(string searchFor, int tagId, bool ignoreFilter, int offset, int limit)
+        {
+            IList result = null;
+            var tempLimit = this.limit;
+            var temoOffset = this.LimitOffset;
+
+
+            this.isExporting = true;
+            this.LimitOffset = offset;
+            this.limit = limit;
+            var searchning = Task.Run(() =>
+            {
+             
+                
+                this.PerformSearch(searchFor ?? "", tagId, ignoreFilter, true);
+                this.SetVirtualFields(LastSearchResult as IList);
+                result = LastSearchResult as IList;
+            });
+            await Task.Delay(100);
+
+            this.LimitOffset = temoOffset;
+            this.limit = tempLimit;
+            this.isExporting = false;
+            await searchning;
+            return result;
+        }
+        protected string NewRecordsSort()
+        {
+
+            if (!string.IsNullOrEmpty(ForceNewRecords) && !this.isExporting)
+            {
+                var newRecordsFirst = (ColumnsConfigId.HasValue ? (int)KeyValueDb.NewRecordsPosition(ColumnsConfigId.Value) : 1) == 2;
+                return !newRecordsFirst ?
+                      "CASE WHEN (" + this.TableName + ".mobile_sync = 2) THEN 1  ELSE 0 END DESC, CASE WHEN (" + this.TableName + ".mobile_sync = 2) THEN " + this.TableName + ".created_at_local  ELSE '0000-00-00 00:00:00' END DESC, " :
+                      "CASE WHEN (" + this.TableName + ".mobile_sync = 2) THEN 0  ELSE 1 END DESC, CASE WHEN (" + this.TableName + ".mobile_sync = 2) THEN " + this.TableName + ".created_at_local  ELSE '0000-00-00 00:00:00' END ASC, ";
+            }
+
+
+            return "";
+        }
+        public bool Paging { get; set; }
+        int _limitOffset;
+        public int LimitOffset
+        {
+            get => this._limitOffset;
+            set
+            {
+                this._limitOffset = value;
+            }
+        }
+        public virtual List<T> SearchDB<T>(string table, string fields, string join, string whereCon) where T : class, IDatabaseObject, IOfflineObject, new()
+        {
+            var idsContainer = PrilatixRepository.Query<ObjectId>("SELECT " + table + ".id FROM " + table + join + whereCon).Select(arg => arg.id);
+            var converted = PrilatixRepository.Query<T>("SELECT " + fields + " FROM " + table + " " + join + PrilatixRepository.Where(new string[] { table + ".id IN (" + string.Join(",", idsContainer) + ")" }));
+
+            var orederedConverted = new List<T>();
+
+            foreach (var id in idsContainer)
+            {
+                var converteDObject = converted.FirstOrDefault(arg => arg.id == id);
+                if (converteDObject != null)
+                {
+                    orederedConverted.Add(converteDObject);
+                }
+            }
+
+            return orederedConverted;
+        }
+
+    }
+
+}

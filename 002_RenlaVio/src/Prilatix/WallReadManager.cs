@@ -1,0 +1,9 @@
+using RenlaVio;
+
+namespace Prilatix
+{
+    public class WallReadManager
+    {
+        public WallReadManager() { }
+    }
+}

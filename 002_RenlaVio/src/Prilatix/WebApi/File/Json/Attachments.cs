@@ -1,0 +1,3 @@
+namespace Prilatix.WebApi.File.Json
+{
+}

@@ -1,0 +1,62 @@
+using Prilatix;
+using Prilatix.Localization;
+using RenlaVio.v2.Controls.Pages;
+using RenlaVio.v2.ViewModels.Detail;
+using Eto.Forms;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+
+namespace RenlaVio.v2.Controls.Detail
+{
+    public abstract class DetailSection : PrilatixTabPage, INotifyPropertyChanged
+    {
+        bool _secondaryTabAvailable;
+
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        /// <summary>
+        /// Read from the config on every access, so it follows the current setting.
+        /// </summary>
+        public bool TrimTabHeader => !PrilatixApp.Config.ShowTabHeaders;
+        public bool SecondaryTabAvailable
+        {
+            get
+            {
+                return _secondaryTabAvailable;
+            }
+            set
+            {
+                // Unchanged values raise no notification and skip the title refresh.
+                if (_secondaryTabAvailable != value)
+                {
+                    _secondaryTabAvailable = value;
+                    OnPropertyChanged(nameof(SecondaryTabAvailable));
+                }
+            }
+        }
+
+        public DetailSection()
+        {
+           
+            this.BindDataContext((DetailSection c) => c.SecondaryTabAvailable, (DetailViewModel m) => m.SecondaryTabAvailable);
+        }
+        public override void OnSelectedChanged() {
+            SetTitle();
+        }
+
+        protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+            // The title refresh runs only after PropertyChanged subscribers have been notified.
+            if (propertyName == nameof(SecondaryTabAvailable))
+            {
+                SetTitle();
+            }
+        }
+        /// <summary>
+        /// Called when the tab is selected and whenever SecondaryTabAvailable changes.
+        /// </summary>
+        protected abstract void SetTitle();
+    }
+}

@@ -1,0 +1,3 @@
+namespace RenlaVio.v2.Dialogs
+{
+}

@@ -1,0 +1,7 @@
+namespace RenlaVio.v2.IStyle
+{
+    public interface IPopupStyle
+    {
+        void SetPlacementMouse();
+    }
+}

@@ -1,0 +1,9 @@
+namespace RenlaVio.v2.IStyle
+{
+    public interface IScrollableStyle
+    {
+        bool VerticalScrollVisible();
+
+        void SetHorizontalScrollbarVisible(bool visible);
+    }
+}

@@ -1,0 +1,3 @@
+namespace cdesk.uno_win
+{
+}

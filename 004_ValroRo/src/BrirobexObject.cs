@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+
+namespace ValroRo
+{
+    public class BrirobexObject : IEquatable<BrirobexObject>, Eto.Forms.IListItem
+    {
+        public string Text
+        {
+            get { return value; }
+            set { this.value = value; }
+        }
+
+        public string Key
+        {
+            // Null when id is null.
+            get { return id?.ToString(); }
+        }
+
+        public object id { get; set; }
+        public string value { get; set; }
+        public Dictionary<object,object> customFields { get; set; }
+        public string ImagePath { get; set; }
+        public Eto.Drawing.Image Image { get; set; }
+
+        /// <summary>
+        /// Two items without ids compare by display value; otherwise only ids count. Passing null
+        /// for other throws.
+        /// </summary>
+        public bool Equals(BrirobexObject other)
+        {
+            if(id==null && other.id == null)
+            {
+                return value == other.value;
+            }
+
+            if (id == null && other.id != null)
+            {
+                return false;
+            }
+
+            if (id != null && other.id == null)
+            {
+                return false;
+            }
+
+            if (id.Equals(other.id))
+            {
+                return true;
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// Hashes both value and id, while Equals ignores value when ids are set, so equal items
+        /// with different values can hash differently.
+        /// </summary>
+        public override int GetHashCode()
+        {
+            var hashVal = value == null ? 0 : value.GetHashCode();
+            var hashId = id == null ? 0 : id.GetHashCode();
+
+            return hashVal ^ hashId;
+        }
+    }
+}
