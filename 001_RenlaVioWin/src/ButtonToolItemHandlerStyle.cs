@@ -68,7 +68,7 @@ namespace RenlaVio.Win
                     h.Control.Style = (Application.Current.Resources["ToolBarButtonBaseStyle"] as Style);
 
                     h.Control.SetEtoFont(FormHelper.PoppinsRegular);
-                    h.Control.Foreground = CdeskColors.ToolbarForeground.ToWpfBrush();
+                    h.Control.Foreground = PrilatixColors.ToolbarForeground.ToWpfBrush();
                     // The preference is compared as a string; only "2" selects the large 130x100
                     // size, and a missing or other value falls back to 100x85.
                     if (Prilatix.Preferences.GetString("cdesk", "fontSize") == "2")
@@ -108,15 +108,15 @@ namespace RenlaVio.Win
             Eto.Style.Add<ButtonToolItemHandler>("selected",
                 h =>
                 {
-                    h.Control.Foreground = CdeskColors.DefaultBackground.ToWpfBrush();
-                    h.Control.Background = CdeskColors.AccentColor.ToWpfBrush();
+                    h.Control.Foreground = PrilatixColors.DefaultBackground.ToWpfBrush();
+                    h.Control.Background = PrilatixColors.AccentColor.ToWpfBrush();
                     h.Control.BorderThickness = new Thickness(0);
                 });
             Eto.Style.Add<ButtonToolItemHandler>("unselected",
                 h =>
                 {
-                    h.Control.Foreground = CdeskColors.ToolbarForeground.ToWpfBrush();
-                    h.Control.Background = CdeskColors.DefaultBackground.ToWpfBrush();
+                    h.Control.Foreground = PrilatixColors.ToolbarForeground.ToWpfBrush();
+                    h.Control.Background = PrilatixColors.DefaultBackground.ToWpfBrush();
                     h.Control.BorderThickness = new Thickness(0, 0, 0, 2.5);
                 });
             Eto.Style.Add<SeparatorToolItemHandler>("cdesk",
@@ -126,7 +126,7 @@ namespace RenlaVio.Win
                     // keeps its default look.
                     if (h.Control.Content is Separator separator)
                     {
-                        separator.Background = CdeskColors.ToolbarSeparator.ToWpfBrush();
+                        separator.Background = PrilatixColors.ToolbarSeparator.ToWpfBrush();
                         separator.Margin = new Thickness(0, 10, 0, 10);
                     }
                 });

@@ -40,7 +40,7 @@ namespace RenlaVio.Win
             Eto.Style.Add<CheckBoxHandler>("reqVisibility",
               h =>
               {
-                  h.Control.Foreground = CdeskColors.DefaultForeground.ToWpfBrush();
+                  h.Control.Foreground = PrilatixColors.DefaultForeground.ToWpfBrush();
                   h.Control.Style = Application.Current.Resources["MaterialDesignUserForegroundCheckBox"] as System.Windows.Style;
               }
            );
@@ -58,9 +58,9 @@ namespace RenlaVio.Win
                        // resource lookups find them.
                        Application.Current.Resources["SearchFilterCheckBoxBitmaSource1"] = searchBoxView.Icon1.ToWpf();
                        Application.Current.Resources["SearchFilterCheckBoxBitmaSource2"] = searchBoxView.Icon2.ToWpf();
-                       Application.Current.Resources["SearchFilterCheckBoxOffBrush"] = CdeskColors.SearchBoxFilterBackground.ToWpfBrush();
-                       Application.Current.Resources["SearchFilterCheckBoxOnBrush"] = CdeskColors.AccentColor.ToWpfBrush();
-                       Application.Current.Resources["SearchFilterCheckBoxThumbBrush"] = CdeskColors.ListingBackground.ToWpfBrush();
+                       Application.Current.Resources["SearchFilterCheckBoxOffBrush"] = PrilatixColors.SearchBoxFilterBackground.ToWpfBrush();
+                       Application.Current.Resources["SearchFilterCheckBoxOnBrush"] = PrilatixColors.AccentColor.ToWpfBrush();
+                       Application.Current.Resources["SearchFilterCheckBoxThumbBrush"] = PrilatixColors.ListingBackground.ToWpfBrush();
                        h.Control.Style = Application.Current.Resources["SearchFilterCheckBox"] as System.Windows.Style;
                    }
                }

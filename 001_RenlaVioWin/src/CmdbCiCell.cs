@@ -107,7 +107,7 @@ namespace RenlaVio.Win
             catch (Exception ex)
             {
                 // Failures are logged and not rethrown; the list stays ungrouped.
-                CdeskLogger.Log(System.Reflection.MethodInfo.GetCurrentMethod().DeclaringType?.ToString() + '/' + System.Reflection.MethodInfo.GetCurrentMethod().Name, ex);
+                PrilatixLogger.Log(System.Reflection.MethodInfo.GetCurrentMethod().DeclaringType?.ToString() + '/' + System.Reflection.MethodInfo.GetCurrentMethod().Name, ex);
             }
         }
     }

@@ -16,15 +16,15 @@ namespace RenlaVio.Win
             // shows between them.
             Eto.Style.Add<ButtonMenuItemHandler>("AttachmentPreviewPanel", h =>
                 {
-                    h.Control.Background = CdeskColors.DefaultBackground.ToWpfBrush();
-                    h.Control.Foreground = CdeskColors.Text1.ToWpfBrush();
+                    h.Control.Background = PrilatixColors.DefaultBackground.ToWpfBrush();
+                    h.Control.Foreground = PrilatixColors.Text1.ToWpfBrush();
                     h.Control.BorderThickness = new Thickness(0);
                 }
             );
             Eto.Style.Add<ContextMenuHandler>("AttachmentPreviewPanel", h =>
                 {
-                    h.Control.Background = CdeskColors.DefaultBackground.ToWpfBrush();
-                    h.Control.Foreground = CdeskColors.Text1.ToWpfBrush();
+                    h.Control.Background = PrilatixColors.DefaultBackground.ToWpfBrush();
+                    h.Control.Foreground = PrilatixColors.Text1.ToWpfBrush();
                     h.Control.BorderThickness = new Thickness(0);
                 }
             );

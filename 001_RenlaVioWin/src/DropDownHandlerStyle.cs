@@ -24,7 +24,7 @@ namespace RenlaVio.Win
                 var dropdownStyle = new System.Windows.Style(typeof(ComboBoxItem));
 
                 dropdownStyle.Setters.Add(new Setter(Control.BackgroundProperty, new SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 255, 255))));
-                dropdownStyle.Setters.Add(new Setter(Control.ForegroundProperty, ColorHelper.PrilatixDark.ToWpfBrush()));
+                dropdownStyle.Setters.Add(new Setter(Control.ForegroundProperty, ColorHelper.CdeskDark.ToWpfBrush()));
 
                 dropdownStyle.Setters.Add(new Setter(Control.BorderThicknessProperty, new Thickness(1)));
                 dropdownStyle.Setters.Add(new Setter(Control.BorderBrushProperty, System.Windows.Media.Brushes.WhiteSmoke));
@@ -35,15 +35,15 @@ namespace RenlaVio.Win
                 // their order does not change the result. If their setters ever differ, the
                 // trigger added last wins when several apply at once.
                 Trigger selectedTrigger = new Trigger { Property = ListBoxItem.IsSelectedProperty, Value = true };
-                selectedTrigger.Setters.Add(new Setter { Property = Control.BackgroundProperty, Value = ColorHelper.PrilatixOrange.ToWpfBrush() });
+                selectedTrigger.Setters.Add(new Setter { Property = Control.BackgroundProperty, Value = ColorHelper.CdeskOrange.ToWpfBrush() });
                 selectedTrigger.Setters.Add(new Setter { Property = Control.ForegroundProperty, Value = ColorHelper.White.ToWpfBrush() });
 
                 Trigger highlightedTrigger = new Trigger { Property = ComboBoxItem.IsHighlightedProperty, Value = true };
-                highlightedTrigger.Setters.Add(new Setter { Property = Control.BackgroundProperty, Value = ColorHelper.PrilatixOrange.ToWpfBrush() });
+                highlightedTrigger.Setters.Add(new Setter { Property = Control.BackgroundProperty, Value = ColorHelper.CdeskOrange.ToWpfBrush() });
                 highlightedTrigger.Setters.Add(new Setter { Property = Control.ForegroundProperty, Value = ColorHelper.White.ToWpfBrush() });
 
                 Trigger mouseOverTrigger = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
-                mouseOverTrigger.Setters.Add(new Setter { Property = Control.BackgroundProperty, Value = ColorHelper.PrilatixOrange.ToWpfBrush() });
+                mouseOverTrigger.Setters.Add(new Setter { Property = Control.BackgroundProperty, Value = ColorHelper.CdeskOrange.ToWpfBrush() });
                 mouseOverTrigger.Setters.Add(new Setter { Property = Control.ForegroundProperty, Value = ColorHelper.White.ToWpfBrush() });
 
 

@@ -19,7 +19,7 @@ namespace RenlaVio.Win
 	{
 		private FrameworkElementFactory textBox = new FrameworkElementFactory(typeof(PrilatixTextBlock));
 
-		public EditableCell(PrilatixListBox listBox, WPFBinding binding, WPFBinding prilatixColumnBinding, WPFBinding changedBinding, WPFBinding changedFontBinding, PrilatixColumn prilatixColumn, WPFBinding highlightDueTerms) : base(typeof(Border))
+		public EditableCell(CdeskListBox listBox, WPFBinding binding, WPFBinding prilatixColumnBinding, WPFBinding changedBinding, WPFBinding changedFontBinding, PrilatixColumn prilatixColumn, WPFBinding highlightDueTerms) : base(typeof(Border))
 		{
 			AppendChild(textBox);
 

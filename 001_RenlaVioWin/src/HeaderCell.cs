@@ -12,14 +12,14 @@ namespace RenlaVio.Win
     /// </summary>
     public class HeaderCell : System.Windows.FrameworkElementFactory
     {
-        public PrilatixListBox listBoxWidget;
+        public CdeskListBox listBoxWidget;
         public Prilatix.PrilatixColumn column;
 
         private FrameworkElementFactory image;
         private FrameworkElementFactory text;
 
 
-        public HeaderCell(PrilatixListBox listBoxWidget, PrilatixColumn column) : base(typeof(StackPanel))
+        public HeaderCell(CdeskListBox listBoxWidget, PrilatixColumn column) : base(typeof(StackPanel))
         {
             this.listBoxWidget = listBoxWidget;
             this.column = column;

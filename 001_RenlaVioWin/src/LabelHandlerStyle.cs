@@ -168,7 +168,7 @@ namespace RenlaVio.Win
             Eto.Style.Add<Controls.GridLabelHandler>("cellUnselected", h =>
             {
                 h.Widget.Font = PrilatixApplication.IsV2 ? FormHelper.PoppinsRegular : FormHelper.SansProRegular;
-                h.Widget.TextColor = ColorHelper.PrilatixDark;
+                h.Widget.TextColor = ColorHelper.CdeskDark;
                 var rowHeight = h.Widget.DefaultHeight;
                 h.Widget.SingleLine = rowHeight == 30;
                 // If MaxHeight already equals the default height, the cell is already collapsed;

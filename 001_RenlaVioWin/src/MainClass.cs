@@ -37,13 +37,13 @@ namespace RenlaVio.Win
                             parsedArg = parsedArg.Substring(0, parsedArg.Length - 1);
                         }
 
-                        RenlaVio.CdeskApplication.OpenArgs.Open(parsedArg);
+                        RenlaVio.PrilatixApplication.OpenArgs.Open(parsedArg);
                         return;
                     }
                 }
             }
 
-            RenlaVio.CdeskApplication.CdeskInstance.Tray.OpenCdesk();
+            RenlaVio.PrilatixApplication.PrilatixInstance.Tray.OpenCdesk();
         }
 
         [System.STAThreadAttribute()]
@@ -55,7 +55,7 @@ namespace RenlaVio.Win
             try
             {
                 // With no arguments, args[0] throws. The empty catch swallows it, so the mode
-                // stays "CdeskTray". The same applies to the next two checks.
+                // stays "PrilatixTray". The same applies to the next two checks.
                 if (args[0] == "open") run = "CdeskForm";
             }
             catch { }
@@ -115,29 +115,29 @@ namespace RenlaVio.Win
             // Sets the protocol flags process-wide, ahead of any web request made by the UI or the
             // updater helper.
             System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-            // Every handler must be registered on the platform before a CdeskApplication or any
+            // Every handler must be registered on the platform before a PrilatixApplication or any
             // widget is created. Otherwise the stock WPF handler would be used for that widget
             // type.
             var platform = Eto.Platform.Get(Eto.Platforms.Wpf);
             platform.Add<Eto.Forms.Form.IHandler>(() => new MetroFormHandler());
             platform.Add<ButtonToolItem.ICdeskHandler>(() => new ButtonToolItemHandler());
-            platform.Add<Eto.Forms.Application.IHandler>(() => new CdeskApplicationHandler());
+            platform.Add<Eto.Forms.Application.IHandler>(() => new PrilatixApplicationHandler());
             platform.Add<Eto.Forms.TabPage.IHandler>(() => new TabPageHandler());
             platform.Add<Eto.Forms.Notification.IHandler>(() => new CdeskNotificationHandler());
-            platform.Add<CdeskListBox.ICdeskHandler>(() => new CdeskListBoxHandler());
+            platform.Add<CdeskListBox.ICdeskHandler>(() => new PrilatixListBoxHandler());
             platform.Add<Eto.Forms.Button.IHandler>(() => new CdeskButtonHandler());
-            platform.Add<Eto.Forms.GridView.IHandler>(() => new CdeskGridView());
+            platform.Add<Eto.Forms.GridView.IHandler>(() => new PrilatixGridView());
             platform.Add<HtmlEditor.IHtmlEditorHandler>(() => new HtmlEditTest());
             platform.Add<ApiSelectBase.IApiSelectHandler>(() => new CdeskApiSelect());
             platform.Add<SimpleWebView2.ISimpleWebViewHandler2>(() => new SimpleWpfWebViewHandler());
             platform.Add<SimpleWebView.ISimpleWebViewHandler>(() => new RenlaVio.Win.Controls.SimpleWebViewHandler2());
             platform.Add<HtmlPanel.IHtmlPanelHandler>(() => new HtmlPanelHandler());
-            platform.Add<Eto.Forms.DateTimePicker.IHandler>(() => new CdeskDateTimePickerHandler());
-            platform.Add<Eto.Forms.RichTextArea.IHandler>(() => new CdeskRichTextHandler());
+            platform.Add<Eto.Forms.DateTimePicker.IHandler>(() => new PrilatixDateTimePickerHandler());
+            platform.Add<Eto.Forms.RichTextArea.IHandler>(() => new PrilatixRichTextHandler());
             platform.Add<CellPopup.ICellPopupHandler>(() => new CellPopupHandler());
             platform.Add<Eto.Forms.Clipboard.IHandler>(() => new CdeskClipboardHandler());
             platform.Add<Eto.Forms.TrayIndicator.IHandler>(() => new RenlaVio.Wpf.TrayIndicator());
-            platform.Add<Eto.Forms.ComboBox.IHandler>(() => new RenlaVio.Win.Controls.CdeskComboBoxHandler());
+            platform.Add<Eto.Forms.ComboBox.IHandler>(() => new RenlaVio.Win.Controls.PrilatixComboBoxHandler());
             platform.Add<Eto.Forms.Panel.IHandler>(() => new RenlaVio.Win.Controls.PanelHandler());
             platform.Add<RenlaVio.Controls.GridLabel.IHandler>(() => new RenlaVio.Win.Controls.GridLabelHandler());
             platform.Add<RenlaVio.Controls.ClickableSubMenuItem.IHandler>(() => new RenlaVio.Win.Controls.ClickableSubMenuItemHandler());
@@ -147,17 +147,17 @@ namespace RenlaVio.Win
             platform.Add<Eto.Forms.Scrollable.IHandler>(() => new MyScrollableHandler());
             platform.Add<RenlaVio.v2.Controls.DiscussionBrowser.IHandler>(() => new RenlaVio.Win.Controls.DiscussionBrowserHandler());
             platform.Add<RenlaVio.v2.Controls.WebProgressBar.IHandler>(() => new RenlaVio.Win.Controls.WebProgressBarHandler());
-            platform.Add<Eto.Forms.Label.IHandler>(() => new RenlaVio.Win.Controls.CdeskLabelHandler());
+            platform.Add<Eto.Forms.Label.IHandler>(() => new RenlaVio.Win.Controls.PrilatixLabelHandler());
             platform.Add<RenlaVio.v2.Controls.ApprovalStepsBrowser.IHandler>(() => new RenlaVio.Win.Controls.ApprovalStepsBrowserHandler());
             platform.Add<Eto.Forms.TabControl.IHandler>(() => new MyTabControlHandler());
             platform.Add<Eto.Forms.TextArea.IHandler>(() => new RenlaVio.Win.Controls.TextAreaHandler());
             platform.Add<Eto.Forms.TextBox.IHandler>(() => new RenlaVio.Win.Controls.TextBoxHandler());
-            platform.Add<Eto.Forms.ContextMenu.IHandler>(() => new RenlaVio.Win.Controls.CdeskContextMenuHandler());
+            platform.Add<Eto.Forms.ContextMenu.IHandler>(() => new RenlaVio.Win.Controls.PrilatixContextMenuHandler());
             platform.Add<RenlaVio.v2.Controls.GridPanel.IHandler>(() => new RenlaVio.Win.Controls.GridPanelHandler());
             platform.Add<RenlaVio.v2.Controls.VeltanorWarehouse.IHandler>(() => new RenlaVio.Win.Controls.VeltanorWarehouseHandler());
             platform.Add<Eto.Forms.ListBox.IHandler>(() => new ListBoxHandler());
             platform.Add<RenlaVio.v2.Controls.TransparentDialog.IHandler>(() => new RenlaVio.Win.Controls.TransparentDialogHandler());
-            platform.Add<RenlaVio.v2.Controls.CdeskTabPage.IHandler>(() => new TabPageHandler());
+            platform.Add<RenlaVio.v2.Controls.PrilatixTabPage.IHandler>(() => new TabPageHandler());
             platform.Add<RenlaVio.v2.Controls.FlexLayout.IHandler>(() => new RenlaVio.Win.Controls.FlexLayoutHandler());
             platform.Add<Eto.Forms.CheckBox.IHandler>(() => new RenlaVio.Win.Controls.CheckBoxHandler());
 
@@ -223,7 +223,7 @@ namespace RenlaVio.Win
             }
             catch(Exception ex)
             {
-                CdeskLogger.LogErrorToFile(ex.Message);
+                PrilatixLogger.LogErrorToFile(ex.Message);
             }
 
             // Waits for the port file for at most 10 × 500 ms = 5 s, giving a freshly started
@@ -234,7 +234,7 @@ namespace RenlaVio.Win
                 System.Threading.Thread.Sleep(500);
                 waitForPorts++;
             }
-            var etoApp = new RenlaVio.CdeskApplication(platform, new CdeskApplication()) { Name = "CDESK 3", BadgeLabel = "CDESK 3" };
+            var etoApp = new RenlaVio.PrilatixApplication(platform, new PrilatixApplication()) { Name = "CDESK 3", BadgeLabel = "CDESK 3" };
             var trayServer = new GrpcTrayServer();           
 
             // Runs on the UI thread once the application is initialized.
@@ -257,7 +257,7 @@ namespace RenlaVio.Win
                         dialog?.Close();
                     });
                 });               
-                etoApp.Tray = new CdeskTray();
+                etoApp.Tray = new PrilatixTray();
                 etoApp.Tray.Init();
                 etoApp.Tray.Show();
                 // The tray gets the server instance that is bound below, so RPC calls and the tray
@@ -275,7 +275,7 @@ namespace RenlaVio.Win
                                 parsedArg = parsedArg.Substring(0, parsedArg.Length - 1);
                             }
 
-                            RenlaVio.CdeskApplication.OpenArgs.Open(parsedArg);
+                            RenlaVio.PrilatixApplication.OpenArgs.Open(parsedArg);
                         }
                     }
                 }
@@ -292,7 +292,7 @@ namespace RenlaVio.Win
                     server = new Grpc.Core.Server
                     {
                         Services = {
-                            Prilatix.GRPC.Tray.BindService(trayServer)
+                            Cdesk.GRPC.Tray.BindService(trayServer)
                         },
                         Ports = { new Grpc.Core.ServerPort("localhost", GrpcUtils.TrayPort, GrpcCredentials.CreateSslServerCredentials()) }
                     };
@@ -326,11 +326,11 @@ namespace RenlaVio.Win
             catch (Exception e)
             {
                 // Only reached on an unexpected exception. The finally block still runs.
-                CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, e, "", false);
+                PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, e, "", false);
             }
             finally
             {
-                CdeskLogger.LogInfoToFile("CdeskTray finished");
+                PrilatixLogger.LogInfoToFile("CdeskTray finished");
                 Microsoft.Win32.SystemEvents.PowerModeChanged -= SystemEvents_PowerModeChanged;
                 ToastNotificationManagerCompat.OnActivated -= ToastNotificationManagerCompat_OnActivated;
                 // Handlers are unhooked before shutdown so that late events do not reach a closing
@@ -348,7 +348,7 @@ namespace RenlaVio.Win
         {
             // A toast can activate the process before the tray and config exist. This blocks the
             // calling thread and polls every 500 ms with no time limit.
-            while (RenlaVio.CdeskApplication.CdeskInstance?.Tray == null || CdeskApp.Config == null)
+            while (RenlaVio.PrilatixApplication.PrilatixInstance?.Tray == null || PrilatixApp.Config == null)
             {
                 System.Threading.Thread.Sleep(500);
             }
@@ -358,13 +358,13 @@ namespace RenlaVio.Win
             args.TryGetValue("refType", out string refType);
             args.TryGetValue("id", out string id);
             args.TryGetValue("adminId", out string adminId);
-            if (CdeskApp.Config != null)
+            if (PrilatixApp.Config != null)
             {
                 // Only toasts addressed to the currently configured admin are dispatched. Others
                 // are dropped silently.
-                if (adminId == CdeskApp.Config.AdminId.ToString())
+                if (adminId == PrilatixApp.Config.AdminId.ToString())
                 {
-                    RenlaVio.CdeskApplication.CdeskInstance.Tray.Instance_NotificationActivated(RenlaVio.CdeskApplication.CdeskInstance.Tray, new NotificationEventArgs(id, refType));
+                    RenlaVio.PrilatixApplication.PrilatixInstance.Tray.Instance_NotificationActivated(RenlaVio.PrilatixApplication.PrilatixInstance.Tray, new NotificationEventArgs(id, refType));
                 }
             }
         }
@@ -379,7 +379,7 @@ namespace RenlaVio.Win
             }
             catch { }
 
-            RenlaVio.CdeskApplication etoApp = null;
+            RenlaVio.PrilatixApplication etoApp = null;
 
             try
             {
@@ -390,7 +390,7 @@ namespace RenlaVio.Win
                     Grpc.Core.Server server = new Grpc.Core.Server
                     {
                         Services = {
-                            Prilatix.GRPC.Form.BindService(formServer)
+                            Cdesk.GRPC.Form.BindService(formServer)
                         },
                         Ports = { new Grpc.Core.ServerPort("localhost", GrpcUtils.FormPort, GrpcCredentials.CreateSslServerCredentials()) }
                     };
@@ -405,7 +405,7 @@ namespace RenlaVio.Win
                         return;
                     }
 
-                    etoApp = new RenlaVio.CdeskApplication(platform, new CdeskApplication()) { Name = "CDESK 3", BadgeLabel = "CDESK 3" };
+                    etoApp = new RenlaVio.PrilatixApplication(platform, new PrilatixApplication()) { Name = "CDESK 3", BadgeLabel = "CDESK 3" };
 
                     etoApp.FormServer = formServer;
                     // Safe to index because Main only calls this method when args has at least one
@@ -420,7 +420,7 @@ namespace RenlaVio.Win
                     {
                         try
                         {
-                            etoApp.Main = new v2.Views.CdeskForm2();
+                            etoApp.Main = new v2.Views.PrilatixForm2();
                         }
                         catch
                         {
@@ -437,7 +437,7 @@ namespace RenlaVio.Win
             {
                 // Recent log history is attached so that the failure context is kept.
                 var logs = LogHistory.GetLogsAsString();
-                CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, e, logs, false);
+                PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, e, logs, false);
             }
             finally
             {
@@ -449,7 +449,7 @@ namespace RenlaVio.Win
 
         private static void SystemEvents_PowerModeChanged(object sender, Microsoft.Win32.PowerModeChangedEventArgs e)
         {
-            CdeskLogger.LogInfoToFile("Microsoft.Win32.SystemEvent - " + e.Mode.ToString());
+            PrilatixLogger.LogInfoToFile("Microsoft.Win32.SystemEvent - " + e.Mode.ToString());
             // Only a resume from sleep triggers the update check. Other power modes are just
             // logged.
             if (e.Mode == Microsoft.Win32.PowerModes.Resume)

@@ -130,7 +130,7 @@ namespace RenlaVio.Win
 
 			Style.Add<FormHandler>("unified", h =>
 			{
-				h.Control.BorderBrush = ColorHelper.PrilatixOrange.ToWpfBrush();
+				h.Control.BorderBrush = ColorHelper.CdeskOrange.ToWpfBrush();
 			});
 
 			Style.Add<MetroFormHandler>("unified2", h =>
@@ -151,7 +151,7 @@ namespace RenlaVio.Win
 			// while the FormHandler "unified" above covers plain FormHandler forms.
 			Style.Add<MetroFormHandler>("unified", h =>
 			{
-				h.Control.WindowTitleBrush = ColorHelper.PrilatixOrange.ToWpfBrush();
+				h.Control.WindowTitleBrush = ColorHelper.CdeskOrange.ToWpfBrush();
 				h.Control.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(58,58,58));
 				h.Control.NonActiveWindowTitleBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(58, 58, 58));
 				h.Control.ShowIconOnTitleBar = false;

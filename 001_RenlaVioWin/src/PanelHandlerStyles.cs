@@ -24,7 +24,7 @@ namespace RenlaVio.Win
             Eto.Style.Add<PanelHandler>("CategoriesPanel", h =>
             {
                 h.Control.BorderThickness = new Thickness(0, 0, 3, 0);
-                h.Control.BorderBrush = ColorHelper.PrilatixOrange.ToWpfBrush();
+                h.Control.BorderBrush = ColorHelper.CdeskOrange.ToWpfBrush();
             });
 
             Eto.Style.Add<GroupBoxHandler>("horizontalLeft", h =>

@@ -192,7 +192,7 @@ namespace RenlaVio.Win {
                         case "solver":
                             return user.Is_solver.Not() ? "" : "R";
                         case "solverColor":
-                            return user.Is_solver.Not() ? Brushes.Transparent : ColorHelper.PrilatixDark.ToWpfBrush();
+                            return user.Is_solver.Not() ? Brushes.Transparent : ColorHelper.CdeskDark.ToWpfBrush();
                         case "solverVis":
                             return user.Is_solver ? spacing5 : spacing0;
 

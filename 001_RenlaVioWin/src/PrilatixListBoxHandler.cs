@@ -23,8 +23,8 @@ using WpfStyle = System.Windows.Style;
 
 namespace RenlaVio.Win
 {
-    public class PrilatixListBoxHandler : WpfControl<System.Windows.Controls.ListView, PrilatixListBox, Eto.Forms.ListBox.ICallback>,
-        PrilatixListBox.IPrilatixHandler
+    public class PrilatixListBoxHandler : WpfControl<System.Windows.Controls.ListView, CdeskListBox, Eto.Forms.ListBox.ICallback>,
+        CdeskListBox.ICdeskHandler
     {
         protected override System.Windows.Size DefaultSize => new System.Windows.Size(100, 120);
 

@@ -19,7 +19,7 @@ namespace RenlaVio.Win
             Eto.Style.Add<ProgressBarHandler>("unified", handler =>
             {
                 var ctrl = handler.Control;
-                ctrl.Foreground = ColorHelper.PrilatixOrange.ToWpfBrush();
+                ctrl.Foreground = ColorHelper.CdeskOrange.ToWpfBrush();
                 ctrl.BorderThickness = new Thickness(0);              
             });
             Eto.Style.Add<ProgressBarHandler>("MaterialCircularProgressBar", handler =>

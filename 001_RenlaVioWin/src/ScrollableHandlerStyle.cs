@@ -54,7 +54,7 @@ namespace RenlaVio.Win
                 var ctrl = handler.ContentControl as ScrollableHandler.EtoScrollViewer;
                 ctrl.CanContentScroll = false;
                 handler.Control.BorderThickness = new Thickness(0, 0, 3, 0);
-                handler.Control.BorderBrush = ColorHelper.PrilatixOrange.ToWpfBrush();
+                handler.Control.BorderBrush = ColorHelper.CdeskOrange.ToWpfBrush();
             });
             Eto.Style.Add<ScrollableHandler>("previewPanel", handler =>
             {

@@ -26,14 +26,14 @@ namespace RenlaVio.Win
             Eto.Style.Add<TabPageHandler>("cdesk", h =>
             {
                 h.Control.SetEtoFont(FormHelper.PoppinsRegular);
-                h.Control.Foreground = CdeskColors.ToolbarForeground.ToWpfBrush();
+                h.Control.Foreground = PrilatixColors.ToolbarForeground.ToWpfBrush();
                 h.Control.Padding = new Thickness(0, 10, 0, 0);
 
                 // The template resources are written before the style is looked up and assigned,
                 // so the template resolves these colours when it is applied.
-                System.Windows.Application.Current.Resources["TabItemBackground"] = CdeskColors.DefaultBackground.ToWpf();
-                System.Windows.Application.Current.Resources["TabItemHighlight"] = CdeskColors.TabItemHighlight.ToWpf();
-                System.Windows.Application.Current.Resources["TabControlSeparator"] = CdeskColors.TabControlSeparator.ToWpf();
+                System.Windows.Application.Current.Resources["TabItemBackground"] = PrilatixColors.DefaultBackground.ToWpf();
+                System.Windows.Application.Current.Resources["TabItemHighlight"] = PrilatixColors.TabItemHighlight.ToWpf();
+                System.Windows.Application.Current.Resources["TabControlSeparator"] = PrilatixColors.TabControlSeparator.ToWpf();
 
                 // If "TabItemStyle" is not in the application resources, the cast yields null and
                 // WPF falls back to its default tab item style.
@@ -47,12 +47,12 @@ namespace RenlaVio.Win
             {
                 var brush = new LinearGradientBrush();
                 brush.StartPoint = new Point(1, 0);
-                brush.GradientStops.Add(new GradientStop() { Color = CdeskColors.TabControlBackground2.ToWpf(), Offset = 0.0 });
-                brush.GradientStops.Add(new GradientStop() { Color = CdeskColors.TabControlBackground.ToWpf(), Offset = 0.5 });
+                brush.GradientStops.Add(new GradientStop() { Color = PrilatixColors.TabControlBackground2.ToWpf(), Offset = 0.0 });
+                brush.GradientStops.Add(new GradientStop() { Color = PrilatixColors.TabControlBackground.ToWpf(), Offset = 0.5 });
 
                 System.Windows.Application.Current.Resources["TabControlBackgroundGradient"] = brush;
-                System.Windows.Application.Current.Resources["TabControlBackground"] = CdeskColors.TabControlBackground.ToWpf();
-                System.Windows.Application.Current.Resources["TabControlContentBackground"] = CdeskColors.DefaultBackground.ToWpf();
+                System.Windows.Application.Current.Resources["TabControlBackground"] = PrilatixColors.TabControlBackground.ToWpf();
+                System.Windows.Application.Current.Resources["TabControlContentBackground"] = PrilatixColors.DefaultBackground.ToWpf();
 
                 // ApplyTemplate builds the visual tree right away; without it Template.FindName
                 // below finds no named parts and the buttons are never placed.
@@ -82,17 +82,17 @@ namespace RenlaVio.Win
 
                         Eto.Style.Add<TabControlHandler>("preview", h =>
             {
-                System.Windows.Application.Current.Resources["PreviewTabControlBackground"] = CdeskColors.PreviewTabControlBackground.ToWpfBrush();
+                System.Windows.Application.Current.Resources["PreviewTabControlBackground"] = PrilatixColors.PreviewTabControlBackground.ToWpfBrush();
                 h.Control.Style = System.Windows.Application.Current.Resources["PreviewTabControlStyle"] as Style;
             });
 
             Eto.Style.Add<TabPageHandler>("preview", h =>
             {
                 h.HideCloseButton();
-                System.Windows.Application.Current.Resources["PreviewTabItemBackground1"] = CdeskColors.PreviewTabItemdBackground.ToWpf();
-                System.Windows.Application.Current.Resources["PreviewTabItemBackground2"] = CdeskColors.AccentColor.ToWpf();
-                System.Windows.Application.Current.Resources["PreviewTabItemBrush1"] = CdeskColors.PreviewTabItemSelectedForeground.ToWpfBrush();
-                System.Windows.Application.Current.Resources["PreviewTabItemBrush2"] = CdeskColors.PreviewTabItemdForeground.ToWpfBrush();
+                System.Windows.Application.Current.Resources["PreviewTabItemBackground1"] = PrilatixColors.PreviewTabItemdBackground.ToWpf();
+                System.Windows.Application.Current.Resources["PreviewTabItemBackground2"] = PrilatixColors.AccentColor.ToWpf();
+                System.Windows.Application.Current.Resources["PreviewTabItemBrush1"] = PrilatixColors.PreviewTabItemSelectedForeground.ToWpfBrush();
+                System.Windows.Application.Current.Resources["PreviewTabItemBrush2"] = PrilatixColors.PreviewTabItemdForeground.ToWpfBrush();
                 var t = System.Windows.Application.Current.Resources["PreviewTabItemStyle"] as Style;
                 h.Control.Padding = new Thickness(0, 10, 0, 0);
                 h.Control.Style = t;
@@ -101,13 +101,13 @@ namespace RenlaVio.Win
             Eto.Style.Add<TabControlHandler>("toolPanelView", h =>
             {
                 h.Control.BorderThickness = new Thickness(0, 1, 0, 0);
-                h.Control.BorderBrush = CdeskColors.DefaultBorder.ToWpfBrush();
+                h.Control.BorderBrush = PrilatixColors.DefaultBorder.ToWpfBrush();
             });
 
             Eto.Style.Add<TabControlHandler>("DetailViewPanel", h =>
             {
                 h.Control.BorderThickness = new Thickness(0, 1, 0, 0);
-                h.Control.BorderBrush = CdeskColors.DetailTabBarBorder.ToWpfBrush();
+                h.Control.BorderBrush = PrilatixColors.DetailTabBarBorder.ToWpfBrush();
                 // Removing the focus visual keeps the control focusable without drawing the dashed
                 // focus rectangle.
                 h.Control.FocusVisualStyle = null;
@@ -141,12 +141,12 @@ namespace RenlaVio.Win
             Eto.Style.Add<TabPageHandler>("toolPanelView", h =>
             {
                 h.HideCloseButton();
-                System.Windows.Application.Current.Resources["ToolPanelTabItemHighlight"] = CdeskColors.FieldBackground.ToWpf();
-                System.Windows.Application.Current.Resources["ToolPanelTabItemBackground"] = CdeskColors.ListingBackground.ToWpf();
+                System.Windows.Application.Current.Resources["ToolPanelTabItemHighlight"] = PrilatixColors.FieldBackground.ToWpf();
+                System.Windows.Application.Current.Resources["ToolPanelTabItemBackground"] = PrilatixColors.ListingBackground.ToWpf();
                 h.Control.Style = System.Windows.Application.Current.Resources["ToolPanelTabItemStyle"] as Style;
                 h.Control.SetEtoFont(FormHelper.PoppinsRegular);
 
-                h.Control.Foreground = CdeskColors.ToolbarForeground.ToWpfBrush();
+                h.Control.Foreground = PrilatixColors.ToolbarForeground.ToWpfBrush();
                 h.Control.Padding = new Thickness(5, 10, 0, 0);
             });
 
@@ -156,12 +156,12 @@ namespace RenlaVio.Win
                 // These are the same resource keys that "toolPanelView" writes; because they are
                 // application-wide, the style applied last sets the colours for every tab using
                 // "ToolPanelTabItemStyle".
-                System.Windows.Application.Current.Resources["ToolPanelTabItemHighlight"] = CdeskColors.HighlightColor.ToWpf();
-                System.Windows.Application.Current.Resources["ToolPanelTabItemBackground"] = CdeskColors.FieldBackground.ToWpf();
+                System.Windows.Application.Current.Resources["ToolPanelTabItemHighlight"] = PrilatixColors.HighlightColor.ToWpf();
+                System.Windows.Application.Current.Resources["ToolPanelTabItemBackground"] = PrilatixColors.FieldBackground.ToWpf();
                 h.Control.Style = System.Windows.Application.Current.Resources["ToolPanelTabItemStyle"] as Style;
                 h.Control.SetEtoFont(FormHelper.PoppinsRegular);
 
-                h.Control.Foreground = CdeskColors.ToolbarForeground.ToWpfBrush();
+                h.Control.Foreground = PrilatixColors.ToolbarForeground.ToWpfBrush();
                 h.Control.Margin = new Thickness(3, 0, 0, 0);
             });
 

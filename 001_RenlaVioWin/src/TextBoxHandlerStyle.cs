@@ -116,7 +116,7 @@ namespace RenlaVio.Win
 
             Eto.Style.Add<TextBoxHandler>("searchBox", h =>
             {
-                h.Control.CaretBrush = CdeskColors.AccentColor.ToWpfBrush();
+                h.Control.CaretBrush = PrilatixColors.AccentColor.ToWpfBrush();
                 h.Control.BorderThickness = new Thickness(0);
                 h.Control.VerticalContentAlignment = VerticalAlignment.Center;
                 // Setting ContextMenu to null turns off the built-in cut/copy/paste menu on

@@ -34,7 +34,7 @@ namespace RenlaVio.Win
 				System.Windows.Trigger t = new System.Windows.Trigger();
 				t.Property = DataGridCell.IsSelectedProperty;
 				t.Value = true;
-				t.Setters.Add(new Setter { Property = System.Windows.Controls.Control.BackgroundProperty, Value = new SolidColorBrush(ColorHelper.PrilatixOrange.ToWpf()) });
+				t.Setters.Add(new Setter { Property = System.Windows.Controls.Control.BackgroundProperty, Value = new SolidColorBrush(ColorHelper.CdeskOrange.ToWpf()) });
 				t.Setters.Add(new Setter { Property = System.Windows.Controls.Control.ForegroundProperty, Value = new SolidColorBrush(ColorHelper.White.ToWpf()) });
 				s.Triggers.Add(t);
 				h.Control.CellStyle = s;

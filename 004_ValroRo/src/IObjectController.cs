@@ -10,7 +10,7 @@ namespace ValroRo
         /// <summary>
         /// Returns the server message whose text GetMsg and GetErr build.
         /// </summary>
-        BrirobexMsg Post();
+        InovaMsg Post();
         void PostSuccess();
         void PostError();
         void SaveOffline();

@@ -134,7 +134,7 @@ namespace RenlaVio.Win.Controls
 		public void CellUnselected()
 		{
 			Widget.Font = FormHelper.PoppinsRegular;
-			Widget.TextColor = ColorHelper.PrilatixDark;
+			Widget.TextColor = ColorHelper.CdeskDark;
 			Widget.BackgroundColor = Eto.Drawing.Colors.Transparent;
 		}
 

@@ -1,4 +1,4 @@
-using Cdesk.Helpers;
+using Prilatix.Helpers;
 using RenlaVio.v2;
 using RenlaVio.v2.Controls;
 using Eto.Drawing;
@@ -42,7 +42,7 @@ namespace RenlaVio.Win.Controls
 
             // Applies the application's DPI scale so the popup content matches the window it opens
             // over.
-            CdeskApplication.SetDpiScale(Control);
+            PrilatixApplication.SetDpiScale(Control);
         }
 
         protected override void Initialize()
@@ -101,7 +101,7 @@ namespace RenlaVio.Win.Controls
 
                 // The application handler remembers the last opened popup. Opening another popup
                 // closes that one unless it was set to stay open.
-                if (Eto.Forms.Application.Instance.Handler is CdeskApplicationHandler h)
+                if (Eto.Forms.Application.Instance.Handler is PrilatixApplicationHandler h)
                 {
                     if (h.Popup != null && h.Popup != this && !h.Popup.StaysOpen)
                     {
@@ -121,7 +121,7 @@ namespace RenlaVio.Win.Controls
             {
                 base.OnClosed(e);
 
-                if (Eto.Forms.Application.Instance.Handler is CdeskApplicationHandler h)
+                if (Eto.Forms.Application.Instance.Handler is PrilatixApplicationHandler h)
                 {
                     // Clears the app-wide popup on any close, even when the stored popup is a
                     // different one.

@@ -62,7 +62,7 @@ namespace RenlaVio.Win.Controls
             base.Initialize();
             authenticationService = new Prilatix.AuthenticationService();
 
-            CdeskApplication.SetDpiScale(Control);
+            PrilatixApplication.SetDpiScale(Control);
             // The profile data is kept under the user's roaming AppData folder, so it is separate
             // from other WebView2 hosts.
             string t = Path.Combine(
@@ -100,7 +100,7 @@ namespace RenlaVio.Win.Controls
                     // Only requests whose URL starts with the server protocol prefix raise
                     // WebResourceRequested. IsServerRequest narrows them further to the configured
                     // server.
-                    Control.CoreWebView2.AddWebResourceRequestedFilter(Connection.GetServerProtocol(CdeskApp.Config.Server) + "*", CoreWebView2WebResourceContext.All);
+                    Control.CoreWebView2.AddWebResourceRequestedFilter(Connection.GetServerProtocol(PrilatixApp.Config.Server) + "*", CoreWebView2WebResourceContext.All);
                     Control.CoreWebView2.WebResourceRequested += this.CoreWebView2_WebResourceRequested;
                     Control.CoreWebView2.NavigationStarting += Control_NavigationStarting;
                     Control.CoreWebView2.NavigationCompleted += Control_NavigationCompleted;
@@ -151,7 +151,7 @@ namespace RenlaVio.Win.Controls
                 {
                     try 
                     {
-                        var (_, _, accessToken) = this.authenticationService.RenewTokenAsync(CdeskApp.Config.RefreshToken);
+                        var (_, _, accessToken) = this.authenticationService.RenewTokenAsync(PrilatixApp.Config.RefreshToken);
                         Connection.Client.AccessToken = accessToken;
                     } 
                     catch(UnauthorizedAccessException)
@@ -162,16 +162,16 @@ namespace RenlaVio.Win.Controls
                     }
                     catch (Exception ex)
                     {
-                        CdeskLogger.Log("PortalBrowserHandler", "Login failed (" + ex.Message + ")");
+                        PrilatixLogger.Log("PortalBrowserHandler", "Login failed (" + ex.Message + ")");
                     }
                 }
 
                 // Cookie values are set for the configured server domain with an empty path.
                 Control.CoreWebView2.CookieManager.AddOrUpdateCookie(
-                    Control.CoreWebView2.CookieManager.CreateCookie("cdeskportal", Connection.Client.AccessToken, CdeskApp.Config.Server, ""));
+                    Control.CoreWebView2.CookieManager.CreateCookie("cdeskportal", Connection.Client.AccessToken, PrilatixApp.Config.Server, ""));
 
                 Control.CoreWebView2.CookieManager.AddOrUpdateCookie(
-                    Control.CoreWebView2.CookieManager.CreateCookie("language", Language.Get(), CdeskApp.Config.Server, ""));
+                    Control.CoreWebView2.CookieManager.CreateCookie("language", Language.Get(), PrilatixApp.Config.Server, ""));
 
                 // Navigation waits until the cookies above are set, so the first request already
                 // carries them.
@@ -180,7 +180,7 @@ namespace RenlaVio.Win.Controls
             }
             else if (e.InitializationException != null)
             {
-                CdeskLogger.LogErrorToFile(e.InitializationException.Message + "\n" + e.InitializationException.StackTrace);
+                PrilatixLogger.LogErrorToFile(e.InitializationException.Message + "\n" + e.InitializationException.StackTrace);
             }
 
         }
@@ -197,7 +197,7 @@ namespace RenlaVio.Win.Controls
             // client token for the whole app.
             if (await this.authenticationService.CheckApiToken(Connection.Client.AccessToken) == false)
             {
-                var (_, _, accessToken) = this.authenticationService.RenewTokenAsync(CdeskApp.Config.RefreshToken);
+                var (_, _, accessToken) = this.authenticationService.RenewTokenAsync(PrilatixApp.Config.RefreshToken);
                 Connection.Client.AccessToken = accessToken;
             }
 
@@ -210,7 +210,7 @@ namespace RenlaVio.Win.Controls
 
         private static bool IsServerRequest(string uri)
         {
-            var server = CdeskApp.Config.Server;
+            var server = PrilatixApp.Config.Server;
             if (string.IsNullOrEmpty(server) || !Uri.TryCreate(uri, UriKind.Absolute, out var requestUri))
             {
                 return false;

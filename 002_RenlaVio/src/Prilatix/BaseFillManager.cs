@@ -1,4 +1,4 @@
-using Cdesk.Enums;
+using Prilatix.Enums;
 using RenlaVio;
 using RenlaVio.Menu;
 using RenlaVio.v2;
@@ -58,7 +58,7 @@ namespace Prilatix
                 }
                 else
                 {
-                    billingTravelItem = CdeskRepository.GetItem<BillingTravel>((int)value.id);
+                    billingTravelItem = PrilatixRepository.GetItem<BillingTravel>((int)value.id);
                 }
             }
         }
@@ -80,22 +80,22 @@ namespace Prilatix
 
             linkTypes.Add(new InovaObject { id = 1, value = Language.Translate("company") });
 
-            if (CdeskApp.Config.GlobalSettings?.contract != null && CdeskApp.Config.GlobalSettings.contract.enabled)
+            if (PrilatixApp.Config.GlobalSettings?.contract != null && PrilatixApp.Config.GlobalSettings.contract.enabled)
             {
                 linkTypes.Add(new InovaObject { id = 2, value = Language.Translate("deal") });
             }
 
-            if (CdeskApp.Config.GlobalSettings?.request != null && CdeskApp.Config.GlobalSettings.request.enabled)
+            if (PrilatixApp.Config.GlobalSettings?.request != null && PrilatixApp.Config.GlobalSettings.request.enabled)
             {
                 linkTypes.Add(new InovaObject { id = 3, value = Language.Translate("cdesk_tasks_assign_r") });
             }
 
-            if (CdeskApp.Config.GlobalSettings?.workorder != null && CdeskApp.Config.GlobalSettings.workorder.enabled)
+            if (PrilatixApp.Config.GlobalSettings?.workorder != null && PrilatixApp.Config.GlobalSettings.workorder.enabled)
             {
                 linkTypes.Add(new InovaObject { id = 4, value = Language.Translate("cdesk_work_order") });
             }
 
-            if (CdeskApp.Config.GlobalSettings?.task != null && CdeskApp.Config.GlobalSettings.task.enabled)
+            if (PrilatixApp.Config.GlobalSettings?.task != null && PrilatixApp.Config.GlobalSettings.task.enabled)
             {
                 linkTypes.Add(new InovaObject { id = 5, value = Language.Translate("req_task_section") });
             }
@@ -137,13 +137,13 @@ namespace Prilatix
                 switch (fill.assign_id)
                 {
                     case 2: //zmluva
-                        return CdeskRepository.GetItem<Contract>(LinkData) != null;
+                        return PrilatixRepository.GetItem<Contract>(LinkData) != null;
                     case 3: //poziadavka
-                        return CdeskRepository.GetItem<Request>(LinkData) != null;
+                        return PrilatixRepository.GetItem<Request>(LinkData) != null;
                     case 4: //praco ny prikaz
-                        return CdeskRepository.GetItem<WorkOrder>(LinkData) != null;
+                        return PrilatixRepository.GetItem<WorkOrder>(LinkData) != null;
                     case 5: //ukol
-                        return CdeskRepository.GetItem<Task>(LinkData) != null;
+                        return PrilatixRepository.GetItem<Task>(LinkData) != null;
                     default:
                         return false;
                 }
@@ -216,7 +216,7 @@ namespace Prilatix
             // from another link type is ignored.
             if (fill.request_id > 0 && fill.assign_id == 3)
             { //request
-                var r = CdeskRepository.GetItem<Request>(fill.request_id);
+                var r = PrilatixRepository.GetItem<Request>(fill.request_id);
                 if (r != null)
                 {
                     // The place is copied only for new fills, so an edited fill keeps its saved
@@ -232,7 +232,7 @@ namespace Prilatix
 
             if (fill.task_id > 0 && fill.assign_id == 5)
             { //task
-                var t = CdeskRepository.GetItem<Task>(fill.task_id);
+                var t = PrilatixRepository.GetItem<Task>(fill.task_id);
                 if (t != null)
                 {
                     if (fill.mobile_sync == ObjectStatus.New)
@@ -247,7 +247,7 @@ namespace Prilatix
             // A contract supplies only the company, never a place.
             if (fill.contract_id > 0 && fill.assign_id == 2)
             { //contract
-                var c = CdeskRepository.GetItem<Contract>(fill.contract_id);
+                var c = PrilatixRepository.GetItem<Contract>(fill.contract_id);
                 if (c != null)
                 {
                     fill.company_id = c.id_company;
@@ -256,12 +256,12 @@ namespace Prilatix
 
             if (fill.work_order_id > 0 && fill.assign_id == 4)
             { //work_order
-                var wo = CdeskRepository.GetItem<WorkOrder>(fill.work_order_id);
+                var wo = PrilatixRepository.GetItem<WorkOrder>(fill.work_order_id);
                 if (wo != null)
                 {
                     // A work order has no company of its own here, so the company comes from the
                     // request it belongs to.
-                    var r = CdeskRepository.GetItem<Request>(wo.request_id);
+                    var r = PrilatixRepository.GetItem<Request>(wo.request_id);
                     if (r != null)
                     {
                         fill.company_id = r.id_company;
@@ -277,7 +277,7 @@ namespace Prilatix
             if (fill.mobile_sync == ObjectStatus.New)
             {
                 // A deleted_at of 0001-01-01 is used as "not deleted".
-                var travels = CdeskRepository.Query<CmdbCiTravels>("SELECT * FROM CmdbCiTravels WHERE CmdbCiTravels.ci_id = ? AND CmdbCiTravels.selected = 1 and datetime(CmdbCiTravels.deleted_at) = datetime('0001-01-01 00:00:00') ", fill.place_id).ToList();
+                var travels = PrilatixRepository.Query<CmdbCiTravels>("SELECT * FROM CmdbCiTravels WHERE CmdbCiTravels.ci_id = ? AND CmdbCiTravels.selected = 1 and datetime(CmdbCiTravels.deleted_at) = datetime('0001-01-01 00:00:00') ", fill.place_id).ToList();
                 if (travels != null && travels.Count > 0)
                 {
                     fill.place_travel_id = travels[0].id;
@@ -296,12 +296,12 @@ namespace Prilatix
             // When solver groups are on and the fill is linked to a request, the choice is limited
             // to that request's solver. With use_solver_group and a group id set, the group is
             // used instead of the single solver.
-            if (CdeskApp.Config.GlobalSettings.fill.requestSolverGroup != null && CdeskApp.Config.GlobalSettings.fill.requestSolverGroup.enabled && fill.request_id > 0 && fill.assign_id == 3)
+            if (PrilatixApp.Config.GlobalSettings.fill.requestSolverGroup != null && PrilatixApp.Config.GlobalSettings.fill.requestSolverGroup.enabled && fill.request_id > 0 && fill.assign_id == 3)
             {
                 try
                 {
-                    var r = CdeskRepository.GetItem<Request>(fill.request_id);
-                    var user = CdeskRepository.GetItem<User>(CdeskApp.Config.GlobalSettings.request.use_solver_group && r.solver_group_id > 0 ? r.solver_group_id : r.id_solver);
+                    var r = PrilatixRepository.GetItem<Request>(fill.request_id);
+                    var user = PrilatixRepository.GetItem<User>(PrilatixApp.Config.GlobalSettings.request.use_solver_group && r.solver_group_id > 0 ? r.solver_group_id : r.id_solver);
                     // Type "G" is a group. Its members become the choices. Otherwise only the
                     // fill's current solver is offered.
                     if (user != null && user.type == "G")
@@ -335,7 +335,7 @@ namespace Prilatix
         {
             // Each travel keeps its period, distance and fee in customFields, so SetTravel can
             // copy them into the fill without querying again.
-            var _travels = CdeskRepository.Query<CmdbCiTravels>("SELECT * FROM CmdbCiTravels WHERE CmdbCiTravels.ci_id = ? and datetime(CmdbCiTravels.deleted_at) = datetime('0001-01-01 00:00:00')", fill.place_id).ToList().Select(arg => new InovaObject() { id = arg.id, value = arg.title, customFields = new Dictionary<object, object> { { "travel_period", arg.travel_period }, { "travel_distance", arg.travel_distance }, { "travel_fixed", arg.travel_fixed } } }).ToList();
+            var _travels = PrilatixRepository.Query<CmdbCiTravels>("SELECT * FROM CmdbCiTravels WHERE CmdbCiTravels.ci_id = ? and datetime(CmdbCiTravels.deleted_at) = datetime('0001-01-01 00:00:00')", fill.place_id).ToList().Select(arg => new InovaObject() { id = arg.id, value = arg.title, customFields = new Dictionary<object, object> { { "travel_period", arg.travel_period }, { "travel_distance", arg.travel_distance }, { "travel_fixed", arg.travel_fixed } } }).ToList();
             if (_travels.Count > 0)
             {
                 // An empty entry with id 0 is put first, so the user can clear the choice. It is
@@ -362,7 +362,7 @@ namespace Prilatix
             }
             else if (fill.request_id > 0)
             { //je to linkovane na poziadavku
-                var r = CdeskRepository.GetItem<Request>(fill.request_id);
+                var r = PrilatixRepository.GetItem<Request>(fill.request_id);
                 if (r != null)
                 {
                     // For a request link, the contract is the one set on the request (id_rc).
@@ -373,7 +373,7 @@ namespace Prilatix
             var rmaQ = "";
             // With RMA on, items marked 0 always appear. Items marked 1 appear only for RMA fills,
             // and items marked -1 only for non-RMA fills.
-            if (CdeskApp.Config.GlobalSettings?.fill != null && CdeskApp.Config.GlobalSettings.fill.rma)
+            if (PrilatixApp.Config.GlobalSettings?.fill != null && PrilatixApp.Config.GlobalSettings.fill.rma)
             {
                 if (fill.rma)
                 {
@@ -387,7 +387,7 @@ namespace Prilatix
 
             // The OR on BillingItem.id keeps the fill's current item listed even when it is
             // deleted or archived, so an existing fill still shows its value.
-            var _billItems = CdeskRepository.Query<BillingItem>("SELECT DISTINCT BillingItem.id, BillingItem.* FROM BillingItem JOIN Contract ON BillingItem.contract_id = Contract.id LEFT JOIN Company ON Contract.id_company = Company.id WHERE ((datetime(BillingItem.deleted_at) = datetime('0001-01-01 00:00:00') AND datetime(BillingItem.archived_at) = datetime('0001-01-01 00:00:00') " + rmaQ + ") OR BillingItem.id = ?) AND ((BillingItem.contract_id = ?) OR (BillingItem.global = 1 AND Company.id = ? )) ", fill.billing_item_id, contract_id, fill.company_id).ToList();
+            var _billItems = PrilatixRepository.Query<BillingItem>("SELECT DISTINCT BillingItem.id, BillingItem.* FROM BillingItem JOIN Contract ON BillingItem.contract_id = Contract.id LEFT JOIN Company ON Contract.id_company = Company.id WHERE ((datetime(BillingItem.deleted_at) = datetime('0001-01-01 00:00:00') AND datetime(BillingItem.archived_at) = datetime('0001-01-01 00:00:00') " + rmaQ + ") OR BillingItem.id = ?) AND ((BillingItem.contract_id = ?) OR (BillingItem.global = 1 AND Company.id = ? )) ", fill.billing_item_id, contract_id, fill.company_id).ToList();
             if (_billItems.Count > 0)
             {
                 billItems = new List<InovaObject>();
@@ -450,7 +450,7 @@ namespace Prilatix
         {
             // Billing travels are read only by contract_id. For a request link with no contract
             // id, the list is the one for contract 0.
-            billTravels = CdeskRepository.Query<BillingTravel>("SELECT * FROM BillingTravel WHERE contract_id = ? ", fill.contract_id).Select(arg => new InovaObject { id = arg.id, value = arg.title }).ToList();
+            billTravels = PrilatixRepository.Query<BillingTravel>("SELECT * FROM BillingTravel WHERE contract_id = ? ", fill.contract_id).Select(arg => new InovaObject { id = arg.id, value = arg.title }).ToList();
 
             // Order of choice: the travel matching the stored id, else the first one, else none.
             // The exceptions from indexing an empty list drive the fallbacks.
@@ -612,7 +612,7 @@ namespace Prilatix
             var item = Description.View;
 			if(item is FillDescriptionField txt && txt.InsertBtnPanel != null){ //kontrola pre starsie tlacidla
 				//aby sa to vratilo spat do main UI thread
-				RenlaVio.CdeskApplication.CdeskInstance.Invoke(() =>{
+				RenlaVio.PrilatixApplication.PrilatixInstance.Invoke(() =>{
 					txt.InsertBtnPanel.Visible = (fill.work_order_id + fill.request_id) > 0;
                 });
 			}
@@ -925,7 +925,7 @@ namespace Prilatix
                             else if (fill.assign_id == 5)
                             { //task
                                 string q = "";
-                                var task = CdeskRepository.GetItem<Task>(fill.task_id);
+                                var task = PrilatixRepository.GetItem<Task>(fill.task_id);
                                 bool editAble = true;
                                 if(task != null){
                                     editAble = !task.LinkReadonly && task.CanChangeLink;
@@ -960,7 +960,7 @@ namespace Prilatix
                                 LinkData = (int)obj;
                                 fill.assign_value = fill.GetAssignTypeVal();
 
-                                if ((fill.assign_id == 3) && CdeskApp.Config.GlobalSettings.fill.requestSolverGroup != null && CdeskApp.Config.GlobalSettings.fill.requestSolverGroup.enabled)
+                                if ((fill.assign_id == 3) && PrilatixApp.Config.GlobalSettings.fill.requestSolverGroup != null && PrilatixApp.Config.GlobalSettings.fill.requestSolverGroup.enabled)
                                 { // fyzicka osoba
                                     InitSolvers();
                                 }
@@ -1072,7 +1072,7 @@ namespace Prilatix
                             //must do this because we need solverName data, so load it...
                             if (controller == null)
                             { // when no controller, load it in FillTable...
-                                User user = CdeskRepository.GetItem<User>(fill.solver_id);
+                                User user = PrilatixRepository.GetItem<User>(fill.solver_id);
                                 if (user != null)
                                 {
                                     fill.solver_name = user != null ? user.name : "";
@@ -1178,7 +1178,7 @@ namespace Prilatix
                             bool placesEn = false;
                             try
                             {
-                                placesEn = CdeskApp.Config.GlobalSettings.system.categories.places_enabled;
+                                placesEn = PrilatixApp.Config.GlobalSettings.system.categories.places_enabled;
                             }
                             catch
                             {
@@ -1189,7 +1189,7 @@ namespace Prilatix
                             {
                                 try
                                 {
-                                    return CdeskApp.Config.GlobalSettings.fill.place.enabled > 0;
+                                    return PrilatixApp.Config.GlobalSettings.fill.place.enabled > 0;
                                 }
                                 catch
                                 {
@@ -1200,7 +1200,7 @@ namespace Prilatix
                             return false;
                         },
                         EnabledInReport = (cell) => { return cell.IsEnabled && cell.SupportStringValue && fill.place_travel_id > 0; }, // v report nulu este mozes dat aj ak je enabled - len ak je pocet ciest nijaky vacsi ako 0 - pre predefinovane cestz
-                        Required = CdeskApp.Config.GlobalSettings.fill.place != null && CdeskApp.Config.GlobalSettings.fill.place.enabled == 2,
+                        Required = PrilatixApp.Config.GlobalSettings.fill.place != null && PrilatixApp.Config.GlobalSettings.fill.place.enabled == 2,
                         Title = Language.Translate("req_fulfillments_location_lbl"),
                         FieldValue = () => { return fill.place_id; },
                         LoadAction = obj =>
@@ -1217,7 +1217,7 @@ namespace Prilatix
                                 InitTravels(); //nove predefinovane cesty
 
                                 //auto set of travel if travel is enabled by client so if one place travel must be enabled
-                                var travels = CdeskRepository.Query<CmdbCiTravels>("SELECT * FROM CmdbCiTravels WHERE CmdbCiTravels.ci_id = ? AND CmdbCiTravels.selected = 1 and datetime(CmdbCiTravels.deleted_at) = datetime('0001-01-01 00:00:00') ", fill.place_id).ToList();
+                                var travels = PrilatixRepository.Query<CmdbCiTravels>("SELECT * FROM CmdbCiTravels WHERE CmdbCiTravels.ci_id = ? AND CmdbCiTravels.selected = 1 and datetime(CmdbCiTravels.deleted_at) = datetime('0001-01-01 00:00:00') ", fill.place_id).ToList();
                                 if (travels != null && travels.Count > 0)
                                 {
                                     fill.place_travel_id = travels[0].id;
@@ -1260,7 +1260,7 @@ namespace Prilatix
                             bool placesEn = false;
                             try
                             {
-                                placesEn = CdeskApp.Config.GlobalSettings.system.categories.places_enabled;
+                                placesEn = PrilatixApp.Config.GlobalSettings.system.categories.places_enabled;
                             }
                             catch
                             {
@@ -1322,7 +1322,7 @@ namespace Prilatix
                     _rma = new FormCell(controller)
                     {
                         key = "rma",
-                        Enabled = () => { return CdeskApp.Config.GlobalSettings?.fill != null && CdeskApp.Config.GlobalSettings.fill.rma; },
+                        Enabled = () => { return PrilatixApp.Config.GlobalSettings?.fill != null && PrilatixApp.Config.GlobalSettings.fill.rma; },
                         EnabledInReport = (cell) => { return cell.IsEnabled && cell.SupportStringValue && fill.rma; }, // v report - len ak je true len povolene
                         Required = false,
                         Title = Language.Translate("req_fulfillments_reclamation_lbl"),
@@ -1475,7 +1475,7 @@ namespace Prilatix
                                     });
                                 }
 
-                                if ((DateTime)obj < DateTime.Now.AddDays(-CdeskApp.Config.GlobalSettings.fill.notice_creating_in_past_after) && CdeskApp.Config.GlobalSettings.fill.notice_creating_in_past_after > 0)
+                                if ((DateTime)obj < DateTime.Now.AddDays(-PrilatixApp.Config.GlobalSettings.fill.notice_creating_in_past_after) && PrilatixApp.Config.GlobalSettings.fill.notice_creating_in_past_after > 0)
                                 {
                                     UIThread(() =>
                                     {
@@ -1587,7 +1587,7 @@ namespace Prilatix
                                     });
                                 }
 
-                                if (((DateTime)obj) != DateTime.MinValue && (DateTime)obj < DateTime.Now.AddDays(-CdeskApp.Config.GlobalSettings.fill.notice_creating_in_past_after) && CdeskApp.Config.GlobalSettings.fill.notice_creating_in_past_after > 0)
+                                if (((DateTime)obj) != DateTime.MinValue && (DateTime)obj < DateTime.Now.AddDays(-PrilatixApp.Config.GlobalSettings.fill.notice_creating_in_past_after) && PrilatixApp.Config.GlobalSettings.fill.notice_creating_in_past_after > 0)
                                 {
                                     UIThread(() =>
                                     {
@@ -2022,7 +2022,7 @@ namespace Prilatix
                     _material = new FormCell(controller)
                     {
                         key = "used_material",
-                        Enabled = () => { return CdeskApp.Config.GlobalSettings.fill.usedMaterial; },
+                        Enabled = () => { return PrilatixApp.Config.GlobalSettings.fill.usedMaterial; },
                         EnabledInReport = (cell) => { return cell.IsEnabled && cell.SupportStringValue && !string.IsNullOrEmpty(cell.StringValue); }, // v report nulu este mozes dat aj ak je enabled a ak un je vyplneny nejaky udaj
                         Required = false,
                         Title = Language.Translate("req_fulfillments_usedMaterial_lbl"),
@@ -2052,7 +2052,7 @@ namespace Prilatix
                     _billItem = new FormCell(controller)
                     {
                         key = "billing_item_id",
-                        Enabled = () => { return (CdeskApp.Config.GlobalSettings.extsys == null || CdeskApp.Config.GlobalSettings.extsys.connectors == null || CdeskApp.Config.GlobalSettings.extsys.connectors.jaltavo == null || !CdeskApp.Config.GlobalSettings.extsys.connectors.jaltavo.enabled) ? (fill.assign_id == 2 || billItems.Count > 0) : false; },
+                        Enabled = () => { return (PrilatixApp.Config.GlobalSettings.extsys == null || PrilatixApp.Config.GlobalSettings.extsys.connectors == null || PrilatixApp.Config.GlobalSettings.extsys.connectors.jaltavo == null || !PrilatixApp.Config.GlobalSettings.extsys.connectors.jaltavo.enabled) ? (fill.assign_id == 2 || billItems.Count > 0) : false; },
                         EnabledInReport = (cell) => { return cell.IsEnabled && cell.SupportStringValue && !string.IsNullOrEmpty(cell.StringValue); }, // v report nulu este mozes dat aj ak je enabled a musi byt vyplneny udaj
                         Required = false,
                         Title = Language.Translate("fill_billing_item"),
@@ -2086,9 +2086,9 @@ namespace Prilatix
                         Enabled = () =>
                         {
                             //pri appke nam staci kontrakt, pozriadavku mozme prepravne zadat v pripade ze je povolena v nastaveni
-                            return (CdeskApp.Config.GlobalSettings?.contract != null && CdeskApp.Config.GlobalSettings.contract.enabled)
-                            || (CdeskApp.Config.GlobalSettings?.fill?.travel != null && CdeskApp.Config.GlobalSettings.fill.travel.enabled) // vo fille je travel enabled env
-                            || (CdeskApp.Config.GlobalSettings?.extsys?.connectors != null && CdeskApp.Config.GlobalSettings.extsys.connectors.jaltavo != null && CdeskApp.Config.GlobalSettings.extsys.connectors.jaltavo.enabled); // ak je jaltavo extsys
+                            return (PrilatixApp.Config.GlobalSettings?.contract != null && PrilatixApp.Config.GlobalSettings.contract.enabled)
+                            || (PrilatixApp.Config.GlobalSettings?.fill?.travel != null && PrilatixApp.Config.GlobalSettings.fill.travel.enabled) // vo fille je travel enabled env
+                            || (PrilatixApp.Config.GlobalSettings?.extsys?.connectors != null && PrilatixApp.Config.GlobalSettings.extsys.connectors.jaltavo != null && PrilatixApp.Config.GlobalSettings.extsys.connectors.jaltavo.enabled); // ak je jaltavo extsys
                         },
                         EnabledInReport = (cell) => { return cell.IsEnabled && cell.SupportStringValue; }, // v report nulu este mozes dat aj ak je enabled
                         Required = false,
@@ -2128,7 +2128,7 @@ namespace Prilatix
                     _billTravel = new FormCell(controller)
                     {
                         key = "billing_travel_id",
-                        Enabled = () => { return (CdeskApp.Config.GlobalSettings.extsys == null || CdeskApp.Config.GlobalSettings.extsys.connectors == null || CdeskApp.Config.GlobalSettings.extsys.connectors.jaltavo == null || !CdeskApp.Config.GlobalSettings.extsys.connectors.jaltavo.enabled) ? (fill.travel && fill.assign_id == 2) : false; },
+                        Enabled = () => { return (PrilatixApp.Config.GlobalSettings.extsys == null || PrilatixApp.Config.GlobalSettings.extsys.connectors == null || PrilatixApp.Config.GlobalSettings.extsys.connectors.jaltavo == null || !PrilatixApp.Config.GlobalSettings.extsys.connectors.jaltavo.enabled) ? (fill.travel && fill.assign_id == 2) : false; },
                         EnabledInReport = (cell) => { return cell.IsEnabled && cell.SupportStringValue && !string.IsNullOrEmpty(cell.StringValue); }, // v report nulu este mozes dat aj ak je enabled a musi byt vyplneny udaj
                         Required = false,
                         Title = Language.Translate("fill_billing_travel"),

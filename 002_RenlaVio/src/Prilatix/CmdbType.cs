@@ -107,7 +107,7 @@ namespace Prilatix
                     // Deserialization errors are logged with the request path and response instead
                     // of being thrown, so a malformed reply can yield a partly filled or null
                     // template.
-                    CdeskLogger.LogHttp(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType + "/" + System.Reflection.MethodBase.GetCurrentMethod().Name, e.ErrorContext.Error, response, req.Resource);
+                    PrilatixLogger.LogHttp(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType + "/" + System.Reflection.MethodBase.GetCurrentMethod().Name, e.ErrorContext.Error, response, req.Resource);
                 },
             }); ;
         }
@@ -118,7 +118,7 @@ namespace Prilatix
         /// </summary>
         public static List<CmdbType> GetTypes(int maingroupId)
         {
-            var res = CdeskRepository.Query<CmdbType>("SELECT * From CmdbType WHERE datetime(CmdbType.deleted_at) = datetime('0001-01-01 00:00:00') AND maingroup_id = ? AND (maingroup_id != 0 AND maingroup_id is not null)", maingroupId);
+            var res = PrilatixRepository.Query<CmdbType>("SELECT * From CmdbType WHERE datetime(CmdbType.deleted_at) = datetime('0001-01-01 00:00:00') AND maingroup_id = ? AND (maingroup_id != 0 AND maingroup_id is not null)", maingroupId);
 
 
             return res;
@@ -128,7 +128,7 @@ namespace Prilatix
         /// </summary>
         public static List<CmdbType> GetTypes()
         {
-            var res = CdeskRepository.Query<CmdbType>("SELECT * From CmdbType WHERE datetime(CmdbType.deleted_at) = datetime('0001-01-01 00:00:00') AND (maingroup_id != 0 AND maingroup_id is not null) ");
+            var res = PrilatixRepository.Query<CmdbType>("SELECT * From CmdbType WHERE datetime(CmdbType.deleted_at) = datetime('0001-01-01 00:00:00') AND (maingroup_id != 0 AND maingroup_id is not null) ");
 
             return res;
         }

@@ -551,7 +551,7 @@ namespace Prilatix
         /// </summary>
         public static List<User> GetDiscusstionReceiver(int company_id)
         {
-            return CdeskRepository.Query<User>("SELECT User.* FROM User " +
+            return PrilatixRepository.Query<User>("SELECT User.* FROM User " +
                                                                                                     "LEFT JOIN UserVisibleCompany on UserVisibleCompany.user_id = User.id " +
                                                                                                     "WHERE UserVisibleCompany.company_id = ? AND discussion_receiver = ?  AND User.status = 'A' and User.type not in ('U', 'X', 'R', 'N')", company_id, true);
         }
@@ -564,7 +564,7 @@ namespace Prilatix
         {
             var v = new List<InovaObject>();
 
-            foreach (var item in CdeskRepository.Query<User>("SELECT User.* FROM User " +
+            foreach (var item in PrilatixRepository.Query<User>("SELECT User.* FROM User " +
                                                                                                     "LEFT JOIN UserVisibleCompany on UserVisibleCompany.user_id = User.id " +
                                                                                                     "WHERE UserVisibleCompany.company_id = ?  AND User.status = 'A' and User.type not in ('U', 'X', 'R', 'N') ", company_id))
             {
@@ -608,7 +608,7 @@ namespace Prilatix
         {
             var v = new List<InovaObject>();
 
-            foreach (var item in CdeskRepository.Query<User>("SELECT User.* FROM User " +
+            foreach (var item in PrilatixRepository.Query<User>("SELECT User.* FROM User " +
                                                            "LEFT JOIN UserCompany on UserCompany.id_user = User.id " +
                                                            "WHERE UserCompany.id_company = ? AND User.status = 'A' and User.type not in ('U', 'X', 'R', 'N') ", company_id))
             {
@@ -674,7 +674,7 @@ namespace Prilatix
 
         public static string GetCompanyName(int company_id)
         {
-            Company c = CdeskRepository.GetItem<Company>(company_id);
+            Company c = PrilatixRepository.GetItem<Company>(company_id);
             if (c != null)
             {
                 return c.name;

@@ -1,4 +1,4 @@
-using ApiPortal;
+using Prilatix.ApiPortal;
 using ValroRo;
 using Newtonsoft.Json;
 using Polly;

@@ -154,7 +154,7 @@ namespace Prilatix
             {
                 if (_fills == null)
                 {
-                    _fills = CdeskRepository.Query<Fill>("SELECT * FROM Fill WHERE contract_id = ?", new object[] { id });
+                    _fills = PrilatixRepository.Query<Fill>("SELECT * FROM Fill WHERE contract_id = ?", new object[] { id });
                 }
                 return _fills;
             }
@@ -167,7 +167,7 @@ namespace Prilatix
                 {
                     // Internal fills are found through their parent Fill's contract_id, and the
                     // result is cached like Fills.
-                    _interalFill = CdeskRepository.Query<InteralFill>("SELECT * FROM InteralFill LEFT JOIN Fill ON Fill.id = InteralFill.fill_id WHERE Fill.contract_id=?", new object[] { id });
+                    _interalFill = PrilatixRepository.Query<InteralFill>("SELECT * FROM InteralFill LEFT JOIN Fill ON Fill.id = InteralFill.fill_id WHERE Fill.contract_id=?", new object[] { id });
                 }
                 return _interalFill;
             }

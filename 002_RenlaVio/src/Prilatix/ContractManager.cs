@@ -157,7 +157,7 @@ namespace Prilatix
                                 // from the repository; with a panel this step is skipped.
                                 if (controller == null)
                                 {
-                                    var comp = CdeskRepository.GetItem<Company>(contract.id_company);
+                                    var comp = PrilatixRepository.GetItem<Company>(contract.id_company);
                                     if (comp != null)
                                     {
                                         contract.company_name = comp != null ? comp.customer : "";
@@ -259,8 +259,8 @@ namespace Prilatix
                     ? _type = new FormCell(controller)
                     {
                         key = "cat_type_id",
-                        Enabled = () => (CdeskApp.Config.GlobalSettings.contract?.types != null) && CdeskApp.Config.GlobalSettings.contract.types.status > 0,
-                        RequiredFunc = () => (CdeskApp.Config.GlobalSettings.contract?.types != null) && CdeskApp.Config.GlobalSettings.contract.types.status == 2,
+                        Enabled = () => (PrilatixApp.Config.GlobalSettings.contract?.types != null) && PrilatixApp.Config.GlobalSettings.contract.types.status > 0,
+                        RequiredFunc = () => (PrilatixApp.Config.GlobalSettings.contract?.types != null) && PrilatixApp.Config.GlobalSettings.contract.types.status == 2,
                         CheckRequiredField = () => contract.cat_type_id > 0,
                         Title = Language.Translate("default_type"),
                         FieldValue = () => contract.cat_type_id,
@@ -282,7 +282,7 @@ namespace Prilatix
                     ? _phases = new FormCell(controller)
                     {
                         key = "rc_phase_id",
-                        Enabled = () => (CdeskApp.Config.GlobalSettings.contract.phases != null) && CdeskApp.Config.GlobalSettings.contract.phases.enabled,
+                        Enabled = () => (PrilatixApp.Config.GlobalSettings.contract.phases != null) && PrilatixApp.Config.GlobalSettings.contract.phases.enabled,
                         Required = true,
                         Title = Language.Translate("rc_phase"),
                         FieldValue = () => contract.rc_phase_id,
@@ -432,7 +432,7 @@ namespace Prilatix
         {
             // Contacts of type "C" are excluded; the rest of the company's contacts become
             // coordinator candidates.
-            var contacts = CdeskRepository.Query<Contact>("SELECT * FROM Contact WHERE id_company=? AND type != ? ", contract.id_company, "C");
+            var contacts = PrilatixRepository.Query<Contact>("SELECT * FROM Contact WHERE id_company=? AND type != ? ", contract.id_company, "C");
             // An empty or null result leaves an empty list rather than null, so views that bind to
             // it never receive null.
             if (contacts == null || contacts.Count == 0)

@@ -242,7 +242,7 @@ namespace Prilatix
             // A part counts as live only when deleted_at equals the default DateTime, the value
             // stored for a row that was never deleted. Parts come back in the relation's position
             // order.
-            var newBaseProperties = CdeskRepository.Query<CustomProperty.BaseProperty>("SELECT "
+            var newBaseProperties = PrilatixRepository.Query<CustomProperty.BaseProperty>("SELECT "
                        + " DISTINCT  CmdbBaseProperty.*, "
                            + " CmdbBaseProperty.basetype_id as type_id, "
                            + " CmdbPropertyRelation.visibility_condition as visibility "
@@ -357,7 +357,7 @@ namespace Prilatix
                 string placeholders = string.Join(",", idArgs.Select(p => "?"));
                 // The enum id is the first bound argument and the ids follow, one "?" each. For
                 // ids [4,9] the query ends "IN (?,?)" and the args are [enumId,4,9].
-                List<ObjectId> newarr = CdeskRepository.Query<ObjectId>("SELECT id, name as value FROM CustomEnumVal WHERE enum_id = ? AND ID in (" + placeholders + ")", new object[] { customEnumId }.Concat(idArgs).ToArray())?.ToList();
+                List<ObjectId> newarr = PrilatixRepository.Query<ObjectId>("SELECT id, name as value FROM CustomEnumVal WHERE enum_id = ? AND ID in (" + placeholders + ")", new object[] { customEnumId }.Concat(idArgs).ToArray())?.ToList();
                 if (newarr == null)
                     return null;
 
@@ -383,7 +383,7 @@ namespace Prilatix
             // its standard path.
             if (basePropId > 0)
             {
-                CmdbBaseProperty item = CdeskRepository.GetItem<CmdbBaseProperty>(basePropId);
+                CmdbBaseProperty item = PrilatixRepository.GetItem<CmdbBaseProperty>(basePropId);
                 if (item != null)
                 {
                     apipath_id = item.apipath_id;
@@ -436,7 +436,7 @@ namespace Prilatix
                         // it is the only param given.
                         if (parsedParams != null && parsedParams.ContainsKey("company-type") && parsedParams.Count == 1)
                         {
-                            List<Tag> newTags = CdeskRepository.Query<Tag>("SELECT * FROM TAG WHERE slug = ?", parsedParams["company-type"]);
+                            List<Tag> newTags = PrilatixRepository.Query<Tag>("SELECT * FROM TAG WHERE slug = ?", parsedParams["company-type"]);
                             if (newTags == null)
                                 return null;
 
@@ -446,7 +446,7 @@ namespace Prilatix
                             {
                                 // Tags are stored as ";id;" in tags_db, so tag 7 matches with LIKE
                                 // '%;7;%'. Matching tag rows are ORed together.
-                                whereTag = CdeskRepository.Or(whereTag, "tags_db LIKE '%;" + item.id + ";%'");
+                                whereTag = PrilatixRepository.Or(whereTag, "tags_db LIKE '%;" + item.id + ";%'");
                             }
 
                             // When no tag matches the slug, the code falls through and returns
@@ -564,7 +564,7 @@ namespace Prilatix
                     }
                     catch (Exception ex)
                     {
-                        CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
+                        PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
                     }
                     break;
                 case ">=":
@@ -574,7 +574,7 @@ namespace Prilatix
                     }
                     catch (Exception ex)
                     {
-                        CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
+                        PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
                     }
                     break;
                 case "<":
@@ -584,7 +584,7 @@ namespace Prilatix
                     }
                     catch (Exception ex)
                     {
-                        CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
+                        PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
                     }
                     break;
                 case "<=":
@@ -594,7 +594,7 @@ namespace Prilatix
                     }
                     catch (Exception ex)
                     {
-                        CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
+                        PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
                     }
                     break;
                 case "IS":
@@ -619,7 +619,7 @@ namespace Prilatix
                     }
                     catch (Exception ex)
                     {
-                        CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
+                        PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
                     }
                     break;
                 case "!=":
@@ -645,7 +645,7 @@ namespace Prilatix
                     }
                     catch (Exception ex)
                     {
-                        CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
+                        PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
                     }
                     break;
                 case "CONTAINS":
@@ -660,7 +660,7 @@ namespace Prilatix
                     }
                     catch (Exception ex)
                     {
-                        CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
+                        PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
                     }
                     break;
                 case "CONTAINSNOT":
@@ -675,7 +675,7 @@ namespace Prilatix
                     }
                     catch (Exception ex)
                     {
-                        CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
+                        PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
                     }
                     break;
                 case "BETWEEN":
@@ -686,7 +686,7 @@ namespace Prilatix
                     catch (Exception ex)
                     {
 
-                        CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
+                        PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
                     }
                     break;
                 case "YES":
@@ -701,7 +701,7 @@ namespace Prilatix
                     }
                     catch (Exception ex)
                     {
-                        CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
+                        PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
                     }
                     break;
                 case "NO":
@@ -717,7 +717,7 @@ namespace Prilatix
                     }
                     catch (Exception ex)
                     {
-                        CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
+                        PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
                     }
                     break;
                 case "NULL":
@@ -732,7 +732,7 @@ namespace Prilatix
                     }
                     catch (Exception ex)
                     {
-                        CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
+                        PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
                     }
                     break;
                 case "ISNOTNULL":
@@ -745,7 +745,7 @@ namespace Prilatix
                     }
                     catch (Exception ex)
                     {
-                        CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
+                        PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
                     }
                     break;
                 default:
@@ -905,7 +905,7 @@ namespace Prilatix
                 string placeholders = string.Join(",", idArgs.Select(p => "?"));
                 // ToDictionary keys on id. The IN clause returns each row once, so duplicate ids
                 // in the input do not throw here.
-                return CdeskRepository.Query<ObjectId>("Select id, " + col + " as value FROM " + table + " where ID in (" + placeholders + ")", idArgs).ToDictionary(arg => arg.id, arg => arg.value);
+                return PrilatixRepository.Query<ObjectId>("Select id, " + col + " as value FROM " + table + " where ID in (" + placeholders + ")", idArgs).ToDictionary(arg => arg.id, arg => arg.value);
             }
             return null;
         }

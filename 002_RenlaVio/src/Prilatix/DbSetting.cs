@@ -250,14 +250,14 @@ namespace Prilatix
         }
         public static void DisableWSSync(bool disable)
         {
-            CdeskRepository.SaveItem(new DbSetting() { id = (int)Id.GlobalDisableWSSync, value = disable.ToString().ToLower() });
+            PrilatixRepository.SaveItem(new DbSetting() { id = (int)Id.GlobalDisableWSSync, value = disable.ToString().ToLower() });
         }
         /// <summary>
         /// A missing row or any other value counts as false.
         /// </summary>
         public static bool IsDisableWSSync()
         {
-            var loaded = CdeskRepository.GetItem<DbSetting>((int)Id.GlobalDisableWSSync);
+            var loaded = PrilatixRepository.GetItem<DbSetting>((int)Id.GlobalDisableWSSync);
             if (loaded != null && loaded.value == "true")
             {
                 return true;

@@ -136,7 +136,7 @@ namespace Prilatix
             int signByPin = 0;
             try
             {
-                signByPin = CdeskApp.Config.GlobalSettings.user.email_sign_by_pin;
+                signByPin = PrilatixApp.Config.GlobalSettings.user.email_sign_by_pin;
             }
             catch
             {
@@ -154,7 +154,7 @@ namespace Prilatix
         {
             string ids = string.Join(",", (from arg in discussions select arg.id_req).ToList());
 
-            List<Request> requests = CdeskRepository.Query<Request>("SELECT Request.*, User.nick as solver_name FROM Request LEFT JOIN User ON Request.id_solver = User.id" +
+            List<Request> requests = PrilatixRepository.Query<Request>("SELECT Request.*, User.nick as solver_name FROM Request LEFT JOIN User ON Request.id_solver = User.id" +
                                                                     $" WHERE Request.id IN ({ids})");
             foreach (Discussion d in discussions)
             {
@@ -171,7 +171,7 @@ namespace Prilatix
         {
             string ids = string.Join(",", (from arg in discussions select arg.id_req).ToList());
 
-            List<Discussion> reads = CdeskRepository.Query<Discussion>("SELECT id, id_req FROM Discussion WHERE id_req IN (" + ids + ") ORDER BY insert_date DESC");
+            List<Discussion> reads = PrilatixRepository.Query<Discussion>("SELECT id, id_req FROM Discussion WHERE id_req IN (" + ids + ") ORDER BY insert_date DESC");
             Dictionary<int, List<int>> temp = new Dictionary<int, List<int>>();
             foreach (Discussion d in reads)
             {
@@ -361,7 +361,7 @@ namespace Prilatix
         public void UploadFiles()
         {
             FileManager.UploadFiles(files);
-            CdeskRepository.Execute("UPDATE " + GetType().Name + " SET files_blob = ? WHERE id = ?", files_blob, id);
+            PrilatixRepository.Execute("UPDATE " + GetType().Name + " SET files_blob = ? WHERE id = ?", files_blob, id);
         }
 
         public void RemoveChilds()
@@ -372,7 +372,7 @@ namespace Prilatix
         public static void UploadSync()
         {
             object[] args = { Enums.ObjectStatus.Edited, Enums.ObjectStatus.New, false };
-            var objects = CdeskRepository.Query<Discussion>("SELECT * FROM " + nameof(Discussion) + " WHERE (mobile_sync = ? OR mobile_sync = ?) " +
+            var objects = PrilatixRepository.Query<Discussion>("SELECT * FROM " + nameof(Discussion) + " WHERE (mobile_sync = ? OR mobile_sync = ?) " +
                                                          " AND auto_sync_failed = ? ", args).ToList();
             ApiPortal.ApiResponse<object> api = null;
 
@@ -386,17 +386,17 @@ namespace Prilatix
                 if (api != null && (api.Msg.error == null || api.Msg.error.Count == 0))
                 {
                     if (obj.mobile_sync == Enums.ObjectStatus.New)
-                        CdeskRepository.DeleteItem<Discussion>(obj.id);
+                        PrilatixRepository.DeleteItem<Discussion>(obj.id);
                     else
                     {
                         obj.mobile_sync = Enums.ObjectStatus.Unmodified;
-                        CdeskRepository.SaveItem(obj, false, true);
+                        PrilatixRepository.SaveItem(obj, false, true);
                     }
                 }
                 else
                 {
                     obj.auto_sync_failed = true;
-                    CdeskRepository.SaveItem(obj, false, true);
+                    PrilatixRepository.SaveItem(obj, false, true);
                 }
 
             }

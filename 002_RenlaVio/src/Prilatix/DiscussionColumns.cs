@@ -303,7 +303,7 @@ namespace Prilatix
 
 			// From here on, most columns show fields of the linked request. A discussion without a
 			// request shows blank in them.
-			c.Columns.AddRange(new CdeskColumn[]
+			c.Columns.AddRange(new PrilatixColumn[]
 				{
 					new TextColumn("Company.customer", Language.Translate("customer"), arg => 
 					{

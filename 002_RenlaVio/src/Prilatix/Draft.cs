@@ -1,4 +1,4 @@
-using ApiPortal;
+using Prilatix.ApiPortal;
 using ValroRo;
 using Newtonsoft.Json;
 using SQLite;
@@ -31,7 +31,7 @@ namespace Prilatix
         /// </summary>
         public static T GetDraft<T>(int id) where T : class, IOfflineObject, IDatabaseObject, new()
         {
-            var draft = CdeskRepository.GetItem<Draft>(id);
+            var draft = PrilatixRepository.GetItem<Draft>(id);
             var item = Newtonsoft.Json.JsonConvert.DeserializeObject<DraftItem>(draft.content);
 
 
@@ -53,7 +53,7 @@ namespace Prilatix
         {
             // Only drafts whose deleted_at is the default DateTime value, meaning not deleted, are
             // returned.
-            var drafts = CdeskRepository.Query<Draft>("SELECT * FROM Draft WHERE  module_id = ? AND datetime(deleted_at) = datetime('0001-01-01 00:00:00') ", module_id);
+            var drafts = PrilatixRepository.Query<Draft>("SELECT * FROM Draft WHERE  module_id = ? AND datetime(deleted_at) = datetime('0001-01-01 00:00:00') ", module_id);
 
             List<T> result = new List<T>();
 

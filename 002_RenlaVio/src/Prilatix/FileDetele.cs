@@ -62,7 +62,7 @@ namespace Prilatix
             FileManager.UploadFiles(files, Properties);
             if (this is IDatabaseObject obj)
             {
-                CdeskRepository.Execute($"UPDATE {GetType().Name} SET files_blob = ? WHERE id = ?", files_blob, obj.id);
+                PrilatixRepository.Execute($"UPDATE {GetType().Name} SET files_blob = ? WHERE id = ?", files_blob, obj.id);
             }
         }
 	}

@@ -2,7 +2,7 @@ using Eto.Forms;
 using Eto.Drawing;
 using RenlaVio;
 using Grpc.Core;
-using Prilatix.Grpc;
+using Cdesk.GRPC;
 
 namespace Prilatix
 {

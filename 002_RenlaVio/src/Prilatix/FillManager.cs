@@ -9,7 +9,7 @@ using RenlaVio.v2.Views.FormField;
 using Eto.Forms;
 using ValroRo;
 using Newtonsoft.Json;
-using Prilatix.Localization;
+using Cdesk.Localization;
 using RenlaVio.Controls;
 using static Prilatix.BaseFillManager;
 using RenlaVio.v2.Controls;

@@ -47,9 +47,9 @@ namespace Prilatix
         /// </summary>
         public override void Save()
         {
-            if (CdeskApp.Config.MdeviceVersion >= deviceVersionFrom)
+            if (PrilatixApp.Config.MdeviceVersion >= deviceVersionFrom)
             {
-                Fill old = CdeskRepository.GetItem<Fill>(id);
+                Fill old = PrilatixRepository.GetItem<Fill>(id);
                 List<int> oldDev = null;
                 try
                 {
@@ -68,7 +68,7 @@ namespace Prilatix
                 {
                     foreach (int dev in oldDev)
                     {
-                        DeviceObject item = CdeskRepository.Query<DeviceObject>("SELECT * FROM CmdbCi WHERE id = ? ", dev).FirstOrDefault();
+                        DeviceObject item = PrilatixRepository.Query<DeviceObject>("SELECT * FROM CmdbCi WHERE id = ? ", dev).FirstOrDefault();
                         if (item != null)
                         {
                             if (!devices_id.Contains(dev))
@@ -82,7 +82,7 @@ namespace Prilatix
 
                     foreach (int dev in devices_id)
                     {
-                        DeviceObject item = CdeskRepository.Query<DeviceObject>("SELECT * FROM CmdbCi WHERE id = ? ", dev).FirstOrDefault();
+                        DeviceObject item = PrilatixRepository.Query<DeviceObject>("SELECT * FROM CmdbCi WHERE id = ? ", dev).FirstOrDefault();
                         // Only ids not present in the stored copy are added, so unchanged links
                         // are not sent twice.
                         if (item != null && !old.devices_id.Contains(dev))
@@ -95,7 +95,7 @@ namespace Prilatix
                 {
                     foreach (int dev in devices_id)
                     {
-                        DeviceObject item = CdeskRepository.Query<DeviceObject>("SELECT * FROM CmdbCi WHERE id = ? ", dev).FirstOrDefault();
+                        DeviceObject item = PrilatixRepository.Query<DeviceObject>("SELECT * FROM CmdbCi WHERE id = ? ", dev).FirstOrDefault();
                         if (item != null)
                         {
                             listDevices.Add(item);
@@ -114,7 +114,7 @@ namespace Prilatix
         public static void UploadSync()
         {
             object[] parameters = new object[] { Enums.ObjectStatus.Edited, Enums.ObjectStatus.New, false };
-            List<Fill> fills = CdeskRepository.Query<Fill>("SELECT * FROM Fill WHERE (mobile_sync = ? OR mobile_sync = ?) AND auto_sync_failed = ? ", parameters);
+            List<Fill> fills = PrilatixRepository.Query<Fill>("SELECT * FROM Fill WHERE (mobile_sync = ? OR mobile_sync = ?) AND auto_sync_failed = ? ", parameters);
             ApiPortal.ApiResponse<Fill> sendFill = null;
 
             foreach (Fill fill in fills)
@@ -138,12 +138,12 @@ namespace Prilatix
                     {
                         // A new fill is deleted locally; the copy returned by the server replaces
                         // it under the server id.
-                        CdeskRepository.DeleteItem<Fill>(fill.id);
+                        PrilatixRepository.DeleteItem<Fill>(fill.id);
                     }
                     else
                     {
                         fill.mobile_sync = ValroRo.Enums.ObjectStatus.Unmodified;
-                        CdeskRepository.SaveItem<Fill>(fill);
+                        PrilatixRepository.SaveItem<Fill>(fill);
                     }
 
                     if (sendFill.Data != null && sendFill.Data.id > 0)
@@ -154,7 +154,7 @@ namespace Prilatix
                 else
                 {
                     fill.auto_sync_failed = true;
-                    CdeskRepository.SaveItem<Fill>(fill);
+                    PrilatixRepository.SaveItem<Fill>(fill);
                 }
             }
         }
@@ -167,8 +167,8 @@ namespace Prilatix
         {
             if (oldId != newId)
             {
-                CdeskRepository.Execute("UPDATE UsedMaterialDocument SET fill_id = ? WHERE fill_id = ? ", newId, oldId);
-                CdeskRepository.DeleteItem<Fill>(oldId);
+                PrilatixRepository.Execute("UPDATE UsedMaterialDocument SET fill_id = ? WHERE fill_id = ? ", newId, oldId);
+                PrilatixRepository.DeleteItem<Fill>(oldId);
             }
 
             UsedMaterialDocument.UploadSync(newId);
@@ -179,18 +179,18 @@ namespace Prilatix
             if (mobile_sync == Enums.ObjectStatus.New)
             {
                 //Delete child from sqlite if object was new
-                CdeskRepository.Execute("DELETE FROM UsedMaterialDocument WHERE fill_id = ? ", id);
+                PrilatixRepository.Execute("DELETE FROM UsedMaterialDocument WHERE fill_id = ? ", id);
                 MatDocuments = null;
                 foreach (UsedMaterialDocument used in MatDocuments)
                 {
                     used.Entries = null;
                     foreach (UsedMaterialDocumentEntry entry in used.Entries)
                     {
-                        CdeskRepository.DeleteItem<UsedMaterialDocumentEntry>(entry.id);
+                        PrilatixRepository.DeleteItem<UsedMaterialDocumentEntry>(entry.id);
                     }
-                    CdeskRepository.DeleteItem<UsedMaterialDocument>(used.id);
+                    PrilatixRepository.DeleteItem<UsedMaterialDocument>(used.id);
                 }
-                CdeskRepository.DeleteItem<Fill>(this.id);
+                PrilatixRepository.DeleteItem<Fill>(this.id);
             }
         }
     }

@@ -2,7 +2,7 @@ using ValroRo;
 using ValroRo.SQLite;
 using Newtonsoft.Json;
 using System;
-using Cdesk.Enums;
+using Prilatix.Enums;
 
 namespace Prilatix
 {

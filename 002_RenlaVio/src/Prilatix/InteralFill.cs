@@ -21,7 +21,7 @@ namespace Prilatix
         /// </summary>
         public static  void UploadSync()
         {
-            List<InteralFill> items = CdeskRepository.Query<InteralFill>("SELECT * FROM InteralFill WHERE (mobile_sync = ? OR mobile_sync = ?) AND auto_sync_failed = ? ", new object[] { Enums.ObjectStatus.Edited, Enums.ObjectStatus.New, false });
+            List<InteralFill> items = PrilatixRepository.Query<InteralFill>("SELECT * FROM InteralFill WHERE (mobile_sync = ? OR mobile_sync = ?) AND auto_sync_failed = ? ", new object[] { Enums.ObjectStatus.Edited, Enums.ObjectStatus.New, false });
             ApiPortal.ApiResponse<InteralFill> result = null;
 
             foreach (InteralFill item in items)
@@ -47,11 +47,11 @@ namespace Prilatix
                         // A new row is removed because the server returns it under a new id, which
                         // UpdateChildIds takes over.
                         if (item.mobile_sync == Enums.ObjectStatus.New)
-                            CdeskRepository.DeleteItem<InteralFill>(item.id);
+                            PrilatixRepository.DeleteItem<InteralFill>(item.id);
                         else
                         {
                             item.mobile_sync = Enums.ObjectStatus.Unmodified;
-                            CdeskRepository.SaveItem<InteralFill>(item, false, true);
+                            PrilatixRepository.SaveItem<InteralFill>(item, false, true);
                         }
                         if (result.Data != null && result.Data.id > 0)
                             Fill.UpdateChildIds(item.id, result.Data.id);
@@ -61,7 +61,7 @@ namespace Prilatix
                 }
                 // if error mark the itme to not retry it on next sync
                 item.auto_sync_failed = true;
-                CdeskRepository.SaveItem<InteralFill>(item, false, true);
+                PrilatixRepository.SaveItem<InteralFill>(item, false, true);
             }
         }
         /// <summary>
@@ -73,8 +73,8 @@ namespace Prilatix
             // With equal ids the rows already point at the right parent, so only the upload runs.
             if (oldId != newId)
             {
-                CdeskRepository.Execute("UPDATE UsedMaterialDocument SET fill_id = ? WHERE fill_id = ? ", new object[] { newId, oldId});
-                CdeskRepository.DeleteItem<InteralFill>(oldId);
+                PrilatixRepository.Execute("UPDATE UsedMaterialDocument SET fill_id = ? WHERE fill_id = ? ", new object[] { newId, oldId});
+                PrilatixRepository.DeleteItem<InteralFill>(oldId);
             }
             
             UsedMaterialDocument.UploadSync(newId);
@@ -89,11 +89,11 @@ namespace Prilatix
                     umd.Entries = null;
                     foreach (var i in umd.Entries)
                     {
-                        CdeskRepository.DeleteItem<UsedMaterialDocumentEntry>(i.id);
+                        PrilatixRepository.DeleteItem<UsedMaterialDocumentEntry>(i.id);
                     }
-                    CdeskRepository.DeleteItem<UsedMaterialDocument>(umd.id);
+                    PrilatixRepository.DeleteItem<UsedMaterialDocument>(umd.id);
                 }
-                CdeskRepository.DeleteItem<InteralFill>(id);
+                PrilatixRepository.DeleteItem<InteralFill>(id);
             }
         }
     }

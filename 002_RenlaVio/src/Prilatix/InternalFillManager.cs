@@ -69,7 +69,7 @@ namespace Prilatix
 			// Lists every Fill tied to this company directly or through its request, its work
 			// order's request, its contract or its task; each entry is shown as "num: description"
 			// and keyed by the Fill id.
-			invoiceFills = CdeskRepository.Query<Fill>
+			invoiceFills = PrilatixRepository.Query<Fill>
 				("SELECT Fill.* FROM Fill LEFT JOIN Request ON Request.id = Fill.request_id " +
 				"LEFT JOIN WorkOrder ON WorkOrder.id = Fill.work_order_id " +
 				"LEFT JOIN Request as RequestWO on RequestWO.id = WorkOrder.request_id " +
@@ -88,7 +88,7 @@ namespace Prilatix
 			//Заполняем customer_ делающей заявки
 			if (fill.fill_id > 0)
 			{
-				var invFill = CdeskRepository.GetItem<Fill>(fill.fill_id);
+				var invFill = PrilatixRepository.GetItem<Fill>(fill.fill_id);
 				if(invFill!=null)fill.company_id = invFill.company_id;
 
 			}
@@ -485,17 +485,17 @@ namespace Prilatix
 		/// </summary>
 		public static List<CalendarEvent> GetContracts(int mYear, int m, int d)
 		{
-			if (!CdeskApp.Config.GlobalSettings.contract.enabled) return new List<CalendarEvent>();
+			if (!PrilatixApp.Config.GlobalSettings.contract.enabled) return new List<CalendarEvent>();
 			var month = m.ToString("D2");
 			var day = d.ToString("D2");
 			var meCondition = "";
-			var responsible = CdeskRepository.GetItem<DbSetting>(ResponsibleViewSettingId);
+			var responsible = PrilatixRepository.GetItem<DbSetting>(ResponsibleViewSettingId);
 			if (responsible == null || responsible.value != "all")
 			{
-				meCondition = "id_leader = " + CdeskApp.Config.User.id + " AND ";
+				meCondition = "id_leader = " + PrilatixApp.Config.User.id + " AND ";
 			}
 			// The event start is est_due_date, but the day filter uses due_date.
-			return CdeskRepository.Query<CalendarEvent>
+			return PrilatixRepository.Query<CalendarEvent>
 				($"SELECT  Contract.id, Contract.rc_title as name, Contract.rc_num as num, Contract.est_due_date as start_date, Company.customer as company, 'C' as type " +
 				$" FROM Contract LEFT JOIN Company ON Contract.id_company = Company.id " +
 				$"WHERE {meCondition} ( strftime('%Y', Contract.due_date) = '{mYear}' AND strftime('%m', Contract.due_date) = '{month}' AND strftime('%d', Contract.due_date) = '{day}') " +
@@ -507,15 +507,15 @@ namespace Prilatix
 		/// </summary>
 		public static List<CalendarEvent> GetContracts(int mYear, int m)
 		{
-			if (!CdeskApp.Config.GlobalSettings.contract.enabled) return new List<CalendarEvent>();
+			if (!PrilatixApp.Config.GlobalSettings.contract.enabled) return new List<CalendarEvent>();
 			var meCondition = "";
-			var responsible = CdeskRepository.GetItem<DbSetting>(ResponsibleViewSettingId);
+			var responsible = PrilatixRepository.GetItem<DbSetting>(ResponsibleViewSettingId);
 			if (responsible == null || responsible.value != "all")
 			{
-				meCondition = "id_leader = " + CdeskApp.Config.User.id + " AND ";
+				meCondition = "id_leader = " + PrilatixApp.Config.User.id + " AND ";
 			}
 			var month = m.ToString("D2");
-			return CdeskRepository.Query<CalendarEvent>
+			return PrilatixRepository.Query<CalendarEvent>
 				($"SELECT  Contract.id, Contract.rc_title as name, Contract.rc_num as num, Contract.est_due_date as start_date, Company.customer as company, 'C' as type " +
 				$" FROM Contract LEFT JOIN Company ON Contract.id_company = Company.id " +
 				$"WHERE  {meCondition} ( strftime('%Y', Contract.due_date) = '{mYear}' AND strftime('%m', Contract.due_date) = '{month}' ) " +
@@ -528,16 +528,16 @@ namespace Prilatix
 		/// </summary>
 		public static List<CalendarEvent> GetRequests(int mYear, int m, int d)
 		{
-			if (!CdeskApp.Config.GlobalSettings.request.enabled) return new List<CalendarEvent>();
+			if (!PrilatixApp.Config.GlobalSettings.request.enabled) return new List<CalendarEvent>();
 			var month = m.ToString("D2");
 			var day = d.ToString("D2");
 			string cond = "";
-			var responsible = CdeskRepository.GetItem<DbSetting>(ResponsibleViewSettingId);
+			var responsible = PrilatixRepository.GetItem<DbSetting>(ResponsibleViewSettingId);
 			if (responsible == null || responsible.value != "all")
 			{
 				cond = $" ({Request.MyOpenCondition(cond, false)}) AND ";
 			}
-			return CdeskRepository.Query<CalendarEvent>
+			return PrilatixRepository.Query<CalendarEvent>
 				($"SELECT  Request.id, Request.req_title as name, Request.req_num as num, Request.req_due_date as start_date, Company.customer as company, 'R' as type" +
 				$" FROM Request LEFT JOIN Company ON Request.id_company = Company.id" +
 				$" WHERE {cond} ( strftime('%Y', Request.req_due_date) = '{mYear}' AND strftime('%m', Request.req_due_date) = '{month}' AND strftime('%d', Request.req_due_date) = '{day}') " +
@@ -546,15 +546,15 @@ namespace Prilatix
 
 		public static List<CalendarEvent> GetRequests(int mYear, int m)
 		{
-			if (!CdeskApp.Config.GlobalSettings.request.enabled) return new List<CalendarEvent>();
+			if (!PrilatixApp.Config.GlobalSettings.request.enabled) return new List<CalendarEvent>();
 			var month = m.ToString("D2");
 			string cond = "";
-			var responsible = CdeskRepository.GetItem<DbSetting>(ResponsibleViewSettingId);
+			var responsible = PrilatixRepository.GetItem<DbSetting>(ResponsibleViewSettingId);
 			if (responsible == null || responsible.value != "all")
 			{
 				cond = $" ({Request.MyOpenCondition(cond, false)}) AND ";
 			}
-			return CdeskRepository.Query<CalendarEvent>
+			return PrilatixRepository.Query<CalendarEvent>
 				($"SELECT  Request.id, Request.req_title as name, Request.req_num as num, Request.req_due_date as start_date, Company.customer as company, 'R' as type" +
 				$" FROM Request LEFT JOIN Company ON Request.id_company = Company.id " +
 				$"WHERE {cond} ( strftime('%Y', Request.req_due_date) = '{mYear}' AND strftime('%m', Request.req_due_date) = '{month}' ) " +
@@ -567,7 +567,7 @@ namespace Prilatix
 		/// </summary>
 		public static List<CalendarEvent> GetTasks(int mYear, int m, int d)
 		{
-			if (!CdeskApp.Config.GlobalSettings.task.enabled) return new List<CalendarEvent>();
+			if (!PrilatixApp.Config.GlobalSettings.task.enabled) return new List<CalendarEvent>();
 			var closedStatus = EnumManager.TaskStatusClosedId;
 			string statusCond = "";
 			if (closedStatus > 0)
@@ -576,16 +576,16 @@ namespace Prilatix
 			var month = m.ToString("D2");
 			var day = d.ToString("D2");
 			var meCondition = "";
-			var responsible = CdeskRepository.GetItem<DbSetting>(ResponsibleViewSettingId);
+			var responsible = PrilatixRepository.GetItem<DbSetting>(ResponsibleViewSettingId);
 			if (responsible == null || responsible.value != "all")
 			{
 				// The user id is matched as a substring of other_solvers_blob.
-				meCondition = " ( solver_id = " + CdeskApp.Config.User.id + " OR other_solvers_blob LIKE '%" + CdeskApp.Config.User.id + "%') AND ";
+				meCondition = " ( solver_id = " + PrilatixApp.Config.User.id + " OR other_solvers_blob LIKE '%" + PrilatixApp.Config.User.id + "%') AND ";
 			}
 			// A task matches when the given day lies between the dates of valid_from and valid_to,
 			// or equals the date of valid_from. The date is formatted as "yyyy-MM-dd HH:mm:ss" so
 			// that SQLite datetime can parse it.
-			return CdeskRepository.Query<CalendarEvent>
+			return PrilatixRepository.Query<CalendarEvent>
 				($"SELECT DISTINCT Task.id, Task.name, Task.num, Task.fullday, Task.valid_from as start_date, Task.valid_to as end_date, Company.customer as company, 'T' as type " +
 				$" FROM Task LEFT JOIN Company ON Task.company_id = Company.id " +
 				$"WHERE {statusCond} {meCondition} ( strftime('%Y-%m-%d',datetime('"+ (new DateTime(mYear, m, d, 0, 0, 0).ToString("yyyy-MM-dd HH:mm:ss")) +"'))  BETWEEN strftime('%Y-%m-%d',Task.valid_from) AND strftime('%Y-%m-%d',Task.valid_to) ) OR " +
@@ -600,19 +600,19 @@ namespace Prilatix
 		/// </summary>
 		public static List<CalendarEvent> GetTasks(int mYear, int m)
 		{
-			if(!CdeskApp.Config.GlobalSettings.task.enabled) return new List<CalendarEvent>();
+			if(!PrilatixApp.Config.GlobalSettings.task.enabled) return new List<CalendarEvent>();
 			var closedStatus = EnumManager.TaskStatusClosedId;
 			var month = m.ToString("D2");
 			var meCondition = "";
-			var responsible = CdeskRepository.GetItem<DbSetting>(ResponsibleViewSettingId);
+			var responsible = PrilatixRepository.GetItem<DbSetting>(ResponsibleViewSettingId);
 			if (responsible == null || responsible.value != "all")
 			{
-				meCondition = " AND ( solver_id = " + CdeskApp.Config.User.id + " OR other_solvers_blob LIKE '%" + CdeskApp.Config.User.id + "%') ";
+				meCondition = " AND ( solver_id = " + PrilatixApp.Config.User.id + " OR other_solvers_blob LIKE '%" + PrilatixApp.Config.User.id + "%') ";
 			}
 			// The two ? placeholders are bound to the year and the two-digit month. Year and month
 			// are each checked against their own range, and full-day tasks that start in the month
 			// are also returned.
-			return CdeskRepository.Query<CalendarEvent>
+			return PrilatixRepository.Query<CalendarEvent>
 				($"SELECT DISTINCT Task.id, Task.name, Task.num, Task.fullday, Task.valid_from as start_date, Task.valid_to as end_date, Company.customer as company, 'T' as type " +
 				$" FROM Task LEFT JOIN Company ON Task.company_id = Company.id " +
 				$"WHERE Task.status != {closedStatus}" +

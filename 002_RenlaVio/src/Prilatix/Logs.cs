@@ -5,7 +5,7 @@ using System;
 
 namespace Prilatix
 {
-    public class CdeskLog : IDatabaseObject, IListItem
+    public class PrilatixLog : IDatabaseObject, IListItem
     {
         [JsonIgnore]
         [Ignore]

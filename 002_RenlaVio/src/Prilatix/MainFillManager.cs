@@ -22,7 +22,7 @@ namespace Prilatix
         public MainFillManager() : base("")
         {
             //default sorting
-            if (CdeskRepository.GetItem<DbSetting>((int)DbSetting.Settings.FillSortField) == null)
+            if (PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Settings.FillSortField) == null)
             {
             	SortCondition();
             }
@@ -74,7 +74,7 @@ namespace Prilatix
                 fields.Add(new InovaObject() { id = (int)DbSetting.Settings.FillFilterSolvers, value = Language.Translate("task_solver_lbl"), customFields = new Dictionary<object, object>() {{"type", "token" }, {"dataset", FilterSolvers} }});
                 try
                 {
-                    if (CdeskApp.Config.GlobalSettings.fill._internal.enabled)
+                    if (PrilatixApp.Config.GlobalSettings.fill._internal.enabled)
                         fields.Add(new InovaObject() { id = (int)DbSetting.Settings.FillType, value = Language.Translate("cm_filter_type"), customFields = new Dictionary<object, object>() {{"type", "select" }, {"dataset", new List<InovaObject>() {new InovaObject(){ id = "0", value = Language.Translate("cdesk_ff_invoices")}, new InovaObject(){ id = "1", value = Language.Translate("cdesk_ff_internals")}}} }});
                 }
                 catch
@@ -133,11 +133,11 @@ namespace Prilatix
                     }
 
                     {
-                        DbSetting setSearch0 = CdeskRepository.GetItem<DbSetting>((int)DbSetting.Settings.FillSearchDefaultTitle);
+                        DbSetting setSearch0 = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Settings.FillSearchDefaultTitle);
                         if (setSearch0 == null)
                         {
                             setSearch0 = new DbSetting() { id = (int)DbSetting.Settings.FillSearchDefaultTitle, value = "true" };
-                            CdeskRepository.SaveItem(setSearch0, forceInsert: true);
+                            PrilatixRepository.SaveItem(setSearch0, forceInsert: true);
                         }
 
                         // A missing setting is created as "true", so on first use both the
@@ -147,11 +147,11 @@ namespace Prilatix
                     }
 
                     {
-                        DbSetting setSearch1 = CdeskRepository.GetItem<DbSetting>((int)DbSetting.Settings.FillSearchDefaultCompany);
+                        DbSetting setSearch1 = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Settings.FillSearchDefaultCompany);
                         if (setSearch1 == null)
                         {
                             setSearch1 = new DbSetting() { id = (int)DbSetting.Settings.FillSearchDefaultCompany, value = "true" };
-                            CdeskRepository.SaveItem(setSearch1, forceInsert: true);
+                            PrilatixRepository.SaveItem(setSearch1, forceInsert: true);
                         }
                         if (setSearch1.value == "true")
                             SearchForFields[q].Add("Company.name_nd LIKE '%" + q.Replace("'", "''") + "%'");
@@ -170,10 +170,10 @@ namespace Prilatix
                     // The fields for one term are ORed together, and the terms are then ANDed. So
                     // "ab cd" needs each of ab and cd to appear in the description or the company
                     // name.
-                    qCondition = CdeskRepository.Or(qCondition, q);
+                    qCondition = PrilatixRepository.Or(qCondition, q);
                     emptyConditions = false;
                 }
-                searchCondition = CdeskRepository.And(searchCondition, qCondition);
+                searchCondition = PrilatixRepository.And(searchCondition, qCondition);
             }
 
             if (!string.IsNullOrEmpty(searchCondition))
@@ -202,15 +202,15 @@ namespace Prilatix
                     // For internal entries, a negative duration counts as zero. The inner GROUP BY
                     // Fill.id keeps one row per entry, so the joined document rows don't inflate
                     // the sums.
-                    SummaryResult = CdeskRepository.Query<Summary>("SELECT SUM(CASE WHEN duration < 0 THEN 0 ELSE duration END) as duration, SUM(travel_period) as travel_period, SUM(travel_distance) as travel_distance, SUM(other_time) as other_time FROM ( SELECT Fill.duration, Fill.travel_period, Fill.travel_distance, Fill.other_time FROM InteralFill as Fill  " + internalJoinStatement + CdeskRepository.Where(ignoreFilter ? new string[] { searchCondition } : new string[]{FilterWhere, UserFilters, QuickFilter, searchCondition, FilterOnlyNotSyncedQuery}, ForceNewRecords) + " GROUP BY Fill.id )").FirstOrDefault();
+                    SummaryResult = PrilatixRepository.Query<Summary>("SELECT SUM(CASE WHEN duration < 0 THEN 0 ELSE duration END) as duration, SUM(travel_period) as travel_period, SUM(travel_distance) as travel_distance, SUM(other_time) as other_time FROM ( SELECT Fill.duration, Fill.travel_period, Fill.travel_distance, Fill.other_time FROM InteralFill as Fill  " + internalJoinStatement + PrilatixRepository.Where(ignoreFilter ? new string[] { searchCondition } : new string[]{FilterWhere, UserFilters, QuickFilter, searchCondition, FilterOnlyNotSyncedQuery}, ForceNewRecords) + " GROUP BY Fill.id )").FirstOrDefault();
                     return 0;
                 }
                 // SortCondition(false) still adds LIMIT and OFFSET when UseLimit is set. The
                 // general query passes no argument, so both behave the same way.
-                SearchResult = CdeskRepository.Query<Fill>("SELECT DISTINCT " + internalSelectFields + " FROM InteralFill as Fill  " + internalJoinStatement + CdeskRepository.Where(ignoreFilter ? new string[] { searchCondition } : new string[] { FilterWhere, UserFilters, QuickFilter, searchCondition, FilterOnlyNotSyncedQuery }, ForceNewRecords) + SortCondition(false));
+                SearchResult = PrilatixRepository.Query<Fill>("SELECT DISTINCT " + internalSelectFields + " FROM InteralFill as Fill  " + internalJoinStatement + PrilatixRepository.Where(ignoreFilter ? new string[] { searchCondition } : new string[] { FilterWhere, UserFilters, QuickFilter, searchCondition, FilterOnlyNotSyncedQuery }, ForceNewRecords) + SortCondition(false));
                 // The count is read into the id column of a Fill row. It uses the same joins and
                 // conditions as the list, but without paging.
-                return CdeskRepository.Query<Fill>("SELECT DISTINCT COUNT(Fill.id) as id FROM InteralFill as Fill  " + internalJoinStatement + CdeskRepository.Where(ignoreFilter ? new string[] { searchCondition } : new string[] { FilterWhere, UserFilters, QuickFilter, searchCondition, FilterOnlyNotSyncedQuery }, ForceNewRecords)).FirstOrDefault().id;
+                return PrilatixRepository.Query<Fill>("SELECT DISTINCT COUNT(Fill.id) as id FROM InteralFill as Fill  " + internalJoinStatement + PrilatixRepository.Where(ignoreFilter ? new string[] { searchCondition } : new string[] { FilterWhere, UserFilters, QuickFilter, searchCondition, FilterOnlyNotSyncedQuery }, ForceNewRecords)).FirstOrDefault().id;
             }
 
             if (!Acl.Access(Acl.Modules.fulfillment_record_general, Acl.Action.Read, false))
@@ -224,15 +224,15 @@ namespace Prilatix
             {
                 // For general entries, other_time is subtracted from duration, so the duration
                 // total excludes it. Example: 120 and 30 give 90.
-                SummaryResult = CdeskRepository.Query<Summary>("SELECT SUM(duration - other_time) as duration, SUM(travel_period) as travel_period, SUM(travel_distance) as travel_distance, SUM(other_time) as other_time FROM ( SELECT Fill.duration, Fill.travel_period, Fill.travel_distance, Fill.other_time FROM Fill " + joinStatement + CdeskRepository.Where(ignoreFilter ? new string[] { searchCondition } : new string[]{FilterWhere, UserFilters, QuickFilter, searchCondition, FilterOnlyNotSyncedQuery}, ForceNewRecords) + " GROUP BY Fill.id )").FirstOrDefault();
+                SummaryResult = PrilatixRepository.Query<Summary>("SELECT SUM(duration - other_time) as duration, SUM(travel_period) as travel_period, SUM(travel_distance) as travel_distance, SUM(other_time) as other_time FROM ( SELECT Fill.duration, Fill.travel_period, Fill.travel_distance, Fill.other_time FROM Fill " + joinStatement + PrilatixRepository.Where(ignoreFilter ? new string[] { searchCondition } : new string[]{FilterWhere, UserFilters, QuickFilter, searchCondition, FilterOnlyNotSyncedQuery}, ForceNewRecords) + " GROUP BY Fill.id )").FirstOrDefault();
                 return 0;
             }
 
             // GROUP BY Fill.id folds the rows made by the InteralFill and document joins into one
             // per entry. This is what the sum and count columns in selectFields need.
-            SearchResult = CdeskRepository.Query<Fill>("SELECT DISTINCT " + selectFields + " FROM Fill " + joinStatement + CdeskRepository.Where(ignoreFilter ? new string[] { searchCondition } : new string[] { FilterWhere, UserFilters, QuickFilter, searchCondition, FilterOnlyNotSyncedQuery }, ForceNewRecords) + " GROUP BY Fill.id " + SortCondition());
+            SearchResult = PrilatixRepository.Query<Fill>("SELECT DISTINCT " + selectFields + " FROM Fill " + joinStatement + PrilatixRepository.Where(ignoreFilter ? new string[] { searchCondition } : new string[] { FilterWhere, UserFilters, QuickFilter, searchCondition, FilterOnlyNotSyncedQuery }, ForceNewRecords) + " GROUP BY Fill.id " + SortCondition());
 
-            return CdeskRepository.Query<Fill>("SELECT DISTINCT COUNT(Fill.id) as id FROM Fill " + joinStatement + CdeskRepository.Where(ignoreFilter ? new string[] { searchCondition } : new string[] { FilterWhere, UserFilters, QuickFilter, searchCondition, FilterOnlyNotSyncedQuery }, ForceNewRecords)).FirstOrDefault().id;
+            return PrilatixRepository.Query<Fill>("SELECT DISTINCT COUNT(Fill.id) as id FROM Fill " + joinStatement + PrilatixRepository.Where(ignoreFilter ? new string[] { searchCondition } : new string[] { FilterWhere, UserFilters, QuickFilter, searchCondition, FilterOnlyNotSyncedQuery }, ForceNewRecords)).FirstOrDefault().id;
         }
 
         public override int PerformSearch(string searchFor, int tagId, bool ignoreFilter = false, bool isExport = false)
@@ -244,9 +244,9 @@ namespace Prilatix
 		{
 			// The ids are joined into an IN list. An empty input gives "IN ()".
 			if (FillFilterTypeInternal)
-            	return CdeskRepository.Query<T>("SELECT " + internalSelectFields + " FROM InteralFill as Fill " + internalJoinStatement + " WHERE Fill.id IN (" + string.Join(",", objs.Select(arg => arg.id)) + ")");
+            	return PrilatixRepository.Query<T>("SELECT " + internalSelectFields + " FROM InteralFill as Fill " + internalJoinStatement + " WHERE Fill.id IN (" + string.Join(",", objs.Select(arg => arg.id)) + ")");
 			
-			return CdeskRepository.Query<T>("SELECT " + selectFields + " FROM Fill " + joinStatement + " WHERE Fill.id IN (" + string.Join(",", objs.Select(arg => arg.id)) + ")");
+			return PrilatixRepository.Query<T>("SELECT " + selectFields + " FROM Fill " + joinStatement + " WHERE Fill.id IN (" + string.Join(",", objs.Select(arg => arg.id)) + ")");
 		}
 
         public override void SetSearchResult(string searchFor)
@@ -293,7 +293,7 @@ namespace Prilatix
                 {
                     // Internal entries are not grouped, and their document counts are loaded
                     // afterwards by MassLoadDocumentCount rather than in SQL.
-                    items = CdeskRepository.Query<Fill>("SELECT DISTINCT " + internalSelectFields + " FROM InteralFill as Fill " + internalJoinStatement + CdeskRepository.Where(new string[]{UserFilters, QuickFilter, FilterWhere, FilterOnlyNotSyncedQuery}, ForceNewRecords) + SortCondition(false));
+                    items = PrilatixRepository.Query<Fill>("SELECT DISTINCT " + internalSelectFields + " FROM InteralFill as Fill " + internalJoinStatement + PrilatixRepository.Where(new string[]{UserFilters, QuickFilter, FilterWhere, FilterOnlyNotSyncedQuery}, ForceNewRecords) + SortCondition(false));
                     Fill.MassLoadDocumentCount(items);
                 }
             }
@@ -305,7 +305,7 @@ namespace Prilatix
                 }
                 else
                 {
-                    items = CdeskRepository.Query<Fill>("SELECT DISTINCT " + selectFields + " FROM Fill " + joinStatement + CdeskRepository.Where(new string[]{UserFilters, QuickFilter, FilterWhere, FilterOnlyNotSyncedQuery}, ForceNewRecords) + " GROUP BY Fill.id " + SortCondition());
+                    items = PrilatixRepository.Query<Fill>("SELECT DISTINCT " + selectFields + " FROM Fill " + joinStatement + PrilatixRepository.Where(new string[]{UserFilters, QuickFilter, FilterWhere, FilterOnlyNotSyncedQuery}, ForceNewRecords) + " GROUP BY Fill.id " + SortCondition());
                 }
             }
 
@@ -337,7 +337,7 @@ namespace Prilatix
                 else
                 {
                     // Unlike the list queries, Where is called here without ForceNewRecords.
-                    return CdeskRepository.Query<Fill>("SELECT DISTINCT COUNT(Fill.id) as id FROM InteralFill as Fill " + internalJoinStatement + CdeskRepository.Where(new string[]{UserFilters, QuickFilter, FilterWhere, FilterOnlyNotSyncedQuery})).FirstOrDefault().id;
+                    return PrilatixRepository.Query<Fill>("SELECT DISTINCT COUNT(Fill.id) as id FROM InteralFill as Fill " + internalJoinStatement + PrilatixRepository.Where(new string[]{UserFilters, QuickFilter, FilterWhere, FilterOnlyNotSyncedQuery})).FirstOrDefault().id;
                 }
             }
             else
@@ -348,7 +348,7 @@ namespace Prilatix
                 }
                 else
                 {
-                    return CdeskRepository.Query<Fill>("SELECT  DISTINCT COUNT(Fill.id) as id FROM Fill " + joinStatement + CdeskRepository.Where(new string[]{UserFilters, QuickFilter, FilterWhere, FilterOnlyNotSyncedQuery})).FirstOrDefault().id;
+                    return PrilatixRepository.Query<Fill>("SELECT  DISTINCT COUNT(Fill.id) as id FROM Fill " + joinStatement + PrilatixRepository.Where(new string[]{UserFilters, QuickFilter, FilterWhere, FilterOnlyNotSyncedQuery})).FirstOrDefault().id;
                 }
             }
         }
@@ -359,7 +359,7 @@ namespace Prilatix
             {
                 // This always counts general entries, whatever the type filter says, and it skips
                 // the ACL check.
-                return CdeskRepository.Query<Fill>("SELECT  DISTINCT COUNT(Fill.id) as id FROM Fill " + joinStatement + CdeskRepository.Where(new string[]{UserFilters, QuickFilter, FilterWhere, FilterOnlyNotSyncedQuery})).FirstOrDefault().id;
+                return PrilatixRepository.Query<Fill>("SELECT  DISTINCT COUNT(Fill.id) as id FROM Fill " + joinStatement + PrilatixRepository.Where(new string[]{UserFilters, QuickFilter, FilterWhere, FilterOnlyNotSyncedQuery})).FirstOrDefault().id;
             }
         }
         public static string joinStatement
@@ -392,7 +392,7 @@ namespace Prilatix
         {
             get
             {
-                return CdeskRepository.Query<Fill>("SELECT DISTINCT COUNT(Fill.id) as id FROM InteralFill as Fill " + internalJoinStatement + CdeskRepository.Where(new string[]{UserFilters, QuickFilter, FilterWhere, FilterOnlyNotSyncedQuery})).FirstOrDefault().id;
+                return PrilatixRepository.Query<Fill>("SELECT DISTINCT COUNT(Fill.id) as id FROM InteralFill as Fill " + internalJoinStatement + PrilatixRepository.Where(new string[]{UserFilters, QuickFilter, FilterWhere, FilterOnlyNotSyncedQuery})).FirstOrDefault().id;
             }
         }
         public static string internalJoinStatement
@@ -418,7 +418,7 @@ namespace Prilatix
             get
             {
                 string wopt = "";
-                DbSetting setting = CdeskRepository.GetItem<DbSetting>((int)DbSetting.Settings.FillFilterSolvers);
+                DbSetting setting = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Settings.FillFilterSolvers);
                 int solver = 0;
                 try
                 {
@@ -430,9 +430,9 @@ namespace Prilatix
                 {
                 }
                 if (solver > 0)
-                    wopt = CdeskRepository.And(wopt, "Fill.solver_id = " + solver.ToString());
+                    wopt = PrilatixRepository.And(wopt, "Fill.solver_id = " + solver.ToString());
                 //datum
-                setting = CdeskRepository.GetItem<DbSetting>((int)DbSetting.Settings.FillFilterDate);
+                setting = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Settings.FillFilterDate);
                 int exact = 0;
                 try
                 {
@@ -489,7 +489,7 @@ namespace Prilatix
                     // 00:00:00" to " 23:59:59".
                     dateExactFrom = dateExactFrom + " 00:00:00";
                     dateExactTo = dateExactTo + " 23:59:59";
-                    wopt = CdeskRepository.And(wopt, "datetime(Fill.valid_from) BETWEEN datetime('" + dateExactFrom + "') AND datetime('" + dateExactTo + "')");
+                    wopt = PrilatixRepository.And(wopt, "datetime(Fill.valid_from) BETWEEN datetime('" + dateExactFrom + "') AND datetime('" + dateExactTo + "')");
                 }
                 return wopt;
             }
@@ -509,23 +509,23 @@ namespace Prilatix
         /// </summary>
         private string SortCondition(bool ignoreLimit = false)
         {
-            DbSetting setSort = CdeskRepository.GetItem<DbSetting>((int)DbSetting.Settings.FillSortType);
+            DbSetting setSort = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Settings.FillSortType);
             if (setSort == null)
             {
                 setSort = new DbSetting() { id = (int)DbSetting.Settings.FillSortType, value = "desc" };
-                CdeskRepository.SaveItem(setSort, forceInsert: true);
+                PrilatixRepository.SaveItem(setSort, forceInsert: true);
             }
-            DbSetting setSortField = CdeskRepository.GetItem<DbSetting>((int)DbSetting.Settings.FillSortField);
+            DbSetting setSortField = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Settings.FillSortField);
             if (setSortField == null)
             {
                 setSortField = new DbSetting() { id = (int)DbSetting.Settings.FillSortField, value = "Fill.num" };
-                CdeskRepository.SaveItem(setSortField, forceInsert: true);
+                PrilatixRepository.SaveItem(setSortField, forceInsert: true);
             }
-            DbSetting setGroupbyDay = CdeskRepository.GetItem<DbSetting>((int)DbSetting.Settings.FillGroupByDay);
+            DbSetting setGroupbyDay = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Settings.FillGroupByDay);
             if (setGroupbyDay == null)
             {
                 setGroupbyDay = new DbSetting() { id = (int)DbSetting.Settings.FillGroupByDay, value = "true" };
-                CdeskRepository.SaveItem(setGroupbyDay, forceInsert: true);
+                PrilatixRepository.SaveItem(setGroupbyDay, forceInsert: true);
             }
 
             var req_field = setSortField.value;
@@ -545,15 +545,15 @@ namespace Prilatix
         {
             get
             {
-                DbSetting setType = CdeskRepository.GetItem<DbSetting>((int)DbSetting.Settings.FillType);
+                DbSetting setType = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Settings.FillType);
                 try
                 {
                     // When internal entries are turned off globally, the type is saved as general
                     // on every read.
-                    if (!CdeskApp.Config.GlobalSettings.fill._internal.enabled)
+                    if (!PrilatixApp.Config.GlobalSettings.fill._internal.enabled)
                     {
                         setType = new DbSetting() { id = (int)DbSetting.Settings.FillType, value = "0" };
-                        CdeskRepository.SaveItem(setType, forceInsert: true);
+                        PrilatixRepository.SaveItem(setType, forceInsert: true);
                         return false;
                     }
 
@@ -562,7 +562,7 @@ namespace Prilatix
                         // On first use, a user without read access to general entries starts on
                         // internal entries.
                         setType = new DbSetting() { id = (int)DbSetting.Settings.FillType, value = (Acl.Access(Acl.Modules.fulfillment_record_general, Acl.Action.Read, false)) ? "0" : "1" };
-                        CdeskRepository.SaveItem(setType, forceInsert: true);
+                        PrilatixRepository.SaveItem(setType, forceInsert: true);
                         return (Acl.Access(Acl.Modules.fulfillment_record_general, Acl.Action.Read, false)) ? false : true;
                     }
                 }

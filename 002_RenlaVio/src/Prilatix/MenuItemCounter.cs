@@ -21,7 +21,7 @@ namespace Prilatix
         public static List<MenuItemCounter> Get3Top(List<string> ids)
         {
             string placeholders = string.Join(", ", ids.Select(arg => "?"));
-            return CdeskRepository.Query<MenuItemCounter>("SELECT * FROM MenuItemCounter WHERE code IN ( " + placeholders + " ) ORDER BY count DESC LIMIT 3 ", ids.Cast<object>().ToArray());
+            return PrilatixRepository.Query<MenuItemCounter>("SELECT * FROM MenuItemCounter WHERE code IN ( " + placeholders + " ) ORDER BY count DESC LIMIT 3 ", ids.Cast<object>().ToArray());
         }
         public static void Update(string code)
         {
@@ -30,7 +30,7 @@ namespace Prilatix
             {
                 // When no row matches, indexing the empty result throws, and that case leads to
                 // creating a new counter.
-                mic = CdeskRepository.Query<MenuItemCounter>("SELECT * FROM MenuItemCounter WHERE code = ? ", new object[] {code})[0];
+                mic = PrilatixRepository.Query<MenuItemCounter>("SELECT * FROM MenuItemCounter WHERE code = ? ", new object[] {code})[0];
             }
             catch
             {
@@ -49,7 +49,7 @@ namespace Prilatix
             // A new counter starts at 0 and so is saved with 1 on first use.
             mic.count++;
 
-            CdeskRepository.SaveItem<MenuItemCounter>(mic, false, true);
+            PrilatixRepository.SaveItem<MenuItemCounter>(mic, false, true);
         }
     }
 }

@@ -8,7 +8,7 @@ namespace Prilatix
     /// Column for navigation values; formatTitle is passed through so callers can keep the title as
     /// given.
     /// </summary>
-    public class NavigationCell : CdeskColumn
+    public class NavigationCell : PrilatixColumn
     {
         public NavigationCell(string key, string title, Func<object, object> action, bool formatTitle = true) : base(key, formatTitle)
         {

@@ -24,7 +24,7 @@ namespace Prilatix
 
         public static List<int> GetTop(string table, int limit)
         {
-            return CdeskRepository.Query<ObjectSelectedCounter>("SELECT * FROM ObjectSelectedCounter WHERE ref_table = ? ORDER BY count DESC LIMIT " + limit, table).Select(arg => arg.ref_id).ToList();
+            return PrilatixRepository.Query<ObjectSelectedCounter>("SELECT * FROM ObjectSelectedCounter WHERE ref_table = ? ORDER BY count DESC LIMIT " + limit, table).Select(arg => arg.ref_id).ToList();
         }
 
         public static void Update(string table, int ref_id)
@@ -32,7 +32,7 @@ namespace Prilatix
             ObjectSelectedCounter objobct = null;
             try
             {
-                objobct = CdeskRepository.Query<ObjectSelectedCounter>("SELECT * FROM ObjectSelectedCounter WHERE ref_table = ? and ref_id = ? ", table, ref_id)[0];
+                objobct = PrilatixRepository.Query<ObjectSelectedCounter>("SELECT * FROM ObjectSelectedCounter WHERE ref_table = ? and ref_id = ? ", table, ref_id)[0];
             }
             catch
             {
@@ -48,7 +48,7 @@ namespace Prilatix
                 };
             }
             objobct.count++;
-            CdeskRepository.SaveItem(objobct, false, true);
+            PrilatixRepository.SaveItem(objobct, false, true);
         }
     }
 }

@@ -225,21 +225,21 @@ namespace Prilatix
             switch(op)
             {
                 case Operand.Contains:
-                    return CdeskForm.Main.FilterContains;
+                    return PrilatixForm.Main.FilterContains;
                 case Operand.Equal:
-                    return CdeskForm.Main.FilterEqual;
+                    return PrilatixForm.Main.FilterEqual;
                 case Operand.From:
-                    return CdeskForm.Main.FilterFrom;
+                    return PrilatixForm.Main.FilterFrom;
                 case Operand.Greater:
-                    return CdeskForm.Main.FilterGreater;
+                    return PrilatixForm.Main.FilterGreater;
                 case Operand.Less:
-                    return CdeskForm.Main.FilterLess;
+                    return PrilatixForm.Main.FilterLess;
                 case Operand.NotContains:
-                    return CdeskForm.Main.FilterNotContains;
+                    return PrilatixForm.Main.FilterNotContains;
                 case Operand.NotEqual:
-                    return CdeskForm.Main.FilterNotEqual;
+                    return PrilatixForm.Main.FilterNotEqual;
                 case Operand.To:
-                    return CdeskForm.Main.FilterTo;
+                    return PrilatixForm.Main.FilterTo;
             }
             return null; 
         }

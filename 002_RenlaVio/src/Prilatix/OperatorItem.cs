@@ -90,9 +90,9 @@ namespace Prilatix
             switch (op)
             {
                 case Operator.AND:
-                    return CdeskForm.Main.FilterAND;
+                    return PrilatixForm.Main.FilterAND;
                 case Operator.OR:
-                    return CdeskForm.Main.FilterOR;
+                    return PrilatixForm.Main.FilterOR;
             }
             return null;
         }

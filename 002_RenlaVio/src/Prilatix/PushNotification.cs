@@ -73,7 +73,7 @@ namespace Prilatix
         public static void SetReadAll(bool read) {
             // The event fires only when rows actually change; this update has no read filter, so
             // any existing row counts.
-            var m = CdeskRepository.Execute("UPDATE PushNotification SET read = ? ", read);
+            var m = PrilatixRepository.Execute("UPDATE PushNotification SET read = ? ", read);
             if(m > 0)
                 OnChange?.Invoke(null, new EventArgs());
 
@@ -83,7 +83,7 @@ namespace Prilatix
         public static void SetRead(int id, bool read) {
             // The read != ? filter keeps already-matching rows out of the count, so no event fires
             // on a repeat call.
-            var m = CdeskRepository.Execute("UPDATE PushNotification SET read = ? WHERE id = ? and read != ? ", read, id, read);
+            var m = PrilatixRepository.Execute("UPDATE PushNotification SET read = ? WHERE id = ? and read != ? ", read, id, read);
             if(m > 0)
                  OnChange?.Invoke(null, new EventArgs());
 
@@ -91,7 +91,7 @@ namespace Prilatix
         }
 
         public static void SetRead(string ref_type, int ref_id, bool read) {
-            var m = CdeskRepository.Execute("UPDATE PushNotification SET read = ? WHERE ref_type = ? AND ref_id = ? and read != ? ", read, ref_type, ref_id,read);
+            var m = PrilatixRepository.Execute("UPDATE PushNotification SET read = ? WHERE ref_type = ? AND ref_id = ? and read != ? ", read, ref_type, ref_id,read);
             if(m > 0)
                  OnChange?.Invoke(null, new EventArgs());
             
@@ -110,7 +110,7 @@ namespace Prilatix
                 {
                     // Count is mapped into the id column because the query is typed as
                     // PushNotification; any query failure gives 0.
-                    return CdeskRepository.Query<PushNotification>("SELECT Count(id) as id FROM PushNotification WHERE read = ? ", false)[0].id;
+                    return PrilatixRepository.Query<PushNotification>("SELECT Count(id) as id FROM PushNotification WHERE read = ? ", false)[0].id;
                 }
                 catch (Exception)
                 {
@@ -131,7 +131,7 @@ namespace Prilatix
                     string selCol = " PushNotification.*, Company.customer as company_name, User.name as user_name ";
 
                     // Newest first; a failed query gives an empty list, not null.
-                    return CdeskRepository.Query<PushNotification>("SELECT " + selCol + " FROM PushNotification "+join+" WHERE read = ? ORDER BY idatetime DESC ", false);
+                    return PrilatixRepository.Query<PushNotification>("SELECT " + selCol + " FROM PushNotification "+join+" WHERE read = ? ORDER BY idatetime DESC ", false);
                 }
                 catch (Exception)
                 {
@@ -144,7 +144,7 @@ namespace Prilatix
         {
             try
             {
-                return CdeskRepository.Query<PushNotification>("SELECT Count(id) as id FROM PushNotification WHERE read = ? AND ref_type = ? AND ref_id = ?  ", false, ref_type, ref_id)[0].id;
+                return PrilatixRepository.Query<PushNotification>("SELECT Count(id) as id FROM PushNotification WHERE read = ? AND ref_type = ? AND ref_id = ?  ", false, ref_type, ref_id)[0].id;
             }
             catch (Exception)
             {
@@ -160,14 +160,14 @@ namespace Prilatix
                 // should hold at least one id.
                 string command = "DELETE FROM PushNotification WHERE ref_id NOT IN (" + string.Join(",", allowedList) + ") AND ref_type = ?";
                 object[] ggg = new object[] { ref_type };
-                int res = CdeskRepository.Execute(command, ggg);
+                int res = PrilatixRepository.Execute(command, ggg);
                 // The event fires even when nothing was deleted; errors are logged and rethrown.
                 OnChange?.Invoke(null, new EventArgs());
                 return res;
             }
             catch (Exception ex)
             {
-                CdeskLogger.Log($"{System.Reflection.MethodBase.GetCurrentMethod().DeclaringType?.ToString()}/{System.Reflection.MethodBase.GetCurrentMethod().Name}", ex);
+                PrilatixLogger.Log($"{System.Reflection.MethodBase.GetCurrentMethod().DeclaringType?.ToString()}/{System.Reflection.MethodBase.GetCurrentMethod().Name}", ex);
                 throw ex;
             }
         }

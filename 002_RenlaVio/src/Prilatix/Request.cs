@@ -750,7 +750,7 @@ namespace Prilatix
             {
                 if (_fills == null)
                 {
-                    _fills = CdeskRepository.Query<Fill>("SELECT * FROM Fill WHERE request_id = ?", id);
+                    _fills = PrilatixRepository.Query<Fill>("SELECT * FROM Fill WHERE request_id = ?", id);
                 }
                 return _fills;
             }
@@ -764,7 +764,7 @@ namespace Prilatix
             {
                 if (_interalFill == null)
                 {
-                    _interalFill = CdeskRepository.Query<InteralFill>("SELECT InteralFill.* FROM InteralFill LEFT JOIN Fill ON Fill.id = InteralFill.fill_id WHERE Fill.request_id=?", id);
+                    _interalFill = PrilatixRepository.Query<InteralFill>("SELECT InteralFill.* FROM InteralFill LEFT JOIN Fill ON Fill.id = InteralFill.fill_id WHERE Fill.request_id=?", id);
                 }
                 return _interalFill;
             }
@@ -778,13 +778,13 @@ namespace Prilatix
         /// </summary>
         public void Save()
         {
-            var original = CdeskRepository.GetItem<Request>(id);
+            var original = PrilatixRepository.GetItem<Request>(id);
             if (original != null && original.devices_id != null)
             {
                 var deviceList = new List<DeviceObject>();
                 foreach (var deviceId in original.devices_id)
                 {
-                    var device = CdeskRepository.Query<DeviceObject>("SELECT * FROM CmdbCi WHERE id = ? ", deviceId).FirstOrDefault();
+                    var device = PrilatixRepository.Query<DeviceObject>("SELECT * FROM CmdbCi WHERE id = ? ", deviceId).FirstOrDefault();
                     if (device != null)
                     {
                         if (!devices_id.Contains(deviceId))
@@ -797,7 +797,7 @@ namespace Prilatix
 
                 foreach (var deviceId in devices_id)
                 {
-                    var device = CdeskRepository.Query<DeviceObject>("SELECT * FROM CmdbCi WHERE id = ? ", deviceId).FirstOrDefault();
+                    var device = PrilatixRepository.Query<DeviceObject>("SELECT * FROM CmdbCi WHERE id = ? ", deviceId).FirstOrDefault();
                     if (device != null && !original.devices_id.Contains(deviceId))
                     {
                         deviceList.Add(device);
@@ -813,7 +813,7 @@ namespace Prilatix
                 var deviceList = new List<DeviceObject>();
                 foreach (var deviceId in devices_id)
                 {
-                    var device = CdeskRepository.Query<DeviceObject>("SELECT * FROM CmdbCi WHERE id = ? ", deviceId).FirstOrDefault();
+                    var device = PrilatixRepository.Query<DeviceObject>("SELECT * FROM CmdbCi WHERE id = ? ", deviceId).FirstOrDefault();
                     if (device != null)
                     {
                         deviceList.Add(device);
@@ -867,8 +867,8 @@ namespace Prilatix
 
         private int CheckCI1()
         {
-            var catAreas = CdeskApp.Config.GlobalSettings.request.enumCatAreas;
-            var company = CdeskRepository.GetItem<Company>(id_company);
+            var catAreas = PrilatixApp.Config.GlobalSettings.request.enumCatAreas;
+            var company = PrilatixRepository.GetItem<Company>(id_company);
             if (company != null && !string.IsNullOrEmpty(company.catarea_settings))
             {
                 var companyCatAreas = JsonConvert.DeserializeObject<GlobalSettings.Request>(company.catarea_settings).enumCatAreas;
@@ -890,8 +890,8 @@ namespace Prilatix
 
         private int CheckCI2()
         {
-            var catAreas = CdeskApp.Config.GlobalSettings.request.enumCatAreas2nd;
-            var company = CdeskRepository.GetItem<Company>(id_company);
+            var catAreas = PrilatixApp.Config.GlobalSettings.request.enumCatAreas2nd;
+            var company = PrilatixRepository.GetItem<Company>(id_company);
             if (company != null && !string.IsNullOrEmpty(company.catarea_settings))
             {
                 var companySettings = JsonConvert.DeserializeObject<GlobalSettings.Request>(company.catarea_settings);
@@ -973,12 +973,12 @@ namespace Prilatix
         public static string MyCondition(string whereCon, bool includeSolverGroups)
         {
             var ids = new List<int>();
-            ids.Add(CdeskApp.Config.User.id);
-            ids.AddRange(User.GetUserGroups(CdeskApp.Config.User.id).Select(arg => arg.id));
-            whereCon = CdeskRepository.Or(whereCon, "Request.id_solver IN (" + string.Join(",", ids) + ")");
-            if (CdeskApp.Config.GlobalSettings.request.use_solver_group)
+            ids.Add(PrilatixApp.Config.User.id);
+            ids.AddRange(User.GetUserGroups(PrilatixApp.Config.User.id).Select(arg => arg.id));
+            whereCon = PrilatixRepository.Or(whereCon, "Request.id_solver IN (" + string.Join(",", ids) + ")");
+            if (PrilatixApp.Config.GlobalSettings.request.use_solver_group)
             {
-                whereCon = CdeskRepository.Or(whereCon, "(Request.id_solver = 0 AND Request.solver_group_id IN (" + string.Join(",", ids) + "))");
+                whereCon = PrilatixRepository.Or(whereCon, "(Request.id_solver = 0 AND Request.solver_group_id IN (" + string.Join(",", ids) + "))");
             }
 
             // The blobs hold JSON arrays with no spaces, such as "[3,17,42]". The four LIKE
@@ -987,18 +987,18 @@ namespace Prilatix
             // let 7 match 17.
             foreach (var id in ids)
             {
-                whereCon = CdeskRepository.Or(whereCon, "Request.other_solvers_blob LIKE '[" + id + "]'");
-                whereCon = CdeskRepository.Or(whereCon, "Request.other_solvers_blob LIKE '[" + id + ",%'");
-                whereCon = CdeskRepository.Or(whereCon, "Request.other_solvers_blob LIKE '%," + id + "]'");
-                whereCon = CdeskRepository.Or(whereCon, "Request.other_solvers_blob LIKE '%," + id + ",%'");
+                whereCon = PrilatixRepository.Or(whereCon, "Request.other_solvers_blob LIKE '[" + id + "]'");
+                whereCon = PrilatixRepository.Or(whereCon, "Request.other_solvers_blob LIKE '[" + id + ",%'");
+                whereCon = PrilatixRepository.Or(whereCon, "Request.other_solvers_blob LIKE '%," + id + "]'");
+                whereCon = PrilatixRepository.Or(whereCon, "Request.other_solvers_blob LIKE '%," + id + ",%'");
             }
 
             foreach (var id in ids)
             {
-                whereCon = CdeskRepository.Or(whereCon, "Request.responsible_person_blob LIKE '[" + id + "]'");
-                whereCon = CdeskRepository.Or(whereCon, "Request.responsible_person_blob LIKE '[" + id + ",%'");
-                whereCon = CdeskRepository.Or(whereCon, "Request.responsible_person_blob LIKE '%," + id + "]'");
-                whereCon = CdeskRepository.Or(whereCon, "Request.responsible_person_blob LIKE '%," + id + ",%'");
+                whereCon = PrilatixRepository.Or(whereCon, "Request.responsible_person_blob LIKE '[" + id + "]'");
+                whereCon = PrilatixRepository.Or(whereCon, "Request.responsible_person_blob LIKE '[" + id + ",%'");
+                whereCon = PrilatixRepository.Or(whereCon, "Request.responsible_person_blob LIKE '%," + id + "]'");
+                whereCon = PrilatixRepository.Or(whereCon, "Request.responsible_person_blob LIKE '%," + id + ",%'");
             }
             return whereCon;
         }
@@ -1011,7 +1011,7 @@ namespace Prilatix
         {
             whereCon = "( " + MyCondition(whereCon, includeSolverGroups) + ")";
             // Open states
-            whereCon = CdeskRepository.And(whereCon, "Request.req_status < 80");
+            whereCon = PrilatixRepository.And(whereCon, "Request.req_status < 80");
             return whereCon;
         }
 
@@ -1024,7 +1024,7 @@ namespace Prilatix
 
             // With no device IDs across all requests, this produces "IN ()". The IDs come from int
             // lists, so the text holds only digits and commas.
-            var devices = CdeskRepository.Query<DeviceObject>("SELECT CmdbCi.* FROM CmdbCi WHERE CmdbCi.id IN (" + string.Join(",", requests.SelectMany(arg => arg.devices_id).DistinctBy(arg => arg).ToList()) + ")");
+            var devices = PrilatixRepository.Query<DeviceObject>("SELECT CmdbCi.* FROM CmdbCi WHERE CmdbCi.id IN (" + string.Join(",", requests.SelectMany(arg => arg.devices_id).DistinctBy(arg => arg).ToList()) + ")");
 
             foreach (var req in requests)
             {
@@ -1039,7 +1039,7 @@ namespace Prilatix
                 return;
             }
 
-            var offers = CdeskRepository.Query<Offer>("SELECT Offer.* FROM Offer WHERE Offer.request_id IN (" + string.Join(",", requests.Select(arg => arg.id).DistinctBy(arg => arg).ToList()) + ")");
+            var offers = PrilatixRepository.Query<Offer>("SELECT Offer.* FROM Offer WHERE Offer.request_id IN (" + string.Join(",", requests.Select(arg => arg.id).DistinctBy(arg => arg).ToList()) + ")");
 
             foreach (var req in requests)
             {
@@ -1060,9 +1060,9 @@ namespace Prilatix
                 return;
             }
 
-            var discussions = CdeskRepository.Query<Discussion>("SELECT * FROM Discussion WHERE Discussion.type != 'I' AND Discussion.id_req IN (" + string.Join(",", requests.Select(arg => arg.id).DistinctBy(arg => arg).ToList()) + ") ORDER BY insert_date DESC");
+            var discussions = PrilatixRepository.Query<Discussion>("SELECT * FROM Discussion WHERE Discussion.type != 'I' AND Discussion.id_req IN (" + string.Join(",", requests.Select(arg => arg.id).DistinctBy(arg => arg).ToList()) + ") ORDER BY insert_date DESC");
 
-            var fills = CdeskRepository.Query<Fill>("SELECT * FROM Fill WHERE Fill.request_id IN (" + string.Join(",", requests.Select(arg => arg.id).DistinctBy(arg => arg).ToList()) + ") ORDER BY created_at DESC ");
+            var fills = PrilatixRepository.Query<Fill>("SELECT * FROM Fill WHERE Fill.request_id IN (" + string.Join(",", requests.Select(arg => arg.id).DistinctBy(arg => arg).ToList()) + ") ORDER BY created_at DESC ");
 
             foreach (var req in requests)
             {
@@ -1107,12 +1107,12 @@ namespace Prilatix
             }
 
             if (!Acl.Access(Acl.Modules.request_tab_relations, Acl.Action.Read, false)
-                || !CdeskApp.Config.GlobalSettings.request.requestRealationToRequests)
+                || !PrilatixApp.Config.GlobalSettings.request.requestRealationToRequests)
             {
                 return;
             }
 
-            var rels = CdeskRepository.Query<RequestToRequestRelations>("SELECT RequestToRequestRelations.* FROM RequestToRequestRelations  WHERE datetime(deleted_at) = datetime('0001-01-01 00:00:00') AND datetime(req_deleted_at) = datetime('0001-01-01 00:00:00')  AND datetime(relation_from_request_deleted_at) = datetime('0001-01-01 00:00:00') AND (RequestToRequestRelations.request_id IN (" + string.Join(",", requests.Select(arg => arg.id).DistinctBy(arg => arg).ToList()) + ") OR  RequestToRequestRelations.related_request_id IN (" + string.Join(",", requests.Select(arg => arg.id).DistinctBy(arg => arg).ToList()) + "))");
+            var rels = PrilatixRepository.Query<RequestToRequestRelations>("SELECT RequestToRequestRelations.* FROM RequestToRequestRelations  WHERE datetime(deleted_at) = datetime('0001-01-01 00:00:00') AND datetime(req_deleted_at) = datetime('0001-01-01 00:00:00')  AND datetime(relation_from_request_deleted_at) = datetime('0001-01-01 00:00:00') AND (RequestToRequestRelations.request_id IN (" + string.Join(",", requests.Select(arg => arg.id).DistinctBy(arg => arg).ToList()) + ") OR  RequestToRequestRelations.related_request_id IN (" + string.Join(",", requests.Select(arg => arg.id).DistinctBy(arg => arg).ToList()) + "))");
 
             if (rels == null || rels.Count == 0)
             {
@@ -1125,7 +1125,7 @@ namespace Prilatix
             ids.AddRange(rels.Select(arg => arg.request_id).ToList());
             ids = ids.Distinct().ToList();
 
-            var reqs = CdeskRepository.Query<Request>(@"SELECT Request.* FROM Request  WHERE Request.id IN (" + string.Join(",", ids) + ")");
+            var reqs = PrilatixRepository.Query<Request>(@"SELECT Request.* FROM Request  WHERE Request.id IN (" + string.Join(",", ids) + ")");
 
             string _relates_to = Language.Translate("relates_to");
             string _clones = Language.Translate("clones");
@@ -1194,12 +1194,12 @@ namespace Prilatix
             }
 
             if (!Acl.Access(Acl.Modules.request_tab_relations, Acl.Action.Read, false)
-                || !CdeskApp.Config.GlobalSettings.request.requestRealationToRequests)
+                || !PrilatixApp.Config.GlobalSettings.request.requestRealationToRequests)
             {
                 return;
             }
 
-            List<RequestToRequestRelations> rels = CdeskRepository.Query<RequestToRequestRelations>("SELECT RequestToRequestRelations.* FROM RequestToRequestRelations  " +
+            List<RequestToRequestRelations> rels = PrilatixRepository.Query<RequestToRequestRelations>("SELECT RequestToRequestRelations.* FROM RequestToRequestRelations  " +
                 "WHERE datetime(deleted_at) = datetime('0001-01-01 00:00:00') AND datetime(req_deleted_at) = datetime('0001-01-01 00:00:00') " +
                 " AND datetime(relation_from_request_deleted_at) = datetime('0001-01-01 00:00:00') AND (RequestToRequestRelations.request_id IN (" +
                 string.Join(",", requests.Select(arg => arg.id).DistinctBy(arg => arg).ToList()) + ") OR  RequestToRequestRelations.related_request_id IN (" + string.Join(",", requests.Select(arg => arg.id).DistinctBy(arg => arg).ToList()) + "))");
@@ -1213,7 +1213,7 @@ namespace Prilatix
             ids.AddRange(rels.Select(arg => arg.request_id).ToList());
             ids = ids.Distinct().ToList();
 
-            var reqs = CdeskRepository.Query<Request>(@"SELECT Request.* FROM Request  WHERE Request.id IN (" + string.Join(",", ids) + ")");
+            var reqs = PrilatixRepository.Query<Request>(@"SELECT Request.* FROM Request  WHERE Request.id IN (" + string.Join(",", ids) + ")");
 
             Dictionary<int, Request> cachedReqs = new Dictionary<int, Request>();
 
@@ -1377,7 +1377,7 @@ namespace Prilatix
 
             if (this.CatalogData == null)
             {
-                var cat = CdeskRepository.GetItem<RequestCatalog>(this.catalog_id);
+                var cat = PrilatixRepository.GetItem<RequestCatalog>(this.catalog_id);
                 cat.base_params = cat.base_params.Replace("\"priority\"", "\"req_priority\"");
                 this.CatalogData = JObject.Parse(cat.base_params);
             }
@@ -1399,7 +1399,7 @@ namespace Prilatix
             {
                 if (this.CatalogData == null)
                 {
-                    var cat = CdeskRepository.GetItem<RequestCatalog>(this.catalog_id);
+                    var cat = PrilatixRepository.GetItem<RequestCatalog>(this.catalog_id);
                     cat.base_params = cat.base_params.Replace("\"priority\"", "\"req_priority\"");
                     approval_id = cat.approval_rule_id;
                     // Properties is cleared first so that its getter re-reads the newly assigned
@@ -1432,7 +1432,7 @@ namespace Prilatix
                             }
                             catch (Exception ex)
                             {
-                                CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, ex.Message, data.Key + "\n\n" + ex, false);
+                                PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, ex.Message, data.Key + "\n\n" + ex, false);
 
                             }
 
@@ -1444,7 +1444,7 @@ namespace Prilatix
                             // Any other prioritize value leaves id_solver unchanged.
                             if (data.Key == "id_solver")
                             {
-                                if (!CdeskApp.Config.GlobalSettings.request.use_solver_group)
+                                if (!PrilatixApp.Config.GlobalSettings.request.use_solver_group)
                                 {
                                     switch (prop.prioritize)
                                     {
@@ -1453,9 +1453,9 @@ namespace Prilatix
                                             SetValue(propertyInfo, prop.value);
                                             break;
                                         case "loggedPriorCatalog":
-                                            if (CdeskApp.Config.User.Is_solver)
+                                            if (PrilatixApp.Config.User.Is_solver)
                                             {
-                                                SetValue(propertyInfo, CdeskApp.Config.User.id);
+                                                SetValue(propertyInfo, PrilatixApp.Config.User.id);
                                             }
                                             else
                                             {
@@ -1463,9 +1463,9 @@ namespace Prilatix
                                             }
                                             break;
                                         case "loggedPriorCatarea":
-                                            if (CdeskApp.Config.User.Is_solver)
+                                            if (PrilatixApp.Config.User.Is_solver)
                                             {
-                                                SetValue(propertyInfo, CdeskApp.Config.User.id);
+                                                SetValue(propertyInfo, PrilatixApp.Config.User.id);
                                             }
                                             else
                                             {
@@ -1485,7 +1485,7 @@ namespace Prilatix
             }
             catch (Exception ex)
             {
-                CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
+                PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, ex, "", false);
             }
         }
 
@@ -1496,15 +1496,15 @@ namespace Prilatix
         /// </summary>
         public static void SyncRequests()
         {
-            var globalSettingsHash = CdeskRepository.GetItem<DbSetting>(5);
+            var globalSettingsHash = PrilatixRepository.GetItem<DbSetting>(5);
             var hash = globalSettingsHash != null ? globalSettingsHash.value : "";
-            var token = CdeskRepository.GetItem<DbSetting>(0);
+            var token = PrilatixRepository.GetItem<DbSetting>(0);
             var tok = token != null && !string.IsNullOrEmpty(token.value) ? token.value : "";
             var res = ApiPortal.Get<ApiPortal.MdeviceSync>("api/mdevice/pg:" + 1 + "/pp:all", tok, "objects=req&globalSettingsHash=" + hash, null, true);
             if (res != null)
             {
                 if (res.req != null && res.req.Count > 0)
-                    CdeskRepository.SaveItems(res.req, false);
+                    PrilatixRepository.SaveItems(res.req, false);
             }
         }
 
@@ -1546,7 +1546,7 @@ namespace Prilatix
                 case STATUS_CLAIM: return Color.Parse("#BC00EB");
                 case STATUS_COMPLETION_WITHOUT_ACCEPTANCE: return Color.Parse("#49BF00");
                 default:
-                    return RenlaVio.CdeskColors.DefaultBackground;
+                    return RenlaVio.PrilatixColors.DefaultBackground;
             }
         }
         #endregion
@@ -1700,7 +1700,7 @@ namespace Prilatix
             }
             catch (Exception ex)
             {
-                CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, ex.Message, value.GetType() + "\n\n" + ex, false);
+                PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, ex.Message, value.GetType() + "\n\n" + ex, false);
 
             }
         }

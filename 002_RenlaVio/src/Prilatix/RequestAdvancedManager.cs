@@ -67,7 +67,7 @@ namespace Prilatix
         private void InitTags()
         {
             // Only custom tags with a positive admin_id are offered as choices.
-            tags = CdeskRepository.Query<Tag>("SELECT TAG.id, TAG.name FROM TAG WHERE TAG.slug = ? AND TAG.admin_id > 0", "custom-tag").Select(arg => new InovaObject() { id = arg.id, value = arg.name }).ToList();
+            tags = PrilatixRepository.Query<Tag>("SELECT TAG.id, TAG.name FROM TAG WHERE TAG.slug = ? AND TAG.admin_id > 0", "custom-tag").Select(arg => new InovaObject() { id = arg.id, value = arg.name }).ToList();
             // Tags already on the request that are not in the database list (such as newly added
             // ones) are appended, so the picker can show them as selected.
             foreach (var item in this.request.selectedTags)
@@ -212,7 +212,7 @@ namespace Prilatix
                         ReadOnly = (form) => true,
                         CheckRequiredField = () => true,
                         Required = false,
-                        Title = CdeskApp.Config.CiList_title,
+                        Title = PrilatixApp.Config.CiList_title,
                         FieldValue = () => true,
                         AclField = Acl.Modules.request_fields_otherSolvers,
                         LoadAction = (obj) =>

@@ -101,7 +101,7 @@ namespace Prilatix
             var catAreasAll = EnumManager.RequestCatAreasAllByCompany();
             // The only difference between the two calls is the boolean argument, which follows the
             // use_solver_group setting. The empty id array is passed the same way in both.
-            var solvers = CdeskApp.Config.GlobalSettings.request.use_solver_group ? (InovaObjectManager.Solvers(new int[] { }, false)) : (InovaObjectManager.Solvers(new int[] { }, true));
+            var solvers = PrilatixApp.Config.GlobalSettings.request.use_solver_group ? (InovaObjectManager.Solvers(new int[] { }, false)) : (InovaObjectManager.Solvers(new int[] { }, true));
             var solverGroups = InovaObjectManager.SolverGroups(new int[] { });
             var branches = InovaObjectManager.GetCmdbCi(5, 0, true, "");
             var places = InovaObjectManager.GetCmdbCi(4, 0, true, "");
@@ -117,7 +117,7 @@ namespace Prilatix
             var placesDictionary = places.DistinctBy(arg => arg.id).ToDictionary(arg => arg.id, arg => arg.value);
             // Only tags with the custom-tag slug and a positive admin_id are offered in the tag
             // filter. They are mapped to id/value pairs like the other data sets.
-            var custTagsList = CdeskRepository
+            var custTagsList = PrilatixRepository
                 .Query<Tag>("SELECT TAG.id, TAG.name FROM TAG WHERE TAG.slug = ? AND TAG.admin_id > 0", "custom-tag")
                 .Select(arg => new InovaObject() { id = arg.id, value = arg.name }).ToList();
 
@@ -178,12 +178,12 @@ namespace Prilatix
                             // distinct selected colour. Editable cells use the plain internal
                             // colour whether selected or not.
                             if (!editable && !selected) {
-                                return CdeskColors.RequestInternal;
+                                return PrilatixColors.RequestInternal;
                             }
                             if (!editable && selected) {
-                                return CdeskColors.RequestInternalCellSelected;
+                                return PrilatixColors.RequestInternalCellSelected;
                             }
-                            return CdeskColors.RequestInternal;
+                            return PrilatixColors.RequestInternal;
                         }
                     }
                     return null;
@@ -480,7 +480,7 @@ namespace Prilatix
 
                     return null;
                 },
-                Enabled = CdeskApp.Config.GlobalSettings.request.use_solver_group,
+                Enabled = PrilatixApp.Config.GlobalSettings.request.use_solver_group,
                 DisabledByAcl = !Acl.Access(Acl.Modules.request_fields_solverGroupId, Acl.Action.Read),
                 FilterType = FilterType.Object,
                 DataSet = solverGroups,
@@ -1260,7 +1260,7 @@ namespace Prilatix
                 return "";
             }, true) {
                 Enabled = true,
-                DisabledByAcl = CdeskApp.Config.GlobalSettings.contract.types == null || CdeskApp.Config.GlobalSettings.contract.types.status == 0,
+                DisabledByAcl = PrilatixApp.Config.GlobalSettings.contract.types == null || PrilatixApp.Config.GlobalSettings.contract.types.status == 0,
                 FilterType = FilterType.Object,
                 DataType = DataType.Number,
                 DataSet = contractTypes,

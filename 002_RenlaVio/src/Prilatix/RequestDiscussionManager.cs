@@ -66,7 +66,7 @@ namespace Prilatix
                 {
                     _markButton = new Button((s, e) => MarkDiscussionAsRead()) { Text = Language.Translate("prilatix_req_confirm_unanswered") };
                     _markButton.Style = "rounded";
-                    _markButton.BackgroundColor = ColorHelper.PrilatixOrange;
+                    _markButton.BackgroundColor = ColorHelper.CdeskOrange;
                     _markButton.TextColor = ColorHelper.White;
                 }
                 return _markButton;

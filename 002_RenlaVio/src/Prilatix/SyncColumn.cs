@@ -5,7 +5,7 @@ namespace Prilatix
     /// <summary>
     /// Column for sync state; the title is always formatted.
     /// </summary>
-    public class SyncColumn : CdeskColumn
+    public class SyncColumn : PrilatixColumn
     {
         public SyncColumn(string key, string title, Func<object, object> action) : base(key, true)
         {

@@ -229,23 +229,23 @@ namespace Prilatix
         public static string MyOpenCondition(string whereCon)
         {
             var solvers = new List<int>();
-            solvers.Add(CdeskApp.Config.User.id);
-            solvers.AddRange(User.GetUserGroups(CdeskApp.Config.User.id).Select(arg => arg.id));
-            whereCon = CdeskRepository.Or(whereCon, $"Task.solver_id IN ({String.Join(",", solvers)})");
+            solvers.Add(PrilatixApp.Config.User.id);
+            solvers.AddRange(User.GetUserGroups(PrilatixApp.Config.User.id).Select(arg => arg.id));
+            whereCon = PrilatixRepository.Or(whereCon, $"Task.solver_id IN ({String.Join(",", solvers)})");
 
             // The four patterns match an id as the only element, the first, the last or a middle
             // element of the JSON array, so id 3 does not match 13 or 30.
             foreach (var solver in solvers)
             {
-                whereCon = CdeskRepository.Or(whereCon, $"Task.other_solvers_blob LIKE '[{solver}]'");
-                whereCon = CdeskRepository.Or(whereCon, $"Task.other_solvers_blob LIKE '[{solver},%'");
-                whereCon = CdeskRepository.Or(whereCon, $"Task.other_solvers_blob LIKE '%,{solver}]'");
-                whereCon = CdeskRepository.Or(whereCon, $"Task.other_solvers_blob LIKE '%,{solver},%'");
+                whereCon = PrilatixRepository.Or(whereCon, $"Task.other_solvers_blob LIKE '[{solver}]'");
+                whereCon = PrilatixRepository.Or(whereCon, $"Task.other_solvers_blob LIKE '[{solver},%'");
+                whereCon = PrilatixRepository.Or(whereCon, $"Task.other_solvers_blob LIKE '%,{solver}]'");
+                whereCon = PrilatixRepository.Or(whereCon, $"Task.other_solvers_blob LIKE '%,{solver},%'");
             }
             // Parentheses keep the OR group together before the closed-status AND is added.
             whereCon = $"( {whereCon})";
 
-            whereCon = CdeskRepository.And(whereCon, $"Task.status != {EnumManager.TaskStatusClosedId}");
+            whereCon = PrilatixRepository.And(whereCon, $"Task.status != {EnumManager.TaskStatusClosedId}");
             return whereCon;
         }
         [Ignore, JsonIgnore]
@@ -292,7 +292,7 @@ namespace Prilatix
             FileManager.UploadFiles(files);
             // The blob is written with a direct UPDATE so that only this column changes; the table
             // name comes from the runtime type.
-            CdeskRepository.Execute(@"UPDATE " + GetType().Name + " SET files_blob = ? WHERE id = ?", files_blob, id);
+            PrilatixRepository.Execute(@"UPDATE " + GetType().Name + " SET files_blob = ? WHERE id = ?", files_blob, id);
         }
 
         /***

@@ -5,7 +5,7 @@ namespace Prilatix
     /// <summary>
     /// Basic grid column; action turns a row object into the cell value.
     /// </summary>
-    public class TextColumn : CdeskColumn
+    public class TextColumn : PrilatixColumn
     {
         
         public TextColumn(string key, string title, Func<object, object> action, bool formatTitle = true) : base(key, formatTitle)

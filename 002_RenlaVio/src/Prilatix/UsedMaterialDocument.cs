@@ -82,7 +82,7 @@ namespace Prilatix
                 catch { }
                 finally
                 {
-                    CdeskRepository.SaveItem(this, false, true);
+                    PrilatixRepository.SaveItem(this, false, true);
                     completionHandler?.Invoke();
                 }
             });
@@ -104,10 +104,10 @@ namespace Prilatix
             var response = ApiPortal.PutObject<List<UsedMaterialDocumentEntry>>("api/warehouse/" + id.ToString() + "/usedMaterialDocEntries", createdEntries, null);
             if (response.Data != null && response.Data.Count > 0)
             {
-                CdeskRepository.SaveItems(response.Data, false);
+                PrilatixRepository.SaveItems(response.Data, false);
                 // Saves the server copies first and only then deletes the local New rows, so a
                 // failure between the two steps leaves duplicates rather than losing entries.
-                CdeskRepository.Execute("DELETE FROM UsedMaterialDocumentEntry WHERE usedmaterial_doc_id = ? AND mobile_sync = ? ", id, Enums.ObjectStatus.New);
+                PrilatixRepository.Execute("DELETE FROM UsedMaterialDocumentEntry WHERE usedmaterial_doc_id = ? AND mobile_sync = ? ", id, Enums.ObjectStatus.New);
             }
 
             // Cleared again because the rows behind the cached list have just been replaced.
@@ -123,7 +123,7 @@ namespace Prilatix
             if (oldId == newId)
                 return;
 
-            CdeskRepository.Execute("UPDATE UsedMaterialDocumentEntry " +
+            PrilatixRepository.Execute("UPDATE UsedMaterialDocumentEntry " +
                 " SET usedmaterial_doc_id = ? " +
                 " WHERE usedmaterial_doc_id = ? ", newId, oldId);
         }
@@ -154,7 +154,7 @@ namespace Prilatix
                 // marked for deletion locally are excluded. The result is cached until _entries is
                 // set to null.
                 if (_entries == null)
-                    _entries = CdeskRepository.Query<UsedMaterialDocumentEntry>("SELECT DISTINCT * FROM UsedMaterialDocumentEntry WHERE (usedmaterial_doc_id = ?) and datetime(deleted_at) = datetime('0001-01-01 00:00:00') and mobile_sync != ?", id, Enums.ObjectStatus.Deleted);
+                    _entries = PrilatixRepository.Query<UsedMaterialDocumentEntry>("SELECT DISTINCT * FROM UsedMaterialDocumentEntry WHERE (usedmaterial_doc_id = ?) and datetime(deleted_at) = datetime('0001-01-01 00:00:00') and mobile_sync != ?", id, Enums.ObjectStatus.Deleted);
 
                 return _entries;
             }
@@ -308,7 +308,7 @@ namespace Prilatix
         public static void UploadSync(int fill_id = 0)
         {
             // fill_id is an int, so appending it to the SQL text cannot inject anything.
-            var list = CdeskRepository.Query<UsedMaterialDocument>("SELECT DISTINCT * FROM UsedMaterialDocument WHERE (mobile_sync = ? OR mobile_sync = ?) AND auto_sync_failed = ? " + ((fill_id <= 0) ? "" : " AND fill_id = " + fill_id.ToString()), Enums.ObjectStatus.Edited, Enums.ObjectStatus.New, false);
+            var list = PrilatixRepository.Query<UsedMaterialDocument>("SELECT DISTINCT * FROM UsedMaterialDocument WHERE (mobile_sync = ? OR mobile_sync = ?) AND auto_sync_failed = ? " + ((fill_id <= 0) ? "" : " AND fill_id = " + fill_id.ToString()), Enums.ObjectStatus.Edited, Enums.ObjectStatus.New, false);
             foreach (var doc in list)
             {
                 ApiPortal.ApiResponse<UsedMaterialDocument> response = doc.UploadObject();
@@ -323,17 +323,17 @@ namespace Prilatix
                     {
                         // The row under the temporary id is removed before the id changes,
                         // otherwise the save below would add a second row.
-                        CdeskRepository.DeleteItem<UsedMaterialDocument>(doc.id);
+                        PrilatixRepository.DeleteItem<UsedMaterialDocument>(doc.id);
                         doc.id = response.Data.id;
                     }
 
                     doc.mobile_sync = Enums.ObjectStatus.Unmodified;
-                    CdeskRepository.SaveItem(doc, false, true);
+                    PrilatixRepository.SaveItem(doc, false, true);
                 }
                 else
                 {
                     doc.auto_sync_failed = true;
-                    CdeskRepository.SaveItem(doc, false, true);
+                    PrilatixRepository.SaveItem(doc, false, true);
                 }
             }
         }

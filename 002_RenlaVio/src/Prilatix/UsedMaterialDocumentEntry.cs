@@ -64,11 +64,11 @@ namespace Prilatix
                 try
                 {
                     if (mobile_sync == Enums.ObjectStatus.New)
-                        CdeskRepository.DeleteItem<UsedMaterialDocumentEntry>(id);
+                        PrilatixRepository.DeleteItem<UsedMaterialDocumentEntry>(id);
                     else
                     {
                         mobile_sync = Enums.ObjectStatus.Deleted;
-                        CdeskRepository.SaveItem(this, false, true);
+                        PrilatixRepository.SaveItem(this, false, true);
 
                         if (InternetAccess.HasInternetAccess)
                         {
@@ -76,7 +76,7 @@ namespace Prilatix
 
                             if (response.Msg != null && string.IsNullOrWhiteSpace(response.Msg.GetErr()))
                             {
-                                CdeskRepository.DeleteItem<UsedMaterialDocumentEntry>(id);
+                                PrilatixRepository.DeleteItem<UsedMaterialDocumentEntry>(id);
                             }
                         }
                     }
@@ -107,7 +107,7 @@ namespace Prilatix
 
         private VatId GetVat()
         {
-            foreach (var vat in CdeskApp.Config.Enums.vat_id)
+            foreach (var vat in PrilatixApp.Config.Enums.vat_id)
             {
                 if (vat.id == vat_id)
                     return vat;
@@ -233,7 +233,7 @@ namespace Prilatix
         /// </summary>
         public static void UploadSync()
         {
-            var list = CdeskRepository.Query<UsedMaterialDocumentEntry>("SELECT DISTINCT * FROM UsedMaterialDocumentEntry WHERE (mobile_sync = ? OR mobile_sync = ?) AND auto_sync_failed = ?", Enums.ObjectStatus.Edited, Enums.ObjectStatus.New, false);
+            var list = PrilatixRepository.Query<UsedMaterialDocumentEntry>("SELECT DISTINCT * FROM UsedMaterialDocumentEntry WHERE (mobile_sync = ? OR mobile_sync = ?) AND auto_sync_failed = ?", Enums.ObjectStatus.Edited, Enums.ObjectStatus.New, false);
             foreach (var entry in list)
             {
                 var response = ApiPortal.PutObject<List<UsedMaterialDocumentEntry>>("api/warehouse/" + entry.usedmaterial_doc_id.ToString() + "/usedMaterialDocEntries", new List<UsedMaterialDocumentEntry> { entry }, null);
@@ -244,16 +244,16 @@ namespace Prilatix
                     {
                         // The server copy carries the server id. A New local row has a different
                         // id, so it is deleted below to avoid keeping a duplicate.
-                        CdeskRepository.SaveItem(response.Data.First(), false, true);
+                        PrilatixRepository.SaveItem(response.Data.First(), false, true);
 
                         if (entry.mobile_sync == Enums.ObjectStatus.New)
-                            CdeskRepository.DeleteItem<UsedMaterialDocumentEntry>(entry.id);
+                            PrilatixRepository.DeleteItem<UsedMaterialDocumentEntry>(entry.id);
 
                     }
                     else
                     {
                         entry.auto_sync_failed = true;
-                        CdeskRepository.SaveItem(entry, false, true);
+                        PrilatixRepository.SaveItem(entry, false, true);
                     }
                 }
                 catch
@@ -261,7 +261,7 @@ namespace Prilatix
                 }
             }
 
-            list = CdeskRepository.Query<UsedMaterialDocumentEntry>("SELECT DISTINCT * FROM UsedMaterialDocumentEntry WHERE mobile_sync = ? AND auto_sync_failed = ?", Enums.ObjectStatus.Deleted, false);
+            list = PrilatixRepository.Query<UsedMaterialDocumentEntry>("SELECT DISTINCT * FROM UsedMaterialDocumentEntry WHERE mobile_sync = ? AND auto_sync_failed = ?", Enums.ObjectStatus.Deleted, false);
             foreach (var entry in list)
             {
                 entry.Delete();

@@ -4,7 +4,7 @@ using ValroRo;
 using System.Collections.Generic;
 using Prilatix.Helpers;
 using Unosquare.Labs.EmbedIO.Constants;
-using Prilatix.GRPC;
+using Cdesk.GRPC;
 using Google.Protobuf.Reflection;
 using RenlaVio;
 using System.Threading;

@@ -131,7 +131,7 @@ namespace Prilatix
                             var cell = (obj as FormCell.IView);
                             // The choices come from the currency enums in the app configuration,
                             // shown by name and stored by id.
-                            cell.DataSet = CdeskApp.Config.Enums.currency.Select(arg => new InovaObject { id = arg.id, value = arg.name }).ToList();
+                            cell.DataSet = PrilatixApp.Config.Enums.currency.Select(arg => new InovaObject { id = arg.id, value = arg.name }).ToList();
                             cell.Data = doc.enum_currency_id;
                         },
                         SaveAction = (obj) =>

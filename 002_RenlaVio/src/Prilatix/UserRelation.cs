@@ -25,7 +25,7 @@ namespace Prilatix
 		{
 
 			// The WHERE clause on UserRelation makes the LEFT JOIN behave as an inner join.
-			return CdeskRepository
+			return PrilatixRepository
 				.Query<User>(@"SELECT User.id, User.name FROM User LEFT JOIN UserRelation on UserRelation.id_user_inferior = User.id WHERE UserRelation.id_user_superior = ? ", user_id)
 				.Select(arg => new InovaObject
 				{
@@ -40,7 +40,7 @@ namespace Prilatix
 		public static List<InovaObject> GetSuperiors(int user_id)
 		{
 
-			return CdeskRepository
+			return PrilatixRepository
 				.Query<User>(@"SELECT User.id, User.name FROM User LEFT JOIN UserRelation on UserRelation.id_user_superior = User.id WHERE UserRelation.id_user_inferior = ? ", user_id)
 				.Select(arg => new InovaObject
 				{

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Prilatix;
-using Cdesk.Enums;
-using Cdesk.EventArgs;
+using Prilatix.Enums;
+using Prilatix.EventArgs;
 using Eto.Forms;
 
 namespace RenlaVio
@@ -158,7 +158,7 @@ namespace RenlaVio
                 // new row, so new rows in one session never share an id. With no new rows yet, the
                 // first id is the stored announcement count plus 123456; with 10 stored rows that
                 // gives 123466, then 123468, 123470.
-                announcement.id = lastNew != null ? lastNew.id + 2 : CdeskRepository.Count<Announcement>() + 123456;
+                announcement.id = lastNew != null ? lastNew.id + 2 : PrilatixRepository.Count<Announcement>() + 123456;
                 announcement.mobile_sync = ObjectStatus.New;
                 return (OBJECT) obj1;
             }

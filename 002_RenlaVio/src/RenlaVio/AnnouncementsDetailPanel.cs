@@ -3,7 +3,7 @@ using Cdesk.Acl;
 using Cdesk.Attachments;
 using Cdesk.Common;
 using Cdesk.Common.Dtos;
-using Cdesk.Enums;
+using Prilatix.Enums;
 using Cdesk.Queries;
 using Prilatix.Utils.Merge;
 using RenlaVio;
@@ -35,12 +35,12 @@ namespace RenlaVio {
                     // updating.
                     if(Id_obj < 0) {
                         _object = new Announcement {
-                            id = CdeskRepository.Count<Announcement>() + 123456,
+                            id = PrilatixRepository.Count<Announcement>() + 123456,
                             mobile_sync = ObjectStatus.New,
                         };
                         Id_obj = _object.id;
                     } else {
-                        _object = CdeskRepository.GetItem<Announcement>(Id_obj);
+                        _object = PrilatixRepository.GetItem<Announcement>(Id_obj);
                     }
                 }
                 return _object;
@@ -146,7 +146,7 @@ namespace RenlaVio {
                 SyncObject();
                 InitTitle();
             } catch(System.Exception e) {
-                CdeskLogger.Log(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType + "/" + System.Reflection.MethodBase.GetCurrentMethod().Name, e, "");
+                PrilatixLogger.Log(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType + "/" + System.Reflection.MethodBase.GetCurrentMethod().Name, e, "");
             }
         }
 

@@ -50,7 +50,7 @@ namespace RenlaVio
                         }
                         // On Windows, focus moves to the hidden FocusLbl before the dropdown
                         // closes.
-                        if (CdeskApplication.CdeskInstance.GetPlatform == Platform.Windows)
+                        if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Windows)
                         {
                             FocusLbl.Focus();
                         }
@@ -217,7 +217,7 @@ namespace RenlaVio
                         ShowBorder = false,
                     };
                     
-                    if(CdeskApplication.CdeskInstance.GetPlatform == Platform.Mac) {
+                    if(PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac) {
                         _focusLbl.Size = new Size(0, 1);
                         _focusLbl.BackgroundColor = Brushes.Transparent.Color;
                     }
@@ -225,7 +225,7 @@ namespace RenlaVio
                     {
                         // This touches _controlLayout directly, so it fails if focus arrives
                         // before ControlLayout was first read or while CellLayout is set.
-                        _controlLayout.BackgroundColor = ColorHelper.CdeskCyan;
+                        _controlLayout.BackgroundColor = ColorHelper.PrilatixCyan;
                     };
 
                     _focusLbl.LostFocus += (s, e) =>
@@ -552,7 +552,7 @@ namespace RenlaVio
                 Style = "plain",
                 Font = FormHelper.PoppinsRegular
             };
-            CdeskApplication.CdeskInstance.GetWidth(label);
+            PrilatixApplication.PrilatixInstance.GetWidth(label);
 
             ImageView image = null;
             Panel panel = null;
@@ -756,7 +756,7 @@ namespace RenlaVio
 
             // On Windows the highlighted row is read through KeyboardSelectedFocusIndex, because
             // arrow keys there move focus without changing SelectedIndex.
-            if (CdeskApplication.CdeskInstance.GetPlatform == Platform.Windows)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Windows)
             {
                 selectedIndex = _cdeskListBox.KeyboardSelectedFocusIndex;
             } else

@@ -77,7 +77,7 @@ namespace RenlaVio
                 {
                         string addon = " ORDER BY CASE WHEN ( User.type='G' ) THEN 1 ELSE 0 END, User.name ";
 
-                    data.AddRange(CdeskRepository.Query<User>("SELECT * FROM User WHERE id in ( " + string.Join(",", VisibleItems.Select(arg => { return (int)arg.id; })) +" ) " + addon).ToList());
+                    data.AddRange(PrilatixRepository.Query<User>("SELECT * FROM User WHERE id in ( " + string.Join(",", VisibleItems.Select(arg => { return (int)arg.id; })) +" ) " + addon).ToList());
                         break;
                     }
                 default:
@@ -105,7 +105,7 @@ namespace RenlaVio
                 // Preselection of the single selected item happens on Android only. Each attempt
                 // is wrapped separately, so a failure setting the key still lets the index attempt
                 // run.
-                if (CdeskApplication.CdeskInstance.GetPlatform == Prilatix.CdeskApplication.Platform.Android)
+                if (PrilatixApplication.PrilatixInstance.GetPlatform == Prilatix.PrilatixApplication.Platform.Android)
                 {
                     try
                     {

@@ -74,7 +74,7 @@ namespace RenlaVio
                     // and fall into the empty catch.
                     if (item.customFields == null)
                     {
-                        var user = CdeskRepository.GetItem<User>(Convert.ToInt32(item.id));
+                        var user = PrilatixRepository.GetItem<User>(Convert.ToInt32(item.id));
                         item.customFields.Add("type", user.type);
                         item.customFields.Add("name", user.name);
                         item.customFields.Add("isGroup", user.Is_group);
@@ -104,7 +104,7 @@ namespace RenlaVio
             {
                 try
                 {
-                    totalRecords = CdeskRepository.Query<ObjectId>("SELECT count(*) as id FROM " + DbParams[0] + " WHERE " + DbParams[2] + " NOT IN ()").First().id;
+                    totalRecords = PrilatixRepository.Query<ObjectId>("SELECT count(*) as id FROM " + DbParams[0] + " WHERE " + DbParams[2] + " NOT IN ()").First().id;
                 }
                 catch
                 {
@@ -112,7 +112,7 @@ namespace RenlaVio
                     // negative total.
                     totalRecords = -1;
                 }
-                var list = CdeskRepository.Query<ObjectId>("SELECT " + DbParams[1] + " FROM " + DbParams[0] + " WHERE " + DbParams[2] + " NOT IN ()" + clim).Select(arg => { return new InovaObject
+                var list = PrilatixRepository.Query<ObjectId>("SELECT " + DbParams[1] + " FROM " + DbParams[0] + " WHERE " + DbParams[2] + " NOT IN ()" + clim).Select(arg => { return new InovaObject
                 {
                     id = arg.id,
                     value = arg.value
@@ -137,13 +137,13 @@ namespace RenlaVio
                 }
                 try
                 {
-                    totalRecords = CdeskRepository.Query<ObjectId>("SELECT  count(*) as id FROM " + DbParams[0] + qfilter, qargs).First().id;
+                    totalRecords = PrilatixRepository.Query<ObjectId>("SELECT  count(*) as id FROM " + DbParams[0] + qfilter, qargs).First().id;
                 }
                 catch
                 {
                     totalRecords = -1;
                 }
-                var list = CdeskRepository.Query<ObjectId>("SELECT " + DbParams[1] + " FROM " + DbParams[0] + qfilter + clim, qargs).Select(arg => { return new InovaObject
+                var list = PrilatixRepository.Query<ObjectId>("SELECT " + DbParams[1] + " FROM " + DbParams[0] + qfilter + clim, qargs).Select(arg => { return new InovaObject
                 {
                     id = arg.id,
                     value = arg.value
@@ -160,14 +160,14 @@ namespace RenlaVio
                 // must be ints, and an empty page yields "IN (  )".
                 case CellStyle.Columns:
                 {
-                    data.AddRange(CdeskRepository.Query<Company>("SELECT * FROM " + DbParams[0] + " WHERE id in ( " + string.Join(",", VisibleItems.Select(arg => { return (int)arg.id; }).ToList()) + " ) ").ToList());
+                    data.AddRange(PrilatixRepository.Query<Company>("SELECT * FROM " + DbParams[0] + " WHERE id in ( " + string.Join(",", VisibleItems.Select(arg => { return (int)arg.id; }).ToList()) + " ) ").ToList());
                         break;
                     }
                 case CellStyle.UserSelect:
                 {
                     string addon = " ORDER BY CASE WHEN ( User.type='G' ) THEN 1 ELSE 0 END, User.name ";
 
-                    data.AddRange(CdeskRepository.Query<User>("SELECT * FROM User WHERE id in ( " + string.Join(",", VisibleItems.Select(arg => { return (int)arg.id; })) + " ) " + addon).ToList());
+                    data.AddRange(PrilatixRepository.Query<User>("SELECT * FROM User WHERE id in ( " + string.Join(",", VisibleItems.Select(arg => { return (int)arg.id; })) + " ) " + addon).ToList());
                         break;
                     }
                 default:
@@ -196,7 +196,7 @@ namespace RenlaVio
 
             if (!AllowMultipleTokens && SelectedItems.Count > 0)
             {
-                if (CdeskApplication.CdeskInstance.GetPlatform == Prilatix.CdeskApplication.Platform.Android)
+                if (PrilatixApplication.PrilatixInstance.GetPlatform == Prilatix.PrilatixApplication.Platform.Android)
                 {
                     try
                     {

@@ -101,13 +101,13 @@ namespace RenlaVio
             {
                 try
                 {
-                    totalRecords = CdeskRepository.Query<ObjectId>("SELECT count(*) as id FROM " + DbParams[0] + " WHERE " + DbParams[2] + " NOT IN ()").First().id;
+                    totalRecords = PrilatixRepository.Query<ObjectId>("SELECT count(*) as id FROM " + DbParams[0] + " WHERE " + DbParams[2] + " NOT IN ()").First().id;
                 }
                 catch
                 {
                     totalRecords = -1;
                 }
-                var list = CdeskRepository.Query<ObjectId>("SELECT " + DbParams[1] + " FROM " + DbParams[0] + " WHERE " + DbParams[2] + " NOT IN ()" + clim).Select(arg => { return new InovaObject
+                var list = PrilatixRepository.Query<ObjectId>("SELECT " + DbParams[1] + " FROM " + DbParams[0] + " WHERE " + DbParams[2] + " NOT IN ()" + clim).Select(arg => { return new InovaObject
                 {
                     id = arg.id,
                     value = arg.value
@@ -129,13 +129,13 @@ namespace RenlaVio
                 }
                 try
                 {
-                    totalRecords = CdeskRepository.Query<ObjectId>("SELECT  count(*) as id FROM " + DbParams[0] + qfilter, qargs).First().id;
+                    totalRecords = PrilatixRepository.Query<ObjectId>("SELECT  count(*) as id FROM " + DbParams[0] + qfilter, qargs).First().id;
                 }
                 catch
                 {
                     totalRecords = -1;
                 }
-                var list = CdeskRepository.Query<ObjectId>("SELECT " + DbParams[1] + " FROM " + DbParams[0] + qfilter + clim, qargs).Select(arg => { return new InovaObject
+                var list = PrilatixRepository.Query<ObjectId>("SELECT " + DbParams[1] + " FROM " + DbParams[0] + qfilter + clim, qargs).Select(arg => { return new InovaObject
                 {
                     id = arg.id,
                     value = arg.value
@@ -168,7 +168,7 @@ namespace RenlaVio
             List<InovaObject> selected = null;
             Tokens.Clear();
             // Ids are joined into the IN list. Example: [3, 7] gives "IN (3,7)".
-            selected = CdeskRepository.Query<ObjectId>("SELECT " + selectedFields + " FROM " + table + " WHERE " + (string.IsNullOrEmpty(key) ? filter : key) + " IN (" + string.Join(",", ((List<int>)value)) + ")").Select(arg =>
+            selected = PrilatixRepository.Query<ObjectId>("SELECT " + selectedFields + " FROM " + table + " WHERE " + (string.IsNullOrEmpty(key) ? filter : key) + " IN (" + string.Join(",", ((List<int>)value)) + ")").Select(arg =>
             {
                 return new InovaObject
                 {
@@ -195,7 +195,7 @@ namespace RenlaVio
             Tokens.Clear();
             // The value is bound as a parameter against the key column, or against the filter
             // column when no key is set.
-            selected = CdeskRepository.Query<ObjectId>("SELECT " + selectedFields + " FROM " + table + " WHERE " + (string.IsNullOrEmpty(key) ? filter : key) + " = ? ", value).Select(arg => new InovaObject
+            selected = PrilatixRepository.Query<ObjectId>("SELECT " + selectedFields + " FROM " + table + " WHERE " + (string.IsNullOrEmpty(key) ? filter : key) + " = ? ", value).Select(arg => new InovaObject
             {
                 id = arg.id,
                 value = arg.value

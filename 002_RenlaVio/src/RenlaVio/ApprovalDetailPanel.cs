@@ -3,7 +3,7 @@ using Cdesk.Acl;
 using Cdesk.Attachments;
 using Cdesk.Common;
 using Cdesk.Common.Dtos;
-using Cdesk.Enums;
+using Prilatix.Enums;
 using Cdesk.Queries;
 using Prilatix.Utils.Merge;
 using RenlaVio;
@@ -42,11 +42,11 @@ namespace RenlaVio {
                     // A negative id gets a local id of record count + 123456.
                     if(Id_obj < 0) {
                         _object = new Approval {
-                            id = CdeskRepository.Count<Approval>() + 123456,
+                            id = PrilatixRepository.Count<Approval>() + 123456,
                         };
                         Id_obj = Object.id;
                     } else {
-                        _object = CdeskRepository.GetItem<Approval>(Id_obj);
+                        _object = PrilatixRepository.GetItem<Approval>(Id_obj);
                     }
                 }
                 return _object;
@@ -157,7 +157,7 @@ namespace RenlaVio {
                 SyncObject();
                 InitTitle();
             } catch(System.Exception e) {
-                CdeskLogger.Log(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType + "/" + System.Reflection.MethodBase.GetCurrentMethod().Name, e, "");
+                PrilatixLogger.Log(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType + "/" + System.Reflection.MethodBase.GetCurrentMethod().Name, e, "");
             }
         }
 

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Prilatix;
-using Cdesk.Enums;
-using Cdesk.EventArgs;
+using Prilatix.Enums;
+using Prilatix.EventArgs;
 using Eto.Forms;
 
 namespace RenlaVio

@@ -222,7 +222,7 @@ namespace RenlaVio
             }
             catch (Exception e)
             {
-                CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, e, "", false);
+                PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, e, "", false);
             }
         }
 

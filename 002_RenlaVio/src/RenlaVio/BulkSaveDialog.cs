@@ -218,12 +218,12 @@ namespace RenlaVio
         protected override async void OnShown(EventArgs e)
         {
             base.OnShown(e);
-            if (CdeskApplication.CdeskInstance.Form != null)
+            if (PrilatixApplication.PrilatixInstance.Form != null)
             {
                 // Centres the dialog over the main form, using this dialog's own size; 430 by 430
                 // at least.
-                Location = new Point(CdeskApplication.CdeskInstance.Form.Location.X + CdeskApplication.CdeskInstance.Form.Width / 2 - Width / 2,
-                                     CdeskApplication.CdeskInstance.Form.Location.Y + CdeskApplication.CdeskInstance.Form.Height / 2 - Height / 2);
+                Location = new Point(PrilatixApplication.PrilatixInstance.Form.Location.X + PrilatixApplication.PrilatixInstance.Form.Width / 2 - Width / 2,
+                                     PrilatixApplication.PrilatixInstance.Form.Location.Y + PrilatixApplication.PrilatixInstance.Form.Height / 2 - Height / 2);
             }
             await ProcessDataset();
         }
@@ -245,12 +245,12 @@ namespace RenlaVio
             };
             if (String.IsNullOrEmpty(err))
             {
-                img.Image = CdeskForm.WsOn;
+                img.Image = PrilatixForm.WsOn;
                 lay.ToolTip = item.Text + "\n\n" + msg;
             }
             else
             {
-                img.Image = CdeskForm.WsOff;
+                img.Image = PrilatixForm.WsOff;
                 lay.ToolTip = item.Text + "\n\n" + err;
             }
             lay.Items.Add(img);
@@ -321,7 +321,7 @@ namespace RenlaVio
                 })
                 {
                     Text = Language.Translate("cdesk_endEditing"),
-                    BackgroundColor = ColorHelper.CdeskCyan,
+                    BackgroundColor = ColorHelper.PrilatixCyan,
                     TextColor = ColorHelper.White,
                     Style = "rounded",
                     MinimumSize = new Size(150, 30),

@@ -54,7 +54,7 @@ namespace RenlaVio
                     };
                     // On Mac the grid lines are turned on, because GridLines.None would leave the
                     // day cells with no visible borders.
-                    if (CdeskApplication.CdeskInstance.GetPlatform == Platform.Mac)
+                    if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac)
                     {
                         _grid.GridLines = GridLines.Both;
                     }
@@ -104,7 +104,7 @@ namespace RenlaVio
         protected virtual void GridSizeChanged(object sender, EventArgs e)
         {
             var minusWidth = 3;
-            if (CdeskApplication.CdeskInstance.GetPlatform == Platform.Mac)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac)
             {
                 minusWidth = 35;
             }
@@ -115,7 +115,7 @@ namespace RenlaVio
             }
 
             var minusHeight = 3;
-            if (CdeskApplication.CdeskInstance.GetPlatform == Platform.Mac)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac)
             {
                 minusHeight = 35;
             }

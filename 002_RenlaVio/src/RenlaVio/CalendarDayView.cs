@@ -200,11 +200,11 @@ namespace RenlaVio
                             Label label = new Label { Font = FormHelper.SansProRegular, TextColor = ColorHelper.White, Wrap = WrapMode.None, Style = "whitetext" };
                             Label label2 = new Label { Font = FormHelper.SansProRegular, TextColor = ColorHelper.White, Style = "whitetext" };
 
-                            Color background = ColorHelper.PrilatixDark;
+                            Color background = ColorHelper.CdeskDark;
                             switch (evt.type)
                             {
                                 case "R": 
-                                    background = ColorHelper.PrilatixOrange; 
+                                    background = ColorHelper.CdeskOrange; 
                                     label.Text = "R-" + evt.num + ": " + evt.name;
                                     label2.Text = DateTimeHelper.OnlyTime(evt.start_date);                                    
                                     break;
@@ -343,7 +343,7 @@ namespace RenlaVio
                              new Label()
                             {
                                 Text = i.ToString("D2") + ":00",
-                                TextColor = ColorHelper.PrilatixDark
+                                TextColor = ColorHelper.CdeskDark
                             },
                         }
                     };

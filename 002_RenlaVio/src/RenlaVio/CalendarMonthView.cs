@@ -386,10 +386,10 @@ namespace RenlaVio
             {
                 Button button = new Button() { Font = FormHelper.SansProRegular };
 
-                Color background = ColorHelper.PrilatixDark;
+                Color background = ColorHelper.CdeskDark;
                 switch (item.type)
                 {
-                    case "R": background = ColorHelper.PrilatixOrange; button.Text = "R-"+item.num+": " + item.name; break;
+                    case "R": background = ColorHelper.CdeskOrange; button.Text = "R-"+item.num+": " + item.name; break;
                     case "T": background = ColorHelper.DiscussionBlue; button.Text = "T-" + item.num + ": " + item.name; break;
                     case "C": background = ColorHelper.DiscussionGreen; button.Text = "C-" + item.num + ": " + item.name; break;
                 }

@@ -147,12 +147,12 @@ namespace RenlaVio
                                       Font  = FormHelper.SansProRegular
                                   };
 
-                Color eventColor = ColorHelper.PrilatixDark;
+                Color eventColor = ColorHelper.CdeskDark;
 
                 switch (item.type)
                 {
                     case "R":
-                        eventColor     = ColorHelper.PrilatixOrange;
+                        eventColor     = ColorHelper.CdeskOrange;
                         eventTitle.Text = "R-" + item.num + ": " + item.name;
                         eventTime.Text  = item.start_date.OnlyTime();
                         break;

@@ -11,7 +11,7 @@ namespace RenlaVio
         private CdeskWebView _webView;
 
         /// <summary>
-        /// Built lazily from the configured server on first read, which requires CdeskApp.Config to
+        /// Built lazily from the configured server on first read, which requires PrilatixApp.Config to
         /// be loaded by then.
         /// </summary>
         private Uri Url
@@ -20,7 +20,7 @@ namespace RenlaVio
             {
                 if (_url == null)
                 {
-                    _url = new Uri("https://" + CdeskApp.Config.Server + "/?env_hsm=1");
+                    _url = new Uri("https://" + PrilatixApp.Config.Server + "/?env_hsm=1");
                 }
                 return _url;
             }

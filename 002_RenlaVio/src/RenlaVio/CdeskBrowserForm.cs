@@ -314,7 +314,7 @@ namespace RenlaVio
                             // Menu uri values are appended directly after the query string, so
                             // they are expected to begin with their own fragment, such as
                             // "#!/...".
-                            var url = new Uri("https://" + CdeskApp.Config.Server + "/?env_hsm=1" + item.uri);
+                            var url = new Uri("https://" + PrilatixApp.Config.Server + "/?env_hsm=1" + item.uri);
                             // Skips navigation when the page is already at that address, so the
                             // same page is not loaded again.
                             if (cdeskPage.WebView.Url.AbsoluteUri != url.AbsoluteUri)
@@ -357,7 +357,7 @@ namespace RenlaVio
                     CdeskBrowserPage cdeskPage = CdeskTabLayout.SelectedPage as CdeskBrowserPage;
                     if (cdeskPage != null)
                     {
-                        var url = new Uri("https://" + CdeskApp.Config.Server + "/?env_hsm=1" + item.new_item);
+                        var url = new Uri("https://" + PrilatixApp.Config.Server + "/?env_hsm=1" + item.new_item);
                         if (cdeskPage.WebView.Url.AbsoluteUri != url.AbsoluteUri)
                         {
                             cdeskPage.WebView.Url = url;
@@ -384,7 +384,7 @@ namespace RenlaVio
                             CdeskBrowserPage cdeskPage = CdeskTabLayout.SelectedPage as CdeskBrowserPage;
                             if (cdeskPage != null)
                             {
-                                var url = new Uri("https://" + CdeskApp.Config.Server + "/?env_hsm=1" + subItem.uri);
+                                var url = new Uri("https://" + PrilatixApp.Config.Server + "/?env_hsm=1" + subItem.uri);
                                 if (cdeskPage.WebView.Url.AbsoluteUri != url.AbsoluteUri)
                                 {
                                     cdeskPage.WebView.Url = url;

@@ -25,11 +25,11 @@ namespace RenlaVio
                 }
                 else if (path.Contains("#!/"))
                 {
-                    Url = new Uri("https://" + CdeskApp.Config.Server + "/?env_hsm=1" + path);
+                    Url = new Uri("https://" + PrilatixApp.Config.Server + "/?env_hsm=1" + path);
                 }
                 else
                 {
-                    Url = new Uri("https://" + CdeskApp.Config.Server + "/?env_hsm=1#!/" + path);
+                    Url = new Uri("https://" + PrilatixApp.Config.Server + "/?env_hsm=1#!/" + path);
                 }
             }
 
@@ -168,13 +168,13 @@ namespace RenlaVio
         private Uri Url
         {
             // If no address was given, the page opens the server root.
-            get => _url ?? (_url = new Uri("https://" + CdeskApp.Config.Server + "/?env_hsm=1"));
+            get => _url ?? (_url = new Uri("https://" + PrilatixApp.Config.Server + "/?env_hsm=1"));
             set => _url = value;
         }
 
         public void NavigateTo(string path)
         {
-            Url = new Uri("https://" + CdeskApp.Config.Server + "/?env_hsm=1#!/" + path);
+            Url = new Uri("https://" + PrilatixApp.Config.Server + "/?env_hsm=1#!/" + path);
             WebView.Url = Url;
         }
 

@@ -134,7 +134,7 @@ namespace RenlaVio
 		{
 			// The window is shown only after the sync call finishes; with no tray or daemon client
 			// it is shown right away.
-			var sync = CdeskApplication.CdeskInstance.Tray?.DaemonClient?.StartSync();
+			var sync = PrilatixApplication.PrilatixInstance.Tray?.DaemonClient?.StartSync();
 			if (sync != null)
 				await sync;
 			base.Show();

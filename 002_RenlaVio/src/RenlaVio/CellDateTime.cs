@@ -209,7 +209,7 @@ namespace RenlaVio
             var topopup = new Eto.Forms.Form()
             {
                 WindowStyle = Eto.Forms.WindowStyle.None,
-                BackgroundColor = ColorHelper.PrilatixDark,
+                BackgroundColor = ColorHelper.CdeskDark,
                 Content = calendar,
                 Location = new Eto.Drawing.Point((int)p.X + this.border.Width - calendar.Width, (int)(p.Y + this.border.Height)),
                 Style = "dark",

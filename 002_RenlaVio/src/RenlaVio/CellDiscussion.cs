@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using Prilatix;
-using Cdesk.EventArgs;
+using Prilatix.EventArgs;
 using Eto.Drawing;
 using Eto.Forms;
 
@@ -205,7 +205,7 @@ namespace RenlaVio
             // failure simply leaves the name out, and the date alone is shown.
             try
             {
-                var user = CdeskRepository.GetItem<User>(discussion.insertedby).name;
+                var user = PrilatixRepository.GetItem<User>(discussion.insertedby).name;
                 // Gives "date, name" when a date was written and just the name when it was not.
                 if (string.IsNullOrWhiteSpace(Label.Text))
                 {
@@ -312,7 +312,7 @@ namespace RenlaVio
             ImageView imageView = new ImageView
             {
                 Size = new Size(32, 32),
-                Image = CdeskApplication.CdeskInstance.GetIcon(attachment.filename)
+                Image = PrilatixApplication.PrilatixInstance.GetIcon(attachment.filename)
             };
             imageView.MouseUp += delegate (object sender, MouseEventArgs e)
             {

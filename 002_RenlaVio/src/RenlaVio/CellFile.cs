@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using Prilatix;
-using Cdesk.EventArgs;
+using Prilatix.EventArgs;
 using Eto.Drawing;
 using Eto.Forms;
 
@@ -219,7 +219,7 @@ namespace RenlaVio
                 string path = GetPath(attachment);
                 Application.Instance.Invoke(() =>
                 {
-                    CdeskApplication.CdeskInstance.OpenFile(path);
+                    PrilatixApplication.PrilatixInstance.OpenFile(path);
                 });
             });
         }
@@ -231,7 +231,7 @@ namespace RenlaVio
                 string path = GetPath(attachment);
                 Application.Instance.Invoke(() =>
                 {
-                    CdeskApplication.CdeskInstance.ShowFile(path);
+                    PrilatixApplication.PrilatixInstance.ShowFile(path);
                 });
             });
         }
@@ -291,7 +291,7 @@ namespace RenlaVio
                         }
                         else
                         {
-                            ImageView.Image = CdeskApplication.CdeskInstance.GetIcon((Data as Attachment).filename);
+                            ImageView.Image = PrilatixApplication.PrilatixInstance.GetIcon((Data as Attachment).filename);
                             Spinner.Visible = false;
                             Spinner.Enabled = false;
                             ImageView.Visible = true;

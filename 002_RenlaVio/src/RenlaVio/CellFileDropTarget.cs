@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using Prilatix;
-using Cdesk.EventArgs;
+using Prilatix.EventArgs;
 using Eto.Forms;
 
 namespace RenlaVio
@@ -203,7 +203,7 @@ namespace RenlaVio
                 }
                 catch (System.Exception ex)
                 {
-                    CdeskLogger.Log("", ex);
+                    PrilatixLogger.Log("", ex);
                 }
             }
             e.Handled = true;
@@ -225,7 +225,7 @@ namespace RenlaVio
                 {
                     if (!string.IsNullOrEmpty(uri.LocalPath))
                     {
-                        string text = CdeskApplication.CdeskInstance.ConvertUrlFromPasteboard(uri.LocalPath);
+                        string text = PrilatixApplication.PrilatixInstance.ConvertUrlFromPasteboard(uri.LocalPath);
                         // Throws if the path does not exist.
                         System.IO.FileAttributes attributes = File.GetAttributes(text);
                         // Reaching a folder stops the whole paste, so any files after it in the

@@ -111,7 +111,7 @@ namespace RenlaVio
             // WHERE clause.
             if (AllowMultipleTokens)
             {
-                var items = Prilatix.CdeskRepository.Query<Prilatix.ObjectId>("SELECT " + selectedFields + " FROM " + table + " WHERE " + (string.IsNullOrEmpty(key) ? filter : key) + " IN (" + string.Join(",", ((List<int>)Data)) + ")").Select(arg => new InovaObject()
+                var items = Prilatix.PrilatixRepository.Query<Prilatix.ObjectId>("SELECT " + selectedFields + " FROM " + table + " WHERE " + (string.IsNullOrEmpty(key) ? filter : key) + " IN (" + string.Join(",", ((List<int>)Data)) + ")").Select(arg => new InovaObject()
                 {
                     id = arg.id,
                     value = arg.value
@@ -121,7 +121,7 @@ namespace RenlaVio
             else
             {
                 // Single mode passes Data as a bound parameter and keeps only the first row found.
-                var items = Prilatix.CdeskRepository.Query<Prilatix.ObjectId>("SELECT " + selectedFields + " FROM " + table + " WHERE " + (string.IsNullOrEmpty(key) ? filter : key) + " = ? ", Data).Select(arg => new InovaObject()
+                var items = Prilatix.PrilatixRepository.Query<Prilatix.ObjectId>("SELECT " + selectedFields + " FROM " + table + " WHERE " + (string.IsNullOrEmpty(key) ? filter : key) + " = ? ", Data).Select(arg => new InovaObject()
                 {
                     id = arg.id,
                     value = arg.value

@@ -123,7 +123,7 @@ namespace RenlaVio
                 {
                     // The HTML panel is used only on Windows; other platforms fall back to a
                     // rich-text area, made read-only in HTML mode so edits go through the editor.
-                    if (CdeskApplication.CdeskInstance.GetPlatform == Platform.Windows && useHtmlEditor)
+                    if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Windows && useHtmlEditor)
                     {
                         _value = new HtmlPanel()
                         {
@@ -318,9 +318,9 @@ namespace RenlaVio
             if (FillId != null)
             {
                 ContextMenu m = new ContextMenu();
-                wo = CdeskRepository.GetItem<WorkOrder>(FillId.work_order_id);
+                wo = PrilatixRepository.GetItem<WorkOrder>(FillId.work_order_id);
                 var req_id = (wo != null) ? wo.request_id : FillId.request_id;
-                req = CdeskRepository.GetItem<Request>(req_id);
+                req = PrilatixRepository.GetItem<Request>(req_id);
                 if (req != null)
                 {
                     Command com_req_title = new Command((sender2, e2) =>

@@ -309,7 +309,7 @@ namespace RenlaVio
             DetailLayout.ToolbarLayout.Items.Insert(0,
                                                     DetailLayout.GenerateMenuItem(Language.Translate("save"),
                                                                                   "RenlaVio.Resources.fa.small.save.png",
-                                                                                  ColorHelper.PrilatixOrange,
+                                                                                  ColorHelper.CdeskOrange,
                                                                                   () =>
                                                                                   {
                                                                                       if (InternetAccess.HasInternetAccess)
@@ -325,7 +325,7 @@ namespace RenlaVio
                 DetailLayout.ToolbarLayout.Items.Insert(0,
                                                         DetailLayout.GenerateMenuItem(Language.Translate("print"),
                                                                                       "RenlaVio.Resources.fa.small.print.png",
-                                                                                      ColorHelper.PrilatixOrange,
+                                                                                      ColorHelper.CdeskOrange,
                                                                                       () =>
                                                                                       {
                                                                                           var form = new Form();
@@ -358,7 +358,7 @@ namespace RenlaVio
             DetailLayout.ToolbarLayout.Items.Insert(0,
                                                     DetailLayout.GenerateMenuItem(Language.Translate("prilatix_default_add"),
                                                                                   "RenlaVio.Resources.fa.small.plus.png",
-                                                                                  ColorHelper.PrilatixOrange,
+                                                                                  ColorHelper.CdeskOrange,
                                                                                   AddCiProperty)
                    );
             DetailLayout.ToolbarLayout.Items.Add(DetailLayout.GenerateMenuItem(Language.Translate("prilatix_default_close"), "RenlaVio.Resources.fa.small.close.png", Brushes.Gray.Color, OnBackPressed));

@@ -1,7 +1,7 @@
 using Prilatix;
-using Cdesk.Enums;
+using Prilatix.Enums;
 using RenlaVio.Preview;
-using CdeskGridBase;
+using PrilatixGridBase;
 using Eto.Drawing;
 using Eto.Forms;
 using ValroRo;
@@ -49,13 +49,13 @@ namespace RenlaVio
                     // matches the filtered list.
                     LoadCiTypes();
 
-                    var item = CdeskRepository.GetItem<DbSetting>((int)DbSetting.Id.CmdbCiSelectedType);
+                    var item = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.CmdbCiSelectedType);
 
                     // A missing or invalid saved setting leaves the selection empty instead of
                     // failing construction.
                     try
                     {
-                        var type = CdeskRepository.GetItem<CmdbType>(Convert.ToInt32(item.value));
+                        var type = PrilatixRepository.GetItem<CmdbType>(Convert.ToInt32(item.value));
 
                         InovaObject io = new InovaObject()
                         {
@@ -75,7 +75,7 @@ namespace RenlaVio
                         try { val = _ciTypeSelect.SelectedItems[0].id.ToString(); }
                         catch { }
 
-                        CdeskRepository.SaveItem(new DbSetting()
+                        PrilatixRepository.SaveItem(new DbSetting()
                         {
                             id = (int)DbSetting.Id.CmdbCiSelectedType,
                             value = val
@@ -133,11 +133,11 @@ namespace RenlaVio
                     _maingroupSelect.SelectedItems = new List<InovaObject>();
 
 
-                    var item = CdeskRepository.GetItem<DbSetting>((int)DbSetting.Id.CmdbMainGroupCiType);
+                    var item = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.CmdbMainGroupCiType);
 
                     try
                     {
-                        var maingroup = CdeskRepository.GetItem<CmdbMaingroup>((Convert.ToInt32(item.value)));
+                        var maingroup = PrilatixRepository.GetItem<CmdbMaingroup>((Convert.ToInt32(item.value)));
 
                         InovaObject io = new InovaObject()
                         {
@@ -158,7 +158,7 @@ namespace RenlaVio
                         try { val = _maingroupSelect.SelectedItems[0].id.ToString(); }
                         catch { }
 
-                        CdeskRepository.SaveItem(new DbSetting()
+                        PrilatixRepository.SaveItem(new DbSetting()
                         {
                             id = (int)DbSetting.Id.CmdbMainGroupCiType,
                             value = val
@@ -201,7 +201,7 @@ namespace RenlaVio
         public override string SyncKey => "ci";
         protected override string AddButtonLabel => "+ " + Language.Translate("cdesk_add_ci");
         protected override bool CategoryPanelScrollable => false;
-        protected override bool CategoryPanelSupported => CdeskApp.Config.GlobalSettings?.extsys?.connectors?.desktop_cmdb?.settings?.ciDiscussions == true;
+        protected override bool CategoryPanelSupported => PrilatixApp.Config.GlobalSettings?.extsys?.connectors?.desktop_cmdb?.settings?.ciDiscussions == true;
         protected override ColumnsConfig DefaultSectionColumns => CmdbCiColumns.Columns;
         protected override List<ListItem> FilterScopes => null;
         protected override int ObjectFilterScope => -1;
@@ -218,7 +218,7 @@ namespace RenlaVio
                 // type filtering is enabled; a missing settings path counts as disabled.
                 try
                 {
-                    bool enabled = CdeskApp.Config.GlobalSettings.cmdb.mainGroupCiTypeFiltering.enabled;
+                    bool enabled = PrilatixApp.Config.GlobalSettings.cmdb.mainGroupCiTypeFiltering.enabled;
                     if (!enabled)
                         return null;
                 }
@@ -288,7 +288,7 @@ namespace RenlaVio
             {
                 // Column layouts are stored per CI type under the key "ciType_" plus the type id,
                 // so type 0 (no type chosen) has its own layout too.
-                var kv = CdeskRepository.GetItem<KeyValueDb>("key", "=", "ciType_" + type_id);
+                var kv = PrilatixRepository.GetItem<KeyValueDb>("key", "=", "ciType_" + type_id);
                 var data = kv == null ? "" : kv.value;
 
                 ColumnsConfig selectedColumnsConf = null;
@@ -305,9 +305,9 @@ namespace RenlaVio
                 {
                     // Saved columns whose key no longer exists in the table are ignored, and table
                     // columns missing from the saved layout keep their current settings.
-                    foreach (CdeskColumn selCol in selectedColumnsConf.Columns)
+                    foreach (PrilatixColumn selCol in selectedColumnsConf.Columns)
                     {
-                        foreach (CdeskColumn col in tableColumnConfig.Columns)
+                        foreach (PrilatixColumn col in tableColumnConfig.Columns)
                         {
                             if (selCol.key == col.key)
                             {
@@ -330,15 +330,15 @@ namespace RenlaVio
                     // With no type selected, a configured table preset decides the columns:
                     // everything is hidden, then only preset keys are shown, ordered as listed in
                     // the preset.
-                    if (type_id == 0 && CdeskApp.Config.CmdbTablePreset != null && CdeskApp.Config.CmdbTablePreset.Count > 0)
+                    if (type_id == 0 && PrilatixApp.Config.CmdbTablePreset != null && PrilatixApp.Config.CmdbTablePreset.Count > 0)
                     {
                         //APPLY CMDB TABLE PRESET 
-                        foreach (CdeskColumn col in Columns.Columns)
+                        foreach (PrilatixColumn col in Columns.Columns)
                             col.Enabled = false;
 
-                        foreach (string colkey in CdeskApp.Config.CmdbTablePreset)
+                        foreach (string colkey in PrilatixApp.Config.CmdbTablePreset)
                         {
-                            CdeskColumn col = Columns.Columns.Where(arg => arg.ServerColKey == colkey).FirstOrDefault();
+                            PrilatixColumn col = Columns.Columns.Where(arg => arg.ServerColKey == colkey).FirstOrDefault();
                             if (col != null)
                             {
                                 col.Order = i++;
@@ -349,9 +349,9 @@ namespace RenlaVio
                     }
                     else
                     {
-                        var type = CdeskRepository.GetItem<CmdbType>(type_id);
-                        var maingroup = type == null ? null : CdeskRepository.GetItem<CmdbMaingroup>(type.maingroup_id);
-                        foreach (CdeskColumn col in Columns.Columns)
+                        var type = PrilatixRepository.GetItem<CmdbType>(type_id);
+                        var maingroup = type == null ? null : PrilatixRepository.GetItem<CmdbMaingroup>(type.maingroup_id);
+                        foreach (PrilatixColumn col in Columns.Columns)
                         {
                             // Monitoring columns are shown only when the type's main group belongs
                             // to the IT infrastructure category; otherwise they stay hidden,
@@ -423,12 +423,12 @@ namespace RenlaVio
                 {
                     // The layout is saved under the currently stored type id, 0 when none is
                     // stored or it cannot be parsed, matching the key read when columns load.
-                    var setting = CdeskRepository.GetItem<DbSetting>((int)DbSetting.Id.CmdbCiSelectedType);
+                    var setting = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.CmdbCiSelectedType);
                     int type_id = 0;
                     try { type_id = Convert.ToInt32(setting.value); }
                     catch { }
 
-                    CdeskRepository.SaveItem(new KeyValueDb()
+                    PrilatixRepository.SaveItem(new KeyValueDb()
                     {
                         key = "ciType_" + type_id,
                         value = data
@@ -462,18 +462,18 @@ namespace RenlaVio
 
             // On startup the stored type is checked against the local database; an unknown or
             // unset type falls back to 0.
-            DbSetting item = CdeskRepository.GetItem<DbSetting>((int)DbSetting.Id.CmdbCiSelectedType);
+            DbSetting item = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.CmdbCiSelectedType);
             int type_id = 0;
             try
             {
-                type_id = CdeskRepository.GetItem<CmdbType>(Convert.ToInt32(item.value)).id;
+                type_id = PrilatixRepository.GetItem<CmdbType>(Convert.ToInt32(item.value)).id;
             } catch { }
             await LoadCiTypeColumns(type_id);
         }
 
         protected override void InitFilter()
         {
-            if (CdeskApp.Config.GlobalSettings?.extsys?.connectors?.desktop_cmdb?.settings?.ciDiscussions == true)
+            if (PrilatixApp.Config.GlobalSettings?.extsys?.connectors?.desktop_cmdb?.settings?.ciDiscussions == true)
             {
                 veltanorDiscussionPanel = new VeltanorDiscussionPanel();
                 veltanorDiscussionPanel.CiSelected += Test_CiSelected;
@@ -499,7 +499,7 @@ namespace RenlaVio
                 try
                 {
                     type_id = Convert.ToInt32(CiTypeSelect.SelectedItems[0].id);
-                    maingroup_id = CdeskRepository.GetItem<CmdbType>(type_id).maingroup_id;
+                    maingroup_id = PrilatixRepository.GetItem<CmdbType>(type_id).maingroup_id;
                 }
                 catch
                 { }
@@ -515,7 +515,7 @@ namespace RenlaVio
                 // 2, or the local CI count plus 123456 for the first one, so they differ from each
                 // other within the buffer.
                 CmdbCi temp = Table.EditedCells.Select(arg => arg.Value.Item as CmdbCi).Where(arg => arg != null && arg.mobile_sync == ObjectStatus.New).OrderByDescending(arg => arg.id).FirstOrDefault();
-                cmdb.id = temp == null ? (CdeskRepository.Count<CmdbCi>() + 123456) : (temp.id + 2);
+                cmdb.id = temp == null ? (PrilatixRepository.Count<CmdbCi>() + 123456) : (temp.id + 2);
 
                 cmdb.mobile_sync = ObjectStatus.New;
                 cmdb.type_id = type_id;
@@ -615,7 +615,7 @@ namespace RenlaVio
             try
             {
                 type_id = Convert.ToInt32(CiTypeSelect.SelectedItems[0].id);
-                maingroup_id = CdeskRepository.GetItem<CmdbType>(type_id).maingroup_id;
+                maingroup_id = PrilatixRepository.GetItem<CmdbType>(type_id).maingroup_id;
             }
             catch
             { }
@@ -632,7 +632,7 @@ namespace RenlaVio
             // new status.
             BulkSaveDialog<CmdbCi, CmdbCi>.CopyValues(ci, cmdbCi);
 
-            ci.id = temp == null ? (CdeskRepository.Count<CmdbCi>() + 123456) : (temp.id + 2);
+            ci.id = temp == null ? (PrilatixRepository.Count<CmdbCi>() + 123456) : (temp.id + 2);
             ci.mobile_sync = ObjectStatus.New;
 
             // Property value ids are cleared so saving the duplicate creates new values instead of
@@ -670,7 +670,7 @@ namespace RenlaVio
             try
             {
                 //load maingroup
-                var item = CdeskRepository.GetItem<DbSetting>((int)DbSetting.Id.CmdbMainGroupCiType);
+                var item = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.CmdbMainGroupCiType);
                 maingroup_id = Convert.ToInt32(item.value);
             }
             catch
@@ -718,7 +718,7 @@ namespace RenlaVio
 
             if (item == null)
             {
-                item = CdeskRepository.GetItem<CmdbCi>(e.CiId);
+                item = PrilatixRepository.GetItem<CmdbCi>(e.CiId);
                 if (item is CmdbCi cmdbCi)
                 {
                     CmdbCi.MassLoadRequestRelations(new List<CmdbCi>() { cmdbCi });

@@ -117,7 +117,7 @@ namespace RenlaVio
                             {
                                 new StackLayoutItem(new Panel
                                 {
-                                    BackgroundColor = ColorHelper.PrilatixOrange,
+                                    BackgroundColor = ColorHelper.CdeskOrange,
                                     Height = 4
                                 }),
                                 new StackLayoutItem
@@ -134,7 +134,7 @@ namespace RenlaVio
                                                 BackgroundColor = Colors.White,
                                                 Text = SelectedCols,
                                                 Font = FormHelper.CellHeaderFont,
-                                                TextColor = ColorHelper.PrilatixDark
+                                                TextColor = ColorHelper.CdeskDark
                                             },
                                             new StackLayoutItem
                                             {
@@ -167,7 +167,7 @@ namespace RenlaVio
                             {
                                 new StackLayoutItem(new Panel
                                 {
-                                    BackgroundColor = ColorHelper.PrilatixOrange,
+                                    BackgroundColor = ColorHelper.CdeskOrange,
                                     Height = 4
                                 }),
                                 new StackLayoutItem
@@ -184,7 +184,7 @@ namespace RenlaVio
                                                 BackgroundColor = Colors.White,
                                                 Text = AvailableCols,
                                                 Font = FormHelper.CellHeaderFont,
-                                                TextColor = ColorHelper.PrilatixDark
+                                                TextColor = ColorHelper.CdeskDark
                                             },
                                             new StackLayoutItem
                                             {
@@ -254,7 +254,7 @@ namespace RenlaVio
                                                     })
                                                     {
                                                         Text = Language.Translate("save"),
-                                                        BackgroundColor = ColorHelper.PrilatixOrange,
+                                                        BackgroundColor = ColorHelper.CdeskOrange,
                                                         TextColor = Colors.White,
                                                         Style = "rounded",
                                                         MinimumSize = new Size(100, 30)

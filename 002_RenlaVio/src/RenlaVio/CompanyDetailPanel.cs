@@ -62,7 +62,7 @@ namespace RenlaVio
                 {
                     // Loaded lazily and cached; set _contacts to null to force a reload from the
                     // local database.
-                    _contacts = CdeskRepository.Query<Contact>("SELECT * FROM Contact WHERE id_company=?", Id_obj);
+                    _contacts = PrilatixRepository.Query<Contact>("SELECT * FROM Contact WHERE id_company=?", Id_obj);
                 }
                 return _contacts;
             }
@@ -80,24 +80,24 @@ namespace RenlaVio
                     {
                         _object = new Company()
                         {
-                            id = CdeskRepository.Count<Company>() + 123456,
+                            id = PrilatixRepository.Count<Company>() + 123456,
                             status = "A",
                             mobile_sync = Enums.ObjectStatus.New,
-                            Properties = new List<CustomProperty>(CdeskApp.Config.CustomFieldsCus),
+                            Properties = new List<CustomProperty>(PrilatixApp.Config.CustomFieldsCus),
                             email_error_language = "sk"
                         };
                         // The custom field list is used once for this record and then cleared, so
                         // the next new company does not reuse it.
-                        CdeskApp.Config.CustomFieldsCus = null;
+                        PrilatixApp.Config.CustomFieldsCus = null;
                         // Id_obj follows the temporary id so later lookups by Id_obj find this new
                         // object.
                         Id_obj = _object.id;
                      
-                        if (CdeskApp.Config.Tags != null && CdeskApp.Config.Tags.Count > 0)
+                        if (PrilatixApp.Config.Tags != null && PrilatixApp.Config.Tags.Count > 0)
                         {
                             // ToList()[0] throws if no main "customer-type" tag exists while other
                             // tags are loaded.
-                            var nodes = CdeskApp.Config.Tags.Where(arg => arg.slug == "customer-type" && arg.main_tag == 1).ToList()[0].nodes;
+                            var nodes = PrilatixApp.Config.Tags.Where(arg => arg.slug == "customer-type" && arg.main_tag == 1).ToList()[0].nodes;
                             if (nodes != null)
                             {
                                 // A new company starts tagged with every "supplier" or "customer"
@@ -109,7 +109,7 @@ namespace RenlaVio
                     }
                     else
                     {
-                        _object = CdeskRepository.GetItem<Company>(Id_obj);
+                        _object = PrilatixRepository.GetItem<Company>(Id_obj);
                     }
                 }
                 return _object;
@@ -128,7 +128,7 @@ namespace RenlaVio
                 {
                     // Only category 4 entries for this company whose deleted_at equals the default
                     // minimum date, meaning they are not deleted.
-                    _places = CdeskRepository.Query<CmdbCi>("SELECT id, name FROM CmdbCi WHERE category_id = ?  AND datetime(deleted_at) = datetime('0001-01-01 00:00:00') AND company_id = ? ", 4, Id_obj);
+                    _places = PrilatixRepository.Query<CmdbCi>("SELECT id, name FROM CmdbCi WHERE category_id = ?  AND datetime(deleted_at) = datetime('0001-01-01 00:00:00') AND company_id = ? ", 4, Id_obj);
                 }
                 return _places;
             }
@@ -207,7 +207,7 @@ namespace RenlaVio
                         }
                         // With doas enabled, a contact of category "H" opens its parent company
                         // instead of the contact.
-                        if (id != -1 && CdeskApp.Config.Connectors.doas && contact.category == "H")
+                        if (id != -1 && PrilatixApp.Config.Connectors.doas && contact.category == "H")
                         {
                             CompanyDetailPanel companyDetailPanel = new CompanyDetailPanel(contact.id_company_parent)
                             {
@@ -358,7 +358,7 @@ namespace RenlaVio
             try
             {
                 // Missing config sections throw here; the catch keeps that from failing the post.
-                if (CdeskApp.Config.GlobalSettings.cmdb.category.places.autoCreate.enabled)
+                if (PrilatixApp.Config.GlobalSettings.cmdb.category.places.autoCreate.enabled)
                 {
                     CmdbCi.SyncCmdbCi();
                 }
@@ -381,7 +381,7 @@ namespace RenlaVio
             }
             catch (Exception e)
             {
-                CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, e);
+                PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, e);
             }
         }
 
@@ -406,7 +406,7 @@ namespace RenlaVio
             {
                 // Excludes this company's own id so saving an unchanged record does not count as a
                 // duplicate.
-                List<Company> companies = CdeskRepository.Query<Company>("SELECT * FROM COMPANY WHERE ico = ? AND country = ? AND id != ?", Object.ico, Object.country, Object.id);
+                List<Company> companies = PrilatixRepository.Query<Company>("SELECT * FROM COMPANY WHERE ico = ? AND country = ? AND id != ?", Object.ico, Object.country, Object.id);
                 //If another company uses the same ICO and country reject the save
                 if (companies != null && companies.Count > 0)
                 {
@@ -443,9 +443,9 @@ namespace RenlaVio
             {
                 // Tags from the server are stored under setting id 4, and the cached tags are
                 // cleared so they load again.
-                CdeskRepository.SaveItem(new DbSetting { id = 4, value = Newtonsoft.Json.JsonConvert.SerializeObject(Object.tagList) }, false);
+                PrilatixRepository.SaveItem(new DbSetting { id = 4, value = Newtonsoft.Json.JsonConvert.SerializeObject(Object.tagList) }, false);
 
-                CdeskApp.Config.Tags = null;
+                PrilatixApp.Config.Tags = null;
 
                 forceRefreshContent = true;
             }
@@ -460,7 +460,7 @@ namespace RenlaVio
                 repository.AddRange(CloudContacts);
                 Contacts = repository;
                 // If the server request returned null, the local list is left unchanged.
-                CdeskRepository.SaveItems(Contacts, false);
+                PrilatixRepository.SaveItems(Contacts, false);
             }
             AfterSync(lastUpdate, status);
         }

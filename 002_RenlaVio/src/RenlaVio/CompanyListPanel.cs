@@ -4,9 +4,9 @@ using Eto.Drawing;
 using Eto.Forms;
 using System.Threading.Tasks;
 using static Prilatix.MenuManager;
-using Cdesk.EventArgs;
+using Prilatix.EventArgs;
 using System.Collections.Generic;
-using Cdesk.Enums;
+using Prilatix.Enums;
 using System;
 
 namespace RenlaVio
@@ -98,17 +98,17 @@ namespace RenlaVio
                 // Temporary id for a new row: two above the highest id among new companies already
                 // in the edit buffer, otherwise the stored company count plus 123456. With 40
                 // stored companies the first new row gets 123496, the next 123498.
-                company.id = last != null ? last.id + 2 : CdeskRepository.Count<Company>() + 123456;
+                company.id = last != null ? last.id + 2 : PrilatixRepository.Count<Company>() + 123456;
                 company.mobile_sync = ObjectStatus.New;
                 company.status = "A";
                 // Copies the configured custom fields into a new list, so adding or removing
                 // properties on this row leaves the shared config list unchanged.
-                company.Properties = new List<CustomProperty>(CdeskApp.Config.CustomFieldsCus);
-                if (CdeskApp.Config.Tags != null && CdeskApp.Config.Tags.Count > 0)
+                company.Properties = new List<CustomProperty>(PrilatixApp.Config.CustomFieldsCus);
+                if (PrilatixApp.Config.Tags != null && PrilatixApp.Config.Tags.Count > 0)
                 {
                     // Takes the first main "customer-type" tag; ToList()[0] throws when Tags is
                     // non-empty but holds no such tag.
-                    var custType = CdeskApp.Config.Tags.Where(arg => arg.slug == "customer-type" && arg.main_tag == 1).ToList()[0];
+                    var custType = PrilatixApp.Config.Tags.Where(arg => arg.slug == "customer-type" && arg.main_tag == 1).ToList()[0];
                     var vals = custType.nodes;
                     if (vals != null)
                         company.tag_id = vals.Where(arg => arg.slug == "supplier" || arg.slug == "customer").Select(arg => { return arg.id; }).ToList(); 

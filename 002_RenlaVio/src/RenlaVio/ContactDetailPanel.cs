@@ -37,20 +37,20 @@ namespace RenlaVio
                     {
                         _object = new Contact()
                         {
-                            id = CdeskRepository.Count<Contact>() + 123456,
+                            id = PrilatixRepository.Count<Contact>() + 123456,
                             mobile_sync = Enums.ObjectStatus.New,
                             id_company = company_id,
                             type = "G",
-                            Properties = new List<CustomProperty>(CdeskApp.Config.CustomFieldsCnt)
+                            Properties = new List<CustomProperty>(PrilatixApp.Config.CustomFieldsCnt)
                         };
                         // The custom field list is used once for this contact and then cleared, so
                         // it is not reused.
-                        CdeskApp.Config.CustomFieldsCnt = null;
+                        PrilatixApp.Config.CustomFieldsCnt = null;
                         Id_obj = _object.id;
                     }
                     else
                     {
-                        _object = CdeskRepository.GetItem<Contact>(Id_obj);
+                        _object = PrilatixRepository.GetItem<Contact>(Id_obj);
                     }
                 }
                 return _object;
@@ -213,7 +213,7 @@ namespace RenlaVio
             }
             catch (Exception e)
             {
-                CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, e);
+                PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, e);
             }
         }
 

@@ -4,9 +4,9 @@ using Eto.Drawing;
 using Eto.Forms;
 using System.Threading.Tasks;
 using static Prilatix.MenuManager;
-using Cdesk.EventArgs;
+using Prilatix.EventArgs;
 using System.Collections.Generic;
-using Cdesk.Enums;
+using Prilatix.Enums;
 using System;
 
 namespace RenlaVio
@@ -118,13 +118,13 @@ namespace RenlaVio
                 // Temporary id: two above the highest id among new contacts in the edit buffer,
                 // otherwise the stored contact count plus 123456. With 10 stored contacts the
                 // first new row gets 123466, the next 123468.
-                contact.id = last != null ? last.id + 2 : CdeskRepository.Count<Contact>() + 123456;
+                contact.id = last != null ? last.id + 2 : PrilatixRepository.Count<Contact>() + 123456;
                 contact.mobile_sync = ObjectStatus.New;
                 // New contacts start with type "G".
                 contact.type = "G";
                 // Copies the configured contact fields into a new list so that edits to this row
                 // leave the shared config list unchanged.
-                contact.Properties = new List<CustomProperty>(CdeskApp.Config.CustomFieldsCnt);
+                contact.Properties = new List<CustomProperty>(PrilatixApp.Config.CustomFieldsCnt);
                 return obj;
             }
             return default;

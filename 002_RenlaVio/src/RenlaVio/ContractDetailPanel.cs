@@ -36,11 +36,11 @@ namespace RenlaVio
                 if(_object == null) {
                     if (Id_obj < 0) // new Instance
                     {
-                        _object = new Contract() { id = CdeskRepository.Count<Contract>() + 123456, mobile_sync = Enums.ObjectStatus.New, id_leader = CdeskApp.Config.User.Is_solver ? CdeskApp.Config.User.id : 0, files = new List<Attachment>(), Properties = new List<CustomProperty>(CdeskApp.Config.CustomFieldsCtr) };
-                        CdeskApp.Config.CustomFieldsCtr = null;
+                        _object = new Contract() { id = PrilatixRepository.Count<Contract>() + 123456, mobile_sync = Enums.ObjectStatus.New, id_leader = PrilatixApp.Config.User.Is_solver ? PrilatixApp.Config.User.id : 0, files = new List<Attachment>(), Properties = new List<CustomProperty>(PrilatixApp.Config.CustomFieldsCtr) };
+                        PrilatixApp.Config.CustomFieldsCtr = null;
                         Id_obj = _object.id;
                     } else {
-                        _object = CdeskRepository.GetItem<Contract>(Id_obj);
+                        _object = PrilatixRepository.GetItem<Contract>(Id_obj);
                     }
                 }
                 return _object;
@@ -52,7 +52,7 @@ namespace RenlaVio
         public List<Request> Requests {
             get {
                 if (_requests == null) {
-                    _requests = CdeskRepository.Query<Request>("SELECT Request.*, Company.name as company_name FROM Request LEFT JOIN Company ON Request.id_company = Company.id WHERE Request.id_rc = ? ", Id_obj);
+                    _requests = PrilatixRepository.Query<Request>("SELECT Request.*, Company.name as company_name FROM Request LEFT JOIN Company ON Request.id_company = Company.id WHERE Request.id_rc = ? ", Id_obj);
                 }
                 return _requests;
             }
@@ -63,7 +63,7 @@ namespace RenlaVio
         public List<Task> Tasks {
             get {
                 if (_tasks == null) {
-                    _tasks = CdeskRepository.Query<Task>("SELECT Task.*, Company.name as company_name FROM Task LEFT JOIN Company ON Task.company_id = Company.id WHERE Task.contract_id = ?", Id_obj);
+                    _tasks = PrilatixRepository.Query<Task>("SELECT Task.*, Company.name as company_name FROM Task LEFT JOIN Company ON Task.company_id = Company.id WHERE Task.contract_id = ?", Id_obj);
                 }
                 return _tasks;
             }
@@ -93,16 +93,16 @@ namespace RenlaVio
                             _subLayouts.Add(Advanced);
                         }
                         if (Object.mobile_sync != Enums.ObjectStatus.New) {
-                            if (Acl.Access(Modules.request, Acl.Action.Read, false) && CdeskApp.Config.GlobalSettings.request.enabled) {
+                            if (Acl.Access(Modules.request, Acl.Action.Read, false) && PrilatixApp.Config.GlobalSettings.request.enabled) {
                                 _subLayouts.Add(RequesTab);
                             }
-                            if (Acl.Access(Modules.fulfillment, Acl.Action.Read, false) && CdeskApp.Config.GlobalSettings.fill.enabled) {
+                            if (Acl.Access(Modules.fulfillment, Acl.Action.Read, false) && PrilatixApp.Config.GlobalSettings.fill.enabled) {
                                 _subLayouts.Add(FillsTab);
                             }
-                            if (Acl.Access(Modules.task, Acl.Action.Read, false) && CdeskApp.Config.GlobalSettings.task.enabled) {
+                            if (Acl.Access(Modules.task, Acl.Action.Read, false) && PrilatixApp.Config.GlobalSettings.task.enabled) {
                                 _subLayouts.Add(TasksTab);
                             }
-                            if (CdeskApp.Config.GlobalSettings.contract.device != null && CdeskApp.Config.GlobalSettings.contract.device.enabled && Acl.Access(Modules.cmdb, Acl.Action.Read, false)) {
+                            if (PrilatixApp.Config.GlobalSettings.contract.device != null && PrilatixApp.Config.GlobalSettings.contract.device.enabled && Acl.Access(Modules.cmdb, Acl.Action.Read, false)) {
                                 _subLayouts.Add(Objects);
                             }
                         }
@@ -315,12 +315,12 @@ namespace RenlaVio
                     General.CellManager.ResetFiles();
                     Id_obj = response.Data;
                     Object.id = response.Data;
-                    CdeskRepository.SaveItem<Contract>(Object, false, true);
+                    PrilatixRepository.SaveItem<Contract>(Object, false, true);
                     Object.mobile_sync = Enums.ObjectStatus.Unmodified;
                     SyncObject();
                 });
             } catch (Exception Ex) {
-                CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, Ex);
+                PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, Ex);
             }
         }
 

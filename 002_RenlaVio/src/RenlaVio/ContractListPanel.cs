@@ -4,9 +4,9 @@ using Eto.Drawing;
 using Eto.Forms;
 using System.Threading.Tasks;
 using static Prilatix.MenuManager;
-using Cdesk.EventArgs;
+using Prilatix.EventArgs;
 using System.Collections.Generic;
-using Cdesk.Enums;
+using Prilatix.Enums;
 using System;
 
 namespace RenlaVio
@@ -61,7 +61,7 @@ namespace RenlaVio
             }
             catch (System.Exception e)
             {
-                CdeskLogger.Log("e", e , "", false);
+                PrilatixLogger.Log("e", e , "", false);
             }
 
         }
@@ -98,13 +98,13 @@ namespace RenlaVio
                 // Temporary id: two above the highest id among new contracts in the edit buffer,
                 // otherwise the stored contract count plus 123456. With 5 stored contracts the
                 // first new row gets 123461.
-                contract.id = last != null ? last.id + 2 : CdeskRepository.Count<Contract>() + 123456;
+                contract.id = last != null ? last.id + 2 : PrilatixRepository.Count<Contract>() + 123456;
                 contract.mobile_sync = ObjectStatus.New;
                 // When the user is not a solver, id_leader is set to 0.
-                contract.id_leader = CdeskApp.Config.User.Is_solver ? CdeskApp.Config.User.id : 0;
+                contract.id_leader = PrilatixApp.Config.User.Is_solver ? PrilatixApp.Config.User.id : 0;
                 // Starts with an empty attachment list rather than null.
                 contract.files = new List<Attachment>();
-                contract.Properties = new List<CustomProperty>(CdeskApp.Config.CustomFieldsCtr);
+                contract.Properties = new List<CustomProperty>(PrilatixApp.Config.CustomFieldsCtr);
                 return obj;
             }
             return default;

@@ -47,7 +47,7 @@ namespace RenlaVio
                     // Selectable devices are those returned for the configured main groups and the
                     // contract's company, minus any device already linked, so one device cannot be
                     // offered twice.
-                    this.selectableDevicesAll = ApiPortal.GetList<DeviceObject>("api/cmdb/ci/pg:1/pp:all/" + "?all-routes=true&maingroupId=0&maingroupIds=" + string.Join(",", CdeskApp.Config.GlobalSettings.contract.device.maingroup) + "&company=" + Object.id_company + "&excludedCategoryId=" + 9 + "&fieldset=list"+ "&moduleCode=contract").Where(arg => { return !(devicesTemp.Contains(arg.id)); }).ToList();
+                    this.selectableDevicesAll = ApiPortal.GetList<DeviceObject>("api/cmdb/ci/pg:1/pp:all/" + "?all-routes=true&maingroupId=0&maingroupIds=" + string.Join(",", PrilatixApp.Config.GlobalSettings.contract.device.maingroup) + "&company=" + Object.id_company + "&excludedCategoryId=" + 9 + "&fieldset=list"+ "&moduleCode=contract").Where(arg => { return !(devicesTemp.Contains(arg.id)); }).ToList();
                     // An empty contract still gets one group named by the no-items label, so the
                     // list shows a placeholder group rather than nothing.
                     if (objects.Count() == 0) {
@@ -57,7 +57,7 @@ namespace RenlaVio
                     foreach (KeyValuePair<string, List<DeviceObject>> th in objects) {
                         // On Mac each group is also added as a row with id -1 and IsGroup set,
                         // ahead of its devices.
-                        if (CdeskApplication.CdeskInstance.GetPlatform == Platform.Mac) { // Mac Treeview hack
+                        if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac) { // Mac Treeview hack
                             list.Add(new DeviceObject() { id = -1, name = th.Key, IsGroup = true });
                         }
                         foreach (var contact in th.Value) {

@@ -47,7 +47,7 @@ namespace RenlaVio
                     this._detailTitle = new Label
                     {
                         BackgroundColor = ColorHelper.White,
-                        TextColor = ColorHelper.PrilatixDark,
+                        TextColor = ColorHelper.CdeskDark,
                         Font = FormHelper.SectionTitleFont,
                         TextAlignment = TextAlignment.Left,
                         VerticalAlignment = VerticalAlignment.Center,
@@ -412,7 +412,7 @@ namespace RenlaVio
             Padding = new Padding(0, 5, 10, 5);
             BackgroundColor = ColorHelper.WelvaVik_BackgorundColor;
             BeginVertical();
-            Add(new Panel { BackgroundColor = ColorHelper.PrilatixOrange, Height = 3 }, true);
+            Add(new Panel { BackgroundColor = ColorHelper.CdeskOrange, Height = 3 }, true);
             Add(NavBar, true);
             Add(
                 new StackLayout
@@ -763,7 +763,7 @@ namespace RenlaVio
                 // column.
                 if (!IsCellLayout(tabSelected))
                 {
-                    tabSelected.Tablayout.Items.Add(new Panel { BackgroundColor = ColorHelper.PrilatixDark, Width = 5 });
+                    tabSelected.Tablayout.Items.Add(new Panel { BackgroundColor = ColorHelper.CdeskDark, Width = 5 });
                 }
             }
             foreach (DetailSubLayout item in detailSubLayouts)
@@ -773,10 +773,10 @@ namespace RenlaVio
                 if (!dualTab || (IsCellLayout(tabSelected) == IsCellLayout(item)))
                 {
                     Color tabColor = ColorHelper.WelvaVik_TabBackgorund;
-                    Color textColor = ColorHelper.PrilatixDark;
+                    Color textColor = ColorHelper.CdeskDark;
                     if (tabSelected != null && item.ID == tabSelected.ID)
                     {
-                        tabColor = ColorHelper.PrilatixOrange;
+                        tabColor = ColorHelper.CdeskOrange;
                         textColor = ColorHelper.White;
                     }
                     // Discussion sections hide the tab strip entirely instead of creating buttons.

@@ -76,7 +76,7 @@ namespace RenlaVio
 					detailSubLayout._subTitle = new Label()
 					{
 						Font = FormHelper.CellHeaderFont,
-						TextColor = ColorHelper.PrilatixDark,
+						TextColor = ColorHelper.CdeskDark,
 						Height = 0
 					};
 				}
@@ -246,7 +246,7 @@ namespace RenlaVio
 					// it returns the same instance and doesn't recurse.
 					TitleLayout.Items.Add(new Panel()
 					{
-						BackgroundColor = ColorHelper.PrilatixOrange,
+						BackgroundColor = ColorHelper.CdeskOrange,
 						Height = 2,
 						Width = 150,
 					});
@@ -341,7 +341,7 @@ namespace RenlaVio
 			TitleLayout.Items.Clear();
 			TitleLayout.Items.Add(new Panel()
 			{
-				BackgroundColor = ColorHelper.PrilatixOrange,
+				BackgroundColor = ColorHelper.CdeskOrange,
 				Height = 2,
 				Width = 150
 			});

@@ -73,7 +73,7 @@ namespace RenlaVio
             // When the original sender is kept, it is shown as "name (email)", or as the e-mail
             // alone when there is no name. Otherwise the configured sender for notes or for
             // customer replies is used.
-            if (CdeskApp.Config.User.mdevice_keep_original_sender)
+            if (PrilatixApp.Config.User.mdevice_keep_original_sender)
             {
                 fromEmail = String.IsNullOrEmpty(request.to_name) ? request.to_email : request.to_name + " (" + request.to_email + ")";
             }
@@ -81,11 +81,11 @@ namespace RenlaVio
             {
                 if (this is DialogDiscussionNote)
                 {
-                    fromEmail = CdeskApp.Config.User.mdevice_email_sender_internal_discussion;
+                    fromEmail = PrilatixApp.Config.User.mdevice_email_sender_internal_discussion;
                 }
                 else
                 {
-                    fromEmail = CdeskApp.Config.User.mdevice_email_sender_customer_discussion;
+                    fromEmail = PrilatixApp.Config.User.mdevice_email_sender_customer_discussion;
                 }
             }
 
@@ -127,7 +127,7 @@ namespace RenlaVio
             {
                 id = Id_obj,
                 type = status == (int)DiscussionType.Internal ? "I" : "T",
-                insertedby = CdeskApp.Config.User.id,
+                insertedby = PrilatixApp.Config.User.id,
                 insert_date = DateTime.Now,
                 id_req = this.request.id,
                 mobile_sync = Prilatix.Enums.ObjectStatus.New,
@@ -167,8 +167,8 @@ namespace RenlaVio
             //Get saved discussion from server
             Discussion savedDiscussion = ApiPortal.Get<Discussion>("api/request/discussion/mdevice/" + response.Data.id);
             Request updatedRequest = ApiPortal.Get<Request>("api/request/mdevice/" + savedDiscussion.id_req);
-            CdeskRepository.SaveItem<Discussion>(savedDiscussion);
-            CdeskRepository.SaveItem<Request>(updatedRequest);
+            PrilatixRepository.SaveItem<Discussion>(savedDiscussion);
+            PrilatixRepository.SaveItem<Request>(updatedRequest);
 
             Application.Instance.Invoke(() =>
             {
@@ -205,7 +205,7 @@ namespace RenlaVio
                 // is treated as off (0). Any value above 0 asks for a PIN.
                 try
                 {
-                    pinMode = CdeskApp.Config.GlobalSettings.user.email_sign_by_pin;
+                    pinMode = PrilatixApp.Config.GlobalSettings.user.email_sign_by_pin;
                 }
                 catch
                 {
@@ -242,7 +242,7 @@ namespace RenlaVio
             Discussion.Save();// to save html body
 
             Discussion.mobile_sync = Prilatix.Enums.ObjectStatus.New;
-            CdeskRepository.SaveItem<Discussion>(Discussion);
+            PrilatixRepository.SaveItem<Discussion>(Discussion);
 
 
             if (this.SavePressed != null)
@@ -427,7 +427,7 @@ namespace RenlaVio
             int pinMode = 0;
             try
             {
-                pinMode = CdeskApp.Config.GlobalSettings.user.email_sign_by_pin;
+                pinMode = PrilatixApp.Config.GlobalSettings.user.email_sign_by_pin;
             }
             catch
             {
@@ -496,7 +496,7 @@ namespace RenlaVio
 			{
 				if (!string.IsNullOrEmpty(uri.LocalPath))
 				{
-					string file = CdeskApplication.CdeskInstance.ConvertUrlFromPasteboard(uri.LocalPath);
+					string file = PrilatixApplication.PrilatixInstance.ConvertUrlFromPasteboard(uri.LocalPath);
 
 					var attributes = File.GetAttributes(file);
 
@@ -511,7 +511,7 @@ namespace RenlaVio
 					{						
 						var attachment = new Attachment()
 						{
-							filename = CdeskApplication.CdeskInstance.ConvertUrlFromPasteboard(uri.LocalPath),
+							filename = PrilatixApplication.PrilatixInstance.ConvertUrlFromPasteboard(uri.LocalPath),
 						};
 
 						this.Discussion.files.Add(attachment);					
@@ -530,7 +530,7 @@ namespace RenlaVio
 			{
 				var icon = new ImageView
 				{
-                    Image = CdeskApplication.CdeskInstance.GetIcon(item.filename), 
+                    Image = PrilatixApplication.PrilatixInstance.GetIcon(item.filename), 
                     Width = 16,
 					Height = 16
 				};
@@ -613,7 +613,7 @@ namespace RenlaVio
         {
 			try
 			{
-				this.ClientSize = new Size(Math.Min(CdeskForm.Main.Width, FormHelper.MDICLIENT_MAX_LAYOUT_WIDTH) - 100, Math.Min(CdeskForm.Main.Height, 768) - 50);
+				this.ClientSize = new Size(Math.Min(PrilatixForm.Main.Width, FormHelper.MDICLIENT_MAX_LAYOUT_WIDTH) - 100, Math.Min(PrilatixForm.Main.Height, 768) - 50);
 			}
 			catch
 			{
@@ -621,14 +621,14 @@ namespace RenlaVio
             }
 
 
-			if (CdeskForm.Main != null)
+			if (PrilatixForm.Main != null)
 			{
-                PointF mainWindowLocation = CdeskForm.Main.LogicalParent == null ? CdeskForm.Main.Location : CdeskForm.Main.LogicalParent.Location;
+                PointF mainWindowLocation = PrilatixForm.Main.LogicalParent == null ? PrilatixForm.Main.Location : PrilatixForm.Main.LogicalParent.Location;
 
                 // Places the dialog's right edge 100 px inside the main window's right edge and
                 // 100 px below its top. The parent's location is used when the main form is hosted
                 // in one.
-                float discLocX = mainWindowLocation.X + CdeskForm.Main.Width - this.ClientSize.Width - 100;
+                float discLocX = mainWindowLocation.X + PrilatixForm.Main.Width - this.ClientSize.Width - 100;
                 float discLocY = mainWindowLocation.Y + 100;
 
                 this.Location = new Point((int)discLocX, (int)discLocY);
@@ -960,7 +960,7 @@ namespace RenlaVio
                             int pinMode = 0;
                             try
                             {
-                                pinMode = CdeskApp.Config.GlobalSettings.user.email_sign_by_pin;
+                                pinMode = PrilatixApp.Config.GlobalSettings.user.email_sign_by_pin;
                             }
                             catch
                             {
@@ -1139,7 +1139,7 @@ namespace RenlaVio
 
 					// The zero-sized FocusBox is added only on Windows. It is the target that
 					// takes focus when the recipient drop-down opens.
-					if (CdeskApplication.CdeskInstance.GetPlatform == Platform.Windows)
+					if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Windows)
 					{
 						_root.Items.Add(FocusBox);
 					}
@@ -1258,7 +1258,7 @@ namespace RenlaVio
                 // On Mac the history pane is collapsed by making the editor's minimum size 10000,
                 // which pushes the splitter to the end. Other platforms hide the pane and zero the
                 // splitter width.
-                if (CdeskApplication.CdeskInstance.GetPlatform == Platform.Mac)
+                if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac)
                 {
                     this.Splitter.Panel1MinimumSize = 10000;
                     this.Splitter.Panel2MinimumSize = 0;
@@ -1274,7 +1274,7 @@ namespace RenlaVio
 			{
                 this.ExpandIcon.Image = Bitmap.FromResource("RenlaVio.Resources.fa_black.small22.angle-down.png");
 
-                if (CdeskApplication.CdeskInstance.GetPlatform == Platform.Mac)
+                if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac)
                 {
                     this.Splitter.Panel1MinimumSize = 300;
                     this.Splitter.Panel2MinimumSize = 300;

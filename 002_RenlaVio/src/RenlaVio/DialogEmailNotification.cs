@@ -284,7 +284,7 @@ namespace RenlaVio
                 // pick arrives on its own.
                 ValroRo.InovaObject item = emailSelect.SelectedItems[0];
 
-                Prilatix.User user = CdeskRepository.GetItem<Prilatix.User>((int)item.id);
+                Prilatix.User user = PrilatixRepository.GetItem<Prilatix.User>((int)item.id);
 
                 //  добавляем сотрудника как ручной нотификатор, если он есть
                 if (user != null)

@@ -59,7 +59,7 @@ namespace RenlaVio
             BackgroundColor = ColorHelper.White;
 
             showTabHeaders = new CheckBox { Text = Language.Translate("show_tab_headers") };
-            showTabHeaders.Checked = CdeskApp.Config.ShowTabHeaders;
+            showTabHeaders.Checked = PrilatixApp.Config.ShowTabHeaders;
             dynamicLayout.Add(showTabHeaders);
 
             dynamicLayout.AddCentered(
@@ -67,7 +67,7 @@ namespace RenlaVio
                 {
                     Font = FormHelper.PoppinsSemiBold11,
                     Text = Language.Translate("hotkeys"),
-                    TextColor = CdeskColors.DefaultForeground
+                    TextColor = PrilatixColors.DefaultForeground
                 },
                 new Padding
                 {
@@ -86,7 +86,7 @@ namespace RenlaVio
                 {
                     Font = FormHelper.PoppinsSemiBold,
                     Text = h.Key,
-                    TextColor = CdeskColors.DefaultForeground
+                    TextColor = PrilatixColors.DefaultForeground
                 },
                 new Padding
                 {
@@ -107,7 +107,7 @@ namespace RenlaVio
                         {
                             Font = FormHelper.PoppinsItalic,
                             Text = item.Key,
-                            TextColor = CdeskColors.Text1
+                            TextColor = PrilatixColors.Text1
                         },
                         xscale: false,
                         yscale: false,
@@ -118,7 +118,7 @@ namespace RenlaVio
                         {
                             Font = FormHelper.PoppinsRegular,
                             Text = item.Value,
-                            TextColor = CdeskColors.DefaultForeground
+                            TextColor = PrilatixColors.DefaultForeground
                         },
                         new Padding { Left = 10 },
                         xscale: true,
@@ -148,7 +148,7 @@ namespace RenlaVio
         /// <param name="e">The <see cref="System.EventArgs"/> instance containing the event data.</param>
         private void TrimTabHeaders_CheckedChanged(object sender, EventArgs e)
         {
-            CdeskApp.Config.ShowTabHeaders = showTabHeaders.Checked.Value;
+            PrilatixApp.Config.ShowTabHeaders = showTabHeaders.Checked.Value;
 
             // The server stores the inverse flag: checked (show headers) posts value false.
             ApiPortal.PostObject<bool>("api/user/mdevice/trimheaders", new Dictionary<string, bool> { { "value", !showTabHeaders.Checked.Value } });
@@ -168,7 +168,7 @@ namespace RenlaVio
         public static List<HotkeyJson> LoadHotkeys()
         {
             List<HotkeyJson> json = new List<HotkeyJson>();
-            DbSetting dbSetting = CdeskRepository.GetItem<DbSetting>(17012);
+            DbSetting dbSetting = PrilatixRepository.GetItem<DbSetting>(17012);
             if (dbSetting == null)
             {
                 json.Add(new HotkeyJson
@@ -201,7 +201,7 @@ namespace RenlaVio
                     id = 17012,
                     value = JsonConvert.SerializeObject(json)
                 };
-                CdeskRepository.SaveItem<DbSetting>(dbSetting, false, true);
+                PrilatixRepository.SaveItem<DbSetting>(dbSetting, false, true);
             }
             else
             {
@@ -286,7 +286,7 @@ namespace RenlaVio
                         value = JsonConvert.SerializeObject(hotkeys)
                     };
 
-                    CdeskRepository.SaveItem<DbSetting>(dbSetting, false, true);
+                    PrilatixRepository.SaveItem<DbSetting>(dbSetting, false, true);
 
                     textBox.Text = $"{e.Modifiers} + {e.Key}";
 

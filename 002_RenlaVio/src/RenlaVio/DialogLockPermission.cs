@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Prilatix;
-using Prilatix.GRPC;
+using Cdesk.GRPC;
 using Eto.Drawing;
 using Eto.Forms;
 using Newtonsoft.Json;
@@ -71,7 +71,7 @@ namespace RenlaVio
         protected Label Lbl => _lbl ?? (_lbl = new Label
         {
             Font = FormHelper.SansProRegular,
-            TextColor = ColorHelper.PrilatixDark,
+            TextColor = ColorHelper.CdeskDark,
             Text = Language.Translate("record_lock_message_for_user"),
             TextAlignment = TextAlignment.Left,
             BackgroundColor = Brushes.Transparent.Color
@@ -80,7 +80,7 @@ namespace RenlaVio
         protected Label Lbl2 => _lbl2 ?? (_lbl2 = new Label
         {
             Font = FormHelper.SansProRegular,
-            TextColor = ColorHelper.PrilatixDark,
+            TextColor = ColorHelper.CdeskDark,
             Text = Language.Translate("lock_lock_permission_lbl"),
             TextAlignment = TextAlignment.Center,
             BackgroundColor = Brushes.Transparent.Color
@@ -102,7 +102,7 @@ namespace RenlaVio
         protected TextArea TextArea => _textArea ?? (_textArea = new TextArea
         {
             Font = FormHelper.SansProRegular,
-            TextColor = ColorHelper.PrilatixDark,
+            TextColor = ColorHelper.CdeskDark,
             BackgroundColor = ColorHelper.White
         });
 

@@ -34,7 +34,7 @@ namespace RenlaVio
             Owner = PrilatixApplication.PrilatixInstance.Form;
 
             ShowInTaskbar = false;
-            BackgroundColor = ColorHelper.PrilatixDark;
+            BackgroundColor = ColorHelper.CdeskDark;
             Content = StackLayout;
             Resizable = false;
             MinimumSize = new Size(400, 100);
@@ -50,7 +50,7 @@ namespace RenlaVio
             {
                 Text = positiveButtonLbl,
                 BackgroundColor = ColorHelper.White,
-                TextColor = ColorHelper.PrilatixDark,
+                TextColor = ColorHelper.CdeskDark,
                 Style ="orange",
                 Font = FormHelper.SansProRegular
             });
@@ -66,7 +66,7 @@ namespace RenlaVio
             {
                 Text = negativeButtonLbl,
                 BackgroundColor = ColorHelper.White,
-                TextColor = ColorHelper.PrilatixDark,
+                TextColor = ColorHelper.CdeskDark,
                 Style = "orange",
                 Font = FormHelper.SansProRegular
             });
@@ -168,7 +168,7 @@ namespace RenlaVio
                 {
                     Text = Language.Translate("prilatix_default_cancel_lbl"),
                     BackgroundColor = ColorHelper.White,
-                    TextColor = ColorHelper.PrilatixDark,
+                    TextColor = ColorHelper.CdeskDark,
                     Style = "orange",
                     Font = FormHelper.SansProRegular
                 });
@@ -219,7 +219,7 @@ namespace RenlaVio
                 return _stackLayout ??
                        (_stackLayout = new StackLayout
                        {
-                           BackgroundColor = ColorHelper.PrilatixDark,
+                           BackgroundColor = ColorHelper.CdeskDark,
                            Padding = new Padding(20),
                            VerticalContentAlignment = VerticalAlignment.Stretch,
                            HorizontalContentAlignment = HorizontalAlignment.Stretch,

@@ -51,7 +51,7 @@ namespace RenlaVio
                 return _stackLayout ??
                        (_stackLayout = new StackLayout
                        {
-                           BackgroundColor = ColorHelper.PrilatixDark,
+                           BackgroundColor = ColorHelper.CdeskDark,
                            Padding = new Padding(20),
                            VerticalContentAlignment = VerticalAlignment.Stretch,
                            HorizontalContentAlignment = HorizontalAlignment.Stretch,
@@ -75,7 +75,7 @@ namespace RenlaVio
             Title = Language.Translate("prilatix_please_wait_lbl");
             Resizable = false;
             WindowStyle = WindowStyle.None;
-            BackgroundColor = ColorHelper.PrilatixOrange;
+            BackgroundColor = ColorHelper.CdeskOrange;
             Content = StackLayout;
         }
 

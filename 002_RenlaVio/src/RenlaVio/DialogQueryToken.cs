@@ -35,7 +35,7 @@ namespace RenlaVio
                     if (item.customFields == null)
                     {
                         item.customFields = new Dictionary<object, object>();
-                        var values = CdeskRepository.GetItem<User>(Convert.ToInt32(item.id));
+                        var values = PrilatixRepository.GetItem<User>(Convert.ToInt32(item.id));
                         item.customFields.Add("type", values.type);
                         item.customFields.Add("name", values.name);
                         item.customFields.Add("isGroup", values.Is_group);
@@ -60,7 +60,7 @@ namespace RenlaVio
 
             if (string.IsNullOrEmpty(_query))
             {
-                var values = CdeskRepository.Query<ObjectId>($"SELECT {this.DbParams[1]} FROM {this.DbParams[0]} WHERE {this.DbParams[2]} NOT IN ()" + query).Select((arg) => new InovaObject
+                var values = PrilatixRepository.Query<ObjectId>($"SELECT {this.DbParams[1]} FROM {this.DbParams[0]} WHERE {this.DbParams[2]} NOT IN ()" + query).Select((arg) => new InovaObject
                 {
                     id = arg.id,
                     value = arg.value,
@@ -92,7 +92,7 @@ namespace RenlaVio
                     queryFor = " WHERE " + DbParams[3] + " LIKE '%" + escapedQuery + "%'";
                 }
 
-                var values = CdeskRepository.Query<ObjectId>($"SELECT {this.DbParams[1]} FROM {this.DbParams[0]}" + queryFor + query).Select((arg) => new InovaObject
+                var values = PrilatixRepository.Query<ObjectId>($"SELECT {this.DbParams[1]} FROM {this.DbParams[0]}" + queryFor + query).Select((arg) => new InovaObject
                 {
                     id = arg.id,
                     value = arg.value,

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Prilatix;
-using Cdesk.EventArgs;
+using Prilatix.EventArgs;
 using Eto.Forms;
 using ValroRo;
 
@@ -102,7 +102,7 @@ namespace RenlaVio
         public DialogRadioButton(string title, string subtitle, List<InovaObject> values)
         {
             // INIT
-            Owner = CdeskApplication.CdeskInstance.Form;
+            Owner = PrilatixApplication.PrilatixInstance.Form;
             ShowInTaskbar = false;
             this.values = values;
 
@@ -133,9 +133,9 @@ namespace RenlaVio
         protected override void OnShown(System.EventArgs e)
         {
             base.OnShown(e);
-            if (CdeskApplication.CdeskInstance.Form != null)
+            if (PrilatixApplication.PrilatixInstance.Form != null)
             {
-                Location = new Eto.Drawing.Point(CdeskApplication.CdeskInstance.Form.Location.X + CdeskApplication.CdeskInstance.Form.Width / 2 - this.Width / 2, CdeskApplication.CdeskInstance.Form.Location.Y + CdeskApplication.CdeskInstance.Form.Height / 2 - this.Height / 2);
+                Location = new Eto.Drawing.Point(PrilatixApplication.PrilatixInstance.Form.Location.X + PrilatixApplication.PrilatixInstance.Form.Width / 2 - this.Width / 2, PrilatixApplication.PrilatixInstance.Form.Location.Y + PrilatixApplication.PrilatixInstance.Form.Height / 2 - this.Height / 2);
             }
         }
 

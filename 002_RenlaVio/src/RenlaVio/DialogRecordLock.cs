@@ -84,7 +84,7 @@ namespace RenlaVio
                 return () =>
                 {
                     // GET PARENT FORM, SEND INFO TO WEBSOCKET
-                    CdeskApplication.CdeskInstance?.Form?.TrayClient?.WebSocketTakeLock(new RawData
+                    PrilatixApplication.PrilatixInstance?.Form?.TrayClient?.WebSocketTakeLock(new RawData
                     {
                         Data = JsonConvert.SerializeObject(new TakeRecordLock
                         {
@@ -105,7 +105,7 @@ namespace RenlaVio
                 return () =>
                 {
                     // GET PARENT FORM, SEND INFO TO WEBSOCKET
-                    CdeskApplication.CdeskInstance?.Form?.TrayClient?.WebSocketTakeWithPerm(new RawData
+                    PrilatixApplication.PrilatixInstance?.Form?.TrayClient?.WebSocketTakeWithPerm(new RawData
                     {
                         Data = JsonConvert.SerializeObject(new TakeRecordLock
                         {
@@ -124,7 +124,7 @@ namespace RenlaVio
             // INIT
             this.lockId = lockId;
             Title = Language.Translate("record_take_lock");
-            Owner = CdeskApplication.CdeskInstance.Form;
+            Owner = PrilatixApplication.PrilatixInstance.Form;
             ShowInTaskbar = false;
 
             // FORM VISUAL PROPS
@@ -141,7 +141,7 @@ namespace RenlaVio
                 Style = "dialog",
                 Text = Language.Translate("record_lock_take_without_approval"),
                 Font = FormHelper.SansProRegular,
-                TextColor = ColorHelper.CdeskCyan
+                TextColor = ColorHelper.PrilatixCyan
             });
 
             PositiveButtons.Add(new Button((sender, e) =>
@@ -152,7 +152,7 @@ namespace RenlaVio
                 Style = "dialog",
                 Text = Language.Translate("record_lock_take_with_approval"),
                 Font = FormHelper.SansProRegular,
-                TextColor = ColorHelper.CdeskCyan
+                TextColor = ColorHelper.PrilatixCyan
             });
 
             NegativeButtons.Add(new Button((sender, e) =>
@@ -168,7 +168,7 @@ namespace RenlaVio
             });
 
             // CHANGE APPEREANCE FOR MAC
-            if (CdeskApplication.CdeskInstance.GetPlatform == Platforms.Mac)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == Platforms.Mac)
             {
                 foreach (var i in NegativeButtons)
                 {
@@ -178,7 +178,7 @@ namespace RenlaVio
 
                 foreach (var i in PositiveButtons)
                 {
-                    i.BackgroundColor = ColorHelper.CdeskCyan;
+                    i.BackgroundColor = ColorHelper.PrilatixCyan;
                     i.TextColor = ColorHelper.White;
                 }
             }

@@ -438,7 +438,7 @@ namespace RenlaVio
 
 		void Dialog_Saved(object sender, int e)
 		{
-			var company = CdeskRepository.GetItem<Company>(e);
+			var company = PrilatixRepository.GetItem<Company>(e);
 
 			if (company != null)
 			{

@@ -81,7 +81,7 @@ namespace RenlaVio
 			}
 			catch (Exception ex1)
 			{
-				CdeskLogger.Log(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType + "/" + System.Reflection.MethodBase.GetCurrentMethod().Name, ex1, "");
+				PrilatixLogger.Log(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType + "/" + System.Reflection.MethodBase.GetCurrentMethod().Name, ex1, "");
 			}
 
 		}

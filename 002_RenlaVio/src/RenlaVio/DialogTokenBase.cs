@@ -135,7 +135,7 @@ namespace RenlaVio
 								// when hasPositiveButton is set.
 								Text = Prilatix.Language.Translate("prilatix_default_close"),
 								Font = FormHelper.SansProRegular,
-								TextColor = ColorHelper.PrilatixDark,
+								TextColor = ColorHelper.CdeskDark,
 							},
 						},
 					};
@@ -144,7 +144,7 @@ namespace RenlaVio
 							{
 								Text = Prilatix.Language.Translate("save"),
 								Font = FormHelper.SansProRegular,								
-								TextColor = ColorHelper.PrilatixDark,
+								TextColor = ColorHelper.CdeskDark,
 							}
 						);
 						
@@ -403,14 +403,14 @@ namespace RenlaVio
 			
 		}
 
-		private PrilatixListBox _table = null;
+		private CdeskListBox _table = null;
 
-		protected PrilatixListBox Table
+		protected CdeskListBox Table
 		{
 			get
 			{
 				if (_table == null) {
-					_table = new PrilatixListBox();
+					_table = new CdeskListBox();
 					_table.OnScrolledToEnd += delegate {
 						ScrolledToEnd();
 					};

@@ -82,7 +82,7 @@ namespace RenlaVio
                                     // returns null, the locally changed object is kept and not
                                     // saved.
                                     request = req;
-                                    CdeskRepository.SaveItem(request, false, true);
+                                    PrilatixRepository.SaveItem(request, false, true);
                                 }
 
                                 // Dialogs and the refresh callback touch Eto controls, so they

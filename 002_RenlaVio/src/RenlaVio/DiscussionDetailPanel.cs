@@ -604,7 +604,7 @@ namespace RenlaVio
             // shortcut checks CanComplete again each time.
             if (this.Object.CanComplete)
             {
-                this.DetailLayout.ToolbarLayout.Items.Add(RenlaVio.DetailLayout.GenerateMenuItem(Language.Translate("complete") + " (" + this.getHotkey("prilatix_req_completion") + ")", "RenlaVio.Resources.fa.small.check-circle-o.png", ColorHelper.PrilatixOrange, delegate
+                this.DetailLayout.ToolbarLayout.Items.Add(RenlaVio.DetailLayout.GenerateMenuItem(Language.Translate("complete") + " (" + this.getHotkey("prilatix_req_completion") + ")", "RenlaVio.Resources.fa.small.check-circle-o.png", ColorHelper.CdeskOrange, delegate
                 {
                     this.CompleteRequest.Execute();
                 }));

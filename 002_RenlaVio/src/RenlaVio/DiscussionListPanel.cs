@@ -31,7 +31,7 @@ namespace RenlaVio
                 {
                     Text = "+ " + Language.Translate("new_message_with_req"),
                     ImagePosition = ButtonImagePosition.Left,
-                    BackgroundColor = ColorHelper.PrilatixInternalFillOrange,
+                    BackgroundColor = ColorHelper.CdeskInternalFillOrange,
                     TextColor = ColorHelper.White,
                     Style = "mainList",
                     Height = 30,
@@ -79,7 +79,7 @@ namespace RenlaVio
                     _tabCheckBox = new CheckBox
                     {
                         Text = Language.Translate("discussion_group_by_last_post"),
-                        TextColor = ColorHelper.PrilatixDark
+                        TextColor = ColorHelper.CdeskDark
                     };
                     
                     // The check box starts from the saved setting; a missing row or any value

@@ -26,7 +26,7 @@ namespace RenlaVio
 					_cancelButton = new Eto.Forms.Button((s, e) => Close()) {
 						Text = Language.Translate("prilatix_default_cancel_lbl"),
 						BackgroundColor = ColorHelper.White,
-						TextColor = ColorHelper.PrilatixDark,
+						TextColor = ColorHelper.CdeskDark,
 						Style = "rounded",
 						Font = FormHelper.SansProRegular,
 						MinimumSize = new Size(100, 30),
@@ -119,7 +119,7 @@ namespace RenlaVio
 						}
 					}) {
 						Text = Language.Translate("prilatix_export_xls"),
-						BackgroundColor = ColorHelper.PrilatixOrange,
+						BackgroundColor = ColorHelper.CdeskOrange,
 						TextColor = ColorHelper.White,
 						Style = "rounded",
 						Font = FormHelper.SansProRegular,
@@ -165,7 +165,7 @@ namespace RenlaVio
 			}
 
 			Style = "unified";
-			BackgroundColor = ColorHelper.PrilatixDark;
+			BackgroundColor = ColorHelper.CdeskDark;
 
 			MinimumSize = new Size(280, 240);
 			Content = StackLayout;

@@ -488,7 +488,7 @@ namespace RenlaVio
         protected override void InitControls()
         {
             DetailLayout.ToolbarLayout.Items.Clear();
-            DetailLayout.ToolbarLayout.Items.Insert(0, DetailLayout.GenerateMenuItem(Language.Translate("save"), "RenlaVio.Resources.fa.small.save.png", ColorHelper.PrilatixOrange, () =>
+            DetailLayout.ToolbarLayout.Items.Insert(0, DetailLayout.GenerateMenuItem(Language.Translate("save"), "RenlaVio.Resources.fa.small.save.png", ColorHelper.CdeskOrange, () =>
             {
                 SaveObject();
 

@@ -27,7 +27,7 @@ namespace RenlaVio
                 {
                     Text = "+ " + Language.Translate("req_fulfillments_internalListControladd_lbl"),
                     ImagePosition = ButtonImagePosition.Left,
-                    BackgroundColor = ColorHelper.PrilatixInternalFillOrange,
+                    BackgroundColor = ColorHelper.CdeskInternalFillOrange,
                     TextColor = ColorHelper.White,
                     Style = "mainList",
                     Height = 30,

@@ -251,7 +251,7 @@ namespace RenlaVio
                         Text = Language.Translate("save"),
                         TextColor = ColorHelper.White,
                         MinimumSize = new Size(100, 30),
-                        BackgroundColor = ColorHelper.PrilatixOrange,
+                        BackgroundColor = ColorHelper.CdeskOrange,
                         ImagePosition = ButtonImagePosition.Left,
                         Image = Bitmap.FromResource("RenlaVio.Resources.fa.small.save.png"),
                         Style = "leftImage",

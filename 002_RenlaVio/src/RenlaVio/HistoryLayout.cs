@@ -12,7 +12,7 @@ namespace RenlaVio
     public class HistoryLayout : DetailSubLayout
     {
         #region Members
-        PrilatixListBox _layout;
+        CdeskListBox _layout;
         string apiPath;
         /// <summary>
         /// Stays false until one fetch has finished; it chooses between the "syncing" and "no
@@ -29,7 +29,7 @@ namespace RenlaVio
             {
                 if (_layout == null)
                 {
-                    _layout = new PrilatixListBox
+                    _layout = new CdeskListBox
                     {
                         Style = "unified",
                         BackgroundColor = ColorHelper.White,
@@ -137,7 +137,7 @@ namespace RenlaVio
                     // The list is compared in serialized form so the control is rebuilt only when
                     // the content changed.
                     hash = JsonConvert.SerializeObject(list);
-                    if (Layout is PrilatixListBox prilatixListBox && prevHash != hash)
+                    if (Layout is CdeskListBox prilatixListBox && prevHash != hash)
                     {
                         prilatixListBox.Items.Clear();
                         if (list != null && list.Count > 0)

@@ -11,7 +11,7 @@ namespace RenlaVio
     /// </summary>
     public interface ISectionActions
     {
-        CdeskDesktopPage CdeskDesktopPage { get; set; }
+        PrilatixDesktopPage PrilatixDesktopPage { get; set; }
 
         Action CloseAction { get; }
 

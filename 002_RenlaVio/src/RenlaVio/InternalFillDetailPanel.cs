@@ -39,10 +39,10 @@ namespace RenlaVio
                         // it for the server id.
                         _object = new Prilatix.InteralFill()
                         {
-                            id = Prilatix.CdeskRepository.Count<Prilatix.InteralFill>() + 123456,
+                            id = Prilatix.PrilatixRepository.Count<Prilatix.InteralFill>() + 123456,
                             fill_id = fill_id,
                             assign_id = assign_id,
-                            solver_id = CdeskApp.Config.User.Is_solver ? CdeskApp.Config.User.id : 0,
+                            solver_id = PrilatixApp.Config.User.Is_solver ? PrilatixApp.Config.User.id : 0,
                             mobile_sync = Prilatix.Enums.ObjectStatus.New
                         };
                         // Only the field that matches assign_id gets assign_value. For every link
@@ -80,7 +80,7 @@ namespace RenlaVio
                         if (fill_id > 0)
                         {
                             _object.LinkReadonly = true;
-                            var f = CdeskRepository.GetItem<Fill>(fill_id);
+                            var f = PrilatixRepository.GetItem<Fill>(fill_id);
                             _object.company_id = f.company_id;
                             _object.contract_id = f.contract_id;
                             _object.request_id = f.request_id;
@@ -102,7 +102,7 @@ namespace RenlaVio
                     }
                     else
                     {
-                        _object = CdeskRepository.GetItem<Prilatix.InteralFill>(Id_obj);
+                        _object = PrilatixRepository.GetItem<Prilatix.InteralFill>(Id_obj);
                     }
 
                 return _object;
@@ -135,10 +135,10 @@ namespace RenlaVio
                         Application.Instance.Invoke(() =>
                         {
                             if (Object.mobile_sync != Prilatix.Enums.ObjectStatus.New
-                                && CdeskApp.Config.GlobalSettings.fill != null
-                                && CdeskApp.Config.GlobalSettings.fill.usedMaterialDocs
-                                && CdeskApp.Config.GlobalSettings.warehouse != null
-                                && CdeskApp.Config.GlobalSettings.warehouse.enabled
+                                && PrilatixApp.Config.GlobalSettings.fill != null
+                                && PrilatixApp.Config.GlobalSettings.fill.usedMaterialDocs
+                                && PrilatixApp.Config.GlobalSettings.warehouse != null
+                                && PrilatixApp.Config.GlobalSettings.warehouse.enabled
                                 && Acl.Access(Acl.Modules.warehouse_warehouseDocument_record, Acl.Action.Read, false))
                                 _subLayouts.Add(UsedMaterialDocumentTab);
                         });
@@ -187,7 +187,7 @@ namespace RenlaVio
                 {
                     _durationPanel = new Panel
                     {
-                        BackgroundColor = ColorHelper.CdeskCyan,
+                        BackgroundColor = ColorHelper.PrilatixCyan,
                         Content = Duration,
                         Padding = new Padding(3, 0, 3, 0)
                     };
@@ -351,7 +351,7 @@ namespace RenlaVio
             catch (Exception e)
             {
                 // Any failure after a successful post is logged and not shown to the user.
-                CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, e);
+                PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, e);
             }
         }
 

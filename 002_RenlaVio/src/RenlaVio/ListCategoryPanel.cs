@@ -470,7 +470,7 @@ namespace RenlaVio
                         layout.Add(icon, false, false);
                     }
 
-                    Label text = new Label() { Text = item.Title, Font = FormHelper.SansProRegular, TextColor = ColorHelper.PrilatixDark, VerticalAlignment = VerticalAlignment.Center, ID = item.GUID };
+                    Label text = new Label() { Text = item.Title, Font = FormHelper.SansProRegular, TextColor = ColorHelper.CdeskDark, VerticalAlignment = VerticalAlignment.Center, ID = item.GUID };
                         
                     Panel panel = new Panel() { Padding = new Padding(5, 3, 5, 2), Content = text, Style = "rounded", Tag = item };
 
@@ -504,7 +504,7 @@ namespace RenlaVio
                                 {
                                     if (text.ID == id)
                                     {
-                                        text.Parent.BackgroundColor = ColorHelper.PrilatixOrange;
+                                        text.Parent.BackgroundColor = ColorHelper.CdeskOrange;
                                         text.TextColor = ColorHelper.White;
                                         Row row = text.Parent?.Tag as Row;
                                         if( row != null)
@@ -516,7 +516,7 @@ namespace RenlaVio
                                     {
 
                                         text.Parent.BackgroundColor = ColorHelper.White;
-                                        text.TextColor = ColorHelper.PrilatixDark;
+                                        text.TextColor = ColorHelper.CdeskDark;
                                         Row row = text.Parent?.Tag as Row;
                                         if (row != null)
                                         {

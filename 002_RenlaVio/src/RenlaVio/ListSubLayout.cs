@@ -55,7 +55,7 @@ namespace RenlaVio
                         }
                         catch (Exception ex)
                         {
-                            CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, ex);
+                            PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, ex);
                         }
                     };
                     _layout.OnRightClick += RightClick;

@@ -121,9 +121,9 @@ namespace RenlaVio
         {
             try
             {
-                // Only CdeskLog rows get a menu; any other object, such as the placeholder row,
+                // Only PrilatixLog rows get a menu; any other object, such as the placeholder row,
                 // opens nothing.
-                if (obj is CdeskLog item)
+                if (obj is PrilatixLog item)
                 {
                     ContextMenu Menu = new ContextMenu();
                     Command CopyCommand = new Command((commandSender, e) =>
@@ -137,7 +137,7 @@ namespace RenlaVio
                     {
                         // The delete goes straight to the repository by id; Refresh reloads the
                         // list so the removed row disappears.
-                        CdeskRepository.DeleteItem<CdeskLog>(item.id);
+                        PrilatixRepository.DeleteItem<PrilatixLog>(item.id);
                         Refresh(false);
                     })
                     { MenuText = Language.Translate("server_conflict_deleteBtn_lbl") };

@@ -200,7 +200,7 @@ namespace RenlaVio
 
 				// The config and access token are set before downloading the configuration,
 				// because the download runs under this login.
-				CdeskApp.Config = new DbConfig(server, username, password, selectedConnId, refreshToken);
+				PrilatixApp.Config = new DbConfig(server, username, password, selectedConnId, refreshToken);
 				Connection.Client.AccessToken = apiToken;
 
 				try
@@ -231,8 +231,8 @@ namespace RenlaVio
 
 				// The installation id is created only once, on the first successful login, and is
 				// never replaced afterwards.
-				if(CdeskRepository.GetItem<DbSetting>(installationGuidSettingId) == null)
-					CdeskRepository.SaveItem(new DbSetting
+				if(PrilatixRepository.GetItem<DbSetting>(installationGuidSettingId) == null)
+					PrilatixRepository.SaveItem(new DbSetting
 					{
 						id = installationGuidSettingId,
 						value = Guid.NewGuid().ToString()
@@ -250,7 +250,7 @@ namespace RenlaVio
 			catch(Exception ex)
 			{
 				ProgressBar.Visible = false;
-				CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name,
+				PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name,
 					ex, "", false);
 			}
 		}
@@ -435,7 +435,7 @@ namespace RenlaVio
 		/// </summary>
 		private const int installationGuidSettingId = 13;
 
-		private CdeskTray tray;
+		private PrilatixTray tray;
 		private IAuthenticationService authenticationService;
 		private Dictionary<string, List<string>> savedCreds;
 
@@ -496,7 +496,7 @@ namespace RenlaVio
 				{
 					_comboBox = new DropDown
 					{
-						TextColor = CdeskColors.Text1,
+						TextColor = PrilatixColors.Text1,
 						Font = FormHelper.PoppinsRegular10,
 						Tag = "Language",
 						Style = "MaterialDesignFloatingHintComboBox"
@@ -518,7 +518,7 @@ namespace RenlaVio
 
 		private DropDown Connector => _connector ??= new DropDown
 		{
-			TextColor = CdeskColors.Text1,
+			TextColor = PrilatixColors.Text1,
 			Font = FormHelper.PoppinsRegular10,
 			Tag = "Connector",
 			Style = "MaterialDesignFloatingHintComboBox"
@@ -533,7 +533,7 @@ namespace RenlaVio
 					_password = new PasswordBox
 					{
 						Text = "",
-						TextColor = CdeskColors.Text1
+						TextColor = PrilatixColors.Text1
 					};
 
 					// Enter in the password field starts login, the same as the Login button.
@@ -590,7 +590,7 @@ namespace RenlaVio
 					_server = new SuggestionBox
 					{
 						Text = "",
-						TextColor = CdeskColors.Text1,
+						TextColor = PrilatixColors.Text1,
 						Font = FormHelper.PoppinsRegular10
 					};
 					_server.MaterialDesignFilledTextBox("Server");
@@ -613,7 +613,7 @@ namespace RenlaVio
 					_username = new SuggestionBox
 					{
 						Text = "",
-						TextColor = CdeskColors.Text1,
+						TextColor = PrilatixColors.Text1,
 						Font = FormHelper.PoppinsRegular10
 					};
 					_username.MaterialDesignFilledTextBox("Username");

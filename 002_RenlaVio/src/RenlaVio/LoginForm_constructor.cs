@@ -8,7 +8,7 @@ namespace RenlaVio
 {
 	public partial class LoginForm
 	{ 
-		public LoginForm(CdeskTray tray)
+		public LoginForm(PrilatixTray tray)
 		{
 			this.tray = tray;
 			authenticationService = new AuthenticationService();
@@ -22,7 +22,7 @@ namespace RenlaVio
 			{
 				Content = Connector,
 				Padding = 5,
-				BackgroundColor = CdeskColors.FieldBackground,
+				BackgroundColor = PrilatixColors.FieldBackground,
 				Style = "rounded"
 			};
 
@@ -39,7 +39,7 @@ namespace RenlaVio
 			cancel = new Button
 			{
 				Text = "Cancel",
-				BackgroundColor = CdeskColors.FieldBackground,
+				BackgroundColor = PrilatixColors.FieldBackground,
 				TextColor = ColorHelper.CdeskDark,
 				Style = "login",
 				Font = FormHelper.PoppinsSemiBold,
@@ -62,7 +62,7 @@ namespace RenlaVio
 					{
 						Content = Server,
 						Padding = 5,
-						BackgroundColor = CdeskColors.FieldBackground,
+						BackgroundColor = PrilatixColors.FieldBackground,
 						Style = "rounded"
 					},
 
@@ -70,7 +70,7 @@ namespace RenlaVio
 					{
 						Content = Username,
 						Padding = 5,
-						BackgroundColor = CdeskColors.FieldBackground,
+						BackgroundColor = PrilatixColors.FieldBackground,
 						Style = "rounded"
 					},
 
@@ -78,7 +78,7 @@ namespace RenlaVio
 					{
 						Content = Password,
 						Padding = 5,
-						BackgroundColor = CdeskColors.FieldBackground,
+						BackgroundColor = PrilatixColors.FieldBackground,
 						Style = "rounded"
 					},
 
@@ -86,7 +86,7 @@ namespace RenlaVio
 					{
 						Content = ComboBox,
 						Padding = 5,
-						BackgroundColor = CdeskColors.FieldBackground,
+						BackgroundColor = PrilatixColors.FieldBackground,
 						Style = "rounded"
 					},
 
@@ -107,7 +107,7 @@ namespace RenlaVio
 							{
 								Text = Prilatix.Version.LocalVer,
 								Font = FormHelper.PoppinsItalic,
-								TextColor = CdeskColors.DefaultForeground,
+								TextColor = PrilatixColors.DefaultForeground,
 								VerticalAlignment = VerticalAlignment.Bottom
 							})
 							{

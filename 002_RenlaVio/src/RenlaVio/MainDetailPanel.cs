@@ -8,7 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Prilatix;
 using Cdesk.Acl;
-using Cdesk.Enums;
+using Prilatix.Enums;
 using Plugin.Connectivity;
 using Plugin.Connectivity.Abstractions;
 
@@ -74,7 +74,7 @@ namespace RenlaVio
 
         public abstract Prilatix.Acl.Modules AclModule { get; }
         public abstract string InitTitle();
-        public abstract BrirobexMsg Post();
+        public abstract InovaMsg Post();
         public abstract void SyncObject();
         public abstract T Object { get; set; }
 
@@ -761,7 +761,7 @@ namespace RenlaVio
                     record_id = e.args.recordId,
                     table_id = e.args.tableId,
                     user_name = e.args.userName,
-                    my_lock = e.args.userId == CdeskApp.Config.User.id,
+                    my_lock = e.args.userId == PrilatixApp.Config.User.id,
                     message = e.args.message
                 };
 
@@ -774,7 +774,7 @@ namespace RenlaVio
         private void Current_ConnectivityTypeChanged(object sender, ConnectivityTypeChangedEventArgs e)
         {
             // In debug mode the offline icon is left as it is, whatever the connectivity.
-            if (CdeskTray.DebugMode) return;
+            if (PrilatixTray.DebugMode) return;
             try
             {
                 if (InternetAccess.HasInternetAccess)
@@ -944,8 +944,8 @@ namespace RenlaVio
         private void UpdateEditInfo(int insertedBy, int updatedBy, DateTime? insert, DateTime? update, string creator = null)
         {
             // Users are looked up off the UI thread. An id with no user shows "-".
-            var insertedByUser = CdeskRepository.GetItem<User>(insertedBy);
-            var updatedByUser = CdeskRepository.GetItem<User>(updatedBy);
+            var insertedByUser = PrilatixRepository.GetItem<User>(insertedBy);
+            var updatedByUser = PrilatixRepository.GetItem<User>(updatedBy);
 
             Application.Instance.Invoke(() =>
             {

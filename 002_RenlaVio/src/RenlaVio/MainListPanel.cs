@@ -7,7 +7,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using Prilatix;
-using Cdesk.Enums;
+using Prilatix.Enums;
 using Eto.Drawing;
 using Eto.Forms;
 using ValroRo;
@@ -296,8 +296,8 @@ namespace RenlaVio
 
             // The catalog button is handled only for request lists when the catalog is configured,
             // enabled and the user may create catalog requests.
-            if (this is RequestListPanel rlp && CdeskApp.Config.GlobalSettings.request.catalog != null &&
-                CdeskApp.Config.GlobalSettings.request.catalog.enabled &&
+            if (this is RequestListPanel rlp && PrilatixApp.Config.GlobalSettings.request.catalog != null &&
+                PrilatixApp.Config.GlobalSettings.request.catalog.enabled &&
                 Acl.Access(Acl.Modules.request_reqCatalog, Acl.Action.Create))
             {
                 reqCatalog = rlp.AddCatalogBtn;
@@ -377,7 +377,7 @@ namespace RenlaVio
                 BaseManager.UserFiltersJoinClause = "";
             }
 
-            Filters = CdeskRepository.Query<SectionFilter>("SELECT * FROM SectionFilter WHERE section = ?", (int)Section).ToList();
+            Filters = PrilatixRepository.Query<SectionFilter>("SELECT * FROM SectionFilter WHERE section = ?", (int)Section).ToList();
             SavedFiltes.Items.Clear();
             SelectedFilter = null;
 
@@ -405,11 +405,11 @@ namespace RenlaVio
                 var a = new Button(
                                    (s, e) =>
                                    {
-                                       CdeskRepository.Execute("UPDATE SectionFilter SET selected = ? WHERE section = ? ", false, (int)Section);
+                                       PrilatixRepository.Execute("UPDATE SectionFilter SET selected = ? WHERE section = ? ", false, (int)Section);
 
                                        if (SelectedFilter == null || (SelectedFilter != null && filter.id != SelectedFilter.id))
                                        {
-                                           CdeskRepository.Execute("UPDATE SectionFilter SET selected = ? WHERE id = ? ", true, filter.id);
+                                           PrilatixRepository.Execute("UPDATE SectionFilter SET selected = ? WHERE id = ? ", true, filter.id);
                                        }
 
                                        // Rebuilding the buttons picks up the new selected flag
@@ -759,7 +759,7 @@ namespace RenlaVio
         protected virtual void InitColumnsConfig()
         {
             ColumnsConfig config = null;
-            var configDB = CdeskRepository.GetItem<DbSetting>((int)SelectedColsId);
+            var configDB = PrilatixRepository.GetItem<DbSetting>((int)SelectedColsId);
 
             // TypeNameHandling.Auto lets the saved JSON name concrete column types, which the
             // deserializer then creates.
@@ -1191,7 +1191,7 @@ namespace RenlaVio
 
             // Dictionary.Add throws if the key is already in EditedCells, so each new record needs
             // a unique Key.
-            Table.EditedCells.Add(item.Key, new CdeskGridBase.ChangedItem {Item = item, NewRecord = true});
+            Table.EditedCells.Add(item.Key, new PrilatixGridBase.ChangedItem {Item = item, NewRecord = true});
 
             await Task.Run(() =>
                            {
@@ -1320,7 +1320,7 @@ namespace RenlaVio
 
                 _searchBar1.ClearIconClicked += (s, e) =>
                                                 {
-                                                    CdeskRepository.Execute("UPDATE SectionFilter SET selected = ? WHERE section = ? ", false, (int)Section);
+                                                    PrilatixRepository.Execute("UPDATE SectionFilter SET selected = ? WHERE section = ? ", false, (int)Section);
                                                     SelectedFilter = null;
 
                                                     LoadFilters();
@@ -1476,7 +1476,7 @@ namespace RenlaVio
                            {
                                // With no stored scope, the first scope is saved as the default so
                                // exactly one radio item starts checked.
-                               var dbFilter = CdeskRepository.GetItem<DbSetting>(ObjectFilterScope);
+                               var dbFilter = PrilatixRepository.GetItem<DbSetting>(ObjectFilterScope);
                                if (dbFilter == null)
                                {
                                    dbFilter = new DbSetting
@@ -1484,7 +1484,7 @@ namespace RenlaVio
                                                   id    = ObjectFilterScope,
                                                   value = FilterScopes[0].Key
                                               };
-                                   CdeskRepository.SaveItem(dbFilter);
+                                   PrilatixRepository.SaveItem(dbFilter);
                                }
 
                                foreach (var item in FilterScopes)
@@ -1500,7 +1500,7 @@ namespace RenlaVio
                                                                                         id    = ObjectFilterScope,
                                                                                         value = item.Key
                                                                                     };
-                                                                          CdeskRepository.SaveItem(set);
+                                                                          PrilatixRepository.SaveItem(set);
                                                                           FilterRefresh();
                                                                       }
                                                                   }))
@@ -1517,7 +1517,7 @@ namespace RenlaVio
                            {
                                // Filter fields with no stored setting default to "true", that is,
                                // enabled.
-                               var item = CdeskRepository.GetItem<DbSetting>((int)filter.id);
+                               var item = PrilatixRepository.GetItem<DbSetting>((int)filter.id);
 
                                if (item == null)
                                {
@@ -1526,7 +1526,7 @@ namespace RenlaVio
                                               id    = (int)filter.id,
                                               value = "true"
                                           };
-                                   CdeskRepository.SaveItem(item);
+                                   PrilatixRepository.SaveItem(item);
                                }
 
                                cm.Items.Add(new CheckMenuItem(new CheckCommand((sender2, e2) =>
@@ -1541,7 +1541,7 @@ namespace RenlaVio
                                                                       var setcolum = new DbSetting();
                                                                       setcolum.id    = (int)filter.id;
                                                                       setcolum.value = sender.Checked ? "true" : "false";
-                                                                      CdeskRepository.SaveItem(setcolum);
+                                                                      PrilatixRepository.SaveItem(setcolum);
 
                                                                       FilterRefresh();
                                                                   }
@@ -1645,7 +1645,7 @@ namespace RenlaVio
                 return () =>
                        {
                            var cm   = new ContextMenu();
-                           var setOrder = CdeskRepository.GetItem<DbSetting>(Columns.SortOrder);
+                           var setOrder = PrilatixRepository.GetItem<DbSetting>(Columns.SortOrder);
 
                            if (setOrder == null)
                            {
@@ -1654,7 +1654,7 @@ namespace RenlaVio
                                               id    = Columns.SortOrder,
                                               value = "desc"
                                           };
-                               CdeskRepository.SaveItem(setOrder);
+                               PrilatixRepository.SaveItem(setOrder);
                            }
 
                            cm.Items.Add(new CheckMenuItem(new CheckCommand((sender2, e2) =>
@@ -1662,7 +1662,7 @@ namespace RenlaVio
                                                               if ((sender2 as CheckCommand).Checked)
                                                               {
                                                                   setOrder.value = "asc";
-                                                                  CdeskRepository.SaveItem(setOrder);
+                                                                  PrilatixRepository.SaveItem(setOrder);
                                                                   FilterRefresh();
                                                               }
                                                           }))
@@ -1676,7 +1676,7 @@ namespace RenlaVio
                                                               if ((sender2 as CheckCommand).Checked)
                                                               {
                                                                   setOrder.value = "desc";
-                                                                  CdeskRepository.SaveItem(setOrder);
+                                                                  PrilatixRepository.SaveItem(setOrder);
                                                                   FilterRefresh();
                                                               }
                                                           }))
@@ -1718,13 +1718,13 @@ namespace RenlaVio
         /// The grid is created on first use and bound to Items and the column config. Quick filters
         /// are on only for lists that support bulk edit. No row is selected at the start.
         /// </summary>
-        public CdeskGrid Table
+        public PrilatixGrid Table
         {
             get
             {
                 if (_table == null)
                 {
-                    _table = new CdeskGrid
+                    _table = new PrilatixGrid
                              {
                                  AllowEmptySelection = true,
                                  BackgroundColor = ColorHelper.White,
@@ -1784,7 +1784,7 @@ namespace RenlaVio
 
                            foreach (var filter in BaseManager.SearchFields)
                            {
-                               var item = CdeskRepository.GetItem<DbSetting>((int) filter.id);
+                               var item = PrilatixRepository.GetItem<DbSetting>((int) filter.id);
 
                                if (item == null)
                                {
@@ -1793,7 +1793,7 @@ namespace RenlaVio
                                               id    = (int) filter.id,
                                               value = "true"
                                           };
-                                   CdeskRepository.SaveItem(item);
+                                   PrilatixRepository.SaveItem(item);
                                }
 
                                cm.Items.Add(new CheckMenuItem(new CheckCommand((sender2, e2) =>
@@ -1802,7 +1802,7 @@ namespace RenlaVio
                                                                   var setColum      = new DbSetting();
                                                                   setColum.id       = (int)filter.id;
                                                                   setColum.value    = sender.Checked ? "true" : "false";
-                                                                  CdeskRepository.SaveItem(setColum);
+                                                                  PrilatixRepository.SaveItem(setColum);
                                                                   FilterRefresh();
                                                               }))
                                             {
@@ -1856,7 +1856,7 @@ namespace RenlaVio
                 return () =>
                        {
                            var cm = new ContextMenu();
-                           var dbSetting = CdeskRepository.GetItem<DbSetting>(Columns.SortBy);
+                           var dbSetting = PrilatixRepository.GetItem<DbSetting>(Columns.SortBy);
                            foreach (var item in Columns.Columns)
                            {
                                cm.Items.Add(new CheckMenuItem(new CheckCommand((sender2, e2) =>
@@ -1870,7 +1870,7 @@ namespace RenlaVio
                                                                   }
 
                                                                   dbSetting.value = item.key;
-                                                                  CdeskRepository.SaveItem(dbSetting);
+                                                                  PrilatixRepository.SaveItem(dbSetting);
                                                                   FilterRefresh();
                                                               }))
                                             {
@@ -1904,8 +1904,8 @@ namespace RenlaVio
                                          BackgroundColor = ColorHelper.White
                                      };
 
-                    if (this is RequestListPanel rlp && CdeskApp.Config.GlobalSettings.request.catalog != null &&
-                        CdeskApp.Config.GlobalSettings.request.catalog.enabled)
+                    if (this is RequestListPanel rlp && PrilatixApp.Config.GlobalSettings.request.catalog != null &&
+                        PrilatixApp.Config.GlobalSettings.request.catalog.enabled)
                     {
                         _toolbarLayout.Items.Add(rlp.AddCatalogBtn);
                         _toolbarLayout.Items.Add(new Panel
@@ -1914,8 +1914,8 @@ namespace RenlaVio
                                                  });
                     }
 
-                    if (this is FillListPanel cmlp && CdeskApp.Config.GlobalSettings.fill != null &&
-                        CdeskApp.Config.GlobalSettings.fill._internal != null && CdeskApp.Config.GlobalSettings.fill._internal.enabled)
+                    if (this is FillListPanel cmlp && PrilatixApp.Config.GlobalSettings.fill != null &&
+                        PrilatixApp.Config.GlobalSettings.fill._internal != null && PrilatixApp.Config.GlobalSettings.fill._internal.enabled)
                     {
                         _toolbarLayout.Items.Add(cmlp.AddInteralBtn);
                         _toolbarLayout.Items.Add(new Panel
@@ -3165,7 +3165,7 @@ namespace RenlaVio
 					{
 						Action = () =>
 						{
-							CdeskRepository.SaveItem(new DbSetting
+							PrilatixRepository.SaveItem(new DbSetting
 							{
 								id    = ObjectFilterScope,
 								value = filter.Key
@@ -3192,7 +3192,7 @@ namespace RenlaVio
                     {
                         if ((filter.customFields["type"] as String) == "select" || (filter.customFields["type"] as String) == "token")
                         {
-                            var item = CdeskRepository.GetItem<DbSetting>((int)filter.id);
+                            var item = PrilatixRepository.GetItem<DbSetting>((int)filter.id);
 
                             if (item == null)
                             {
@@ -3201,7 +3201,7 @@ namespace RenlaVio
                                            id = (int)filter.id,
                                            value = "0"
                                        };
-                                CdeskRepository.SaveItem(item);
+                                PrilatixRepository.SaveItem(item);
                             }
 
                             List<InovaObject> items;
@@ -3258,7 +3258,7 @@ namespace RenlaVio
                                                     {
                                                     }
 
-                                                    CdeskRepository.SaveItem(new DbSetting
+                                                    PrilatixRepository.SaveItem(new DbSetting
                                                                              {
                                                                                  id = item.id,
                                                                                  value = value
@@ -3292,7 +3292,7 @@ namespace RenlaVio
                         }
                     }
 
-                    var v = CdeskRepository.GetItem<DbSetting>((int) filter.id);
+                    var v = PrilatixRepository.GetItem<DbSetting>((int) filter.id);
 
                     if (v == null)
                     {
@@ -3301,7 +3301,7 @@ namespace RenlaVio
                                 id    = (int) filter.id,
                                 value = "false"
                             };
-                        CdeskRepository.SaveItem(v);
+                        PrilatixRepository.SaveItem(v);
                     }
 
                     var chk = new CheckBox()
@@ -3320,7 +3320,7 @@ namespace RenlaVio
                                                           value = ((chk.Checked != null && chk.Checked == true) ? "true" : "false")
                                                       };
 
-                                                  CdeskRepository.SaveItem(v);
+                                                  PrilatixRepository.SaveItem(v);
                                                   FilterRefresh();
                                               }
                                               else
@@ -3349,7 +3349,7 @@ namespace RenlaVio
         {
             if (localFilter != null)
             {
-                var item = CdeskRepository.GetItem<DbSetting>(ObjectFilterScope);
+                var item = PrilatixRepository.GetItem<DbSetting>(ObjectFilterScope);
                 foreach (var item2 in localFilter.VerticalBar.controls)
                 {
                     if (item2.Id is String k && k == (item.value))
@@ -3554,7 +3554,7 @@ namespace RenlaVio
             }
             catch (Exception ex)
             {
-                CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, ex);
+                PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, ex);
             }
         }
 
@@ -3574,7 +3574,7 @@ namespace RenlaVio
             }
             catch (Exception ex)
             {
-                CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, ex);
+                PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, ex);
             }
         }
 
@@ -3615,7 +3615,7 @@ namespace RenlaVio
         private Label _spinnerMsg;
         private Spinner _spinner;
         private DynamicLayout _tabLayout;
-        private CdeskGrid _table;
+        private PrilatixGrid _table;
         private StackLayout _tableFilterLayout;
         private Scrollable _tableFilterScrollable;
         private StackLayout _tableLayout;

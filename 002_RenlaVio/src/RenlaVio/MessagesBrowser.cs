@@ -25,11 +25,11 @@ namespace RenlaVio
             public int SizeW { get; set; }
         }
 
-        private CdeskTray cdeskTray;
+        private PrilatixTray cdeskTray;
         private SerializeParams param;
         private PushListPanel panel;
 
-        public MessagesBrowser(CdeskTray cdeskTray)
+        public MessagesBrowser(PrilatixTray cdeskTray)
         {
             this.cdeskTray = cdeskTray;
             MinimumSize = new Size(430, 768);
@@ -38,7 +38,7 @@ namespace RenlaVio
             {
                 // Any failure here, such as a missing record or unparsable JSON, falls through to
                 // the catch and the default 430x768 size.
-                DbSetting set = CdeskRepository.GetItem<DbSetting>(20);
+                DbSetting set = PrilatixRepository.GetItem<DbSetting>(20);
                 param = JsonConvert.DeserializeObject<SerializeParams>(set.value);
 
                 if(param != null)
@@ -86,7 +86,7 @@ namespace RenlaVio
             base.OnClosed(e);
 
             FormHelper.DetachAndDispose(panel);
-            CdeskTray.Static.MessagesBrowser = null;
+            PrilatixTray.Static.MessagesBrowser = null;
             GC.Collect();
         }
 
@@ -100,7 +100,7 @@ namespace RenlaVio
             if (param.SizeH != -1 && param.SizeW != -1)
             {
                 // This runs on every size change and always overwrites record 20.
-                CdeskRepository.SaveItem(new DbSetting() { id = 20, value = JsonConvert.SerializeObject(param) });
+                PrilatixRepository.SaveItem(new DbSetting() { id = 20, value = JsonConvert.SerializeObject(param) });
             }
         }
 

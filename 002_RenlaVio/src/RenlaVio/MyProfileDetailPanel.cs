@@ -38,7 +38,7 @@ namespace RenlaVio
             {
                 if (_object == null)
                 {
-                    _object = CdeskApp.Config.User;
+                    _object = PrilatixApp.Config.User;
                 }
                 return _object;
             }
@@ -177,7 +177,7 @@ namespace RenlaVio
                 Task.Factory.StartNew(() =>
                 {
                     SyncObject();
-                    CdeskApp.Config.User = null;
+                    PrilatixApp.Config.User = null;
                 });
                 // This refresh is not awaited on the background sync, so it may still show the
                 // data from before the reload.
@@ -185,7 +185,7 @@ namespace RenlaVio
             }
             catch (Exception e)
             {
-                CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, e);
+                PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, e);
             }
         }
 
@@ -230,7 +230,7 @@ namespace RenlaVio
             new DialogAvatars().ShowModal();
             // The avatar dialog writes its choice into the config user; it is copied here after
             // the modal closes so the panel shows it.
-            Object.avatarBase64 = CdeskApp.Config.User.avatarBase64;
+            Object.avatarBase64 = PrilatixApp.Config.User.avatarBase64;
             Instance.Invoke(RefreshContent);
         }
 

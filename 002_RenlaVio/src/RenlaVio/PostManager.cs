@@ -41,7 +41,7 @@ namespace RenlaVio
         public Task<bool> HandleConflict(DateTime updateAt, int updatedBy)
         {
             var title = Language.Translate("cdesk_object_modified");
-            var user = CdeskRepository.GetItem<User>(updatedBy);
+            var user = PrilatixRepository.GetItem<User>(updatedBy);
             // Falls back to the raw id when the user is not in the local repository.
             var message = (user == null ? "User id: " + updatedBy : user.name) + "\n" + DateTimeHelper.DateWithTime(updateAt);
             var tcs = new TaskCompletionSource<bool>();
@@ -193,7 +193,7 @@ namespace RenlaVio
                         {
                             Application.Instance.Invoke(delegate
                             {
-                                CdeskTray.CancelLogout = true;
+                                PrilatixTray.CancelLogout = true;
                                 MessageBox.Show(err, MessageBoxType.Error);
                             });
                         }
@@ -237,7 +237,7 @@ namespace RenlaVio
                             Task.Factory.StartNew(delegate
                             {
                                 ApiPortal.DeleteObject<bool>("api/draft/" + detailPanel.draft_id, new DraftPost { id = detailPanel.draft_id, targetId = controller.Id_obj });
-                                CdeskRepository.DeleteItem<Draft>(detailPanel.draft_id);
+                                PrilatixRepository.DeleteItem<Draft>(detailPanel.draft_id);
                             });
                         }
 
@@ -253,7 +253,7 @@ namespace RenlaVio
                     // Any exception closes the progress bar and is logged only; the user sees no
                     // dialog.
                     HideProgressBar();
-                    CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, ex, "");
+                    PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, ex, "");
                 }
             });
         }
@@ -269,7 +269,7 @@ namespace RenlaVio
             if (originalObj.mobile_sync != Enums.ObjectStatus.New)
                 originalObj.mobile_sync = Enums.ObjectStatus.Edited;
             originalObj.auto_sync_failed = false;
-            CdeskRepository.SaveItem(originalObj);
+            PrilatixRepository.SaveItem(originalObj);
 
             if (controller is IObjectFields)
                 ((IObjectFields)controller).RefreshListPanel();
@@ -311,7 +311,7 @@ namespace RenlaVio
             var notifyId = "";
             if (controller is INotificationController)
             {
-                notifyId = ((INotificationController)controller).ShowNotification(Language.Translate("cdesk_syncing"), 0, ColorHelper.CdeskCyan.ToArgb());
+                notifyId = ((INotificationController)controller).ShowNotification(Language.Translate("cdesk_syncing"), 0, ColorHelper.PrilatixCyan.ToArgb());
             }
 
             var serverObject = ApiPortal.Get<O>(res + controller.Id_obj, "", queryParams, null, false, tokenSource);
@@ -329,7 +329,7 @@ namespace RenlaVio
                 else if (originalObj.mobile_sync == Enums.ObjectStatus.Synced)
                 {
                     originalObj = serverObject;
-                    CdeskRepository.SaveItem(originalObj);
+                    PrilatixRepository.SaveItem(originalObj);
                 }
                 else if (HandleConflict(serverObject.UPDATED_AT, serverObject.UPDATED_BY).Result)
                 {

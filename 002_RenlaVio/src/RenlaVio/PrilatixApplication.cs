@@ -353,7 +353,7 @@ namespace RenlaVio
         /// </summary>
         public async void OpenPrilatix(MenuManager.Section section, int id, Dictionary<string, object> keyValues)
         {
-            Tray?.OpenPrilatix(section, id, keyValues);
+            Tray?.OpenCdesk(section, id, keyValues);
             if (Form != null)
             {
                 await Form.NavigationService.NavigateToSection(section, true, id, keyValues);

@@ -1,6 +1,6 @@
 using System;
 using Prilatix;
-using Prilatix.GRPC;
+using Cdesk.GRPC;
 using Grpc.Core;
 using Eto.Drawing;
 using Eto.Forms;

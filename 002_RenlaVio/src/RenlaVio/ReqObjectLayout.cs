@@ -71,8 +71,8 @@ namespace RenlaVio
                 { MenuText = Language.Translate("req_device_delete"), Enabled = true }, 0);
                 // Supplies can't be attached to category 11 devices, and the entry only appears
                 // when supplies are enabled in the global settings.
-                if (obj.category_id != 11 && CdeskApp.Config.GlobalSettings.request.supply != null &&
-                    CdeskApp.Config.GlobalSettings.request.supply.enabled)
+                if (obj.category_id != 11 && PrilatixApp.Config.GlobalSettings.request.supply != null &&
+                    PrilatixApp.Config.GlobalSettings.request.supply.enabled)
                 {
                     popupMenu.Items.Add(new Command(new EventHandler<EventArgs>((object sender2, EventArgs e2) =>
                     {
@@ -85,7 +85,7 @@ namespace RenlaVio
             }
             catch (Exception e)
             {
-                CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, e);
+                PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, e);
             }
         }
 
@@ -126,7 +126,7 @@ namespace RenlaVio
                     {
                         try
                         {
-                            first = JsonConvert.DeserializeObject<GlobalSettings.Request.CatArea.Enums.Item.Settings>(CdeskApp.Config.GlobalSettings.request.enumCatAreas2nd.enumList.enums
+                            first = JsonConvert.DeserializeObject<GlobalSettings.Request.CatArea.Enums.Item.Settings>(PrilatixApp.Config.GlobalSettings.request.enumCatAreas2nd.enumList.enums
                                 .FirstOrDefault(arg => arg.id == Object.cat_area_2nd_id).settings);
                         }
                         catch
@@ -137,7 +137,7 @@ namespace RenlaVio
                     {
                         try
                         {
-                            first = JsonConvert.DeserializeObject<GlobalSettings.Request.CatArea.Enums.Item.Settings>(CdeskApp.Config.GlobalSettings.request.enumCatAreas.enumList.enums
+                            first = JsonConvert.DeserializeObject<GlobalSettings.Request.CatArea.Enums.Item.Settings>(PrilatixApp.Config.GlobalSettings.request.enumCatAreas.enumList.enums
                                 .FirstOrDefault(arg => arg.id == Object.cat_area_id).settings);
                         }
                         catch
@@ -160,8 +160,8 @@ namespace RenlaVio
                     }
                     else
                     {
-                        maingroupIds = "&maingroupIds=" + string.Join(",", CdeskApp.Config.GlobalSettings.request.device.maingroup);
-                        typeIds      = "&typeIds=" + string.Join(",", CdeskApp.Config.GlobalSettings.request.device.GetAllowedTypes());
+                        maingroupIds = "&maingroupIds=" + string.Join(",", PrilatixApp.Config.GlobalSettings.request.device.maingroup);
+                        typeIds      = "&typeIds=" + string.Join(",", PrilatixApp.Config.GlobalSettings.request.device.GetAllowedTypes());
                     }
                     var query = "?all-routes=true&isNotGlobal=&isNotGlobalSettings=true" + branchId + maingroupIds +
                                 typeIds + "&company=" + Object.id_company + "&excludedCategoryId=9&fieldset=list&moduleCode=request";
@@ -177,7 +177,7 @@ namespace RenlaVio
                     foreach (KeyValuePair<string, List<DeviceObject>> os in objects)
                     {
                         // Group header rows with id -1 are only added on Mac.
-                        if (CdeskApplication.CdeskInstance.GetPlatform == Platform.Mac)
+                        if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac)
                         {
                             list.Add(new DeviceObject() { id = -1, name = os.Key, IsGroup = true });
                         }

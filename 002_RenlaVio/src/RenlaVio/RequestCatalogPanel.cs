@@ -132,11 +132,11 @@ namespace RenlaVio
 					_value.CdeskListBox.ColumnsConfig = CompanyColumns.Columns;
 					_value.CellStyle = CellStyle.Columns;
                     _value.SelectedItems = new List<InovaObject>();
-					if (CdeskRepository.Count<Company>() == 1)
+					if (PrilatixRepository.Count<Company>() == 1)
 					{
 						try
 						{
-							var item = CdeskRepository.GetItems<Company>()[0];
+							var item = PrilatixRepository.GetItems<Company>()[0];
 							_value.SelectedItems.Add(new InovaObject()
 							{
 								id    = item.id,

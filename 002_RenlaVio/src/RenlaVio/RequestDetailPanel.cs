@@ -138,23 +138,23 @@ namespace RenlaVio
 							this._object.mobile_sync = Enums.ObjectStatus.New;
 							if (this._object.Properties == null)
 							{
-								this._object.Properties = new List<CustomProperty>(CdeskApp.Config.CustomFieldsReq);
+								this._object.Properties = new List<CustomProperty>(PrilatixApp.Config.CustomFieldsReq);
 							}
 							// The placeholder id is the local row count plus 123456. It is
 							// replaced with the server id in PostSuccess. Two new requests created
 							// while the count is unchanged would get the same id.
-							this._object.id = CdeskRepository.Count<Request>() + 123456;
+							this._object.id = PrilatixRepository.Count<Request>() + 123456;
 						}
 						else
 						{
 							// When exactly one company exists and none was passed in, it is
 							// preselected. An empty result is swallowed by the catch and leaves
 							// the value at 0.
-							if(assign_company==0 && CdeskRepository.Count<Company>() ==1)
+							if(assign_company==0 && PrilatixRepository.Count<Company>() ==1)
                             {
 								try
 								{
-									this.assign_company = CdeskRepository.GetItems<Company>().First().id;
+									this.assign_company = PrilatixRepository.GetItems<Company>().First().id;
 								}
 								catch
                                 {
@@ -163,12 +163,12 @@ namespace RenlaVio
                             }
 							this._object = new Request()
 							{
-								id = CdeskRepository.Count<Request>() + 123456,
+								id = PrilatixRepository.Count<Request>() + 123456,
 								mobile_sync = Enums.ObjectStatus.New,
-								id_solver = CdeskApp.Config.User.Is_solver ? CdeskApp.Config.User.id : 0,
+								id_solver = PrilatixApp.Config.User.Is_solver ? PrilatixApp.Config.User.id : 0,
 								req_status = 10,
 								type = string.IsNullOrEmpty(this.type) ? "H" : this.type,
-								Properties = new List<CustomProperty>(CdeskApp.Config.CustomFieldsReq),
+								Properties = new List<CustomProperty>(PrilatixApp.Config.CustomFieldsReq),
 								id_rc = this.assign_rc,
 								id_company = this.assign_company,
 								catalog_id = this.catalog_id
@@ -176,7 +176,7 @@ namespace RenlaVio
 							// Visibility defaults follow the global setting. "hidden" and
 							// "internal" give the same flags here, and any value not listed leaves
 							// both flags at their defaults.
-							switch (CdeskApp.Config.GlobalSettings.request.implicit_visibility)
+							switch (PrilatixApp.Config.GlobalSettings.request.implicit_visibility)
 							{
 							case "":
 								this._object.hidden_for_customer = 0;
@@ -191,13 +191,13 @@ namespace RenlaVio
 								this._object.not_for_customer = 1;
 								break;
 							}
-							if (CdeskApp.Config.GlobalSettings.request.userEnteredBy != null && CdeskApp.Config.GlobalSettings.request.userEnteredBy.status > 0)
+							if (PrilatixApp.Config.GlobalSettings.request.userEnteredBy != null && PrilatixApp.Config.GlobalSettings.request.userEnteredBy.status > 0)
 							{
-								this._object.user_entered_by = new int?(CdeskApp.Config.User.id);
+								this._object.user_entered_by = new int?(PrilatixApp.Config.User.id);
 							}
-							if (CdeskApp.Config.GlobalSettings.request.applicant != null && CdeskApp.Config.GlobalSettings.request.applicant.status > 0)
+							if (PrilatixApp.Config.GlobalSettings.request.applicant != null && PrilatixApp.Config.GlobalSettings.request.applicant.status > 0)
 							{
-								User user = CdeskApp.Config.User;
+								User user = PrilatixApp.Config.User;
 								// The applicant is stored as a JSON string of the current user.
 								// user.id is read before the null checks, so those checks never
 								// affect the result.
@@ -215,14 +215,14 @@ namespace RenlaVio
 						this._object.FillDataFromCatalog();
 						// The custom field template is cleared once it has been copied into the
 						// request, so the next new request does not reuse it.
-						CdeskApp.Config.CustomFieldsReq = null;
+						PrilatixApp.Config.CustomFieldsReq = null;
 						// After this, Id_obj holds the placeholder id and is no longer negative,
 						// so later reads take the repository branch only if _object is reset.
 						base.Id_obj = this._object.id;
 					}
 					else
 					{
-						this._object = CdeskRepository.GetItem<Request>(base.Id_obj);
+						this._object = PrilatixRepository.GetItem<Request>(base.Id_obj);
 					}
 					if (this._object != null)
 					{
@@ -335,19 +335,19 @@ namespace RenlaVio
 						{
 							this._subLayouts.Add(this.Attachments);
 						}
-						if (this.Object.mobile_sync != Enums.ObjectStatus.New && Acl.Access(Acl.Modules.fulfillment, Acl.Action.Read, false) && CdeskApp.Config.GlobalSettings.fill.enabled)
+						if (this.Object.mobile_sync != Enums.ObjectStatus.New && Acl.Access(Acl.Modules.fulfillment, Acl.Action.Read, false) && PrilatixApp.Config.GlobalSettings.fill.enabled)
 						{
 							this._subLayouts.Add(this.FillsTab);
 						}
-						if (this.Object.mobile_sync != Enums.ObjectStatus.New && Acl.Access(Acl.Modules.task, Acl.Action.Read, false) && CdeskApp.Config.GlobalSettings.task.enabled)
+						if (this.Object.mobile_sync != Enums.ObjectStatus.New && Acl.Access(Acl.Modules.task, Acl.Action.Read, false) && PrilatixApp.Config.GlobalSettings.task.enabled)
 						{
 							this._subLayouts.Add(this.TasksTab);
 						}
-						if (this.Object.mobile_sync != Enums.ObjectStatus.New && Acl.Access(Acl.Modules.request_workorder, Acl.Action.Read, false) && CdeskApp.Config.GlobalSettings.workorder.enabled)
+						if (this.Object.mobile_sync != Enums.ObjectStatus.New && Acl.Access(Acl.Modules.request_workorder, Acl.Action.Read, false) && PrilatixApp.Config.GlobalSettings.workorder.enabled)
 						{
 							this._subLayouts.Add(this.WorkOrderTab);
 						}
-						if (this.Object.mobile_sync != Enums.ObjectStatus.New && Acl.Access(Acl.Modules.request_tab_relations, Acl.Action.Read, false) && CdeskApp.Config.GlobalSettings.request.requestRealationToRequests)
+						if (this.Object.mobile_sync != Enums.ObjectStatus.New && Acl.Access(Acl.Modules.request_tab_relations, Acl.Action.Read, false) && PrilatixApp.Config.GlobalSettings.request.requestRealationToRequests)
 						{
 							this._subLayouts.Add(this.ReqToReqRelationsTab);
 						}
@@ -984,9 +984,9 @@ namespace RenlaVio
 				}
 				// Without solver groups, a request assigned to a group user stays read-only until
 				// editing before assignment is allowed.
-				if (!CdeskApp.Config.GlobalSettings.request.use_solver_group && !CdeskApp.Config.GlobalSettings.request.edit_before_assignment)
+				if (!PrilatixApp.Config.GlobalSettings.request.use_solver_group && !PrilatixApp.Config.GlobalSettings.request.edit_before_assignment)
 				{
-					User item2 = CdeskRepository.GetItem<User>(this.Object.id_solver);
+					User item2 = PrilatixRepository.GetItem<User>(this.Object.id_solver);
 					if (item2 != null && item2.is_group)
 					{
 						flag = true;
@@ -994,7 +994,7 @@ namespace RenlaVio
 				}
 				// With solver groups, a request that has no solver (id_solver of 0 or below) is
 				// read-only unless editing before assignment is allowed.
-				if(CdeskApp.Config.GlobalSettings.request.use_solver_group && !CdeskApp.Config.GlobalSettings.request.edit_before_assignment)
+				if(PrilatixApp.Config.GlobalSettings.request.use_solver_group && !PrilatixApp.Config.GlobalSettings.request.edit_before_assignment)
                 {
 					if(Object.id_solver <= 0)
                     {
@@ -1071,7 +1071,7 @@ namespace RenlaVio
 				// that prefix out.
 				Eto.Forms.ImageView wrapControl = new Eto.Forms.ImageView()
 				{
-					ToolTip = Connection.GetServerProtocol(CdeskApp.Config.Server, false) + "?env_hsm=1/#!/cdesk/request/" + base.Id_obj.ToString() + "?direct_link=true",
+					ToolTip = Connection.GetServerProtocol(PrilatixApp.Config.Server, false) + "?env_hsm=1/#!/cdesk/request/" + base.Id_obj.ToString() + "?direct_link=true",
 					Image = Bitmap.FromResource("RenlaVio.Resources.controls.web.png"),
 					Width = 35,
 					Height = 35
@@ -1090,7 +1090,7 @@ namespace RenlaVio
 					};
 					Command copyCmd = new Command((object sender2, EventArgs e2) => {
 						Clipboard.Instance.Clear();
-						Clipboard.Instance.Text = Connection.GetServerProtocol(CdeskApp.Config.Server, false) + "#!/cdesk/request/" + base.Id_obj.ToString() + "?direct_link=true";
+						Clipboard.Instance.Text = Connection.GetServerProtocol(PrilatixApp.Config.Server, false) + "#!/cdesk/request/" + base.Id_obj.ToString() + "?direct_link=true";
 					})
 					{
 						MenuText = Prilatix.Language.Translate("cdesk_default_copy")
@@ -1202,14 +1202,14 @@ namespace RenlaVio
                     this.Id_obj = this.response.Data;
                     this.Object.id = this.response.Data;
                     Object.mobile_sync = Enums.ObjectStatus.Unmodified;
-                    CdeskRepository.SaveItem<Request>(this.Object, false, true);
+                    PrilatixRepository.SaveItem<Request>(this.Object, false, true);
                     this.SyncObject();
                     this.InitTitle();
                 }));
             }
 			catch (Exception e)
 			{
-				CdeskLogger.Log(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + System.Reflection.MethodBase.GetCurrentMethod().Name, e, "", false);
+				PrilatixLogger.Log(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + System.Reflection.MethodBase.GetCurrentMethod().Name, e, "", false);
 			}
 		}
 
@@ -1225,7 +1225,7 @@ namespace RenlaVio
 					// This saves before setting mobile_sync to Unmodified, so the stored copy
 					// keeps its earlier status until SyncObject saves again. PostSuccess uses the
 					// opposite order.
-					CdeskRepository.SaveItem<Request>(this.Object, false, true);
+					PrilatixRepository.SaveItem<Request>(this.Object, false, true);
 					Object.mobile_sync = Enums.ObjectStatus.Unmodified;
 					this.SyncObject();
 					this.InitTitle();
@@ -1233,7 +1233,7 @@ namespace RenlaVio
 			}
 			catch (Exception e)
 			{
-				CdeskLogger.Log(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + System.Reflection.MethodBase.GetCurrentMethod().Name, e, "", false);
+				PrilatixLogger.Log(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType?.ToString() + "/" + System.Reflection.MethodBase.GetCurrentMethod().Name, e, "", false);
 			}
 		}
 
@@ -1316,9 +1316,9 @@ namespace RenlaVio
 								continue;
 							}
 						}
-						if(formCell.key == "id_solver" && CdeskApp.Config.GlobalSettings.request.use_solver_group && !this.IsLocked && this.lastState != 12)
+						if(formCell.key == "id_solver" && PrilatixApp.Config.GlobalSettings.request.use_solver_group && !this.IsLocked && this.lastState != 12)
                         {
-							User sol = CdeskRepository.GetItem<User>(Object.id_solver);
+							User sol = PrilatixRepository.GetItem<User>(Object.id_solver);
 							// A solver group id above zero, or a solver who is itself a group
 							// user, keeps the solver cell editable so the request can be passed on
 							// to a group member.
@@ -1371,7 +1371,7 @@ namespace RenlaVio
                 var discussions = ApiPortal.Get<List<Prilatix.Discussion>>("api/request/discussion/mdevice/" + base.Id_obj.ToString() + "?fieldset=request", "", "", null, true, tokenSource);
                 if (discussions != null)
                 {
-                    CdeskRepository.SaveItems<Prilatix.Discussion>(discussions, false);
+                    PrilatixRepository.SaveItems<Prilatix.Discussion>(discussions, false);
                     this.Discussions = DiscussionManager.Get(Id_obj);
                 }
             }
@@ -1400,9 +1400,9 @@ namespace RenlaVio
 			{
 				this.SaveObject();
 			}))));
-			if (Object.mobile_sync != Enums.ObjectStatus.New && !CdeskApp.Config.User.Is_customer)
+			if (Object.mobile_sync != Enums.ObjectStatus.New && !PrilatixApp.Config.User.Is_customer)
 			{
-				if (!CdeskApp.Config.User.Is_easyclick || CdeskApp.Config.User.Is_operator || CdeskApp.Config.User.Is_solver || CdeskApp.Config.User.Is_admin)
+				if (!PrilatixApp.Config.User.Is_easyclick || PrilatixApp.Config.User.Is_operator || PrilatixApp.Config.User.Is_solver || PrilatixApp.Config.User.Is_admin)
 				{
                     this.DetailLayout.ToolbarLayout.Items.Insert(0, new Eto.Forms.StackLayoutItem(new Panel { Width = 5 }));
                     this.DetailLayout.ToolbarLayout.Items.Insert(0, new Eto.Forms.StackLayoutItem(this.ReqActions));
@@ -1534,7 +1534,7 @@ namespace RenlaVio
 								if (object_response != null)
 								{
 									this.Object = object_response;
-									CdeskRepository.SaveItem<Request>(Object, false, true);
+									PrilatixRepository.SaveItem<Request>(Object, false, true);
 								}
 								Eto.Forms.Application.Instance.Invoke(new Action(() => {
 									progressBar.Close();
@@ -1621,17 +1621,17 @@ namespace RenlaVio
 			// Relations are matched in either direction. The id is bound three times: once as
 			// source_req_id and once for each side. Rows count as not deleted when their deleted
 			// timestamps equal the minimum date.
-			this._reqToReqRelations = CdeskRepository.Query<RequestToRequestRelations>("SELECT RequestToRequestRelations.*, ? as source_req_id FROM RequestToRequestRelations  WHERE (RequestToRequestRelations.request_id = ? OR RequestToRequestRelations.related_request_id = ?) AND datetime(deleted_at) = datetime('0001-01-01 00:00:00') AND datetime(req_deleted_at) = datetime('0001-01-01 00:00:00')  AND datetime(relation_from_request_deleted_at) = datetime('0001-01-01 00:00:00')", new object[] { this.Id_obj, this.Id_obj, this.Id_obj });
+			this._reqToReqRelations = PrilatixRepository.Query<RequestToRequestRelations>("SELECT RequestToRequestRelations.*, ? as source_req_id FROM RequestToRequestRelations  WHERE (RequestToRequestRelations.request_id = ? OR RequestToRequestRelations.related_request_id = ?) AND datetime(deleted_at) = datetime('0001-01-01 00:00:00') AND datetime(req_deleted_at) = datetime('0001-01-01 00:00:00')  AND datetime(relation_from_request_deleted_at) = datetime('0001-01-01 00:00:00')", new object[] { this.Id_obj, this.Id_obj, this.Id_obj });
 		}
 
 		private void InitTasks()
 		{
-			this._tasks = CdeskRepository.Query<Prilatix.Task>("SELECT Task.*, Company.name as company_name FROM Task LEFT JOIN Company ON Task.company_id = Company.id WHERE Task.request_id = ?", new object[] { this.Id_obj });
+			this._tasks = PrilatixRepository.Query<Prilatix.Task>("SELECT Task.*, Company.name as company_name FROM Task LEFT JOIN Company ON Task.company_id = Company.id WHERE Task.request_id = ?", new object[] { this.Id_obj });
 		}
 
 		private void InitWorkOrders()
 		{
-			this._workOrders = CdeskRepository.Query<WorkOrder>("SELECT WorkOrder.*, Company.name as company_name FROM WorkOrder " + MainWorkOrderManager.joinUserAndCompany + " WHERE WorkOrder.request_id = ?", new object[] { this.Id_obj });
+			this._workOrders = PrilatixRepository.Query<WorkOrder>("SELECT WorkOrder.*, Company.name as company_name FROM WorkOrder " + MainWorkOrderManager.joinUserAndCompany + " WHERE WorkOrder.request_id = ?", new object[] { this.Id_obj });
 		}
 
 		/// <summary>
@@ -1660,7 +1660,7 @@ namespace RenlaVio
 				return false;
 			}
 			RequestCatalog.BaseParams catalogParams = JsonConvert.DeserializeObject<RequestCatalog.BaseParams>(token.ToString());
-			bool privileged = CdeskApp.Config.User.Is_operator || CdeskApp.Config.User.Is_admin;
+			bool privileged = PrilatixApp.Config.User.Is_operator || PrilatixApp.Config.User.Is_admin;
 			if (this.Object.mobile_sync == Enums.ObjectStatus.New)
 			{
 				return (!privileged && catalogParams.insert == 2) || catalogParams.insert == 3;
@@ -1692,7 +1692,7 @@ namespace RenlaVio
 					this.CusNotification.Enabled = true;
 					// The gray and dark backgrounds are applied only when the platform value is
 					// zero. On other platforms only Enabled changes.
-					if ((int)CdeskApplication.CdeskInstance.GetPlatform == 0)
+					if ((int)PrilatixApplication.PrilatixInstance.GetPlatform == 0)
 					{
 						this.SmsNotification.BackgroundColor = ColorHelper.CdeskDark;
 						this.CusNotification.BackgroundColor = ColorHelper.CdeskDark;
@@ -1710,7 +1710,7 @@ namespace RenlaVio
 				{
 					this.SmsNotification.Enabled = false;
 					this.CusNotification.Enabled = false;
-					if ((int)CdeskApplication.CdeskInstance.GetPlatform == 0)
+					if ((int)PrilatixApplication.PrilatixInstance.GetPlatform == 0)
 					{
 						this.SmsNotification.BackgroundColor = Colors.Gray;
 						this.CusNotification.BackgroundColor = Colors.Gray;
@@ -1728,7 +1728,7 @@ namespace RenlaVio
 				{
 					this.SmsNotification.Enabled = false;
 					this.CusNotification.Enabled = false;
-					if ((int)CdeskApplication.CdeskInstance.GetPlatform == 0)
+					if ((int)PrilatixApplication.PrilatixInstance.GetPlatform == 0)
 					{
 						this.SmsNotification.BackgroundColor = Colors.Gray;
 						this.CusNotification.BackgroundColor = Colors.Gray;

@@ -36,7 +36,7 @@ namespace RenlaVio
 				Font = FormHelper.SansProRegular,
 				Text = "+ " + Language.Translate("prilatix_req_add_from_catalog"),
 				ImagePosition = ButtonImagePosition.Left,
-				BackgroundColor = ColorHelper.PrilatixOrange,
+				BackgroundColor = ColorHelper.CdeskOrange,
 				TextColor = ColorHelper.White,
 				Style = "mainList",
 				Height = 30,
@@ -85,7 +85,7 @@ namespace RenlaVio
 				_tabCheckBox = new CheckBox
 				{
 					Text = Language.Translate("prilatix_filter_prioritize_mine"),
-					TextColor = ColorHelper.PrilatixDark,
+					TextColor = ColorHelper.CdeskDark,
 				};
 
 				// The stored value is the lowercase text "true" or "false", as written by the

@@ -71,7 +71,7 @@ namespace RenlaVio
                         VerticalContentAlignment = VerticalAlignment.Stretch,
                         Padding = new Padding(10),
                         Spacing = 5,
-                        BackgroundColor = ColorHelper.PrilatixDark,
+                        BackgroundColor = ColorHelper.CdeskDark,
                         Items =
                         {
                             TabLayout, PixelLayout, CalendarLayoutItem
@@ -89,7 +89,7 @@ namespace RenlaVio
                 if (_listingTitle == null)
                     _listingTitle = new Label
                     {
-                        BackgroundColor = ColorHelper.PrilatixOrange,
+                        BackgroundColor = ColorHelper.CdeskOrange,
                         TextColor = ColorHelper.White,
                         Font = FormHelper.SectionTitleFont,
                         VerticalAlignment = VerticalAlignment.Center,
@@ -111,7 +111,7 @@ namespace RenlaVio
                     {
                         Orientation = Orientation.Vertical,
                         HorizontalContentAlignment = HorizontalAlignment.Stretch,
-                        BackgroundColor = ColorHelper.PrilatixDark,
+                        BackgroundColor = ColorHelper.CdeskDark,
                         Items =
                         {
                             TitleLayout,
@@ -159,7 +159,7 @@ namespace RenlaVio
                                         // "rounded" style with the pick-date button.
                                         Image = Bitmap.FromResource("RenlaVio.Resources.fa.small.arrow-left.png"),
                                         ImagePosition = ButtonImagePosition.Overlay,
-                                        BackgroundColor = ColorHelper.PrilatixDark,
+                                        BackgroundColor = ColorHelper.CdeskDark,
                                         Tag = 2,
                                         Style = "rounded",
                                         Height = 25
@@ -168,7 +168,7 @@ namespace RenlaVio
                                     {
                                         Text = Language.Translate("prilatix_default_today"),
                                         TextColor = ColorHelper.White,
-                                        BackgroundColor = ColorHelper.PrilatixDark,
+                                        BackgroundColor = ColorHelper.CdeskDark,
                                         Tag = 2,
                                         Style = "rounded",
                                         Height = 25
@@ -184,7 +184,7 @@ namespace RenlaVio
                                     {
                                         Image = Bitmap.FromResource("RenlaVio.Resources.fa.small.arrow-right.png"),
                                         ImagePosition = ButtonImagePosition.Overlay,
-                                        BackgroundColor = ColorHelper.PrilatixDark,
+                                        BackgroundColor = ColorHelper.CdeskDark,
                                         Tag = 2,
                                         Style = "rounded",
                                         Height = 25
@@ -238,7 +238,7 @@ namespace RenlaVio
                     {
                         Text = Language.Translate("prilatix_default_date"),
                         TextColor = ColorHelper.White,
-                        BackgroundColor = ColorHelper.PrilatixDark,
+                        BackgroundColor = ColorHelper.CdeskDark,
                         Tag = 2,
                         Style = "rounded",
                         Height = 25
@@ -359,7 +359,7 @@ namespace RenlaVio
                         MinimumSize = new Size(1, 30),
                         Height = 30,
                         Padding = new Padding(20, 0, 20, 0),
-                        BackgroundColor = ColorHelper.PrilatixOrange,
+                        BackgroundColor = ColorHelper.CdeskOrange,
                         Items = {new StackLayoutItem {Control = ListingTitle, Expand = true}}
                     };
 
@@ -464,7 +464,7 @@ namespace RenlaVio
             var dialog = new Form
             {
                 WindowStyle = WindowStyle.None,
-                BackgroundColor = ColorHelper.PrilatixDark,
+                BackgroundColor = ColorHelper.CdeskDark,
                 Content = calendar,
                 Location = new Point((int)pos.X, (int)(pos.Y + PickDateButton.Height)),
                 Style = "dark"

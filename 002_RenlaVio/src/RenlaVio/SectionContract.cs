@@ -7,7 +7,7 @@ using System;
 using ValroRo;
 using Cdesk.CdeskEvent;
 using System.IO;
-using Cdesk.EventArgs;
+using Prilatix.EventArgs;
 
 namespace RenlaVio
 {

@@ -8,7 +8,7 @@ using Eto.Drawing;
 using ApiPortal = Cdesk.ApiPortal;
 using System.Threading.Tasks;
 using System.Threading;
-using Cdesk.EventArgs;
+using Prilatix.EventArgs;
 
 namespace RenlaVio
 {
@@ -64,10 +64,10 @@ namespace RenlaVio
 			{
 				// Setting 5 holds the global settings hash and setting 0 the client token; both
 				// fall back to an empty string when missing.
-				var s = CdeskRepository.GetItem<DbSetting>(5);
+				var s = PrilatixRepository.GetItem<DbSetting>(5);
 				var globalSettingsHash = s is null ? "" : s.value;
 
-				var i = CdeskRepository.GetItem<DbSetting>(0);
+				var i = PrilatixRepository.GetItem<DbSetting>(0);
 				var otherClientToken = i is null || string.IsNullOrEmpty(i.value) ? "" : i.value;
 
 				ApiPortal.MdeviceSync result = ApiPortal.Get<ApiPortal.MdeviceSync>(
@@ -80,7 +80,7 @@ namespace RenlaVio
 				// unchanged.
 				if (result != null && result.email != null && result.email.Count > 0)
 				{
-					CdeskRepository.SaveItems<Email>(result.email);
+					PrilatixRepository.SaveItems<Email>(result.email);
 				}
 			});
 		}

@@ -7,10 +7,10 @@ using Cdesk.DocMerge;
 using Newtonsoft.Json;
 using Grpc.Core;
 using System.Net.Http;
-using Cdesk.ApiPortal;
+using Prilatix.ApiPortal;
 using ValroRo;
 using System.IO;
-using Cdesk.EventArgs;
+using Prilatix.EventArgs;
 
 namespace RenlaVio
 {
@@ -105,7 +105,7 @@ namespace RenlaVio
 					value = Language.Translate("cdesk_tasks_assign_c")
 				});
 
-			if (CdeskApp.Config.GlobalSettings.request != null && CdeskApp.Config.GlobalSettings.request.enabled)
+			if (PrilatixApp.Config.GlobalSettings.request != null && PrilatixApp.Config.GlobalSettings.request.enabled)
 			{
 				links.Add(
 					new InovaObject
@@ -115,7 +115,7 @@ namespace RenlaVio
 					});
 			}
 
-			if (CdeskApp.Config.GlobalSettings.contract != null && CdeskApp.Config.GlobalSettings.contract.enabled)
+			if (PrilatixApp.Config.GlobalSettings.contract != null && PrilatixApp.Config.GlobalSettings.contract.enabled)
 			{
 				links.Add(
 					new InovaObject
@@ -125,7 +125,7 @@ namespace RenlaVio
 					});
 			}
 
-			if (CdeskApp.Config.GlobalSettings.workorder != null && CdeskApp.Config.GlobalSettings.workorder.enabled)
+			if (PrilatixApp.Config.GlobalSettings.workorder != null && PrilatixApp.Config.GlobalSettings.workorder.enabled)
 			{
 				links.Add(
 					new InovaObject
@@ -135,7 +135,7 @@ namespace RenlaVio
 					});
 			}
 
-			if (CdeskApp.Config.GlobalSettings.task != null && CdeskApp.Config.GlobalSettings.task.enabled)
+			if (PrilatixApp.Config.GlobalSettings.task != null && PrilatixApp.Config.GlobalSettings.task.enabled)
 			{
 				links.Add(
 					new InovaObject

@@ -85,7 +85,7 @@ namespace RenlaVio
                             detailPanel.Detach();
                             detailPanel.DetachAndDispose(true);
                             detailPanel = null;
-                            Splitter.Panel2 = new PixelLayout { BackgroundColor = ColorHelper.PrilatixDark };
+                            Splitter.Panel2 = new PixelLayout { BackgroundColor = ColorHelper.CdeskDark };
                             Splitter.Panel2MinimumSize = 0;
                             Splitter.Panel2.Visible = false;
                             closeChoosen = true;
@@ -110,7 +110,7 @@ namespace RenlaVio
                             if (c != null)
                             {
                                 c.DetachAndDispose(true);
-                                Splitter.Panel2 = new PixelLayout { BackgroundColor = ColorHelper.PrilatixDark };
+                                Splitter.Panel2 = new PixelLayout { BackgroundColor = ColorHelper.CdeskDark };
                                 Splitter.Panel2MinimumSize = 0;
                                 Splitter.Panel2.Visible = false;
 

@@ -250,7 +250,7 @@ namespace RenlaVio
 				return;
 			// On the mobile platform the picker's own pop-up is opened by changing its style;
 			// setting it empty first makes the "open" style apply even when it was already set.
-			if(CdeskApplication.CdeskInstance.GetPlatform == eTpPlatformID.IXRANIA_MOBILE_DIRECT)
+			if(PrilatixApplication.PrilatixInstance.GetPlatform == eTpPlatformID.IXRANIA_MOBILE_DIRECT)
 			{
 				dateTimePicker.Style = "";
 				dateTimePicker.Style = "open";

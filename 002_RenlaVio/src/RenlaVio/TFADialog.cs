@@ -32,7 +32,7 @@ namespace RenlaVio
 					Placeholder = "2FA code",
 					PlaceholderFont = FormHelper.PoppinsItalic,
 					Font = FormHelper.PoppinsRegular,
-					TextColor = CdeskColors.DefaultForeground
+					TextColor = PrilatixColors.DefaultForeground
 				};
 
 				button = new Eto.Forms.Button(
@@ -70,7 +70,7 @@ namespace RenlaVio
 
 				var infoAreaStyle = new Eto.Forms.Panel
 				{
-					BackgroundColor = CdeskColors.DefaultBackground,
+					BackgroundColor = PrilatixColors.DefaultBackground,
 					Style = "DropDownPanel",
 				};
 

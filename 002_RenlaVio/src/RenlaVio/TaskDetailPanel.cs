@@ -1,5 +1,5 @@
 using Prilatix;
-using Cdesk.Enums;
+using Prilatix.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -202,9 +202,9 @@ namespace RenlaVio
                     {
                         _object = new Prilatix.Task()
                         {
-                            id = CdeskRepository.Count<Prilatix.Task>() + 123456,
+                            id = PrilatixRepository.Count<Prilatix.Task>() + 123456,
                             mobile_sync = ObjectStatus.New,
-                            solver_id = CdeskApp.Config.User.Is_solver ? CdeskApp.Config.User.id : 0,
+                            solver_id = PrilatixApp.Config.User.Is_solver ? PrilatixApp.Config.User.id : 0,
                             status = 10
                         };
                         // TaskLink.None and TaskLink.Fill set no link field.
@@ -230,7 +230,7 @@ namespace RenlaVio
                     }
                     else
                     {
-                        _object = CdeskRepository.GetItem<Prilatix.Task>(Id_obj);
+                        _object = PrilatixRepository.GetItem<Prilatix.Task>(Id_obj);
                     }
                 }
                 return _object;
@@ -253,7 +253,7 @@ namespace RenlaVio
                       {
                           // Fulfilments need an existing task, read rights and the global fill
                           // feature switched on.
-                          if (Object.mobile_sync != ObjectStatus.New && Acl.Access(Acl.Modules.fulfillment, Acl.Action.Read, false) && CdeskApp.Config.GlobalSettings.fill.enabled)
+                          if (Object.mobile_sync != ObjectStatus.New && Acl.Access(Acl.Modules.fulfillment, Acl.Action.Read, false) && PrilatixApp.Config.GlobalSettings.fill.enabled)
                           {
                               _subLayouts.Add(FillsTab);
                           }
@@ -386,7 +386,7 @@ namespace RenlaVio
             }
             catch (global::System.Exception e)
             {
-                CdeskLogger.Log(global::System.Reflection.MethodBase.GetCurrentMethod().DeclaringType + "/" + global::System.Reflection.MethodBase.GetCurrentMethod().Name, e);
+                PrilatixLogger.Log(global::System.Reflection.MethodBase.GetCurrentMethod().DeclaringType + "/" + global::System.Reflection.MethodBase.GetCurrentMethod().Name, e);
             }
 
         }
@@ -455,7 +455,7 @@ namespace RenlaVio
                         Eto.Forms.Clipboard.Instance.Clear();
                         // The clipboard gets the same direct task link shown as the button's
                         // tooltip.
-                        Eto.Forms.Clipboard.Instance.Text = Prilatix.Connection.GetServerProtocol(CdeskApp.Config.Server, false) + "?env_hsm=1/#!/cdesk/task/" + Id_obj + "?direct_link=true";
+                        Eto.Forms.Clipboard.Instance.Text = Prilatix.Connection.GetServerProtocol(PrilatixApp.Config.Server, false) + "?env_hsm=1/#!/cdesk/task/" + Id_obj + "?direct_link=true";
                     })
                     {
                         MenuText = Language.Translate("cdesk_default_copy")
@@ -465,7 +465,7 @@ namespace RenlaVio
                     menu.Items.Add(copyCommand, 0);
                     menu.Show();
                 });
-                webButton.ToolTip = Prilatix.Connection.GetServerProtocol(CdeskApp.Config.Server, false) + "?env_hsm=1/#!/cdesk/task/" + Id_obj + "?direct_link=true";
+                webButton.ToolTip = Prilatix.Connection.GetServerProtocol(PrilatixApp.Config.Server, false) + "?env_hsm=1/#!/cdesk/task/" + Id_obj + "?direct_link=true";
                 webButton.Image = new Eto.Drawing.Bitmap(Eto.Drawing.Bitmap.FromResource("RenlaVio.Resources.controls.web.png"), 35, 35, Eto.Drawing.ImageInterpolation.High);
                 webButton.ImagePosition = Eto.Forms.ButtonImagePosition.Overlay;
                 webButton.Width = 35;

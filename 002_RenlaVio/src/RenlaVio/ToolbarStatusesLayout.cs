@@ -23,7 +23,7 @@ namespace RenlaVio
             SyncIcon = new ImageView
             {
                 Image = PrilatixForm.WsUnk,
-                BackgroundColor = ColorHelper.PrilatixDark
+                BackgroundColor = ColorHelper.CdeskDark
             };
             SyncLayout = new StackLayout
             {
@@ -35,7 +35,7 @@ namespace RenlaVio
             {
                 Font = FormHelper.SansProRegular,
                 Text = Language.Translate("prilatix_sync"),
-                BackgroundColor = ColorHelper.PrilatixDark,
+                BackgroundColor = ColorHelper.CdeskDark,
                 TextColor = ColorHelper.White,
                 VerticalAlignment = VerticalAlignment.Center,
                 Wrap = WrapMode.Word
@@ -43,7 +43,7 @@ namespace RenlaVio
             WebsocketIcon = new ImageView
             {
                 Image = PrilatixForm.WsUnk,
-                BackgroundColor = ColorHelper.PrilatixDark
+                BackgroundColor = ColorHelper.CdeskDark
             };
             WebsocketLayout = new StackLayout
             {
@@ -55,7 +55,7 @@ namespace RenlaVio
             {
                 Font = FormHelper.SansProRegular,
                 Text = "Websocket",
-                BackgroundColor = ColorHelper.PrilatixDark,
+                BackgroundColor = ColorHelper.CdeskDark,
                 TextColor = ColorHelper.White
             };
             // Labels are added before icons, so each icon sits to the right of its label.

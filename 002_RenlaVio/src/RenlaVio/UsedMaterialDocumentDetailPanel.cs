@@ -1,5 +1,5 @@
 using Prilatix;
-using Cdesk.Enums;
+using Prilatix.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -34,7 +34,7 @@ namespace RenlaVio
                     {
                         _object = new Prilatix.UsedMaterialDocument()
                         {
-                            id = CdeskRepository.Count<Prilatix.UsedMaterialDocument>() + 123456,
+                            id = PrilatixRepository.Count<Prilatix.UsedMaterialDocument>() + 123456,
                             fill_id = fill != null ? fill.id : 0,
                             doc_type = 1, //=Выдача
                             mobile_sync = ObjectStatus.New,
@@ -49,7 +49,7 @@ namespace RenlaVio
                     }
                     else
                     {
-                        _object = CdeskRepository.GetItem<Prilatix.UsedMaterialDocument>(Id_obj);
+                        _object = PrilatixRepository.GetItem<Prilatix.UsedMaterialDocument>(Id_obj);
                     }
                 }
                 return _object;
@@ -187,7 +187,7 @@ namespace RenlaVio
             }
             catch (global::System.Exception e)
             {
-                CdeskLogger.Log(global::System.Reflection.MethodBase.GetCurrentMethod().DeclaringType + "/" + global::System.Reflection.MethodBase.GetCurrentMethod().Name, e);
+                PrilatixLogger.Log(global::System.Reflection.MethodBase.GetCurrentMethod().DeclaringType + "/" + global::System.Reflection.MethodBase.GetCurrentMethod().Name, e);
             }
 
         }
@@ -235,7 +235,7 @@ namespace RenlaVio
                 var uf = ApiPortal.GetList<UsedMaterialDocumentEntry>("api/warehouse/mdevice/materialdocentry", "", "usedmaterial_doc_id=" + Object.id, skip: null);
                 if (uf != null)
                 {
-                    CdeskRepository.SaveItems<UsedMaterialDocumentEntry>(uf);
+                    PrilatixRepository.SaveItems<UsedMaterialDocumentEntry>(uf);
                 }
             }
             var obj = PostManager.SyncObject(Object, "api/warehouse/mdevice/materialdoc/", "", () =>

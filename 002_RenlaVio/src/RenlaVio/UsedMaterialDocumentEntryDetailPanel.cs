@@ -1,5 +1,5 @@
 using Prilatix;
-using Cdesk.Enums;
+using Prilatix.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -33,7 +33,7 @@ namespace RenlaVio
                     {
                         _object = new Prilatix.UsedMaterialDocumentEntry()
                         {
-                            id = CdeskRepository.Count<Prilatix.UsedMaterialDocumentEntry>() + 123456,
+                            id = PrilatixRepository.Count<Prilatix.UsedMaterialDocumentEntry>() + 123456,
                             usedmaterial_doc_id = document.id,
                             mobile_sync = ObjectStatus.New
                         };
@@ -41,7 +41,7 @@ namespace RenlaVio
                     }
                     else
                     {
-                        _object = CdeskRepository.GetItem<Prilatix.UsedMaterialDocumentEntry>(Id_obj);
+                        _object = PrilatixRepository.GetItem<Prilatix.UsedMaterialDocumentEntry>(Id_obj);
                     }
                 }
                 return _object;
@@ -154,14 +154,14 @@ namespace RenlaVio
                 var doc = ApiPortal.Get<UsedMaterialDocument>("api/warehouse/mdevice/materialdoc/" + document.id, "", "");
                 if (doc != null)
                 {
-                    CdeskRepository.SaveItem<Prilatix.UsedMaterialDocument>(doc);
+                    PrilatixRepository.SaveItem<Prilatix.UsedMaterialDocument>(doc);
                 }
                 SyncObject();
                 RefreshContent();
             }
             catch (global::System.Exception e)
             {
-                CdeskLogger.Log(global::System.Reflection.MethodBase.GetCurrentMethod().DeclaringType + "/" + global::System.Reflection.MethodBase.GetCurrentMethod().Name, e);
+                PrilatixLogger.Log(global::System.Reflection.MethodBase.GetCurrentMethod().DeclaringType + "/" + global::System.Reflection.MethodBase.GetCurrentMethod().Name, e);
             }
 
         }

@@ -41,7 +41,7 @@ namespace RenlaVio
                     {
                         _object = new Wall()
                         {
-                            id = CdeskRepository.Count<Wall>() + 123456,
+                            id = PrilatixRepository.Count<Wall>() + 123456,
                             mobile_sync = Enums.ObjectStatus.New,
                         };
 
@@ -51,7 +51,7 @@ namespace RenlaVio
                     }
                     else
                     {
-                        _object = CdeskRepository.GetItem<Wall>(Id_obj);
+                        _object = PrilatixRepository.GetItem<Wall>(Id_obj);
                     }
                 }
 
@@ -72,7 +72,7 @@ namespace RenlaVio
                 {
                     // Only rows whose deleted_at is still the default minimum date count as live.
                     // The left join leaves user_name null for users missing locally.
-                    _wallUsers = CdeskRepository.Query<WallUser>("SELECT WallUser.*,User.name as user_name FROM WallUser LEFT JOIN User ON User.id = WallUser.id_user WHERE id_wall=? AND datetime(WallUser.deleted_at) = datetime('0001-01-01 00:00:00')", Id_obj);
+                    _wallUsers = PrilatixRepository.Query<WallUser>("SELECT WallUser.*,User.name as user_name FROM WallUser LEFT JOIN User ON User.id = WallUser.id_user WHERE id_wall=? AND datetime(WallUser.deleted_at) = datetime('0001-01-01 00:00:00')", Id_obj);
                 }
 
                 return _wallUsers;
@@ -289,7 +289,7 @@ namespace RenlaVio
             }
             catch (Exception e)
             {
-                CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, e);
+                PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, e);
             }
         }
 
@@ -319,7 +319,7 @@ namespace RenlaVio
             }
 
             // Only the author may change an existing post. Anyone may create a new one.
-            if (Object.insertedby != CdeskApp.Config.User.id && Object.mobile_sync != Enums.ObjectStatus.New)
+            if (Object.insertedby != PrilatixApp.Config.User.id && Object.mobile_sync != Enums.ObjectStatus.New)
             {
                 Application.Instance.Invoke(() =>
                 {
@@ -365,7 +365,7 @@ namespace RenlaVio
             {
                 // Store the received recipients and readers first, so the refreshed lists read
                 // them back from the database.
-                CdeskRepository.SaveItems(item.wall_users);
+                PrilatixRepository.SaveItems(item.wall_users);
                 RefreshLists();
             }
 

@@ -249,7 +249,7 @@ namespace RenlaVio
                     string syncTask = response.type.Replace("mdeviceSync/", "");
 
                     if (syncTask != "draft")
-                        PrilatixSync.PartialSync(syncTask);
+                        CdeskSync.PartialSync(syncTask);
                 }
                 else
                 {
@@ -273,7 +273,7 @@ namespace RenlaVio
                             break;
 
                         case "fetchData":
-                            PrilatixSync.Start();
+                            CdeskSync.Start();
                             break;
 
                         case "takeRecordLock":

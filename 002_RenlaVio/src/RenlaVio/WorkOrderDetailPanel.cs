@@ -69,10 +69,10 @@ namespace RenlaVio
                     {
                         _object = new WorkOrder()
                         {
-                            id = CdeskRepository.Count<WorkOrder>() + 123456,
+                            id = PrilatixRepository.Count<WorkOrder>() + 123456,
                             mobile_sync = Enums.ObjectStatus.New,
                             status_id = 1,
-                            solver_id = CdeskApp.Config.User.Is_solver ? CdeskApp.Config.User.id : 0,
+                            solver_id = PrilatixApp.Config.User.Is_solver ? PrilatixApp.Config.User.id : 0,
                             files = new List<Attachment>(),
                             entered_by = request == null ? 0 : (request.user_entered_by ?? 0),
                             applicant = request == null ? "" : request.applicant,
@@ -86,10 +86,10 @@ namespace RenlaVio
                     }
                     else
                     {
-                        _object = CdeskRepository.GetItem<WorkOrder>(Id_obj);
+                        _object = PrilatixRepository.GetItem<WorkOrder>(Id_obj);
                         // Reload the parent request so the internal-fill button can use its
                         // company.
-                        request = CdeskRepository.GetItem<Request>(_object.request_id);
+                        request = PrilatixRepository.GetItem<Request>(_object.request_id);
                     }
                     // Set only when the object is first loaded, so changing the status in the form
                     // does not change the lock mode until a sync.
@@ -111,7 +111,7 @@ namespace RenlaVio
             {
                 if (_workOrders == null)
                 {
-                    _workOrders = CdeskRepository.Query<WorkOrder>($"SELECT WorkOrder.*, Company.name as company_name FROM WorkOrder {MainWorkOrderManager.joinUserAndCompany} WHERE WorkOrder.request_id = ?", Object.request_id);
+                    _workOrders = PrilatixRepository.Query<WorkOrder>($"SELECT WorkOrder.*, Company.name as company_name FROM WorkOrder {MainWorkOrderManager.joinUserAndCompany} WHERE WorkOrder.request_id = ?", Object.request_id);
                 }
 
                 return _workOrders;
@@ -154,7 +154,7 @@ namespace RenlaVio
                         }
                         // The fills tab also needs the fill feature turned on in the global
                         // settings.
-                        if (Object.mobile_sync != Enums.ObjectStatus.New && CdeskApp.Config.GlobalSettings.fill != null && CdeskApp.Config.GlobalSettings.fill.enabled && Acl.Access(Acl.Modules.request_workorder_record_tab_fill, Acl.Action.Read, false))
+                        if (Object.mobile_sync != Enums.ObjectStatus.New && PrilatixApp.Config.GlobalSettings.fill != null && PrilatixApp.Config.GlobalSettings.fill.enabled && Acl.Access(Acl.Modules.request_workorder_record_tab_fill, Acl.Action.Read, false))
                         {
                             _subLayouts.Add(FillsTab);
                         }
@@ -376,14 +376,14 @@ namespace RenlaVio
         public WorkOrderDetailPanel(int id, int req_id = -1) : base()
         {
             Id_obj = id;
-            request = CdeskRepository.GetItem<Request>(req_id);
+            request = PrilatixRepository.GetItem<Request>(req_id);
             InitView();
         }
 
         public WorkOrderDetailPanel(SectionPanel<WorkOrder> sectionPanel, int id, int req_id = -1) : base(sectionPanel)
         {
             Id_obj = id;
-            request = CdeskRepository.GetItem<Request>(req_id);
+            request = PrilatixRepository.GetItem<Request>(req_id);
             InitView();
         }
 
@@ -463,7 +463,7 @@ namespace RenlaVio
             }
             catch (Exception e)
             {
-                CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, e);
+                PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, e);
             }
         }
 
@@ -568,7 +568,7 @@ namespace RenlaVio
                             Clipboard.Instance.Clear();
                             // The same direct link to this order is built here and in the tooltip
                             // below, so keep the two in step.
-                            Clipboard.Instance.Text = Connection.GetServerProtocol(CdeskApp.Config.Server, false) + "?env_hsm=1/#!/cdesk/workorder/" + Id_obj.ToString() + "?direct_link=true";
+                            Clipboard.Instance.Text = Connection.GetServerProtocol(PrilatixApp.Config.Server, false) + "?env_hsm=1/#!/cdesk/workorder/" + Id_obj.ToString() + "?direct_link=true";
                         })
                         { MenuText = Language.Translate("cdesk_default_copy") };
 
@@ -577,7 +577,7 @@ namespace RenlaVio
                         contextMenu.Show();
                     })
                     {
-                        ToolTip = Connection.GetServerProtocol(CdeskApp.Config.Server, false) + "?env_hsm=1/#!/cdesk/workorder/" + Id_obj.ToString() + "?direct_link=true",
+                        ToolTip = Connection.GetServerProtocol(PrilatixApp.Config.Server, false) + "?env_hsm=1/#!/cdesk/workorder/" + Id_obj.ToString() + "?direct_link=true",
                         Image = new Bitmap(Bitmap.FromResource("RenlaVio.Resources.controls.web.png"), 35, 35, ImageInterpolation.High),
                         ImagePosition = ButtonImagePosition.Overlay,
                         Width = 35,

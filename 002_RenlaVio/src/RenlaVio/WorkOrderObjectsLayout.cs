@@ -50,11 +50,11 @@ namespace RenlaVio
                     // is still loaded.
                     try
                     {
-                        company = CdeskRepository.GetItem<Request>(Object.request_id).id_company;
+                        company = PrilatixRepository.GetItem<Request>(Object.request_id).id_company;
                     }
                     catch { }
                     var extra =
-                        $"?all-routes=true&maingroupId=0&maingroupIds={string.Join(",", CdeskApp.Config.GlobalSettings.request.device.maingroup)}&company={company}&excludedCategoryId=9&fieldset=list&moduleCode=workorder";
+                        $"?all-routes=true&maingroupId=0&maingroupIds={string.Join(",", PrilatixApp.Config.GlobalSettings.request.device.maingroup)}&company={company}&excludedCategoryId=9&fieldset=list&moduleCode=workorder";
 
                     selectableDevicesAll = ApiPortal.GetList<DeviceObject>($"api/cmdb/ci/pg:1/pp:all/{extra}")
                         .Where(arg => !devicesTemp.Contains(arg.id)).ToList();
@@ -71,7 +71,7 @@ namespace RenlaVio
                     {
                         // Only on Mac, each group is preceded by a header row with id -1 and
                         // IsGroup set; on other platforms the list holds only devices.
-                        if (CdeskApplication.CdeskInstance.GetPlatform == Platform.Mac)
+                        if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac)
                         {
                             list.Add(new DeviceObject()
                             {

@@ -75,7 +75,7 @@ namespace RenlaVio {
                     // Detached from its current row so it can be re-added to a new one.
                     control.Detach();
                     // Falls back to the control's own Width when the measured width is 0.
-                    int width = CdeskApplication.CdeskInstance.GetWidth(control);
+                    int width = PrilatixApplication.PrilatixInstance.GetWidth(control);
                     if(width == 0) {
                         width = control.Width;
                     }

@@ -92,7 +92,7 @@ namespace RenlaVio.Dialogs
 			})
 			{
 				Text = Prilatix.Language.Translate("save"),
-				BackgroundColor = ColorHelper.PrilatixOrange,
+				BackgroundColor = ColorHelper.CdeskOrange,
 				TextColor = Colors.White,
 				Style = "rounded"
 			}, xscale: false, yscale: false);

@@ -84,7 +84,7 @@ namespace RenlaVio.Preview
         {
             fileIconImageView = new ImageView { Image = ResourcesManager.GetImage("ico-attachment") };
             expandIconImageView = new ImageView { Image = Bitmap.FromResource("RenlaVio.Resources.fa_gray.small.dropdown.png") };
-            linkButton = new LinkButton { TextColor = CdeskColors.LinkButton };
+            linkButton = new LinkButton { TextColor = PrilatixColors.LinkButton };
 
             Items.Add(fileIconImageView);
             Items.Add(new StackLayoutItem { Control = linkButton, Expand = true });
@@ -111,7 +111,7 @@ namespace RenlaVio.Preview
                         var menuItem = new ButtonMenuItem((s, o) =>
                             {
                                 CellFile.ShowFile(attachment);
-                            }) { Text = attachment.filename, Image = CdeskApplication.CdeskInstance.GetIcon(attachment.filename) };
+                            }) { Text = attachment.filename, Image = PrilatixApplication.PrilatixInstance.GetIcon(attachment.filename) };
 
                         menuItem.Style = "AttachmentPreviewPanel";
                         popupMenu.Items.Add(menuItem);

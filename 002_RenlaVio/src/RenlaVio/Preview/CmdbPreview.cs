@@ -6,7 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Threading;
 using Prilatix;
-using Cdesk.Enums;
+using Prilatix.Enums;
 
 namespace RenlaVio.Preview
 {
@@ -66,7 +66,7 @@ namespace RenlaVio.Preview
                     {
                         // An item with no ticket relations produces "IN ()", which SQLite rejects;
                         // the catch then yields an empty ticket list.
-                        requests = CdeskRepository.Query<Request>("SELECT * FROM Request WHERE id IN (" + String.Join(",", obj.RequestRelations.Select(arg => arg.request_id)) + ")");
+                        requests = PrilatixRepository.Query<Request>("SELECT * FROM Request WHERE id IN (" + String.Join(",", obj.RequestRelations.Select(arg => arg.request_id)) + ")");
                     }
                     catch
                     {
@@ -98,30 +98,30 @@ namespace RenlaVio.Preview
             this.Spacing = RootLayoutSpacing;
             closeBtn = new RoundedImageButton(RoundedBtnRadius)
             {
-                BackgroundColor = CdeskColors.ToolbarButtonBackground,
-                TextColor = CdeskColors.Text1,
+                BackgroundColor = PrilatixColors.ToolbarButtonBackground,
+                TextColor = PrilatixColors.Text1,
                 Image = ResourcesManager.GetImage("button-ico-close"),
                 Text = Language.Translate("cdesk_default_close"),
             };
             
             openBtn = new RoundedImageButton(RoundedBtnRadius)
             {
-                BackgroundColor = CdeskColors.AccentColor,
+                BackgroundColor = PrilatixColors.AccentColor,
                 TextColor = Eto.Drawing.Colors.White,
                 Text = Language.Translate("cdesk_default_open"),
             };
 
             saveBtn = new RoundedImageButton(RoundedBtnRadius)
             {
-                BackgroundColor = CdeskColors.AccentColor,
+                BackgroundColor = PrilatixColors.AccentColor,
                 TextColor = Eto.Drawing.Colors.White,
                 Text = Language.Translate("save"),
             };
 
             cancelBtn = new RoundedImageButton(RoundedBtnRadius)
             {
-                BackgroundColor = CdeskColors.ToolbarButtonBackground,
-                TextColor = CdeskColors.Text1,
+                BackgroundColor = PrilatixColors.ToolbarButtonBackground,
+                TextColor = PrilatixColors.Text1,
                 Image = ResourcesManager.GetImage("button-ico-close"),
                 Text = Language.Translate("cdesk_discard_lbl"),
             };
@@ -186,7 +186,7 @@ namespace RenlaVio.Preview
         /// </summary>
         private async void CancelClicked(object sender, EventArgs e)
         {
-            var originalObject = CdeskRepository.GetItem<CmdbCi>(Object.id);
+            var originalObject = PrilatixRepository.GetItem<CmdbCi>(Object.id);
             BulkSaveDialog<CmdbCi, CmdbCi>.CopyValues<CmdbCi>(Object, originalObject);
 
             await InitAsync(Object, new CancellationTokenSource().Token);
@@ -261,7 +261,7 @@ namespace RenlaVio.Preview
                 // ci vom Server holen - muss isnert sein.
                 var apiItem = ApiPortal.Get<CmdbCi>("api/cmdb/mdevice/ci/" + result.Data.id.ToString());
                 BulkSaveDialog<CmdbCi, CmdbCi>.CopyValues<CmdbCi>(Object, apiItem);
-                CdeskRepository.SaveItem(apiItem, false);
+                PrilatixRepository.SaveItem(apiItem, false);
 
                 await InitAsync(this.Object, new CancellationTokenSource().Token);
                 ObjectSaved?.Invoke(this, Object);

@@ -129,7 +129,7 @@ namespace RenlaVio.Preview
 
                             // Only values still in use are offered, so a retired value finds no
                             // match in the list.
-                            var results = CdeskRepository.Query<CustomEnumVal>("SELECT * FROM CustomEnumVal WHERE enum_id = ? AND in_use = ?", baseProperty.customenum_id, true).Select(arg =>
+                            var results = PrilatixRepository.Query<CustomEnumVal>("SELECT * FROM CustomEnumVal WHERE enum_id = ? AND in_use = ?", baseProperty.customenum_id, true).Select(arg =>
                             {
                                 return new InovaObject
                                 {

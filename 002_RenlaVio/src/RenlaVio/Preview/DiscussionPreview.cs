@@ -45,7 +45,7 @@ namespace RenlaVio.Preview
                 }
                 else
                 {
-                    email = CdeskRepository.GetItem<Email>(Object.id_email);
+                    email = PrilatixRepository.GetItem<Email>(Object.id_email);
                     titleLbl1.Text = Language.Translate("sent_message") + ": ";
                     titleLbl2.Text = email != null ? email.subject : "";
                 }
@@ -125,8 +125,8 @@ namespace RenlaVio.Preview
 
             closeBtn = new RoundedImageButton(RoundedBtnRadius, false)
             {
-                BackgroundColor = CdeskColors.ToolbarButtonBackground,
-                TextColor = CdeskColors.Text1,
+                BackgroundColor = PrilatixColors.ToolbarButtonBackground,
+                TextColor = PrilatixColors.Text1,
                 Image = ResourcesManager.GetImage("button-ico-close"),
                 Text = Language.Translate("cdesk_default_close")
             };

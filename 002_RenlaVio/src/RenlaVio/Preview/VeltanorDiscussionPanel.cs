@@ -42,7 +42,7 @@ namespace RenlaVio.Preview
                 try
                 {
                     // aktualisiere CIs
-                    requests = CdeskRepository.Query<Request>("SELECT * FROM Request WHERE chat_unanswered_count > 0");
+                    requests = PrilatixRepository.Query<Request>("SELECT * FROM Request WHERE chat_unanswered_count > 0");
                     // Relations must be loaded before the id list is built, because related
                     // tickets' items are counted for the ticket that links them.
                     Request.MassLoadReqToReqRelations(requests);
@@ -57,7 +57,7 @@ namespace RenlaVio.Preview
                     // Only relations with a device, and neither the relation nor the ticket
                     // deleted, count; the deleted columns hold the minimum date when not deleted.
                     // The query uses the id list before duplicates are removed.
-                    var requestCiRelations = CdeskRepository.Query<RequestToCIRelations>("SELECT * FROM RequestToCIRelations WHERE " +
+                    var requestCiRelations = PrilatixRepository.Query<RequestToCIRelations>("SELECT * FROM RequestToCIRelations WHERE " +
                         " request_id in (" + String.Join(",", reqIds) + ") " +
                         " AND device_id > 0 AND datetime(deleted_at) = datetime('0001-01-01 00:00:00') AND datetime(req_deleted_at) = datetime('0001-01-01 00:00:00')");
                     this.requestCiRelations = new Dictionary<Request, List<int>>();
@@ -171,7 +171,7 @@ namespace RenlaVio.Preview
             spinner = new ProgressBar { Enabled = true, Height = 5 };
             spinner.Style = "unified";
             spinner.Indeterminate = false;
-            spinner.BackgroundColor = CdeskColors.DefaultBackground;
+            spinner.BackgroundColor = PrilatixColors.DefaultBackground;
 
             reqListBox = new ListBox();
             reqListBox.Style = "unified";
@@ -262,7 +262,7 @@ namespace RenlaVio.Preview
 
                 this.request = selectedRequestPreview;
                 // The ids come from integer device ids, so the joined list holds only numbers.
-                var ciPreviews = CdeskRepository.Query<DiscussionCiEventArg>("SELECT id as CiId, name as CiName FROM CmdbCi WHERE id in (" + string.Join(",", ciIds) + ")");
+                var ciPreviews = PrilatixRepository.Query<DiscussionCiEventArg>("SELECT id as CiId, name as CiName FROM CmdbCi WHERE id in (" + string.Join(",", ciIds) + ")");
 
                 foreach(var ciPreview in ciPreviews)
                 {

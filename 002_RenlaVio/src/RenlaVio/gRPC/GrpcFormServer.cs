@@ -22,8 +22,8 @@ namespace RenlaVio.gRPC
 {
     public class GrpcFormServer : FormBase
     {
-        public CdeskForm Cdesk => CdeskApplication.CdeskInstance?.Form;
-        public CdeskForm2 Cdesk2 => CdeskApplication.CdeskInstance?.Main;
+        public PrilatixForm Cdesk => PrilatixApplication.PrilatixInstance?.Form;
+        public PrilatixForm2 Cdesk2 => PrilatixApplication.PrilatixInstance?.Main;
         private bool close;
 
         public void Debug()
@@ -32,7 +32,7 @@ namespace RenlaVio.gRPC
             Application.Instance.Invoke(async () =>
             {
                 await InternetAccess.CheckConnection();
-                var form = new CdeskForm2();
+                var form = new PrilatixForm2();
                 form.Show();
             });
         }
@@ -75,7 +75,7 @@ namespace RenlaVio.gRPC
             {
                 // The new config is set before the UI work so Init and Recreate read the fresh
                 // credentials.
-                CdeskApp.Config = new DbConfig(request.Server, request.User, request.Pass, request.ConnId, request.RefreshToken);
+                PrilatixApp.Config = new DbConfig(request.Server, request.User, request.Pass, request.ConnId, request.RefreshToken);
                 Connection.Client.AccessToken = request.Token;
 
                 // Control state must change on the UI thread, so the form work is marshalled
@@ -122,7 +122,7 @@ namespace RenlaVio.gRPC
                 bool windowsTerminated = false;
                 Application.Instance.Invoke(() =>
                 {
-                    CdeskApplication.AppQuit(false, false);
+                    PrilatixApplication.AppQuit(false, false);
                     windowsTerminated = !Application.Instance.Windows.Any();
                 });
 
@@ -152,7 +152,7 @@ namespace RenlaVio.gRPC
                         // The prompt appears only when the device version is at least 3.1.360 and
                         // newer than the last full sync version; otherwise the section opens
                         // directly.
-                        if (CdeskApp.Config.MdeviceVersion >= deviceVersionFrom && CdeskApp.Config.MdeviceVersion > CdeskApp.Config.FullSyncVersion)
+                        if (PrilatixApp.Config.MdeviceVersion >= deviceVersionFrom && PrilatixApp.Config.MdeviceVersion > PrilatixApp.Config.FullSyncVersion)
                         {
                             var affirmative = MessageBox.Show(
                                 "Synchronization required after server upgrade. You can start it by clicking OK.",
@@ -166,7 +166,7 @@ namespace RenlaVio.gRPC
                                 // After a successful full sync the whole process is killed, so
                                 // nothing below runs; a failed sync just returns without opening
                                 // the section.
-                                if (await CdeskApplication.CdeskInstance.TrayClient.FullSync())
+                                if (await PrilatixApplication.PrilatixInstance.TrayClient.FullSync())
                                 {
                                     Process.GetCurrentProcess().Kill();
                                 }
@@ -273,11 +273,11 @@ namespace RenlaVio.gRPC
 
                         string connectorStatus = "";
 
-                        if (CdeskApp.Config != null &&
-                            CdeskApp.Config.GlobalSettings.extsys != null &&
-                            CdeskApp.Config.GlobalSettings.extsys.connectors != null &&
-                            CdeskApp.Config.GlobalSettings.extsys.connectors.exchange != null &&
-                            CdeskApp.Config.GlobalSettings.extsys.connectors.exchange.enabled)
+                        if (PrilatixApp.Config != null &&
+                            PrilatixApp.Config.GlobalSettings.extsys != null &&
+                            PrilatixApp.Config.GlobalSettings.extsys.connectors != null &&
+                            PrilatixApp.Config.GlobalSettings.extsys.connectors.exchange != null &&
+                            PrilatixApp.Config.GlobalSettings.extsys.connectors.exchange.enabled)
                         {
                             if (WebSocket.ExchangeState != null && WebSocket.ExchangeState.content != null)
                             {
@@ -290,11 +290,11 @@ namespace RenlaVio.gRPC
                         else
                             request.ExchangeConnected = true;
 
-                        if (CdeskApp.Config != null &&
-                            CdeskApp.Config.GlobalSettings.extsys != null &&
-                            CdeskApp.Config.GlobalSettings.extsys.connectors != null &&
-                            CdeskApp.Config.GlobalSettings.extsys.connectors.doas != null &&
-                            CdeskApp.Config.GlobalSettings.extsys.connectors.doas.enabled)
+                        if (PrilatixApp.Config != null &&
+                            PrilatixApp.Config.GlobalSettings.extsys != null &&
+                            PrilatixApp.Config.GlobalSettings.extsys.connectors != null &&
+                            PrilatixApp.Config.GlobalSettings.extsys.connectors.doas != null &&
+                            PrilatixApp.Config.GlobalSettings.extsys.connectors.doas.enabled)
                         {
                             if (WebSocket.DoasState != null && WebSocket.DoasState.content != null)
                             {
@@ -373,8 +373,8 @@ namespace RenlaVio.gRPC
                 CdeskSync.SyncInfo = request.Info;
                 CdeskSync.SyncError = request.Error;
 
-                var cdesk = CdeskApplication.CdeskInstance?.Form;
-                if (cdesk != null && CdeskApp.Config != null)
+                var cdesk = PrilatixApplication.PrilatixInstance?.Form;
+                if (cdesk != null && PrilatixApp.Config != null)
                 {
                     Application.Instance?.Invoke(() =>
                     {
@@ -433,15 +433,15 @@ namespace RenlaVio.gRPC
         {
             // Cached settings are cleared so they are reloaded on next access; with no config
             // there is nothing to clear.
-            if (CdeskApp.Config != null)
+            if (PrilatixApp.Config != null)
             {
-                CdeskApp.Config.Acl = null;
-                CdeskApp.Config.Connectors = null;
-                CdeskApp.Config.Enums = null;
-                CdeskApp.Config.GlobalSettings = null;
-                CdeskApp.Config.Logos = null;
-                CdeskApp.Config.UserFolders = null;
-                CdeskApp.Config.User = null;
+                PrilatixApp.Config.Acl = null;
+                PrilatixApp.Config.Connectors = null;
+                PrilatixApp.Config.Enums = null;
+                PrilatixApp.Config.GlobalSettings = null;
+                PrilatixApp.Config.Logos = null;
+                PrilatixApp.Config.UserFolders = null;
+                PrilatixApp.Config.User = null;
             }
 
             return base.GlobalSettingsChanged(request, context);

@@ -65,7 +65,7 @@ namespace RenlaVio.gRPC
 
         public async Task Reopen()
         {
-            if (channel.State == ChannelState.Ready && CdeskApp.Config != null)
+            if (channel.State == ChannelState.Ready && PrilatixApp.Config != null)
                 await client.ReopenAsync(new Empty());
         }
 
@@ -93,19 +93,19 @@ namespace RenlaVio.gRPC
 
         public async Task WebSocketLockConfirm(RawData data)
         {
-            if (channel.State == ChannelState.Ready && CdeskApp.Config != null)
+            if (channel.State == ChannelState.Ready && PrilatixApp.Config != null)
                 await client.WebSocketLockConfirmAsync(data);
         }
 
         public async Task WebSocketTakeLock(RawData data)
         {
-            if (channel.State == ChannelState.Ready && CdeskApp.Config != null)
+            if (channel.State == ChannelState.Ready && PrilatixApp.Config != null)
                 await client.WebSocketTakeLockAsync(data);
         }
 
         public async Task WebSocketTakeWithPerm(RawData data)
         {
-            if (channel.State == ChannelState.Ready && CdeskApp.Config != null)
+            if (channel.State == ChannelState.Ready && PrilatixApp.Config != null)
                 await client.WebSocketTakeWithPermAsync(data);
         }
         /// <summary>

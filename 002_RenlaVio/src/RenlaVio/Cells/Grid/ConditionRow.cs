@@ -270,7 +270,7 @@ namespace RenlaVio.Cells.Grid
 				operatorView.MouseUp += OperatorView_MouseUp;
 				Operator = new OperatorItem(Prilatix.Operator.OR, "OR");
 
-				this.Items.Add(new Panel { Content = operatorView, BackgroundColor = ColorHelper.PrilatixDark, Cursor = Cursors.Pointer });
+				this.Items.Add(new Panel { Content = operatorView, BackgroundColor = ColorHelper.CdeskDark, Cursor = Cursors.Pointer });
 			}
 
 			operandView = new Label() { Width = 25, Height = 25, TextColor = Colors.White, TextAlignment = TextAlignment.Center, VerticalAlignment = VerticalAlignment.Center };

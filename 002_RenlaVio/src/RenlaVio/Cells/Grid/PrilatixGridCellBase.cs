@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 
 namespace RenlaVio.Cells.Grid
 {
-    public abstract class PrilatixGridCellBase : PrilatixCacheCell
+    public abstract class PrilatixGridCellBase : CdeskCacheCell
         {
            
             #region //Edit. Commit etc.. para

@@ -46,7 +46,7 @@ namespace RenlaVio.v2.Models
                 /// Keys used to match sync notifications to this list. It is an array, so one list
                 /// can follow several keys.
                 /// </summary>
-                public string[] CdeskSyncKey { get; }
+                public string[] PrilatixSyncKey { get; }
 
                 /// <summary>
                 /// Defines the  ColumnsConfigDatastore 

@@ -1,6 +1,6 @@
 using Prilatix;
-using Cdesk.ApiPortal;
-using Cdesk.Enums;
+using Prilatix.ApiPortal;
+using Prilatix.Enums;
 using RenlaVio.v2.Helpers;
 using Newtonsoft.Json;
 using System;
@@ -18,7 +18,7 @@ namespace RenlaVio.v2.Services
             return Task.Run(() =>
             {
                 obj.mobile_sync = ObjectStatus.Deleted;
-                CdeskRepository.DeleteItem<T>(obj.id);
+                PrilatixRepository.DeleteItem<T>(obj.id);
                 // Listeners are told only after the local row has been removed, so a handler that
                 // reloads from the local database no longer finds the item.
                 NotificationManager.ObjectDeletedLocal(this, obj);
@@ -74,7 +74,7 @@ namespace RenlaVio.v2.Services
         protected virtual void DeleteItemIfNew(T obj)
         {
             if (obj.mobile_sync == ObjectStatus.New)
-                CdeskRepository.DeleteItem<T>(obj.id);
+                PrilatixRepository.DeleteItem<T>(obj.id);
         }
 
         protected virtual Task<SaveReponse<T>> Save(T obj, bool multi, bool silent = false)
@@ -180,7 +180,7 @@ namespace RenlaVio.v2.Services
         {
             return Task.Run(() =>
             {
-                var item = CdeskRepository.GetItem<T>(obj.id);
+                var item = PrilatixRepository.GetItem<T>(obj.id);
                 var time = DateTime.Now;
                 if (obj is ICustomProperties oc)
                 {
@@ -205,7 +205,7 @@ namespace RenlaVio.v2.Services
                 obj.updated_at_local = time;
                 //called again to refresh. because this method might have changed it.
                 obj.Save();
-                CdeskRepository.SaveItem<T>(obj, false, true);
+                PrilatixRepository.SaveItem<T>(obj, false, true);
                 if (notify)
                     NotificationManager.ObjectSavedLocal(this, obj);
             });

@@ -36,12 +36,12 @@ namespace RenlaVio.v2.Services
         /// ObjectProperties and skip the follow-up sync in AfterSaveSync.
         /// </summary>
         private Version deviceVersionFrom = new Version("3.1.360");
-        protected override bool MultSaveSerial => CdeskApp.Config.MdeviceVersion >= deviceVersionFrom;
+        protected override bool MultSaveSerial => PrilatixApp.Config.MdeviceVersion >= deviceVersionFrom;
         public Task<CmdbCi> Create(int typeId)
         {
             return Task.Run(() =>
             {
-                var type = CdeskRepository.GetItem<CmdbType>(typeId);
+                var type = PrilatixRepository.GetItem<CmdbType>(typeId);
 
 
                 // Offline ids are the local maximum plus 10000 to 99999, so a local max of 500
@@ -51,7 +51,7 @@ namespace RenlaVio.v2.Services
 
                 var item = new CmdbCi
                 {
-                    id = CdeskRepository.MaxId<CmdbCi>() + randomNumber,
+                    id = PrilatixRepository.MaxId<CmdbCi>() + randomNumber,
                     maingroup_id = type != null ? type.maingroup_id : 0,
                     type_id = typeId,
                     mobile_sync = Enums.ObjectStatus.New,
@@ -76,7 +76,7 @@ namespace RenlaVio.v2.Services
             {
                 // Only New and Edited items are returned, oldest local creation first, so they are
                 // sent in the order they were made.
-                var items = CdeskRepository.Query<CmdbCi>($@"
+                var items = PrilatixRepository.Query<CmdbCi>($@"
 SELECT {MainCmdbCiManager.selectFields} 
 FROM CmdbCi
 {MainCmdbCiManager.defaultJoin()}
@@ -84,7 +84,7 @@ WHERE CmdbCi.mobile_sync = ? OR CmdbCi.mobile_sync = ?
 GROUP BY CmdbCi.id
 ORDER BY created_at_local asc, id desc", Enums.ObjectStatus.New, Enums.ObjectStatus.Edited);
 
-                if (CdeskApp.Config.MdeviceVersion >= deviceVersionFrom) ObjectProperties.LoadPrependItems(items);
+                if (PrilatixApp.Config.MdeviceVersion >= deviceVersionFrom) ObjectProperties.LoadPrependItems(items);
                 else CmdbCi.LoadProperties(items);
                 CmdbCi.MassLoadRequestRelations(items);
                 return items;
@@ -97,12 +97,12 @@ ORDER BY created_at_local asc, id desc", Enums.ObjectStatus.New, Enums.ObjectSta
             {
                 // The item is written locally first so the reload query reads back its current
                 // state.
-                CdeskRepository.SaveItem(item, false, true);
-                var newItem = CdeskRepository.Query<CmdbCi>($@"SELECT {MainCmdbCiManager.selectFields} 
+                PrilatixRepository.SaveItem(item, false, true);
+                var newItem = PrilatixRepository.Query<CmdbCi>($@"SELECT {MainCmdbCiManager.selectFields} 
 FROM CmdbCi
 {MainCmdbCiManager.defaultJoin()}
 WHERE CmdbCi.id = ? GROUP BY CmdbCi.id ", item.id).FirstOrDefault();
-                if (CdeskApp.Config.MdeviceVersion >= deviceVersionFrom) ObjectProperties.LoadPrependItems(newItem);
+                if (PrilatixApp.Config.MdeviceVersion >= deviceVersionFrom) ObjectProperties.LoadPrependItems(newItem);
                 else CmdbCi.LoadProperties(newItem);
                 CmdbCi.MassLoadRequestRelations(newItem);
                 return newItem;
@@ -111,7 +111,7 @@ WHERE CmdbCi.id = ? GROUP BY CmdbCi.id ", item.id).FirstOrDefault();
 
         protected override void AfterSaveSync()
         {
-            if (CdeskApp.Config.MdeviceVersion >= deviceVersionFrom) return;
+            if (PrilatixApp.Config.MdeviceVersion >= deviceVersionFrom) return;
             // Pulls server changes from the last 90 seconds to pick up rows the save just touched,
             // allowing for small clock differences.
             var ts = DateTimeHelper.ConvertToTimestamp(DateTime.UtcNow.AddSeconds(-90));
@@ -121,13 +121,13 @@ WHERE CmdbCi.id = ? GROUP BY CmdbCi.id ", item.id).FirstOrDefault();
             var sync = ApiPortal.Get<MdeviceSync>("api/mdevice/pg:" + "1" + "/pp:all", ts.ToString(), "objects=" + objects);
             // Each list is stored only when it has entries; a null sync result stores nothing.
             if (sync?.ci?.Count > 0)
-                CdeskRepository.SaveItems(sync.ci, true);
+                PrilatixRepository.SaveItems(sync.ci, true);
             if (sync?.ci_base_prop?.Count > 0)
-                CdeskRepository.SaveItems(sync.ci_base_prop, true);
+                PrilatixRepository.SaveItems(sync.ci_base_prop, true);
             if (sync?.ci_prop?.Count > 0)
-                CdeskRepository.SaveItems(sync.ci_prop, true);
+                PrilatixRepository.SaveItems(sync.ci_prop, true);
             if (sync?.cmdb_prop_rel?.Count > 0)
-                CdeskRepository.SaveItems(sync.cmdb_prop_rel, true);
+                PrilatixRepository.SaveItems(sync.cmdb_prop_rel, true);
         }
 
         protected override ApiResponse<int> SendToServer(CmdbCi item, bool multiSave)

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Prilatix;
-using Cdesk.ApiPortal;
+using Prilatix.ApiPortal;
 using Newtonsoft.Json;
 using Task = System.Threading.Tasks.Task;
 
@@ -147,14 +147,14 @@ namespace RenlaVio.v2.Services
                 int rnd = new System.Random().Next(10000, 100000);
                 Request request = new Request
                 {
-                    id = CdeskRepository.MaxId<Request>() + rnd,
+                    id = PrilatixRepository.MaxId<Request>() + rnd,
                     mobile_sync = Enums.ObjectStatus.New,
-                    id_solver = !CdeskApp.Config.GlobalSettings.request.use_solver_group && CdeskApp.Config.User.Is_solver ? 
-                        CdeskApp.Config.User.id : 0,
+                    id_solver = !PrilatixApp.Config.GlobalSettings.request.use_solver_group && PrilatixApp.Config.User.Is_solver ? 
+                        PrilatixApp.Config.User.id : 0,
                     req_status = 10,
                     created_at_local = DateTime.Now,
                     type = string.IsNullOrEmpty(type) ? "H" : type,
-                    Properties = new List<CustomProperty>(CdeskApp.Config.CustomFieldsReq),
+                    Properties = new List<CustomProperty>(PrilatixApp.Config.CustomFieldsReq),
                     id_rc = contractId,
                     id_company = companyId,
                     catalog_id = catalogId,
@@ -162,7 +162,7 @@ namespace RenlaVio.v2.Services
 
                 // Any other implicit_visibility value leaves both visibility flags at their
                 // defaults.
-                switch (CdeskApp.Config.GlobalSettings.request.implicit_visibility)
+                switch (PrilatixApp.Config.GlobalSettings.request.implicit_visibility)
                 {
                     case "":
                         request.hidden_for_customer = 0;
@@ -178,18 +178,18 @@ namespace RenlaVio.v2.Services
                         break;
                 }
 
-                if (CdeskApp.Config.GlobalSettings.request.userEnteredBy != null
-                    && CdeskApp.Config.GlobalSettings.request.userEnteredBy.status > 0)
+                if (PrilatixApp.Config.GlobalSettings.request.userEnteredBy != null
+                    && PrilatixApp.Config.GlobalSettings.request.userEnteredBy.status > 0)
                 {
-                    request.user_entered_by = CdeskApp.Config.User.id;
+                    request.user_entered_by = PrilatixApp.Config.User.id;
                 }
 
-                if (CdeskApp.Config.GlobalSettings.request.applicant != null
-                    && CdeskApp.Config.GlobalSettings.request.applicant.status > 0)
+                if (PrilatixApp.Config.GlobalSettings.request.applicant != null
+                    && PrilatixApp.Config.GlobalSettings.request.applicant.status > 0)
                 {
                     // usr is dereferenced for id and name before the null checks below, so those
                     // checks never change the outcome.
-                    var usr = CdeskApp.Config.User;
+                    var usr = PrilatixApp.Config.User;
                     var ap = new Request.Applicant
                     {
                         id = usr.id.ToString(),
@@ -207,7 +207,7 @@ namespace RenlaVio.v2.Services
 
                 // The custom fields were copied into this request, and clearing them stops the
                 // next Create from reusing them.
-                CdeskApp.Config.CustomFieldsReq = null; // reset
+                PrilatixApp.Config.CustomFieldsReq = null; // reset
                 return request;
             });
         }
@@ -240,9 +240,9 @@ namespace RenlaVio.v2.Services
                         // If the current user is one of the request's solvers, they are set as the
                         // solver so the completion is recorded under them.
                         if (mgr.RequestSolvers != null
-                            && mgr.RequestSolvers.Any(arg => arg?.id is int ? (int)arg.id == CdeskApp.Config.User.id : false))
+                            && mgr.RequestSolvers.Any(arg => arg?.id is int ? (int)arg.id == PrilatixApp.Config.User.id : false))
                         {
-                            item.id_solver = CdeskApp.Config.User.id;
+                            item.id_solver = PrilatixApp.Config.User.id;
                         }
 
                         JsonSerializerSettings jsonSettings = new JsonSerializerSettings()
@@ -310,7 +310,7 @@ namespace RenlaVio.v2.Services
             {
                 // DISTINCT on the id removes duplicate rows that the user and company join could
                 // produce.
-                return CdeskRepository.Query<Request>(
+                return PrilatixRepository.Query<Request>(
                     "SELECT  DISTINCT(Request.id), " + MainRequestManager.selectFields +
                     " FROM Request " +
                     MainRequestManager.joinUserAndCompany +
@@ -333,8 +333,8 @@ namespace RenlaVio.v2.Services
         {
             return Task.Run(() =>
             {
-                CdeskRepository.SaveItem(item);
-                item = CdeskRepository.Query<Request>(
+                PrilatixRepository.SaveItem(item);
+                item = PrilatixRepository.Query<Request>(
                     "SELECT " + MainRequestManager.selectFields +
                     " FROM Request " +
                     MainRequestManager.joinUserAndCompany +
@@ -354,7 +354,7 @@ namespace RenlaVio.v2.Services
         /// </summary>
         public override Task SaveLocal(Request obj, bool notify = true, bool resetTimestamps = false)
         {
-            Request item = CdeskRepository.GetItem<Request>(obj.id);
+            Request item = PrilatixRepository.GetItem<Request>(obj.id);
             if (item != null)
             {
                 obj.udatetime = item.udatetime;
@@ -366,7 +366,7 @@ namespace RenlaVio.v2.Services
         {
             // Sends the stored udatetime rather than the in-memory one, for the same reason as in
             // SaveLocal.
-            Request itm = CdeskRepository.GetItem<Request>(item.id);
+            Request itm = PrilatixRepository.GetItem<Request>(item.id);
             if (itm != null)
             {
                 item.udatetime = itm.udatetime;
@@ -421,7 +421,7 @@ namespace RenlaVio.v2.Services
                     var m = ApiPortal.Get<ApiPortal.MdeviceSync>("api/mdevice/pg:1/pp:all", from.ToString(), "objects=req_to_req_rel");
                     if (m != null && m.req_to_req_rel?.Count > 0)
                     {
-                        CdeskRepository.SaveItems(m.req_to_req_rel);
+                        PrilatixRepository.SaveItems(m.req_to_req_rel);
                         if (m.req_to_req_rel?.Count > 0) NotificationManager.SyncCompleted?.Invoke(this, nameof(m.req_to_req_rel));
                     }
                 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Prilatix;
-using Cdesk.ApiPortal;
+using Prilatix.ApiPortal;
 using Task = Cdesk.Task;
 
 namespace RenlaVio.v2.Services
@@ -22,9 +22,9 @@ namespace RenlaVio.v2.Services
                 int rnd = new Random().Next(100000, 1000000);
                 Task task = new Task
                 {
-                    id = CdeskRepository.MaxId<Task>() + rnd,
+                    id = PrilatixRepository.MaxId<Task>() + rnd,
                     mobile_sync = Enums.ObjectStatus.New,
-                    solver_id = CdeskApp.Config.User.Is_solver ? CdeskApp.Config.User.id : 0,
+                    solver_id = PrilatixApp.Config.User.Is_solver ? PrilatixApp.Config.User.id : 0,
                     created_at_local = DateTime.Now,
                     status = 10
                 };
@@ -64,7 +64,7 @@ namespace RenlaVio.v2.Services
         {
             return System.Threading.Tasks.Task.Run(() =>
             {
-                return CdeskRepository.Query<Task>(
+                return PrilatixRepository.Query<Task>(
                     "SELECT " + MainTaskManager.selectFields +
                     " FROM Task " +
                     MainTaskManager.joinCompany +
@@ -78,8 +78,8 @@ namespace RenlaVio.v2.Services
         {
             return System.Threading.Tasks.Task.Run(() =>
             {
-                CdeskRepository.SaveItem(item);
-                item = CdeskRepository.Query<Task>(
+                PrilatixRepository.SaveItem(item);
+                item = PrilatixRepository.Query<Task>(
                     "SELECT " + MainTaskManager.selectFields +
                     " FROM Task " +
                     MainTaskManager.joinCompany +

@@ -1,5 +1,5 @@
 using Prilatix;
-using Cdesk.ApiPortal;
+using Prilatix.ApiPortal;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,7 +26,7 @@ namespace RenlaVio.v2.Services
         {
             return System.Threading.Tasks.Task.Run(() =>
             {
-                return CdeskRepository.Query<User>(
+                return PrilatixRepository.Query<User>(
                     "SELECT * FROM User WHERE User.mobile_sync = ? OR User.mobile_sync = ?",
                     Enums.ObjectStatus.New,
                     Enums.ObjectStatus.Edited);
@@ -37,8 +37,8 @@ namespace RenlaVio.v2.Services
         {
             return System.Threading.Tasks.Task.Run(() =>
             {
-                CdeskRepository.SaveItem(item);
-                item = CdeskRepository.Query<User>(
+                PrilatixRepository.SaveItem(item);
+                item = PrilatixRepository.Query<User>(
                     "SELECT * FROM User WHERE User.id = ?", item.id
                     ).FirstOrDefault();
 

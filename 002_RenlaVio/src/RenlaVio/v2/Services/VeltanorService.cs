@@ -36,7 +36,7 @@ namespace RenlaVio.v2.Services
             var cmUrl = $"https://shipping-portal.example/api/re-run?id={ciId}";
             // Hands the URL to the app to open, so this method does not wait for or check any
             // result.
-            CdeskApplication.CdeskInstance.Open(cmUrl);
+            PrilatixApplication.PrilatixInstance.Open(cmUrl);
 
         }
 

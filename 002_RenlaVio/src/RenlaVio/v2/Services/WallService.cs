@@ -1,5 +1,5 @@
 using Prilatix;
-using Cdesk.ApiPortal;
+using Prilatix.ApiPortal;
 using System;
 using System.Collections.Generic;
 using System.Dynamic;
@@ -28,7 +28,7 @@ namespace RenlaVio.v2.Services
 
                 Object = new Wall
                 {
-                    id = CdeskRepository.MaxId<Wall>() + rndNum,
+                    id = PrilatixRepository.MaxId<Wall>() + rndNum,
                     created_at_local = DateTime.Now,
                     mobile_sync = Enums.ObjectStatus.New
                 };
@@ -79,7 +79,7 @@ namespace RenlaVio.v2.Services
         {
             return Task.Run(() =>
             {
-                return CdeskRepository.Query<Wall>(
+                return PrilatixRepository.Query<Wall>(
                     "SELECT " + MainWallManager.fields + " FROM Wall " + MainWallManager.join +
                     " WHERE Wall.mobile_sync = ? OR Wall.mobile_sync = ?",
                     Enums.ObjectStatus.New,
@@ -91,8 +91,8 @@ namespace RenlaVio.v2.Services
         {
             return Task.Run(() =>
             {
-                CdeskRepository.SaveItem(item);
-                item = CdeskRepository.Query<Wall>(
+                PrilatixRepository.SaveItem(item);
+                item = PrilatixRepository.Query<Wall>(
                     "SELECT " + MainWallManager.fields + " FROM Wall " + MainWallManager.join
                     + " WHERE Wall.id = ?", item.id
                     ).FirstOrDefault();
@@ -137,12 +137,12 @@ namespace RenlaVio.v2.Services
 
             if (mdevice?.wall?.Count > 0)
             {
-                CdeskRepository.SaveItems(mdevice.wall);
+                PrilatixRepository.SaveItems(mdevice.wall);
             }
 
             if (mdevice?.wall_u?.Count > 0)
             {
-                CdeskRepository.SaveItems(mdevice.wall_u);
+                PrilatixRepository.SaveItems(mdevice.wall_u);
             }
         }
     }

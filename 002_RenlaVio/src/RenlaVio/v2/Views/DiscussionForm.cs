@@ -76,7 +76,7 @@ namespace RenlaVio.v2.Views
             sendDiscussionView.DiscussionInited += SendDiscussionView_DiscussionInited;
 
             // On Android the open animation style replaces the title-bar style.
-            if (CdeskApplication.CdeskInstance.GetPlatform == Platforms.Android)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == Platforms.Android)
             {
                 Style = "animateDialogOpenFromBottom";
             }
@@ -139,7 +139,7 @@ namespace RenlaVio.v2.Views
         private void InitLayout()
         {
             Padding = 10;
-            BackgroundColor = CdeskColors.DefaultBackground;
+            BackgroundColor = PrilatixColors.DefaultBackground;
 
             splitter = new Splitter();
             splitter.Orientation = Orientation.Horizontal;
@@ -196,7 +196,7 @@ namespace RenlaVio.v2.Views
         private void SetLocation()
         {
             //place on screen
-            CdeskForm2.SetModalOnScreen(this);
+            PrilatixForm2.SetModalOnScreen(this);
         }
     }
 }

@@ -40,20 +40,20 @@ namespace RenlaVio.v2.Views
 		{
 			layout = new DynamicLayout();
 
-			relationLabel = new Label { Text = Prilatix.Language.Translate("task_link_lbl"), Width = 100, Height = 35, Font = FormHelper.PoppinsSemiBold, TextColor = CdeskColors.DefaultForeground };
-			requestLabel = new Label { Text = Prilatix.Language.Translate("cdesk_tasks_assign_r"), Width = 100, Height = 35, Font = FormHelper.PoppinsSemiBold, TextColor = CdeskColors.DefaultForeground };
+			relationLabel = new Label { Text = Prilatix.Language.Translate("task_link_lbl"), Width = 100, Height = 35, Font = FormHelper.PoppinsSemiBold, TextColor = PrilatixColors.DefaultForeground };
+			requestLabel = new Label { Text = Prilatix.Language.Translate("cdesk_tasks_assign_r"), Width = 100, Height = 35, Font = FormHelper.PoppinsSemiBold, TextColor = PrilatixColors.DefaultForeground };
 
 			//relation type
 			relationSelectBox = new SelectBox
 			{
-				TextColor = CdeskColors.DefaultForeground,
+				TextColor = PrilatixColors.DefaultForeground,
 				Width = 200,
 				Height = 35,
 				Font = FormHelper.PoppinsRegular,
 				ItemSource = Prilatix.RequestToRequestRelations.GetTypes().OfType<Eto.Forms.IListItem>().ToList(),
-				BackgroundColor = CdeskColors.FieldBackground,
-				IsClosedBackgroundColor = CdeskColors.FieldBackground,
-				IsOpenBackgroudnColor = CdeskColors.HighlightColor,
+				BackgroundColor = PrilatixColors.FieldBackground,
+				IsClosedBackgroundColor = PrilatixColors.FieldBackground,
+				IsOpenBackgroudnColor = PrilatixColors.HighlightColor,
 			};
 
 			// Preselects the first relation type. This requires GetTypes to return at least one
@@ -65,7 +65,7 @@ namespace RenlaVio.v2.Views
 			// Requests already linked from this one are excluded from the picker. For example,
 			// linked ids 4 and 9 produce "id NOT IN (4,9) AND ", which is prefixed to both filter
 			// clauses.
-			var linkedIds = Prilatix.CdeskRepository.Query<Prilatix.RequestToRequestRelations>("SELECT * FROM RequestToRequestRelations WHERE request_id = ? ", request_id)?.Select(arg => arg.related_request_id);
+			var linkedIds = Prilatix.PrilatixRepository.Query<Prilatix.RequestToRequestRelations>("SELECT * FROM RequestToRequestRelations WHERE request_id = ? ", request_id)?.Select(arg => arg.related_request_id);
 			if (linkedIds?.Count() > 0)
 				notIn = "id NOT IN (" + string.Join(",", linkedIds) + ") AND ";
 
@@ -85,14 +85,14 @@ namespace RenlaVio.v2.Views
 
 			requestSelectBox = new DbSelectBox
 			{
-				TextColor = CdeskColors.DefaultForeground,
+				TextColor = PrilatixColors.DefaultForeground,
 				Width = 200,
 				Height = 35,
 				Font = FormHelper.PoppinsRegular,
 				DbParams = requestDbParam,
-				BackgroundColor = CdeskColors.FieldBackground,
-				IsClosedBackgroundColor = CdeskColors.FieldBackground,
-				IsOpenBackgroudnColor = CdeskColors.HighlightColor,
+				BackgroundColor = PrilatixColors.FieldBackground,
+				IsClosedBackgroundColor = PrilatixColors.FieldBackground,
+				IsOpenBackgroudnColor = PrilatixColors.HighlightColor,
 			};
 
 			var okBtn = new Button(async (s, e) =>
@@ -115,7 +115,7 @@ namespace RenlaVio.v2.Views
 			{
 				Style = "MaterialDesignRaisedDarkButton",
 				Text = Prilatix.Language.Translate("save"),
-				BackgroundColor = CdeskColors.AccentColor,
+				BackgroundColor = PrilatixColors.AccentColor,
 				TextColor = Colors.White
 			};
 
@@ -127,8 +127,8 @@ namespace RenlaVio.v2.Views
 			{
 				Style = "MaterialDesignRaisedDarkButton",
 				Text = Prilatix.Language.Translate("cdesk_default_cancel_lbl"),
-				BackgroundColor = CdeskColors.ButtonBackground1,
-				TextColor = CdeskColors.DefaultForeground
+				BackgroundColor = PrilatixColors.ButtonBackground1,
+				TextColor = PrilatixColors.DefaultForeground
 			};
 
 
@@ -158,7 +158,7 @@ namespace RenlaVio.v2.Views
 
 			gridPanel = new GridPanel();
 
-			var panel = new Panel { BackgroundColor = CdeskColors.DefaultBackground };
+			var panel = new Panel { BackgroundColor = PrilatixColors.DefaultBackground };
 			panel.Style = "DropDownPanel";
 			panel.Margin(2, 1, 2, 2);
 			layout.Margin(2, 1, 2, 2);

@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using Prilatix;
-using Prilatix.GRPC;
+using Cdesk.GRPC;
 using RenlaVio;
 using RenlaVio.Controls;
 using RenlaVio.v2;
@@ -128,7 +128,7 @@ namespace RenlaVio.v2.Views
     {
       if (lp != null)
       {
-        PrilatixApplication.PrilatixInstance.TrayClient?.WebSocketLockConfirm(new Prilatix.GRPC.RawData()
+        PrilatixApplication.PrilatixInstance.TrayClient?.WebSocketLockConfirm(new Cdesk.GRPC.RawData()
         {
           Data = Newtonsoft.Json.JsonConvert.SerializeObject(new LockConfirmation()
           {
@@ -154,7 +154,7 @@ namespace RenlaVio.v2.Views
     {
       if (lp != null)
       {
-        PrilatixApplication.PrilatixInstance.TrayClient?.WebSocketLockConfirm(new Prilatix.GRPC.RawData()
+        PrilatixApplication.PrilatixInstance.TrayClient?.WebSocketLockConfirm(new Cdesk.GRPC.RawData()
         {
           Data = Newtonsoft.Json.JsonConvert.SerializeObject(new LockConfirmation()
           {

@@ -116,7 +116,7 @@ namespace RenlaVio.v2.Views
 			// serialized as JSON into RawData and passed to the tray client; if there is no tray
 			// client, nothing is sent. The request is sent before Hide, because Hide resets lockId
 			// to 0.
-			PrilatixApplication.PrilatixInstance.TrayClient?.WebSocketTakeLock(new Prilatix.GRPC.RawData { Data = Newtonsoft.Json.JsonConvert.SerializeObject(new WebSocketJson.TakeRecordLock() { message = textArea.Text, _lock = lockId }) });
+			PrilatixApplication.PrilatixInstance.TrayClient?.WebSocketTakeLock(new Cdesk.GRPC.RawData { Data = Newtonsoft.Json.JsonConvert.SerializeObject(new WebSocketJson.TakeRecordLock() { message = textArea.Text, _lock = lockId }) });
 			Hide();
 		}
 
@@ -251,7 +251,7 @@ namespace RenlaVio.v2.Views
 		{
 			// Asks the holder for approval to take the lock. The payload has the same JSON shape
 			// as the forced request. It is serialized before Hide, which resets lockId.
-			PrilatixApplication.PrilatixInstance.TrayClient?.WebSocketTakeWithPerm(new Prilatix.GRPC.RawData { Data = Newtonsoft.Json.JsonConvert.SerializeObject(new WebSocketJson.TakeRecordLock() { message = textArea.Text, _lock = lockId }) });
+			PrilatixApplication.PrilatixInstance.TrayClient?.WebSocketTakeWithPerm(new Cdesk.GRPC.RawData { Data = Newtonsoft.Json.JsonConvert.SerializeObject(new WebSocketJson.TakeRecordLock() { message = textArea.Text, _lock = lockId }) });
 			Hide();
 		}
 	}

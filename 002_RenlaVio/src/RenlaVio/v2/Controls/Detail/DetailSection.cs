@@ -1,5 +1,5 @@
 using Prilatix;
-using Prilatix.Localization;
+using Cdesk.Localization;
 using RenlaVio.v2.Controls.Pages;
 using RenlaVio.v2.ViewModels.Detail;
 using Eto.Forms;

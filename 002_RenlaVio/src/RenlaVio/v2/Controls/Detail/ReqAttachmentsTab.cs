@@ -62,7 +62,7 @@ namespace RenlaVio.v2.Controls.Detail
             relatedRequestAttachmentBrowser = new AttachmentBrowser() { Enabled = false };
             // Whether the related-request sources start checked follows the VeltanorWarehouse
             // setting.
-            relatedRequestCheckBox = new CheckBox { Text = Language.Translate("req_fulfillments_files_lbl") + " - " + Language.Translate("request_to_request_relations"), Checked = CdeskApp.Config.VeltanorWarehouse };
+            relatedRequestCheckBox = new CheckBox { Text = Language.Translate("req_fulfillments_files_lbl") + " - " + Language.Translate("request_to_request_relations"), Checked = PrilatixApp.Config.VeltanorWarehouse };
             dynamicLayout.BeginVertical();
             dynamicLayout.Add(relatedRequestCheckBox, true, false);
             dynamicLayout.Add(relatedRequestAttachmentBrowser, true, true);
@@ -76,7 +76,7 @@ namespace RenlaVio.v2.Controls.Detail
             dynamicLayout.EndVertical();
 
             relatedDiscussionAttachmentBrowser = new AttachmentBrowser() { Enabled = false };
-            relatedDiscussionCheckBox = new CheckBox { Text = Language.Translate("req_fulfillments_files_lbl") + " - " + Language.Translate("request_to_request_relations") + " - " + Language.Translate("req_discussion_section"), Checked = CdeskApp.Config.VeltanorWarehouse };
+            relatedDiscussionCheckBox = new CheckBox { Text = Language.Translate("req_fulfillments_files_lbl") + " - " + Language.Translate("request_to_request_relations") + " - " + Language.Translate("req_discussion_section"), Checked = PrilatixApp.Config.VeltanorWarehouse };
             dynamicLayout.BeginVertical();
             dynamicLayout.Add(relatedDiscussionCheckBox, true, false);
             dynamicLayout.Add(relatedDiscussionAttachmentBrowser, true, true);
@@ -84,7 +84,7 @@ namespace RenlaVio.v2.Controls.Detail
 
             // The fulfillment browser exists only when fulfillments are enabled. Every later use
             // checks it for null.
-            if (CdeskApp.Config.GlobalSettings.fill != null && CdeskApp.Config.GlobalSettings.fill.enabled)
+            if (PrilatixApp.Config.GlobalSettings.fill != null && PrilatixApp.Config.GlobalSettings.fill.enabled)
             {
                 fillAttachmentBrowser = new AttachmentBrowser() { Title = Language.Translate("req_fulfillments_files_lbl") + " - " + Language.Translate("req_fulfillments_section"), Enabled = false };
                 dynamicLayout.BeginVertical();
@@ -192,7 +192,7 @@ namespace RenlaVio.v2.Controls.Detail
                         {
                             if (rel.id is int modifiableObjectId)
                             {
-                                var relatedReq = CdeskRepository.GetItem<Request>(modifiableObjectId);
+                                var relatedReq = PrilatixRepository.GetItem<Request>(modifiableObjectId);
                                 if (relatedReq != null)
                                     if (relatedReq.files != null)
                                     {
@@ -212,9 +212,9 @@ namespace RenlaVio.v2.Controls.Detail
                     // no hash is kept whatever its size. A hashed file must be strictly larger
                     // than MinAttachmentSize, so with a minimum of 1024 a 1024-byte file is
                     // dropped and a 1025-byte one is kept.
-                    DiscussionFiles = DiscussionFiles.DistinctBy(arg => arg.filehash).Where(arg => string.IsNullOrEmpty(arg.filehash) || !string.IsNullOrEmpty(arg.filehash) && arg.filesize > CdeskApp.Config.MinAttachmentSize).ToList();
-                    RelatedDiscussionFiles = RelatedDiscussionFiles.DistinctBy(arg => arg.filehash).Where(arg => string.IsNullOrEmpty(arg.filehash) || !string.IsNullOrEmpty(arg.filehash) && arg.filesize > CdeskApp.Config.MinAttachmentSize).ToList();
-                    RelatedRequestFiles = RelatedRequestFiles.DistinctBy(arg => arg.filehash).Where(arg => string.IsNullOrEmpty(arg.filehash) || !string.IsNullOrEmpty(arg.filehash) && arg.filesize > CdeskApp.Config.MinAttachmentSize).ToList();
+                    DiscussionFiles = DiscussionFiles.DistinctBy(arg => arg.filehash).Where(arg => string.IsNullOrEmpty(arg.filehash) || !string.IsNullOrEmpty(arg.filehash) && arg.filesize > PrilatixApp.Config.MinAttachmentSize).ToList();
+                    RelatedDiscussionFiles = RelatedDiscussionFiles.DistinctBy(arg => arg.filehash).Where(arg => string.IsNullOrEmpty(arg.filehash) || !string.IsNullOrEmpty(arg.filehash) && arg.filesize > PrilatixApp.Config.MinAttachmentSize).ToList();
+                    RelatedRequestFiles = RelatedRequestFiles.DistinctBy(arg => arg.filehash).Where(arg => string.IsNullOrEmpty(arg.filehash) || !string.IsNullOrEmpty(arg.filehash) && arg.filesize > PrilatixApp.Config.MinAttachmentSize).ToList();
 
                     // Sorting on a bool with descending order puts files whose name contains any
                     // collected request title first. ThenBy on the original index keeps the
@@ -350,7 +350,7 @@ namespace RenlaVio.v2.Controls.Detail
                     }
 
 
-                    FillFiles = FillFiles.DistinctBy(arg => arg.filehash).Where(arg => string.IsNullOrEmpty(arg.filehash) || !string.IsNullOrEmpty(arg.filehash) && arg.filesize > CdeskApp.Config.MinAttachmentSize).ToList();
+                    FillFiles = FillFiles.DistinctBy(arg => arg.filehash).Where(arg => string.IsNullOrEmpty(arg.filehash) || !string.IsNullOrEmpty(arg.filehash) && arg.filesize > PrilatixApp.Config.MinAttachmentSize).ToList();
                 }
 
             });
@@ -397,7 +397,7 @@ namespace RenlaVio.v2.Controls.Detail
                 int count = 0;
                 // req.files is not filtered in place, so the size rule is applied here. The other
                 // lists were already filtered when they were built.
-                if (Object is Request req && req.files != null) count += req.files.Count(arg => string.IsNullOrEmpty(arg.filehash) || !string.IsNullOrEmpty(arg.filehash) && arg.filesize > CdeskApp.Config.MinAttachmentSize);
+                if (Object is Request req && req.files != null) count += req.files.Count(arg => string.IsNullOrEmpty(arg.filehash) || !string.IsNullOrEmpty(arg.filehash) && arg.filesize > PrilatixApp.Config.MinAttachmentSize);
                 if (DiscussionFiles != null) count += DiscussionFiles.Count;
                 if (RelatedDiscussionFiles != null) count += RelatedDiscussionFiles.Count;
                 if (RelatedRequestFiles != null) count += RelatedRequestFiles.Count;

@@ -9,7 +9,7 @@ namespace RenlaVio.v2.ViewModels.Detail
     /// </summary>
     public class SendMessageViewModel : BaseViewModel
     {
-        private Eto.Drawing.Color _discussionColor = CdeskColors.AccentColor;
+        private Eto.Drawing.Color _discussionColor = PrilatixColors.AccentColor;
         private bool _isPinLoading;
         private bool _isPinShowing;
         private string _pin;
@@ -93,7 +93,7 @@ namespace RenlaVio.v2.ViewModels.Detail
             {
                 // A missing settings chain throws, and that is treated as 0, meaning no PIN
                 // required.
-                pinRequired = CdeskApp.Config.GlobalSettings.user.email_sign_by_pin;
+                pinRequired = PrilatixApp.Config.GlobalSettings.user.email_sign_by_pin;
             }
             catch
             {
@@ -161,7 +161,7 @@ namespace RenlaVio.v2.ViewModels.Detail
             int pinRequired = 0;
             try
             {
-                pinRequired = CdeskApp.Config.GlobalSettings.user.email_sign_by_pin;
+                pinRequired = PrilatixApp.Config.GlobalSettings.user.email_sign_by_pin;
             }
             catch
             {

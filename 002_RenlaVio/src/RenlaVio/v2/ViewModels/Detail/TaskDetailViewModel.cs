@@ -244,7 +244,7 @@ namespace RenlaVio.v2.ViewModels.Detail
         {
             // Needs a saved task, read access to fulfilments, and fills enabled in global
             // settings.
-            IsFillListVisible = Object != null && Object.mobile_sync != Enums.ObjectStatus.New && Acl.Access(Acl.Modules.fulfillment, Acl.Action.Read, false) && CdeskApp.Config.GlobalSettings.fill.enabled;
+            IsFillListVisible = Object != null && Object.mobile_sync != Enums.ObjectStatus.New && Acl.Access(Acl.Modules.fulfillment, Acl.Action.Read, false) && PrilatixApp.Config.GlobalSettings.fill.enabled;
         }
 
         protected override async void SyncCompleted(object sender, string arg)

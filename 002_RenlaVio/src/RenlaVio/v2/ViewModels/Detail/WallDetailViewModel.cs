@@ -154,7 +154,7 @@ namespace RenlaVio.v2.ViewModels.Detail
                 // Only readers whose deleted_at equals the default minimum date are listed, i.e.
                 // those not marked deleted; the user name comes from a left join, so a missing
                 // user gives a null name.
-                var readUsers = Task.Run(() => CdeskRepository.Query<WallUser>("SELECT WallUser.*,User.name as user_name FROM WallUser LEFT JOIN User ON User.id = WallUser.id_user WHERE id_wall=? AND datetime(WallUser.deleted_at) = datetime('0001-01-01 00:00:00')", Object?.id));
+                var readUsers = Task.Run(() => PrilatixRepository.Query<WallUser>("SELECT WallUser.*,User.name as user_name FROM WallUser LEFT JOIN User ON User.id = WallUser.id_user WHERE id_wall=? AND datetime(WallUser.deleted_at) = datetime('0001-01-01 00:00:00')", Object?.id));
 
                 // Completed null task keeps WhenAll uniform; only synced posts are fetched from
                 // the service.

@@ -126,7 +126,7 @@ namespace RenlaVio.v2.ViewModels.Listing
 
             // The selected category is restored from the stored setting; it stays null when no
             // setting exists.
-            Model.SelectedScope = CdeskRepository.GetItem<DbSetting>((int)FilterScope.Value)?.value;
+            Model.SelectedScope = PrilatixRepository.GetItem<DbSetting>((int)FilterScope.Value)?.value;
             Model.FilterItems.Add(Model.Scopes);
         }
 

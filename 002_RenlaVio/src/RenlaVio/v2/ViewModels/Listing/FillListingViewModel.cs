@@ -237,7 +237,7 @@ namespace RenlaVio.v2.ViewModels.Listing
                 }
             };
 
-            if (CdeskApp.Config.GlobalSettings.fill._internal.enabled)
+            if (PrilatixApp.Config.GlobalSettings.fill._internal.enabled)
             {
                 Model.FilterItems.Add(Model.Types);
             }
@@ -246,7 +246,7 @@ namespace RenlaVio.v2.ViewModels.Listing
                 // The type filter is hidden when internal records are disabled, and the stored
                 // type is forced to invoice ("0") so a leftover internal choice cannot keep
                 // filtering.
-                CdeskRepository.SaveItem(new DbSetting
+                PrilatixRepository.SaveItem(new DbSetting
                 {
                     id = 7006,
                     value = "0"
@@ -275,9 +275,9 @@ namespace RenlaVio.v2.ViewModels.Listing
 
                             // The setting is rewritten and the list refreshed only when the solver
                             // actually changes. Picking the same solver again does nothing.
-                            if (CdeskRepository.GetItem<DbSetting>(7004)?.value != id.ToString())
+                            if (PrilatixRepository.GetItem<DbSetting>(7004)?.value != id.ToString())
                             {
-                                CdeskRepository.SaveItem(new DbSetting
+                                PrilatixRepository.SaveItem(new DbSetting
                                 {
                                     id = 7004,
                                     value = id.ToString()
@@ -316,20 +316,20 @@ namespace RenlaVio.v2.ViewModels.Listing
             {
                 // Setting 7004 holds the chosen solver id as text. A missing row or a value that
                 // won't parse falls back to 0 through the catch.
-                Model.SolverItem.SelectedItemId = Convert.ToInt32(CdeskRepository.GetItem<DbSetting>(7004).value);
+                Model.SolverItem.SelectedItemId = Convert.ToInt32(PrilatixRepository.GetItem<DbSetting>(7004).value);
             }
             catch
             {
                 Model.SolverItem.SelectedItemId = 0;
             }
 
-            if (CdeskApp.Config.GlobalSettings.fill._internal.enabled)
+            if (PrilatixApp.Config.GlobalSettings.fill._internal.enabled)
             {
                 // Setting 7006 selects internal only when its value is exactly "1". Any other
                 // value, or no row at all, selects invoices, so exactly one type segment is ever
                 // selected.
-                Model.TypeInvoice.Selected = CdeskRepository.GetItem<DbSetting>(7006)?.value != "1";
-                Model.TypeInternal.Selected = CdeskRepository.GetItem<DbSetting>(7006)?.value == "1";
+                Model.TypeInvoice.Selected = PrilatixRepository.GetItem<DbSetting>(7006)?.value != "1";
+                Model.TypeInternal.Selected = PrilatixRepository.GetItem<DbSetting>(7006)?.value == "1";
             
                 IsInternalMode = Model.TypeInternal.Selected;
             } else
@@ -341,18 +341,18 @@ namespace RenlaVio.v2.ViewModels.Listing
 
             // Setting 7008 holds the date segment index 0–6, in the same order as the ids given to
             // CreateDateFilterItem. An unknown or missing value leaves no date segment selected.
-            Model.DateAll.Selected = CdeskRepository.GetItem<DbSetting>(7008)?.value == 0.ToString();
-            Model.DateToday.Selected = CdeskRepository.GetItem<DbSetting>(7008)?.value == 1.ToString();
-            Model.DateYesterday.Selected = CdeskRepository.GetItem<DbSetting>(7008)?.value == 2.ToString();
-            Model.DateActualWeek.Selected = CdeskRepository.GetItem<DbSetting>(7008)?.value == 3.ToString();
-            Model.DatePrevWeek.Selected = CdeskRepository.GetItem<DbSetting>(7008)?.value == 4.ToString();
-            Model.DateActualMonth.Selected = CdeskRepository.GetItem<DbSetting>(7008)?.value == 5.ToString();
-            Model.DatePrevMonth.Selected = CdeskRepository.GetItem<DbSetting>(7008)?.value == 6.ToString();            
+            Model.DateAll.Selected = PrilatixRepository.GetItem<DbSetting>(7008)?.value == 0.ToString();
+            Model.DateToday.Selected = PrilatixRepository.GetItem<DbSetting>(7008)?.value == 1.ToString();
+            Model.DateYesterday.Selected = PrilatixRepository.GetItem<DbSetting>(7008)?.value == 2.ToString();
+            Model.DateActualWeek.Selected = PrilatixRepository.GetItem<DbSetting>(7008)?.value == 3.ToString();
+            Model.DatePrevWeek.Selected = PrilatixRepository.GetItem<DbSetting>(7008)?.value == 4.ToString();
+            Model.DateActualMonth.Selected = PrilatixRepository.GetItem<DbSetting>(7008)?.value == 5.ToString();
+            Model.DatePrevMonth.Selected = PrilatixRepository.GetItem<DbSetting>(7008)?.value == 6.ToString();            
         }
 
         protected override void SetCounts()
         {
-            if (CdeskApp.Config.GlobalSettings.fill._internal.enabled)
+            if (PrilatixApp.Config.GlobalSettings.fill._internal.enabled)
             {
                 InvoiceFillsCount = fillManager.InvoiceCount;
                 InternalFillsCount = fillManager.InternalCount;
@@ -420,7 +420,7 @@ namespace RenlaVio.v2.ViewModels.Listing
                 Command = new Command
                 {
                     ExecuteCmd = async obj => {
-                        CdeskRepository.SaveItem(new DbSetting
+                        PrilatixRepository.SaveItem(new DbSetting
                         {
                             id = 7006,
                             value = id.ToString()
@@ -449,7 +449,7 @@ namespace RenlaVio.v2.ViewModels.Listing
                 Command = new Command
                 {
                     ExecuteCmd = async obj => {
-                        CdeskRepository.SaveItem(new DbSetting
+                        PrilatixRepository.SaveItem(new DbSetting
                         {
                             id = 7008,
                             value = id.ToString()

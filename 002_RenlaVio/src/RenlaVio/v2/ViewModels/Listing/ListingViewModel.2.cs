@@ -88,7 +88,7 @@ namespace RenlaVio.v2.ViewModels.Listing
             {
                 if (Model.BulkEdit != value)
                 {
-                    if (!CdeskApp.Config.IsGoldUser & value)
+                    if (!PrilatixApp.Config.IsGoldUser & value)
                     {
                         value = false;
                         ErrorNotification = Language.Translate("bulk_edit_licence");
@@ -168,7 +168,7 @@ namespace RenlaVio.v2.ViewModels.Listing
             }
         }
 
-        public string[] CdeskSyncKey => Model.CdeskSyncKey;
+        public string[] PrilatixSyncKey => Model.PrilatixSyncKey;
 
         public ColumnsConfig ColumnsConfig
         {
@@ -755,7 +755,7 @@ namespace RenlaVio.v2.ViewModels.Listing
 
                     if (NewRecordType == KeyValueDb.NewRecordViewType.FilterRow
                         || NewRecordType == KeyValueDb.NewRecordViewType.Row)
-                        if (!CdeskApp.Config.IsGoldUser)
+                        if (!PrilatixApp.Config.IsGoldUser)
                         {
                             KeyValueDb.TableNewRecordViewType((int)ColumnsConfigId, KeyValueDb.NewRecordViewType.Modal);
                             NewRecordType = KeyValueDb.NewRecordViewType.Modal;
@@ -859,7 +859,7 @@ namespace RenlaVio.v2.ViewModels.Listing
                 Text = Language.Translate("add_via_panel"),
                 Image = ResourcesManager.GetImage("ico-add-record-panel1")
             });
-            if (CdeskApp.Config.IsGoldUser)
+            if (PrilatixApp.Config.IsGoldUser)
             {
                 menu.Items.Add(new ButtonMenuItem(new CheckCommand((s2, e2) =>
                 {
@@ -956,7 +956,7 @@ namespace RenlaVio.v2.ViewModels.Listing
                     if (ColumnsConfig.ColsId == 15002)
                     {
                         await OnColumnsConfigSaved(saveItem.value);
-                        var dbColsIdInfo = CdeskRepository.GetItem<DbSetting>(15008);
+                        var dbColsIdInfo = PrilatixRepository.GetItem<DbSetting>(15008);
                         var dbColsInt = 0;
                         try
                         {
@@ -968,7 +968,7 @@ namespace RenlaVio.v2.ViewModels.Listing
                             return;
                         }
                     }
-                    CdeskRepository.SaveItem(saveItem, false, true);
+                    PrilatixRepository.SaveItem(saveItem, false, true);
                     ApiPortal.PostObject<bool>(string.Concat("api/user/mdevice/", "columnsconfig"), saveItem);
                 }
             });
@@ -991,7 +991,7 @@ namespace RenlaVio.v2.ViewModels.Listing
                 {
                     ExecuteCmd = async (object obj) =>
                     {
-                        CdeskRepository.SaveItem(new DbSetting { id = (int)FilterScope, value = val });
+                        PrilatixRepository.SaveItem(new DbSetting { id = (int)FilterScope, value = val });
 
                         SelectedScope = val;
                         manager.LimitOffset = 0;
@@ -1040,7 +1040,7 @@ namespace RenlaVio.v2.ViewModels.Listing
 
         protected virtual void InitQuickFilters()
         {
-            TableFilters = new FilterCollection<TableFilter>(CdeskRepository
+            TableFilters = new FilterCollection<TableFilter>(PrilatixRepository
                 .Query<TableFilter>("SELECT * FROM TableFilter WHERE module_id = ? ", ColumnsConfigId));
 
             Model.TableFilter = TableFilters?.FirstOrDefault(arg => arg.Selected);
@@ -1209,7 +1209,7 @@ namespace RenlaVio.v2.ViewModels.Listing
             await Task.Run(() =>
             {
                 ColumnsConfig savedConfig = null;
-                var setting = CdeskRepository.GetItem<DbSetting>((int)ColumnsConfigId);
+                var setting = PrilatixRepository.GetItem<DbSetting>((int)ColumnsConfigId);
                 if (setting != null && !string.IsNullOrEmpty(setting.value))
                 {
                     //create settings for serialization/deserialization
@@ -1344,7 +1344,7 @@ namespace RenlaVio.v2.ViewModels.Listing
                         KeyValueDb.SplitterPosition((int)ColumnsConfigId, SplitterPosition);
                     break;
                 case nameof(PerPage):
-                    CdeskApplication.CdeskInstance?.Main?.ShowBusy();
+                    PrilatixApplication.PrilatixInstance?.Main?.ShowBusy();
 
 
                     KeyValueDb.PerPage((int)ColumnsConfigId, PerPage);
@@ -1354,7 +1354,7 @@ namespace RenlaVio.v2.ViewModels.Listing
                     await Refresh();
 
                     await Task.Delay(InitDelay);
-                    CdeskApplication.CdeskInstance?.Main?.HideBusy();
+                    PrilatixApplication.PrilatixInstance?.Main?.HideBusy();
                     break;
 
             }

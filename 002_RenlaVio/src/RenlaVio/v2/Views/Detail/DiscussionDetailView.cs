@@ -67,7 +67,7 @@ namespace RenlaVio.v2.Views.Detail
             openRequest = new LinkButton
             {
                 Text = Prilatix.Language.Translate("req_request_section"),
-                TextColor = CdeskColors.AccentColor
+                TextColor = PrilatixColors.AccentColor
             };
             openRequest.BindDataContext(c => c.Visible, (DiscussionDetailViewModel m) => m.IsDiscussionVisible);
             toolbarLayout.Spacing = new Size(3, 0);
@@ -78,7 +78,7 @@ namespace RenlaVio.v2.Views.Detail
             {
                 Content = new ImageView { Image = ResourcesManager.GetImage("ico-web-link") },
                 Size = controlIconSize,
-                BackgroundColor = CdeskColors.DefaultBorder,
+                BackgroundColor = PrilatixColors.DefaultBorder,
                 Style = "rounded",
                 Padding = 0,
                 Cursor = Cursors.Pointer
@@ -89,7 +89,7 @@ namespace RenlaVio.v2.Views.Detail
             {
                 Content = new ImageView { Image = ResourcesManager.GetImage("notif-menu-menu") },
                 Size = controlIconSize,
-                BackgroundColor = CdeskColors.DefaultBorder,
+                BackgroundColor = PrilatixColors.DefaultBorder,
                 Style = "rounded",
                 Padding = 0,
                 Cursor = Cursors.Pointer
@@ -182,7 +182,7 @@ namespace RenlaVio.v2.Views.Detail
             if(discusion != null && discusion.Request != null)
             {
                 // Nothing is opened when the request is absent from the local repository.
-                var request = CdeskRepository.GetItem<Request>(discusion.Request.id);
+                var request = PrilatixRepository.GetItem<Request>(discusion.Request.id);
                 if (request != null)
                 {
                     request = await requestService.ReloadFromLocalDB(request);

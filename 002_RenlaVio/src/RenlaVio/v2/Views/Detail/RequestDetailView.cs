@@ -1,6 +1,6 @@
 using Prilatix;
 using Cdesk.DbSetting;
-using Cdesk.Enums;
+using Prilatix.Enums;
 using Cdesk.FormFields;
 using RenlaVio.Controls;
 using RenlaVio.REST;
@@ -164,7 +164,7 @@ namespace RenlaVio.v2.Views.Detail
             {
                 Image = ResourcesManager.GetImage("s16.menu_request2"),
                 Text = Language.Translate("complete"),
-                BackgroundColor = CdeskColors.NotificationBoxSuccess,
+                BackgroundColor = PrilatixColors.NotificationBoxSuccess,
                 TextColor = Colors.White,
                 Height = 25,
                 Padding = new Padding(4, 2, 8, 2),
@@ -182,7 +182,7 @@ namespace RenlaVio.v2.Views.Detail
 
             // The complete button is added only when quick solve is configured, enabled and
             // readable under the ACL. Its visibility binding still applies once it is added.
-            if (CdeskApp.Config.GlobalSettings.request.fastSolveRequest != null && CdeskApp.Config.GlobalSettings.request.fastSolveRequest.enabled && Acl.Access(Acl.Modules.request_fastsolverequest, Acl.Action.Read, false))
+            if (PrilatixApp.Config.GlobalSettings.request.fastSolveRequest != null && PrilatixApp.Config.GlobalSettings.request.fastSolveRequest.enabled && Acl.Access(Acl.Modules.request_fastsolverequest, Acl.Action.Read, false))
             {
                 bottomPanel.AddCentered(completeButton, null, null, false, false, false, true);
             }
@@ -338,7 +338,7 @@ namespace RenlaVio.v2.Views.Detail
             internalLbl = new Label()
             {
                 Font = FormHelper.PoppinsSemiBold11,
-                TextColor = CdeskColors.RequestInternalText,
+                TextColor = PrilatixColors.RequestInternalText,
                 Text = $"({Language.Translate("req_advanced_data_internal_lbl").ToLower()})",
                 VerticalAlignment = VerticalAlignment.Center
             };
@@ -355,7 +355,7 @@ namespace RenlaVio.v2.Views.Detail
                 title2 = new Eto.Forms.TextBox()
                 {
                     Font = FormHelper.PoppinsRegular11,
-                    TextColor = CdeskColors.DefaultForeground,
+                    TextColor = PrilatixColors.DefaultForeground,
                     ReadOnly = true,
                     AutoSelectMode = AutoSelectMode.Always,
                     Width = 200,
@@ -366,21 +366,21 @@ namespace RenlaVio.v2.Views.Detail
                 subTitle2 = new Controls_TextBox()
                 {
                     Font = FormHelper.PoppinsSemiBold11,
-                    TextColor = CdeskColors.Text1,
+                    TextColor = PrilatixColors.Text1,
                     Height = 30,
                     CornerRadius = 4,
                 };
-                subTitle2.EnabledBackgroudnColor = CdeskColors.HighlightColor;
+                subTitle2.EnabledBackgroudnColor = PrilatixColors.HighlightColor;
                 title2.BindDataContext(c => c.Text, (DetailViewModel m) => m.Title);
 
                 var notificationReceiversPanel = new Panel() { Content = notificationReceivers, Size = controlIconSize, Padding = 4 };
-                notificationReceiversPanel.SetBorder(CdeskColors.DefaultBorder, 1, 3);
+                notificationReceiversPanel.SetBorder(PrilatixColors.DefaultBorder, 1, 3);
 
                 webLink = new Panel
                 {
                     Content = new ImageView { Image = ResourcesManager.GetImage("ico-web-link") },
                     Size = controlIconSize,
-                    BackgroundColor = CdeskColors.DefaultBorder,
+                    BackgroundColor = PrilatixColors.DefaultBorder,
                     Style = "rounded",
                     Padding = 0,
                     Cursor = Cursors.Pointer
@@ -390,7 +390,7 @@ namespace RenlaVio.v2.Views.Detail
                 {
                     Content = new ImageView { Image = ResourcesManager.GetImage("notif-menu-menu") },
                     Size = controlIconSize,
-                    BackgroundColor = CdeskColors.DefaultBorder,
+                    BackgroundColor = PrilatixColors.DefaultBorder,
                     Style = "rounded",
                     Padding = 0,
                     Cursor = Cursors.Pointer
@@ -480,20 +480,20 @@ namespace RenlaVio.v2.Views.Detail
                 // The top row holds the solver group field when solver groups are enabled and
                 // readable; otherwise it holds the solver field. In the first case the solver
                 // moves to the second row below.
-                toolbarFieldsLayout.Add(Acl.Access(Acl.Modules.request_fields_solverGroupId, Acl.Action.Read, false) && CdeskApp.Config.GlobalSettings.request.use_solver_group ? solverGroupField : solverField, false, true);
+                toolbarFieldsLayout.Add(Acl.Access(Acl.Modules.request_fields_solverGroupId, Acl.Action.Read, false) && PrilatixApp.Config.GlobalSettings.request.use_solver_group ? solverGroupField : solverField, false, true);
                 toolbarFieldsLayout.Add(reactionField, false, true);
                 // When the completion start date is enabled (status > 0), the "from" date takes
                 // this slot and "to" moves to the second row. Otherwise only "to" is shown, here.
-                toolbarFieldsLayout.Add(CdeskApp.Config.GlobalSettings.request.calendar_date_start != null && (int)CdeskApp.Config.GlobalSettings.request.calendar_date_start.status > 0 ? completionFromField : completionToField, false, true);
+                toolbarFieldsLayout.Add(PrilatixApp.Config.GlobalSettings.request.calendar_date_start != null && (int)PrilatixApp.Config.GlobalSettings.request.calendar_date_start.status > 0 ? completionFromField : completionToField, false, true);
                 toolbarFieldsLayout.AddSpace(true, true);
                 toolbarFieldsLayout.EndHorizontal();
 
                 toolbarFieldsLayout.BeginHorizontal();
                 toolbarFieldsLayout.AddSpace(false, true);
                 toolbarFieldsLayout.Add(priorityField, false, true);
-                toolbarFieldsLayout.Add(Acl.Access(Acl.Modules.request_fields_solverGroupId, Acl.Action.Read, false) && CdeskApp.Config.GlobalSettings.request.use_solver_group ? solverField : null, false, true);
+                toolbarFieldsLayout.Add(Acl.Access(Acl.Modules.request_fields_solverGroupId, Acl.Action.Read, false) && PrilatixApp.Config.GlobalSettings.request.use_solver_group ? solverField : null, false, true);
                 toolbarFieldsLayout.AddSpace(false, true);
-                toolbarFieldsLayout.Add(CdeskApp.Config.GlobalSettings.request.calendar_date_start != null && (int)CdeskApp.Config.GlobalSettings.request.calendar_date_start.status > 0 ? completionToField : null, false, true);
+                toolbarFieldsLayout.Add(PrilatixApp.Config.GlobalSettings.request.calendar_date_start != null && (int)PrilatixApp.Config.GlobalSettings.request.calendar_date_start.status > 0 ? completionToField : null, false, true);
                 toolbarFieldsLayout.AddSpace(true, false);
                 toolbarFieldsLayout.EndHorizontal();
 
@@ -524,7 +524,7 @@ namespace RenlaVio.v2.Views.Detail
                 Cursor = Cursors.Pointer
             }, false, false);
             var notificationReceiversPanel = new Panel() { Content = notificationReceivers, Size = controlIconSize, Padding = 4 };
-            notificationReceiversPanel.SetBorder(CdeskColors.DefaultBorder, 1, 3);
+            notificationReceiversPanel.SetBorder(PrilatixColors.DefaultBorder, 1, 3);
             toolbarLayout.Add(notificationReceiversPanel, false, false);
             toolbarLayout.Add(allNotif, false, false);
             toolbarLayout.Add(cusNotif, false, false);
@@ -592,7 +592,7 @@ namespace RenlaVio.v2.Views.Detail
             }
             else if (propertyName == nameof(IsInternal))
             {
-                bottomPanel.BackgroundColor = IsInternal ? CdeskColors.RequestInternal : Colors.Transparent;
+                bottomPanel.BackgroundColor = IsInternal ? PrilatixColors.RequestInternal : Colors.Transparent;
             }
             else if (propertyName == nameof(Object))
             {
@@ -604,15 +604,15 @@ namespace RenlaVio.v2.Views.Detail
                     // one shows it flat and transparent.
                     if (Object != null && Object.mobile_sync == ObjectStatus.New)
                     {
-                        subTitle.DisabledBackgroundColor = CdeskColors.FieldBackground;
-                        subTitle.BackgroundColor = CdeskColors.FieldBackground;
-                        subTitle.DefaultBorderColor = CdeskColors.FieldBorder;
+                        subTitle.DisabledBackgroundColor = PrilatixColors.FieldBackground;
+                        subTitle.BackgroundColor = PrilatixColors.FieldBackground;
+                        subTitle.DefaultBorderColor = PrilatixColors.FieldBorder;
 
                         if (subTitle2 != null)
                         {
-                            subTitle2.DisabledBackgroundColor = CdeskColors.FieldBackground;
-                            subTitle2.BackgroundColor = CdeskColors.FieldBackground;
-                            subTitle2.DefaultBorderColor = CdeskColors.FieldBorder;
+                            subTitle2.DisabledBackgroundColor = PrilatixColors.FieldBackground;
+                            subTitle2.BackgroundColor = PrilatixColors.FieldBackground;
+                            subTitle2.DefaultBorderColor = PrilatixColors.FieldBorder;
                         }
                     }
                     else
@@ -812,12 +812,12 @@ namespace RenlaVio.v2.Views.Detail
                     {
                         if (!string.IsNullOrEmpty(result.Message))
                         {
-                            await notificationBox.ShowMessage(result.Message, CdeskColors.NotificationBoxError, Colors.White, 5000);
+                            await notificationBox.ShowMessage(result.Message, PrilatixColors.NotificationBoxError, Colors.White, 5000);
                         }
                     }
                     else if (!string.IsNullOrEmpty(result.Message))
                     {
-                        await notificationBox.ShowMessage(result.Message, CdeskColors.NotificationBoxSuccess, Colors.White, 5000);
+                        await notificationBox.ShowMessage(result.Message, PrilatixColors.NotificationBoxSuccess, Colors.White, 5000);
                     }
                 }
             }
@@ -825,7 +825,7 @@ namespace RenlaVio.v2.Views.Detail
             // The block or allow menu appears only when quick-solve notifying is configured and
             // notifications are not already blocked on the request. In every other case completion
             // runs straight away with notifications blocked.
-            if (CdeskApp.Config.GlobalSettings.request.fastSolveRequest.notify && Object.notify_block == 0)
+            if (PrilatixApp.Config.GlobalSettings.request.fastSolveRequest.notify && Object.notify_block == 0)
             {
                 new ContextMenu
                 {
@@ -847,7 +847,7 @@ namespace RenlaVio.v2.Views.Detail
             // Internal fulfilments count as available only when the fill settings and their
             // internal section both exist and are enabled. A null at either level means they are
             // not available.
-            var hasInternal = CdeskApp.Config.GlobalSettings.fill != null && CdeskApp.Config.GlobalSettings.fill._internal != null ? CdeskApp.Config.GlobalSettings.fill._internal.enabled : false;
+            var hasInternal = PrilatixApp.Config.GlobalSettings.fill != null && PrilatixApp.Config.GlobalSettings.fill._internal != null ? PrilatixApp.Config.GlobalSettings.fill._internal.enabled : false;
 
             var ctxMenu = new ContextMenu();
 
@@ -1007,7 +1007,7 @@ namespace RenlaVio.v2.Views.Detail
                         {
                             if (key == Object?.Key)
                             {
-                                await notificationBox.ShowMessage(result.Message, CdeskColors.NotificationBoxError, Colors.White, 5000);
+                                await notificationBox.ShowMessage(result.Message, PrilatixColors.NotificationBoxError, Colors.White, 5000);
                             }
                         }
                     }
@@ -1015,7 +1015,7 @@ namespace RenlaVio.v2.Views.Detail
                     {
                         if (key == Object?.Key)
                         {
-                            await notificationBox.ShowMessage(result.Message, CdeskColors.NotificationBoxSuccess, Colors.White, 5000);
+                            await notificationBox.ShowMessage(result.Message, PrilatixColors.NotificationBoxSuccess, Colors.White, 5000);
                         }
                     }
                 }

@@ -22,18 +22,18 @@ namespace RenlaVio.v2.Views.Detail
             customerLbl = new Label
             {
                 Font = FormHelper.PoppinsSemiBold,
-                TextColor = CdeskColors.DefaultForeground,
+                TextColor = PrilatixColors.DefaultForeground,
                 Text = Prilatix.Language.Translate("customer"),
             };
             customerSelect = new DbSelectBox
             {
-                BackgroundColor = CdeskColors.FieldBackground,
-                IsOpenBackgroudnColor = CdeskColors.HighlightColor,
-                IsClosedBackgroundColor = CdeskColors.FieldBackground,
+                BackgroundColor = PrilatixColors.FieldBackground,
+                IsOpenBackgroudnColor = PrilatixColors.HighlightColor,
+                IsClosedBackgroundColor = PrilatixColors.FieldBackground,
                 Height = 35,
                 Placeholder = Prilatix.Language.Translate("customer"),
                 PlaceholderFont = FormHelper.PoppinsItalic,
-                PlaceholderTextColor = CdeskColors.PlaceholderForeground,
+                PlaceholderTextColor = PrilatixColors.PlaceholderForeground,
                 DbParams = new[]
                 {
                     /* Table     */  "Company",
@@ -47,13 +47,13 @@ namespace RenlaVio.v2.Views.Detail
             recipientsSelect = new MultiEntryBox
             {
                 OpenOnBackgroundClick = true,
-                BackgroundColor = CdeskColors.FieldBackground,
-                IsOpenBackgroudnColor = CdeskColors.HighlightColor,
-                IsClosedBackgroundColor = CdeskColors.FieldBackground, 
+                BackgroundColor = PrilatixColors.FieldBackground,
+                IsOpenBackgroudnColor = PrilatixColors.HighlightColor,
+                IsClosedBackgroundColor = PrilatixColors.FieldBackground, 
                 Height = 35,
                 Placeholder = Prilatix.Language.Translate("cdesk_default_recipients"),
                 PlaceholderFont = FormHelper.PoppinsItalic,
-                PlaceholderTextColor = CdeskColors.PlaceholderForeground,
+                PlaceholderTextColor = PrilatixColors.PlaceholderForeground,
             };
 
             // Layout

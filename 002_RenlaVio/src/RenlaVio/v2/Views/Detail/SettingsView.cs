@@ -100,7 +100,7 @@ namespace RenlaVio.v2.Views.Detail
         {
             Padding = new Padding(20, 10, 20, 0);
 
-            TabControl settingsTab = new TabControl() { Style = "cdesk", BackgroundColor = CdeskColors.DefaultBackground }; // Us this instead of having it embedded for multiple settings types
+            TabControl settingsTab = new TabControl() { Style = "cdesk", BackgroundColor = PrilatixColors.DefaultBackground }; // Us this instead of having it embedded for multiple settings types
             // The section starts hidden and is the only page in the tab control.
             settingsTab.Pages.Add(settingsSection = new FormSection() { Visible = false }); // We'll use a FormSection, similar to Task Detail View to display our Settings
             // The manager must exist before the section is bound to it and before InitSettings
@@ -118,8 +118,8 @@ namespace RenlaVio.v2.Views.Detail
             {
                 Image = ResourcesManager.GetImage("ico-button-close"),
                 Text = Language.Translate("cdesk_default_close"),
-                BackgroundColor = CdeskColors.ButtonBackground1,
-                TextColor = CdeskColors.DefaultForeground,
+                BackgroundColor = PrilatixColors.ButtonBackground1,
+                TextColor = PrilatixColors.DefaultForeground,
                 Height = 25,
                 Padding = new Padding(4, 2, 8, 2),
                 BoldHighlighted = false,
@@ -179,10 +179,10 @@ namespace RenlaVio.v2.Views.Detail
             // Only the drop-down panel and the settings view paint a background; the grid itself
             // stays see-through.
             BackgroundColor = Colors.Transparent; // Becomes transparent
-            settingsView = new SettingsView() { BackgroundColor = CdeskColors.DefaultBackground };
+            settingsView = new SettingsView() { BackgroundColor = PrilatixColors.DefaultBackground };
             settingsView.Margin(4, 0, 4, 4);
             settingsView.Rounded(4);
-            dropDownPanel = new Panel() { Style = "DropDownPanel", BackgroundColor = CdeskColors.DefaultBackground };
+            dropDownPanel = new Panel() { Style = "DropDownPanel", BackgroundColor = PrilatixColors.DefaultBackground };
             dropDownPanel.Margin(5, 5, 5, 5);
 
             // The drop-down panel is the first pane and the settings view the second.

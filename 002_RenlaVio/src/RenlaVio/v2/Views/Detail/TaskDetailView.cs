@@ -182,7 +182,7 @@ namespace RenlaVio.v2.Views.Detail
         public void FillTab_AddClicked(object sender, EventArgs e)
         {
             // A missing fill or internal setting counts as disabled.
-            bool intDispEnabled = CdeskApp.Config.GlobalSettings.fill?._internal?.enabled ?? false;
+            bool intDispEnabled = PrilatixApp.Config.GlobalSettings.fill?._internal?.enabled ?? false;
 
             ContextMenu menu = new ContextMenu();
 

@@ -63,8 +63,8 @@ namespace RenlaVio.v2.Views.ListRow
                 // A missing due date (year 1) is always in the past, so the red test relies on
                 // req_status: statuses of 80 and above count as finished and are never shown
                 // overdue.
-                datetime1.TextColor = item.RelatedRequest.req_due_date < DateTime.Now && item.RelatedRequest.req_status < 80 ? Colors.Red : CdeskColors.DefaultForeground;
-                datetime2.TextColor = item.RelatedRequest.req_due_date < DateTime.Now && item.RelatedRequest.req_status < 80 ? Colors.Red : CdeskColors.DefaultForeground;
+                datetime1.TextColor = item.RelatedRequest.req_due_date < DateTime.Now && item.RelatedRequest.req_status < 80 ? Colors.Red : PrilatixColors.DefaultForeground;
+                datetime2.TextColor = item.RelatedRequest.req_due_date < DateTime.Now && item.RelatedRequest.req_status < 80 ? Colors.Red : PrilatixColors.DefaultForeground;
 
                 try
                 {
@@ -80,9 +80,9 @@ namespace RenlaVio.v2.Views.ListRow
                 titleSubPanel.BackgroundColor = Request.GetStatusColor(item.RelatedRequest.req_status);
                 status.TextColor = GetForeground(titleSubPanel.BackgroundColor);
 
-                User solver = CdeskRepository.GetItem<User>(item.RelatedRequest.id_solver);
+                User solver = PrilatixRepository.GetItem<User>(item.RelatedRequest.id_solver);
                 user.Text = solver != null ? solver.name : "";
-                Company company = CdeskRepository.GetItem<Company>(item.RelatedRequest.id_company);
+                Company company = PrilatixRepository.GetItem<Company>(item.RelatedRequest.id_company);
                 this.company.Text = company != null ? company.name : "";
                 var type = col.RequestTypes.FirstOrDefault(arg => (int)arg.id == item.RelatedRequest.cat_type_id);
                 if (type != null)
@@ -110,7 +110,7 @@ namespace RenlaVio.v2.Views.ListRow
 
         protected override void NavigateClicked(object sender, Eto.Forms.MouseEventArgs e)
         {
-            Request request = CdeskRepository.GetItem<Request>(reqId);
+            Request request = PrilatixRepository.GetItem<Request>(reqId);
             if (request != null)
             {
                 navigationService.OpenObject(request, col.OpenModal);

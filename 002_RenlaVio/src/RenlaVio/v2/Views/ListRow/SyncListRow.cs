@@ -296,7 +296,7 @@ namespace RenlaVio.v2.Views.ListRow
             if (Value is CmdbCi ci)
             {
                 // Dialog width 1000; shown 1050 from the info panel's right edge, at its bottom.
-                new Dialogs.ConflictDialog(ci, 1000).ShowRelativeTo(CdeskApplication.CdeskInstance.Main.InfoPanel, new Point(CdeskApplication.CdeskInstance.Main.InfoPanel.Width - 1050, CdeskApplication.CdeskInstance.Main.InfoPanel.Height));
+                new Dialogs.ConflictDialog(ci, 1000).ShowRelativeTo(PrilatixApplication.PrilatixInstance.Main.InfoPanel, new Point(PrilatixApplication.PrilatixInstance.Main.InfoPanel.Width - 1050, PrilatixApplication.PrilatixInstance.Main.InfoPanel.Height));
             }
           
         }
@@ -363,7 +363,7 @@ namespace RenlaVio.v2.Views.ListRow
 
         private void InitLayout()
         {
-            border = new Panel { BackgroundColor = CdeskColors.DefaultBackground, Style = "BaseListRow" };
+            border = new Panel { BackgroundColor = PrilatixColors.DefaultBackground, Style = "BaseListRow" };
             border.Margin(2, 2, 2, 2);
 
             border.Rounded(8);
@@ -401,14 +401,14 @@ namespace RenlaVio.v2.Views.ListRow
             titleLbl = new Label()
             {
                 Font = FormHelper.PoppinsSemiBold,
-                TextColor = CdeskColors.DefaultForeground,
+                TextColor = PrilatixColors.DefaultForeground,
                 Style = "SyncListRowTitle"
             };
 
             detailLbl = new Label()
             {
                 Font = FormHelper.PoppinsRegular,
-                TextColor = CdeskColors.Text2,
+                TextColor = PrilatixColors.Text2,
                 Style = "ItemListRow1Detail"
             };
 

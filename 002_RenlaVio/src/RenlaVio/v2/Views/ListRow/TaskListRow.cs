@@ -26,7 +26,7 @@ namespace RenlaVio.v2.Views.ListRow
             this.item = item;
             this.col = col;
 
-            leftPanel.BackgroundColor = CdeskColors.DiscussionBlue;
+            leftPanel.BackgroundColor = PrilatixColors.DiscussionBlue;
 
             // Stays 0 when the action code is unknown, so both dates then turn red once they are
             // past.
@@ -56,8 +56,8 @@ namespace RenlaVio.v2.Views.ListRow
             description.Text = HtmlConverter.ConvertHtml(item.description).Trim().Trim('\n');
             datetime1.Text = item.valid_from.Year != 1 ? DateTimeHelper.DateWithTime(item.valid_from) : "";
             datetime2.Text = item.valid_to.Year != 1 ? DateTimeHelper.DateWithTime(item.valid_to) : "";
-            datetime1.TextColor = item.valid_from < DateTime.Now && status < 80 ? Colors.Red : CdeskColors.DefaultForeground;
-            datetime2.TextColor = item.valid_to < DateTime.Now && status < 80 ? Colors.Red : CdeskColors.DefaultForeground;
+            datetime1.TextColor = item.valid_from < DateTime.Now && status < 80 ? Colors.Red : PrilatixColors.DefaultForeground;
+            datetime2.TextColor = item.valid_to < DateTime.Now && status < 80 ? Colors.Red : PrilatixColors.DefaultForeground;
             company.Text = item.link_company_name;
             user.Text = item.user_name;
         }
@@ -66,7 +66,7 @@ namespace RenlaVio.v2.Views.ListRow
         {
             // Reloaded from the repository by id so the opened task is the stored copy; nothing
             // opens when it is gone.
-            Task task = CdeskRepository.GetItem<Task>(item.id);
+            Task task = PrilatixRepository.GetItem<Task>(item.id);
             if (task != null)
             {
                 navigationService.OpenObject(task, col.OpenModal);

@@ -42,14 +42,14 @@ namespace RenlaVio.v2.Views.ListRow
 
         private void InitLayout()
         {
-            border = new Panel { BackgroundColor = CdeskColors.DefaultBackground, Style = "BaseListRow" };
+            border = new Panel { BackgroundColor = PrilatixColors.DefaultBackground, Style = "BaseListRow" };
             border.Margin(2, 2, 2, 2);
             // A read-only TextBox rather than a Label, so the name and date can be selected and
             // copied.
             label = new TextBox()
             {
                 Font = FormHelper.PoppinsRegular,
-                TextColor = CdeskColors.DefaultForeground,
+                TextColor = PrilatixColors.DefaultForeground,
                 ReadOnly = true
             };
             label.SetPlainEditableStyle();

@@ -36,7 +36,7 @@ namespace RenlaVio.v2.Views.ListRow
 
             if (item.status_id != 8)
             {
-                titleSubPanel.BackgroundColor = CdeskColors.DefaultBorder;
+                titleSubPanel.BackgroundColor = PrilatixColors.DefaultBorder;
             }
             else
             {
@@ -57,13 +57,13 @@ namespace RenlaVio.v2.Views.ListRow
             }
             // A missing due date (year 1) is always in the past, so unfinished work orders without
             // one show red.
-            datetime1.TextColor = item.due_date < DateTime.Now && item.status_id != 8 ? Colors.Red : CdeskColors.DefaultForeground;
-            datetime2.TextColor = item.due_date < DateTime.Now && item.status_id != 8 ? Colors.Red : CdeskColors.DefaultForeground;
+            datetime1.TextColor = item.due_date < DateTime.Now && item.status_id != 8 ? Colors.Red : PrilatixColors.DefaultForeground;
+            datetime2.TextColor = item.due_date < DateTime.Now && item.status_id != 8 ? Colors.Red : PrilatixColors.DefaultForeground;
         }
 
         protected override void NavigateClicked(object sender, Eto.Forms.MouseEventArgs e)
         {
-            WorkOrder workOrder = CdeskRepository.GetItem<WorkOrder>(item.id);
+            WorkOrder workOrder = PrilatixRepository.GetItem<WorkOrder>(item.id);
             if (workOrder != null)
             {
                 navigationService.OpenObject(workOrder, col.OpenModal);

@@ -94,7 +94,7 @@ namespace RenlaVio.v2.Views.Listing
                          {
                              // The list row is a VeltanorReqDiscussion, so the full Request is
                              // fetched by id when the action runs.
-                             var r = CdeskRepository.GetItem<Prilatix.Request>(req.id);
+                             var r = PrilatixRepository.GetItem<Prilatix.Request>(req.id);
                              DiscussionManager.MarkDiscussionAsRead(r);
                          };
                     }
@@ -161,7 +161,7 @@ namespace RenlaVio.v2.Views.Listing
             // Only CI entries react; any other selected value is ignored.
             if (ciList.SelectedValue is VeltanorDiscussionPanel.DiscussionCiEventArg ciArg)
             {
-                var sCi = CdeskRepository.GetItem<CmdbCi>(ciArg.CiId);
+                var sCi = PrilatixRepository.GetItem<CmdbCi>(ciArg.CiId);
                 if (sCi != null)
                 {
                     // The item is reloaded from the local database before opening, so navigation

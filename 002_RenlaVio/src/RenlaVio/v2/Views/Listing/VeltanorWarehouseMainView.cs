@@ -20,26 +20,26 @@ namespace RenlaVio.v2.Views.Listing
 
         private void InitLayout()
         {
-            BackgroundColor = CdeskColors.DefaultBackground;
+            BackgroundColor = PrilatixColors.DefaultBackground;
             Content = new VeltanorWarehouse();
         }
 
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
-            if (CdeskApplication.CdeskInstance.Main != null)
+            if (PrilatixApplication.PrilatixInstance.Main != null)
             {
                 // Subscribes only when the main window exists; OnUnLoad removes the handler under
                 // the same check.
-                CdeskApplication.CdeskInstance.Main.HideWebViews += this.HideWebView;
+                PrilatixApplication.PrilatixInstance.Main.HideWebViews += this.HideWebView;
             }
         }
 
         protected override void OnUnLoad(EventArgs e)
         {
-            if (CdeskApplication.CdeskInstance.Main != null)
+            if (PrilatixApplication.PrilatixInstance.Main != null)
             {
-                CdeskApplication.CdeskInstance.Main.HideWebViews -= this.HideWebView;
+                PrilatixApplication.PrilatixInstance.Main.HideWebViews -= this.HideWebView;
             }
             base.OnUnLoad(e);
         }

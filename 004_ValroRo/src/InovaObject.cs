@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace ValroRo
 {
-    public class BrirobexObject : IEquatable<BrirobexObject>, Eto.Forms.IListItem
+    public class InovaObject : IEquatable<InovaObject>, Eto.Forms.IListItem
     {
         public string Text
         {
@@ -27,7 +27,7 @@ namespace ValroRo
         /// Two items without ids compare by display value; otherwise only ids count. Passing null
         /// for other throws.
         /// </summary>
-        public bool Equals(BrirobexObject other)
+        public bool Equals(InovaObject other)
         {
             if(id==null && other.id == null)
             {

@@ -11,17 +11,17 @@ using Polly;
 
 namespace RenlaVio.Cells.Grid
 {
-    public class CdeskSelectQueryCell : CdeskGridCell
+    public class PrilatixSelectQueryCell : PrilatixGridCell
     {
         protected override async Task<bool> OnCommit(CellEventArgs e)
         {
-            if (e.Grid is CdeskGridBase)
+            if (e.Grid is PrilatixGridBase)
             {
                 var c = GetControl(e) as CellRootView;
                 if (c != null)
                 {
                     var editView = c.EditView as ApiSelectQuery2;
-                    if (editView != null && e.GridColumn is CdeskGridColumn && c.Enabled)
+                    if (editView != null && e.GridColumn is PrilatixGridColumn && c.Enabled)
                     {
                         editView.Handle();
                         return await SaveValue(e, editView.Value);
@@ -34,16 +34,16 @@ namespace RenlaVio.Cells.Grid
 
         protected override Control OnCreateCell(CellEventArgs args)
         {
-            CdeskGridColumn gridColumn2;
+            PrilatixGridColumn gridColumn2;
             CellRootView c = (CellRootView)base.OnCreateCell(args);
             if (args.Grid is HeaderGrid)
             {
                 var gridColumn = args.GridColumn;
-                gridColumn2 = gridColumn as CdeskGridColumn;
+                gridColumn2 = gridColumn as PrilatixGridColumn;
                 
                 if (gridColumn2 != null && !gridColumn2.ColumnConfig.DisabledInFilter)
                 {
-                    c.CreateEditView = (() => new CdeskFilterView(gridColumn2, () =>
+                    c.CreateEditView = (() => new PrilatixFilterView(gridColumn2, () =>
                     {
                         // When the column has no DataQuery, the filter falls back to a free-text
                         // area.
@@ -62,12 +62,12 @@ namespace RenlaVio.Cells.Grid
                             return editView;
                         }
 
-                        return new CdeskTextCell.GridTextArea
+                        return new PrilatixTextCell.GridTextArea
                         {
                             EnabledTextColor = new Color?(Colors.Black),
                             DisabledTextColor = new Color?(Colors.White),
                             TextColor = Colors.Black,
-                            Font = CdeskApplication.IsV2 ? FormHelper.PoppinsRegular : FormHelper.SansProRegular,
+                            Font = PrilatixApplication.IsV2 ? FormHelper.PoppinsRegular : FormHelper.SansProRegular,
                             Style = "gridFilter"
                         };
 
@@ -75,7 +75,7 @@ namespace RenlaVio.Cells.Grid
                     c.Enabled = false;
                 }
             }
-            if (args.Grid is CdeskGrid)
+            if (args.Grid is PrilatixGrid)
             {
                 // Data cells get a query select as their editor. Its query and value are filled in
                 // later, in OnEdit.
@@ -96,8 +96,8 @@ namespace RenlaVio.Cells.Grid
                 var apiSelect = c.EditView as ApiSelectQuery2;
                 if (apiSelect != null)
                 {
-                    var gridColumn = e.GridColumn as CdeskGridColumn;
-                    var cdeskGrid = e.Grid as CdeskGridBase;
+                    var gridColumn = e.GridColumn as PrilatixGridColumn;
+                    var cdeskGrid = e.Grid as PrilatixGridBase;
                     if (gridColumn != null && cdeskGrid != null)
                     {
                         // no viewitem in gridbindable => do not create edit View

@@ -15,7 +15,7 @@ using RenlaVio.v2.Models;
 
 namespace RenlaVio.Cells.Grid
 {
-    public class CdeskNavigationCell : CdeskGridCell
+    public class PrilatixNavigationCell : PrilatixGridCell
     {
         /// <summary>
         /// Filter cells always start editing; data cells only start when they are selected, so an
@@ -29,7 +29,7 @@ namespace RenlaVio.Cells.Grid
             }
             else
             {
-                if (e.IsSelected && e.Grid is CdeskGridBase && GetControl(e) is CellRootView)
+                if (e.IsSelected && e.Grid is PrilatixGridBase && GetControl(e) is CellRootView)
                 {
                     base.OnBeginEdit(e);
                 }
@@ -55,13 +55,13 @@ namespace RenlaVio.Cells.Grid
         /// </summary>
         protected override async Task<bool> OnCommit(CellEventArgs e)
         {
-            if (e.Grid is CdeskGridBase)
+            if (e.Grid is PrilatixGridBase)
             {
                 var c = GetControl(e) as CellFilterView;
                 if (c != null)
                 {
                     var editView = c.EditView as ApiSelectQuery2;
-                    if (editView != null && e.GridColumn is CdeskGridColumn && c.Enabled)
+                    if (editView != null && e.GridColumn is PrilatixGridColumn && c.Enabled)
                     {
                         // Handle is called first so that Value reflects the current input before
                         // it is saved.
@@ -84,7 +84,7 @@ namespace RenlaVio.Cells.Grid
 
         protected override Control OnCreateCell(CellEventArgs args)
         {
-            CdeskGridColumn gridColumn2;
+            PrilatixGridColumn gridColumn2;
             CellRootView c = null;
 
             // the headerGrid is the Grid showing the header of the table. Here we are extracting the GridCell from the cloumn string and use the techniques of this control.
@@ -92,7 +92,7 @@ namespace RenlaVio.Cells.Grid
             if (args.Grid is HeaderGrid)
             {
                 var gridColumn = args.GridColumn;
-                gridColumn2 = gridColumn as CdeskGridColumn;
+                gridColumn2 = gridColumn as PrilatixGridColumn;
                 if (gridColumn2 != null)
                 {
                     var item = args.Object() as IListItem;
@@ -112,9 +112,9 @@ namespace RenlaVio.Cells.Grid
                             // query select built from the column's DataQuery.
                             if (gridColumn2.ColumnConfig.DataType == DataType.Date)
                             {
-                                return new CdeskFilterView(gridColumn2, () => //Filter for Date
+                                return new PrilatixFilterView(gridColumn2, () => //Filter for Date
                                 {
-                                    var detailView = new CdeskDateCell.CellDateTimePicker
+                                    var detailView = new PrilatixDateCell.CellDateTimePicker
                                     {
                                         Mode = DateTimePickerMode.DateTime,
                                         BackgroundColor = Colors.Transparent,
@@ -150,7 +150,7 @@ namespace RenlaVio.Cells.Grid
 
                             // return string filter query for db
 
-                            return new CdeskFilterView(gridColumn2, () =>
+                            return new PrilatixFilterView(gridColumn2, () =>
                             {
                                 var editView = new ApiSelectQuery2
                                 {
@@ -173,7 +173,7 @@ namespace RenlaVio.Cells.Grid
                 }
             }
 
-            var grid = args.Grid as CdeskGrid;
+            var grid = args.Grid as PrilatixGrid;
             if (grid != null)
             {
                 // Controls are cached per identifier (row_column). A reused control drops its old
@@ -184,11 +184,11 @@ namespace RenlaVio.Cells.Grid
                     c = new Views.CellNavigationView(grid.CustomRowHeight) { Enabled = false };
                     // These bindings to the column and the grid are made once, when the control is
                     // created, because they are the same for every row that reuses it.
-                    c.Bind(p => p.CdeskColumn, args.GridColumn as CdeskGridColumn, p => p.ColumnConfig, DualBindingMode.OneWay);
-                    c.Bind(p => p.BulkEdit, args.Grid as CdeskGrid, p => p.BulkEdit, DualBindingMode.OneWay);
-                    c.Bind(p => p.GridSelectedRow, args.Grid as CdeskGrid, p => p.SelectedRow, DualBindingMode.TwoWay);
-                    c.Bind(p => p.GridSelectedColumn, args.Grid as CdeskGrid, p => p.SelectedColumn, DualBindingMode.TwoWay);
-                    c.Bind(p => p.GridFocus, args.Grid as CdeskGrid, p => p.HasFocus, DualBindingMode.TwoWay);
+                    c.Bind(p => p.PrilatixColumn, args.GridColumn as PrilatixGridColumn, p => p.ColumnConfig, DualBindingMode.OneWay);
+                    c.Bind(p => p.BulkEdit, args.Grid as PrilatixGrid, p => p.BulkEdit, DualBindingMode.OneWay);
+                    c.Bind(p => p.GridSelectedRow, args.Grid as PrilatixGrid, p => p.SelectedRow, DualBindingMode.TwoWay);
+                    c.Bind(p => p.GridSelectedColumn, args.Grid as PrilatixGrid, p => p.SelectedColumn, DualBindingMode.TwoWay);
+                    c.Bind(p => p.GridFocus, args.Grid as PrilatixGrid, p => p.HasFocus, DualBindingMode.TwoWay);
 
                     CacheControl(args, c);
                 }

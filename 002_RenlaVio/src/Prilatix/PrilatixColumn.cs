@@ -20,7 +20,7 @@ namespace Prilatix
     /// Only key, Enabled, Width, Order and the quick filter fields are written to JSON, so a saved
     /// column layout keeps just those and everything else is rebuilt in code.
     /// </summary>
-    public abstract class CdeskColumn : IListItem
+    public abstract class PrilatixColumn : IListItem
     {
         [Newtonsoft.Json.JsonIgnore]
         private string title;
@@ -134,13 +134,13 @@ namespace Prilatix
 
 
         [Newtonsoft.Json.JsonIgnore]
-        public RenlaVio.Cells.Grid.CdeskGridColumn GridColumn { get; set; }
+        public RenlaVio.Cells.Grid.PrilatixGridColumn GridColumn { get; set; }
 
         [Newtonsoft.Json.JsonIgnore]
         public Cell GridDataCell { get; set; }
 
         [Newtonsoft.Json.JsonIgnore]
-        public RenlaVio.Cells.Grid.CdeskGridColumn HeaderColumn { get; set; }
+        public RenlaVio.Cells.Grid.PrilatixGridColumn HeaderColumn { get; set; }
 
         [Newtonsoft.Json.JsonIgnore]
         public Func<ObjectBaseManager, FormCell> EditField {get;set;}
@@ -312,7 +312,7 @@ namespace Prilatix
                     }
                     // The record value is passed as a bound parameter. The table and column parts
                     // are joined into the SQL text as they stand.
-                    return CdeskRepository.Query<ObjectId>("SELECT " + DataQuery[1] + " FROM " + DataQuery[0] + " WHERE " + (string.IsNullOrEmpty(alt) ? DataQuery[2] : alt )+ " = ? ", record.Value)
+                    return PrilatixRepository.Query<ObjectId>("SELECT " + DataQuery[1] + " FROM " + DataQuery[0] + " WHERE " + (string.IsNullOrEmpty(alt) ? DataQuery[2] : alt )+ " = ? ", record.Value)
                     .Select(arg => new InovaObject() { id = arg.id, value = arg.value }).FirstOrDefault()?.value;
                 }
                 return record.Value;
@@ -569,7 +569,7 @@ namespace Prilatix
         /// <summary>
         /// With formatTitle false, Title and AltTitle are stored exactly as given.
         /// </summary>
-        protected CdeskColumn(string key, bool formatTitle = true)
+        protected PrilatixColumn(string key, bool formatTitle = true)
         {
             this.formatTitle = formatTitle;
             this.key = key;

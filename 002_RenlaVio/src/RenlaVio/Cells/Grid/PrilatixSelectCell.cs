@@ -12,11 +12,11 @@ using Polly;
 
 namespace RenlaVio.Cells.Grid
 {
-    public class CdeskSelectCell : CdeskGridCell
+    public class PrilatixSelectCell : PrilatixGridCell
     {
         protected override async Task<bool> OnCommit(CellEventArgs e)
         {
-            if (e.Grid is CdeskGridBase)
+            if (e.Grid is PrilatixGridBase)
             {
                 var c = GetControl(e) as CellRootView;
                 if (c != null)
@@ -24,7 +24,7 @@ namespace RenlaVio.Cells.Grid
                     var editView = c.EditView as ApiSelectItem2;
                     // Saving happens only when the edit view is an item select and the cell is
                     // enabled; in every other case the method returns false.
-                    if (editView != null && e.GridColumn is CdeskGridColumn && c.Enabled)
+                    if (editView != null && e.GridColumn is PrilatixGridColumn && c.Enabled)
                     {
                         editView.Handle();
                         return await SaveValue(e, editView.Value);
@@ -37,15 +37,15 @@ namespace RenlaVio.Cells.Grid
 
         protected override Control OnCreateCell(CellEventArgs args)
         {
-            CdeskGridColumn gridColumn2;
+            PrilatixGridColumn gridColumn2;
             CellRootView c = (CellRootView)base.OnCreateCell(args);
             if (args.Grid is HeaderGrid)
             {
                 var gridColumn = args.GridColumn;
-                gridColumn2 = gridColumn as CdeskGridColumn;
+                gridColumn2 = gridColumn as PrilatixGridColumn;
                 if (gridColumn2 != null && !gridColumn2.ColumnConfig.DisabledInFilter)
                 {
-                    c.CreateEditView = (() => new CdeskFilterView(gridColumn2, () =>
+                    c.CreateEditView = (() => new PrilatixFilterView(gridColumn2, () =>
                     {
                         var editView = new ApiSelectItem2
                         {
@@ -63,9 +63,9 @@ namespace RenlaVio.Cells.Grid
                 }
             }
 
-            // Data cells in a CdeskGrid get an item select as their editor. For a HeaderGrid this
+            // Data cells in a PrilatixGrid get an item select as their editor. For a HeaderGrid this
             // check is false, so the filter editor set above is kept.
-            if (args.Grid is CdeskGrid)
+            if (args.Grid is PrilatixGrid)
             {
                 c.CreateEditView = (() => new ApiSelectItem2()
                 {
@@ -82,8 +82,8 @@ namespace RenlaVio.Cells.Grid
             if (c != null)
             {
                 var apiSelect = c.EditView as ApiSelectItem2;
-                var gridColumn = e.GridColumn as CdeskGridColumn;
-                var cdeskGrid = e.Grid as CdeskGridBase;
+                var gridColumn = e.GridColumn as PrilatixGridColumn;
+                var cdeskGrid = e.Grid as PrilatixGridBase;
                 if (apiSelect != null && gridColumn != null && cdeskGrid != null)
                 {
                     var formCell = await GetFormCellForEditing(e);

@@ -10,11 +10,11 @@ namespace RenlaVio
     /// Desktop tab that hosts a native section panel and stores its section, item, title and icon
     /// in the tab settings.
     /// </summary>
-    public class CdeskDesktopPage : CdeskPage
+    public class PrilatixDesktopPage : CdeskPage
     {
-        private CdeskForm MainForm => CdeskApplication.CdeskInstance.Form;
+        private PrilatixForm MainForm => PrilatixApplication.PrilatixInstance.Form;
 
-        public CdeskDesktopPage(CdeskTabLayout _cdeskTabLayout) : base(_cdeskTabLayout)
+        public PrilatixDesktopPage(CdeskTabLayout _cdeskTabLayout) : base(_cdeskTabLayout)
         {
             Style = "unified";
             // Same rule as the browser page: this page is expected to be the last page already
@@ -22,7 +22,7 @@ namespace RenlaVio
             _index = (_cdeskTabLayout.Pages.Count - 1);
         }
 
-        public CdeskDesktopPage(CdeskTabLayout _cdeskTabLayout, Panel sectionPanel) : base(_cdeskTabLayout)
+        public PrilatixDesktopPage(CdeskTabLayout _cdeskTabLayout, Panel sectionPanel) : base(_cdeskTabLayout)
         {
             Style = "unified";
             _index = (_cdeskTabLayout.Pages.Count - 1);
@@ -72,7 +72,7 @@ namespace RenlaVio
                 TabSettings.itemId = sectionActions.id <= 0 ? -1 : sectionActions.id;
                 TabSettings.section = (int)sectionActions.SectionId;
                 TabSettings.iconPath = sectionActions.TabIconPath;
-                sectionActions.CdeskDesktopPage = this;
+                sectionActions.PrilatixDesktopPage = this;
 
                 // The title is kept only when the id is exactly 0; a negative id does not set it.
                 if (sectionActions.id == 0)

@@ -13,7 +13,7 @@ using RenlaVio.v2.Models;
 
 namespace RenlaVio.Cells.Grid
 {
-    public class CdeskSyncCell : CdeskCacheCell
+    public class PrilatixSyncCell : CdeskCacheCell
     {
         /// <summary>
         /// A single filter row control is shared by every header creation of this cell and is moved
@@ -29,15 +29,15 @@ namespace RenlaVio.Cells.Grid
         {
             if (e.IsSelected)
             {
-                var cdeskGrid = e.Grid as CdeskGridBase;
+                var cdeskGrid = e.Grid as PrilatixGridBase;
                 if (cdeskGrid != null)
                 {
-                    (e.Grid as CdeskGridBase).SelectedColumn = e.Column;
+                    (e.Grid as PrilatixGridBase).SelectedColumn = e.Column;
                     if(e.Object() is IListItem item)
                     {
                         if(cdeskGrid.LastSelectedKey != item.Key)
                         {
-                            (e.Grid as CdeskGrid)?.CustomOnSelectionChanged();
+                            (e.Grid as PrilatixGrid)?.CustomOnSelectionChanged();
                             cdeskGrid.LastSelectedKey = item.Key;
                         }
                     }
@@ -45,7 +45,7 @@ namespace RenlaVio.Cells.Grid
                 }
             }
 
-            var gridTwo = e.Grid as CdeskGridBase;
+            var gridTwo = e.Grid as PrilatixGridBase;
             // A pending edit mode is passed on: the flag is cleared first, then BeginEdit runs on
             // this row and column.
             if(gridTwo != null && gridTwo.EditMode)
@@ -58,7 +58,7 @@ namespace RenlaVio.Cells.Grid
         protected override void OnCancelEdit(CellEventArgs e)
         {
             base.OnCancelEdit(e);
-            var cdeskGrid = e.Grid as CdeskGridBase;
+            var cdeskGrid = e.Grid as PrilatixGridBase;
             if (cdeskGrid != null)
             {
                 // Edit mode is cleared after both cancel and commit, so the next selection does
@@ -70,7 +70,7 @@ namespace RenlaVio.Cells.Grid
         protected override void OnCommitEdit(CellEventArgs e)
         {
             base.OnCommitEdit(e);
-            var cdeskGrid = e.Grid as CdeskGridBase;
+            var cdeskGrid = e.Grid as PrilatixGridBase;
             if (cdeskGrid != null)
             {
                 cdeskGrid.EditMode = false;
@@ -117,11 +117,11 @@ namespace RenlaVio.Cells.Grid
             if (c == null)
             {
                 c = new CellSyncView();
-                c.Bind(p => p.CdeskColumn, args.GridColumn as CdeskGridColumn, p => p.ColumnConfig, DualBindingMode.OneWay);
-                c.Bind(p => p.GridSelectedRow, args.Grid as CdeskGrid, p => p.SelectedRow, DualBindingMode.TwoWay);
-                c.Bind(p => p.GridSelectedColumn, args.Grid as CdeskGrid, p => p.SelectedColumn, DualBindingMode.TwoWay);
+                c.Bind(p => p.PrilatixColumn, args.GridColumn as PrilatixGridColumn, p => p.ColumnConfig, DualBindingMode.OneWay);
+                c.Bind(p => p.GridSelectedRow, args.Grid as PrilatixGrid, p => p.SelectedRow, DualBindingMode.TwoWay);
+                c.Bind(p => p.GridSelectedColumn, args.Grid as PrilatixGrid, p => p.SelectedColumn, DualBindingMode.TwoWay);
 
-                if (args.Grid is CdeskGrid grid)
+                if (args.Grid is PrilatixGrid grid)
                 {
                     var vm = grid.DataContext;
                     
@@ -183,7 +183,7 @@ namespace RenlaVio.Cells.Grid
             c.Column = args.Column;
             // The grid is set on every call, because a cached control can be reused for a
             // different row.
-            c.CdeskGrid = args.Grid as CdeskGrid;
+            c.PrilatixGrid = args.Grid as PrilatixGrid;
             return c;
         }
 

@@ -12,12 +12,12 @@ namespace RenlaVio.Cells.Grid
     /// Pairs a column's settings object with its current position, so cells can find the
     /// configuration for the column they render.
     /// </summary>
-    public class CdeskGridColumn : GridColumn
+    public class PrilatixGridColumn : GridColumn
     {
         public int Column { get; private set; }
-        public CdeskColumn ColumnConfig { get; private set; }
+        public PrilatixColumn ColumnConfig { get; private set; }
 
-        public CdeskGridColumn(CdeskColumn c, int index)
+        public PrilatixGridColumn(PrilatixColumn c, int index)
         {
             ColumnConfig = c;
             Column = index;
@@ -32,7 +32,7 @@ namespace RenlaVio.Cells.Grid
             Column = index;
         }
 
-        ~CdeskGridColumn()
+        ~PrilatixGridColumn()
         {
             ColumnConfig = null;
         }

@@ -18,7 +18,7 @@ namespace RenlaVio
     /// Platform services the shared client code calls: dispatcher, files, dropdowns, updates,
     /// notifications and sizing.
     /// </summary>
-    public interface ICdeskApplication
+    public interface IPrilatixApplication
     {
         /// <summary>
         /// Priority order is given by value, not by member order; Send (10) is highest and AppIdle

@@ -18,7 +18,7 @@ namespace RenlaVio
     /// Main helpdesk window. Init must run before any toolbar, status or sync method is used,
     /// because ToolBar and toolbarStatuses are only created there.
     /// </summary>
-    public class CdeskForm : Form
+    public class PrilatixForm : Form
     {
         private List<MenuManager.MenuSection> Sections;
 
@@ -65,12 +65,12 @@ namespace RenlaVio
         private StackLayout ToolBar { get; set; }
 
         /// <summary>
-        /// Null when the running application is not a CdeskApplication or its form server has no
+        /// Null when the running application is not a PrilatixApplication or its form server has no
         /// Cdesk form yet, so callers must check the result.
         /// </summary>
-        public static CdeskForm Main => (Application.Instance as CdeskApplication)?.FormServer?.Cdesk;
+        public static PrilatixForm Main => (Application.Instance as PrilatixApplication)?.FormServer?.Cdesk;
 
-        public CdeskForm()
+        public PrilatixForm()
         {
             MinimumSize = new Size(800, 600);
             WindowState = WindowState.Maximized;
@@ -90,11 +90,11 @@ namespace RenlaVio
         {
             // Without a configured user nothing is built and Content stays unset. Later toolbar
             // methods then fail on the null ToolBar.
-            if (CdeskApp.Config?.User == null)
+            if (PrilatixApp.Config?.User == null)
             {
                 return;
             }
-            Title = "CDESK 3 - " + CdeskApp.Config.User.name;
+            Title = "CDESK 3 - " + PrilatixApp.Config.User.name;
 
             toolbarStatuses = new ToolbarStatusesLayout() { ID = "do_not_highlight" };
             ToolBar = new StackLayout()
@@ -141,7 +141,7 @@ namespace RenlaVio
                 }
             };
 
-            CdeskApplication.CdeskInstance.ShowDockIcon = true;
+            PrilatixApplication.PrilatixInstance.ShowDockIcon = true;
         }
         public void _OnKeyDown(KeyEventArgs e)
         {
@@ -161,7 +161,7 @@ namespace RenlaVio
                 }
                 catch (Exception ex)
                 {
-                    CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, ex);
+                    PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, ex);
                 }
             }
         }
@@ -180,7 +180,7 @@ namespace RenlaVio
                         Height = 22,
                         ToolTip = Language.Translate("cdesk_close_tabs")
                     };
-                    if (CdeskApplication.CdeskInstance.GetPlatform == Platform.Mac)
+                    if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac)
                     {
                         _xButton.Style = "tabIcon";
                     }
@@ -274,7 +274,7 @@ namespace RenlaVio
             }
             catch(Exception ex)
             {
-                CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, ex);
+                PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, ex);
             }
         }
 
@@ -343,7 +343,7 @@ namespace RenlaVio
                 }
                 catch (Exception ex)
                 {
-                    CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, ex);
+                    PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, ex);
                 }
             });
         }
@@ -367,7 +367,7 @@ namespace RenlaVio
                 }
                 catch (Exception ex)
                 {
-                    CdeskLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, ex);
+                    PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, ex);
                 }
             });
         }
@@ -381,7 +381,7 @@ namespace RenlaVio
         {
 
             NewItemsMenu = new ContextMenu();
-            List<MenuItem> items = CdeskTray.GenerateNewItems();
+            List<MenuItem> items = PrilatixTray.GenerateNewItems();
             NewItemsMenu.Items.AddRange(items);
         }
 
@@ -510,7 +510,7 @@ namespace RenlaVio
         /// </summary>
         public void SetMessageProcessingCount(int count)
         {
-            CdeskRepository.SaveItem(new DbSetting()
+            PrilatixRepository.SaveItem(new DbSetting()
             {
                 id = 21000,
                 value = count.ToString()
@@ -564,7 +564,7 @@ namespace RenlaVio
                 if (item.Id == (int)MenuManager.Section.Messages2017)
                 {
                     msgProcessingBtn = GenerateToolbarItem(item);
-                    DbSetting pocetZprav = CdeskRepository.GetItem<DbSetting>(21000);
+                    DbSetting pocetZprav = PrilatixRepository.GetItem<DbSetting>(21000);
                     if (pocetZprav != null)
                     {
                         try
@@ -623,7 +623,7 @@ namespace RenlaVio
 
                         // Exchange status is added to the tooltip only when that connector is set
                         // up and enabled. Without a reported state it shows as unknown.
-                        if (CdeskApp.Config != null && CdeskApp.Config.GlobalSettings.extsys != null && CdeskApp.Config.GlobalSettings.extsys.connectors != null && CdeskApp.Config.GlobalSettings.extsys.connectors.exchange != null && CdeskApp.Config.GlobalSettings.extsys.connectors.exchange.enabled)
+                        if (PrilatixApp.Config != null && PrilatixApp.Config.GlobalSettings.extsys != null && PrilatixApp.Config.GlobalSettings.extsys.connectors != null && PrilatixApp.Config.GlobalSettings.extsys.connectors.exchange != null && PrilatixApp.Config.GlobalSettings.extsys.connectors.exchange.enabled)
                         {
                             if (WebSocket.ExchangeState != null && WebSocket.ExchangeState.content != null)
                             {
@@ -636,7 +636,7 @@ namespace RenlaVio
                         }
 
                         // The DOAS status follows the same rule as the Exchange status above.
-                        if (CdeskApp.Config != null && CdeskApp.Config.GlobalSettings.extsys != null && CdeskApp.Config.GlobalSettings.extsys.connectors != null && CdeskApp.Config.GlobalSettings.extsys.connectors.doas != null && CdeskApp.Config.GlobalSettings.extsys.connectors.doas.enabled)
+                        if (PrilatixApp.Config != null && PrilatixApp.Config.GlobalSettings.extsys != null && PrilatixApp.Config.GlobalSettings.extsys.connectors != null && PrilatixApp.Config.GlobalSettings.extsys.connectors.doas != null && PrilatixApp.Config.GlobalSettings.extsys.connectors.doas.enabled)
                         {
                             if (WebSocket.DoasState != null && WebSocket.DoasState.content != null)
                             {
@@ -681,7 +681,7 @@ namespace RenlaVio
                     _loggedUser.Style = "rounded";
 
                     _loggedUser.Items.Add(new ImageView { Image = Bitmap.FromResource("RenlaVio.Resources.avatar.png"), Height = 22, Width = 22 });
-                    _loggedUser.Items.Add(new StackLayoutItem { Expand = true, Control = new Label { Font = FormHelper.SansProRegular, Text = CdeskApp.Config.User.name, TextColor = ColorHelper.Black } });
+                    _loggedUser.Items.Add(new StackLayoutItem { Expand = true, Control = new Label { Font = FormHelper.SansProRegular, Text = PrilatixApp.Config.User.name, TextColor = ColorHelper.Black } });
                     _loggedUser.Items.Add(new ImageView { Image = Bitmap.FromResource("RenlaVio.Resources.fa_black.small22.angle-down.png") });
 
                     // A new context menu is built on each click so it shows the current server and
@@ -691,7 +691,7 @@ namespace RenlaVio
                         var contextMenu = new ContextMenu();
                         contextMenu.Items.Add(new Command
                         {
-                            MenuText = CdeskApp.Config.Server,
+                            MenuText = PrilatixApp.Config.Server,
                             Enabled = false
                         });
                         contextMenu.Items.Add(new Command((se2, e2) =>
@@ -710,11 +710,11 @@ namespace RenlaVio
                         {
                             // The first call is made with true, and logout plus the final quit
                             // happen only when no windows remain open afterwards.
-                            CdeskApplication.AppQuit(true);
+                            PrilatixApplication.AppQuit(true);
                             if (!Application.Instance.Windows.Any())
                             {
                                 await TrayClient.Logout();
-                                CdeskApplication.AppQuit();
+                                PrilatixApplication.AppQuit();
                             }
                         })
                         {
@@ -824,7 +824,7 @@ namespace RenlaVio
             button.MouseEnter += (s, e) => { label.TextColor = ColorHelper.CdeskOrange; };
             button.MouseLeave += (s, e) => { label.TextColor = ColorHelper.White; };
 
-            if (CdeskApplication.CdeskInstance.GetPlatform != Platform.Mac)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform != Platform.Mac)
             {
                 // Outside Mac the width grows with the font size. For example, a font size of 12
                 // gives 80 + 36 = 116.
@@ -926,15 +926,15 @@ namespace RenlaVio
                     Cdesk.PushNotification.OnChange -= PushNotification_OnChange;
                     KeyDown -= CdeskForm_KeyDown;
 
-                    CdeskApplication.CdeskInstance.FreeUnmanagedMemory(true);
-                    CdeskApplication.CdeskInstance.ShowDockIcon = false;
+                    PrilatixApplication.PrilatixInstance.FreeUnmanagedMemory(true);
+                    PrilatixApplication.PrilatixInstance.ShowDockIcon = false;
                 });
 
                 // The form server is shut down, and the task waits in 5-second steps until no
                 // windows are left. Only then does it quit the application.
                 Task.Run(async () =>
                 {
-                    CdeskApplication.CdeskInstance?.FormServer?.Close();
+                    PrilatixApplication.PrilatixInstance?.FormServer?.Close();
                     await FormServer.ShutdownAsync();
 
                     while (Application.Instance.Windows != null && Application.Instance.Windows.Count() > 0)
@@ -996,11 +996,11 @@ namespace RenlaVio
         /// <summary>
         /// Returns the first tab showing the given section, or null when none is open.
         /// </summary>
-        public CdeskDesktopPage FindSection(MenuManager.Section section)
+        public PrilatixDesktopPage FindSection(MenuManager.Section section)
         {
             foreach (TabPage page in CdeskTabLayout.Pages)
             {
-                if (page is CdeskDesktopPage cpage && cpage.TabSettings!=null && cpage.TabSettings.section == (int)section)
+                if (page is PrilatixDesktopPage cpage && cpage.TabSettings!=null && cpage.TabSettings.section == (int)section)
                 {
                     return cpage;
                 }
@@ -1008,18 +1008,18 @@ namespace RenlaVio
             return null;
         }
 
-        public CdeskDesktopPage CreatePage<T>(SectionPanel<T> sectionPanel) where T : class, IDatabaseObject, IOfflineObject, new()
+        public PrilatixDesktopPage CreatePage<T>(SectionPanel<T> sectionPanel) where T : class, IDatabaseObject, IOfflineObject, new()
         {
-            return new CdeskDesktopPage(CdeskTabLayout, sectionPanel);
+            return new PrilatixDesktopPage(CdeskTabLayout, sectionPanel);
         }
 
-        public CdeskDesktopPage CreatePage(SectionCalendar sectionCalendar)
+        public PrilatixDesktopPage CreatePage(SectionCalendar sectionCalendar)
         {
-            return new CdeskDesktopPage(CdeskTabLayout, sectionCalendar);
+            return new PrilatixDesktopPage(CdeskTabLayout, sectionCalendar);
         }
-        public CdeskDesktopPage CreatePage(SectionWeb sectionWeb)
+        public PrilatixDesktopPage CreatePage(SectionWeb sectionWeb)
         {
-            return new CdeskDesktopPage(CdeskTabLayout, sectionWeb);
+            return new PrilatixDesktopPage(CdeskTabLayout, sectionWeb);
         }
 
         /// <summary>
@@ -1030,7 +1030,7 @@ namespace RenlaVio
         {
             Application.Instance.Invoke(() =>
              {
-                 CdeskDesktopPage page = new CdeskDesktopPage(CdeskTabLayout, content);
+                 PrilatixDesktopPage page = new PrilatixDesktopPage(CdeskTabLayout, content);
                  SelectedSection = (MenuManager.Section)page.TabSettings.section;
                  CdeskTabLayout.InsertTab(CdeskTabLayout.Pages.Count - 1, page);
                  CdeskTabLayout.SelectedPage = page;
@@ -1041,7 +1041,7 @@ namespace RenlaVio
         /// <summary>
         /// Selects a tab that is already open, and sets the selected section to the page's section.
         /// </summary>
-        public void SetContentPage(CdeskDesktopPage page)
+        public void SetContentPage(PrilatixDesktopPage page)
         {
             Application.Instance.Invoke(() =>
             {

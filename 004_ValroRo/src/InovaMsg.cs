@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace ValroRo
 {
-    public class BrirobexMsg
+    public class InovaMsg
     {
         public class Data
         {

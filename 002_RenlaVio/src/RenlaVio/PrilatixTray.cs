@@ -23,7 +23,7 @@ using NativeNotifications;
 
 namespace RenlaVio
 {
-    public class CdeskTray : TrayIndicator
+    public class PrilatixTray : TrayIndicator
     {
         public static bool CancelLogout { get; set; }
         public CdeskSyncDialog CdeskSyncDialog { get; set; }
@@ -32,8 +32,8 @@ namespace RenlaVio
 
         private Command daemonNotRunning;
         private Command loginCommnad;
-        public static CdeskTray Static;
-        public CdeskForm Cdesk;
+        public static PrilatixTray Static;
+        public PrilatixForm Cdesk;
 
         private Command logOff;
         private bool doubleClick;
@@ -71,7 +71,7 @@ namespace RenlaVio
         {
             get
             {
-                var downloaded = CdeskRepository.GetItem<DbSetting>(0);
+                var downloaded = PrilatixRepository.GetItem<DbSetting>(0);
                 // Also caches the answer in dbDownloadPrevState. Setting 0 counts as downloaded
                 // only when its value is non-empty and not "0", so a missing row, "" or "0" all
                 // mean the first sync is still pending.
@@ -93,7 +93,7 @@ namespace RenlaVio
                     logOff.MenuText = Language.Translate("cdesk_main_actionbar_logout");
                     logOff.Executed += async (sender, e) =>
                     {
-                        CdeskApplication.AppQuit(true);
+                        PrilatixApplication.AppQuit(true);
 
                         // Logout only talks to the services once no window is left open; with a
                         // window still up, the quit path decides and this handler does nothing
@@ -168,7 +168,7 @@ namespace RenlaVio
                 {
                     daemonNotRunning = new Command((s, e) =>
                     {
-                        CdeskApplication.CdeskInstance.StartService();
+                        PrilatixApplication.PrilatixInstance.StartService();
                     });
                     daemonNotRunning.MenuText = $"CDESK Service is not running!";
                     daemonNotRunning.Enabled = true;
@@ -271,7 +271,7 @@ namespace RenlaVio
                     quitCommnad.MenuText = "Quit";
                     quitCommnad.Executed += (sender, e) =>
                     {
-                        CdeskApplication.AppQuit();
+                        PrilatixApplication.AppQuit();
                     };
                 }
                 return quitCommnad;
@@ -317,7 +317,7 @@ namespace RenlaVio
                     updates.MenuText = updatesLbl;
                     updates.Executed += (sender, e) =>
                     {
-                        CdeskApplication.CdeskInstance.CheckForUpdates();
+                        PrilatixApplication.PrilatixInstance.CheckForUpdates();
                     };
                 }
                 return updates;
@@ -331,23 +331,23 @@ namespace RenlaVio
                 if (userName == null)
                 {
                     userName = new Command();
-                    userName.MenuText = CdeskApp.Config.User.name;
+                    userName.MenuText = PrilatixApp.Config.User.name;
                     userName.Enabled = false;
                 }
 
                 return userName;
             }
         }
-        public CdeskTray()
+        public PrilatixTray()
             : base()
         {
             // These run before Init, so the V2 flag and the socket sync setting are in place
             // before any client or menu is built.
-            CdeskApplication.IsV2 = true;
+            PrilatixApplication.IsV2 = true;
 
             DbSetting.DisableWSSync(false);
 
-            CdeskLogger.LogInfoToFile("CdeskTray started");
+            PrilatixLogger.LogInfoToFile("CdeskTray started");
 
             // UI-thread checks are off because the menu, icon and title are also changed from
             // timer, gRPC and connectivity callbacks. Those paths mostly marshal through Invoke,
@@ -367,14 +367,14 @@ namespace RenlaVio
         {
             List<MenuItem> items = new List<MenuItem>();
 
-            if (CdeskApp.Config.GlobalSettings == null)
+            if (PrilatixApp.Config.GlobalSettings == null)
                 return items;
 
             ButtonMenuItem menuActionCommad;
 
-            if (CdeskApp.Config.GlobalSettings.request != null && CdeskApp.Config.GlobalSettings.request.enabled)
+            if (PrilatixApp.Config.GlobalSettings.request != null && PrilatixApp.Config.GlobalSettings.request.enabled)
             {
-                if (CdeskApp.Config.GlobalSettings.request.catalog != null && CdeskApp.Config.GlobalSettings.request.catalog.enabled)
+                if (PrilatixApp.Config.GlobalSettings.request.catalog != null && PrilatixApp.Config.GlobalSettings.request.catalog.enabled)
                 {
                     menuActionCommad = CheckNewItemAcl(Modules.request_reqCatalog, MenuManager.Section.ReqCatalog, Language.Translate("cdesk_req_add_from_catalog"), "RenlaVio.Resources.fa.small22.check-circle-o.png");
 
@@ -416,7 +416,7 @@ namespace RenlaVio
                 items.Add(menuActionCommad);
             }
 
-            if (CdeskApp.Config.GlobalSettings.contract != null && CdeskApp.Config.GlobalSettings.contract.enabled)
+            if (PrilatixApp.Config.GlobalSettings.contract != null && PrilatixApp.Config.GlobalSettings.contract.enabled)
             {
                 menuActionCommad = CheckNewItemAcl(Modules.deal_record, MenuManager.Section.Contract, Language.Translate("deal_new"), "RenlaVio.Resources.fa.small22.suitcase.png");
 
@@ -426,7 +426,7 @@ namespace RenlaVio
                 }
             }
 
-            if (CdeskApp.Config.GlobalSettings.task != null && CdeskApp.Config.GlobalSettings.task.enabled)
+            if (PrilatixApp.Config.GlobalSettings.task != null && PrilatixApp.Config.GlobalSettings.task.enabled)
             {
                 menuActionCommad = CheckNewItemAcl(Modules.task_record, MenuManager.Section.Task, Language.Translate("task_new_task"), "RenlaVio.Resources.fa.small22.tasks.png");
 
@@ -436,7 +436,7 @@ namespace RenlaVio
                 }
             }
 
-            if (CdeskApp.Config.GlobalSettings.fill != null && CdeskApp.Config.GlobalSettings.fill.enabled)
+            if (PrilatixApp.Config.GlobalSettings.fill != null && PrilatixApp.Config.GlobalSettings.fill.enabled)
             {
                 menuActionCommad = CheckNewItemAcl(Modules.fulfillment_record_general, MenuManager.Section.Fulfillment, Language.Translate("req_fulfillments_newFulfillment"), "RenlaVio.Resources.fa.small22.cube.png");
 
@@ -448,7 +448,7 @@ namespace RenlaVio
 
             // Internal fulfilment needs fill enabled only to be non-null, not enabled, so it can
             // show while general fulfilment is hidden.
-            if (CdeskApp.Config.GlobalSettings.fill != null && CdeskApp.Config.GlobalSettings.fill._internal != null && CdeskApp.Config.GlobalSettings.fill._internal.enabled)
+            if (PrilatixApp.Config.GlobalSettings.fill != null && PrilatixApp.Config.GlobalSettings.fill._internal != null && PrilatixApp.Config.GlobalSettings.fill._internal.enabled)
             {
                 menuActionCommad = CheckNewItemAcl(Modules.fulfillment_record_internal, MenuManager.Section.InternalFill, Language.Translate("req_fulfillments_newInternalFulfillment"), "RenlaVio.Resources.fa.small22.cube.png");
 
@@ -467,7 +467,7 @@ namespace RenlaVio
 
             // Contacts are offered unless the doas connector is on; a missing Connectors object
             // counts as off.
-            if (CdeskApp.Config.Connectors == null || !CdeskApp.Config.Connectors.doas)
+            if (PrilatixApp.Config.Connectors == null || !PrilatixApp.Config.Connectors.doas)
             {
                 menuActionCommad = CheckNewItemAcl(Modules.directory_contact_record, MenuManager.Section.Contact, Language.Translate("contact_new"), "RenlaVio.Resources.fa.small22.phone.png");
 
@@ -479,7 +479,7 @@ namespace RenlaVio
 
 
 
-            if (CdeskApp.Config.GlobalSettings.workorder != null && CdeskApp.Config.GlobalSettings.workorder.enabled)
+            if (PrilatixApp.Config.GlobalSettings.workorder != null && PrilatixApp.Config.GlobalSettings.workorder.enabled)
             {
                 menuActionCommad = CheckNewItemAcl(Modules.request_workorder_record, MenuManager.Section.WorkOrder, Language.Translate("wo_new"), "RenlaVio.Resources.fa.small22.superpowers.png");
 
@@ -489,7 +489,7 @@ namespace RenlaVio
                 }
             }
 
-            if (CdeskApp.Config.GlobalSettings.wall != null && CdeskApp.Config.GlobalSettings.wall.enabled)
+            if (PrilatixApp.Config.GlobalSettings.wall != null && PrilatixApp.Config.GlobalSettings.wall.enabled)
             {
                 menuActionCommad = CheckNewItemAcl(Modules.wall, MenuManager.Section.Noticeboard, Language.Translate("cdesk_wall_new"), "RenlaVio.Resources.fa.small22.paper-plane.png");
 
@@ -499,7 +499,7 @@ namespace RenlaVio
                 }
             }
 
-            if (CdeskApp.Config.GlobalSettings.announcement != null && CdeskApp.Config.GlobalSettings.announcement.enabled)
+            if (PrilatixApp.Config.GlobalSettings.announcement != null && PrilatixApp.Config.GlobalSettings.announcement.enabled)
             {
                 menuActionCommad = CheckNewItemAcl(Modules.announcement_record, MenuManager.Section.Announcements, Language.Translate("cdesk_anno_new"), "RenlaVio.Resources.fa.small22.bullhorn.png");
 
@@ -572,20 +572,20 @@ namespace RenlaVio
             // Setting 8010 holds the Unix timestamp of the newest notification already shown. On
             // the first run it is seeded with the current time, so older unread items never pop
             // up.
-            var lastNot = CdeskRepository.GetItem<DbSetting>(8010);
+            var lastNot = PrilatixRepository.GetItem<DbSetting>(8010);
             DateTime last;
             if (lastNot == null)
             {
                 lastNot = new DbSetting() { id = 8010 };
                 lastNot.value = DateTime.Now.ConvertToTimestamp().ToString();
-                CdeskRepository.SaveItem(lastNot, false, true);
+                PrilatixRepository.SaveItem(lastNot, false, true);
             }
 
             last = Convert.ToInt64(lastNot.value).UnixTimeStampToDateTime();
             // Only unread items newer than the stored mark are fetched, so each one is announced
             // once. The mark is compared at second precision as text, and items that share the
             // marked second are skipped.
-            var notifications = CdeskRepository.Query<PushNotification>("SELECT * FROM PushNotification WHERE (read is null OR read = 0) AND datetime(idatetime) > datetime(?) ORDER BY idatetime desc", last.ToString("yyyy-MM-dd HH:mm:ss"));
+            var notifications = PrilatixRepository.Query<PushNotification>("SELECT * FROM PushNotification WHERE (read is null OR read = 0) AND datetime(idatetime) > datetime(?) ORDER BY idatetime desc", last.ToString("yyyy-MM-dd HH:mm:ss"));
             // When there are more than 5, one summary toast replaces the separate ones. For
             // example, 7 new items give a single "(7)" toast. Either way all of them are flagged
             // notified.
@@ -597,7 +597,7 @@ namespace RenlaVio
                 var max = notifications.Max(arg => arg.idatetime);
                 lastNot.value = max.ConvertToTimestamp().ToString();
 
-                CdeskRepository.SaveItem(lastNot, false, true);
+                PrilatixRepository.SaveItem(lastNot, false, true);
             }
             
             foreach (var notification in notifications)
@@ -606,16 +606,16 @@ namespace RenlaVio
                 if (!isTooMany) 
                 {
                     Eto.Forms.Application.Instance.Invoke(() => { });
-                    CdeskApplication.CdeskInstance.ShowNotification(notification.Title, notification.Content, notification.ref_type, notification.ref_id.ToString(), CdeskApp.Config.AdminId);
+                    PrilatixApplication.PrilatixInstance.ShowNotification(notification.Title, notification.Content, notification.ref_type, notification.ref_id.ToString(), PrilatixApp.Config.AdminId);
                 }
                    
             }
 
-            CdeskRepository.SaveItems(notifications, false);
+            PrilatixRepository.SaveItems(notifications, false);
 
             if (isTooMany)
             {
-                Eto.Forms.Application.Instance.Invoke(() => CdeskApplication.CdeskInstance.ShowNotification($"{Language.Translate("cdesk_new_message_lbl")} ({notifications.Count})", Language.Translate("cdesk_messages_dialol_open"), "all", "", CdeskApp.Config.AdminId));
+                Eto.Forms.Application.Instance.Invoke(() => PrilatixApplication.PrilatixInstance.ShowNotification($"{Language.Translate("cdesk_new_message_lbl")} ({notifications.Count})", Language.Translate("cdesk_messages_dialol_open"), "all", "", PrilatixApp.Config.AdminId));
             }
 
             // Raising OnChange reaches onPushChange, which rebuilds the menu and so refreshes the
@@ -682,7 +682,7 @@ namespace RenlaVio
            
             // On Mac a tray click opens the menu instead of raising Activated, so a double click
             // is detected from the menu opening and closing.
-            if (CdeskApplication.CdeskInstance.GetPlatform == Platform.Mac)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac)
             {
                 Menu.Opening += Menu_Opening;
                 Menu.Closing += Menu_Closing;
@@ -848,8 +848,8 @@ namespace RenlaVio
             // Red whenever the daemon is down, the last sync reported an error, or a known socket
             // status says disconnected. A missing socket status does not count as down.
             if (!DaemonClient.IsConnected
-                || !string.IsNullOrEmpty(CdeskApplication.CdeskInstance?.Tray?.FormClient?.SyncInfoData?.Error)
-                || (CdeskApplication.CdeskInstance?.Tray?.FormClient?.WebSocketStatusData != null && CdeskApplication.CdeskInstance?.Tray?.FormClient?.WebSocketStatusData?.Connected == false))
+                || !string.IsNullOrEmpty(PrilatixApplication.PrilatixInstance?.Tray?.FormClient?.SyncInfoData?.Error)
+                || (PrilatixApplication.PrilatixInstance?.Tray?.FormClient?.WebSocketStatusData != null && PrilatixApplication.PrilatixInstance?.Tray?.FormClient?.WebSocketStatusData?.Connected == false))
             {
                 SetRedIcon();
             }
@@ -871,7 +871,7 @@ namespace RenlaVio
                 //set top menu title 
                 try
                 {
-                    Title = CdeskApp.Config.Server + " - " + CdeskApp.Config.User.name;
+                    Title = PrilatixApp.Config.Server + " - " + PrilatixApp.Config.User.name;
                 }
                 catch
                 {
@@ -885,7 +885,7 @@ namespace RenlaVio
                     FormClient?.WebSocketStateChanged(new WebSocketStatusData { Connected = false, LastError = "CDESK Service is not running!", DoasConnected = false, ExchangeConnected = false });
                     // A daemon that is not connected triggers a service start on every SetMenu
                     // call, and the same happens from the periodic timer.
-                    CdeskApplication.CdeskInstance.StartService();
+                    PrilatixApplication.PrilatixInstance.StartService();
                 }
                 else if (!logged)
                 {
@@ -914,7 +914,7 @@ namespace RenlaVio
                     SetDaemonNotRunningMenu();
                     FormClient?.SetSyncInfo(new SyncInfo { Error = "CDESK Service is not running!" });
                     FormClient?.WebSocketStateChanged(new WebSocketStatusData { Connected = false, LastError = "CDESK Service is not running!", DoasConnected = false, ExchangeConnected = false });
-                    CdeskApplication.CdeskInstance.StartService();
+                    PrilatixApplication.PrilatixInstance.StartService();
                 });
             }
         }
@@ -974,7 +974,7 @@ namespace RenlaVio
                 var menuActionCommad = new ButtonMenuItem(async (sender, e) =>
                 {
                     // A -1 id together with "fullscreen" opens the section to create a new record.
-                    CdeskApplication.CdeskInstance.OpenCdesk(section, -1, new Dictionary<string, object> { { "fullscreen", true } });
+                    PrilatixApplication.PrilatixInstance.OpenPrilatix(section, -1, new Dictionary<string, object> { { "fullscreen", true } });
                 });
 
                 menuActionCommad.Text = title;
@@ -997,7 +997,7 @@ namespace RenlaVio
         /// </summary>
         static void Quit()
         {
-            CdeskApplication.CdeskInstance.Tray?.Dispose();
+            PrilatixApplication.PrilatixInstance.Tray?.Dispose();
             Application.Instance.Quit();
             Process.GetCurrentProcess().Kill();
         }
@@ -1012,19 +1012,19 @@ namespace RenlaVio
             {
                 if (InternetAccess.HasInternetAccess)
                 {
-                    CdeskLogger.LogInfoToFile("Internet connection UP (online mode).");
+                    PrilatixLogger.LogInfoToFile("Internet connection UP (online mode).");
                 }
                 else
                 {
-                    CdeskLogger.LogInfoToFile("Internet connection DOWN (offline mode).");
+                    PrilatixLogger.LogInfoToFile("Internet connection DOWN (offline mode).");
                 }
             }
             catch
             { }
 
-            CdeskLogger.LogInfoToFile("Menu will change (network mode change)");
+            PrilatixLogger.LogInfoToFile("Menu will change (network mode change)");
             SetMenu();
-            CdeskLogger.LogInfoToFile("Menu changed (network mode change)");
+            PrilatixLogger.LogInfoToFile("Menu changed (network mode change)");
         }
 
         void DoubleClickTimer_Elapsed(object sender, ElapsedEventArgs e)
@@ -1092,7 +1092,7 @@ namespace RenlaVio
 
         public void Instance_NotificationActivated(object sender, Eto.Forms.NotificationEventArgs e)
         {
-            CdeskLogger.LogInfoToFile("Instance_NotificationActivated called");
+            PrilatixLogger.LogInfoToFile("Instance_NotificationActivated called");
             Application.Instance.Invoke(() =>
             {
                 int IntID = -1;
@@ -1109,7 +1109,7 @@ namespace RenlaVio
 
                 if (e.UserData == "req_api" || e.UserData == "note_api" || e.UserData == "chat_api")
                 {
-                    var req = CdeskRepository.GetItem<Request>(IntID);
+                    var req = PrilatixRepository.GetItem<Request>(IntID);
                     if (req == null)
                     {
                         MessageBox.Show(Language.Translate("cdesk_error_loading_object"), MessageBoxType.Error);
@@ -1119,7 +1119,7 @@ namespace RenlaVio
                 }
                 else if (e.UserData == "task_api")
                 {
-                    var task = CdeskRepository.GetItem<global::Cdesk.Task>(IntID);
+                    var task = PrilatixRepository.GetItem<global::Cdesk.Task>(IntID);
                     if (task == null)
                     {
                         MessageBox.Show(Language.Translate("cdesk_error_loading_object"), MessageBoxType.Error);
@@ -1142,7 +1142,7 @@ namespace RenlaVio
 
         void onPushChange(object sender, EventArgs e)
         {
-            CdeskLogger.LogInfoToFile("OnPushChange called");
+            PrilatixLogger.LogInfoToFile("OnPushChange called");
             Application.Instance.Invoke(() =>
             {
                 SetMenu();
@@ -1178,7 +1178,7 @@ namespace RenlaVio
             var ns = new List<MenuItem>();
             if (DatabaseDownloaded)
             {
-                if (CdeskApp.Config.User != null)
+                if (PrilatixApp.Config.User != null)
                 {
                     ns.Add(UserName);
                 }
@@ -1207,7 +1207,7 @@ namespace RenlaVio
 
                 //sync progress
 
-                if (CdeskApp.Config.User != null)
+                if (PrilatixApp.Config.User != null)
                 {
                     ns.Add(UserName);
                 }
@@ -1260,7 +1260,7 @@ namespace RenlaVio
             // then LogOff and Quit.
             Menu.Items.Add(OfflineLabel, 0);
 
-            if (CdeskApp.Config.User != null)
+            if (PrilatixApp.Config.User != null)
             {
                 Menu.Items.Add(UserName, 0);
             }

@@ -4,14 +4,14 @@ using Xunit;
 
 namespace RenlaVio.Tests
 {
-    public class BrirobexMsgTests
+    public class InovaMsgTests
     {
-        private static List<BrirobexMsg.Data> Messages(params string[] texts)
+        private static List<InovaMsg.Data> Messages(params string[] texts)
         {
-            var list = new List<BrirobexMsg.Data>();
+            var list = new List<InovaMsg.Data>();
             foreach (var text in texts)
             {
-                list.Add(new BrirobexMsg.Data { message = text });
+                list.Add(new InovaMsg.Data { message = text });
             }
 
             return list;
@@ -20,27 +20,27 @@ namespace RenlaVio.Tests
         [Fact]
         public void GetMsg_JoinsSuccessesAndWarningsEachByNewlines()
         {
-            Assert.Equal("Saved\nSent", new BrirobexMsg { success = Messages("Saved", "Sent") }.GetMsg());
-            Assert.Equal("Late\nNo SLA", new BrirobexMsg { warning = Messages("Late", "No SLA") }.GetMsg());
+            Assert.Equal("Saved\nSent", new InovaMsg { success = Messages("Saved", "Sent") }.GetMsg());
+            Assert.Equal("Late\nNo SLA", new InovaMsg { warning = Messages("Late", "No SLA") }.GetMsg());
         }
 
         [Fact]
         public void GetErr_JoinsErrorsOnlyWithoutTrailingNewline()
         {
-            var msg = new BrirobexMsg { success = Messages("Saved"), error = Messages("Denied", "Locked") };
+            var msg = new InovaMsg { success = Messages("Saved"), error = Messages("Denied", "Locked") };
             Assert.Equal("Denied\nLocked", msg.GetErr());
         }
 
         [Fact]
         public void NullListsGiveEmptyTextAndBecomeEmptyLists()
         {
-            var msg = new BrirobexMsg();
+            var msg = new InovaMsg();
             Assert.Equal("", msg.GetMsg());
             Assert.Equal("", msg.GetErr());
             Assert.NotNull(msg.success);
             Assert.NotNull(msg.warning);
             Assert.NotNull(msg.error);
-            Assert.Equal("", new BrirobexMsg { error = Messages() }.GetErr());
+            Assert.Equal("", new InovaMsg { error = Messages() }.GetErr());
         }
     }
 }

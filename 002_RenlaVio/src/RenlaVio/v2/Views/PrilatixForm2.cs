@@ -18,7 +18,7 @@ using System.Globalization;
 
 namespace RenlaVio.v2.Views
 {
-	public class CdeskForm2 : Form
+	public class PrilatixForm2 : Form
 	{
 
 		#region Events
@@ -83,16 +83,16 @@ namespace RenlaVio.v2.Views
 
 		#region Functions
 
-		public CdeskForm2() {
+		public PrilatixForm2() {
 			Title = "CDESK 3";
 			Prilatix.DbSetting.DisableWSSync(false);
-			CdeskApplication.IsV2 = true;
-			CdeskApplication.CdeskInstance.Main = this;
+			PrilatixApplication.IsV2 = true;
+			PrilatixApplication.PrilatixInstance.Main = this;
 			var client = new GrpcTrayClient();
-			CdeskApplication.CdeskInstance.TrayClient = client;
+			PrilatixApplication.PrilatixInstance.TrayClient = client;
 			// The tray client is registered on the application instance before it is started, so
 			// code run by the worker can find it.
-			CdeskApplication.CdeskInstance.TrayClient.RunWorkerAsync();
+			PrilatixApplication.PrilatixInstance.TrayClient.RunWorkerAsync();
 			WindowState = WindowState.Maximized;
 			Icon = new Icon(1, FormIcon);
 			DataContext = new v2.ViewModels.MainViewModel();
@@ -142,7 +142,7 @@ namespace RenlaVio.v2.Views
 			htmlEditor.Html = null;
 			// htmlEditor.Html is cleared here, so its content must be read with
 			// GetHtmlEditorContent before this call.
-			if (htmlEditor.CellEventArgs?.Grid is CdeskGrid cdeskGrid) {
+			if (htmlEditor.CellEventArgs?.Grid is PrilatixGrid cdeskGrid) {
 				cdeskGrid.EditMode = false;
 				cdeskGrid.Focus();
 			}
@@ -166,14 +166,14 @@ namespace RenlaVio.v2.Views
 		/// user icon and title are reset first because User is nulled here.
 		/// </summary>
 		public void Recreate() {
-			if (Prilatix.CdeskApp.Config != null) {
-				Prilatix.CdeskApp.Config.Acl = null;
-				Prilatix.CdeskApp.Config.Connectors = null;
-				Prilatix.CdeskApp.Config.Enums = null;
-				Prilatix.CdeskApp.Config.GlobalSettings = null;
-				Prilatix.CdeskApp.Config.Logos = null;
-				Prilatix.CdeskApp.Config.UserFolders = null;
-				Prilatix.CdeskApp.Config.User = null;
+			if (Prilatix.PrilatixApp.Config != null) {
+				Prilatix.PrilatixApp.Config.Acl = null;
+				Prilatix.PrilatixApp.Config.Connectors = null;
+				Prilatix.PrilatixApp.Config.Enums = null;
+				Prilatix.PrilatixApp.Config.GlobalSettings = null;
+				Prilatix.PrilatixApp.Config.Logos = null;
+				Prilatix.PrilatixApp.Config.UserFolders = null;
+				Prilatix.PrilatixApp.Config.User = null;
 			}
 			SetUserIcon();
 			InitToolbarItems();
@@ -193,7 +193,7 @@ namespace RenlaVio.v2.Views
 		/// </summary>
 		public static void ClearCacheDirectory() {
 			try {
-				var cachePath = Path.Combine(Path.Combine(Prilatix.CdeskApp.AppDataPath, "CDESK 3"), "cache", "discussion");
+				var cachePath = Path.Combine(Path.Combine(Prilatix.PrilatixApp.AppDataPath, "CDESK 3"), "cache", "discussion");
 				var files =  Directory.GetFiles(cachePath);
 				foreach (var file in files) {
 					File.Delete(file);
@@ -212,7 +212,7 @@ namespace RenlaVio.v2.Views
 			opacityBorder.SetOpacity(50d / 100d);
 			var height = 500;
 			var width = 500;
-			var viewLocation = CdeskApplication.CdeskInstance.GetPositionInControl(view, pixelLayout);
+			var viewLocation = PrilatixApplication.PrilatixInstance.GetPositionInControl(view, pixelLayout);
 			var viewX = viewLocation.X;
 			var viewY = viewLocation.Y + view.Height;
 			// The editor normally opens under the view. If it would run past the right edge, it is
@@ -306,7 +306,7 @@ namespace RenlaVio.v2.Views
 		protected override void OnLoad(EventArgs e) {
 			base.OnLoad(e);
 			Task.Run(() => {
-				if (Prilatix.CdeskApp.Config != null) {
+				if (Prilatix.PrilatixApp.Config != null) {
 					Prilatix.Login.DownloadConfig(false, false);
 				}
 			});
@@ -416,7 +416,7 @@ namespace RenlaVio.v2.Views
 		}
 
 		private void InitCustomToolbar() {
-			if (Prilatix.CdeskApp.Config.VeltanorWarehouse) {
+			if (Prilatix.PrilatixApp.Config.VeltanorWarehouse) {
 				if (veltanorIn == null) {
 					veltanorIn = new VeltanorButtonIn();
 					veltanorIn.BindDataContext(c => c.Visible, (ViewModels.MainViewModel m) => m.CreateVeltanorInVisible, DualBindingMode.OneWay);
@@ -428,7 +428,7 @@ namespace RenlaVio.v2.Views
 				if (bevoricollateral == null) {
 					bevoricollateral = new Label() {
 						Font = FormHelper.PoppinsSemiBold11,
-						TextColor = CdeskColors.DefaultForeground,
+						TextColor = PrilatixColors.DefaultForeground,
 					};
 				}
 				// The timer is created only once, even though the toolbar is rebuilt on every
@@ -446,7 +446,7 @@ namespace RenlaVio.v2.Views
 						Items = {
 							new Label() {
 								Font = FormHelper.PoppinsSemiBold,
-								TextColor = CdeskColors.DefaultForeground,
+								TextColor = PrilatixColors.DefaultForeground,
 								Text = Prilatix.Language.Translate("collateral"),
 							},
 							bevoricollateral,
@@ -507,7 +507,7 @@ namespace RenlaVio.v2.Views
 
 		public static Screen CurrentScreen {
 			get {
-				return CdeskApplication.CdeskInstance?.Main != null ? CdeskApplication.CdeskInstance.Main.Screen : Screen.PrimaryScreen;
+				return PrilatixApplication.PrilatixInstance?.Main != null ? PrilatixApplication.PrilatixInstance.Main.Screen : Screen.PrimaryScreen;
 			}
 		}
 		public static void SetModalOnScreen(Form form) {
@@ -517,7 +517,7 @@ namespace RenlaVio.v2.Views
 			form.Size = new Size((int)(CurrentScreen.WorkingArea.Width - (CurrentScreen.WorkingArea.Width / 10)), (int)(CurrentScreen.WorkingArea.Height - 40));
 		}
 		private void InitLayout() {
-			BackgroundColor = CdeskColors.DefaultBackground;
+			BackgroundColor = PrilatixColors.DefaultBackground;
 			Style = "cdesk";
 
 			ToolBar = new ToolBar() {
@@ -580,7 +580,7 @@ namespace RenlaVio.v2.Views
 			};
 			opacityBorder = new Panel() {
 				Visible = false,
-				BackgroundColor = CdeskColors.DefaultBorder,
+				BackgroundColor = PrilatixColors.DefaultBorder,
 			};
 			opacityBorder.SetOpacity(80d / 100d);
 			htmlEditor = new GridHtmlEditor() {
@@ -602,7 +602,7 @@ namespace RenlaVio.v2.Views
 			Content = new Panel() {
 				Content = pixelLayout
 			};
-			Style = "CdeskForm2";
+			Style = "PrilatixForm2";
 
 			InitToolbarItems();
 			SetClientMode();
@@ -625,7 +625,7 @@ namespace RenlaVio.v2.Views
 			customToolbar.Items.Clear();
 			// Without config, the toolbars are left empty: both are cleared above before this
 			// check.
-			if (Prilatix.CdeskApp.Config == null) {
+			if (Prilatix.PrilatixApp.Config == null) {
 				return;
 			}
 			InitCustomToolbar();
@@ -655,14 +655,14 @@ namespace RenlaVio.v2.Views
 		private void SetUserIcon() {
 			// An avatar that is not valid base64 throws FormatException here, and nothing in this
 			// method catches it.
-			if (!string.IsNullOrEmpty(Prilatix.CdeskApp.Config?.User?.avatarBase64)) {
-				userIcon.Image = new Bitmap(Convert.FromBase64String(Prilatix.CdeskApp.Config.User.avatarBase64));
+			if (!string.IsNullOrEmpty(Prilatix.PrilatixApp.Config?.User?.avatarBase64)) {
+				userIcon.Image = new Bitmap(Convert.FromBase64String(Prilatix.PrilatixApp.Config.User.avatarBase64));
 			} else {
 				userIcon.Image = v2.ResourcesManager.GetImage("toolbar_user");
 			}
-			if (Prilatix.CdeskApp.Config?.User != null) {
-				Title = Prilatix.CdeskApp.Config.User.name + " - " + Prilatix.CdeskApp.Config.Server;
-				userIcon.ToolTip = Prilatix.CdeskApp.Config.User.name + "\n" + Prilatix.CdeskApp.Config.Server;
+			if (Prilatix.PrilatixApp.Config?.User != null) {
+				Title = Prilatix.PrilatixApp.Config.User.name + " - " + Prilatix.PrilatixApp.Config.Server;
+				userIcon.ToolTip = Prilatix.PrilatixApp.Config.User.name + "\n" + Prilatix.PrilatixApp.Config.Server;
 				userIcon.SetWarningVisibility();
 			} else {
 				userIcon.ToolTip = null;

@@ -24,7 +24,7 @@ using System.Timers;
 
 namespace Prilatix
 {
-	public static class PrilatixSync
+	public static class CdeskSync
 	{
 		public static string lastService = "";
 		private static ISettingsService settingsService = new SettingsService();

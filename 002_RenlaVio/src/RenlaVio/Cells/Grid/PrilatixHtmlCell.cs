@@ -10,7 +10,7 @@ using RenlaVio.Cells.Grid;
 
 namespace RenlaVio.Cells.Grid
 {
-    public class CdeskHtmlCell : CdeskGridCell
+    public class PrilatixHtmlCell : PrilatixGridCell
     {
         /// <summary>
         /// Saves only while the grid is in edit mode, and clears that mode before saving so a
@@ -18,22 +18,22 @@ namespace RenlaVio.Cells.Grid
         /// </summary>
         protected override async Task<bool> OnCommit(CellEventArgs e)
         {
-            var grid = e.Grid as CdeskGridBase;
+            var grid = e.Grid as PrilatixGridBase;
 
             if (grid != null && grid.EditMode)
             {
                 var c = GetControl(e) as CellRootView;
-                if (c != null && e.GridColumn is CdeskGridColumn && c.Enabled)
+                if (c != null && e.GridColumn is PrilatixGridColumn && c.Enabled)
                 {
                     grid.EditMode = false;
                     // The value comes from the shared HTML editor, not from the cell; if the
                     // application or main window is missing, null is passed to SaveValue.
-                    return await SaveValue(e, CdeskApplication.CdeskInstance?.Main?.GetHtmlEditorContent());
+                    return await SaveValue(e, PrilatixApplication.PrilatixInstance?.Main?.GetHtmlEditorContent());
                 }
             }
             
             // Returns false when nothing was saved: the grid is not in edit mode, the cell is
-            // disabled or the column is not a CdeskGridColumn.
+            // disabled or the column is not a PrilatixGridColumn.
             return false;
         }
 
@@ -44,15 +44,15 @@ namespace RenlaVio.Cells.Grid
             var c = (CellRootView) base.OnCreateCell(args);
             if (args.Grid is HeaderGrid)
             {
-                var gridColumn2 = args.GridColumn as CdeskGridColumn;
+                var gridColumn2 = args.GridColumn as PrilatixGridColumn;
                 // Columns marked DisabledInFilter keep the plain cell and get no filter input.
                 if (gridColumn2 != null && !gridColumn2.ColumnConfig.DisabledInFilter)
                 {
-                    c.CreateEditView = (() => new CdeskFilterView(gridColumn2, () =>
+                    c.CreateEditView = (() => new PrilatixFilterView(gridColumn2, () =>
                     {
-                        var detailView = new CdeskTextCell.GridTextArea();
+                        var detailView = new PrilatixTextCell.GridTextArea();
 
-                        var gridColumn = args.GridColumn as CdeskGridColumn;
+                        var gridColumn = args.GridColumn as PrilatixGridColumn;
 
                         if (gridColumn != null)
                         {
@@ -71,7 +71,7 @@ namespace RenlaVio.Cells.Grid
                         detailView.EnabledTextColor = new Color?(Colors.Black);
                         detailView.DisabledTextColor = new Color?(Colors.White);
                         detailView.TextColor = Colors.Black;
-                        detailView.Font = CdeskApplication.IsV2 ? FormHelper.PoppinsRegular : FormHelper.SansProRegular;
+                        detailView.Font = PrilatixApplication.IsV2 ? FormHelper.PoppinsRegular : FormHelper.SansProRegular;
                         detailView.Style = "gridFilter";
                         return detailView;
                     }));
@@ -89,7 +89,7 @@ namespace RenlaVio.Cells.Grid
             var c = GetControl(e);
             var rootView = c as CellRootView;
 
-            if (rootView != null && e.GridColumn is CdeskGridColumn gridColumn && e.Grid is CdeskGridBase cdeskGrid)
+            if (rootView != null && e.GridColumn is PrilatixGridColumn gridColumn && e.Grid is PrilatixGridBase cdeskGrid)
             {
                 // no viewitem in gridbindable => do not create edit View
                 var formCell = await GetFormCellForEditing(e);
@@ -101,7 +101,7 @@ namespace RenlaVio.Cells.Grid
                     return;
                 }
 
-                CdeskApplication.CdeskInstance?.Main?.ShowHtmlEditor(rootView, gridColumn.ColumnConfig.GetId(e.Object())?.ToString(), e);
+                PrilatixApplication.PrilatixInstance?.Main?.ShowHtmlEditor(rootView, gridColumn.ColumnConfig.GetId(e.Object())?.ToString(), e);
             }
         }
 
