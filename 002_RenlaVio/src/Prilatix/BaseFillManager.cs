@@ -1,6 +1,5 @@
 using Prilatix.Enums;
 using RenlaVio;
-using RenlaVio.Menu;
 using RenlaVio.v2;
 using RenlaVio.v2.Controls;
 using RenlaVio.v2.IStyle;
@@ -10,12 +9,8 @@ using ValroRo;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static RenlaVio.CellHeaderControls;
-using static Prilatix.CellHeader;
-using static FormCell;
-using static FormCell.Section;
-using static FormCell.Section.FormRow;
-using FormMenu = Cdesk.FormMenu;
+using static Prilatix.FormCell;
+using static Prilatix.FormCell.Section;
 
 namespace Prilatix
 {
