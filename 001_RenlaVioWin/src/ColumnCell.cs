@@ -296,11 +296,11 @@ namespace RenlaVio.Win
                                 }
                             }
 
-                            if (((IOfflineObject)value).auto_sync_failed && ((IOfflineObject)value).mobile_sync != Enums.ObjectStatus.Synced)
+                            if (((IOfflineObject)value).auto_sync_failed && ((IOfflineObject)value).mobile_sync != Enums.ObjectStatus.Unmodified)
                             {
                                 return Language.Translate("prilatix_sync_failed_lbl");
                             }
-                            else if (!((IOfflineObject)value).auto_sync_failed && ((IOfflineObject)value).mobile_sync != Enums.ObjectStatus.Synced)
+                            else if (!((IOfflineObject)value).auto_sync_failed && ((IOfflineObject)value).mobile_sync != Enums.ObjectStatus.Unmodified)
                             {
                                 return Language.Translate("prilatix_msg_not_synced_lbl");
                             }

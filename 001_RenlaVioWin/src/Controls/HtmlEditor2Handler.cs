@@ -1,5 +1,5 @@
 using Prilatix;
-using Prilatix.ApiPortal;
+using static Prilatix.ApiPortal;
 using RenlaVio.v2.Controls;
 using Eto.Drawing;
 using Eto.Forms;

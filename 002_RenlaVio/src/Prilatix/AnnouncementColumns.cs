@@ -1,4 +1,4 @@
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using ValroRo;
 using System;
 

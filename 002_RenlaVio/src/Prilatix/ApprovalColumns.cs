@@ -48,7 +48,7 @@ namespace Prilatix
             {
                 if (_obj is Approval approval)
                 {
-                    if (approval.mobile_sync == Lib.Enums.ObjectStatus.New)
+                    if (approval.mobile_sync == Enums.ObjectStatus.New)
                     {
                         return Language.Translate("cdesk_new_lbl");
                     }

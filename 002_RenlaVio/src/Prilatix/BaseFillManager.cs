@@ -1,4 +1,4 @@
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using RenlaVio;
 using RenlaVio.v2;
 using RenlaVio.v2.Controls;

@@ -63,7 +63,7 @@ namespace Prilatix
 							sw.Stop();
 						}
 
-						var setting = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.DbSettings.timefrom);
+						var setting = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalSyncTime);
 						var timestamp = DateTimeHelper.ConvertToTimestamp(runtime).ToString();
 						timefrom = setting != null && !string.IsNullOrEmpty(setting.value) ? setting.value : "";
 						if (timefrom == "0")
@@ -84,7 +84,7 @@ namespace Prilatix
 						if (isAbortRequested)
 							throw new AbortedExeption();
 
-						PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.DbSettings.timefrom, value = timestamp });
+						PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.Id.GlobalSyncTime, value = timestamp });
 
 						if (PrilatixRepository.DbStatic.IsInTransaction)
 							PrilatixRepository.Commit();
@@ -195,11 +195,11 @@ namespace Prilatix
 			{
 				if (_perPage == 0)
 				{
-					var setting = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.DbSettings.syncPerPage);
+					var setting = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalSyncPerPage);
 					if (setting == null)
 					{
 						_perPage = 2000;
-						setting = new DbSetting() { id = (int)DbSetting.DbSettings.syncPerPage, value = "2000" };
+						setting = new DbSetting() { id = (int)DbSetting.Id.GlobalSyncPerPage, value = "2000" };
 						PrilatixRepository.SaveItem(setting);
 					}
 
@@ -218,7 +218,7 @@ namespace Prilatix
 			set
 			{
 				_perPage = value;
-				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.DbSettings.syncPerPage, value = _perPage.ToString() });
+				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.Id.GlobalSyncPerPage, value = _perPage.ToString() });
 			}
 		}
 
@@ -1132,7 +1132,7 @@ namespace Prilatix
 				if (string.IsNullOrEmpty(objects))
 					return;
 
-				var setting = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.DbSettings.timefrom);
+				var setting = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalSyncTime);
 				var timefrom = setting != null && !string.IsNullOrEmpty(setting.value) ? setting.value : "";
 
 				if (string.IsNullOrEmpty(timefrom))
@@ -1245,7 +1245,7 @@ namespace Prilatix
 			handler?.Invoke("", lastService);
 
 			// Get latest received object count
-			var lastReceived = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.DbSettings.syncReceived);
+			var lastReceived = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalSyncReceived);
 			var receivedSum = lastReceived != null ? lastReceived.value : "";
 			var sGlobalSettingsHash = string.IsNullOrEmpty(timefrom) || timefrom == "0" ? "" : receivedSum;
 			var sync = ApiPortal.Get<ApiPortal.MdeviceSync>($"api/mdevice/pg:{pages}/pp:{perpage}", timefrom, $"objects={objects}&globalSettingsHash={sGlobalSettingsHash}", handler, cancelationToken: cancelationToken);
@@ -1274,7 +1274,7 @@ namespace Prilatix
 				objects = "";
 			// Update DB, multiple modifications
 			if (sync.shared_gs != null)
-				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.DbSettings.shared_gs, value = JsonConvert.SerializeObject(sync.shared_gs) });
+				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.Id.GlobalSharedGS, value = JsonConvert.SerializeObject(sync.shared_gs) });
 
 			if (sync.req != null && sync.req.Count > 0)
 			{
@@ -1926,54 +1926,54 @@ namespace Prilatix
 			// Updating simple single values
 			if (!string.IsNullOrEmpty(sync.tag))
 			{
-				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.DbSettings.tags, value = sync.tag });
+				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.Id.GlobalTags, value = sync.tag });
 				PrilatixApp.Config.Tags = null;
 			}
 
 			if (sync.syncOffset != null)
 			{
-				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.DbSettings.syncOffset, value = sync.syncOffset?.ToString() });
+				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.Id.GlobalSyncOffset, value = sync.syncOffset?.ToString() });
 			}
 
 			if (sync.globalSettings != null)
 			{
-				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.DbSettings.globalSettings, value = JsonConvert.SerializeObject(sync.globalSettings) });
+				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.Id.GlobalSettings, value = JsonConvert.SerializeObject(sync.globalSettings) });
 				PrilatixApp.Config.GlobalSettings = null;
 			}
 			if (sync.user != null)
 			{
-				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.DbSettings.user, value = JsonConvert.SerializeObject(sync.user) });
+				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.Id.GlobalAppUser, value = JsonConvert.SerializeObject(sync.user) });
 				
 				// As we have updated the user value, reload user config from updated db values
 				PrilatixApp.Config.User = null;
 			}
 			if (sync.connectors != null)
 			{
-				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.DbSettings.connectors, value = JsonConvert.SerializeObject(sync.connectors) });
+				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.Id.GlobalConnectors, value = JsonConvert.SerializeObject(sync.connectors) });
 				PrilatixApp.Config.Connectors = null;
 			}
 			if (sync.adminId != 0)
 			{
-				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.DbSettings.adminId, value = sync.adminId.ToString() });
+				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.Id.GlobalAdminId, value = sync.adminId.ToString() });
 			}
 			if (sync.adminCompanyId != 0)
 			{
-				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.DbSettings.admin_company_id, value = sync.adminCompanyId.ToString() });
+				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.Id.GlobalAdminCompanyId, value = sync.adminCompanyId.ToString() });
 			}
 			if (sync.servicereport != null) //Can be null if locked
 			{
-				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.DbSettings.servicereport, value = JsonConvert.SerializeObject(sync.servicereport) });
+				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.Id.GlobalServiceReportTemplates, value = JsonConvert.SerializeObject(sync.servicereport) });
 			}
 
 			if (sync.enums != null)
 			{
-				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.DbSettings.enums, value = JsonConvert.SerializeObject(sync.enums) });
+				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.Id.GlobalEnums, value = JsonConvert.SerializeObject(sync.enums) });
 				PrilatixApp.Config.Enums = null;
 			}
 
 			if (sync.acl != null)
 			{
-				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.DbSettings.acl, value = JsonConvert.SerializeObject(sync.acl) });
+				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.Id.GlobalAcl, value = JsonConvert.SerializeObject(sync.acl) });
 				PrilatixApp.Config.Acl = null;
 			}
 
@@ -1990,55 +1990,55 @@ namespace Prilatix
 
 			if (sync.websocketServer != null)
 			{
-				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.DbSettings.websocketServer, value = sync.websocketServer });
+				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.Id.GlobalWebsocketServer, value = sync.websocketServer });
 			}
 			if (sync.user_folders != null)
 			{
-				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.DbSettings.user_folders, value = JsonConvert.SerializeObject(sync.user_folders) });
+				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.Id.GlobalUserFolders, value = JsonConvert.SerializeObject(sync.user_folders) });
 				PrilatixApp.Config.UserFolders = null;
 			}
 
 			if (sync.logo != null)
 			{
-				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.DbSettings.logo, value = JsonConvert.SerializeObject(sync.logo) });
+				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.Id.GlobalLogo, value = JsonConvert.SerializeObject(sync.logo) });
 			}
 			if (sync.version != null)
 			{
-				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.DbSettings.version, value = sync.version });
+				PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.Id.GlobalMdeviceVersion, value = sync.version });
 				// Update only first time on client side
 				if (string.IsNullOrEmpty(timefrom) || timefrom == "0")
-					PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.DbSettings.installedVersion, value = sync.version });
+					PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.Id.GlobalFullSyncVersion, value = sync.version });
 			}
 
 			if (sync.customFields != null)
 			{
 				if (sync.customFields.req != null)
 				{
-					PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.DbSettings.syncCustomFieldsReq, value = JsonConvert.SerializeObject(sync.customFields.req) });
+					PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.Id.GlobalCustomFieldsReq, value = JsonConvert.SerializeObject(sync.customFields.req) });
 					PrilatixApp.Config.CustomFieldsReq = null;
 				}
 
 				if (sync.customFields.cus != null)
 				{
-					PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.DbSettings.syncCustomFieldsCus, value = JsonConvert.SerializeObject(sync.customFields.cus) });
+					PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.Id.GlobalCustomFieldsCus, value = JsonConvert.SerializeObject(sync.customFields.cus) });
 					PrilatixApp.Config.CustomFieldsCus = null;
 				}
 
 				if (sync.customFields.cnt != null)
 				{
-					PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.DbSettings.syncCustomFieldsCnt, value = JsonConvert.SerializeObject(sync.customFields.cnt) });
+					PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.Id.GlobalCustomFieldsCnt, value = JsonConvert.SerializeObject(sync.customFields.cnt) });
 					PrilatixApp.Config.CustomFieldsCnt = null;
 				}
 
 				if (sync.customFields.ctr != null)
 				{
-					PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.DbSettings.syncCustomFieldsCtr, value = JsonConvert.SerializeObject(sync.customFields.ctr) });
+					PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.Id.GlobalCustomFieldsCtr, value = JsonConvert.SerializeObject(sync.customFields.ctr) });
 					PrilatixApp.Config.CustomFieldsCtr = null;
 				}
 
 				if (sync.customFields.fill != null)
 				{
-					PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.DbSettings.SyncCustomFieldsfill, value = JsonConvert.SerializeObject(sync.customFields.fill) });
+					PrilatixRepository.SaveItem(new DbSetting() { id = (int)DbSetting.Id.GlobalCustomFieldsFill, value = JsonConvert.SerializeObject(sync.customFields.fill) });
 					PrilatixApp.Config.CustomFieldsFill = null;
 				}
 			}
@@ -2055,7 +2055,7 @@ namespace Prilatix
 						if (setting != null)
 						{
 							PrilatixRepository.SaveItem(setting);
-							if (setting.id == (int)DbSetting.DbSettings.ciTypeFilter)
+							if (setting.id == (int)DbSetting.Id.CmdbCiFilterType)
 							{
 								// Quick fix, not able to discover ciTypeFilter[0] and ciTypeFilter[1] with syncing
 								// API/web ust be corrected to send keys ci[0] and ci[1] or 0 and 1 for compatible keys with MDevice

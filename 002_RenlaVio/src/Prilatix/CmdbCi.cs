@@ -109,7 +109,7 @@ namespace Prilatix
         public bool auto_sync_failed { get; set; } = false;
 
         [JsonIgnore]
-        public Enums.ObjectStatus mobile_sync { get; set; } = Enums.ObjectStatus.NotSynced;
+        public Enums.ObjectStatus mobile_sync { get; set; } = Enums.ObjectStatus.Unmodified;
 
         [Ignore]
         [JsonIgnore]
@@ -482,8 +482,8 @@ namespace Prilatix
                 // Items that are not synced are always reloaded. Items in any other state are
                 // loaded only while they have no properties, so local unsent edits are not
                 // overwritten.
-                cis = cis.Where(arg => arg.mobile_sync == Enums.ObjectStatus.NotSynced
-                       || (arg.mobile_sync != Enums.ObjectStatus.NotSynced && (arg.Properties == null || arg.Properties.Count == 0)));
+                cis = cis.Where(arg => arg.mobile_sync == Enums.ObjectStatus.Unmodified
+                       || (arg.mobile_sync != Enums.ObjectStatus.Unmodified && (arg.Properties == null || arg.Properties.Count == 0)));
 
                 if (cis == null || cis.Count() == 0)
                 {
@@ -737,10 +737,10 @@ namespace Prilatix
         public static void SyncCmdbCi()
         {
 
-            var lootime = PrilatixRepository.GetItem<DbSetting>((int)Enums.SettingsItem.CmdbMdevicePgSetting);
+            var lootime = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.CmdbMdevicePgSetting);
             string lootime_value = lootime == null ? "" : lootime.value;
 
-            DbSetting start = PrilatixRepository.GetItem<DbSetting>((int)Enums.SettingsItem.CmdbPostponedStartVersioning);
+            DbSetting start = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.CmdbPostponedStartVersioning);
             string start_value = start != null && !string.IsNullOrEmpty(start.value) ? start.value : "";
 
             var result = ApiPortal.Get<ApiPortal.MdeviceSync>("api/mdevice/pg:" + 1.ToString() + "/pp:all", start_value, "objects=ci,ci_base_prop,ci_prop,ci,cmdb_prop_rel&globalSettingsHash=" + lootime_value);
@@ -783,7 +783,7 @@ namespace Prilatix
         /// </summary>
         public static void PostSave(DateTime dt)
         {
-            var lootime = PrilatixRepository.GetItem<DbSetting>((int)Enums.SettingsItem.CmdbMdevicePgSetting);
+            var lootime = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.CmdbMdevicePgSetting);
             string lootime_value = lootime == null ? "" : lootime.value;
 
             long a = DateTimeHelper.ConvertToTimestamp(dt);

@@ -1,4 +1,4 @@
-using Prilatix.ApiPortal;
+using static Prilatix.ApiPortal;
 using ValroRo;
 using Newtonsoft.Json;
 using Polly;
@@ -328,7 +328,7 @@ namespace Prilatix
                 {
                     InternetAccess.CheckConnection();
                 }
-                var errorResponse = new ApiResponses<string>()
+                var errorResponse = new ApiResponse<string>()
                 {
                     Data = null,
                     Msg = new InovaMsg()
@@ -355,7 +355,7 @@ namespace Prilatix
                 {
                     InternetAccess.CheckConnection();
                 }
-                var errorResponse = new ApiResponses<T>()
+                var errorResponse = new ApiResponse<T>()
                 {
                     Data = default(T),
                     Msg = new InovaMsg()

@@ -1,5 +1,5 @@
 using System;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 namespace Prilatix
 {
 	/// <summary>

@@ -59,7 +59,7 @@ namespace Prilatix
                 {
                     try
                     {
-                        var data = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.VarNames.acl).value;
+                        var data = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalAcl).value;
                         _acl = JsonConvert.DeserializeObject<List<Acl>>(data);
                     }
                     catch
@@ -84,7 +84,7 @@ namespace Prilatix
                 {
                     try
                     {
-                        _adminCompanyId = Convert.ToInt32(PrilatixRepository.GetItem<DbSetting>((int)DbSetting.VarNames.adminCompanyId).value);
+                        _adminCompanyId = Convert.ToInt32(PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalAdminCompanyId).value);
                     }
                     catch
                     {
@@ -105,7 +105,7 @@ namespace Prilatix
                 {
                     try
                     {
-                        assignedCompanies = JsonConvert.DeserializeObject<List<int>>(PrilatixRepository.GetItem<DbSetting>((int)DbSetting.VarNames.assignedCompanies).value);
+                        assignedCompanies = JsonConvert.DeserializeObject<List<int>>(PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalAssignedCompanies).value);
                     }
                     catch
                     {
@@ -127,7 +127,7 @@ namespace Prilatix
                 {
                     try
                     {
-                        _adminId = Convert.ToInt32(PrilatixRepository.GetItem<DbSetting>((int)DbSetting.VarNames.adminId).value);
+                        _adminId = Convert.ToInt32(PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalAdminId).value);
                     }
                     catch
                     {
@@ -151,7 +151,7 @@ namespace Prilatix
                 {
                     try
                     {
-                        var data = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.VarNames.mdeviceVersion).value;
+                        var data = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalMdeviceVersion).value;
                         _mdeviceVersion = new Version(data);
                     }
                     catch
@@ -171,7 +171,7 @@ namespace Prilatix
                 {
                     try
                     {
-                        var data = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.VarNames.mdeviceFullSyncVersion).value;
+                        var data = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalFullSyncVersion).value;
                         _fullSyncVersion = new Version(data);
                     }
                     catch
@@ -315,7 +315,7 @@ namespace Prilatix
                 {
                     try
                     {
-                        byte[] dataBytes = Convert.FromBase64String(PrilatixRepository.GetItem<DbSetting>((int)DbSetting.VarNames.cmdbTablePreset).value);
+                        byte[] dataBytes = Convert.FromBase64String(PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalCmdbTablePreset).value);
                         string decodedJson = Encoding.UTF8.GetString(dataBytes);
                         _cmdbTablePreset = JsonConvert.DeserializeObject<List<string>>(decodedJson);
                     }
@@ -338,7 +338,7 @@ namespace Prilatix
             {
                 if (_connectors == null)
                 {
-                    var data = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.VarNames.connectors).value;
+                    var data = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalConnectors).value;
                     _connectors = JsonConvert.DeserializeObject<Connector>(data, new JsonSerializerSettings()
                     {
                         NullValueHandling = NullValueHandling.Include
@@ -361,7 +361,7 @@ namespace Prilatix
             {
                 if (_cusFieldsCnt == null)
                 {
-                    var dbsettings = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.VarNames.companyCustomField);
+                    var dbsettings = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalCustomFieldsCnt);
                     if (dbsettings == null || string.IsNullOrEmpty(dbsettings.value))
                     {
                         return new List<CustomProperty>();
@@ -384,7 +384,7 @@ namespace Prilatix
             {
                 if (_cusFieldsCtr == null)
                 {
-                    var dbsettings = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.VarNames.contactCustomField);
+                    var dbsettings = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalCustomFieldsCtr);
                     if (dbsettings == null || string.IsNullOrEmpty(dbsettings.value))
                     {
                         return new List<CustomProperty>();
@@ -405,7 +405,7 @@ namespace Prilatix
             {
                 if (_cusFieldsCus == null)
                 {
-                    var dbsettings = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.VarNames.customerCustomField);
+                    var dbsettings = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalCustomFieldsCus);
                     if (dbsettings == null || string.IsNullOrEmpty(dbsettings.value))
                     {
                         return new List<CustomProperty>();
@@ -426,7 +426,7 @@ namespace Prilatix
             {
                 if (_cusFieldsFill == null)
                 {
-                    var dbsettings = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.VarNames.serviceCustomField);
+                    var dbsettings = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalCustomFieldsFill);
                     if (dbsettings == null || string.IsNullOrEmpty(dbsettings.value))
                     {
                         return new List<CustomProperty>();
@@ -447,7 +447,7 @@ namespace Prilatix
             {
                 if (_cusFieldsReq == null)
                 {
-                    var dbsettings = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.VarNames.requestCustomField);
+                    var dbsettings = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalCustomFieldsReq);
                     if (dbsettings == null || string.IsNullOrEmpty(dbsettings.value))
                     {
                         return new List<CustomProperty>();
@@ -488,11 +488,11 @@ namespace Prilatix
         {
             get
             {
-                var setting = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.VarNames.trimTabHeaders);
+                var setting = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalShowTabHeaders);
                 if (setting == null)
                 {
                     setting = new DbSetting
-                    { id = (int)DbSetting.VarNames.trimTabHeaders, value = "true" };
+                    { id = (int)DbSetting.Id.GlobalShowTabHeaders, value = "true" };
                     PrilatixRepository.SaveItem(setting, false);
                 }
 
@@ -503,7 +503,7 @@ namespace Prilatix
             set
             {
                 var setting = new DbSetting
-                { id = (int)DbSetting.VarNames.trimTabHeaders, value = value.ToString() };
+                { id = (int)DbSetting.Id.GlobalShowTabHeaders, value = value.ToString() };
                 PrilatixRepository.SaveItem(setting, false);
             }
         }
@@ -518,7 +518,7 @@ namespace Prilatix
             {
                 if (_enums == null)
                 {
-                    var data = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.VarNames.enums).value;
+                    var data = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalEnums).value;
                     _enums = JsonConvert.DeserializeObject<Enums.Config>(data);
                 }
                 return _enums;
@@ -582,7 +582,7 @@ namespace Prilatix
             {
                 if (_globalSettings == null)
                 {
-                    var dbsettings = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.VarNames.globalSettings);
+                    var dbsettings = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalSettings);
 
                     if (dbsettings == null || string.IsNullOrEmpty(dbsettings.value))
                     {
@@ -604,7 +604,7 @@ namespace Prilatix
                         {
                             var dbSet = new DbSetting()
                             {
-                                id = (int)DbSetting.VarNames.globalSettings,
+                                id = (int)DbSetting.Id.GlobalSettings,
                                 value = JsonConvert.SerializeObject(newSett.globalSettings)
                             };
                             PrilatixRepository.SaveItem<DbSetting>(dbSet);
@@ -651,7 +651,7 @@ namespace Prilatix
                 {
                     try
                     {
-                        var data = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.VarNames.logo).value;
+                        var data = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalLogo).value;
                         _logos = JsonConvert.DeserializeObject<Logo>(data, new JsonSerializerSettings()
                         {
                             NullValueHandling = NullValueHandling.Include
@@ -694,7 +694,7 @@ namespace Prilatix
                 {
                     try
                     {
-                        var data = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.VarNames.servicereport).value;
+                        var data = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalServiceReportTemplates).value;
                         _serviceReportTemplates = JsonConvert.DeserializeObject<ServiceReportTemplate>(data);
                     }
                     catch
@@ -718,7 +718,7 @@ namespace Prilatix
             {
                 try
                 {
-                    var offset = Convert.ToInt32(PrilatixRepository.GetItem<DbSetting>((int)DbSetting.VarNames.syncOffset).value);
+                    var offset = Convert.ToInt32(PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalSyncOffset).value);
                     if (offset > 0 && offset <= 12) return offset;
                     return null;
                 }
@@ -737,7 +737,7 @@ namespace Prilatix
                 {
                     try
                     {
-                        var data = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.VarNames.tags).value;
+                        var data = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalTags).value;
                         _tags = JsonConvert.DeserializeObject<List<Tag>>(data, new JsonSerializerSettings
                         {
                             NullValueHandling = NullValueHandling.Include
@@ -782,7 +782,7 @@ namespace Prilatix
                 {
                     try
                     {
-                        var data = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.VarNames.user).value;
+                        var data = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalAppUser).value;
                         _user = JsonConvert.DeserializeObject<User>(data);
                     }
                     catch
@@ -803,7 +803,7 @@ namespace Prilatix
                 {
                     try
                     {
-                        var data = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.VarNames.userFolders).value;
+                        var data = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalUserFolders).value;
                         _userFolders = JsonConvert.DeserializeObject<List<UserFolder>>(data);
                     }
 
@@ -851,7 +851,7 @@ namespace Prilatix
                 {
                     try
                     {
-                        _websocketServer = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.VarNames.serverWebsocket).value.ToString();
+                        _websocketServer = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalWebsocketServer).value.ToString();
                     }
                     catch
                     {

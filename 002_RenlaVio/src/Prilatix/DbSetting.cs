@@ -53,6 +53,8 @@ namespace Prilatix
             GlobalAssignedCompanies = 35,
             GlobalFullSyncVersion = 36,
             GlobalSharedGS = 37,
+            GlobalSyncPerPage = 38,
+            GlobalSyncReceived = 39,
 
             //package requests
             RequestFilterScope = 1000,
@@ -191,6 +193,8 @@ namespace Prilatix
             CmdbCiScannerFields = 15006,
             CmdbCiFilterMaingroup = 15007,
             CmdbCiFilterType = 15008,
+            CmdbMdevicePgSetting = 15009,
+            CmdbPostponedStartVersioning = 15010,
 
             LogSortOrder = 16000,
             LogSortBy = 16001,

@@ -207,9 +207,9 @@ namespace Prilatix
             foreach (var item in items)
             {
                 string type = "";
-                if (item.type == (int)Notificationtypes.PUSH)
+                if (item.type == Notify.MOBILE)
                     type = "push ";
-                if (item.type == (int)Notificationtypes.DESKTOP)
+                if (item.type == Notify.DESKTOP)
                     type = "desktop ";
                 var token = new ValroRo.InovaObject
                 {

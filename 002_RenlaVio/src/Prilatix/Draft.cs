@@ -1,4 +1,4 @@
-using Prilatix.ApiPortal;
+using static Prilatix.ApiPortal;
 using ValroRo;
 using Newtonsoft.Json;
 using SQLite;

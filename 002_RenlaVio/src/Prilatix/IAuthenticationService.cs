@@ -17,7 +17,7 @@ namespace Prilatix
         /// <summary>
         /// Sends the two-factor code, reusing the redirect response from the first sign-in step.
         /// </summary>
-        System.Threading.Tasks.Task<(string apitoken, string clientVersion, string refreshToken)> PostTwoFactorCode(RestSharp.IRestResponse redirectResponse, string server, string code);
-        (string authToken, string clientVersion, string refreshToken) RenewTokenAsync(string refreshToken);
+        System.Threading.Tasks.Task<(string accessToken, string refreshToken, string apiToken)> PostTwoFactorCode(RestSharp.IRestResponse redirectResponse, string server, string code);
+        (string accessToken, string refreshToken, string token) RenewTokenAsync(string refreshToken);
     }
 }

@@ -2,7 +2,7 @@ using ValroRo;
 using ValroRo.SQLite;
 using Newtonsoft.Json;
 using System;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 
 namespace Prilatix
 {

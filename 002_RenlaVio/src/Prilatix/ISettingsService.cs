@@ -9,11 +9,11 @@ namespace Prilatix
     {
         public Task<Settings> FetchSettings();
         public Task<Settings> LoadSettings();
-        public Task SaveSettings();
+        public System.Threading.Tasks.Task SaveSettings();
 
-        public Task SendSettings(Settings settings);
+        public System.Threading.Tasks.Task SendSettings(Settings settings);
 
-        public Task SendSettingsToOtherUser(int userId);
+        public System.Threading.Tasks.Task SendSettingsToOtherUser(int userId);
 
         /// <summary>
         /// Both overloads tell whether a setting is excluded, by key or by id.

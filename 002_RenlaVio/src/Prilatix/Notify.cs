@@ -1,4 +1,3 @@
-using Prilatix.API;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 

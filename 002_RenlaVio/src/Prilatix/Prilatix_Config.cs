@@ -23,7 +23,7 @@ namespace Prilatix
         public string symbol { get; set; }
     }
 
-    public class Enums : IDatabaseObject
+    public partial class Enums : IDatabaseObject
     {
         public int action_code { get; set; }
         public int admin_id { get; set; }

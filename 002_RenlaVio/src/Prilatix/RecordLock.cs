@@ -32,7 +32,7 @@ namespace Prilatix
         /// </summary>
         public static void UnlockRecord(int lockId)
         {
-            Prilatix.API.ApiPortal.Post<bool>("api/core/lock/unlock/" + lockId, new Dictionary<string, object>());
+            Prilatix.ApiPortal.Post<bool>("api/core/lock/unlock/" + lockId, new Dictionary<string, object>());
         }
     }
 }

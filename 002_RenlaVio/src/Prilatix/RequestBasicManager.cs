@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
-using Prilatix.API.Portal;
 using Prilatix.Db;
 using Prilatix.Device;
 using RenlaVio;
@@ -3985,7 +3984,7 @@ namespace Prilatix
     }
     FormCell _requestCompletion;
 
-    public class RequestCompletionArgs : EventArgs
+    public class RequestCompletionArgs : System.EventArgs
     {
       public Request Request { get; set; }
       public bool Accept { get; set; }

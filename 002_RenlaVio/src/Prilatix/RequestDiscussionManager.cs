@@ -1,6 +1,6 @@
 using Prilatix;
 using Prilatix.Models;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using RenlaVio;
 using ValroRo;
 using System;

@@ -1,4 +1,3 @@
-using Prilatix.API;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using Prilatix.Catalogs;
 using Newtonsoft.Json;
 using SQLite;
 using System;

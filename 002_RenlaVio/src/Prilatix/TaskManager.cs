@@ -7,7 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using static PrilatixLib.Enums;
+using static Prilatix.Enums;
 
 namespace Prilatix
 {

@@ -1,4 +1,3 @@
-using Prilatix.API;
 using HtmlAgilityPack;
 using Newtonsoft.Json;
 using SQLite;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Prilatix;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using Prilatix.EventArgs;
 using Eto.Forms;
 

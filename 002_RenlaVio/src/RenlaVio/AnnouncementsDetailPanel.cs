@@ -3,7 +3,7 @@ using Cdesk.Acl;
 using Cdesk.Attachments;
 using Cdesk.Common;
 using Cdesk.Common.Dtos;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using Cdesk.Queries;
 using Prilatix.Utils.Merge;
 using RenlaVio;

@@ -1,5 +1,5 @@
 using Prilatix;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using RenlaVio.Preview;
 using PrilatixGridBase;
 using Eto.Drawing;

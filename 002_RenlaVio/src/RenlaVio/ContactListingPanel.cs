@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using static Prilatix.MenuManager;
 using Prilatix.EventArgs;
 using System.Collections.Generic;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using System;
 
 namespace RenlaVio

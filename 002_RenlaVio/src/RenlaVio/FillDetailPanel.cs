@@ -1,5 +1,5 @@
 using Prilatix;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using ValroRo;
 using Eto.Drawing;
 using Eto.Forms;

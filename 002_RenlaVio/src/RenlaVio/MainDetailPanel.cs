@@ -8,7 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Prilatix;
 using Cdesk.Acl;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using Plugin.Connectivity;
 using Plugin.Connectivity.Abstractions;
 

@@ -7,7 +7,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using Prilatix;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using Eto.Drawing;
 using Eto.Forms;
 using ValroRo;

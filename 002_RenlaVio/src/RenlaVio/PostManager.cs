@@ -319,14 +319,14 @@ namespace RenlaVio
             {
                 // Same timestamp with unsynced local edits means the server is unchanged, so the
                 // local version is uploaded.
-                if (originalObj.UPDATED_AT == serverObject.UPDATED_AT && originalObj.mobile_sync != Enums.ObjectStatus.Synced)
+                if (originalObj.UPDATED_AT == serverObject.UPDATED_AT && originalObj.mobile_sync != Enums.ObjectStatus.Unmodified)
                 {
                     SaveObject(true);
                     if (controller is INotificationController)
                         ((INotificationController)controller).RemoveNotification(notifyId);
                     return null;
                 }
-                else if (originalObj.mobile_sync == Enums.ObjectStatus.Synced)
+                else if (originalObj.mobile_sync == Enums.ObjectStatus.Unmodified)
                 {
                     originalObj = serverObject;
                     PrilatixRepository.SaveItem(originalObj);

@@ -7,7 +7,7 @@ using Cdesk.DocMerge;
 using Newtonsoft.Json;
 using Grpc.Core;
 using System.Net.Http;
-using Prilatix.ApiPortal;
+using static Prilatix.ApiPortal;
 using ValroRo;
 using System.IO;
 using Prilatix.EventArgs;

@@ -1,5 +1,5 @@
 using Prilatix;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using Prilatix.EventArgs;
 using Prilatix.MenuManager;
 using RenlaVio.Preview;

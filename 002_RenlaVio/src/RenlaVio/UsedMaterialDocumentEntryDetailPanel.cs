@@ -1,5 +1,5 @@
 using Prilatix;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;

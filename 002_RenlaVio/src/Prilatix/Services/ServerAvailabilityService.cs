@@ -1,7 +1,5 @@
-using Prilatix.Catalogs;
 using RenlaVio;
 using HtmlAgilityPack;
-using Plugin.Settings;
 using System;
 using System.Net;
 using System.Net.Http;

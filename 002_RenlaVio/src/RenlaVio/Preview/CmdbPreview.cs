@@ -6,7 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Threading;
 using Prilatix;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 
 namespace RenlaVio.Preview
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Prilatix;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using RenlaVio.v2.Controls;
 using RenlaVio.v2.IStyle;
 using Eto.Drawing;

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Prilatix;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 
 namespace RenlaVio.v2.Services
 {

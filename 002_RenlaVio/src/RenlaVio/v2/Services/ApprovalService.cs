@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using Prilatix.Converters;
 using Prilatix;
 

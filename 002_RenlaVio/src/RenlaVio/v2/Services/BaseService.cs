@@ -1,6 +1,6 @@
 using Prilatix;
-using Prilatix.ApiPortal;
-using Prilatix.Enums;
+using static Prilatix.ApiPortal;
+using static Prilatix.Enums;
 using RenlaVio.v2.Helpers;
 using Newtonsoft.Json;
 using System;

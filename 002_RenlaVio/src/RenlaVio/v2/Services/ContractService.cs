@@ -1,10 +1,9 @@
 using Prilatix;
-using Prilatix.ApiPortal;
+using static Prilatix.ApiPortal;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using static Prilatix.ApiPortal.ApiHelper;
 
 namespace RenlaVio.v2.Services
 {

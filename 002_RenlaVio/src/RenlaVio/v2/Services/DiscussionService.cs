@@ -1,6 +1,6 @@
 using Prilatix;
-using Prilatix.ApiPortal;
-using Prilatix.Enums;
+using static Prilatix.ApiPortal;
+using static Prilatix.Enums;
 using ValroRo;
 using System.Collections.Generic;
 using System.Threading;

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Prilatix;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 
 namespace RenlaVio.v2.Services
 {

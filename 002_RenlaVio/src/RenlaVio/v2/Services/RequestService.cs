@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Prilatix;
-using Prilatix.ApiPortal;
+using static Prilatix.ApiPortal;
 using Newtonsoft.Json;
 using Task = System.Threading.Tasks.Task;
 

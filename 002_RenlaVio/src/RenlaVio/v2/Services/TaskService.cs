@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Prilatix;
-using Prilatix.ApiPortal;
+using static Prilatix.ApiPortal;
 using Task = Cdesk.Task;
 
 namespace RenlaVio.v2.Services

@@ -1,5 +1,5 @@
 using Prilatix;
-using Prilatix.ApiPortal;
+using static Prilatix.ApiPortal;
 using System;
 using System.Collections.Generic;
 using System.Dynamic;

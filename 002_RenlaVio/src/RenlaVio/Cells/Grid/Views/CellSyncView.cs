@@ -1,5 +1,5 @@
 using Prilatix;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using RenlaVio.v2;
 using RenlaVio.v2.Dialogs;
 using RenlaVio.v2.IStyle;
@@ -376,7 +376,7 @@ namespace RenlaVio.Cells.Grid.Views
 
             // Warehouse actions appear only when the feature is configured and the record has no
             // pending local changes.
-            if (Value is CmdbCi veltanorCi && PrilatixApp.Config.VeltanorWarehouse && veltanorCi.mobile_sync == ObjectStatus.None)
+            if (Value is CmdbCi veltanorCi && PrilatixApp.Config.VeltanorWarehouse && veltanorCi.mobile_sync == ObjectStatus.Unmodified)
             {
                 Command recalcShipment = new Command(async (s, w) =>
                 {
@@ -426,13 +426,13 @@ namespace RenlaVio.Cells.Grid.Views
             menu.Items.Add(new SeparatorMenuItem());
 
             // Save is offered only for records with unsynced local changes.
-            if (offlineObject != null && offlineObject.mobile_sync != ObjectStatus.None)
+            if (offlineObject != null && offlineObject.mobile_sync != ObjectStatus.Unmodified)
                 menu.Items.Add(save, 0);
 
             // This is offered only for unsynced requests where none of the three notification
             // block flags is set; their sum must be zero.
             if (offlineObject is Request request
-                && request.mobile_sync != ObjectStatus.None
+                && request.mobile_sync != ObjectStatus.Unmodified
                 && request.notify_block + request.notify_customer_block + request.notify_sms_block == 0)
             {
                 var saveNotifyBlock = new Command((s, w) =>

@@ -16,7 +16,7 @@ using Prilatix.Utils;
 using RenlaVio.v2.Views;
 using RenlaVio.Controls;
 using RenlaVio.v2.Views.Minimized;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using Application = Eto.Forms.Application;
 using Orientation = Eto.Forms.Orientation;
 

@@ -90,7 +90,7 @@ namespace RenlaVio.v2.ViewModels.Detail
                 // Completed placeholder, so WhenAll and the later await work when no server fetch
                 // is made.
                 Task<Prilatix.Announcement> getAnno = Task.FromResult<Prilatix.Announcement>(null);
-                if (Object.mobile_sync == Prilatix.Enums.ObjectStatus.UpToDate)
+                if (Object.mobile_sync == Prilatix.Enums.ObjectStatus.Unmodified)
                 {
                     getAnno = service.Get(Object.id, linkedTokenSource);
                 }

@@ -173,7 +173,7 @@ namespace RenlaVio.v2.ViewModels.Detail
                 // record that only exists locally has nothing to fetch.
                 Task<CmdbCi> getCmdbCi = Task.FromResult<CmdbCi>(null);
 
-                if (Object.mobile_sync == Enums.ObjectStatus.Saved)
+                if (Object.mobile_sync == Enums.ObjectStatus.Unmodified)
                 {
                     getCmdbCi = service.Get(Object.id, token: linkedTokenSource);
                 }

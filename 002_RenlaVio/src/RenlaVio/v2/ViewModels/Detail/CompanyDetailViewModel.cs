@@ -219,7 +219,7 @@ namespace RenlaVio.v2.ViewModels.Detail
                 ));
                 Task<Company> getCompany = Task.FromResult<Company>(null);
 
-                if (Object.mobile_sync == Enums.ObjectStatus.Saved)
+                if (Object.mobile_sync == Enums.ObjectStatus.Unmodified)
                 {
                     getCompany = service.Get(Object.id, token: linkedTokenSource);
                 }

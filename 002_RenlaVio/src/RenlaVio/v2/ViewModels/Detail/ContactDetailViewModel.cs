@@ -120,7 +120,7 @@ namespace RenlaVio.v2.ViewModels.Detail
                 // Only records already saved on the server are fetched back. For any other state
                 // this stays a completed null task.
                 Task<Contact> getContact = Task.FromResult<Contact>(null);
-                if (Object.mobile_sync == Enums.ObjectStatus.Saved)
+                if (Object.mobile_sync == Enums.ObjectStatus.Unmodified)
                 {
                     getContact = service.Get(Object.id, token: linkedTokenSource);
                 }

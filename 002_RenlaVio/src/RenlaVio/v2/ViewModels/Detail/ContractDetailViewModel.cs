@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Prilatix;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using Eto.Drawing;
 using Eto.Forms;
 using Task = System.Threading.Tasks.Task;
@@ -306,7 +306,7 @@ namespace RenlaVio.v2.ViewModels.Detail
                 // The server copy is fetched only for synced records. Otherwise the task stays a
                 // completed null, and the later comparison is skipped.
                 var contractTask = Task.FromResult<Contract>(null);
-                if (Object.mobile_sync == ObjectStatus.Synced)
+                if (Object.mobile_sync == ObjectStatus.Unmodified)
                 {
                     contractTask = service.Get(Object.id, linkedTokenSource);
                 }

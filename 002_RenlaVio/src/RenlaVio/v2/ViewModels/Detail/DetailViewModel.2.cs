@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using RenlaVio.v2.Commands;
 using RenlaVio.v2.Views.FormField;
 using Eto.Forms;

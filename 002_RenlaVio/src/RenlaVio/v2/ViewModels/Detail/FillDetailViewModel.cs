@@ -283,7 +283,7 @@ namespace RenlaVio.v2.ViewModels.Detail
                 var getFill = Task.FromResult<BaseFill>(null);
                 // Only synced fills are re-fetched from the server; other states wait on a
                 // completed task holding null.
-                if (Object.mobile_sync == Prilatix.Enums.ObjectStatus.Synced)
+                if (Object.mobile_sync == Prilatix.Enums.ObjectStatus.Unmodified)
                 {
                     getFill = (Object._internal ? service.GetInternal(Object.id, linkedTokenSource) : service.GetInvoice(Object.id, linkedTokenSource));
                 }

@@ -895,7 +895,7 @@ namespace RenlaVio.v2.ViewModels.Detail
                 // tabs and lists. Records that are not in the Loaded state never ask the service
                 // and await a null result.
                 Task<Request> getReqService = Task.FromResult<Request>(null);
-                if ((int)Object.mobile_sync == (int)Enums.ObjectStatus.Loaded)
+                if ((int)Object.mobile_sync == (int)Enums.ObjectStatus.Unmodified)
                 {
                     getReqService = service.GetWithLock(Object.id, linkedTokenSource);
                 }

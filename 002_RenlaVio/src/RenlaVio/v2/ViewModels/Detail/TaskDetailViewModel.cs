@@ -158,7 +158,7 @@ namespace RenlaVio.v2.ViewModels.Detail
                 // Completed null task, so WhenAll below can always include it; only synced tasks
                 // are fetched.
                 var getTask = Task.FromResult<Prilatix.Task>(null);
-                if (Object.mobile_sync == Enums.ObjectStatus.Exists)
+                if (Object.mobile_sync == Enums.ObjectStatus.Unmodified)
                 {
                     getTask = service.Get(Object.id, linkedTokenSource);
                 }

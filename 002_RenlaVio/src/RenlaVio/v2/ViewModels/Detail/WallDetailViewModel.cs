@@ -159,7 +159,7 @@ namespace RenlaVio.v2.ViewModels.Detail
                 // Completed null task keeps WhenAll uniform; only synced posts are fetched from
                 // the service.
                 var getWall = Task.FromResult<Wall>(null);
-                if (Object.mobile_sync == Enums.ObjectStatus.Exists)
+                if (Object.mobile_sync == Enums.ObjectStatus.Unmodified)
                 {
                     getWall = service.Get(Object.id, linkedTokenSource);
                 }

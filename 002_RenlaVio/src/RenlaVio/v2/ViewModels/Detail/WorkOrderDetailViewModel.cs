@@ -1,6 +1,6 @@
 using Eto.Drawing;
 using Prilatix;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using RenlaVio.v2.Models;
 using RenlaVio.v2.Services;
 using RenlaVio.v2.Views;
@@ -184,7 +184,7 @@ namespace RenlaVio.v2.ViewModels.Detail
                 // Completed placeholder so the WhenAll below can always include it; the server is
                 // queried only for orders with no pending local changes.
                 var getWO = Task.FromResult((WorkOrder)null);
-                if (Object.mobile_sync == ObjectStatus.None)
+                if (Object.mobile_sync == ObjectStatus.Unmodified)
                 {
                     getWO = service.Get(Object.id, linkedTokenSource);
                 }

@@ -400,7 +400,7 @@ namespace RenlaVio.v2.Views.Detail {
         /// that is not an IOfflineObject, goes to the detail view's Hamburger handler instead.
         /// </summary>
         private void RefreshButton_MouseUp(object sender, MouseEventArgs e) {
-            if (this.Object is IOfflineObject o && o.mobile_sync == Prilatix.Enums.ObjectStatus.InSync) {
+            if (this.Object is IOfflineObject o && o.mobile_sync == Prilatix.Enums.ObjectStatus.Unmodified) {
 
                 DetailView?.RefreshButton_MouseUp(sender, e);
             }

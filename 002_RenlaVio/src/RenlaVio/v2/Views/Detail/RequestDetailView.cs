@@ -1,6 +1,6 @@
 using Prilatix;
 using Cdesk.DbSetting;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using Cdesk.FormFields;
 using RenlaVio.Controls;
 using RenlaVio.REST;

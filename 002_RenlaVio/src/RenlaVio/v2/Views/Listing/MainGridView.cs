@@ -1,5 +1,5 @@
 using Prilatix;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using RenlaVio.Controls;
 using RenlaVio.v2.Controls;
 using RenlaVio.v2.Models;

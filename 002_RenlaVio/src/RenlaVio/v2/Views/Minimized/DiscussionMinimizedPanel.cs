@@ -10,7 +10,7 @@ using System;
 using System.Runtime.CompilerServices;
 using Prilatix;
 using Prilatix.PrilatixApp.Config;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 
 namespace RenlaVio.v2.Views.Minimized
 {
