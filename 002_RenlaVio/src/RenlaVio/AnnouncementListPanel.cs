@@ -69,7 +69,7 @@ namespace RenlaVio
 
         protected override DbSetting.Id SelectedColsId => DbSetting.Id.AnnoSelectedCols;
 
-        protected override CellStyle SmallCell => CellStyle.Announcement;
+        protected override CellStyle SmallCell => CellStyle.Anno;
 
         protected override bool SupportsBulkEdit => true;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Prilatix;
-using Prilatix.CalendarManager;
+using static Prilatix.CalendarManager;
 using Eto.Drawing;
 using Eto.Forms;
 

@@ -18,11 +18,12 @@ namespace RenlaVio
         WorkOrder = 10,
         Contact = 11,
         UserSelect = 12,
-        Noticeboard = 13,
-        Announcement = 14,
+        Wall = 13,
+        Anno = 14,
         CmdbCi = 15,
         WallUser = 16,
         Log = 17,
-        Discussion = 18
+        Discussion = 18,
+        Combo = 19
     }
 }

@@ -1,7 +1,6 @@
 using Prilatix;
 using Prilatix.Enums;
 using RenlaVio.Preview;
-using PrilatixGridBase;
 using Eto.Drawing;
 using Eto.Forms;
 using ValroRo;

@@ -5,7 +5,7 @@ using Prilatix;
 using System.Threading.Tasks;
 using Eto.Drawing;
 using Eto.Forms;
-using Cdesk.MenuManager;
+using static Prilatix.MenuManager;
 
 namespace RenlaVio
 {

@@ -1,5 +1,5 @@
 using Prilatix;
-using Cdesk.MenuManager;
+using static Prilatix.MenuManager;
 using Eto.Forms;
 using System;
 using System.Threading.Tasks;

@@ -1,7 +1,7 @@
 using Prilatix;
 using Prilatix.Enums;
 using Prilatix.EventArgs;
-using Prilatix.MenuManager;
+using static Prilatix.MenuManager;
 using RenlaVio.Preview;
 using Eto.Drawing;
 using Eto.Forms;

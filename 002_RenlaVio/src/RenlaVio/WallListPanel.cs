@@ -130,7 +130,7 @@ namespace RenlaVio
         protected override RadioButtonList RadioGroup => null;
         protected override DbSetting.Id SelectedColsId => DbSetting.Id.WallSelectedCols;
         protected override string SharedFilterLbl => Language.Translate("prilatix_wall_categoryxx");
-        protected override CellStyle SmallCell => CellStyle.Noticeboard;
+        protected override CellStyle SmallCell => CellStyle.Wall;
         protected override bool SupportsBulkEdit => true;
         MainWallManager Manager => BaseManager as MainWallManager;
 

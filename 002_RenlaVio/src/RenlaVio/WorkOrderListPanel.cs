@@ -1,6 +1,6 @@
 using Prilatix;
 using PrilatixComponents;
-using Prilatix.MenuManager;
+using static Prilatix.MenuManager;
 using Eto.Drawing;
 using Eto.Forms;
 using SQLite;

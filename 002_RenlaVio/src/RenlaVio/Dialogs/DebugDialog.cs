@@ -1,5 +1,5 @@
 using Prilatix.Utils;
-using Prilatix.Utils.DebugHelper;
+using static Prilatix.Utils.DebugHelper;
 using Eto.Drawing;
 using Eto.Forms;
 using System;

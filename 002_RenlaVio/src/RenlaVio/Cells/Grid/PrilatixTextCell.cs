@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using Eto.Forms;
 using Eto.Drawing;
 using Prilatix;
-using Prilatix.CustomProperty;
+using static Prilatix.CustomProperty;
 using RenlaVio.v2.Controls;
 using RenlaVio.v2.Utils;
 using System.Globalization;
