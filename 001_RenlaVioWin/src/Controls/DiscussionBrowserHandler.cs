@@ -245,7 +245,7 @@ namespace RenlaVio.Win.Controls
 
 				if (navigationService == null)
 				{
-					navigationService = new NavigationService();
+					navigationService = new v2.Services.NavigationService();
 				}
 				navigationService.OpenObject(dis, true);
 			}
@@ -317,7 +317,7 @@ namespace RenlaVio.Win.Controls
 		}
 
 		private string? lastFileName;
-		private INavigationService navigationService;
+		private v2.Services.INavigationService navigationService;
 
 		/// <summary>
 		/// Writes the HTML to a uniquely named file in the cache folder and navigates to it,

@@ -1,15 +1,8 @@
 using Prilatix;
-using Cdesk.Acl;
-using Cdesk.Attachments;
-using Cdesk.Common;
-using Cdesk.Common.Dtos;
 using Prilatix.Enums;
-using Cdesk.Queries;
-using Prilatix.Utils.Merge;
 using RenlaVio;
 using Eto.Drawing;
 using Eto.Forms;
-using SimpleDb.Sync;
 using System.Collections.Generic;
 using System.Reflection;
 

@@ -9,6 +9,7 @@ namespace RenlaVio
     using System.Linq;
     using System.Threading;
     using System.Threading.Tasks;
+    using Task = System.Threading.Tasks.Task;
 
     [global::Eto.Handler(typeof(ApiSelectBase.IApiSelectHandler))]
     public abstract class ApiSelectBase : Eto.Forms.Control

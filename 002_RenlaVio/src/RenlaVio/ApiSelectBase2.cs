@@ -1,5 +1,4 @@
 using RenlaVio.Cells.Grid;
-using RenlaVio.Controllers;
 using Eto.Drawing;
 using Eto.Forms;
 using ValroRo;

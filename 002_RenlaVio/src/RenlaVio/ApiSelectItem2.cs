@@ -5,6 +5,7 @@ using ValroRo;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio
 {

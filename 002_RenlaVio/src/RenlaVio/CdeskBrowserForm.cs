@@ -4,6 +4,7 @@ using Eto.Forms;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using System.Web;
 
 namespace RenlaVio

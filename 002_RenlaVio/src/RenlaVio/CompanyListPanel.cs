@@ -3,6 +3,7 @@ using System.Linq;
 using Eto.Drawing;
 using Eto.Forms;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using static Prilatix.MenuManager;
 using Prilatix.EventArgs;
 using System.Collections.Generic;

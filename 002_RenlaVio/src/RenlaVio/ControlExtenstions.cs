@@ -1,4 +1,3 @@
-using RenlaVio.Properties;
 using Eto.Drawing;
 using Eto.Forms;
 using ValroRo;

@@ -9,6 +9,7 @@ using Eto.Drawing;
 using ValroRo;
 using System.ComponentModel;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using System.Timers;
 
 

@@ -1,12 +1,13 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Prilatix;
 using Cdesk.GRPC;
 using Eto.Drawing;
 using Eto.Forms;
 using Newtonsoft.Json;
-using WebSocket;
+using static RenlaVio.WebSocket;
 
 namespace RenlaVio
 {

@@ -1,8 +1,8 @@
 using System;
-using System.ComponentModel;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Prilatix;
 using Eto.Drawing;
 using Eto.Forms;

@@ -1,14 +1,11 @@
 using Prilatix;
-using Cdesk.CustomControl;
 using Eto.Drawing;
 using Eto.Forms;
 using ValroRo;
-using ValroRo.Controls;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using WebSocket.WebSocketJson;
 
 namespace RenlaVio
 {

@@ -4,7 +4,7 @@ using Cdesk.GRPC;
 using Eto.Drawing;
 using Eto.Forms;
 using Newtonsoft.Json;
-using WebSocket.WebSocketJson;
+using static RenlaVio.WebSocket.WebSocketJson;
 
 namespace RenlaVio
 {

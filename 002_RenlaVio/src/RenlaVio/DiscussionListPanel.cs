@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Prilatix;
 using Prilatix.EventArgs;
 using Eto.Drawing;
 using Eto.Forms;
 using RenlaVio.Controls;
-using RenlaVio.Dialog;
 
 namespace RenlaVio
 {

@@ -1,11 +1,11 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Prilatix;
 using Prilatix.EventArgs;
 using Eto.Drawing;
 using Eto.Forms;
-using RenlaVio.Dialog;
 
 namespace RenlaVio
 {

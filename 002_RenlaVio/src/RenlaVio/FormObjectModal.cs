@@ -3,6 +3,7 @@ using Prilatix;
 using Eto.Drawing;
 using Eto.Forms;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using RenlaVio;
 using System.ComponentModel;
 using System.Threading;

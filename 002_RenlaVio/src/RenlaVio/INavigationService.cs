@@ -1,5 +1,3 @@
-using Prilatix.WebApi.Json;
-using RenlaVio.Desktop;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 

@@ -1,4 +1,3 @@
-using RenlaVio.Desktop;
 using Eto.Forms;
 using System;
 using System.Collections.Generic;

@@ -3,13 +3,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Prilatix;
 using static Prilatix.ApiPortal;
-using Contract = Cdesk.Contract;
+using Contract = Prilatix.Contract;
 using Eto.Drawing;
 using Eto.Forms;
 using ValroRo;
-using Request = Cdesk.Request;
+using Request = Prilatix.Request;
 
 namespace RenlaVio
 {

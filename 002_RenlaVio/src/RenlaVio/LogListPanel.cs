@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using static RenlaVio.MainListPanel;
 using Prilatix;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Eto.Drawing;
 using Eto.Forms;
 using static Prilatix.MenuManager;

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Process = System.Diagnostics.Process;
 using RenlaVio.gRPC;
 using RenlaVio.v2.Views;

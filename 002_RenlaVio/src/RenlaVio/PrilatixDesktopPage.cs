@@ -3,6 +3,7 @@ using static Prilatix.MenuManager;
 using Eto.Forms;
 using System;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio
 {

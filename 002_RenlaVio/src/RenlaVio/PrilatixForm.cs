@@ -1,6 +1,5 @@
 using Prilatix;
 using RenlaVio.gRPC;
-using RenlaVio.Struct;
 using Eto.Drawing;
 using Eto.Forms;
 using System;
@@ -11,6 +10,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio
 {
@@ -923,7 +923,7 @@ namespace RenlaVio
                         }
                     }
                     this.DetachAndDispose();
-                    Cdesk.PushNotification.OnChange -= PushNotification_OnChange;
+                    Prilatix.PushNotification.OnChange -= PushNotification_OnChange;
                     KeyDown -= CdeskForm_KeyDown;
 
                     PrilatixApplication.PrilatixInstance.FreeUnmanagedMemory(true);

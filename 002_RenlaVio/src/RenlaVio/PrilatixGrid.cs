@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using RenlaVio.v2.IStyle;
 
 namespace RenlaVio

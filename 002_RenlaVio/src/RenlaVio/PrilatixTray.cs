@@ -13,13 +13,13 @@ using Plugin.Connectivity;
 
 using Prilatix;
 using Cdesk.GRPC;
+using RenlaVio.gRPC;
 using Newtonsoft.Json;
-using static Cdesk.Acl;
-using static Cdesk.CdeskMenuItem;
-using Cdesk.Updates;
+using static Prilatix.Acl;
+using static Prilatix.CdeskMenuItem;
 using Timer = System.Timers.Timer;
+using Form = Eto.Forms.Form;
 using Task = System.Threading.Tasks.Task;
-using NativeNotifications;
 
 namespace RenlaVio
 {
@@ -1119,7 +1119,7 @@ namespace RenlaVio
                 }
                 else if (e.UserData == "task_api")
                 {
-                    var task = PrilatixRepository.GetItem<global::Cdesk.Task>(IntID);
+                    var task = PrilatixRepository.GetItem<global::Prilatix.Task>(IntID);
                     if (task == null)
                     {
                         MessageBox.Show(Language.Translate("cdesk_error_loading_object"), MessageBoxType.Error);

@@ -2,6 +2,7 @@ using Prilatix;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using RenlaVio.Preview;
 using Eto.Forms;
 
@@ -72,7 +73,7 @@ namespace RenlaVio
                         var obj = item as CmdbCi;
                         if (obj != null)
                         {
-                            base.ValueChanged(_listPanel, new EventArgs.Object(obj));
+                            base.ValueChanged(_listPanel, new Prilatix.EventArgs.Object(obj));
                         }
                     };
                 }
@@ -115,7 +116,7 @@ namespace RenlaVio
                 // A short pause after detaching the detail panel, so the later ValueChanged call
                 // sees an empty Panel2 and opens the preview instead.
                 await Task.Delay(10);
-                ValueChanged(this, new EventArgs.Object(requestDetailPanel.Object));
+                ValueChanged(this, new Prilatix.EventArgs.Object(requestDetailPanel.Object));
                 // The object is read from the detail panel before it is disposed.
                 requestDetailPanel.DetachAndDispose();
                 detailPanel = null;
@@ -127,7 +128,7 @@ namespace RenlaVio
             detailPanel = new CmdbCiDetailPanel(this, id);
         }
 
-        protected override async void ValueChanged(object sender, EventArgs.Object e)
+        protected override async void ValueChanged(object sender, Prilatix.EventArgs.Object e)
         {
             // Anything that is not a CI, including null data, closes the right-hand panel.
             if (!(e.Data is CmdbCi cmdbci))
@@ -150,7 +151,7 @@ namespace RenlaVio
                     if (detailPanel.Id_obj.ToString() == cmdbci.id.ToString())
                         return;
 
-                base.ValueChanged(sender, new EventArgs.Object(cmdbci));
+                base.ValueChanged(sender, new Prilatix.EventArgs.Object(cmdbci));
             }
             else
             {
@@ -222,7 +223,7 @@ namespace RenlaVio
 
         private void PreviewPanel_ExpandClicked(object sender, CmdbCi e)
         {
-            base.ValueChanged(sender, new EventArgs.Object(e));
+            base.ValueChanged(sender, new Prilatix.EventArgs.Object(e));
         }
 
         private void PreviewPanel_ObjectSaved(object sender, CmdbCi item)

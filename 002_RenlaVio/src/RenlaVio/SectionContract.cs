@@ -1,11 +1,8 @@
 using Prilatix;
 using Eto.Forms;
-using Cdesk.Configuration;
 using System.Collections.Generic;
-using RenlaVio.AppSettings.Setting;
 using System;
 using ValroRo;
-using Cdesk.CdeskEvent;
 using System.IO;
 using Prilatix.EventArgs;
 

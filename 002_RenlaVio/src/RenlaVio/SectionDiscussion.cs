@@ -1,12 +1,11 @@
-using Cdesk.CdeskEvent;
 using Eto.Forms;
 using System;
 using System.Collections.Generic;
 using Prilatix;
-using Cdesk.Configuration;
 using Eto.Drawing;
-using ApiPortal = Cdesk.ApiPortal;
+using ApiPortal = Prilatix.ApiPortal;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using System.Threading;
 using Prilatix.EventArgs;
 

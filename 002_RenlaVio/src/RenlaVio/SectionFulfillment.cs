@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using Eto.Forms;
 using Prilatix;
-using Cdesk.CdeskEvent;
-using Cdesk.DocMerge;
 using Newtonsoft.Json;
 using Grpc.Core;
 using System.Net.Http;

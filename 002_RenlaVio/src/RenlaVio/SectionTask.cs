@@ -3,8 +3,6 @@ using ValroRo;
 using System.Collections.Generic;
 
 #if __MOBILE__
-using CrossPlatformLibrary.Dialogs;
-using RenlaVio.Services;
 #else
 #endif
 

@@ -1,5 +1,4 @@
 using Prilatix;
-using PrilatixComponents;
 using static Prilatix.MenuManager;
 using Eto.Drawing;
 using Eto.Forms;

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Collections.Generic;
 using Prilatix;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Eto.Forms;
 
 namespace RenlaVio

@@ -1,6 +1,5 @@
 using Prilatix;
 using RenlaVio.Controls;
-using RenlaVio.CustomControls;
 using Eto.Drawing;
 using Eto.Forms;
 using System;

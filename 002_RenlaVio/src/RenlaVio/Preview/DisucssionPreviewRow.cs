@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Prilatix;
 using RenlaVio.Controls;
 using RenlaVio.v2.Controls;
@@ -42,7 +43,7 @@ namespace RenlaVio.Preview
         private Panel headerAccentPanel;
         private TableLayout headerLayout;
         private RoundedImageButton markAsReadButton;
-        private INavigationService navigationService;
+        private v2.Services.INavigationService navigationService;
         private LinkButton openRequest;
 
         private Label postTextLabel;
@@ -58,7 +59,7 @@ namespace RenlaVio.Preview
 
         public DisucssionPreviewRow()
         {
-            navigationService = new NavigationService();
+            navigationService = new v2.Services.NavigationService();
             InitView();
         }
 

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Prilatix;
-using RenlaVio.Settings;
 using Eto.Forms;
 
 namespace RenlaVio.Preview

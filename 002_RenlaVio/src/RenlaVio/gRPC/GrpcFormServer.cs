@@ -186,7 +186,7 @@ namespace RenlaVio.gRPC
                         {
                             var section = (Section)request.Section;
 
-                            await new NavigationService().OpenModule(section, request.Id);
+                            await new v2.Services.NavigationService().OpenModule(section, request.Id);
                         }
                         else
                         {                                                      
@@ -194,7 +194,7 @@ namespace RenlaVio.gRPC
                             {
                                 var section = (Section)request.Section;
 
-                                await new NavigationService().OpenModule(section);
+                                await new v2.Services.NavigationService().OpenModule(section);
                             }
                         }
                         Cdesk2.IsOpened = true;

@@ -1,14 +1,12 @@
 using Prilatix;
-using RenlaVio.Forms;
-using RenlaVio.v2.Forms;
 using RenlaVio.v2.IStyle;
-using RenlaVio.v2.Styles;
 using RenlaVio.v2.ViewModels.Listing;
 using RenlaVio.v2.Views.FormField;
 using Eto.Drawing;
 using Eto.Forms;
 using System;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using v2 = RenlaVio.v2;
 
 namespace RenlaVio.Cells.Grid

@@ -1,6 +1,4 @@
 using RenlaVio.Cells.Grid.Views;
-using RenlaVio.Forms.PrilatixWidgets;
-using RenlaVio.v2.Forms;
 using Eto.Drawing;
 using Eto.Forms;
 using System;

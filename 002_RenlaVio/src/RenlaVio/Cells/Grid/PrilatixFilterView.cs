@@ -1,7 +1,5 @@
 using Prilatix;
 using RenlaVio.Controls;
-using RenlaVio.Extensions;
-using RenlaVio.Service;
 using RenlaVio.v2;
 using RenlaVio.v2.IStyle;
 using Eto.Drawing;
@@ -14,6 +12,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.Cells.Grid
 {

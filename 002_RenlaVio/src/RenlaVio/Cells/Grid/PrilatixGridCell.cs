@@ -2,13 +2,8 @@ namespace RenlaVio.Cells.Grid
 {
     using System;
     using System.Threading.Tasks;
+    using Task = System.Threading.Tasks.Task;
     using Prilatix;
-    using RenlaVio.Cells.Grid.Enums;
-    using RenlaVio.Cells.Grid.Manager;
-    using RenlaVio.Config2;
-    using RenlaVio.Forms;
-    using RenlaVio.v2.Forms;
-    using RenlaVio.v2.Static;
     using Eto.Forms;
     using static RenlaVio.Cells.Grid.PrilatixGridCellBase;
 

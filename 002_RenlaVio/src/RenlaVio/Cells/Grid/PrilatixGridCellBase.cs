@@ -1,9 +1,8 @@
 using Prilatix;
-using RenlaVio.Forms;
-using RenlaVio.v2.Forms;
 using Eto.Forms;
 using System;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.Cells.Grid
 {

@@ -5,6 +5,7 @@ using Eto.Forms;
 
 using System;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 using RenlaVio.Cells.Grid;
 

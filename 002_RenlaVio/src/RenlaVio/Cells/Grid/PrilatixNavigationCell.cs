@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 using Eto.Drawing;
 using Eto.Forms;
@@ -130,13 +131,13 @@ namespace RenlaVio.Cells.Grid
                                     // type keeps the DateTime mode set above.
                                     switch (gridColumn2.ColumnConfig.BasePropertyType)
                                     {
-                                        case PropertyInfo.PropertyType.OnlyDate:
+                                        case v2.Static.EBaseType.DATE:
                                             detailView.Mode = DateTimePickerMode.Date;
                                             break;
-                                        case PropertyInfo.PropertyType.OnlyTime:
+                                        case v2.Static.EBaseType.TIME:
                                             detailView.Mode = DateTimePickerMode.Time;
                                             break;
-                                        case PropertyInfo.PropertyType.DateTime:
+                                        case v2.Static.EBaseType.DATETIME:
                                             detailView.Mode = DateTimePickerMode.DateTime;
                                             break;
                                     }

@@ -1,14 +1,13 @@
 using System;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using System.Linq;
 using System.Collections.Generic;
 using Eto.Forms;
 using Eto.Drawing;
 using Prilatix;
 using static Prilatix.CustomProperty;
-using RenlaVio.v2.Controls;
-using RenlaVio.v2.Utils;
 using System.Globalization;
 
 namespace RenlaVio.Cells.Grid

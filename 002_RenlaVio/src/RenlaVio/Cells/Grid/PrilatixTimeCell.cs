@@ -6,8 +6,8 @@ using Convert = System.Convert;
 using TextBox = RenlaVio.v2.Controls.TextBox;
 using Prilatix;
 using RenlaVio.v2.Controls;
-using RenlaVio.v2.Utils;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.Cells.Grid
 {

@@ -25,7 +25,7 @@ namespace RenlaVio.v2.ViewModels
         private IContractService contractService;
         private IDiscussionService discussionService;
         private IFillService fillService;
-        private INavigationService navigationService;
+        private Services.INavigationService navigationService;
         private IRequestService requestService;
         private ITaskService taskService;
         private IWallService wallService;
@@ -195,7 +195,7 @@ namespace RenlaVio.v2.ViewModels
             taskService = new TaskService();
             wallService = new WallService();
             workOrderService = new WorkOrderService();
-            navigationService = new NavigationService();
+            navigationService = new Services.NavigationService();
 
             // DataSet always holds exactly MaxCount slots; Refresh fills or clears them in place
             // and never adds or removes entries.

@@ -65,7 +65,7 @@ namespace RenlaVio.v2.Views
             // in this file.
             obj.rights = 85;
 
-            detailView = NavigationService.CreateContent(obj);
+            detailView = Services.NavigationService.CreateContent(obj);
             this.Bind(c => c.Title, detailView, m => m.WindowTitle, DualBindingMode.OneWay);
             if (detailView is DiscussionDetailView)
             {

@@ -25,7 +25,7 @@ namespace RenlaVio.v2.Views
 
         RequestCatalogView requestCatalogView;
         RequestDetailView requestDetailView;
-        INavigationService navigationService;
+        Services.INavigationService navigationService;
         #endregion
         #region Constructors.
 
@@ -36,7 +36,7 @@ namespace RenlaVio.v2.Views
             // allow focus on taskbar
             ShowInTaskbar = true;
 
-            navigationService = new NavigationService();
+            navigationService = new Services.NavigationService();
             SetLocation();
         }
 

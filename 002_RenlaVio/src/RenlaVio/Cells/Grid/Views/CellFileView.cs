@@ -1,5 +1,4 @@
 using Prilatix;
-using RenlaVio.Cells.Components.UI;
 using Eto.Drawing;
 using Eto.Forms;
 using System;

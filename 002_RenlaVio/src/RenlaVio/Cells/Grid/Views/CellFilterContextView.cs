@@ -1,5 +1,4 @@
 using Prilatix;
-using Convertors;
 using Eto.Drawing;
 using Eto.Forms;
 using System;

@@ -1,6 +1,4 @@
 using Prilatix;
-using RenlaVio.Handlers;
-using RenlaVio.Resources;
 using RenlaVio.v2.IStyle;
 using Eto.Drawing;
 using Eto.Forms;

@@ -1,5 +1,4 @@
 using RenlaVio.Controls;
-using RenlaVio.Resources;
 using RenlaVio.v2.Controls;
 using RenlaVio.v2.IStyle;
 using Eto.Drawing;
@@ -28,7 +27,7 @@ namespace RenlaVio.Cells.Grid.Views
         LinkButton filterBy;
         GridPanel gridPanel;
         DynamicLayout textBackground;
-        TextArea textBox;
+        Eto.Forms.TextArea textBox;
         Prilatix.PrilatixColumn PrilatixColumn { get; set; }
         CellRootView RootView { get; set; }
         /// <summary>
@@ -273,7 +272,7 @@ namespace RenlaVio.Cells.Grid.Views
             var content = new DynamicLayout();
             content.Margin(2, 1, 2, 2);
 
-            textBox = new TextArea()
+            textBox = new Eto.Forms.TextArea()
             {
                 ReadOnly = true,
                 BackgroundColor = Colors.Transparent,

@@ -44,7 +44,7 @@ namespace RenlaVio.v2.Controls.Detail
         private StackLayoutItem sendDiscussionViewStackLayoutItem;
         private RoundedImageButton sendNoteButton;
         private bool showLinks;
-        private INavigationService navigationService;
+        private Services.INavigationService navigationService;
         private Splitter splitter;
         private IRequestService requestService;
         private TaskRunner<bool> refreshRunner;
@@ -166,7 +166,7 @@ namespace RenlaVio.v2.Controls.Detail
         {
             this.showLinks = showLinks;
             Style = "TabSection";
-            navigationService = new NavigationService();
+            navigationService = new Services.NavigationService();
             requestService = new RequestService();
             refreshRunner = new TaskRunner<bool>();
             InitLayout();

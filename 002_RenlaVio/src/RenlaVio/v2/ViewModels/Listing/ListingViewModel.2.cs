@@ -28,7 +28,7 @@ namespace RenlaVio.v2.ViewModels.Listing
         private bool _detailSupported = true;
         protected IListingModel _model;
         protected MainContentManager manager;
-        protected INavigationService navigationService;
+        protected Services.INavigationService navigationService;
         private Dictionary<string, ObjectBaseManager> _managerCache = new Dictionary<string, ObjectBaseManager>();
         private System.Timers.Timer searchTimer = new System.Timers.Timer(250) { AutoReset = false };
         private const int InitDelay = 50;
@@ -737,7 +737,7 @@ namespace RenlaVio.v2.ViewModels.Listing
         public ListingViewModel(MainContentManager _service)
         {
             manager = _service;
-            navigationService = new NavigationService();
+            navigationService = new Services.NavigationService();
         }
 
         public override async Task InitializeAsync(object data)

@@ -28,7 +28,7 @@ namespace RenlaVio.v2.Views.Detail {
         protected StackLayout layout;
         protected StackLayout listSectionToolbar;
         protected StackLayout navigationPanel;
-        protected INavigationService navigationService;
+        protected Services.INavigationService navigationService;
         protected Controls.ObjectSyncButton refreshButton;
         protected StackLayout rootlayout;
         protected DisabledPanel saveButton;
@@ -81,7 +81,7 @@ namespace RenlaVio.v2.Views.Detail {
         public event PropertyChangedEventHandler PropertyChanged;
         public MinimizedPanel() {
            
-            this.navigationService = new NavigationService();
+            this.navigationService = new Services.NavigationService();
             this.InitLayout();
             this.SetLayout();
         }

@@ -21,14 +21,14 @@ namespace RenlaVio.v2.Views.ListRow
         private Contact item;
         private TextBox label;
         private StackLayout layout;
-        private readonly INavigationService navigationService;
+        private readonly Services.INavigationService navigationService;
         
         
         
         
         public ContactListRow()
         {
-            navigationService = new NavigationService();
+            navigationService = new Services.NavigationService();
             contactService = new ContactService();
             InitLayout();
         }

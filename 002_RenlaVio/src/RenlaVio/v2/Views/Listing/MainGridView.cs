@@ -40,7 +40,7 @@ namespace RenlaVio.v2.Views.Listing
 
         private GridPager gridPager;
 
-        private INavigationService navigationService;
+        private Services.INavigationService navigationService;
 
         private NavButton nextBtn;
 
@@ -196,7 +196,7 @@ namespace RenlaVio.v2.Views.Listing
 
         public MainGridView()
         {
-            navigationService = new NavigationService();
+            navigationService = new Services.NavigationService();
 
             InitLayout();
 

@@ -41,7 +41,7 @@ namespace RenlaVio.v2.Views.Listing
         private ICmdbService cmdbService;
         private DisucssionPreviewRow disucssionPreviewRow;
         private DynamicLayout dynamicLayout;
-        private INavigationService navigationService;
+        private Services.INavigationService navigationService;
         private Eto.Drawing.Padding PagePadding;
         private ListBox requestList;
         private GroupBox selectedRequestGroup;
@@ -59,7 +59,7 @@ namespace RenlaVio.v2.Views.Listing
             this.PagePadding = new Eto.Drawing.Padding(5, 5, 5, 10);
             InitLayout();
 
-            this.navigationService = new NavigationService();
+            this.navigationService = new Services.NavigationService();
             this.cmdbService = new CmdbService();
             DataContext = ViewModel = new VeltanorDiscussionViewModel();
         }
