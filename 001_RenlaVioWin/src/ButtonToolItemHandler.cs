@@ -1,6 +1,4 @@
 using Prilatix;
-using RenlaVio.Estim.Forms;
-using RenlaVio.Forms.ToolBars;
 using RenlaVio.Win;
 using Eto.Drawing;
 using ValroRo;
@@ -16,17 +14,14 @@ using System.Windows.Threading;
 using Eto.Forms;
 using Forms = System.Windows.Forms;
 using static Eto.Wpf.Forms.ControlExtensions;
-using CdeskExtensions;
 using MaterialDesignColors;
 using Image = System.Windows.Controls.Image;
 using Button = System.Windows.Controls.Button;
 using ToolBar = System.Windows.Controls.ToolBar;
 using Application = Eto.Forms.Application;
-using RenlaVio.Forms.ToolBars.ToolBarExtensions;
 using Eto.Wpf;
 using Eto.Wpf.Forms;
 using System;
-using MaterialDesignThemes.Wpf.Converters;
 
 namespace RenlaVio.Win
 {

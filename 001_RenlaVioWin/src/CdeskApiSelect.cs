@@ -1,13 +1,7 @@
 using Prilatix;
-using RenlaVio.Classes;
-using RenlaVio.Estim;
-using RenlaVio.Estim.Controls.SelectControl;
-using RenlaVio.Forms.Controls;
 using RenlaVio.v2.ViewModels;
 using RenlaVio.v2.Views.Detail;
 using RenlaVio.v2.Views.Listing;
-using CdeskExtensions;
-using Estim;
 using Eto.Drawing;
 using Eto.Forms;
 using Eto.Wpf;

@@ -15,6 +15,7 @@ using static Eto.Wpf.Forms.ControlExtensions;
 using SWM = System.Windows.Media;
 using VerticalAlignment = System.Windows.VerticalAlignment;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
+using Grid = System.Windows.Controls.Grid;
 
 namespace RenlaVio.Win
 {

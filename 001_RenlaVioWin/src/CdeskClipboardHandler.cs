@@ -1,4 +1,3 @@
-using Xceed.Wpf.Toolkit.Core.Utilities;
 using System.Windows;
 using Clipboard = System.Windows.Clipboard;
 using Eto.Wpf.Forms;

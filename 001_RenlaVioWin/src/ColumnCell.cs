@@ -11,6 +11,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using IValueConverter = System.Windows.Data.IValueConverter;
 using System.Windows.Media;
 
 namespace RenlaVio.Win

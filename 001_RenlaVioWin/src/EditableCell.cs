@@ -1,7 +1,6 @@
 using Prilatix;
 using Eto.Forms;
 using Eto.Wpf;
-using Eto.Wpf.Controls;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;

@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using IValueConverter = System.Windows.Data.IValueConverter;
 
 namespace RenlaVio.Win
 {

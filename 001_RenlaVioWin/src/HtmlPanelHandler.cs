@@ -1,6 +1,7 @@
 using Eto.Forms;
 using Eto.Wpf;
 using RestSharp;
+using RenlaVio.Win.Controls;
 using System;
 using System.IO;
 using System.Windows;

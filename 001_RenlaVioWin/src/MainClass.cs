@@ -130,7 +130,7 @@ namespace RenlaVio.Win
             platform.Add<HtmlEditor.IHtmlEditorHandler>(() => new HtmlEditTest());
             platform.Add<ApiSelectBase.IApiSelectHandler>(() => new CdeskApiSelect());
             platform.Add<SimpleWebView2.ISimpleWebViewHandler2>(() => new SimpleWpfWebViewHandler());
-            platform.Add<SimpleWebView.ISimpleWebViewHandler>(() => new RenlaVio.Win.Controls.SimpleWebViewHandler2());
+            platform.Add<SimpleWebView.ISimpleWebViewHandler>(() => new SimpleWebViewHandler());
             platform.Add<HtmlPanel.IHtmlPanelHandler>(() => new HtmlPanelHandler());
             platform.Add<Eto.Forms.DateTimePicker.IHandler>(() => new PrilatixDateTimePickerHandler());
             platform.Add<Eto.Forms.RichTextArea.IHandler>(() => new PrilatixRichTextHandler());

@@ -15,7 +15,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using System.Windows.Xps.Packaging;
 using Prilatix;
-using Prilatix.Translations;
 using Eto;
 using Eto.Drawing;
 using Eto.Forms;

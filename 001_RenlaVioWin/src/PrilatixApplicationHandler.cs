@@ -16,6 +16,7 @@ using MahApps.Metro.Theming;
 using MaterialDesignColors;
 using MaterialDesignThemes.Wpf;
 using Xceed.Wpf.Toolkit;
+using DateTimePicker = Xceed.Wpf.Toolkit.DateTimePicker;
 
 namespace RenlaVio.Win
 {

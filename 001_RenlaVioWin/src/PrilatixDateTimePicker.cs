@@ -1,4 +1,3 @@
-using RenlaVio.PrivHelpers;
 using System;
 using System.Globalization;
 

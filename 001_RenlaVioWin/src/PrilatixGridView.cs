@@ -1,9 +1,6 @@
 using RenlaVio.Cells.Grid;
-using RenlaVio.v2.Cells;
 using RenlaVio.v2.Controls.Detail;
-using RenlaVio.v2.ExtraServices;
 using RenlaVio.v2.IStyle;
-using PrilatixCollections;
 using PrilatixGrid;
 using Eto.Forms;
 using Eto.Wpf.Forms.Controls;

@@ -1,5 +1,4 @@
 using RenlaVio.Win.Controls;
-using RenlaVio.Win.Controls.Comm;
 using Eto;
 using Eto.Forms;
 using Eto.Wpf;

@@ -1,7 +1,6 @@
 using Prilatix;
 using Prilatix.Login;
 using RenlaVio;
-using RenlaVio.Classes;
 using RenlaVio.Win.Controls;
 using Eto.Drawing;
 using Eto.Forms;

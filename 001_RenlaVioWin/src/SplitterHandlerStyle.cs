@@ -5,6 +5,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using Grid = System.Windows.Controls.Grid;
 
 namespace RenlaVio.Win
 {

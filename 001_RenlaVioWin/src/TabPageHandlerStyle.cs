@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows;
 using RenlaVio.v2.Controls.Detail;
+using Grid = System.Windows.Controls.Grid;
 
 namespace RenlaVio.Win
 {

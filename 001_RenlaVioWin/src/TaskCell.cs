@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using Prilatix;
 using Eto.Forms;
-using htmlToRtfConverter;
 using WPFBinding = System.Windows.Data.Binding;
 
 namespace RenlaVio.Win

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using IValueConverter = System.Windows.Data.IValueConverter;
 using System.Windows.Media;
 using Prilatix;
 using Eto.Forms;

@@ -5,7 +5,6 @@ using System.Windows;
 using MaterialDesignThemes.Wpf;
 using System.Windows.Media;
 using Eto.Wpf.Forms;
-using RenlaVio.v2.Controls.Solution;
 
 namespace RenlaVio.Win
 {

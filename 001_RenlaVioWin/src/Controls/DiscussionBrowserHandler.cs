@@ -3,7 +3,6 @@ using Eto.Wpf.Forms.Menu;
 using Prilatix;
 using RenlaVio;
 using RenlaVio.v2.Extensions;
-using RenlaVio.Win.Common;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using System;

@@ -10,7 +10,7 @@ namespace RenlaVio.Win.Controls
     /// HTML panel with a copy-only context menu and a horizontal scroll bar shown only while the
     /// mouse is over it.
     /// </summary>
-    public class MyHtmlPanel : HtmlPanel
+    public class MyHtmlPanel : TheArtOfDev.HtmlRenderer.WPF.HtmlPanel
     {
         public HtmlPanelHandler Handler { get; set; }
 

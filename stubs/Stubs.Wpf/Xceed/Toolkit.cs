@@ -70,6 +70,8 @@ namespace Xceed.Wpf.Toolkit
 
 		public bool DisplayDefaultValueOnEmptyText { get; set; }
 
+		public object Watermark { get; set; }
+
 		void OnValueChanged(sw.DependencyPropertyChangedEventArgs e)
 		{
 			syncing = true;

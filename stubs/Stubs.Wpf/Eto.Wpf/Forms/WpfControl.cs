@@ -31,8 +31,16 @@ namespace Eto.Wpf.Forms
 			set
 			{
 				font = value;
-				Control.SetEtoFont(value);
+				Control.SetEtoFont(value, SetDecorations);
 			}
+		}
+
+		/// <summary>
+		/// Receives the underline and strike-through of the font; controls that draw text through
+		/// a text element apply them there.
+		/// </summary>
+		protected virtual void SetDecorations(System.Windows.TextDecorationCollection decorations)
+		{
 		}
 	}
 }

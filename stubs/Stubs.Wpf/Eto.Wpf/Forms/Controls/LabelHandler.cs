@@ -42,7 +42,7 @@ namespace Eto.Wpf.Forms.Controls
 			}
 		}
 
-		public virtual VerticalAlignment VerticalAlignment
+		VerticalAlignment Label.IHandler.VerticalAlignment
 		{
 			get => verticalAlignment;
 			set
