@@ -121,9 +121,5 @@ namespace Eto.Wpf
 
 		public static MouseEventArgs ToEto(this swi.MouseEventArgs e, sw.IInputElement control) =>
 			new MouseEventArgs(e.ToEtoButtons(), ToEtoModifiers(), e.GetPosition(control).ToEto());
-
-		public static FontStyle ToEtoStyle(sw.FontStyle style, sw.FontWeight weight) =>
-			(style == sw.FontStyles.Italic || style == sw.FontStyles.Oblique ? FontStyle.Italic : FontStyle.None)
-			| (weight.ToOpenTypeWeight() >= sw.FontWeights.Bold.ToOpenTypeWeight() ? FontStyle.Bold : FontStyle.None);
 	}
 }
