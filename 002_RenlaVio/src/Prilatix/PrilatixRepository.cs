@@ -11,7 +11,6 @@ using System.Net.NetworkInformation;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Processing;
 using SixLabors.ImageSharp.Formats.Jpeg;
-using HttpMultipartParser;
 using System.Threading.Tasks;
 
 namespace Prilatix {

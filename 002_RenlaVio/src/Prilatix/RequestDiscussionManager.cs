@@ -298,12 +298,12 @@ namespace Prilatix
 
         public static string LoadFileContent(string name)
         {
-            return File.ReadAllText(Path.Combine(TaldeviaWebServer.GetPath(), name));
+            return File.ReadAllText(Path.Combine(FrolaWebServer.GetPath(), name));
         }
 
         public static byte[] LoadFileByte(string name)
         {
-            return File.ReadAllBytes(Path.Combine(TaldeviaWebServer.GetPath(), name));
+            return File.ReadAllBytes(Path.Combine(FrolaWebServer.GetPath(), name));
         }
 
         static string GenerateMessage(string style, string aling, string image, Discussion discussion, bool highlight = false, bool shrinkImg = true)
