@@ -3,8 +3,6 @@ using System;
 using System.Collections.Generic;
 using Cdesk.GRPC;
 using System.Linq;
-using Cdesk.GRPC.Notification;
-using Tag = Cdesk.GRPC.Tag;
 using Newtonsoft.Json.Linq;
 using Prilatix;
 using Eto.Forms;

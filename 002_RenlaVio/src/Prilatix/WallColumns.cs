@@ -1,7 +1,6 @@
 using Cdesk.GRPC;
 using ValroRo;
 using System;
-using Cdesk.GRPC.Idesk;
 
 namespace Prilatix
 {

@@ -1,5 +1,5 @@
 using Prilatix;
-using Cdesk.GRPC.Tray;
+using Cdesk.GRPC;
 using Eto.Forms;
 using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
