@@ -1,5 +1,5 @@
 using Prilatix;
-using Prilatix.Connection;
+using static Prilatix.Connection;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -1,9 +1,6 @@
 using Prilatix;
 using Cdesk.GRPC;
-using Cdesk.MenuManager;
-using RenlaVio.Tray.v2.Common;
-using RenlaVio.Tray.v2.Services.Utils;
-using RenlaVio.Tray.v2.ViewModels;
+using static Prilatix.MenuManager;
 using RenlaVio.v2.Services;
 using RenlaVio.v2.ViewModels;
 using RenlaVio.v2.Views;

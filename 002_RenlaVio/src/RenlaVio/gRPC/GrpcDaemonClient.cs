@@ -1,0 +1,146 @@
+using Prilatix;
+using Cdesk.GRPC;
+using Google.Protobuf.WellKnownTypes;
+using Grpc.Core;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace RenlaVio.gRPC
+{
+    /// <summary>
+    /// The tray's link to the background service that syncs and holds the push-notification
+    /// socket. IsConnected is true while the service's subscription stream is open; each change
+    /// rebuilds the tray menu, which offers to start the service while it is down.
+    /// </summary>
+    public class GrpcDaemonClient : System.ComponentModel.BackgroundWorker
+    {
+        Cdesk.GRPC.Daemon.DaemonClient client;
+        Channel channel;
+
+        public bool IsConnected { get; private set; }
+
+        public GrpcDaemonClient()
+        {
+            var options = new List<ChannelOption>()
+            {
+                new ChannelOption("grpc.ssl_target_name_override", GrpcCredentials.HostName),
+                new ChannelOption("grpc.max_reconnect_backoff_ms", 5000),
+            };
+            channel = new Channel($"127.0.0.1:{GrpcUtils.DaemonPort}", GrpcCredentials.CreateSslCredentials(), options);
+            client = new Cdesk.GRPC.Daemon.DaemonClient(channel);
+            WorkerSupportsCancellation = true;
+        }
+
+        bool Ready => IsConnected && channel.State == ChannelState.Ready;
+
+        async Task<T> Call<T>(Func<Task<T>> call, T fallback)
+        {
+            if (!Ready)
+                return fallback;
+
+            try
+            {
+                return await call();
+            }
+            catch (RpcException)
+            {
+                return fallback;
+            }
+        }
+
+        /// <summary>
+        /// Hands the current login to the service, which syncs for that user.
+        /// </summary>
+        public Task Login()
+        {
+            var config = PrilatixApp.Config;
+            var data = new CredData
+            {
+                Server = config?.Server ?? "",
+                User = config?.Username ?? "",
+                Pass = config?.Password ?? "",
+                ConnId = config?.ConnectorId,
+                RefreshToken = config?.RefreshToken ?? "",
+                Token = Connection.Client?.AccessToken ?? "",
+            };
+            return Call(async () => await client.LoginAsync(data), new Empty());
+        }
+
+        public Task<bool> Logout()
+        {
+            return Call(async () => (await client.LogoutAsync(new Empty())).Result, false);
+        }
+
+        public Task StartSync()
+        {
+            return Call(async () => await client.StartSyncAsync(new Empty()), new Empty());
+        }
+
+        public Task FullSync(bool delUserSettings)
+        {
+            return Call(async () => await client.FullSyncAsync(new Cdesk.GRPC.Boolean { Result = delUserSettings }), new Empty());
+        }
+
+        public Task WebSocketLockConfirm(RawData data)
+        {
+            return Call(async () => await client.WebSocketLockConfirmAsync(data), new Empty());
+        }
+
+        public Task WebSocketTakeLock(RawData data)
+        {
+            return Call(async () => await client.WebSocketTakeLockAsync(data), new Empty());
+        }
+
+        public Task WebSocketTakeWithPerm(RawData data)
+        {
+            return Call(async () => await client.WebSocketTakeWithPermAsync(data), new Empty());
+        }
+
+        void SetConnected(bool connected)
+        {
+            if (IsConnected == connected)
+                return;
+
+            IsConnected = connected;
+            PrilatixTray.Static?.SetMenu();
+        }
+
+        /// <summary>
+        /// async void, as in GrpcTrayClient: the loop outlives the BackgroundWorker's own run.
+        /// </summary>
+        protected async override void OnDoWork(System.ComponentModel.DoWorkEventArgs e)
+        {
+            while (!CancellationPending)
+            {
+                try
+                {
+                    await channel.ConnectAsync();
+                    while (channel.State != ChannelState.Ready)
+                        await channel.WaitForStateChangedAsync(channel.State);
+                }
+                catch (TaskCanceledException)
+                {
+                    continue;
+                }
+
+                try
+                {
+                    using (var call = client.Subscribe(new Empty()))
+                    {
+                        while (await call.ResponseStream.MoveNext())
+                        {
+                            SetConnected(true);
+                        }
+                    }
+                }
+                catch (RpcException)
+                {
+                }
+                SetConnected(false);
+
+                await Task.Delay(1000);
+            }
+        }
+    }
+}
