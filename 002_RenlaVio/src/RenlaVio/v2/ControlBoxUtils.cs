@@ -1,5 +1,4 @@
 using Eto.Drawing;
-using RenlaVio.CustomControls;
 
 namespace RenlaVio.v2
 {

@@ -1,5 +1,3 @@
-using Prilatix.API2;
-using Prilatix.DAL;
 using Eto.Drawing;
 using Eto.Forms;
 

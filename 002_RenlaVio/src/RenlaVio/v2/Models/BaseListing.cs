@@ -3,15 +3,10 @@ namespace RenlaVio.v2.Models
     using System.Collections;
     using System.Collections.Generic;
     using Prilatix;
-    using Prilatix.ObjectModel;
     using Eto.Forms;
-    using RenlaVio.v2.Controllers;
-    using InovaCommon;
     using static Prilatix.KeyValueDb;
-    using RenlaVio.v2.Enums;
     using RenlaVio.v2.Services;
     using RestSharp;
-    using RenlaVio.v2.Controllers.ListingController;
 
     /// <summary>
     /// Shared state for a list screen: items, selection, paging, search and filters, column
@@ -53,7 +48,7 @@ namespace RenlaVio.v2.Models
         /// Holds a column name and a search term for a single-column filter, which applies only
         /// while QuickFilterEnabled is set.
         /// </summary>
-        public (string column, string term) QuickFilter { get; set; }
+        public (string key, string value) QuickFilter { get; set; }
         public bool QuickFilterEnabled { get; set; }
 
         public string SelectedScope { get; set; }

@@ -4,7 +4,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Prilatix;
-using Prilatix.Enums;
+using static Prilatix.Enums;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.Services
 {

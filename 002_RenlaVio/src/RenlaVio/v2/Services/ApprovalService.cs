@@ -3,9 +3,9 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System;
-using Prilatix.Enums;
-using Prilatix.Converters;
+using static Prilatix.Enums;
 using Prilatix;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.Services
 {
@@ -90,6 +90,18 @@ namespace RenlaVio.v2.Services
 
                 return obj;
             });
+        }
+
+        protected override ApiPortal.ApiResponse<int> SendToServer(Approval item, bool multiSave)
+        {
+            var response = SaveItem<Approval, Approval>("api/approval", item);
+
+            // Data is 0 when the server returned no object.
+            return new ApiPortal.ApiResponse<int>
+            {
+                Msg = response.Msg,
+                Data = response.Data != null ? response.Data.id : 0
+            };
         }
     }
 }

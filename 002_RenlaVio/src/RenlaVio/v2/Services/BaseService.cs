@@ -1,13 +1,13 @@
 using Prilatix;
 using Prilatix.ApiPortal;
-using Prilatix.Enums;
-using RenlaVio.v2.Helpers;
+using static Prilatix.Enums;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.Services
 {

@@ -1,10 +1,11 @@
 using Prilatix;
 using Prilatix.ApiPortal;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.Services
 {

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using static Prilatix.ApiPortal.ApiHelper;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.Services
 {

@@ -3,7 +3,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Prilatix;
-using Prilatix.Enums;
+using static Prilatix.Enums;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.Services
 {
@@ -202,6 +203,14 @@ namespace RenlaVio.v2.Services
                 }
                 return (BaseFill)inF;
             });
+        }
+
+        /// <summary>
+        /// An id on its own names an invoice entry; internal entries are fetched with GetInternal.
+        /// </summary>
+        public override Task<BaseFill> Get(int id, CancellationTokenSource tokenSource = null)
+        {
+            return GetInvoice(id, tokenSource);
         }
 
         public Task<BaseFill> GetInvoice(int id, CancellationTokenSource tokenSource = null)

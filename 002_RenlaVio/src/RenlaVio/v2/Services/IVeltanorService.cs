@@ -12,7 +12,7 @@ namespace RenlaVio.v2.Services
                 /// </summary>
                 /// <param name="ciId">Shipment id</param>
                 /// <returns></returns>
-                Task<(bool success, string errorMsg)> RecalcShipment(int ciId);
+                Task<(bool success, string message)> RecalcShipment(int ciId);
 
                 /// <summary>
                 /// Returns nothing, so callers can neither await it nor learn its outcome.

@@ -7,7 +7,7 @@ using RenlaVio.v2.ViewModels;
 using RenlaVio.v2.Views;
 using RenlaVio.v2.Views.Detail;
 using Prilatix;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using Eto.Drawing;
 using Eto.Forms;
 using static Prilatix.Acl;

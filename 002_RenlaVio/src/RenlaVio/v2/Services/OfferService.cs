@@ -1,10 +1,11 @@
 using Prilatix;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.Services
 {
@@ -61,6 +62,18 @@ namespace RenlaVio.v2.Services
                 // object that was passed in comes back.
                 return obj;
             });
+        }
+
+        protected override ApiPortal.ApiResponse<int> SendToServer(Offer item, bool multiSave)
+        {
+            var response = SaveItem<Offer, Offer>("api/offer", item);
+
+            // Data is 0 when the server returned no object.
+            return new ApiPortal.ApiResponse<int>
+            {
+                Msg = response.Msg,
+                Data = response.Data != null ? response.Data.id : 0
+            };
         }
     }
 }

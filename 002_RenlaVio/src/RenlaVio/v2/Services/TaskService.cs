@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Prilatix;
 using Prilatix.ApiPortal;
-using Task = Cdesk.Task;
+using Task = Prilatix.Task;
 
 namespace RenlaVio.v2.Services
 {

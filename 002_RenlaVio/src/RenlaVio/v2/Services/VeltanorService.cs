@@ -17,7 +17,7 @@ namespace RenlaVio.v2.Services
             _client = new HttpClient();
         }
 
-        public async Task<(bool Success, string Message)> RecalcShipment(int ciId)
+        public async Task<(bool success, string message)> RecalcShipment(int ciId)
         {
             var recalcUrl = $"https://shipping-portal.example/api/rerun?id={ciId}";
             var request = new HttpRequestMessage(HttpMethod.Get, recalcUrl);

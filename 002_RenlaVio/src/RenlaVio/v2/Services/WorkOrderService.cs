@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Prilatix;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.Services
 {

@@ -3,7 +3,6 @@ using RenlaVio.v2.Services;
 using Eto.Drawing;
 using Eto.Forms;
 using System.Runtime.CompilerServices;
-using static Prilatix.InfoManager;
 
 namespace RenlaVio.v2.ViewModels
 {

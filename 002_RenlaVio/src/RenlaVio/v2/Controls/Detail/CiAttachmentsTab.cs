@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Prilatix;
-using Prilatix.Controls;
 using Eto.Drawing;
 using Eto.Forms;
 using ValroRo;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.Controls.Detail
 {

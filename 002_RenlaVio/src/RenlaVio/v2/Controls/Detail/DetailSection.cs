@@ -1,6 +1,4 @@
 using Prilatix;
-using Cdesk.Localization;
-using RenlaVio.v2.Controls.Pages;
 using RenlaVio.v2.ViewModels.Detail;
 using Eto.Forms;
 using System.ComponentModel;

@@ -16,9 +16,10 @@ using Prilatix.Utils;
 using RenlaVio.v2.Views;
 using RenlaVio.Controls;
 using RenlaVio.v2.Views.Minimized;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using Application = Eto.Forms.Application;
 using Orientation = Eto.Forms.Orientation;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.Controls.Detail
 {

@@ -1,5 +1,4 @@
 using Prilatix;
-using Cdesk.v2.Controls;
 using Eto.Drawing;
 using Eto.Forms;
 using ValroRo;
@@ -8,6 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.Controls.Detail
 {

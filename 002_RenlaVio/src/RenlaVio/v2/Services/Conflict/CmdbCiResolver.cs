@@ -4,13 +4,11 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using Prilatix;
-using RenlaVio.v2.Controllers;
-using RenlaVio.v2.Models.Conflict;
 using RenlaVio.v2.Views;
-using RenlaVio.v2.Views.Conflict;
 using Eto.Drawing;
 using Eto.Forms;
 using Newtonsoft.Json;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.Services.Conflict
 {

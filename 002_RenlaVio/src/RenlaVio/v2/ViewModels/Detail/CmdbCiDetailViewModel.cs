@@ -4,9 +4,9 @@ using System.Linq;
 using Prilatix;
 using Eto.Forms;
 using RenlaVio.v2.Services;
-using RenlaVio.v2.Lang;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.ViewModels.Detail
 {

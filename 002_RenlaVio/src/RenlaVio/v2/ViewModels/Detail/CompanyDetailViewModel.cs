@@ -1,5 +1,3 @@
-using RenlaVio.v2.Extensions;
-using RenlaVio.v2.Lang;
 using RenlaVio.v2.Services;
 using Prilatix;
 using Eto.Forms;
@@ -8,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.ViewModels.Detail
 {

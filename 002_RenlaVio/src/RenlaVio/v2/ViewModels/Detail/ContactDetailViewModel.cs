@@ -1,11 +1,10 @@
-using RenlaVio.v2.Extensions;
-using RenlaVio.v2.Lang;
 using RenlaVio.v2.Services;
 using Prilatix;
 using Eto.Forms;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.ViewModels.Detail
 {

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Prilatix;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using Eto.Drawing;
 using Eto.Forms;
 using Task = System.Threading.Tasks.Task;

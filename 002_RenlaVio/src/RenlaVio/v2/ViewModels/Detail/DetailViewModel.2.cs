@@ -4,13 +4,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Prilatix.Enums;
-using RenlaVio.v2.Commands;
+using static Prilatix.Enums;
 using RenlaVio.v2.Views.FormField;
 using Eto.Forms;
-using RenlaVio.v2.Controllers;
-using RenlaVio.v2.Helpers;
 using RenlaVio.v2.Models;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.ViewModels.Detail
 {
@@ -36,8 +34,8 @@ namespace RenlaVio.v2.ViewModels.Detail
 
         public abstract Task DeleteItem(IListItem item);
         public abstract Task ReSyncItem(IListItem item);
-        public abstract Task<(bool, string)> Save();
-        public abstract Task<(bool, string)> SaveLocal();
+        public abstract Task<(bool success, string message)> Save();
+        public abstract Task<(bool success, string message)> SaveLocal();
         protected abstract ObjectBaseManager CreateManager(string prefix = "");
         protected abstract Task Init(CancellationToken cancelToken);
         protected abstract void ObjectSaved(object sender, ObjectSavedEventArgs arg);

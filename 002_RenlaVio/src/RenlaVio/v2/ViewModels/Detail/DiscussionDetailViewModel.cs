@@ -4,6 +4,7 @@ using Eto.Forms;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.ViewModels.Detail
 {

@@ -1,5 +1,4 @@
 using Prilatix;
-using RenlaVio.Helper;
 using RenlaVio.v2.Services;
 using Eto.Forms;
 using System;

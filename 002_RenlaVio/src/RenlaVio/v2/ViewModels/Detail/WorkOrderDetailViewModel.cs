@@ -1,6 +1,6 @@
 using Eto.Drawing;
 using Prilatix;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using RenlaVio.v2.Models;
 using RenlaVio.v2.Services;
 using RenlaVio.v2.Views;
@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.ViewModels.Detail
 {

@@ -3,8 +3,8 @@ using System.Threading.Tasks;
 using Prilatix;
 using RenlaVio.v2.Models;
 using RenlaVio.v2.Services;
-using RenlaVio.v2.Views.Select;
 using Eto.Forms;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.ViewModels.Listing
 {

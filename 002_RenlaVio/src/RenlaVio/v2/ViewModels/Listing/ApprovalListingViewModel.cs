@@ -3,8 +3,8 @@ using System.Threading.Tasks;
 using Prilatix;
 using RenlaVio.v2.Models;
 using RenlaVio.v2.Services;
-using RenlaVio.v2.Views.Select;
 using Eto.Forms;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.ViewModels.Listing
 {
@@ -38,7 +38,7 @@ namespace RenlaVio.v2.ViewModels.Listing
             return (true, "");
         }
 
-        public override async Task<(bool Success, string ErrorMsg)> SaveLocal(IListItem item, bool notify = true,
+        public override async Task<(bool success, string message)> SaveLocal(IListItem item, bool notify = true,
             bool resetTimestamps = false)
         {
             return (true, "");

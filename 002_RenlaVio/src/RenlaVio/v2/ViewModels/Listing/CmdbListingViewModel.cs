@@ -9,6 +9,8 @@ using RenlaVio.v2.Services;
 using Prilatix;
 using Eto.Forms;
 using Newtonsoft.Json;
+using Task = System.Threading.Tasks.Task;
+using CheckToolItem = RenlaVio.v2.Models.CheckToolItem;
 
 namespace RenlaVio.v2.ViewModels.Listing
 {

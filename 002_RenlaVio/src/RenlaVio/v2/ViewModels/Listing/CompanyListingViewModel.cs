@@ -6,6 +6,7 @@ using RenlaVio.v2.Services;
 using Prilatix;
 using Eto.Forms;
 using Newtonsoft.Json;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.ViewModels.Listing
 {

@@ -4,6 +4,7 @@ using RenlaVio.v2.Models;
 using RenlaVio.v2.Services;
 using Prilatix;
 using Eto.Forms;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.ViewModels.Listing
 {

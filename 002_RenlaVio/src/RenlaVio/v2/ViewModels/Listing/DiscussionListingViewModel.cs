@@ -8,6 +8,8 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using static RenlaVio.v2.Models.BaseToolGroup;
+using Task = System.Threading.Tasks.Task;
+using CheckToolItem = RenlaVio.v2.Models.CheckToolItem;
 
 namespace RenlaVio.v2.ViewModels.Listing
 {

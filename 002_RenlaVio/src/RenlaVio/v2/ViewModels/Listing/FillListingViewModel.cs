@@ -12,6 +12,7 @@ using RenlaVio.v2.Views.Listing;
 using Eto.Drawing;
 
 using Eto.Forms;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.ViewModels.Listing
 {

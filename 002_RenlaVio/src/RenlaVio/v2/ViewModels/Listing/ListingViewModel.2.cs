@@ -14,6 +14,8 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
+using Task = System.Threading.Tasks.Task;
+using CheckToolItem = RenlaVio.v2.Models.CheckToolItem;
 
 namespace RenlaVio.v2.ViewModels.Listing
 {
@@ -63,8 +65,8 @@ namespace RenlaVio.v2.ViewModels.Listing
         public abstract void CacheFormView();
         public abstract Task MultiSave();
         public abstract Task ReSyncItem(IListItem item);
-        public abstract Task<(bool success, string resultText)> Save(IListItem item, bool silent = false);
-        public abstract Task<(bool success, string resultText)> SaveLocal(IListItem item, bool notify = true, bool resetTimestamps = false);
+        public abstract Task<(bool success, string message)> Save(IListItem item, bool silent = false);
+        public abstract Task<(bool success, string message)> SaveLocal(IListItem item, bool notify = true, bool resetTimestamps = false);
         protected abstract Task<ColumnsConfig> CreateColumnsConfig();
         protected abstract void InitFilter();
         protected abstract Task ReloadItems();

@@ -9,6 +9,7 @@ using Prilatix.Utils;
 using RenlaVio.v2.Views;
 using RenlaVio.v2.Views.Detail;
 using Newtonsoft.Json;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.ViewModels.Listing
 {
@@ -432,7 +433,7 @@ namespace RenlaVio.v2.ViewModels.Listing
         /// <summary>
         /// Save single row
         /// </summary>
-        public override async Task<(bool, string)> Save(IListItem item, bool silent = false)
+        public override async Task<(bool success, string message)> Save(IListItem item, bool silent = false)
         {
             bool retVal = false;
             var returnMsg = "";
@@ -483,7 +484,7 @@ namespace RenlaVio.v2.ViewModels.Listing
         /// <summary>
         /// Save local single row
         /// </summary>
-        public override async Task<(bool, string)> SaveLocal(IListItem item, bool notify = true,
+        public override async Task<(bool success, string message)> SaveLocal(IListItem item, bool notify = true,
                                                           bool resetTimestamps = false)
         {
             try

@@ -1,8 +1,5 @@
 using RenlaVio.v2.Models;
 using RenlaVio.v2.Services;
-using RenlaVio.v2.Utils;
-using RenlaVio.v2.Views.Dialog;
-using RenlaVio.v2.Views.Form;
 using RenlaVio.v2.Views.Listing;
 using Prilatix;
 using Eto.Forms;
@@ -10,6 +7,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 
 namespace RenlaVio.v2.ViewModels.Listing

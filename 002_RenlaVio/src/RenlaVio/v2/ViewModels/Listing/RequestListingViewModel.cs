@@ -5,11 +5,10 @@ using System.Threading.Tasks;
 using Prilatix;
 using RenlaVio.v2.Models;
 using RenlaVio.v2.Services;
-using RenlaVio.v2.Services.GrpcClient;
-using RenlaVio.v2.Utils;
 using Eto.Forms;
 using ValroRo;
-using SortOrder = Prilatix.SortOrder;
+using Task = System.Threading.Tasks.Task;
+using CheckToolItem = RenlaVio.v2.Models.CheckToolItem;
 
 namespace RenlaVio.v2.ViewModels.Listing
 {

@@ -1,4 +1,3 @@
-using RenlaVio.v2.Controllers;
 using RenlaVio.Preview;
 using Eto.Forms;
 using System;
@@ -10,6 +9,7 @@ using System.Threading.Tasks;
 using System.Timers;
 
 using Prilatix;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.ViewModels.Listing
 {

@@ -1,5 +1,4 @@
 using Prilatix;
-using Prilatix.Enums;
 using RenlaVio.v2.Models;
 using RenlaVio.v2.Services;
 using Eto.Forms;

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using RenlaVio.v2.Views.Select;
 using Eto.Forms;
 
 namespace RenlaVio.v2.ViewModels.Select
