@@ -1,6 +1,5 @@
 using Eto.Drawing;
 using Eto.Forms;
-using RenlaVio.v2.Controls.Text;
 using RenlaVio.v2.IStyle;
 using System;
 using System.Threading.Tasks;

@@ -1,6 +1,5 @@
 using Eto.Drawing;
 using Eto.Forms;
-using RenlaVio.v2.Controls.Text;
 using System;
 
 namespace RenlaVio.v2.Controls

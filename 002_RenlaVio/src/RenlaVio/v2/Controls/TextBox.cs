@@ -2,7 +2,6 @@ using Eto.Drawing;
 using Eto.Forms;
 using System;
 using System.Text.RegularExpressions;
-using RenlaVio.v2.Controls.Text;
 using RenlaVio.v2.IStyle;
 
 namespace RenlaVio.v2.Controls

@@ -1,16 +1,21 @@
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
 using Eto.Forms;
 
 namespace RenlaVio.v2.Models
 {
     /// <summary>
-    /// One row of a list: holds the object shown in it, so the row can be given another object
-    /// without the grid losing its reference. Text and Key are those of the object held.
+    /// A row of a listing or the record of a detail view: it holds the object and the state the
+    /// grid cells bind to, so a row keeps its identity while the object inside it is replaced.
     /// </summary>
-    public class ObjectReference : BaseModel, IListItem
+    public class ObjectReference : IListItem, INotifyPropertyChanged
     {
-        private IListItem _value;
         private bool _isLoading;
+        private bool _isSendingToServer;
         private string _refreshManager;
+        private IListItem _value;
+
+        public event PropertyChangedEventHandler PropertyChanged;
 
         public IListItem Value
         {
@@ -20,7 +25,23 @@ namespace RenlaVio.v2.Models
                 if (_value != value)
                 {
                     _value = value;
-                    OnPropertyChanged(nameof(Value));
+                    OnPropertyChanged();
+                    OnPropertyChanged(nameof(Key));
+                    OnPropertyChanged(nameof(Text));
+                }
+            }
+        }
+
+        public string Key => _value?.Key;
+
+        public string Text
+        {
+            get => _value?.Text;
+            set
+            {
+                if (_value != null)
+                {
+                    _value.Text = value;
                 }
             }
         }
@@ -33,18 +54,27 @@ namespace RenlaVio.v2.Models
                 if (_isLoading != value)
                 {
                     _isLoading = value;
-                    OnPropertyChanged(nameof(IsLoading));
+                    OnPropertyChanged();
+                }
+            }
+        }
+
+        public bool IsSendingToServer
+        {
+            get => _isSendingToServer;
+            set
+            {
+                if (_isSendingToServer != value)
+                {
+                    _isSendingToServer = value;
+                    OnPropertyChanged();
                 }
             }
         }
 
         /// <summary>
-        /// Set while the object is being sent to the server, so it is not sent twice.
-        /// </summary>
-        public bool IsSendingToServer { get; set; }
-
-        /// <summary>
-        /// Key of the row's manager, set once the manager has finished loading.
+        /// Key of the manager that edits this row in the grid; cells bound to it redraw when the
+        /// manager is ready.
         /// </summary>
         public string RefreshManager
         {
@@ -54,29 +84,22 @@ namespace RenlaVio.v2.Models
                 if (_refreshManager != value)
                 {
                     _refreshManager = value;
-                    OnPropertyChanged(nameof(RefreshManager));
+                    OnPropertyChanged();
                 }
             }
         }
 
-        public string Text
-        {
-            get => Value?.Text;
-            set
-            {
-                if (Value != null)
-                    Value.Text = value;
-            }
-        }
-
-        public string Key => Value?.Key;
-
         /// <summary>
-        /// Tells the bound cells to read the object again, also when it is the same instance.
+        /// Tells the bound cells that the object changed in place.
         /// </summary>
         public void Refresh()
         {
             OnPropertyChanged(nameof(Value));
+        }
+
+        protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
     }
 }
