@@ -117,7 +117,7 @@ namespace RenlaVio
                 if (this.ValueChanged == null) return;
                 // The double-click flag is passed as the event sender and the clicked item travels
                 // in the event args.
-                this.ValueChanged((object) doubleClick, (System.EventArgs) new Prilatix.EventArgs.Object((object) sender));
+                this.ValueChanged((object) doubleClick, new Prilatix.EventArgs.Object((object) sender));
             }
             catch
             {

@@ -51,7 +51,7 @@ namespace RenlaVio
                         }
                         // On Windows, focus moves to the hidden FocusLbl before the dropdown
                         // closes.
-                        if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Windows)
+                        if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Windows)
                         {
                             FocusLbl.Focus();
                         }
@@ -218,7 +218,7 @@ namespace RenlaVio
                         ShowBorder = false,
                     };
                     
-                    if(PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac) {
+                    if(PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Mac) {
                         _focusLbl.Size = new Size(0, 1);
                         _focusLbl.BackgroundColor = Brushes.Transparent.Color;
                     }
@@ -757,7 +757,7 @@ namespace RenlaVio
 
             // On Windows the highlighted row is read through KeyboardSelectedFocusIndex, because
             // arrow keys there move focus without changing SelectedIndex.
-            if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Windows)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Windows)
             {
                 selectedIndex = _cdeskListBox.KeyboardSelectedFocusIndex;
             } else

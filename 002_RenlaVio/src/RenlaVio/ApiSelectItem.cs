@@ -105,7 +105,7 @@ namespace RenlaVio
                 // Preselection of the single selected item happens on Android only. Each attempt
                 // is wrapped separately, so a failure setting the key still lets the index attempt
                 // run.
-                if (PrilatixApplication.PrilatixInstance.GetPlatform == Prilatix.PrilatixApplication.Platform.Android)
+                if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Android)
                 {
                     try
                     {

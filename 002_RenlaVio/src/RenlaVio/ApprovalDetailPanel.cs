@@ -143,6 +143,13 @@ namespace RenlaVio {
             return title;
         }
 
+        /// <summary>
+        /// Approvals are not posted from this screen, so nothing is sent and no error is returned.
+        /// </summary>
+        public override ValroRo.InovaMsg Post() {
+            return new ValroRo.InovaMsg();
+        }
+
         public override void PostSuccess() {
             try {
                 Id_obj = response.Data.id;

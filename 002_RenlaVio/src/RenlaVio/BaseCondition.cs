@@ -1,5 +1,6 @@
 using Eto.Forms;
 using Prilatix;
+using System;
 
 namespace RenlaVio
 {
@@ -20,6 +21,11 @@ namespace RenlaVio
         }
 
         public string LogOperator { get; set; }
+
+        /// <summary>
+        /// Tells the nodes of a filter apart, so a node can be found and removed in its tree.
+        /// </summary>
+        public string UUID { get; } = Guid.NewGuid().ToString();
 
         public DropDown OperatorField
         {

@@ -55,7 +55,7 @@ namespace RenlaVio
                     };
                     // On Mac the grid lines are turned on, because GridLines.None would leave the
                     // day cells with no visible borders.
-                    if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac)
+                    if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Mac)
                     {
                         _grid.GridLines = GridLines.Both;
                     }
@@ -74,7 +74,7 @@ namespace RenlaVio
         /// being built. Only the DataStore assignment and the callback run on the UI thread. The
         /// style is set again after the new data is bound.
         /// </summary>
-        public virtual void Refresh(Action action)
+        public virtual void Refresh(Action action = null)
         {
             Task.Factory.StartNew(() =>
             {
@@ -105,7 +105,7 @@ namespace RenlaVio
         protected virtual void GridSizeChanged(object sender, EventArgs e)
         {
             var minusWidth = 3;
-            if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Mac)
             {
                 minusWidth = 35;
             }
@@ -116,7 +116,7 @@ namespace RenlaVio
             }
 
             var minusHeight = 3;
-            if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Mac)
             {
                 minusHeight = 35;
             }

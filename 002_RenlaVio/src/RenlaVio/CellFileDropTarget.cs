@@ -123,7 +123,7 @@ namespace RenlaVio
         public override void InitView()
         {
             Layout.Height = 100;
-            Layout.Padding = new Padding(30, 10, 30, 5);
+            Layout.Padding = new Eto.Drawing.Padding(30, 10, 30, 5);
             Layout.Add(DropZone, false, false);
             Layout.Add(new StackLayout
             {
@@ -139,7 +139,7 @@ namespace RenlaVio
                         VerticalAlignment = VerticalAlignment.Stretch
                     }
                 },
-                Padding = new Padding(1),
+                Padding = new Eto.Drawing.Padding(1),
                 AllowDrop = false,
                 BackgroundColor = ColorHelper.CdeskDark
             }, true, true);

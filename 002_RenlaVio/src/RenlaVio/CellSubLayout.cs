@@ -26,8 +26,8 @@ namespace RenlaVio
                                Padding = new Padding(0, 0, 0, 30),
                                Spacing = 5,
                                Orientation = Orientation.Vertical,
-                               HorizontalContentAlignment = HorizontalAlignment.Stretch,
-                               VerticalContentAlignment = VerticalAlignment.Stretch,
+                               HorizontalContentAlignment = Eto.Forms.HorizontalAlignment.Stretch,
+                               VerticalContentAlignment = Eto.Forms.VerticalAlignment.Stretch,
                                BackgroundColor = ColorHelper.White
                            };
 
@@ -117,7 +117,7 @@ namespace RenlaVio
                                        {
                                            Control = ScrollView,
                                            Expand = true,
-                                           VerticalAlignment = VerticalAlignment.Stretch
+                                           VerticalAlignment = Eto.Forms.VerticalAlignment.Stretch
                                        });
                 // Only these manager types remove the progress bar here.
                 if (CellManager is RequestDiscussionManager || CellManager is ProfileManager || CellManager is ApprovalManager || CellManager is ApprovalStepManager)

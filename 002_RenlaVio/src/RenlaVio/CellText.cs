@@ -27,9 +27,15 @@ namespace RenlaVio
         {
             set
             {
+                Title = value;
                 Application.Instance.Invoke(() => TitleView.Text = value);
             }
         }
+
+        /// <summary>
+        /// The title the cell was given, also used as the title of its editor window.
+        /// </summary>
+        public string Title { get; private set; }
 
         public virtual Control ValueView
         {

@@ -17,6 +17,16 @@ namespace RenlaVio
         }
 
         /// <summary>
+        /// Runs the setup on the control and returns the control, so a control can be built and
+        /// set up in one expression.
+        /// </summary>
+        public static T Apply<T>(this T control, System.Action<T> setup) where T : Control
+        {
+            setup(control);
+            return control;
+        }
+
+        /// <summary>
         /// Disposes the direct children only. The container itself stays alive, and grandchildren
         /// are reached only through each child's own Dispose.
         /// </summary>

@@ -52,11 +52,11 @@ namespace RenlaVio
 						detailSubLayout._internalLayout = new StackLayout
 						{
 							Orientation = Orientation.Vertical,
-							HorizontalContentAlignment = HorizontalAlignment.Stretch,
-							VerticalContentAlignment = VerticalAlignment.Stretch,
+							HorizontalContentAlignment = Eto.Forms.HorizontalAlignment.Stretch,
+							VerticalContentAlignment = Eto.Forms.VerticalAlignment.Stretch,
 							Items = {
 						new Scrollable{Content = Tablayout, Style="unified",Padding=new Padding(0,10), Border = BorderType.None },
-						new Panel{Content=TitleView, Padding = new Padding(10,0,10,0) },TitleLayout,new Panel{Content=SubTitle, Padding = new Padding(10,0,10,0) }, new StackLayoutItem{Control = ContentPanel,Expand=true,VerticalAlignment = VerticalAlignment.Stretch}
+						new Panel{Content=TitleView, Padding = new Padding(10,0,10,0) },TitleLayout,new Panel{Content=SubTitle, Padding = new Padding(10,0,10,0) }, new StackLayoutItem{Control = ContentPanel,Expand=true,VerticalAlignment = Eto.Forms.VerticalAlignment.Stretch}
 					}
 						};
 					});
@@ -98,8 +98,8 @@ namespace RenlaVio
 					_tabLayout = new StackLayout
 					{
 						Orientation = Orientation.Horizontal,
-						HorizontalContentAlignment = HorizontalAlignment.Left,
-						VerticalContentAlignment = VerticalAlignment.Center,
+						HorizontalContentAlignment = Eto.Forms.HorizontalAlignment.Left,
+						VerticalContentAlignment = Eto.Forms.VerticalAlignment.Center,
 						Spacing = 3,
 						Padding = new Padding(7, 5, 0, 5),
 						BackgroundColor = TabLayoutBackground,
@@ -125,7 +125,7 @@ namespace RenlaVio
 					detailSubLayout._title = new Label()
 					{
 						TextAlignment = TextAlignment.Left,
-						VerticalAlignment = VerticalAlignment.Top,
+						VerticalAlignment = Eto.Forms.VerticalAlignment.Top,
 						Font = FormHelper.CellBigHeaderFont,
 						TextColor = ColorHelper.Black,
 						Wrap = WrapMode.Word,
@@ -148,8 +148,8 @@ namespace RenlaVio
 					_contentPanel = new StackLayout
 					{
 						Orientation = Orientation.Vertical,
-						HorizontalContentAlignment = HorizontalAlignment.Stretch,
-						VerticalContentAlignment = VerticalAlignment.Stretch,
+						HorizontalContentAlignment = Eto.Forms.HorizontalAlignment.Stretch,
+						VerticalContentAlignment = Eto.Forms.VerticalAlignment.Stretch,
 						Items = { ProgressBar }
 					};
 				}
@@ -165,8 +165,8 @@ namespace RenlaVio
 
 					_progressBar = new StackLayout
 					{
-						VerticalContentAlignment = VerticalAlignment.Center,
-						HorizontalContentAlignment = HorizontalAlignment.Stretch,
+						VerticalContentAlignment = Eto.Forms.VerticalAlignment.Center,
+						HorizontalContentAlignment = Eto.Forms.HorizontalAlignment.Stretch,
 						Orientation = Orientation.Vertical,
 						Items = { SpinnerMsg, Spinner }
 					};
@@ -240,7 +240,7 @@ namespace RenlaVio
 					{
 						Orientation = Orientation.Horizontal,
 						Padding = new Padding(10, 5, 5, 5),
-						HorizontalContentAlignment = HorizontalAlignment.Stretch
+						HorizontalContentAlignment = Eto.Forms.HorizontalAlignment.Stretch
 					};
 					// This reads the TitleLayout property while the field is already assigned, so
 					// it returns the same instance and doesn't recurse.
@@ -271,8 +271,8 @@ namespace RenlaVio
         {
 			Title = title;
 			Expand = true;
-			HorizontalAlignment = HorizontalAlignment.Stretch;
-			VerticalAlignment = VerticalAlignment.Stretch;
+			HorizontalAlignment = Eto.Forms.HorizontalAlignment.Stretch;
+			VerticalAlignment = Eto.Forms.VerticalAlignment.Stretch;
 			// InternalLayout reads Title through TitleView, so Title has to be assigned before
 			// this line or the title label starts out empty.
 			Control = InternalLayout;
@@ -382,7 +382,7 @@ namespace RenlaVio
 		}
 		public enum TabMode
 		{
-			Undefined,
+			Auto,
 			Left,
 			Right,
 		}

@@ -662,8 +662,8 @@ namespace RenlaVio
 				{
 					// A kept recipient may exist as both a device receiver and an e-mail receiver.
 					// Both typed base entries are added back so neither delivery route is lost.
-					this.CheckMdeviceReceiver(baseItem, (int)DiscussionReceiverType.Mdevice);
-					this.CheckMdeviceReceiver(baseItem, (int)DiscussionReceiverType.Email);
+					this.CheckMdeviceReceiver(baseItem, (int)ReceiverType.Push);
+					this.CheckMdeviceReceiver(baseItem, (int)ReceiverType.Email);
 				}
 				else
 				{
@@ -1140,7 +1140,7 @@ namespace RenlaVio
 
 					// The zero-sized FocusBox is added only on Windows. It is the target that
 					// takes focus when the recipient drop-down opens.
-					if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Windows)
+					if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Windows)
 					{
 						_root.Items.Add(FocusBox);
 					}
@@ -1259,7 +1259,7 @@ namespace RenlaVio
                 // On Mac the history pane is collapsed by making the editor's minimum size 10000,
                 // which pushes the splitter to the end. Other platforms hide the pane and zero the
                 // splitter width.
-                if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac)
+                if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Mac)
                 {
                     this.Splitter.Panel1MinimumSize = 10000;
                     this.Splitter.Panel2MinimumSize = 0;
@@ -1275,7 +1275,7 @@ namespace RenlaVio
 			{
                 this.ExpandIcon.Image = Bitmap.FromResource("RenlaVio.Resources.fa_black.small22.angle-down.png");
 
-                if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac)
+                if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Mac)
                 {
                     this.Splitter.Panel1MinimumSize = 300;
                     this.Splitter.Panel2MinimumSize = 300;

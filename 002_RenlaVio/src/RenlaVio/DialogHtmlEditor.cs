@@ -86,7 +86,7 @@ namespace RenlaVio
                 // saved or animating.
                 var newText = getContent.Invoke(content);
                 
-                if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac)
+                if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Mac)
                 {
                     resultControl.Text = newText;
                     resultControl.Style = "";
@@ -134,7 +134,7 @@ namespace RenlaVio
             base.OnLoad(e);
 
             // The open animation starts in OnLoad on Windows but in OnShown on Mac.
-            if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Windows)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Windows)
             {
                 Style = "animateDialogOpenFromBottom";
             }
@@ -144,7 +144,7 @@ namespace RenlaVio
 
         protected override void OnShown(EventArgs e)
         {
-            if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Mac)
             {
                 Style = "animateDialogOpenFromBottom";
             }

@@ -163,7 +163,7 @@ namespace RenlaVio
                 TextColor = ColorHelper.PrilatixCyan
             });
 
-            if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Windows)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Windows)
             {
                 foreach (var button in NegativeButtons)
                 {

@@ -168,7 +168,7 @@ namespace RenlaVio
             });
 
             // CHANGE APPEREANCE FOR MAC
-            if (PrilatixApplication.PrilatixInstance.GetPlatform == Platforms.Mac)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Mac)
             {
                 foreach (var i in NegativeButtons)
                 {

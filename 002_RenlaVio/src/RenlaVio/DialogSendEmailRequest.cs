@@ -118,8 +118,9 @@ namespace RenlaVio
 				{
 					// Single-company picker filled from the Company table. Only status 'A' rows
 					// are listed, and #searchfor# is matched against alias, customer and name_nd.
-					_customerSelect = new ApiSelectQuery(hasPositiveButton: true)
+					_customerSelect = new ApiSelectQuery()
 					{
+						HasPositiveButton = true,
 						AllowDuplicates = false,
 						AllowMultipleTokens = false,
 						SupportNewRecords = false,

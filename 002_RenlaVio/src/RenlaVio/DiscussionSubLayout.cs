@@ -60,7 +60,7 @@ namespace RenlaVio
             Application.Instance.Invoke(() =>
             {
                 ContentPanel.Items.Clear();
-                ContentPanel.Items.Add(new StackLayoutItem() { Control = Layout, Expand = true, VerticalAlignment = VerticalAlignment.Stretch });
+                ContentPanel.Items.Add(new StackLayoutItem() { Control = Layout, Expand = true, VerticalAlignment = Eto.Forms.VerticalAlignment.Stretch });
 
                 RemoveProgressBar();
             });

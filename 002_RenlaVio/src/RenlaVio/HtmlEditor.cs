@@ -66,7 +66,7 @@ namespace RenlaVio
             {
                 html = true;
                 clipboard = Clipboard.Instance.Html;
-                if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.OsX)
+                if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Mac)
                 {
                     // On OsX the HTML arrives with a StartFragment/EndFragment header, and only
                     // the fragment is pasted.
@@ -137,7 +137,7 @@ namespace RenlaVio
         {
             // Mac receives a call expression, while other platforms receive only the function
             // name.
-            if(PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac)
+            if(PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Mac)
             {
                 Handler.ExecuteScriptWithResult("getHtml();", action);
             }

@@ -11,7 +11,9 @@ namespace RenlaVio
     public enum Platform
     {
         Windows = 0,
-        Mac = 1
+        Mac = 1,
+        Android = 2,
+        GTK = 3
     }
 
     /// <summary>

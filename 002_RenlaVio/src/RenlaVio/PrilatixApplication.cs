@@ -55,7 +55,7 @@ namespace RenlaVio
                             // On Mac the link can arrive before the tray exists; poll once a
                             // second, and after roughly eleven seconds without a tray give up
                             // silently.
-                            if (PrilatixInstance.GetPlatform == Platform.Mac)
+                            if (PrilatixInstance.GetPlatform == RenlaVio.Platform.Mac)
                             {
                                 int c = 0;
                                 while (PrilatixTray.Static == null)

@@ -180,7 +180,7 @@ namespace RenlaVio
                         Height = 22,
                         ToolTip = Language.Translate("cdesk_close_tabs")
                     };
-                    if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac)
+                    if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Mac)
                     {
                         _xButton.Style = "tabIcon";
                     }
@@ -824,7 +824,7 @@ namespace RenlaVio
             button.MouseEnter += (s, e) => { label.TextColor = ColorHelper.CdeskOrange; };
             button.MouseLeave += (s, e) => { label.TextColor = ColorHelper.White; };
 
-            if (PrilatixApplication.PrilatixInstance.GetPlatform != Platform.Mac)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform != RenlaVio.Platform.Mac)
             {
                 // Outside Mac the width grows with the font size. For example, a font size of 12
                 // gives 80 + 36 = 116.

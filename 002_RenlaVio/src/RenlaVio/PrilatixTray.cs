@@ -682,7 +682,7 @@ namespace RenlaVio
            
             // On Mac a tray click opens the menu instead of raising Activated, so a double click
             // is detected from the menu opening and closing.
-            if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Mac)
             {
                 Menu.Opening += Menu_Opening;
                 Menu.Closing += Menu_Closing;

@@ -340,7 +340,7 @@ namespace RenlaVio
 
         public void SetLayoutMode(MainListPanel.SizeMode mode)
         {
-            bool is_mac = PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac;
+            bool is_mac = PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Mac;
 
             int width = Splitter.Bounds.Width;
             // Bounds can be negative before the control has been laid out, so the method does
@@ -484,7 +484,7 @@ namespace RenlaVio
                     bool change = true;
                     // On Mac a change of only 1 px in list width counts as no change. This stops
                     // relayouts that would otherwise feed back into themselves.
-                    if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac)
+                    if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Mac)
                         change = (ListPanel.Size.Width - listSize.Width) > 1 || (ListPanel.Size.Width - listSize.Width) < -1;
                     if (detailPanel != null && change)
                         detailPanel.BeforeResize();

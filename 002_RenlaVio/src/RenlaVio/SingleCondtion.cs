@@ -248,9 +248,9 @@ namespace RenlaVio
 		{
 			if(!Enabled)
 				return;
-			// On the mobile platform the picker's own pop-up is opened by changing its style;
-			// setting it empty first makes the "open" style apply even when it was already set.
-			if(PrilatixApplication.PrilatixInstance.GetPlatform == eTpPlatformID.IXRANIA_MOBILE_DIRECT)
+			// On Windows the picker's own pop-up is opened by changing its style; setting it empty
+			// first makes the "open" style apply even when it was already set.
+			if(PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Windows)
 			{
 				dateTimePicker.Style = "";
 				dateTimePicker.Style = "open";
@@ -292,6 +292,19 @@ namespace RenlaVio
 			// be final once the form has been laid out.
 			calendarForm.Location = new Point((int)point.X + dateTimePicker.Width - calendar.Width,
 						(int)(point.Y + dateTimePicker.Height));
+		}
+
+		/// <summary>
+		/// The arrow beside an object value; a click on it reaches the value field, which opens
+		/// the dialog that picks the value.
+		/// </summary>
+		private ImageView GenerateDropDown()
+		{
+			return new ImageView
+			{
+				Image = Bitmap.FromResource("RenlaVio.Resources.fa_orange.small.angle-down.png"),
+				Size = new Size(16, 16),
+			};
 		}
 
 		private ImageView GetDateTimeDropDown(DateTimePicker dateTimePicker)

@@ -160,7 +160,7 @@ namespace RenlaVio
         protected override void ShowBulkSaveDialog()
         {
             var tasksToShow = Table.EditedCells.Where(arg => arg.Value.CellUuids!=null && arg.Value.CellUuids.Count>0).Select(arg => arg.Value.Item).ToList().Where(arg => arg is Prilatix.Task).Select(arg => arg as Prilatix.Task).ToList();
-            var dlg = new BulkSaveDialog<Prilatix.Task, int>(ListingTitle.Text, requestPath: "api/task", modifiedPath: "api/task/mdevice/", recordsToShow: tasksToShow) { ContinueAction = ContinueBulkEditing, FinishAction = FinishBulkEditing };
+            var dlg = new BulkSaveDialog<Prilatix.Task, int>(ListingTitle.Text, "api/task", "api/task/mdevice/", tasksToShow) { ContinueAction = ContinueBulkEditing, FinishAction = FinishBulkEditing };
             dlg.ShowModalAsync(Table);
         }
     }

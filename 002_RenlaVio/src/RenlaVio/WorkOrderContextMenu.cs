@@ -39,7 +39,7 @@ namespace RenlaVio
                         // nothing and no panel opens.
                         return;
                     }
-                    FillDetailPanel panel = new FillDetailPanel(-1, Prilatix.Fill.FillLink.WorkOrder, workOrder.id, requestWo.id_company);
+                    FillDetailPanel panel = new FillDetailPanel(-1, (int)Prilatix.FillLink.WorkOrder, workOrder.id, requestWo.id_company);
                     await navigationService.NavigateToObjectModal(panel);
                     refreshAction?.Invoke();
                 }) { MenuText = Language.Translate("req_fulfillments_newFulfillment") };

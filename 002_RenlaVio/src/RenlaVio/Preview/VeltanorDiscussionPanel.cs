@@ -215,7 +215,7 @@ namespace RenlaVio.Preview
             Add(reqLabel, true, true);
             EndVertical();
 
-            BeginVertical(padding: new Padding(0, 10));
+            BeginVertical(padding: new Eto.Drawing.Padding(0, 10));
             Add(ciLabel, true, true);
             EndVertical();
 
@@ -275,7 +275,7 @@ namespace RenlaVio.Preview
                 var firstDiscussion = DiscussionManager.Get(request.id).FirstOrDefault(arg => arg.type != "I");
 
                 disucssionPreviewRow.Visible = true;
-                await disucssionPreviewRow.InitAsync(request, firstDiscussion);
+                await disucssionPreviewRow.InitAsync(request, firstDiscussion, default);
             }
         }
 

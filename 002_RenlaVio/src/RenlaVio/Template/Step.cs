@@ -50,14 +50,12 @@ namespace RenlaVio.Template
         {
             if (state != 3 && state != 4)
                 return;
-            WriteLiteral("<p class=\"state\">");
-            Write(Language.Translate(state == 3 ? "approval_approved" : "approval_declined"));
             if (!string.IsNullOrEmpty(user))
             {
-                WriteLiteral(" - ");
+                WriteLiteral("<p class=\"state\">");
                 Write(user);
+                WriteLiteral("</p>\n");
             }
-            WriteLiteral("</p>\n");
             if (!string.IsNullOrEmpty(note))
             {
                 WriteLiteral("<p class=\"note\">");
@@ -78,12 +76,12 @@ namespace RenlaVio.Template
         private void WriteActions(string type, int id, string name, string descriptionId, string noteId)
         {
             WriteLiteral("<textarea id=\"" + noteId + "\" class=\"form-control\" placeholder=\"");
-            Write(Language.Translate("note"));
+            Write(Language.Translate("contact_basic_note_lbl"));
             WriteLiteral("\"></textarea>\n<label><input type=\"checkbox\" id=\"" + descriptionId + "\" /> ");
-            Write(Language.Translate("add_to_description"));
+            Write(Language.Translate("req_request_description_lbl"));
             WriteLiteral("</label>\n<div class=\"actions\">\n");
-            WriteButton("approve", type, id, name, "btn btn-success", "approval_approve");
-            WriteButton("decline", type, id, name, "btn btn-danger", "approval_decline");
+            WriteButton("approve", type, id, name, "btn btn-success", "prilatix_action_approve");
+            WriteButton("decline", type, id, name, "btn btn-danger", "prilatix_action_deny");
             WriteLiteral("</div>\n");
         }
 
@@ -91,7 +89,7 @@ namespace RenlaVio.Template
         {
             WriteLiteral("<input type=\"checkbox\" id=\"add_to_description_" + (type == "part" ? "part_" : "") + id + "\" style=\"display:none\" />\n");
             WriteLiteral("<div class=\"actions\">\n");
-            WriteButton("revoke", type, id, name, "btn btn-default", "approval_revoke");
+            WriteButton("revoke", type, id, name, "btn btn-default", "prilatix_default_cancel_lbl");
             WriteLiteral("</div>\n");
         }
 

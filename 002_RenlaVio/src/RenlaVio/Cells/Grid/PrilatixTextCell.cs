@@ -113,7 +113,7 @@ namespace RenlaVio.Cells.Grid
                         // tail instead of appending to it.
                         var start = Text.Length;
                         Text = match;
-                        Selection = Range.FromLength(start, Text.Length);
+                        Selection = Eto.Forms.Range.FromLength(start, Text.Length);
                     }
                     else { this.lastIndex = -1; }
                 }

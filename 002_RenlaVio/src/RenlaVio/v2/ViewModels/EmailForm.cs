@@ -36,7 +36,7 @@ namespace RenlaVio.v2.ViewModels
             base.OnLoad(e);
             sendEmail.Saved += SendEmail_Saved;
             sendEmail.Canceled += SendEmail_Canceled;
-            if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Android)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Android)
             {
                 this.Style = "animateDialogOpenFromBottom";
             }

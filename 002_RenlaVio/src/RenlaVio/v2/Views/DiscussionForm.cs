@@ -76,7 +76,7 @@ namespace RenlaVio.v2.Views
             sendDiscussionView.DiscussionInited += SendDiscussionView_DiscussionInited;
 
             // On Android the open animation style replaces the title-bar style.
-            if (PrilatixApplication.PrilatixInstance.GetPlatform == Platforms.Android)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Android)
             {
                 Style = "animateDialogOpenFromBottom";
             }

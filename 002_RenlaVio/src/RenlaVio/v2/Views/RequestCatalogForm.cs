@@ -55,7 +55,7 @@ namespace RenlaVio.v2.Views
         protected override async void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
-            if (PrilatixApplication.PrilatixInstance.GetPlatform == PrilatixPlatform.Windows)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Windows)
             {
                 Style = "animateDialogOpenFromRight";
                 await Task.Delay(550);

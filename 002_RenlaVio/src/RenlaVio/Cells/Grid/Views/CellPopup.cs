@@ -311,8 +311,9 @@ namespace RenlaVio.Cells.Grid.Views
                 BoldHighlighted = false,
                 Cursor = Cursors.Pointer
             };
-            markDiscusssionBtn = new RoundedImageButton(type: 5, highlightable: false)
+            markDiscusssionBtn = new RoundedImageButton(5)
             {
+                BoldHighlighted = false,
                 ToolTip = Prilatix.Language.Translate("prilatix_req_confirm_unanswered"),
                 Text = Prilatix.Language.Translate("prilatix_req_confirm_unanswered"),
                 Height = 25,

@@ -1,6 +1,5 @@
 using Prilatix;
 using Prilatix.Enums;
-using RenlaVio.v2;
 using RenlaVio.v2.Dialogs;
 using RenlaVio.v2.IStyle;
 using RenlaVio.v2.Services;
