@@ -101,10 +101,14 @@ namespace RenlaVio.Cells.Grid
             get => _value;
             set
             {
-                if (_value?.Key != value?.Key)
-                    ResetProperties();
+                bool otherRow = _value?.Key != value?.Key;
                 _value = value;
-                Application.Instance.Invoke(UpdateLabel);
+                Application.Instance.Invoke(() =>
+                {
+                    if (otherRow)
+                        ResetProperties();
+                    UpdateLabel();
+                });
                 OnPropertyChanged();
             }
         }
