@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Prilatix;
-using Prilatix.Notify;
+using static Prilatix.Notify;
 using RenlaVio.v2.Controls;
 using RenlaVio.v2.Controls.Select;
 using RenlaVio.v2.IStyle;

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Prilatix;
 using Eto.Drawing;
 using Eto.Forms;
@@ -106,7 +107,7 @@ namespace RenlaVio.v2.Views
                 // Shrinking the width by one pixel changes the size of the window; this appears to
                 // make OnSizeChanged run once the content is in place.
                 Width -= 1;
-                detailView = NavigationService.CreateContent(obj);
+                detailView = Services.NavigationService.CreateContent(obj);
                 Icon = new Icon(1f, (Bitmap)ResourcesManager.GetImage("s16." + detailView.IconRef));
                 this.Bind(c => c.Title, detailView, m => m.WindowTitle, DualBindingMode.OneWay);
                 detailView.SetFormStyle();
@@ -208,7 +209,7 @@ namespace RenlaVio.v2.Views
 
         private void SetLocation()
         {
-            this.SetModalOnScreen();
+            PrilatixForm2.SetModalOnScreen(this);
         }
     }
 }

@@ -4,10 +4,10 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Prilatix;
 using RenlaVio.v2.Controls.Detail;
 using RenlaVio.v2.IStyle;
-using RenlaVio.v2.Lang;
 using RenlaVio.v2.Services;
 using RenlaVio.v2.ViewModels.Detail;
 using RenlaVio.v2.Views.Detail;
@@ -65,7 +65,7 @@ namespace RenlaVio.v2.Views
             // in this file.
             obj.rights = 85;
 
-            detailView = NavigationService.CreateContent(obj);
+            detailView = Services.NavigationService.CreateContent(obj);
             this.Bind(c => c.Title, detailView, m => m.WindowTitle, DualBindingMode.OneWay);
             if (detailView is DiscussionDetailView)
             {
@@ -376,7 +376,7 @@ namespace RenlaVio.v2.Views
         private void SetLocation()
         {
             Location = new Point(0, 0);
-            this.SetModalOnScreen();
+            PrilatixForm2.SetModalOnScreen(this);
         }
 
         private void SizeContent()

@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Prilatix;
 using RenlaVio.v2.Controls;
 using RenlaVio.v2.Views.Detail;
@@ -76,7 +77,7 @@ namespace RenlaVio.v2.Views
             sendDiscussionView.DiscussionInited += SendDiscussionView_DiscussionInited;
 
             // On Android the open animation style replaces the title-bar style.
-            if (PrilatixApplication.PrilatixInstance.GetPlatform == Platforms.Android)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Android)
             {
                 Style = "animateDialogOpenFromBottom";
             }

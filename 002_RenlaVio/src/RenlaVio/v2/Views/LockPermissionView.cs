@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Prilatix;
 using Cdesk.GRPC;
 using RenlaVio;
@@ -10,6 +11,7 @@ using RenlaVio.v2.IStyle;
 using RenlaVio.v2.Views.FormField;
 using Eto.Drawing;
 using Eto.Forms;
+using TextArea = Eto.Forms.TextArea;
 using Newtonsoft.Json;
 using WebSocket;
 using WebSocket.WebSocketJson;

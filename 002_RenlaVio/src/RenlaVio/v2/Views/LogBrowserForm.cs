@@ -10,6 +10,8 @@ namespace RenlaVio.v2.Views
   using RenlaVio.v2.IStyle;
   using Timer = System.Timers.Timer;
   using Prilatix;
+  using Task = System.Threading.Tasks.Task;
+  using SearchBox = RenlaVio.v2.Controls.SearchBox;
 
   /// <summary>
   /// Log browser window: lists HTTP and local log entries with a type filter, a search that waits
@@ -170,7 +172,7 @@ namespace RenlaVio.v2.Views
       };
       // Segment order is 0 = Http, 1 = Local, 2 = All. This index is passed unchanged to
       // PerformSearch.
-      segmentedControl = new SegmentedControl(httpBtn, localBtn, allBtn);
+      segmentedControl = new SegmentedControl(new ToggleButton[] { httpBtn, localBtn, allBtn });
       segmentedControl.SelectedSegment = 0;
       
       dynamicLayout.BeginVertical();

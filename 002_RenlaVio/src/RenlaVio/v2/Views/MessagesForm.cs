@@ -33,7 +33,7 @@ namespace RenlaVio.v2.Views
 		{
 			base.OnLoad(e);
 
-			if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.GTK)
+			if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.GTK)
 			{
 				this.Topmost = true;
 				this.Style = "animateDialogOpenFromRight";

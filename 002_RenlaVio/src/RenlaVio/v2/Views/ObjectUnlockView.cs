@@ -4,6 +4,7 @@ using RenlaVio.v2.IStyle;
 using RenlaVio.v2.Views.FormField;
 using Eto.Drawing;
 using Eto.Forms;
+using TextArea = Eto.Forms.TextArea;
 using System;
 using WebSocket;
 

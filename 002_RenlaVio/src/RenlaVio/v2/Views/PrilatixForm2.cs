@@ -658,7 +658,7 @@ namespace RenlaVio.v2.Views
 			if (!string.IsNullOrEmpty(Prilatix.PrilatixApp.Config?.User?.avatarBase64)) {
 				userIcon.Image = new Bitmap(Convert.FromBase64String(Prilatix.PrilatixApp.Config.User.avatarBase64));
 			} else {
-				userIcon.Image = v2.ResourcesManager.GetImage("toolbar_user");
+				userIcon.Image = ResourcesManager.GetImage("toolbar_user");
 			}
 			if (Prilatix.PrilatixApp.Config?.User != null) {
 				Title = Prilatix.PrilatixApp.Config.User.name + " - " + Prilatix.PrilatixApp.Config.Server;

@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Prilatix;
 using RenlaVio.v2.Services;
 using RenlaVio.v2.Views.Detail;
@@ -25,7 +26,7 @@ namespace RenlaVio.v2.Views
 
         RequestCatalogView requestCatalogView;
         RequestDetailView requestDetailView;
-        INavigationService navigationService;
+        Services.INavigationService navigationService;
         #endregion
         #region Constructors.
 
@@ -36,7 +37,7 @@ namespace RenlaVio.v2.Views
             // allow focus on taskbar
             ShowInTaskbar = true;
 
-            navigationService = new NavigationService();
+            navigationService = new Services.NavigationService();
             SetLocation();
         }
 
@@ -55,7 +56,7 @@ namespace RenlaVio.v2.Views
         protected override async void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
-            if (PrilatixApplication.PrilatixInstance.GetPlatform == PrilatixPlatform.Windows)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Windows)
             {
                 Style = "animateDialogOpenFromRight";
                 await Task.Delay(550);

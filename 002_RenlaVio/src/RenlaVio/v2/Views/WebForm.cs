@@ -36,7 +36,7 @@ namespace RenlaVio.v2.Views
         protected override async void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
-            if (PrilatixApplication.PrilatixInstance.GetPlatform == PrilatixPlatform.Windows)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Windows)
             {
                 // Kept topmost during the 550 ms slide-in so other windows cannot cover it, then
                 // released and brought to the front.

@@ -14,6 +14,24 @@ namespace RenlaVio.v2.Controls.Detail
         public event PropertyChangedEventHandler PropertyChanged;
 
         /// <summary>
+        /// Raised when Visible changes, so the detail view can move the selection off a hidden tab.
+        /// </summary>
+        public event System.EventHandler VisibleChanged;
+
+        public override bool Visible
+        {
+            get => base.Visible;
+            set
+            {
+                if (base.Visible != value)
+                {
+                    base.Visible = value;
+                    VisibleChanged?.Invoke(this, System.EventArgs.Empty);
+                }
+            }
+        }
+
+        /// <summary>
         /// Read from the config on every access, so it follows the current setting.
         /// </summary>
         public bool TrimTabHeader => !PrilatixApp.Config.ShowTabHeaders;

@@ -4,9 +4,8 @@ using RenlaVio.v2.ViewModels.Detail;
 using Eto.Forms;
 using System;
 using Prilatix;
-using Prilatix.DbSetting;
+using static Prilatix.DbSetting;
 using RenlaVio.v2.ViewModels;
-using RenlaVio.v2.Core;
 using RenlaVio.v2.IStyle;
 
 namespace RenlaVio.v2.Views.Detail

@@ -2,11 +2,11 @@ using RenlaVio.v2.Controls;
 using RenlaVio.v2.Controls.Detail;
 using RenlaVio.v2.ViewModels.Detail;
 using Eto.Forms;
+using Eto.Drawing;
 using System;
 using System.Runtime.CompilerServices;
 using Prilatix;
-using Prilatix.DbSetting;
-using RenlaVio.v2.Core;
+using static Prilatix.DbSetting;
 using RenlaVio.v2.ViewModels;
 using RenlaVio.v2.IStyle;
 
@@ -121,7 +121,7 @@ namespace RenlaVio.v2.Views.Detail
                 var result = await vm.ProcessStep(e);
                 Enabled = true;
 
-                if (!result.status)
+                if (!result.success)
                 {
                     if (!string.IsNullOrEmpty(result.message))
                     {

@@ -92,11 +92,11 @@ namespace RenlaVio.v2.Views.Detail
             };
             _ = discussionTab.BindDataContext((DiscussionSection c) => c.Visible, (CmdbCiDetailViewModel m) => m.IsDiscssionVisible, DualBindingMode.OneWay);
             _ = discussionTab.BindDataContext((DiscussionSection c) => c.Ci, (CmdbCiDetailViewModel m) => m.Object, DualBindingMode.OneWay);
-            _ = primaryTabControl.Pages.Add(primaryTab);
-            _ = primaryTabControl.Pages.Add(discussionTab);
-            _ = primaryTabControl.Pages.Add(ciAttachmentsTab);
-            _ = primaryTabControl.Pages.Add(reqTab);
-            _ = primaryTabControl.Pages.Add(historyTab);
+            primaryTabControl.Pages.Add(primaryTab);
+            primaryTabControl.Pages.Add(discussionTab);
+            primaryTabControl.Pages.Add(ciAttachmentsTab);
+            primaryTabControl.Pages.Add(reqTab);
+            primaryTabControl.Pages.Add(historyTab);
             // The general tab is selected explicitly so that it opens first; the tabs appear in
             // the order they are added above.
             primaryTabControl.SelectedPage = primaryTab;
@@ -210,7 +210,7 @@ namespace RenlaVio.v2.Views.Detail
             };
             form.ToolBar.Items.Add(new ButtonToolItem
             {
-                Command = new Command(delegate
+                Command = new Eto.Forms.Command(delegate
                 {
                     simpleWebView.Print();
                 }),
@@ -263,7 +263,7 @@ namespace RenlaVio.v2.Views.Detail
             // command, so each entry appends its own property.
             foreach (CustomProperty availableCmdbProperty in Object.AvailableCmdbProperties)
             {
-                _ = buttonMenuItem.Items.Add(new Command(delegate
+                _ = buttonMenuItem.Items.Add(new Eto.Forms.Command(delegate
                 {
                     CustomProperty.AppendBaseProps(availableCmdbProperty);
                     // A freshly loaded item may carry no property list, so one is created before
@@ -281,7 +281,7 @@ namespace RenlaVio.v2.Views.Detail
                     MenuText = availableCmdbProperty.name
                 });
             }
-            _ = menu.Items.Add(buttonMenuItem);
+            menu.Items.Add(buttonMenuItem);
         }
     }
 }

@@ -1,16 +1,14 @@
 using Prilatix;
-using Prilatix.Helpers;
+using RenlaVio.v2.IStyle;
 using RenlaVio.v2.Controls;
 using RenlaVio.v2.Services;
 using RenlaVio.v2.ViewModels.Detail;
 using System;
 using System.Runtime.CompilerServices;
-using Eto.Serialization.Xaml;
 using RenlaVio.v2.Controls.Detail;
 using Prilatix;
 using System.ComponentModel.Design;
 using Eto.Forms;
-using RenlaVio.v2.Controls.Navigation;
 using Prilatix.Managers;
 namespace RenlaVio.v2.Views.Detail
 {

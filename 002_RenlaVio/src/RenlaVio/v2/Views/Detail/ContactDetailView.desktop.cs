@@ -1,13 +1,11 @@
 using Prilatix;
-using Prilatix.Helpers;
+using RenlaVio.v2.IStyle;
 using RenlaVio.v2.Controls;
 using RenlaVio.v2.ViewModels.Detail;
-using Eto.Serialization.Xaml;
 using RenlaVio.v2.Controls.Detail;
 using Prilatix;
 using System.ComponentModel.Design;
 using Eto.Forms;
-using RenlaVio.v2.Controls.Navigation;
 using Prilatix.Managers;
 
 namespace RenlaVio.v2.Views.Detail

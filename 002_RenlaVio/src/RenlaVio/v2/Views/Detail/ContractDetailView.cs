@@ -8,7 +8,6 @@ using RenlaVio.v2.Controls;
 using RenlaVio.v2.Controls.Detail;
 using RenlaVio.v2.Models;
 using RenlaVio.v2.Services;
-using RenlaVio.v2.Util;
 using RenlaVio.v2.ViewModels.Detail;
 using RenlaVio.v2.Views.FormField;
 using Eto;
@@ -268,7 +267,7 @@ namespace RenlaVio.v2.Views.Detail
             ContextMenu contextMenu = new ContextMenu();
             if (Prilatix.Acl.Access(Prilatix.Acl.Modules.fulfillment_record_general, Prilatix.Acl.Action.Create))
             {
-                Command command = new Command(async delegate
+                Eto.Forms.Command command = new Eto.Forms.Command(async delegate
                 {
                     // The record is opened only when creation returns a fill; a null result, such
                     // as a cancelled creation, opens nothing.
@@ -290,7 +289,7 @@ namespace RenlaVio.v2.Views.Detail
             // counts as disabled.
             if (Prilatix.Acl.Access(Prilatix.Acl.Modules.fulfillment_record_internal, Prilatix.Acl.Action.Create) && flag)
             {
-                Command command2 = new Command(async delegate
+                Eto.Forms.Command command2 = new Eto.Forms.Command(async delegate
                 {
                     // The second argument is passed as 0, unlike the invoice call, which has no
                     // such argument.

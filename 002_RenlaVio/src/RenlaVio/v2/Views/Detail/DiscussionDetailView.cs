@@ -72,7 +72,7 @@ namespace RenlaVio.v2.Views.Detail
             openRequest.BindDataContext(c => c.Visible, (DiscussionDetailViewModel m) => m.IsDiscussionVisible);
             toolbarLayout.Spacing = new Size(3, 0);
             toolbarLayout.BeginHorizontal();
-            toolbarLayout.AddCentered(openRequest,new Eto.Drawing.Padding(10,0,0,0),growx:false);
+            toolbarLayout.AddCentered(openRequest,new Eto.Drawing.Padding(10,0,0,0),xscale:false);
             toolbarLayout.AddSpace(true);
             webLink = new Panel
             {
@@ -121,7 +121,7 @@ namespace RenlaVio.v2.Views.Detail
             discussionTab.BindDataContext(c => c.Visible, (DiscussionDetailViewModel m) => m.IsDiscussionVisible);
             discussionTab.ShowRelatedDiscussion.BindDataContext(c => c.Checked, (DiscussionDetailViewModel m) => m.IsRelatedDiscssionEnabled);
 
-            attachmentsTab = new ReqAttachmentsTab(isDiscussion: true);
+            attachmentsTab = new ReqAttachmentsTab(true);
             attachmentsTab.BindDataContext(c => c.Object, (DiscussionDetailViewModel m) => m.Object);
             attachmentsTab.BindDataContext(c => c.IsRelatedDiscssionEnabled, (DiscussionDetailViewModel m) => m.IsRelatedDiscssionEnabled);
             attachmentsTab.BindDataContext(c => c.Visible, (DiscussionDetailViewModel m) => m.IsDiscussionVisible);

@@ -3,8 +3,7 @@ using RenlaVio.v2.Controls.Detail;
 using RenlaVio.v2.IStyle;
 using RenlaVio.v2.Services;
 using Prilatix;
-using Prilatix.FormCell;
-using Prilatix.Helpers;
+using static Prilatix.FormCell;
 using Prilatix.Managers;
 using Eto.Drawing;
 using Eto.Forms;
@@ -261,7 +260,7 @@ namespace RenlaVio.v2.Views.Detail
                 {
                     Items =
                     {
-                         new Command(new EventHandler<EventArgs>((object se2, EventArgs e2) =>
+                         new Eto.Forms.Command(new EventHandler<EventArgs>((object se2, EventArgs e2) =>
                          {
                              // The first menu entry is labelled to block notifications, so it
                              // passes true as blockNotify; the second passes false.
@@ -271,7 +270,7 @@ namespace RenlaVio.v2.Views.Detail
                         {
                             MenuText = Language.Translate("block_notification")
                         },
-                         new Command(new EventHandler<EventArgs>((object se2, EventArgs e2) =>
+                         new Eto.Forms.Command(new EventHandler<EventArgs>((object se2, EventArgs e2) =>
                          {
                              CompleteRequest(false);
                              return;

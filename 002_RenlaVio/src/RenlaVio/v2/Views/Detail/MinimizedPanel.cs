@@ -28,7 +28,7 @@ namespace RenlaVio.v2.Views.Detail {
         protected StackLayout layout;
         protected StackLayout listSectionToolbar;
         protected StackLayout navigationPanel;
-        protected INavigationService navigationService;
+        protected Services.INavigationService navigationService;
         protected Controls.ObjectSyncButton refreshButton;
         protected StackLayout rootlayout;
         protected DisabledPanel saveButton;
@@ -81,7 +81,7 @@ namespace RenlaVio.v2.Views.Detail {
         public event PropertyChangedEventHandler PropertyChanged;
         public MinimizedPanel() {
            
-            this.navigationService = new NavigationService();
+            this.navigationService = new Services.NavigationService();
             this.InitLayout();
             this.SetLayout();
         }
@@ -396,11 +396,11 @@ namespace RenlaVio.v2.Views.Detail {
             }
         }
         /// <summary>
-        /// Only records already InSync are refreshed. Anything else, including a null Object or one
+        /// Only records in sync (Unmodified) are refreshed. Anything else, including a null Object or one
         /// that is not an IOfflineObject, goes to the detail view's Hamburger handler instead.
         /// </summary>
         private void RefreshButton_MouseUp(object sender, MouseEventArgs e) {
-            if (this.Object is IOfflineObject o && o.mobile_sync == Prilatix.Enums.ObjectStatus.InSync) {
+            if (this.Object is IOfflineObject o && o.mobile_sync == Prilatix.Enums.ObjectStatus.Unmodified) {
 
                 DetailView?.RefreshButton_MouseUp(sender, e);
             }

@@ -9,6 +9,7 @@ using Eto.Forms;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using System.Timers;
 using Colors = Eto.Drawing.Colors;
 using Color = Eto.Drawing.Color;

@@ -1,6 +1,5 @@
 using RenlaVio.Controls;
 using RenlaVio.v2.Controls;
-using RenlaVio.v2.Helpers;
 using RenlaVio.v2.IStyle;
 using Eto.Drawing;
 using Eto.Forms;

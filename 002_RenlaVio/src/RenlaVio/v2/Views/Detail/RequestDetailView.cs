@@ -1,9 +1,6 @@
 using Prilatix;
-using Cdesk.DbSetting;
-using Prilatix.Enums;
-using Cdesk.FormFields;
+using static Prilatix.Enums;
 using RenlaVio.Controls;
-using RenlaVio.REST;
 using RenlaVio.v2.Controls;
 using RenlaVio.v2.Controls.Detail;
 using RenlaVio.v2.Dialogs;
@@ -19,7 +16,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Controls_Button = RenlaVio.v2.Controls.Button;
 using Controls_TextBox = RenlaVio.v2.Controls.TextBox;
 
 namespace RenlaVio.v2.Views.Detail
@@ -373,8 +369,8 @@ namespace RenlaVio.v2.Views.Detail
                 subTitle2.EnabledBackgroudnColor = PrilatixColors.HighlightColor;
                 title2.BindDataContext(c => c.Text, (DetailViewModel m) => m.Title);
 
-                var notificationReceiversPanel = new Panel() { Content = notificationReceivers, Size = controlIconSize, Padding = 4 };
-                notificationReceiversPanel.SetBorder(PrilatixColors.DefaultBorder, 1, 3);
+                var receiversPanel = new Panel() { Content = notificationReceivers, Size = controlIconSize, Padding = 4 };
+                receiversPanel.SetBorder(PrilatixColors.DefaultBorder, 1, 3);
 
                 webLink = new Panel
                 {
@@ -408,7 +404,7 @@ namespace RenlaVio.v2.Views.Detail
                         new StackLayoutItem() { Control = subTitle2, HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Center, Expand = true },
                         new StackLayoutItem() { Control = internalLbl, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center },
                         webLink,
-                        notificationReceiversPanel,
+                        receiversPanel,
                         allNotif,
                         cusNotif,
                         smsNotif,
@@ -695,7 +691,7 @@ namespace RenlaVio.v2.Views.Detail
         {
             if (Object.mobile_sync != ObjectStatus.New && (Object.notify_block + Object.notify_customer_block + Object.notify_sms_block) == 0)
             {
-                var cmd = new Command(async (s, e) => {
+                var cmd = new Eto.Forms.Command(async (s, e) => {
                     if (DataContext is RequestDetailViewModel m)
                     {
                         // Setting AllNotif to 1 before the save is what makes this save go out
@@ -737,7 +733,7 @@ namespace RenlaVio.v2.Views.Detail
             {
                 InovaObject obj = null;
                 if (Object != null)
-                    obj = Prilatix.EnumManager.RequestStatuses().FirstOrDefault(arg => arg.id is int && (int)arg.id == Object.req_status);
+                    obj = Prilatix.EnumManager.RequestStatuses(Object.req_status).FirstOrDefault(arg => arg.id is int && (int)arg.id == Object.req_status);
 
                 if (obj != null)
                 {
@@ -831,8 +827,8 @@ namespace RenlaVio.v2.Views.Detail
                 {
                     Items =
                     {
-                        new Command((se2, e2) => execQuickComplete(true)){ MenuText = Language.Translate("block_notification") },
-                        new Command((se2, e2) => execQuickComplete(false)){ MenuText = Language.Translate("allow_notification") },
+                        new Eto.Forms.Command((se2, e2) => execQuickComplete(true)){ MenuText = Language.Translate("block_notification") },
+                        new Eto.Forms.Command((se2, e2) => execQuickComplete(false)){ MenuText = Language.Translate("allow_notification") },
                     }
                 }.Show(sender as Control);
             }
@@ -853,7 +849,7 @@ namespace RenlaVio.v2.Views.Detail
 
             if (Acl.Access(Acl.Modules.fulfillment_record_general, Acl.Action.Create, false))
             {
-                var addFf = new Command(async (s, e) =>
+                var addFf = new Eto.Forms.Command(async (s, e) =>
                 {
                     var fill = await fillService.CreateInvoice(FillLink.Request, Object.id_company, Object.id);
 
@@ -870,7 +866,7 @@ namespace RenlaVio.v2.Views.Detail
 
             if (Acl.Access(Acl.Modules.fulfillment_record_internal, Acl.Action.Create, false) && hasInternal)
             {
-                var addint = new Command(async (s, e) =>
+                var addint = new Eto.Forms.Command(async (s, e) =>
                 {
                     var ffInternal = await fillService.CreateInternal(FillLink.Request, 0, Object.id_company, Object.id);
 
@@ -907,7 +903,7 @@ namespace RenlaVio.v2.Views.Detail
 
             if (Acl.Access(Acl.Modules.request_record, Acl.Action.Create, false))
             {
-                var addBlank = new Command(async (s, e) =>
+                var addBlank = new Eto.Forms.Command(async (s, e) =>
                 {
                     // A new request created from here is pre-linked to this one as "relates_to"
                     // before it opens.
@@ -929,7 +925,7 @@ namespace RenlaVio.v2.Views.Detail
 
             if (Acl.Access(Acl.Modules.request_reqCatalog, Acl.Action.Create, false))
             {
-                var addCatalog = new Command((s, e) =>
+                var addCatalog = new Eto.Forms.Command((s, e) =>
                 {
                     var catalog = new RequestCatalogForm()
                     {
@@ -948,7 +944,7 @@ namespace RenlaVio.v2.Views.Detail
 
             // Linking an existing request needs no ACL check, so this menu always has at least one
             // item.
-            var addExisting = new Command((s, e) => {
+            var addExisting = new Eto.Forms.Command((s, e) => {
 
                 var dialog = new LinkRequestDialog(Object.id);
                 // A minimized add icon sits at the right edge, so the dialog is shifted left by

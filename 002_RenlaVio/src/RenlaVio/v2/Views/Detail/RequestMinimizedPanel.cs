@@ -5,7 +5,7 @@ using RenlaVio.v2.IStyle;
 using RenlaVio.v2.Services;
 using RenlaVio.v2.ViewModels.Detail;
 using RenlaVio.v2.Views.Detail;
-using RenlaVio.v2.Views.FormField.RequestCompletionField;
+using static RenlaVio.v2.Views.FormField.RequestCompletionField;
 using RenlaVio.v2.Views.Minimized;
 using Eto.Drawing;
 using Eto.Forms;
@@ -123,7 +123,7 @@ namespace RenlaVio.v2.Views.Detail
                 HorizontalAlignment = HorizontalAlignment.Stretch
             });
             dynamicLayout.BeginVertical();
-            dynamicLayout.Add(sendList, xScale: true, yScale: false);
+            dynamicLayout.Add(sendList, xscale: true, yscale: false);
 
             // Fast completion needs three things: the global fastSolveRequest setting exists, it
             // is enabled, and the user has read access to the module. The null check must come
@@ -131,13 +131,13 @@ namespace RenlaVio.v2.Views.Detail
             // visibility binding below has no effect on layout.
             if (Prilatix.PrilatixApp.Config.GlobalSettings.request.fastSolveRequest != null && Prilatix.PrilatixApp.Config.GlobalSettings.request.fastSolveRequest.enabled && Acl.Access(Acl.Modules.request_fastsolverequest, Acl.Action.Read, false))
             {
-                dynamicLayout.AddCentered(fastCompleteButton, yScale: false, xScale: false);
+                dynamicLayout.AddCentered(fastCompleteButton, yscale: false, xscale: false);
             }
 
             // The accept and deny buttons are added without a gap so their rounded corners join.
             // Placing another control between them would break the split look.
-            dynamicLayout.AddCentered(acceptButton, yScale: false, xScale: false);
-            dynamicLayout.AddCentered(denyButton, yScale: false, xScale: false);
+            dynamicLayout.AddCentered(acceptButton, yscale: false, xscale: false);
+            dynamicLayout.AddCentered(denyButton, yscale: false, xscale: false);
             dynamicLayout.EndVertical();
 
             fastCompleteButton.BindDataContext(c => c.Visible, (RequestDetailViewModel m) => m.CanComplete);
@@ -166,7 +166,7 @@ namespace RenlaVio.v2.Views.Detail
                 },
             };
 
-            addFill = new ImageView() { Size = new Size(30, 30), Image = ResourcesManager.GetImage("ico-add-fill"), ToolTip = Language.Translate("main_add_ff") };
+            addFill = new MinimizedAddIcon() { Size = new Size(30, 30), Image = ResourcesManager.GetImage("ico-add-fill"), ToolTip = Language.Translate("main_add_ff") };
             addFill.BindDataContext(c => c.Visible, (RequestDetailViewModel m) => m.IsFillListVisible);
             // Each add button is placed in the toolbar only if the user has create rights. It is
             // still bound to list visibility either way, so a button left out of the toolbar stays
@@ -174,27 +174,27 @@ namespace RenlaVio.v2.Views.Detail
             if (Acl.Access(Acl.Modules.fulfillment_record, Acl.Action.Create, false) || Acl.Access(Acl.Modules.fulfillment_record_internal, Acl.Action.Create, false))
                 listSectionToolbar.Items.Add(addFill);
 
-            addTask = new ImageView() { Size = new Size(30, 30), Image = ResourcesManager.GetImage("ico-add-task"), ToolTip = Language.Translate("req_task_add_lbl") };
+            addTask = new MinimizedAddIcon() { Size = new Size(30, 30), Image = ResourcesManager.GetImage("ico-add-task"), ToolTip = Language.Translate("req_task_add_lbl") };
             addTask.BindDataContext(c => c.Visible, (RequestDetailViewModel m) => m.IsTaskListVisible);
             if (Acl.Access(Acl.Modules.task_record, Acl.Action.Create, false))
                 listSectionToolbar.Items.Add(addTask);
 
-            addWO = new ImageView() { Size = new Size(30, 30), Image = ResourcesManager.GetImage("ico-add-wo"), ToolTip = Language.Translate("prilatix_add_wo") };
+            addWO = new MinimizedAddIcon() { Size = new Size(30, 30), Image = ResourcesManager.GetImage("ico-add-wo"), ToolTip = Language.Translate("prilatix_add_wo") };
             addWO.BindDataContext(c => c.Visible, (RequestDetailViewModel m) => m.IsWorkOrderListVisible);
             if(Acl.Access(Acl.Modules.request_workorder_record, Acl.Action.Create, false))
                 listSectionToolbar.Items.Add(addWO);
 
-            addRelatedReq = new ImageView() { Size = new Size(30, 30), Image = ResourcesManager.GetImage("ico-add-req"), ToolTip = Language.Translate("request_to_request_relations") };
+            addRelatedReq = new MinimizedAddIcon() { Size = new Size(30, 30), Image = ResourcesManager.GetImage("ico-add-req"), ToolTip = Language.Translate("request_to_request_relations") };
             addRelatedReq.BindDataContext(c => c.Visible, (RequestDetailViewModel m) => m.IsReqRelationListVisible);
             // The related-request and file buttons have no ACL check and are always added to the
             // toolbar.
             listSectionToolbar.Items.Add(addRelatedReq);
 
-            addFile = new ImageView() { Size = new Size(30, 30), Image = ResourcesManager.GetImage("ico-add-file"), ToolTip = Language.Translate("attachments") };
+            addFile = new MinimizedAddIcon() { Size = new Size(30, 30), Image = ResourcesManager.GetImage("ico-add-file"), ToolTip = Language.Translate("attachments") };
             listSectionToolbar.Items.Add(addFile);
 
             dynamicLayout.BeginVertical();
-            dynamicLayout.Add(listSectionToolbar, xScale: true, yScale: true);
+            dynamicLayout.Add(listSectionToolbar, xscale: true, yscale: true);
             dynamicLayout.EndVertical();
 
             // The send panel starts hidden and sits beside dynamicLayout in rootlayout.

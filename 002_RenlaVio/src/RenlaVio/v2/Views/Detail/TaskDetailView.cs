@@ -188,7 +188,7 @@ namespace RenlaVio.v2.Views.Detail
 
             if (Acl.Access(Acl.Modules.fulfillment_record_general, Acl.Action.Create))
             {
-                var invCreate = new Command(async (s, args) =>
+                var invCreate = new Eto.Forms.Command(async (s, args) =>
                 {
                     // A null result means nothing was created, so nothing is opened.
                     var newFill = await fillService.CreateInvoice(FillLink.Task, Object.company_id, Object.id);
@@ -210,7 +210,7 @@ namespace RenlaVio.v2.Views.Detail
 
             if (Acl.Access(Acl.Modules.fulfillment_record_internal, Acl.Action.Create) && intDispEnabled)
             {
-                var disposalCreate = new Command(async (s, args) =>
+                var disposalCreate = new Eto.Forms.Command(async (s, args) =>
                 {
                     // The internal fulfilment is created with 0 as its second argument.
                     var newFill = await fillService.CreateInternal(FillLink.Task, 0, Object.company_id, Object.id);

@@ -184,7 +184,7 @@ namespace RenlaVio.v2.Views.Detail
             var menu = new ContextMenu();
             if (Acl.Access(Acl.Modules.fulfillment_record_general, Acl.Action.Create))
             {
-                var generalFill = new Command(async (s, args) =>
+                var generalFill = new Eto.Forms.Command(async (s, args) =>
                 {
                     // A request that is not found gives company 0 rather than failing.
                     var fill = await fillService.CreateInvoice(FillLink.WorkOrder, req?.id_company ?? 0, this.Object.id);
@@ -199,7 +199,7 @@ namespace RenlaVio.v2.Views.Detail
             // missing setting counts as disabled.
             if (Acl.Access(Acl.Modules.fulfillment_record_internal, Acl.Action.Create) && fillInvoiceEnabled)
             {
-                var internalFill = new Command(async (s, args) =>
+                var internalFill = new Eto.Forms.Command(async (s, args) =>
                 {
                     var fill = await fillService.CreateInternal(FillLink.WorkOrder, 0, req?.id_company ?? 0, this.Object.id);
                     if (fill != null)
@@ -213,7 +213,7 @@ namespace RenlaVio.v2.Views.Detail
             // One permitted option runs straight away with no menu; with none, the click does
             // nothing; with both, the menu is shown at the clicked control.
             if (menu.Items.Count == 1)
-                menu.Items[0].Command.Execute();
+                menu.Items[0].Command.Execute(null);
 
             else if (menu.Items.Count > 1)
                 menu.Show(sender as Control);

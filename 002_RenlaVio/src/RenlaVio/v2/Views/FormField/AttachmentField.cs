@@ -6,7 +6,6 @@ using Eto.Forms;
 
 using RenlaVio.v2.Controls;
 using RenlaVio.v2.IStyle;
-using RenlaVio.DataSources.Client;
 
 
 namespace RenlaVio.v2.Views.FormField

@@ -3,7 +3,6 @@ using System.Linq;
 
 using System.Runtime.CompilerServices;
 
-using RenlaVio.v2.Resources;
 
 using Eto.Forms;
 using Eto.Drawing;

@@ -6,12 +6,14 @@ using RenlaVio.v2.Services;
 using RenlaVio.v2.ViewModels.Detail;
 using Eto.Drawing;
 using Eto.Forms;
+using TextArea = Eto.Forms.TextArea;
 using Grpc.Core;
 using System;
 
 
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.Views.FormField
 {
@@ -38,7 +40,7 @@ namespace RenlaVio.v2.Views.FormField
         {
             // A cached set is reused when the same key has been built before, and it is expected
             // in the order stored below: accept, deny, layout.
-            if (Cache != null && Cache.TryGetValue<Control>(Key, out var controls))
+            if (Cache != null && Cache.TryGetValue(Key, out var controls))
             {
                 acceptButton = controls[0] as RoundedImageButton;
                 denyButton = controls[1] as RoundedImageButton;

@@ -1,6 +1,7 @@
 using RenlaVio.v2.Controls;
 using Eto.Drawing;
 using Eto.Forms;
+using TextBox = Eto.Forms.TextBox;
 using System;
 using System.Collections.Generic;
 using Prilatix;
@@ -44,7 +45,7 @@ namespace RenlaVio.v2.Views.FormField
         {
             // A cached set is expected in the order stored below: icon, add button, label, title
             // row, value list.
-            if (Cache != null && Cache.TryGetValue<Control>(Key, out var controls))
+            if (Cache != null && Cache.TryGetValue(Key, out var controls))
             {
                 addIcon = controls[0] as ImageView;
                 addBorder = controls[1] as Panel;

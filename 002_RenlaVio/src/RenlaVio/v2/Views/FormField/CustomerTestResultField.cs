@@ -1,10 +1,7 @@
-using RenlaVio.Application;
 using RenlaVio.Controls;
 using RenlaVio.v2;
 using RenlaVio.v2.Controls;
-using RenlaVio.v2.Helpers;
 using RenlaVio.v2.IStyle;
-using RenlaVio.v2.Models.MVVM;
 using RenlaVio.v2.Services;
 
 using RenlaVio.v2.ViewModels;
@@ -14,15 +11,15 @@ using static Prilatix.Request;
 using System;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using static Prilatix.Contracts;
 
 using RenlaVio.v2.Views;
-using RenlaVio.Assets;
 using Eto.Drawing;
 using Eto.Forms;
+using TextArea = Eto.Forms.TextArea;
 
 namespace RenlaVio.v2.Views.FormField {
     /// <summary>

@@ -1,11 +1,9 @@
 using RenlaVio.v2.Controls;
-using RenlaVio.v2.Helpers;
 using System;
 using System.Collections.Generic;
 using Eto.Drawing;
 using Eto.Forms;
 using RenlaVio.v2;
-using RenlaVio.v2.Models.MVVM;
 using Prilatix;
 using RenlaVio.v2.IStyle;
 using System.Linq;

@@ -110,7 +110,7 @@ namespace RenlaVio.v2.Views.FormField
                 if (newRow)
                 {
                     layout.BeginVertical();
-                    layout.BeginHorizontal(spacing: true);
+                    layout.BeginHorizontal(true);
                 }
 
                 layout.AddCentered(formField.TitleLbl);

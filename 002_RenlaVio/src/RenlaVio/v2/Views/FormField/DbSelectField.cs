@@ -144,7 +144,7 @@ namespace RenlaVio.v2.Views.FormField
                 if (newRow)
                 {
                     layout.BeginVertical();
-                    layout.BeginHorizontal(spacing: true);
+                    layout.BeginHorizontal(true);
                 }
                 // The title narrows by 28 when an icon is present, so the label plus the icon take
                 // roughly the width of a plain 150-wide title.

@@ -132,7 +132,7 @@ namespace RenlaVio.v2.Views.FormField
                 // Each entry is inserted at index 0, so later entries appear above earlier ones.
                 // Work order entries end up above request entries, and text entries above title
                 // entries.
-                Command req_title = new Command(new EventHandler<EventArgs>((object sender, EventArgs e) =>
+                Eto.Forms.Command req_title = new Eto.Forms.Command(new EventHandler<EventArgs>((object sender, EventArgs e) =>
                 {
                     string insertText = req.Header + " / " + req.req_title;
                     // The text is appended with no separator. OnDataChanged runs after the
@@ -145,7 +145,7 @@ namespace RenlaVio.v2.Views.FormField
                 };
                 c.Items.Add(req_title, 0);
 
-                Command req_text = new Command(new EventHandler<EventArgs>((object sender, EventArgs e) =>
+                Eto.Forms.Command req_text = new Eto.Forms.Command(new EventHandler<EventArgs>((object sender, EventArgs e) =>
                 {
                     // ConvertHtml yields plain text. Leading line breaks are trimmed so the body
                     // joins straight onto existing text. A null result appends nothing.
@@ -161,7 +161,7 @@ namespace RenlaVio.v2.Views.FormField
 
             if (wo != null)
             {
-                Command wo_title = new Command(new EventHandler<EventArgs>((object sender, EventArgs e) =>
+                Eto.Forms.Command wo_title = new Eto.Forms.Command(new EventHandler<EventArgs>((object sender, EventArgs e) =>
                 {
                     string insertText = "CDWO-" + wo.number.ToString() + " / " + HtmlConverter.ConvertHtml(wo.name);
                     this.Data = this.Data?.ToString() + insertText;
@@ -172,7 +172,7 @@ namespace RenlaVio.v2.Views.FormField
                 };
                 c.Items.Add(wo_title, 0);
 
-                Command wo_text = new Command(new EventHandler<EventArgs>((object sender, EventArgs e) =>
+                Eto.Forms.Command wo_text = new Eto.Forms.Command(new EventHandler<EventArgs>((object sender, EventArgs e) =>
                 {
                     string insertText = HtmlConverter.ConvertHtml(wo.description)?.TrimStart('\n', '\r');
                     this.Data = this.Data?.ToString() + insertText;

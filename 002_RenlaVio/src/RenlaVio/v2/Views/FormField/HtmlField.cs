@@ -92,7 +92,7 @@ namespace RenlaVio.v2.Views.FormField
 					Key = Key,
 				};
 
-				Controls = new[] { titleLbl, htmlEditor, };
+				Controls = new Control[] { titleLbl, htmlEditor, };
 			}
 
 			// Set on both paths so a reused editor reports uploads and removals to this field, not

@@ -50,6 +50,7 @@ namespace RenlaVio.v2.Views.FormField
 				entryBox = new MultiEntryBox()
 				{
 					AddNewRecordFunc = AddNewRecordFunc,
+					ReturnFullObject = ReturnFullObject,
 					TextColor = TextColor,
 					Font = Font,
 					BackgroundColor = BackgroundColor,
@@ -60,7 +61,7 @@ namespace RenlaVio.v2.Views.FormField
 					Visible = Visible,
 				}.Margin(0, 0, 0, 10);
 
-				Controls = new[] { titleLbl, entryBox, };
+				Controls = new Control[] { titleLbl, entryBox, };
 			}
 
 			titleLbl.Bind(c => c.Text, this, m => m.ViewTitle);

@@ -1,6 +1,5 @@
 using Eto.Forms;
 using Newtonsoft.Json;
-using static Prilatix.Utilities;
 
 namespace RenlaVio.v2.Views.FormField
 {

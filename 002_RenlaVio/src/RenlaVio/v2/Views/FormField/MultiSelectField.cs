@@ -6,7 +6,6 @@ using RenlaVio.v2.Controls;
 using RenlaVio.v2.IStyle;
 using Prilatix;
 using System.Runtime.CompilerServices;
-using Prilatix.ViewModels;
 using RenlaVio.v2.Controls.Select;
 
 namespace RenlaVio.v2.Views.FormField

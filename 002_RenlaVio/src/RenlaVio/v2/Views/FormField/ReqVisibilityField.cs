@@ -74,7 +74,8 @@ namespace RenlaVio.v2.Views.FormField
         {
             // The cache holds controls under Key in a fixed order: title, layout, internal box,
             // regular box, icon. The reuse branch and the array built below must keep that order.
-            var cc = Cache != null && Cache.TryGetValue(Key, out var c);
+            Control[] c = null;
+            var cc = Cache != null && Cache.TryGetValue(Key, out c);
             //*****************
             //*** Title label
             //*****************
@@ -215,7 +216,7 @@ namespace RenlaVio.v2.Views.FormField
                 else
                     formField.Layout.Width = 150;
 
-                layout.AddCentered(formField.Layout, true);
+                layout.AddCentered(formField.Layout, xscale: true, horizontalCenter: false);
 
                 if (rowEnd)
                 {

@@ -1,14 +1,13 @@
 using System;
 using Eto.Drawing;
 using Eto.Forms;
+using TextArea = Eto.Forms.TextArea;
 using RenlaVio.Controls;
 using RenlaVio.v2.Controls;
 using RenlaVio.v2.IStyle;
 using Prilatix;
 using System.Runtime.CompilerServices;
-using Prilatix.ViewModels;
 using Request = Prilatix.Request;
-using RenlaVio.v2.Views.Controls;
 
 namespace RenlaVio.v2.Views.FormField
 {
@@ -47,7 +46,7 @@ namespace RenlaVio.v2.Views.FormField
             }
             else
             {
-                acceptButton = new RoundedImageButton(CornerStyle.Button)
+                acceptButton = new RoundedImageButton(RoundedButtonType.Button)
                 {
                     TextColor = Eto.Drawing.Colors.White,
                     Padding = new Eto.Drawing.Padding(10, 4),
@@ -56,7 +55,7 @@ namespace RenlaVio.v2.Views.FormField
                     Text = Language.Translate("req_status_accept"),
                 };
 
-                denyButton = new RoundedImageButton(CornerStyle.Button)
+                denyButton = new RoundedImageButton(RoundedButtonType.Button)
                 {
                     TextColor = Eto.Drawing.Colors.White,
                     Padding = new Eto.Drawing.Padding(10, 4),
@@ -194,7 +193,8 @@ namespace RenlaVio.v2.Views.FormField
                     Font = FormHelper.PoppinsRegular,
                     TextColor = PrilatixColors.DefaultForeground,
                     BackgroundColor = Colors.Transparent
-                }.SetPlainEditableStyle();
+                };
+                note.SetPlainEditableStyle();
 
                 _radioButtonList = new RadioButtonList
                 {
@@ -237,7 +237,7 @@ namespace RenlaVio.v2.Views.FormField
 
                 layout.EndVertical();
 
-                button = new RoundedImageButton(CornerStyle.Button)
+                button = new RoundedImageButton(RoundedButtonType.Button)
                 {
                     BackgroundColor = PrilatixColors.NotificationBoxSuccess,
                     Text = Language.Translate("req_status_accept"),
@@ -319,7 +319,8 @@ namespace RenlaVio.v2.Views.FormField
                     Font = FormHelper.PoppinsRegular,
                     TextColor = PrilatixColors.DefaultForeground,
                     BackgroundColor = Colors.Transparent
-                }.SetPlainEditableStyle();
+                };
+                note.SetPlainEditableStyle();
                 layout.BeginVertical(new Padding(10, 10, 10, 5), xscale: true, yscale: true);
                 layout.Add(lbl = new Label
                 {
@@ -339,7 +340,7 @@ namespace RenlaVio.v2.Views.FormField
                 }, true, true);
                 layout.EndVertical();
 
-                button = new RoundedImageButton(CornerStyle.Button)
+                button = new RoundedImageButton(RoundedButtonType.Button)
                 {
                     BackgroundColor = PrilatixColors.NotificationBoxError,
                     Text = Language.Translate("req_status_deny"),

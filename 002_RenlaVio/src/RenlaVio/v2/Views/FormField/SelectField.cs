@@ -32,7 +32,8 @@ namespace RenlaVio.v2.Views.FormField
         {
             // Cache entries hold title, select box and icon in that order, the same order as the
             // array built below.
-            var cc = Cache != null && Cache.TryGetValue(Key, out var c);
+            Control[] c = null;
+            var cc = Cache != null && Cache.TryGetValue(Key, out c);
             //*****************
             //*** Title label
             //*****************
@@ -79,11 +80,11 @@ namespace RenlaVio.v2.Views.FormField
 
             //BINDINGS
             icon?.Bind(c => c.Visible, this, m => m.Visible, DualBindingMode.OneWay);
-            titleLbl.Bind(c => c.Text, this, m => m.ViewTitle, DualBindingMode.OneWayToSource);
+            titleLbl.Bind(c => c.Text, this, m => m.ViewTitle, DualBindingMode.TwoWay);
             titleLbl.Bind(c => c.Visible, this, m => m.Visible, DualBindingMode.OneWay);
             icon?.Bind(c => c.Visible, this, m => m.Visible, DualBindingMode.OneWay);
 
-            selectBox.TempBindings.Add(selectBox.Bind(c => c.Placeholder, this, m => m.ViewTitle, DualBindingMode.OneWayToSource));
+            selectBox.TempBindings.Add(selectBox.Bind(c => c.Placeholder, this, m => m.ViewTitle, DualBindingMode.TwoWay));
             selectBox.TempBindings.Add(selectBox.Bind(c => c.Visible, this, m => m.Visible, DualBindingMode.OneWay));
             selectBox.TempBindings.Add(selectBox.Bind(c => c.Enabled, this, m => m.Enabled, DualBindingMode.OneWay));
 
@@ -93,13 +94,13 @@ namespace RenlaVio.v2.Views.FormField
             // they exist and a value read straight after may still be missing.
             _ = Task.Run(() =>
             {
-                selectBox.TempBindings.Add(selectBox.Bind(c => c.InovaSource, this, m => m.DataSet, DualBindingMode.OneWayToSource));
-                selectBox.TempBindings.Add(selectBox.Bind(c => c.StringValue, this, m => m.StringValue, DualBindingMode.OneWayToSource));
+                selectBox.TempBindings.Add(selectBox.Bind(c => c.InovaSource, this, m => m.DataSet, DualBindingMode.TwoWay));
+                selectBox.TempBindings.Add(selectBox.Bind(c => c.StringValue, this, m => m.StringValue, DualBindingMode.TwoWay));
 
                 // UseStringKey must be set before InitControls runs, because it decides once which
                 // key property is bound to Data.
-                if (UseStringKey) selectBox.TempBindings.Add(selectBox.Bind(c => c.SelectedKey, this, m => m.Data, DualBindingMode.OneWayToSource));
-                else selectBox.TempBindings.Add(selectBox.Bind(c => c.SelectedIntKey, this, m => m.Data, DualBindingMode.OneWayToSource));
+                if (UseStringKey) selectBox.TempBindings.Add(selectBox.Bind(c => c.SelectedKey, this, m => m.Data, DualBindingMode.TwoWay));
+                else selectBox.TempBindings.Add(selectBox.Bind(c => c.SelectedIntKey, this, m => m.Data, DualBindingMode.TwoWay));
             });
         }
         /// <summary>
@@ -108,11 +109,11 @@ namespace RenlaVio.v2.Views.FormField
         /// </summary>
         private void AddDataBindings()
         {
-            selectBox.TempBindings.Add(selectBox.Bind(c => c.InovaSource, this, m => m.DataSet, DualBindingMode.OneWayToSource));
-            selectBox.TempBindings.Add(selectBox.Bind(c => c.StringValue, this, m => m.StringValue, DualBindingMode.OneWayToSource));
+            selectBox.TempBindings.Add(selectBox.Bind(c => c.InovaSource, this, m => m.DataSet, DualBindingMode.TwoWay));
+            selectBox.TempBindings.Add(selectBox.Bind(c => c.StringValue, this, m => m.StringValue, DualBindingMode.TwoWay));
 
-            if (UseStringKey) selectBox.TempBindings.Add(selectBox.Bind(c => c.SelectedKey, this, m => m.Data, DualBindingMode.OneWayToSource));
-            else selectBox.TempBindings.Add(selectBox.Bind(c => c.SelectedIntKey, this, m => m.Data, DualBindingMode.OneWayToSource));
+            if (UseStringKey) selectBox.TempBindings.Add(selectBox.Bind(c => c.SelectedKey, this, m => m.Data, DualBindingMode.TwoWay));
+            else selectBox.TempBindings.Add(selectBox.Bind(c => c.SelectedIntKey, this, m => m.Data, DualBindingMode.TwoWay));
         }
 
         protected override void OnVisibleChanged()
@@ -144,7 +145,7 @@ namespace RenlaVio.v2.Views.FormField
                 if (formField.Icon != null)
                     layout.AddCentered(formField.Icon);
 
-                layout.AddCentered(formField.SelectBox, true);
+                layout.AddCentered(formField.SelectBox, xscale: true, horizontalCenter: false);
 
                 if (layout.Tag is int i && i > 1)
                 {

@@ -1,5 +1,5 @@
 using Prilatix;
-using Prilatix.Helpers;
+using RenlaVio.v2.IStyle;
 using RenlaVio.Controls;
 using RenlaVio.v2.Controls;
 using System;
@@ -40,11 +40,11 @@ namespace RenlaVio.v2.Views.FormField
                 layout = array[3] as StackLayout;
 
                 titleLbl.Unbind();
-                // Clears the layout bindings held by this field from the field's Bindings.
+                // Clears the layout bindings held by this field from the layout's Bindings.
                 foreach(var b in TempBindings)
                 {
                     b.Unbind();
-                    Bindings.Remove(b);
+                    layout.Bindings.Remove(b);
                 }
                 TempBindings.Clear();
 

@@ -35,7 +35,8 @@ namespace RenlaVio.v2.Views.FormField
 
         protected override void InitControls()
         {
-            var cc = Cache != null && Cache.TryGetValue(Key, out var c);
+            Control[] c = null;
+            var cc = Cache != null && Cache.TryGetValue(Key, out c);
             //*****************
             //*** Title label
             //*****************
@@ -43,7 +44,7 @@ namespace RenlaVio.v2.Views.FormField
             {
                 // The cache holds label then tag control. Only the tag control is unbound, so
                 // bindings already on the reused label stay attached.
-                label = c[0] as FormLabel;
+                label = c[0] as Label;
                 tagControl = c[1] as TagControl;
                 tagControl.Unbind();
                 Controls = c;
@@ -71,7 +72,7 @@ namespace RenlaVio.v2.Views.FormField
 
 
             //BINDINGS
-            label.Bind(c => c.Text, this, m => m.ViewTitle, DualBindingMode.OneWayToSource);
+            label.Bind(c => c.Text, this, m => m.ViewTitle, DualBindingMode.TwoWay);
             label.Bind(c => c.Visible, this, m => m.Visible, DualBindingMode.OneWay);
             tagControl.Bind(c => c.Visible, this, m => m.Visible, DualBindingMode.OneWay);
             tagControl.Bind(c => c.Enabled, this, m => m.Enabled, DualBindingMode.OneWay);
@@ -102,7 +103,7 @@ namespace RenlaVio.v2.Views.FormField
                 layout.Add(formField.Label);
                 layout.BeginHorizontal();
                 layout.Add(new Panel { Height = 2, Width = 120, BackgroundColor = PrilatixColors.AccentColor,Style = "rounded" }, false);
-                layout.AddCentered(new Panel { Height = 1, BackgroundColor = PrilatixColors.DefaultBorder, Style = "rounded" }, true);
+                layout.AddCentered(new Panel { Height = 1, BackgroundColor = PrilatixColors.DefaultBorder, Style = "rounded" }, xscale: true, horizontalCenter: false);
                 layout.EndHorizontal();
                 layout.EndVertical();
                 // The tag control is added so it expands both across and down in the outer block.

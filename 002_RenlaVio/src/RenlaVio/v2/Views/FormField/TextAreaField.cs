@@ -4,7 +4,7 @@ using System.Linq;
 using Eto.Drawing;
 using Eto.Forms;
 using Prilatix;
-using Prilatix.Helpers;
+using RenlaVio.v2.IStyle;
 using RenlaVio.v2.Controls;
 using TextArea = RenlaVio.v2.Controls.TextArea;
 

@@ -1,5 +1,5 @@
 using Prilatix;
-using Prilatix.Helpers;
+using RenlaVio.v2.IStyle;
 using RenlaVio.v2.Controls;
 using Eto.Drawing;
 using Eto.Forms;

@@ -18,7 +18,7 @@ namespace RenlaVio.v2.Views.ListRow
     {
         private ListSectionColumn col;
         private CmdbCi item;
-        private readonly INavigationService navigationService;
+        private readonly Services.INavigationService navigationService;
         /// <summary>
         /// Static caches shared by all rows, so each group or type name is read from the repository
         /// only once per process; entries are never removed, so later renames are not shown.
@@ -29,7 +29,7 @@ namespace RenlaVio.v2.Views.ListRow
 
         public CiListRow()
         {
-            navigationService = new NavigationService();
+            navigationService = new Services.NavigationService();
         }
 
         public override void LoadData(CmdbCi item, ListSectionColumn col)

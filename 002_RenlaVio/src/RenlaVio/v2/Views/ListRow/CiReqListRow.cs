@@ -15,12 +15,12 @@ namespace RenlaVio.v2.Views.ListRow
     {
         private ListSectionColumn col;
         private RequestToCIRelations item;
-        private readonly INavigationService navigationService;
+        private readonly Services.INavigationService navigationService;
 
 
         public CiReqListRow()
         {
-            navigationService = new NavigationService();
+            navigationService = new Services.NavigationService();
         }
 
         public override void LoadData(RequestToCIRelations item, ListSectionColumn col)

@@ -4,6 +4,7 @@ using RenlaVio.v2.IStyle;
 using RenlaVio.v2.Services;
 using Eto.Drawing;
 using Eto.Forms;
+using TextBox = Eto.Forms.TextBox;
 
 namespace RenlaVio.v2.Views.ListRow
 {
@@ -21,14 +22,14 @@ namespace RenlaVio.v2.Views.ListRow
         private Contact item;
         private TextBox label;
         private StackLayout layout;
-        private readonly INavigationService navigationService;
+        private readonly Services.INavigationService navigationService;
         
         
         
         
         public ContactListRow()
         {
-            navigationService = new NavigationService();
+            navigationService = new Services.NavigationService();
             contactService = new ContactService();
             InitLayout();
         }

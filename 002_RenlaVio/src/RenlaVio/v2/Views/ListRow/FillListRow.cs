@@ -14,12 +14,12 @@ namespace RenlaVio.v2.Views.ListRow
     public class FillListRow : ItemListRow1<BaseFill>
     {
         private ListSectionColumn col;
-        private readonly INavigationService navigationService;
+        private readonly Services.INavigationService navigationService;
         private BaseFill obj;
 
         public FillListRow()
         {
-            navigationService = new NavigationService();
+            navigationService = new Services.NavigationService();
         }
 
         public override void LoadData(BaseFill item, ListSectionColumn col)

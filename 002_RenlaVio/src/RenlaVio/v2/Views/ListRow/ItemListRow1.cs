@@ -2,6 +2,7 @@ using RenlaVio.v2.Controls;
 using RenlaVio.v2.IStyle;
 using Eto.Drawing;
 using Eto.Forms;
+using TextBox = Eto.Forms.TextBox;
 
 namespace RenlaVio.v2.Views.ListRow
 {

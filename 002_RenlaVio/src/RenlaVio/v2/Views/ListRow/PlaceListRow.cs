@@ -20,12 +20,12 @@ namespace RenlaVio.v2.Views.ListRow
         private CmdbCi item;
         private Label label;
         private StackLayout layout;
-        private readonly INavigationService navigationService;
+        private readonly Services.INavigationService navigationService;
         
         
         public PlaceListRow()
         {
-            navigationService = new NavigationService();
+            navigationService = new Services.NavigationService();
             cmdbService = new CmdbService();
             InitLayout();
         }

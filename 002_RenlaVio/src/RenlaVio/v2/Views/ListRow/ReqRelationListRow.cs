@@ -17,12 +17,12 @@ namespace RenlaVio.v2.Views.ListRow
     public class ReqRelationListRow : ItemListRow1<RequestToRequestRelations>
     {
         private ListSectionColumn col;
-        private INavigationService navigationService;
+        private Services.INavigationService navigationService;
         private int reqId;
 
         public ReqRelationListRow()
         {
-            navigationService = new NavigationService();
+            navigationService = new Services.NavigationService();
         }
 
         public override void LoadData(RequestToRequestRelations item, ListSectionColumn col)

@@ -14,11 +14,11 @@ namespace RenlaVio.v2.Views.ListRow
     {
         private ListSectionColumn col;
         private Task item;
-        private INavigationService navigationService;
+        private Services.INavigationService navigationService;
 
         public TaskListRow()
         {
-            navigationService = new NavigationService();
+            navigationService = new Services.NavigationService();
         }
 
         public override void LoadData(Task item, ListSectionColumn col)

@@ -15,11 +15,11 @@ namespace RenlaVio.v2.Views.ListRow
     {
         private ListSectionColumn col;
         private WorkOrder item;
-        private INavigationService navigationService;
+        private Services.INavigationService navigationService;
 
         public WorkOrderListRow()
         {
-            navigationService = new NavigationService();
+            navigationService = new Services.NavigationService();
         }
 
         public override void LoadData(WorkOrder item, ListSectionColumn col)

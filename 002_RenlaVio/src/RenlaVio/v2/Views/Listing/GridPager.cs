@@ -4,7 +4,7 @@ using RenlaVio.v2.ViewModels.Listing;
 using Eto.Drawing;
 using Eto.Forms;
 using ValroRo;
-using MainGridView;
+using static RenlaVio.v2.Views.Listing.MainGridView;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

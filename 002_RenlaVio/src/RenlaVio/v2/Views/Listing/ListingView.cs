@@ -1,7 +1,5 @@
 using System;
-using RenlaVio.v2.Controls.Filter;
 using RenlaVio.v2.Controls.Listing;
-using RenlaVio.v2.Interfaces.Listing;
 using RenlaVio.v2.IStyle;
 using RenlaVio.v2.Models;
 using RenlaVio.v2.ViewModels.Listing;

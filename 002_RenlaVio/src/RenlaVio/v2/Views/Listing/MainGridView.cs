@@ -1,5 +1,5 @@
 using Prilatix;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using RenlaVio.Controls;
 using RenlaVio.v2.Controls;
 using RenlaVio.v2.Models;
@@ -10,6 +10,7 @@ using Eto.Forms;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 
 namespace RenlaVio.v2.Views.Listing
@@ -40,7 +41,7 @@ namespace RenlaVio.v2.Views.Listing
 
         private GridPager gridPager;
 
-        private INavigationService navigationService;
+        private Services.INavigationService navigationService;
 
         private NavButton nextBtn;
 
@@ -196,7 +197,7 @@ namespace RenlaVio.v2.Views.Listing
 
         public MainGridView()
         {
-            navigationService = new NavigationService();
+            navigationService = new Services.NavigationService();
 
             InitLayout();
 

@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Eto.Forms;
 using Eto.Drawing;
 using RenlaVio.v2.Controls;

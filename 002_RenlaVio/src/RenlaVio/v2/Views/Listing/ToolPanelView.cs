@@ -107,7 +107,7 @@ namespace RenlaVio.v2.Views.Listing
             Add(tabControl, true, true);
             EndVertical();
 
-            BindDataContext(c => c.Width, (ListingViewModel m) => m.ToolPanelWidth, DualBindingMode.TwoWay);
+            this.BindDataContext(c => c.Width, (ListingViewModel m) => m.ToolPanelWidth, DualBindingMode.TwoWay);
             titleLbl.BindDataContext(c => c.Visible, (ListingViewModel m) => m.ToolPanelExpanded);
             tabControl.BindDataContext(c => c.Visible, (ListingViewModel m) => m.ToolPanelExpanded, DualBindingMode.TwoWay);
         }

@@ -251,7 +251,7 @@ namespace RenlaVio.v2.Views.Listing
                 }
                 return item2;
             }
-            if (item is CheckToolItem checkItem)
+            if (item is RenlaVio.v2.Models.CheckToolItem checkItem)
             {
                 var control = new RenlaVio.v2.Controls.Listing.CheckToolItem();
 

@@ -4,7 +4,6 @@ using RenlaVio.v2.Controls;
 using RenlaVio.v2.IStyle;
 using RenlaVio.v2.Services;
 using RenlaVio.v2.ViewModels.Listing;
-using RenlaVio.v2.Views.Dialogs;
 using Eto.Forms;
 using System;
 using System.ComponentModel;
@@ -41,7 +40,7 @@ namespace RenlaVio.v2.Views.Listing
         private ICmdbService cmdbService;
         private DisucssionPreviewRow disucssionPreviewRow;
         private DynamicLayout dynamicLayout;
-        private INavigationService navigationService;
+        private Services.INavigationService navigationService;
         private Eto.Drawing.Padding PagePadding;
         private ListBox requestList;
         private GroupBox selectedRequestGroup;
@@ -59,7 +58,7 @@ namespace RenlaVio.v2.Views.Listing
             this.PagePadding = new Eto.Drawing.Padding(5, 5, 5, 10);
             InitLayout();
 
-            this.navigationService = new NavigationService();
+            this.navigationService = new Services.NavigationService();
             this.cmdbService = new CmdbService();
             DataContext = ViewModel = new VeltanorDiscussionViewModel();
         }
@@ -134,7 +133,7 @@ namespace RenlaVio.v2.Views.Listing
                         // The row is made visible before its content is loaded.
                         disucssionPreviewRow.Visible = true;
 
-                        await disucssionPreviewRow.InitAsync(SelectedRequest, disc);
+                        await disucssionPreviewRow.InitAsync(SelectedRequest, disc, default(System.Threading.CancellationToken));
                     }
                     else
                     {

@@ -25,7 +25,7 @@ namespace RenlaVio.v2.Views.Listing
         private DynamicLayout dynamicLayout;
         
         private ListBox listBox;
-        private INavigationService navigationService;
+        private Services.INavigationService navigationService;
         private Label noItems;
         private RoundedImageButton openBtn;
         private Padding PagePadding = new Padding(5, 5, 5, 10);
@@ -35,7 +35,7 @@ namespace RenlaVio.v2.Views.Listing
         {
             InitLayout();
 
-            navigationService = new NavigationService();
+            navigationService = new Services.NavigationService();
         }
 
         public IListItem VeltanorSelectedItem

@@ -9,8 +9,7 @@ using RenlaVio.v2.IStyle;
 using System;
 using System.Runtime.CompilerServices;
 using Prilatix;
-using Prilatix.PrilatixApp.Config;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 
 namespace RenlaVio.v2.Views.Minimized
 {
@@ -92,7 +91,7 @@ namespace RenlaVio.v2.Views.Minimized
             dynamicLayout.AddCentered(cancelButton2);
             // Added only when fast solving is enabled in settings and the user can read that
             // module. A null fastSolveRequest counts as disabled.
-            if (GlobalSettings.request.fastSolveRequest?.enabled == true && Acl.Access(Acl.Modules.request_fastsolverequest, Acl.Action.Read))
+            if (PrilatixApp.Config.GlobalSettings.request.fastSolveRequest?.enabled == true && Acl.Access(Acl.Modules.request_fastsolverequest, Acl.Action.Read))
             {
                 dynamicLayout.AddCentered(fastCompleteButton);
             }
@@ -170,7 +169,7 @@ namespace RenlaVio.v2.Views.Minimized
         {
             // Both menu choices complete the ticket. With notify off in settings, or no discussion
             // view model, it completes at once with notifications blocked.
-            if (DataContext is DiscussionDetailViewModel dd && GlobalSettings.request.fastSolveRequest.notify)
+            if (DataContext is DiscussionDetailViewModel dd && PrilatixApp.Config.GlobalSettings.request.fastSolveRequest.notify)
             {
                 // Each Command is added with a second value of 0, which is the order value given
                 // with the item.
@@ -178,11 +177,11 @@ namespace RenlaVio.v2.Views.Minimized
                 {
                     Items =
                     {
-                        {new Command((se,e2) => FastCompleteRequest(true))
+                        {new Eto.Forms.Command((se,e2) => FastCompleteRequest(true))
                         {
                             MenuText = Language.Translate("block_notification")
                         },0},
-                        {new Command((se,e2) => FastCompleteRequest(false))
+                        {new Eto.Forms.Command((se,e2) => FastCompleteRequest(false))
                         {
                             MenuText = Language.Translate("allow_notification")
                         },0}
@@ -216,11 +215,11 @@ namespace RenlaVio.v2.Views.Minimized
                 {
                     // Internal records need both the settings switch and the create right. A
                     // missing setting counts as disabled.
-                    bool fillIntAllowed = GlobalSettings.fill?._internal?.enabled ?? false;
+                    bool fillIntAllowed = PrilatixApp.Config.GlobalSettings.fill?._internal?.enabled ?? false;
                     var menu = new ContextMenu();                    
                     if (Acl.Access(Acl.Modules.fulfillment_record_general, Acl.Action.Create))
                     {
-                        Command fullAdd = new Command(async (s, a) =>
+                        Eto.Forms.Command fullAdd = new Eto.Forms.Command(async (s, a) =>
                         {
                             // Creation may return null, for example when it is not completed; the
                             // record is opened only when one comes back.
@@ -236,7 +235,7 @@ namespace RenlaVio.v2.Views.Minimized
                     // Both sides are bool, so the non-short-circuit & gives the same result as &&.
                     if (Acl.Access(Acl.Modules.fulfillment_record_internal, Acl.Action.Create) & fillIntAllowed)
                     {
-                        Command miniAdd = new Command(async (s, a) =>
+                        Eto.Forms.Command miniAdd = new Eto.Forms.Command(async (s, a) =>
                         {
                             // The zero passed here is an argument of CreateInternal and is not
                             // otherwise given meaning in this panel.
