@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Prilatix;
 using Eto.Drawing;
 using Eto.Forms;
@@ -208,7 +209,7 @@ namespace RenlaVio.v2.Views
 
         private void SetLocation()
         {
-            this.SetModalOnScreen();
+            PrilatixForm2.SetModalOnScreen(this);
         }
     }
 }

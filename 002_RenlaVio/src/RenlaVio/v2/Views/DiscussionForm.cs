@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Prilatix;
 using RenlaVio.v2.Controls;
 using RenlaVio.v2.Views.Detail;

@@ -396,11 +396,11 @@ namespace RenlaVio.v2.Views.Detail {
             }
         }
         /// <summary>
-        /// Only records already InSync are refreshed. Anything else, including a null Object or one
+        /// Only records in sync (Unmodified) are refreshed. Anything else, including a null Object or one
         /// that is not an IOfflineObject, goes to the detail view's Hamburger handler instead.
         /// </summary>
         private void RefreshButton_MouseUp(object sender, MouseEventArgs e) {
-            if (this.Object is IOfflineObject o && o.mobile_sync == Prilatix.Enums.ObjectStatus.InSync) {
+            if (this.Object is IOfflineObject o && o.mobile_sync == Prilatix.Enums.ObjectStatus.Unmodified) {
 
                 DetailView?.RefreshButton_MouseUp(sender, e);
             }

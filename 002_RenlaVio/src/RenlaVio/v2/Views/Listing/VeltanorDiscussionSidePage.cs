@@ -4,7 +4,6 @@ using RenlaVio.v2.Controls;
 using RenlaVio.v2.IStyle;
 using RenlaVio.v2.Services;
 using RenlaVio.v2.ViewModels.Listing;
-using RenlaVio.v2.Views.Dialogs;
 using Eto.Forms;
 using System;
 using System.ComponentModel;
@@ -134,7 +133,7 @@ namespace RenlaVio.v2.Views.Listing
                         // The row is made visible before its content is loaded.
                         disucssionPreviewRow.Visible = true;
 
-                        await disucssionPreviewRow.InitAsync(SelectedRequest, disc);
+                        await disucssionPreviewRow.InitAsync(SelectedRequest, disc, default(System.Threading.CancellationToken));
                     }
                     else
                     {
