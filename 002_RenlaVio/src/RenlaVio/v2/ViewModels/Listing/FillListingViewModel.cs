@@ -263,7 +263,7 @@ namespace RenlaVio.v2.ViewModels.Listing
 
             Model.SolverItem = new SelectToolItem
             {
-                Items = InovaObjectManager.Solvers().ToList(),
+                Items = InovaObjectManager.Solvers().ToList<IListItem>(),
                 Placeholder = Language.Translate("task_solver_lbl"),                                                
                 Command = new Command
                 {
