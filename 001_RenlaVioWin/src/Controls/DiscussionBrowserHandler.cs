@@ -3,7 +3,6 @@ using Eto.Wpf.Forms.Menu;
 using Prilatix;
 using RenlaVio;
 using RenlaVio.v2.Extensions;
-using RenlaVio.Win.Common;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using System;
@@ -245,7 +244,7 @@ namespace RenlaVio.Win.Controls
 
 				if (navigationService == null)
 				{
-					navigationService = new NavigationService();
+					navigationService = new v2.Services.NavigationService();
 				}
 				navigationService.OpenObject(dis, true);
 			}
@@ -317,7 +316,7 @@ namespace RenlaVio.Win.Controls
 		}
 
 		private string? lastFileName;
-		private INavigationService navigationService;
+		private v2.Services.INavigationService navigationService;
 
 		/// <summary>
 		/// Writes the HTML to a uniquely named file in the cache folder and navigates to it,

@@ -69,7 +69,7 @@ namespace RenlaVio
 
         protected override DbSetting.Id SelectedColsId => DbSetting.Id.AnnoSelectedCols;
 
-        protected override CellStyle SmallCell => CellStyle.Announcement;
+        protected override CellStyle SmallCell => CellStyle.Anno;
 
         protected override bool SupportsBulkEdit => true;
 
@@ -117,7 +117,7 @@ namespace RenlaVio
                 if (this.ValueChanged == null) return;
                 // The double-click flag is passed as the event sender and the clicked item travels
                 // in the event args.
-                this.ValueChanged((object) doubleClick, (System.EventArgs) new Prilatix.EventArgs.Object((object) sender));
+                this.ValueChanged((object) doubleClick, new Prilatix.EventArgs.Object((object) sender));
             }
             catch
             {

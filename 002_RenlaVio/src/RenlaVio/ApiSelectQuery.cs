@@ -196,7 +196,7 @@ namespace RenlaVio
 
             if (!AllowMultipleTokens && SelectedItems.Count > 0)
             {
-                if (PrilatixApplication.PrilatixInstance.GetPlatform == Prilatix.PrilatixApplication.Platform.Android)
+                if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Android)
                 {
                     try
                     {

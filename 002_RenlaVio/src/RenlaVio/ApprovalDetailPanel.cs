@@ -1,15 +1,8 @@
 using Prilatix;
-using Cdesk.Acl;
-using Cdesk.Attachments;
-using Cdesk.Common;
-using Cdesk.Common.Dtos;
 using static Prilatix.Enums;
-using Cdesk.Queries;
-using Prilatix.Utils.Merge;
 using RenlaVio;
 using Eto.Drawing;
 using Eto.Forms;
-using SimpleDb.Sync;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -148,6 +141,13 @@ namespace RenlaVio {
                 }
             });
             return title;
+        }
+
+        /// <summary>
+        /// Approvals are not posted from this screen, so nothing is sent and no error is returned.
+        /// </summary>
+        public override ValroRo.InovaMsg Post() {
+            return new ValroRo.InovaMsg();
         }
 
         public override void PostSuccess() {

@@ -25,6 +25,8 @@ namespace RenlaVio
 
         public ButtonToolItem() : base() { }
 
+        public ButtonToolItem(System.EventHandler<System.EventArgs> click) : base(click) { }
+
         public interface ICdeskHandler: Eto.Forms.ButtonToolItem.IHandler
         {
             List<Eto.Forms.ButtonMenuItem> Items { get; set; }

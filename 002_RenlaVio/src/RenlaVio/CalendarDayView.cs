@@ -50,7 +50,7 @@ namespace RenlaVio
             Grid.AllowColumnReordering = true;
         }
 
-        public override void Refresh(Action action)
+        public override void Refresh(Action action = null)
         {
             // Loading runs off the UI thread; every change to Grid goes through
             // Application.Instance.Invoke, because Eto controls have to be touched on the UI
@@ -145,7 +145,7 @@ namespace RenlaVio
         {
             // On Windows the grid is wrapped to scroll sideways across many event columns; its
             // height still stretches to the view.
-            if (PrilatixApplication.PrilatixInstance.GetPlatform == PrilatixApplication.Platform.Windows)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Windows)
             {
                 Content = new Scrollable()
                 {

@@ -23,7 +23,7 @@ namespace RenlaVio
                 {
                     _dropDown = new ImageView()
                     {
-                        Image = Eto.Drawing.Bitmap.FromResource("RenlaVio.Resources.fa_orange.small.angle-down.png", null),
+                        Image = Eto.Drawing.Bitmap.FromResource("RenlaVio.Resources.fa_orange.small.angle-down.png"),
                         Size = new Size(16, 16)
                     };
 

@@ -186,7 +186,7 @@ namespace RenlaVio
 
             // On Windows the native picker opens itself through a style change, the same trick
             // used on lost focus. Other platforms get a popup window.
-            if (PrilatixApplication.PrilatixInstance.GetPlatform == MyEnum.PlatformEnum.Windows)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Windows)
             {
                 ValueView.Style = "";
                 ValueView.Style = "open";

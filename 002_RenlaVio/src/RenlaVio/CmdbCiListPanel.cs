@@ -1,7 +1,6 @@
 using Prilatix;
 using static Prilatix.Enums;
 using RenlaVio.Preview;
-using PrilatixGridBase;
 using Eto.Drawing;
 using Eto.Forms;
 using ValroRo;
@@ -10,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio
 {

@@ -1,4 +1,3 @@
-using RenlaVio.Properties;
 using Eto.Drawing;
 using Eto.Forms;
 using ValroRo;
@@ -15,6 +14,16 @@ namespace RenlaVio
         public static void Center(this PixelLayout pixelLayout, Control control)
         {
             pixelLayout.Move(control, pixelLayout.Width / 2 - control.Width / 2, pixelLayout.Height / 2 - control.Height / 2);
+        }
+
+        /// <summary>
+        /// Runs the setup on the control and returns the control, so a control can be built and
+        /// set up in one expression.
+        /// </summary>
+        public static T Apply<T>(this T control, System.Action<T> setup) where T : Control
+        {
+            setup(control);
+            return control;
         }
 
         /// <summary>

@@ -40,7 +40,7 @@ namespace RenlaVio
 			{
 				// On Mac the temporary PNG is written next to the application; elsewhere under the
 				// roaming application data folder.
-				if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac)
+				if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Mac)
 				{
 					return AppDomain.CurrentDomain.BaseDirectory;
 				}

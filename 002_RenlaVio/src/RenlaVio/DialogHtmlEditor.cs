@@ -2,6 +2,7 @@ using System;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Prilatix;
 using Eto.Drawing;
 using Eto.Forms;
@@ -85,7 +86,7 @@ namespace RenlaVio
                 // saved or animating.
                 var newText = getContent.Invoke(content);
                 
-                if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac)
+                if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Mac)
                 {
                     resultControl.Text = newText;
                     resultControl.Style = "";
@@ -133,7 +134,7 @@ namespace RenlaVio
             base.OnLoad(e);
 
             // The open animation starts in OnLoad on Windows but in OnShown on Mac.
-            if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Windows)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Windows)
             {
                 Style = "animateDialogOpenFromBottom";
             }
@@ -143,7 +144,7 @@ namespace RenlaVio
 
         protected override void OnShown(EventArgs e)
         {
-            if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Mac)
             {
                 Style = "animateDialogOpenFromBottom";
             }

@@ -1,12 +1,13 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Prilatix;
 using Cdesk.GRPC;
 using Eto.Drawing;
 using Eto.Forms;
 using Newtonsoft.Json;
-using WebSocket;
+using static RenlaVio.WebSocket;
 
 namespace RenlaVio
 {
@@ -162,7 +163,7 @@ namespace RenlaVio
                 TextColor = ColorHelper.PrilatixCyan
             });
 
-            if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Windows)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Windows)
             {
                 foreach (var button in NegativeButtons)
                 {

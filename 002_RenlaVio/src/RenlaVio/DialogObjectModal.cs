@@ -1,8 +1,8 @@
 using System;
-using System.ComponentModel;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Prilatix;
 using Eto.Drawing;
 using Eto.Forms;
@@ -187,7 +187,7 @@ namespace RenlaVio
         {
 
             base.OnLoad(e);
-            if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Windows)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Windows)
             {
                 // On Windows the dialog is topmost during the open animation; after 550 ms that is
                 // undone and the parent window is sent back, with any failure ignored. This keeps
@@ -227,7 +227,7 @@ namespace RenlaVio
         {
             base.OnShown(e);
 
-            if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Mac)
             {
                 Style = "animateDialogOpenFromRight";
             }

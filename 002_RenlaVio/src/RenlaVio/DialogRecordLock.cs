@@ -4,7 +4,7 @@ using Cdesk.GRPC;
 using Eto.Drawing;
 using Eto.Forms;
 using Newtonsoft.Json;
-using WebSocket.WebSocketJson;
+using static RenlaVio.WebSocket.WebSocketJson;
 
 namespace RenlaVio
 {
@@ -168,7 +168,7 @@ namespace RenlaVio
             });
 
             // CHANGE APPEREANCE FOR MAC
-            if (PrilatixApplication.PrilatixInstance.GetPlatform == Platforms.Mac)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Mac)
             {
                 foreach (var i in NegativeButtons)
                 {

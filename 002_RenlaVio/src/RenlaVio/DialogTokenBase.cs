@@ -149,7 +149,7 @@ namespace RenlaVio
 						);
 						
 					}
-					if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac) {
+					if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Mac) {
 						_buttons.Padding = new Padding(0, 10, 5, 10);
 					}
 				}
@@ -417,7 +417,7 @@ namespace RenlaVio
 					_table.Activated += delegate {
 						ItemClicked();
 					};
-					if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac) {
+					if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Mac) {
 						_table.MouseDoubleClick += _table_SelectedKeyChanged;
 					}
 				}

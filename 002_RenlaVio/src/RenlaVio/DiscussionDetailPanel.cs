@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio
 {
@@ -151,7 +152,7 @@ namespace RenlaVio
                     panel.Padding = new Padding(2);
                     ImageView content = new ImageView
                     {
-                        Image = Bitmap.FromResource("RenlaVio.Resources.fa.small22.close.png", null),
+                        Image = Bitmap.FromResource("RenlaVio.Resources.fa.small22.close.png"),
                         ToolTip = Language.Translate("prilatix_default_close")
                     };
                     this._closeBtn.Content = content;
@@ -323,7 +324,7 @@ namespace RenlaVio
                 {
                     this._reqActions = new ImageView
                     {
-                        Image = Bitmap.FromResource("RenlaVio.Resources.fa_gray.medium.bars.png", null)
+                        Image = Bitmap.FromResource("RenlaVio.Resources.fa_gray.medium.bars.png")
                     };
                     this._reqActions.MouseDown += this._reqActions_MouseDown;
                 }

@@ -3,6 +3,7 @@ using Prilatix;
 using Eto.Drawing;
 using Eto.Forms;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using RenlaVio;
 using System.ComponentModel;
 using System.Threading;
@@ -118,7 +119,7 @@ namespace RenlaVio
 		protected override void OnLoad(EventArgs e)
 		{
 			base.OnLoad(e);
-			if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Windows) {
+			if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Windows) {
 				// On Windows the form stays topmost for the 550 ms open animation and then drops
 				// back to normal order with focus on its content.
 				Topmost = true;
@@ -137,7 +138,7 @@ namespace RenlaVio
 		protected override void OnShown(EventArgs e)
 		{
 			base.OnShown(e);
-			if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac) {
+			if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Mac) {
 				Style = "animateDialogOpenFromRight";
 			}
 		}

@@ -40,7 +40,7 @@ namespace RenlaVio
 
 		protected override void OnLoad(EventArgs e) {
 			base.OnLoad(e);
-			if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Windows) {
+			if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Windows) {
 				Topmost = true;
 				Style = "animateDialogOpenFromTop";
 				System.Threading.Tasks.Task.Factory.StartNew(() => {
@@ -57,7 +57,7 @@ namespace RenlaVio
 		protected override void OnShown(EventArgs e)
 		{
 			base.OnShown(e);
-			if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac) {						
+			if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Mac) {						
 				this.Style = "animateDialogOpenFromTop";
 			} 
 		}

@@ -6,6 +6,7 @@ using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio
 {
@@ -64,8 +65,8 @@ namespace RenlaVio
                 {
                     Control = Layout,
                     Expand = true,
-                    HorizontalAlignment = HorizontalAlignment.Stretch,
-                    VerticalAlignment = VerticalAlignment.Stretch
+                    HorizontalAlignment = Eto.Forms.HorizontalAlignment.Stretch,
+                    VerticalAlignment = Eto.Forms.VerticalAlignment.Stretch
                 });
 
                 RemoveProgressBar();

@@ -154,7 +154,7 @@ namespace RenlaVio
                 {
                     Control = Layout,
                     Expand = true,
-                    VerticalAlignment = VerticalAlignment.Stretch
+                    VerticalAlignment = Eto.Forms.VerticalAlignment.Stretch
                 });
                 RemoveProgressBar();
             });

@@ -142,8 +142,8 @@ namespace RenlaVio
                 {
                     Control           = Layout,
                     Expand            = true,
-                    HorizontalAlignment = HorizontalAlignment.Stretch,
-                    VerticalAlignment = VerticalAlignment.Stretch,
+                    HorizontalAlignment = Eto.Forms.HorizontalAlignment.Stretch,
+                    VerticalAlignment = Eto.Forms.VerticalAlignment.Stretch,
                 });
 
                 RemoveProgressBar();

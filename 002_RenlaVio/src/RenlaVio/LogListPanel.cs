@@ -3,9 +3,10 @@ using System.Collections.Generic;
 using static RenlaVio.MainListPanel;
 using Prilatix;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Eto.Drawing;
 using Eto.Forms;
-using Cdesk.MenuManager;
+using static Prilatix.MenuManager;
 
 namespace RenlaVio
 {

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Process = System.Diagnostics.Process;
 using RenlaVio.gRPC;
 using RenlaVio.v2.Views;
@@ -54,7 +55,7 @@ namespace RenlaVio
                             // On Mac the link can arrive before the tray exists; poll once a
                             // second, and after roughly eleven seconds without a tray give up
                             // silently.
-                            if (PrilatixInstance.GetPlatform == Platform.Mac)
+                            if (PrilatixInstance.GetPlatform == RenlaVio.Platform.Mac)
                             {
                                 int c = 0;
                                 while (PrilatixTray.Static == null)

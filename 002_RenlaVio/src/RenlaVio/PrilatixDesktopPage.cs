@@ -1,8 +1,9 @@
 using Prilatix;
-using Cdesk.MenuManager;
+using static Prilatix.MenuManager;
 using Eto.Forms;
 using System;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio
 {

@@ -1,6 +1,5 @@
 using Prilatix;
 using RenlaVio.gRPC;
-using RenlaVio.Struct;
 using Eto.Drawing;
 using Eto.Forms;
 using System;
@@ -11,6 +10,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio
 {
@@ -180,7 +180,7 @@ namespace RenlaVio
                         Height = 22,
                         ToolTip = Language.Translate("cdesk_close_tabs")
                     };
-                    if (PrilatixApplication.PrilatixInstance.GetPlatform == Platform.Mac)
+                    if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Mac)
                     {
                         _xButton.Style = "tabIcon";
                     }
@@ -824,7 +824,7 @@ namespace RenlaVio
             button.MouseEnter += (s, e) => { label.TextColor = ColorHelper.CdeskOrange; };
             button.MouseLeave += (s, e) => { label.TextColor = ColorHelper.White; };
 
-            if (PrilatixApplication.PrilatixInstance.GetPlatform != Platform.Mac)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform != RenlaVio.Platform.Mac)
             {
                 // Outside Mac the width grows with the font size. For example, a font size of 12
                 // gives 80 + 36 = 116.
@@ -923,7 +923,7 @@ namespace RenlaVio
                         }
                     }
                     this.DetachAndDispose();
-                    Cdesk.PushNotification.OnChange -= PushNotification_OnChange;
+                    Prilatix.PushNotification.OnChange -= PushNotification_OnChange;
                     KeyDown -= CdeskForm_KeyDown;
 
                     PrilatixApplication.PrilatixInstance.FreeUnmanagedMemory(true);

@@ -92,7 +92,7 @@ namespace RenlaVio
 
 			ds.value = "PushNotification.idatetime";
 			PrilatixRepository.SaveItem(ds, false, true);
-			FilterRefresh(refreshTabCount: true, layoutFilterResult: false);
+			FilterRefresh(true);
 		}
 		private void ClickHandler(object sender, EventArgs e)
 		{
@@ -102,7 +102,7 @@ namespace RenlaVio
 
 			ds.value = "PushNotification.read";
 			PrilatixRepository.SaveItem(ds, false, true);
-			FilterRefresh(refreshTabCount: true, layoutFilterResult: false);
+			FilterRefresh(true);
 		}
 		private StackLayout _tabStack;
 
@@ -163,7 +163,7 @@ namespace RenlaVio
 									MessageBox.Show(Language.Translate("prilatix_error_loading_object"), MessageBoxType.Warning);
 									return;
 								}
-								PrilatixApplication.PrilatixInstance.OpenPrilatix(MenuManager.Section.Request, item.ref_id);
+								PrilatixApplication.PrilatixInstance.OpenPrilatix(MenuManager.Section.Request, item.ref_id, null);
 								break;
 
 							case "task_api":
@@ -172,7 +172,7 @@ namespace RenlaVio
 									MessageBox.Show(Language.Translate("prilatix_error_loading_object"), MessageBoxType.Warning);
 									return;
 								}
-								PrilatixApplication.PrilatixInstance.OpenPrilatix(MenuManager.Section.Task, item.ref_id);
+								PrilatixApplication.PrilatixInstance.OpenPrilatix(MenuManager.Section.Task, item.ref_id, null);
 								break;
 						}
 					});
@@ -303,7 +303,7 @@ namespace RenlaVio
 
 		private void ImageView_MouseUp(object sender, MouseEventArgs e)
 		{
-			var dialog = new DialogOkCancel(Language.Translate("prilatix_lbl_warning"), Language.Translate("prilatix_messages_readAll"), positive: Language.Translate("yes"), negative: Language.Translate("no"))
+			var dialog = new DialogOkCancel(Language.Translate("prilatix_lbl_warning"), Language.Translate("prilatix_messages_readAll"), positiveButtonLbl: Language.Translate("yes"), negativeButtonLbl: Language.Translate("no"))
 			{
 				PositiveAction = () =>
 				{

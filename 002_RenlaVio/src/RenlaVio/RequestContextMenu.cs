@@ -49,7 +49,7 @@ namespace RenlaVio
                 Command c = new Command(async (s, e) =>
                  {
                     // A new fulfilment linked to this request also carries the request's company.
-                    FillDetailPanel panel = new FillDetailPanel(-1, Prilatix.Fill.FillLink.Request, request.id, request.id_company);
+                    FillDetailPanel panel = new FillDetailPanel(-1, (int)Prilatix.FillLink.Request, request.id, request.id_company);
                     await navigationService.NavigateToObjectModal(panel);
                     refreshAction?.Invoke();
                  }) { MenuText = Language.Translate("req_fulfillments_newFulfillment") };

@@ -21,6 +21,11 @@ namespace RenlaVio
 	{
 		#region Properties
 
+		/// <summary>
+		/// API path of the requests that the bulk save posts to.
+		/// </summary>
+		private const string UriPrefix = "api/request";
+
 		private Button _addBtn;
 
 		public Button AddCatalogBtn => _addBtn ??
@@ -110,7 +115,7 @@ namespace RenlaVio
 					var setting = new DbSetting { id = (int)DbSetting.Id.Request1011, value = _tabCheckBox.Checked.ToString().ToLower() };
 					PrilatixRepository.SaveItem(setting, false, true);
 					// Tab counts stay as they are because the checkbox only changes ordering.
-					FilterRefresh(refreshTabCount: false, layoutFilterResult: false);
+					FilterRefresh(false);
 				};
 
 				return _tabCheckBox;
@@ -159,7 +164,7 @@ namespace RenlaVio
 					{
 						tabFilter.AddTabItem(new ListCategoryPanel.Section.VerticalTabBar.Row
 						{
-							Action = () => FilterRefresh(refreshTabCount: false, layoutFilterResult: true),
+							Action = () => FilterRefresh(false),
 							Id = i
 						});
 					}

@@ -288,7 +288,7 @@ namespace RenlaVio
             this.assign_value = linkValue;
             InitView();
         }
-        public TaskDetailPanel(int id, TaskLink link, int linkValue)
+        public TaskDetailPanel(int id, TaskLink link = TaskLink.None, int linkValue = 0)
         {
             Id_obj = id;
             this.assign_id = link;

@@ -130,7 +130,7 @@ namespace RenlaVio
         protected override RadioButtonList RadioGroup => null;
         protected override DbSetting.Id SelectedColsId => DbSetting.Id.WallSelectedCols;
         protected override string SharedFilterLbl => Language.Translate("prilatix_wall_categoryxx");
-        protected override CellStyle SmallCell => CellStyle.Noticeboard;
+        protected override CellStyle SmallCell => CellStyle.Wall;
         protected override bool SupportsBulkEdit => true;
         MainWallManager Manager => BaseManager as MainWallManager;
 
@@ -271,7 +271,7 @@ namespace RenlaVio
         protected override void ShowBulkSaveDialog()
         {
             var recordsToShow = Table.EditedCells.Where(arg => arg.Value.CellUuids != null && arg.Value.CellUuids.Count > 0).Select(arg => arg.Value.Item).ToList().Where(arg => arg is Wall).Select(arg => arg as Wall).ToList();
-            var dlg = new BulkSaveDialog<Wall, Wall>(ListingTitle.Text, requestPath: "api/wall", modifiedPath: "api/wall/mdevice/", recordsToShow: recordsToShow) { ContinueAction = ContinueBulkEditing, FinishAction = FinishBulkEditing };
+            var dlg = new BulkSaveDialog<Wall, Wall>(ListingTitle.Text, "api/wall", "api/wall/mdevice/", recordsToShow) { ContinueAction = ContinueBulkEditing, FinishAction = FinishBulkEditing };
             dlg.ShowModalAsync(Table);
         }
 

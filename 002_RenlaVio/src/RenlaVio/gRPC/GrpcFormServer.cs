@@ -1,9 +1,6 @@
 using Prilatix;
 using Cdesk.GRPC;
-using Cdesk.MenuManager;
-using RenlaVio.Tray.v2.Common;
-using RenlaVio.Tray.v2.Services.Utils;
-using RenlaVio.Tray.v2.ViewModels;
+using static Prilatix.MenuManager;
 using RenlaVio.v2.Services;
 using RenlaVio.v2.ViewModels;
 using RenlaVio.v2.Views;
@@ -186,7 +183,7 @@ namespace RenlaVio.gRPC
                         {
                             var section = (Section)request.Section;
 
-                            await new NavigationService().OpenModule(section, request.Id);
+                            await new v2.Services.NavigationService().OpenModule(section, request.Id);
                         }
                         else
                         {                                                      
@@ -194,7 +191,7 @@ namespace RenlaVio.gRPC
                             {
                                 var section = (Section)request.Section;
 
-                                await new NavigationService().OpenModule(section);
+                                await new v2.Services.NavigationService().OpenModule(section);
                             }
                         }
                         Cdesk2.IsOpened = true;

@@ -5,6 +5,7 @@ using Eto.Forms;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2
 {
@@ -28,7 +29,7 @@ namespace RenlaVio.v2
         protected override async void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
-            if (PrilatixApplication.PrilatixInstance.GetPlatform == Platforms.Windows)
+            if (PrilatixApplication.PrilatixInstance.GetPlatform == RenlaVio.Platform.Windows)
             {
                 Topmost = true;
                 Style = "animateDialogOpenFromRight";

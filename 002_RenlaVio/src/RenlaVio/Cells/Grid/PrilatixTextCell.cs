@@ -1,14 +1,13 @@
 using System;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using System.Linq;
 using System.Collections.Generic;
 using Eto.Forms;
 using Eto.Drawing;
 using Prilatix;
-using Prilatix.CustomProperty;
-using RenlaVio.v2.Controls;
-using RenlaVio.v2.Utils;
+using static Prilatix.CustomProperty;
 using System.Globalization;
 
 namespace RenlaVio.Cells.Grid
@@ -114,7 +113,7 @@ namespace RenlaVio.Cells.Grid
                         // tail instead of appending to it.
                         var start = Text.Length;
                         Text = match;
-                        Selection = Range.FromLength(start, Text.Length);
+                        Selection = Eto.Forms.Range.FromLength(start, Text.Length);
                     }
                     else { this.lastIndex = -1; }
                 }

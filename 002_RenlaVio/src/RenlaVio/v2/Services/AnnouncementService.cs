@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Prilatix;
 using static Prilatix.Enums;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.Services
 {

@@ -1,13 +1,13 @@
 using Prilatix;
 using static Prilatix.ApiPortal;
 using static Prilatix.Enums;
-using RenlaVio.v2.Helpers;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.Services
 {

@@ -1,6 +1,5 @@
 using Prilatix;
 using static Prilatix.Enums;
-using RenlaVio.v2;
 using RenlaVio.v2.Dialogs;
 using RenlaVio.v2.IStyle;
 using RenlaVio.v2.Services;
@@ -12,6 +11,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.Cells.Grid.Views
 {

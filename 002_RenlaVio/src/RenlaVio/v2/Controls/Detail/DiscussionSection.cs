@@ -19,6 +19,7 @@ using RenlaVio.v2.Views.Minimized;
 using static Prilatix.Enums;
 using Application = Eto.Forms.Application;
 using Orientation = Eto.Forms.Orientation;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.Controls.Detail
 {
@@ -44,7 +45,7 @@ namespace RenlaVio.v2.Controls.Detail
         private StackLayoutItem sendDiscussionViewStackLayoutItem;
         private RoundedImageButton sendNoteButton;
         private bool showLinks;
-        private INavigationService navigationService;
+        private Services.INavigationService navigationService;
         private Splitter splitter;
         private IRequestService requestService;
         private TaskRunner<bool> refreshRunner;
@@ -166,7 +167,7 @@ namespace RenlaVio.v2.Controls.Detail
         {
             this.showLinks = showLinks;
             Style = "TabSection";
-            navigationService = new NavigationService();
+            navigationService = new Services.NavigationService();
             requestService = new RequestService();
             refreshRunner = new TaskRunner<bool>();
             InitLayout();

@@ -12,6 +12,7 @@ using RenlaVio.v2.Views.Listing;
 using Eto.Drawing;
 
 using Eto.Forms;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.ViewModels.Listing
 {
@@ -262,7 +263,7 @@ namespace RenlaVio.v2.ViewModels.Listing
 
             Model.SolverItem = new SelectToolItem
             {
-                Items = InovaObjectManager.Solvers().ToList(),
+                Items = InovaObjectManager.Solvers().ToList<IListItem>(),
                 Placeholder = Language.Translate("task_solver_lbl"),                                                
                 Command = new Command
                 {

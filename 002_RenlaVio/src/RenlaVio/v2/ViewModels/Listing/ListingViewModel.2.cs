@@ -14,6 +14,8 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
+using Task = System.Threading.Tasks.Task;
+using CheckToolItem = RenlaVio.v2.Models.CheckToolItem;
 
 namespace RenlaVio.v2.ViewModels.Listing
 {
@@ -28,7 +30,7 @@ namespace RenlaVio.v2.ViewModels.Listing
         private bool _detailSupported = true;
         protected IListingModel _model;
         protected MainContentManager manager;
-        protected INavigationService navigationService;
+        protected Services.INavigationService navigationService;
         private Dictionary<string, ObjectBaseManager> _managerCache = new Dictionary<string, ObjectBaseManager>();
         private System.Timers.Timer searchTimer = new System.Timers.Timer(250) { AutoReset = false };
         private const int InitDelay = 50;
@@ -63,8 +65,8 @@ namespace RenlaVio.v2.ViewModels.Listing
         public abstract void CacheFormView();
         public abstract Task MultiSave();
         public abstract Task ReSyncItem(IListItem item);
-        public abstract Task<(bool success, string resultText)> Save(IListItem item, bool silent = false);
-        public abstract Task<(bool success, string resultText)> SaveLocal(IListItem item, bool notify = true, bool resetTimestamps = false);
+        public abstract Task<(bool success, string message)> Save(IListItem item, bool silent = false);
+        public abstract Task<(bool success, string message)> SaveLocal(IListItem item, bool notify = true, bool resetTimestamps = false);
         protected abstract Task<ColumnsConfig> CreateColumnsConfig();
         protected abstract void InitFilter();
         protected abstract Task ReloadItems();
@@ -737,7 +739,7 @@ namespace RenlaVio.v2.ViewModels.Listing
         public ListingViewModel(MainContentManager _service)
         {
             manager = _service;
-            navigationService = new NavigationService();
+            navigationService = new Services.NavigationService();
         }
 
         public override async Task InitializeAsync(object data)

@@ -1,5 +1,4 @@
 using Prilatix;
-using static Prilatix.Enums;
 using RenlaVio.v2.Models;
 using RenlaVio.v2.Services;
 using Eto.Forms;

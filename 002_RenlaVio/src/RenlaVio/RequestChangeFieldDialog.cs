@@ -1,0 +1,85 @@
+using Prilatix;
+using Eto.Drawing;
+using Eto.Forms;
+
+namespace RenlaVio
+{
+    /// <summary>
+    /// Changes one field of the request shown in a detail panel, such as its solver, state or
+    /// tags. The field's own view edits the value; saving stores and posts the request through the
+    /// panel.
+    /// </summary>
+    public class RequestChangeFieldDialog : Dialog
+    {
+        private readonly MainDetailPanel<Request> panel;
+        private readonly FormCell cell;
+
+        public RequestChangeFieldDialog(MainDetailPanel<Request> panel, FormCell cell)
+        {
+            this.panel = panel;
+            this.cell = cell;
+
+            Title = cell.Title?.Replace("•", "");
+            Owner = PrilatixApplication.PrilatixInstance.Form;
+            ShowInTaskbar = false;
+            MinimumSize = new Size(400, 150);
+            BackgroundColor = ColorHelper.White;
+
+            var layout = new StackLayout
+            {
+                Orientation = Orientation.Vertical,
+                HorizontalContentAlignment = HorizontalAlignment.Stretch,
+                Padding = new Padding(10),
+                Spacing = 10
+            };
+            if (cell.View is Control view)
+            {
+                view.Detach();
+                layout.Items.Add(new StackLayoutItem(view, true));
+            }
+            Content = layout;
+
+            PositiveButtons.Add(new Button((sender, e) => Save())
+            {
+                Text = Language.Translate("save"),
+                BackgroundColor = ColorHelper.CdeskOrange,
+                TextColor = ColorHelper.White,
+                Style = "orange",
+                Font = FormHelper.SansProRegular
+            });
+            NegativeButtons.Add(new Button((sender, e) => Cancel())
+            {
+                Text = Language.Translate("prilatix_default_cancel_lbl"),
+                BackgroundColor = ColorHelper.White,
+                TextColor = ColorHelper.CdeskDark,
+                Style = "orange",
+                Font = FormHelper.SansProRegular
+            });
+        }
+
+        protected override void OnShown(System.EventArgs e)
+        {
+            base.OnShown(e);
+            cell.Reload();
+        }
+
+        private void Save()
+        {
+            if (cell.View is Control view)
+                view.Detach();
+            Close();
+            panel.SaveObject();
+        }
+
+        /// <summary>
+        /// Puts the record's own value back into the field, so nothing of the edit stays.
+        /// </summary>
+        private void Cancel()
+        {
+            if (cell.View is Control view)
+                view.Detach();
+            Close();
+            panel.SyncObject();
+        }
+    }
+}
