@@ -28,6 +28,10 @@ namespace Prilatix
             /// Sent with the solver groups of a request: the group the server picks for it.
             /// </summary>
             public int preselected_solver_group_id { get; set; }
+            /// <summary>
+            /// Sent with the solvers of a request: the solver the server picks for it.
+            /// </summary>
+            public int preselected_solver_id { get; set; }
         }
 
         /// <summary>
@@ -470,11 +474,11 @@ namespace Prilatix
         }
 
         /// <summary>
-        /// POSTs the values as a JSON object.
+        /// POSTs the values as a JSON object and gives back the whole HTTP answer.
         /// </summary>
-        public static ApiResponse<T> Post<T>(string url, Dictionary<string, object> parameters)
+        public static ApiWrapper<T> Post<T>(string url, Dictionary<string, object> parameters)
         {
-            return Send<T>(url, Method.POST, parameters, null);
+            return Wrap<T>(url, Method.POST, parameters);
         }
 
         /// <summary>
@@ -516,11 +520,20 @@ namespace Prilatix
         /// </summary>
         public static ApiWrapper<T> Delete<T>(string url, Dictionary<string, object> parameters)
         {
+            return Wrap<T>(url, Method.DELETE, parameters);
+        }
+
+        /// <summary>
+        /// Sends the values as a JSON object; the answer keeps its status and content, with the
+        /// envelope parsed into Data.
+        /// </summary>
+        private static ApiWrapper<T> Wrap<T>(string url, Method method, Dictionary<string, object> parameters)
+        {
             var wrapper = new ApiWrapper<T>();
             IRestResponse response = null;
             try
             {
-                var request = CreateRequest(url, Method.DELETE);
+                var request = CreateRequest(url, method);
                 if (parameters != null && parameters.Count > 0)
                 {
                     AddBody(request, parameters, null);
@@ -540,7 +553,7 @@ namespace Prilatix
             }
             catch (Exception e)
             {
-                LogFailure(nameof(Delete), e, response, url);
+                LogFailure(method.ToString(), e, response, url);
                 wrapper.ErrorException = e;
                 wrapper.ErrorMessage = e.Message;
                 wrapper.ResponseStatus = ResponseStatus.Error;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Prilatix;
 using Eto.Drawing;
 using Eto.Forms;
-using Cdesk.Lib;
 using HtmlAgilityPack;
 using ValroRo;
 

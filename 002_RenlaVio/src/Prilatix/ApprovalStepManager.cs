@@ -104,7 +104,7 @@ namespace Prilatix
                 return;
             }
 
-            Task.Factory.StartNew(() =>
+            System.Threading.Tasks.Task.Factory.StartNew(() =>
             {
                 UIThread(() =>
                 {

@@ -83,11 +83,11 @@ namespace Prilatix
 
 		public async Task<bool> Delete(bool notify = true)
 		{
-			return await Task.Run(() =>
+			return await System.Threading.Tasks.Task.Run(() =>
 			{
 				if (InternetAccess.HasInternetAccess && !string.IsNullOrEmpty(this.filehash))
 				{
-					ApiWrapper<string> res = Prilatix.ApiPortal.Delete<string>("api/filemanager/file/" + this.filehash,
+					ApiPortal.ApiWrapper<string> res = Prilatix.ApiPortal.Delete<string>("api/filemanager/file/" + this.filehash,
 				new Dictionary<string, object>() { { "id", this.filehash } });
 
 					if (res.Data != null)
@@ -167,7 +167,7 @@ namespace Prilatix
 
 		public static Task<byte[]> DownloadFile(Attachment attachment)
 		{
-			return Task.Run(() =>
+			return System.Threading.Tasks.Task.Run(() =>
 			{
 				byte[] bytes = null;	// try attachment cache
 				// The cache folder is named after the hash, so each file gets its own subfolder.

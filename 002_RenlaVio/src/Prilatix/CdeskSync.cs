@@ -1,4 +1,3 @@
-using Prilatix.syncapi;
 using Newtonsoft.Json;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
@@ -9,16 +8,9 @@ using System.Linq;
 using System.Reflection;
 using System.Net.Http;
 using System.Threading;
-using Prilatix.Dyn;
 using RenlaVio;
-using RenlaVio.Core;
 using Plugin.Settings;
-using RenlaVio.Core.SettingsManager;
-using RenlaVio.Views.Cmdb;
 #if __DESKTOP__
-using RenlaVio.gRpcServices;
-using RenlaVio.ViewModels.Contract;
-using Prilatix.Models.SyncObjects;
 using System.Timers;
 #endif
 

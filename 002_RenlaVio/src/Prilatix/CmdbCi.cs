@@ -1,4 +1,3 @@
-using Prilatix.DataControls;
 using Eto.Forms;
 using ValroRo;
 using Newtonsoft.Json;

@@ -291,7 +291,7 @@ namespace Prilatix
                 columns.Columns.Add(GenerateItMonitoringColumn("pc_network_name", (arg) => (arg as CmdbCi)?.pc_network_name ?? ""));
             }
 
-            var propertiesVersion = new Version("3.1.360");
+            var propertiesVersion = new System.Version("3.1.360");
             // The property column generator depends on the device version; both paths pass conns
             // so properties can link to requests.
             if (PrilatixApp.Config.MdeviceVersion >= propertiesVersion)

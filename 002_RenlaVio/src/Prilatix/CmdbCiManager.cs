@@ -89,7 +89,7 @@ namespace Prilatix
                 }
             }
             Loading = false;
-            InitFinneshed?.Invoke(this, new EventArgs());
+            InitFinneshed?.Invoke(this, new System.EventArgs());
             foreach (var c in Cells)
             {
                 foreach (var i in c.Value)

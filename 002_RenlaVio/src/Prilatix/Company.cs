@@ -103,7 +103,7 @@ namespace Prilatix
 
         public void UploadFiles()
         {
-            ValroRo.FileManager.UploadFiles(new List<Attachment>(), Properties);
+            FileManager.UploadFiles(new List<Attachment>(), Properties);
         }
 
 

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using RenlaVio;
-using RenlaVio.v2.Controls.Map;
-using RenlaVio.v2.Presenters.Details;
 using RenlaVio.v2.Views.FormField;
 using Eto.Forms;
 using ValroRo;

@@ -618,7 +618,7 @@ namespace Prilatix
                     // stale to reload.
                     if (!string.IsNullOrEmpty(hash))
                     {
-                        Task.Factory.StartNew(() =>
+                        System.Threading.Tasks.Task.Factory.StartNew(() =>
                         {
                             Login.DownloadConfig(false, false);
 
@@ -677,8 +677,8 @@ namespace Prilatix
                             id = 31,
                             value = "true"
                         }, false, true);
-                        NotificationManager.GlobalVisibilityChanged?.Invoke(this, EventArgs.Empty);
-                        Task.Factory.StartNew(() =>
+                        NotificationManager.GlobalVisibilityChanged?.Invoke(this, System.EventArgs.Empty);
+                        System.Threading.Tasks.Task.Factory.StartNew(() =>
                         {
                             Login.DownloadConfig(false, false);
 

@@ -222,7 +222,7 @@ namespace Prilatix
             List<Attachment> attachments1 = new List<Attachment>();
             // The list passed in starts empty, so attachment results come only from what
             // UploadFiles itself adds.
-            Prilatix.Managers.FileManager.UploadFiles(attachments1, this.Properties);
+            FileManager.UploadFiles(attachments1, this.Properties);
         }
 
         /// <summary>

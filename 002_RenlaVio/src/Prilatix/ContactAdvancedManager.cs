@@ -3,7 +3,7 @@
 using System.Collections.Generic;
 using System.Threading;
 using RenlaVio;
-using RenlaVio.v2.Controls.TextBox;
+using static RenlaVio.v2.Controls.TextBox;
 using RenlaVio.v2.Views.FormField;
 using Eto.Forms;
 using ValroRo;

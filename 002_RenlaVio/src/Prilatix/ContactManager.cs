@@ -3,13 +3,10 @@ using System.Collections.Generic;
 using ValroRo;
 using RenlaVio;
 using System.Windows;
-using RenlaVio.Helpers;
 using Eto.Forms;
 using Newtonsoft.Json;
 using Eto.Drawing;
-using static RenlaVio.DBField;
 using RenlaVio.v2.Views.FormField;
-using RenlaVio.v2.Controllers;
 
 namespace Prilatix
 {

@@ -1,4 +1,3 @@
-using RenlaVio.EventArguments;
 using RenlaVio.v2.Views;
 using RenlaVio.v2.Views.FormField;
 using Eto.Forms;
@@ -6,7 +5,7 @@ using ValroRo;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static RenlaVio.Enums;
+using static Prilatix.Enums;
 
 namespace Prilatix
 {

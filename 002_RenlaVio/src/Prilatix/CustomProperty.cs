@@ -42,6 +42,27 @@ namespace Prilatix
         public const int TWO_DECIMAL_NUMBERS = 20;
 
         /// <summary>
+        /// The base types of CMDB properties (CmdbBaseProperty.basetype_id), named as the CMDB
+        /// names them.
+        /// </summary>
+        public enum PropertyTypes
+        {
+            Bool = BOOLEAN,
+            Char = TRISTATE,
+            Integer = INT,
+            Decimal = DECIMAL,
+            Date = DATE,
+            Date_Gmt = TIME,
+            DateTime = DATETIME,
+            Text = TEXT,
+            Varchar = VARCHAR,
+            API = RELATION,
+            File = FILE,
+            CustomEnum = CUSTOM_ENUM,
+            Text_Rtf = FORMATTED_TEXT
+        }
+
+        /// <summary>
         /// Values matched against apipath_id. Only user, company, contact and CI (1, 13, 15, 14)
         /// have offline queries and prepend lookups in this class.
         /// </summary>

@@ -1,9 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Prilatix.Helpers;
 using RenlaVio;
-using RenlaVio.v2.Controls.TextBox;
+using static RenlaVio.v2.Controls.TextBox;
 using RenlaVio.v2.Views.FormField;
 using Eto.Forms;
 using ValroRo;

@@ -1,4 +1,3 @@
-using Prilatix.Helpers;
 using ValroRo;
 using System;
 using System.Collections.Generic;

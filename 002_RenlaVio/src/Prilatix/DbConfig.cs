@@ -1,4 +1,3 @@
-using RenlaVio.Repository;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RestSharp;
@@ -36,8 +35,8 @@ namespace Prilatix
         private FrolaWebServer frolaServer;
         private List<int> assignedCompanies;
 
-        private Version _mdeviceVersion;
-        private Version _fullSyncVersion;
+        private System.Version _mdeviceVersion;
+        private System.Version _fullSyncVersion;
 
         public bool IsGoldUser
         {
@@ -143,7 +142,7 @@ namespace Prilatix
         /// A missing row or a string that Version cannot parse gives 1.0.0, and that value is
         /// cached. It is not written back to the database.
         /// </summary>
-        public Version MdeviceVersion
+        public System.Version MdeviceVersion
         {
             get
             {
@@ -152,18 +151,18 @@ namespace Prilatix
                     try
                     {
                         var data = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalMdeviceVersion).value;
-                        _mdeviceVersion = new Version(data);
+                        _mdeviceVersion = new System.Version(data);
                     }
                     catch
                     {
-                        _mdeviceVersion = new Version("1.0.0"); //If not exsits
+                        _mdeviceVersion = new System.Version("1.0.0"); //If not exsits
                     }
                 }
                 return _mdeviceVersion;
             }
             set { _mdeviceVersion = value; }
         }
-        public Version FullSyncVersion
+        public System.Version FullSyncVersion
         {
             get
             {
@@ -172,11 +171,11 @@ namespace Prilatix
                     try
                     {
                         var data = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalFullSyncVersion).value;
-                        _fullSyncVersion = new Version(data);
+                        _fullSyncVersion = new System.Version(data);
                     }
                     catch
                     {
-                        _fullSyncVersion = new Version("1.0.0"); //If not exsits
+                        _fullSyncVersion = new System.Version("1.0.0"); //If not exsits
                     }
                 }
                 return _fullSyncVersion;

@@ -42,13 +42,11 @@ namespace Prilatix
 		/// </summary>
 		public static ColumnsConfig Create()
 		{
-			// The sort and column-set identifiers are translated strings. They are resolved once
-			// here, so they follow the language active when Create runs.
 			ColumnsConfig c = new ColumnsConfig
 			{
-				SortBy = Language.Translate("default_insert_date"),
-				SortOrder = Language.Translate("toolbox_sort_descending"),
-				ColsId = Language.Translate("cdesk_discussions"),
+				SortBy = 17001,
+				SortOrder = 17000,
+				ColsId = 17002,
 				CreateManagerAction = (obj, prefix) => 
 				{
 					// A manager is created only for a discussion that has a linked request. Any
@@ -215,7 +213,7 @@ namespace Prilatix
 						}
 						else
 						{
-							return string.Join(", ", n.Notify_email_to_data.Where(arg2 => arg2.type == Notify.ItemType.Recipient).Select(arg2 => arg2.notify));
+							return string.Join(", ", n.Notify_email_to_data.Where(arg2 => arg2.type == Notify.EMAIL).Select(arg2 => arg2.notify));
 						}
 					}
 					catch

@@ -113,7 +113,7 @@ namespace Prilatix
 			// again replaces the earlier draft.
 			key = id_req + "_" + type;
 
-			PrilatixRepository.SaveItem(this, refreshUI: false, doNotSendToServer: true);
+			PrilatixRepository.SaveItem(this, notify: false);
 
 			NotificationManager.ObjectSavedLocal(this, this);
 		}

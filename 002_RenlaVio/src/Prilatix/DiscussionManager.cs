@@ -8,8 +8,6 @@ using System.Text;
 using System.Threading.Tasks;
 using RenlaVio;
 using static Prilatix.Notify;
-using static ValroRo.AutoComplete;
-using Attachment = RenlaVio.Attachment;
 
 namespace Prilatix
 {
@@ -42,14 +40,14 @@ namespace Prilatix
             }
         }
 
-        public static async Task MarkDiscussionAsRead(Request request)
+        public static async System.Threading.Tasks.Task MarkDiscussionAsRead(Request request)
         {
             await MarkAsReadAsync(request);
         }
 
-        internal static async Task MarkAsReadAsync(Request request)
+        internal static async System.Threading.Tasks.Task MarkAsReadAsync(Request request)
         {
-            await Task.Factory.StartNew(() =>
+            await System.Threading.Tasks.Task.Factory.StartNew(() =>
             {
                 var localRequest = PrilatixRepository.GetItem<Request>(request.id);
                 if (localRequest != null)

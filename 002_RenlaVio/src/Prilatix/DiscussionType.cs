@@ -1,4 +1,3 @@
-using Cdesk.Json;
 
 namespace Prilatix
 {

@@ -353,7 +353,7 @@ namespace Prilatix
             }
             return items;
         }
-        public static List<InovaObject> CiStatuses(int current, bool inUse = true)
+        public static List<InovaObject> CiStatuses(int current = 0, bool inUse = true)
         {
             var firstEmpty = true;
             firstEmpty = false;
@@ -377,7 +377,7 @@ namespace Prilatix
             }
             return items;
         }
-        public static List<InovaObject> TaskTypes(int current, bool inUse = true)
+        public static List<InovaObject> TaskTypes(int current = 0, bool inUse = true)
         {
             var firstEmpty = true;
             firstEmpty = false;
@@ -518,7 +518,7 @@ namespace Prilatix
             }
         }
 
-        public static List<InovaObject> TaskStatuses(int current, bool inUse = true)
+        public static List<InovaObject> TaskStatuses(int current = 0, bool inUse = true)
         {
             var items = GetByEnumNameId(22, false, inUse);
             if (inUse && items.Where(arg => (int)arg.id == current).ToList().Count == 0)

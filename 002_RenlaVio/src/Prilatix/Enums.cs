@@ -33,13 +33,5 @@ namespace Prilatix
             operators = 2,
             operatorsAndAdmins = 3
         }
-
-        /// <summary>
-        /// Status of an optional field in the global settings; ALWAYS makes it required.
-        /// </summary>
-        public enum ConfigRequired
-        {
-            ALWAYS = 2
-        }
     }
 }

@@ -3,9 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Plugin.Settings;
 using Plugin.Settings.Abstractions;
-using Prilatix.Helpers;
 using ValroRo;
-using Prilatix.Config;
 
 namespace Prilatix
 {

@@ -2,18 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Prilatix.Domain;
 using RenlaVio;
 using RenlaVio.v2;
 using RenlaVio.v2.Views.FormField;
 using Eto.Forms;
 using ValroRo;
 using Newtonsoft.Json;
-using Cdesk.Localization;
 using RenlaVio.Controls;
 using static Prilatix.BaseFillManager;
 using RenlaVio.v2.Controls;
-using RenlaVio.v2.Views.Decorator;
 using RenlaVio;
 
 namespace Prilatix
@@ -65,7 +62,7 @@ namespace Prilatix
         /// The devices field is offered only when the configured device module version is at least
         /// this value.
         /// </summary>
-        private Version deviceVersionFrom = new Version("3.1.309");
+        private System.Version deviceVersionFrom = new System.Version("3.1.309");
 
         /// <summary>
         /// Panel-backed mode: the record, refreshes and duration updates all go through the panel.
@@ -109,7 +106,7 @@ namespace Prilatix
         /// </summary>
         public async void InitJaltavoItems()
         {
-            await Task.Run(() => 
+            await System.Threading.Tasks.Task.Run(() => 
             {
                 if (PrilatixApp.Config.GlobalSettings.extsys != null
                 && PrilatixApp.Config.GlobalSettings.extsys.connectors != null

@@ -39,7 +39,7 @@ namespace Prilatix
         /// Device link diffs are only built when the configured mobile device version is at least
         /// this one.
         /// </summary>
-        private Version deviceVersionFrom = new Version("3.1.309");
+        private System.Version deviceVersionFrom = new System.Version("3.1.309");
 
         /// <summary>
         /// Builds the devices list as a diff: old links missing from devices_id are marked deleted,
@@ -142,7 +142,7 @@ namespace Prilatix
                     }
                     else
                     {
-                        fill.mobile_sync = ValroRo.Enums.ObjectStatus.Unmodified;
+                        fill.mobile_sync = Enums.ObjectStatus.Unmodified;
                         PrilatixRepository.SaveItem<Fill>(fill);
                     }
 

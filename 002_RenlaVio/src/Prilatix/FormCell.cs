@@ -47,12 +47,13 @@ namespace Prilatix
             private IView _view;
 
             /// <summary>
-            /// show tells whether the header is drawn; a hidden section still shows its cells.
+            /// interactive tells whether the header is shown; a section without it still shows
+            /// its cells.
             /// </summary>
-            public Section(int id, bool show = false, string title = "")
+            public Section(int sectionId, bool interactive = false, string title = "")
             {
-                Id = id;
-                Show = show;
+                Id = sectionId;
+                Show = interactive;
                 _title = title;
             }
 

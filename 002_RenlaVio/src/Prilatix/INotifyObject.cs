@@ -1,4 +1,3 @@
-using ValroRo.SQLite;
 
 namespace Prilatix
 {

@@ -1,5 +1,4 @@
 using ValroRo;
-using ValroRo.SQLite;
 using Newtonsoft.Json;
 using System;
 using static Prilatix.Enums;

@@ -93,7 +93,7 @@ namespace Prilatix
             }
         }
 
-        public static List<InovaObject> GetCmdbCi(int category_id, int id_company, bool firstEmpty = true, string customCon = "")
+        public static List<InovaObject> GetCmdbCi(int category_id, int id_company = 0, bool firstEmpty = true, string customCon = "")
         {
             try
             {
@@ -329,7 +329,7 @@ namespace Prilatix
             }
         }
 
-        public static List<InovaObject> Solvers(int[] selectedSolvers, bool withGroups = true)
+        public static List<InovaObject> Solvers(int[] selectedSolvers = null, bool withGroups = true)
         {
             try
             {
@@ -372,7 +372,7 @@ namespace Prilatix
         /// <summary>
         /// The selectedSolvers parameter holds any selected user ids here, not just solvers.
         /// </summary>
-        public static List<InovaObject> Users(int[] selectedSolvers, bool withGroups = true, Func<User, bool> hasRole = null)
+        public static List<InovaObject> Users(int[] selectedSolvers = null, bool withGroups = true, Func<User, bool> hasRole = null)
         {
             try
             {

@@ -1,7 +1,6 @@
 using System;
 using Plugin.Settings;
 using Plugin.Settings.Abstractions;
-using Prilatix.Config;
 
 namespace Prilatix
 {

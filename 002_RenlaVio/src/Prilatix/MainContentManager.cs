@@ -1,5 +1,4 @@
 #if !UIUNIT
-using Prilatix.Prilatix.Shared.Protos;
 #endif
 using Eto.Forms;
 using Grpc.Core;
@@ -79,7 +78,7 @@ namespace Prilatix
             this.isExporting = true;
             this.LimitOffset = offset;
             this.limit = limit;
-            var searchning = Task.Run(() =>
+            var searchning = System.Threading.Tasks.Task.Run(() =>
             {
              
                 
@@ -87,7 +86,7 @@ namespace Prilatix
                 this.SetVirtualFields(LastSearchResult as IList);
                 result = LastSearchResult as IList;
             });
-            await Task.Delay(100);
+            await System.Threading.Tasks.Task.Delay(100);
 
             this.LimitOffset = temoOffset;
             this.limit = tempLimit;

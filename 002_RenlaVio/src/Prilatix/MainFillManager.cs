@@ -22,7 +22,7 @@ namespace Prilatix
         public MainFillManager() : base("")
         {
             //default sorting
-            if (PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Settings.FillSortField) == null)
+            if (PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.FillSortBy) == null)
             {
             	SortCondition();
             }
@@ -54,8 +54,8 @@ namespace Prilatix
 
         public override List<InovaObject> SearchFields => new List<InovaObject>()
         {
-          new InovaObject() { id = (int)DbSetting.Settings.FillSearchDefaultTitle, value = Language.Translate("cdkes_default_title") },
-          new InovaObject() { id = (int)DbSetting.Settings.FillSearchDefaultCompany, value = Language.Translate("task_company_lbl") }
+          new InovaObject() { id = (int)DbSetting.Id.FillSearchName, value = Language.Translate("cdkes_default_title") },
+          new InovaObject() { id = (int)DbSetting.Id.FillSearchCompany, value = Language.Translate("task_company_lbl") }
         };
 
         private List<InovaObject> FilterSolvers
@@ -71,16 +71,16 @@ namespace Prilatix
             get
             {
                 List<InovaObject> fields = new List<InovaObject>();
-                fields.Add(new InovaObject() { id = (int)DbSetting.Settings.FillFilterSolvers, value = Language.Translate("task_solver_lbl"), customFields = new Dictionary<object, object>() {{"type", "token" }, {"dataset", FilterSolvers} }});
+                fields.Add(new InovaObject() { id = (int)DbSetting.Id.FillFilterSolver, value = Language.Translate("task_solver_lbl"), customFields = new Dictionary<object, object>() {{"type", "token" }, {"dataset", FilterSolvers} }});
                 try
                 {
                     if (PrilatixApp.Config.GlobalSettings.fill._internal.enabled)
-                        fields.Add(new InovaObject() { id = (int)DbSetting.Settings.FillType, value = Language.Translate("cm_filter_type"), customFields = new Dictionary<object, object>() {{"type", "select" }, {"dataset", new List<InovaObject>() {new InovaObject(){ id = "0", value = Language.Translate("cdesk_ff_invoices")}, new InovaObject(){ id = "1", value = Language.Translate("cdesk_ff_internals")}}} }});
+                        fields.Add(new InovaObject() { id = (int)DbSetting.Id.FillFilterType, value = Language.Translate("cm_filter_type"), customFields = new Dictionary<object, object>() {{"type", "select" }, {"dataset", new List<InovaObject>() {new InovaObject(){ id = "0", value = Language.Translate("cdesk_ff_invoices")}, new InovaObject(){ id = "1", value = Language.Translate("cdesk_ff_internals")}}} }});
                 }
                 catch
                 {
                 }
-                fields.Add(new InovaObject() { id = (int)DbSetting.Settings.FillGroupByDay, value = Language.Translate("cdesk_fill_group_by_day") });
+                fields.Add(new InovaObject() { id = (int)DbSetting.Id.FillFilterGroupByDay, value = Language.Translate("cdesk_fill_group_by_day") });
                 return fields;
             }
         }
@@ -133,11 +133,11 @@ namespace Prilatix
                     }
 
                     {
-                        DbSetting setSearch0 = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Settings.FillSearchDefaultTitle);
+                        DbSetting setSearch0 = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.FillSearchName);
                         if (setSearch0 == null)
                         {
-                            setSearch0 = new DbSetting() { id = (int)DbSetting.Settings.FillSearchDefaultTitle, value = "true" };
-                            PrilatixRepository.SaveItem(setSearch0, forceInsert: true);
+                            setSearch0 = new DbSetting() { id = (int)DbSetting.Id.FillSearchName, value = "true" };
+                            PrilatixRepository.SaveItem(setSearch0);
                         }
 
                         // A missing setting is created as "true", so on first use both the
@@ -147,11 +147,11 @@ namespace Prilatix
                     }
 
                     {
-                        DbSetting setSearch1 = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Settings.FillSearchDefaultCompany);
+                        DbSetting setSearch1 = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.FillSearchCompany);
                         if (setSearch1 == null)
                         {
-                            setSearch1 = new DbSetting() { id = (int)DbSetting.Settings.FillSearchDefaultCompany, value = "true" };
-                            PrilatixRepository.SaveItem(setSearch1, forceInsert: true);
+                            setSearch1 = new DbSetting() { id = (int)DbSetting.Id.FillSearchCompany, value = "true" };
+                            PrilatixRepository.SaveItem(setSearch1);
                         }
                         if (setSearch1.value == "true")
                             SearchForFields[q].Add("Company.name_nd LIKE '%" + q.Replace("'", "''") + "%'");
@@ -418,7 +418,7 @@ namespace Prilatix
             get
             {
                 string wopt = "";
-                DbSetting setting = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Settings.FillFilterSolvers);
+                DbSetting setting = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.FillFilterSolver);
                 int solver = 0;
                 try
                 {
@@ -432,7 +432,7 @@ namespace Prilatix
                 if (solver > 0)
                     wopt = PrilatixRepository.And(wopt, "Fill.solver_id = " + solver.ToString());
                 //datum
-                setting = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Settings.FillFilterDate);
+                setting = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.FillFilterDate);
                 int exact = 0;
                 try
                 {
@@ -509,23 +509,23 @@ namespace Prilatix
         /// </summary>
         private string SortCondition(bool ignoreLimit = false)
         {
-            DbSetting setSort = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Settings.FillSortType);
+            DbSetting setSort = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.FillSortOrder);
             if (setSort == null)
             {
-                setSort = new DbSetting() { id = (int)DbSetting.Settings.FillSortType, value = "desc" };
-                PrilatixRepository.SaveItem(setSort, forceInsert: true);
+                setSort = new DbSetting() { id = (int)DbSetting.Id.FillSortOrder, value = "desc" };
+                PrilatixRepository.SaveItem(setSort);
             }
-            DbSetting setSortField = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Settings.FillSortField);
+            DbSetting setSortField = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.FillSortBy);
             if (setSortField == null)
             {
-                setSortField = new DbSetting() { id = (int)DbSetting.Settings.FillSortField, value = "Fill.num" };
-                PrilatixRepository.SaveItem(setSortField, forceInsert: true);
+                setSortField = new DbSetting() { id = (int)DbSetting.Id.FillSortBy, value = "Fill.num" };
+                PrilatixRepository.SaveItem(setSortField);
             }
-            DbSetting setGroupbyDay = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Settings.FillGroupByDay);
+            DbSetting setGroupbyDay = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.FillFilterGroupByDay);
             if (setGroupbyDay == null)
             {
-                setGroupbyDay = new DbSetting() { id = (int)DbSetting.Settings.FillGroupByDay, value = "true" };
-                PrilatixRepository.SaveItem(setGroupbyDay, forceInsert: true);
+                setGroupbyDay = new DbSetting() { id = (int)DbSetting.Id.FillFilterGroupByDay, value = "true" };
+                PrilatixRepository.SaveItem(setGroupbyDay);
             }
 
             var req_field = setSortField.value;
@@ -545,15 +545,15 @@ namespace Prilatix
         {
             get
             {
-                DbSetting setType = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Settings.FillType);
+                DbSetting setType = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.FillFilterType);
                 try
                 {
                     // When internal entries are turned off globally, the type is saved as general
                     // on every read.
                     if (!PrilatixApp.Config.GlobalSettings.fill._internal.enabled)
                     {
-                        setType = new DbSetting() { id = (int)DbSetting.Settings.FillType, value = "0" };
-                        PrilatixRepository.SaveItem(setType, forceInsert: true);
+                        setType = new DbSetting() { id = (int)DbSetting.Id.FillFilterType, value = "0" };
+                        PrilatixRepository.SaveItem(setType);
                         return false;
                     }
 
@@ -561,8 +561,8 @@ namespace Prilatix
                     {
                         // On first use, a user without read access to general entries starts on
                         // internal entries.
-                        setType = new DbSetting() { id = (int)DbSetting.Settings.FillType, value = (Acl.Access(Acl.Modules.fulfillment_record_general, Acl.Action.Read, false)) ? "0" : "1" };
-                        PrilatixRepository.SaveItem(setType, forceInsert: true);
+                        setType = new DbSetting() { id = (int)DbSetting.Id.FillFilterType, value = (Acl.Access(Acl.Modules.fulfillment_record_general, Acl.Action.Read, false)) ? "0" : "1" };
+                        PrilatixRepository.SaveItem(setType);
                         return (Acl.Access(Acl.Modules.fulfillment_record_general, Acl.Action.Read, false)) ? false : true;
                     }
                 }

@@ -6,8 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Prilatix;
-using Prilatix.Controllers;
-using Prilatix.Models;
 using RenlaVio;
 using Eto.Drawing;
 using Eto.Forms;
@@ -73,9 +71,9 @@ namespace Prilatix
         /// Runs on a thread-pool thread, so InitViews, Reload and ReloadViews handlers run off the
         /// UI thread and must use UIThread for controls.
         /// </summary>
-        public virtual Task SetObject(IListItem item, bool resetHasChanged = false)
+        public virtual System.Threading.Tasks.Task SetObject(IListItem item, bool resetHasChanged = false)
         {
-            return Task.Run(() =>
+            return System.Threading.Tasks.Task.Run(() =>
             {
                 if (DateSetsInited)
                 {
@@ -106,7 +104,7 @@ namespace Prilatix
                 }
 
                 // Raised only after every cell has reloaded.
-                ReloadViews?.Invoke(this, EventArgs.Empty);
+                ReloadViews?.Invoke(this, System.EventArgs.Empty);
             });
         }
 
@@ -325,7 +323,7 @@ namespace Prilatix
 
             Loading = false;
 
-            InitFinneshed?.Invoke(this, new EventArgs());
+            InitFinneshed?.Invoke(this, new System.EventArgs());
 
         }
 
@@ -393,7 +391,7 @@ namespace Prilatix
                     cellPair.Key.View.Init(viewIndex);
                     viewIndex++;
                 }
-                else if (cellPair.Key.View is RenlaVio.Cell headerCell && headerCell.Layout.Parent is Container cont && cont is StackLayout headerStack)
+                else if (cellPair.Key.View is RenlaVio.Cell headerCell && headerCell.Layout.Parent is Eto.Forms.Container cont && cont is StackLayout headerStack)
                 {
                     UIThread(() =>
                     {
@@ -421,7 +419,7 @@ namespace Prilatix
                     }
                     else
                     {
-                        if (cell.View is RenlaVio.Cell cell1 && cell1.Layout.Parent is Container _cont && _cont is StackLayout _stackLayout)
+                        if (cell.View is RenlaVio.Cell cell1 && cell1.Layout.Parent is Eto.Forms.Container _cont && _cont is StackLayout _stackLayout)
                         {
                             UIThread(() =>
                             {

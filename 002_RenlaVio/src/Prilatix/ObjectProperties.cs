@@ -15,7 +15,7 @@ namespace Prilatix
         /// compare with config.MdeviceVersion.
         /// allow saving CI properties from this version
         /// </summary>
-        static Version ciPropsFrom = new Version("3.1.360");
+        static System.Version ciPropsFrom = new System.Version("3.1.360");
         [SQLite.Indexed]
         public int id { get; set; }
 

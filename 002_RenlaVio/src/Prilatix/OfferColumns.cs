@@ -93,7 +93,7 @@ namespace Prilatix
 
             // The status text is found by matching offer_status against the ids in the status list
             // fetched above. If no entry matches, the cell is left empty.
-            columns.Columns.Add(new TextColumn("Offer.title", Language.Translate("task_status_lbl"), delegate (object arg) { var e = arg as Offer; try { foreach (ValroRo.InovaObject o in tstatus) { if (e.offer_status == o.id) { return o.value; } } } catch { return ""; } return ""; }, true)
+            columns.Columns.Add(new TextColumn("Offer.title", Language.Translate("task_status_lbl"), delegate (object arg) { var e = arg as Offer; try { foreach (ValroRo.InovaObject o in tstatus) { if (e.offer_status == (int)o.id) { return o.value; } } } catch { return ""; } return ""; }, true)
             {
                 Enabled = true,
                 FilterType = FilterType.Object,

@@ -473,7 +473,7 @@ namespace Prilatix
                 switch (item.Operand.operand)
                 {
                     case Operand.Contains:
-                    case Operand.DoesNotContain:
+                    case Operand.NotContains:
                         return "'%" + pVal?.ToString()?.Replace("'", "''") + "%'";
                 }
 

@@ -1,4 +1,3 @@
-using Cdesk.Localization;
 using Eto.Forms;
 using System;
 

@@ -70,12 +70,12 @@ namespace Prilatix
         [JsonIgnore]
         public string user_name { get; set; }
 
-        public static void SetReadAll(bool read) {
+        public static void SetReadAll(bool read = true) {
             // The event fires only when rows actually change; this update has no read filter, so
             // any existing row counts.
             var m = PrilatixRepository.Execute("UPDATE PushNotification SET read = ? ", read);
             if(m > 0)
-                OnChange?.Invoke(null, new EventArgs());
+                OnChange?.Invoke(null, new System.EventArgs());
 
             UpdateCount();
         }
@@ -85,7 +85,7 @@ namespace Prilatix
             // on a repeat call.
             var m = PrilatixRepository.Execute("UPDATE PushNotification SET read = ? WHERE id = ? and read != ? ", read, id, read);
             if(m > 0)
-                 OnChange?.Invoke(null, new EventArgs());
+                 OnChange?.Invoke(null, new System.EventArgs());
 
             UpdateCount();
         }
@@ -93,7 +93,7 @@ namespace Prilatix
         public static void SetRead(string ref_type, int ref_id, bool read) {
             var m = PrilatixRepository.Execute("UPDATE PushNotification SET read = ? WHERE ref_type = ? AND ref_id = ? and read != ? ", read, ref_type, ref_id,read);
             if(m > 0)
-                 OnChange?.Invoke(null, new EventArgs());
+                 OnChange?.Invoke(null, new System.EventArgs());
             
             UpdateCount();
         }
@@ -162,7 +162,7 @@ namespace Prilatix
                 object[] ggg = new object[] { ref_type };
                 int res = PrilatixRepository.Execute(command, ggg);
                 // The event fires even when nothing was deleted; errors are logged and rethrown.
-                OnChange?.Invoke(null, new EventArgs());
+                OnChange?.Invoke(null, new System.EventArgs());
                 return res;
             }
             catch (Exception ex)

@@ -4,11 +4,8 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
 
-using Cdesk.GlobalSettings;
-using Cdesk.v2.Data;
 
 using ValroRo;
-using ValroRo.SQLite;
 
 using Eto.Drawing;
 using Eto.Forms;
@@ -20,7 +17,6 @@ using Newtonsoft.Json.Serialization;
 using RenlaVio.v2.ViewModels.Listing;
 using RenlaVio.v2.ViewModels;
 using System.Reflection;
-using Cdesk.extras;
 
 namespace Prilatix
 {

@@ -1,4 +1,3 @@
-using Cdesk.ViewHelper;
 using Eto.Forms;
 using RenlaVio;
 using RenlaVio.v2.Views.FormField;
@@ -226,7 +225,7 @@ namespace Prilatix
                         SaveAction = (obj) =>
                         {
                         },
-                        View = controller != null ? (View)new CellQueryToken(controller, layout, true) : new CellQueryToken(true)
+                        View = controller != null ? (FormCell.IView)new CellQueryToken(controller, layout, true) : new CellQueryToken(true)
                     };
                 }
                 return _devices;

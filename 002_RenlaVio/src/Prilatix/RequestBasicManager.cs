@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
-using Prilatix.Db;
-using Prilatix.Device;
 using RenlaVio;
 using Eto.Drawing;
 using Eto.Forms;
@@ -777,12 +775,12 @@ namespace Prilatix
     /// Builds the assignable solvers (and groups, when groups are on) from the portal. Any
     /// exception, or being offline, falls back to filtering the local solvers.
     /// </summary>
-    public async Task InitRequestSolvers()
+    public async System.Threading.Tasks.Task InitRequestSolvers()
     {
 
       if(InternetAccess.HasInternetAccess)
       {
-        await Task.Run(() =>
+        await System.Threading.Tasks.Task.Run(() =>
         {
           try
           {
@@ -993,12 +991,12 @@ namespace Prilatix
     /// The list is reset before the background load. A free-text entered_by is added afterwards
     /// when enteredBy status is 3, so a typed name survives the reload.
     /// </summary>
-    private async Task InitEnteredByUsers()
+    private async System.Threading.Tasks.Task InitEnteredByUsers()
     {
 
       enteredByUsers = new List<InovaObject>();
 
-      await Task.Run(() =>
+      await System.Threading.Tasks.Task.Run(() =>
       {
 
         if (InternetAccess.HasInternetAccess)
@@ -1030,10 +1028,10 @@ namespace Prilatix
 
     }
 
-    private async Task InitApplicants()
+    private async System.Threading.Tasks.Task InitApplicants()
     {
       applicants = new List<InovaObject>();
-      await Task.Run(() =>
+      await System.Threading.Tasks.Task.Run(() =>
       {
         if (InternetAccess.HasInternetAccess)
         {
@@ -1292,7 +1290,7 @@ namespace Prilatix
       base.RefreshContent();
     }
 
-    public override Task SetObject(IListItem item, bool resetHasChanged = false)
+    public override System.Threading.Tasks.Task SetObject(IListItem item, bool resetHasChanged = false)
     {
       if (item is Request rq)
       {

@@ -4,7 +4,6 @@ using System.Linq;
 using RenlaVio;
 using RenlaVio.v2;
 using RenlaVio.v2.Services;
-using RenlaVio.v2.Views.Project;
 using Eto.Drawing;
 using ValroRo;
 using Newtonsoft.Json;
@@ -59,9 +58,9 @@ namespace Prilatix
         {
             var columns = new ColumnsConfig()
             {
-                SortBy = (int) Prilatix.Columns.Cols.REQUESTVIEW_COLUMN_IDATETIME,
-                SortOrder = (int) Prilatix.Columns.Cols.REQUESTVIEW_COLUMN_CREATENEWREQUEST,
-                ColsId = (int) Prilatix.Columns.Cols.REQUESTVIEW,
+                SortBy = 1002,
+                SortOrder = 1001,
+                ColsId = 1009,
                 CreateManagerAction = (o, s) =>
                 {
                     // Only Request rows get a manager. Any other object returns null, so the
@@ -1275,7 +1274,7 @@ namespace Prilatix
 
             #region connected CI's
 
-            columns.Columns.Add(new NavigationCell("Request.devices_db", CdeskApp.Config.CiList_title, arg => {
+            columns.Columns.Add(new NavigationCell("Request.devices_db", PrilatixApp.Config.CiList_title, arg => {
                 if (arg is Request request) {
                     try {
                         return String.Join(",",request.devices.Select(arg2 => arg2.name));
@@ -1299,7 +1298,7 @@ namespace Prilatix
                     // Only int ids open anything. The CI is read from the local DB, reloaded
                     // through the CMDB service, and then opened.
                     if (navigationService != null && id is int intId) {
-                        var cmdbCi = CdeskRepository.GetItem<CmdbCi>(intId);
+                        var cmdbCi = PrilatixRepository.GetItem<CmdbCi>(intId);
                         if (cmdbCi != null) {
                             cmdbCi = await cmdbService.ReloadFromLocalDB(cmdbCi);
                             await navigationService.OpenObject(cmdbCi);
@@ -1334,13 +1333,13 @@ namespace Prilatix
                 DefaultWidth = 120,
                 Enabled = false,
                 DisableSort = true,
-                DisabledByAcl = !Acl.Access(Acl.Modules.request_tab_relations, Acl.Action.Read) || !CdeskApp.Config.GlobalSettings.request.requestRealationToRequests,
+                DisabledByAcl = !Acl.Access(Acl.Modules.request_tab_relations, Acl.Action.Read) || !PrilatixApp.Config.GlobalSettings.request.requestRealationToRequests,
                 FilterType = FilterType.Navigation,
                 DataType = DataType.String,
                 DisabledInFilter = true,
                 NavigationAction =  async(id) => {
                     if (navigationService != null && id is int intId) {
-                        var request = CdeskRepository.GetItem<Request>(intId);
+                        var request = PrilatixRepository.GetItem<Request>(intId);
                         if (request != null) {
                             await navigationService.OpenObject(request);
                         }
@@ -1451,7 +1450,7 @@ namespace Prilatix
                 DefaultWidth = 120,
                 Enabled = false,
                 DisableSort = true,
-                DisabledByAcl = !Acl.Access(Acl.Modules.request_tab_offer, Acl.Action.Read) || (CdeskApp.Config.GlobalSettings.offer == null || CdeskApp.Config.GlobalSettings.offer.enabled == false),
+                DisabledByAcl = !Acl.Access(Acl.Modules.request_tab_offer, Acl.Action.Read) || (PrilatixApp.Config.GlobalSettings.offer == null || PrilatixApp.Config.GlobalSettings.offer.enabled == false),
                 FilterType = FilterType.Navigation,
                 DataType = DataType.String,
                 DisabledInFilter = true,
@@ -1486,7 +1485,7 @@ namespace Prilatix
                 }
             }, true) {
                 DefaultWidth = 150,
-                DisabledByAcl = !CdeskApp.Config.GlobalSettings.request.request_weight || !Acl.Access(Acl.Modules.request_fields_requestWeight, Acl.Action.Read),
+                DisabledByAcl = !PrilatixApp.Config.GlobalSettings.request.request_weight || !Acl.Access(Acl.Modules.request_fields_requestWeight, Acl.Action.Read),
                 Enabled = true,
                 FilterType = FilterType.Number,
                 DataType = DataType.Number,
@@ -1534,8 +1533,7 @@ namespace Prilatix
 
             // One extra column is added for each request custom property the user may read. They
             // come after all fixed columns and edit through the "advanced" manager.
-            foreach (CustomPropertyColumns col in CustomPropertyColumns.GetTypeProperties(CustomPropertyType.Request,
-                CustomPropertyPerm.Read)) {
+            foreach (CustomPropertyColumns col in CustomPropertyColumns.GetTypeProperties(0, 7)) {
                 columns.Columns.Add(ObjectProperties.GenerateColumn(col, false, "Request", "RequestProperties","advanced"));
             }
             #endregion

@@ -1,5 +1,4 @@
 using Prilatix;
-using Prilatix.Models;
 using static Prilatix.Enums;
 using RenlaVio;
 using ValroRo;
@@ -472,7 +471,7 @@ namespace Prilatix
                 this.ShowProgressBar();
             }
 
-            Task.Factory.StartNew(() =>
+            System.Threading.Tasks.Task.Factory.StartNew(() =>
             {
                 ApiPortal.Post<int>("api/request/" + request.id + "/discussion/markasread", new Dictionary<string, object> { });
 

@@ -1,6 +1,5 @@
 using Prilatix;
 using static Prilatix.Enums;
-using Prilatix.Models;
 using ValroRo;
 using System;
 using System.Collections.Generic;

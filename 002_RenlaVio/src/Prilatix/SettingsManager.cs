@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Text;
-using Prilatix.Interop;
-using Prilatix.Interop.LocalProtocol;
 using RenlaVio;
 using RenlaVio.v2.Views;
 using Eto.Drawing;
@@ -746,7 +744,7 @@ namespace Prilatix
         /// Drops the reference when the log window closes, so the next click opens a new window
         /// instead of showing a closed one.
         /// </summary>
-        private void LogForm_Closed(object sender, EventArgs e)
+        private void LogForm_Closed(object sender, System.EventArgs e)
         {
             logForm.Closed -= LogForm_Closed;
             logForm = null;

@@ -678,7 +678,7 @@ namespace Prilatix
                     {
                         key = "type_id",
                         Enabled = () => { return _typeConfig > 0; },
-                        Required = _typeConfig == (int)Enums.ConfigRequired.ALWAYS,
+                        Required = _typeConfig == (int)calculated.formCell.requiredType.required,
                         Title = Language.Translate("task_type_lbl"),
                         FieldValue = () => { return task.type_id; },
                         LoadAction = (obj) =>
@@ -710,7 +710,7 @@ namespace Prilatix
                     _status = new FormCell(controller)
                     {
                         key = "status",
-                        Enabled = () => { return !(task.mobile_sync == PrilatixLib.Enums.ObjectStatus.New); },
+                        Enabled = () => { return !(task.mobile_sync == Enums.ObjectStatus.New); },
                         Required = true,
                         Title = Language.Translate("task_status_lbl"),
                         FieldValue = () => { return task.status; },
@@ -1031,7 +1031,7 @@ namespace Prilatix
                             // Before the choices are shown, a linked record that is missing
                             // locally is fetched from the server and stored, so its title can be
                             // shown. Offline, the list may not contain the current id.
-                            if (PrilatixLib.InternetAccess.HasInternetAccess)
+                            if (InternetAccess.HasInternetAccess)
                             {
                                 if (task.request_id > 0)
                                 {

@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using ValroRo;
 using RestSharp;
 using SQLite;
 using System;

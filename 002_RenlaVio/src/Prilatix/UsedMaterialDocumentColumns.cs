@@ -25,24 +25,24 @@ namespace Prilatix
                         var v = arg as UsedMaterialDocument;
                         return v != null ? v.DocCode : "";
                     }
-                    catch { return ""; }; }, allowSort: true) 
+                    catch { return ""; }; }) 
                 {
                     Enabled = true, FilterType = FilterType.String, DataType = DataType.String,
                 });
 
-                _columns.Columns.Add(new TextColumn("UsedMaterialDocument.doc_title", Language.Translate("cdkes_default_title"), arg => { try { var v =  arg as UsedMaterialDocument; return v != null ? v.doc_title : "";} catch { return ""; }; }, allowSort: true) 
+                _columns.Columns.Add(new TextColumn("UsedMaterialDocument.doc_title", Language.Translate("cdkes_default_title"), arg => { try { var v =  arg as UsedMaterialDocument; return v != null ? v.doc_title : "";} catch { return ""; }; }) 
                 {
                     Enabled = true, FilterType = FilterType.String, DataType = DataType.String,
                 });
 
                 // Numbers are returned boxed as they are, so number filtering and sorting work on
                 // the raw value.
-                _columns.Columns.Add(new TextColumn("UsedMaterialDocument.price", Language.Translate("req_proposal_price_lbl"), arg => { try { var v = arg as UsedMaterialDocument; return v != null ? (object)v.price : ""; } catch { return ""; }; }, allowSort: true)
+                _columns.Columns.Add(new TextColumn("UsedMaterialDocument.price", Language.Translate("req_proposal_price_lbl"), arg => { try { var v = arg as UsedMaterialDocument; return v != null ? (object)v.price : ""; } catch { return ""; }; })
                 {
                     Enabled = true, FilterType = FilterType.Number, DataType = DataType.Number,
                 });
 
-                _columns.Columns.Add(new TextColumn("UsedMaterialDocument.price_w_vat", Language.Translate("prilatix_price_w_vat"), arg => { try { var v = arg as UsedMaterialDocument; return v != null ? (object)v.price_w_vat : ""; } catch { return ""; }; }, allowSort: true)
+                _columns.Columns.Add(new TextColumn("UsedMaterialDocument.price_w_vat", Language.Translate("prilatix_price_w_vat"), arg => { try { var v = arg as UsedMaterialDocument; return v != null ? (object)v.price_w_vat : ""; } catch { return ""; }; })
                 {
                     Enabled = true, FilterType = FilterType.Number, DataType = DataType.Number,
                 });

@@ -17,19 +17,19 @@ namespace Prilatix
 
                 // Getters here return an empty string for rows that are not a
                 // UsedMaterialDocumentEntry, or when reading the value throws.
-                _columns.Columns.Add(new TextColumn("UsedMaterialDocumentEntry.name", Language.Translate("cdkes_default_title"), arg => { try { var v = arg as UsedMaterialDocumentEntry; return v != null ? v.name : ""; } catch { return ""; }; }, allowSort: true)
+                _columns.Columns.Add(new TextColumn("UsedMaterialDocumentEntry.name", Language.Translate("cdkes_default_title"), arg => { try { var v = arg as UsedMaterialDocumentEntry; return v != null ? v.name : ""; } catch { return ""; }; })
                 {
                     Enabled = true, FilterType = FilterType.String, DataType = DataType.String,
                 });
 
                 // Numeric columns return the boxed double itself rather than text, to match
                 // DataType.Number.
-                _columns.Columns.Add(new TextColumn("UsedMaterialDocumentEntry.unit_price", Language.Translate("req_proposal_unitPrice_lbl"), arg => { try { var v = arg as UsedMaterialDocumentEntry; return v != null ? (object)v.unit_price : ""; } catch { return ""; }; }, allowSort: true)
+                _columns.Columns.Add(new TextColumn("UsedMaterialDocumentEntry.unit_price", Language.Translate("req_proposal_unitPrice_lbl"), arg => { try { var v = arg as UsedMaterialDocumentEntry; return v != null ? (object)v.unit_price : ""; } catch { return ""; }; })
                 {
                     Enabled = true, FilterType = FilterType.Number, DataType = DataType.Number,
                 });
 
-                _columns.Columns.Add(new TextColumn("UsedMaterialDocumentEntry.quantity", Language.Translate("req_proposal_quantity_lbl"), arg => { try { var v = arg as UsedMaterialDocumentEntry; return v != null ? (object)v.quantity : ""; } catch { return ""; }; }, allowSort: true)
+                _columns.Columns.Add(new TextColumn("UsedMaterialDocumentEntry.quantity", Language.Translate("req_proposal_quantity_lbl"), arg => { try { var v = arg as UsedMaterialDocumentEntry; return v != null ? (object)v.quantity : ""; } catch { return ""; }; })
                 {
                     Enabled = true, FilterType = FilterType.Number, DataType = DataType.Number,
                 });
@@ -53,18 +53,18 @@ namespace Prilatix
                         return "";
                     }
                     catch { return ""; }
-                }, allowSort: true)
+                })
                 {
                     // Filtering uses the VAT object, while sorting treats the column as a number.
                     Enabled = true, FilterType = FilterType.Object, DataType = DataType.Number,
                 });
 
-                _columns.Columns.Add(new TextColumn("UsedMaterialDocumentEntry.price", Language.Translate("req_proposal_price_lbl"), arg => { try { var v = arg as UsedMaterialDocumentEntry; return v != null ? (object)v.price : ""; } catch { return ""; }; }, allowSort: true)
+                _columns.Columns.Add(new TextColumn("UsedMaterialDocumentEntry.price", Language.Translate("req_proposal_price_lbl"), arg => { try { var v = arg as UsedMaterialDocumentEntry; return v != null ? (object)v.price : ""; } catch { return ""; }; })
                 {
                     Enabled = true, FilterType = FilterType.Number, DataType = DataType.Number,
                 });
 
-                _columns.Columns.Add(new TextColumn("UsedMaterialDocumentEntry.price_w_vat", Language.Translate("prilatix_price_w_vat"), arg => { try { var v = arg as UsedMaterialDocumentEntry; return v != null ? (object)v.price_w_vat : ""; } catch { return ""; }; }, allowSort: true)
+                _columns.Columns.Add(new TextColumn("UsedMaterialDocumentEntry.price_w_vat", Language.Translate("prilatix_price_w_vat"), arg => { try { var v = arg as UsedMaterialDocumentEntry; return v != null ? (object)v.price_w_vat : ""; } catch { return ""; }; })
                 {
                     Enabled = true, FilterType = FilterType.Number, DataType = DataType.Number,
                 });

@@ -2,7 +2,6 @@ using System;
 using Eto.Forms;
 using ValroRo;
 using System.Collections.Generic;
-using Prilatix.Helpers;
 using Unosquare.Labs.EmbedIO.Constants;
 using Cdesk.GRPC;
 using Google.Protobuf.Reflection;
@@ -10,7 +9,6 @@ using RenlaVio;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;
-using Prilatix.Messages;
 using ImageSharp = SixLabors.ImageSharp;
 
 namespace Prilatix
@@ -155,7 +153,7 @@ namespace Prilatix
 
 		void FocusQuantity()
 		{
-			Task.Factory.StartNew(() =>
+			System.Threading.Tasks.Task.Factory.StartNew(() =>
 			{
 				System.Threading.Thread.Sleep(500);
 				UIThread(() =>

@@ -7,7 +7,6 @@ using Google.Protobuf;
 using ValroRo;
 using Newtonsoft.Json;
 using System.ComponentModel;
-using Prilatix.v2;
 using RenlaVio;
 
 namespace Prilatix

@@ -1,8 +1,6 @@
 using System;
-using Cdesk.Localization;
 using Eto.Drawing;
 using Eto.Forms;
-using manager.client.logic;
 using Newtonsoft.Json;
 
 namespace Prilatix
