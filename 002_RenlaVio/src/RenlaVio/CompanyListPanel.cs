@@ -7,7 +7,7 @@ using Task = System.Threading.Tasks.Task;
 using static Prilatix.MenuManager;
 using Prilatix.EventArgs;
 using System.Collections.Generic;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using System;
 
 namespace RenlaVio

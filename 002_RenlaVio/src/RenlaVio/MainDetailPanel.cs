@@ -8,7 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Task = System.Threading.Tasks.Task;
 using Prilatix;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using Plugin.Connectivity;
 using Plugin.Connectivity.Abstractions;
 

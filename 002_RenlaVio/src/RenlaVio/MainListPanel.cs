@@ -8,7 +8,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Task = System.Threading.Tasks.Task;
 using Prilatix;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 using Eto.Drawing;
 using Eto.Forms;
 using ValroRo;

@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using Task = System.Threading.Tasks.Task;
 using System.Threading;
 using Prilatix;
-using Prilatix.Enums;
+using static Prilatix.Enums;
 
 namespace RenlaVio.Preview
 {

@@ -185,7 +185,7 @@ namespace RenlaVio.v2.ViewModels.Detail
                 // Completed placeholder so the WhenAll below can always include it; the server is
                 // queried only for orders with no pending local changes.
                 var getWO = Task.FromResult((WorkOrder)null);
-                if (Object.mobile_sync == ObjectStatus.None)
+                if (Object.mobile_sync == ObjectStatus.Unmodified)
                 {
                     getWO = service.Get(Object.id, linkedTokenSource);
                 }
