@@ -1,6 +1,5 @@
 using Prilatix;
 using Cdesk.GRPC;
-using RenlaVio.v2.Services;
 using Eto.Forms;
 using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
