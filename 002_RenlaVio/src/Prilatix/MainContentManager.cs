@@ -118,6 +118,97 @@ namespace Prilatix
                 this._limitOffset = value;
             }
         }
+        /// <summary>
+        /// The condition of a text search: the text is split at spaces (a quoted part stays
+        /// whole), and every part must match one of the fields whose setting is on. A field is
+        /// a setting id with a condition in which {0} stands for the part; a missing setting is
+        /// created as "true". Empty when nothing is searched.
+        /// </summary>
+        protected string TextSearchCondition(string searchFor, List<KeyValuePair<int, string>> fields)
+        {
+            var parts = new List<string>();
+            searchFor = StringUtils.RemoveDiacritics((searchFor ?? "").ToLower());
+            foreach (var original in System.Text.RegularExpressions.Regex.Split(searchFor, "(?<=^[^\"]*(?:\"[^\"]*\"[^\"]*)*) (?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)"))
+            {
+                var part = original.Replace("\"", "");
+                if (!string.IsNullOrEmpty(part) && !parts.Contains(part))
+                {
+                    parts.Add(part);
+                }
+            }
+
+            string where = "";
+            foreach (var part in parts)
+            {
+                string partWhere = "";
+                var escaped = part.Replace("'", "''");
+                foreach (var field in fields)
+                {
+                    var setting = PrilatixRepository.GetItem<DbSetting>(field.Key);
+                    if (setting == null)
+                    {
+                        setting = new DbSetting() { id = field.Key, value = "true" };
+                        PrilatixRepository.SaveItem(setting, false, true);
+                    }
+                    if (setting.value == "true")
+                    {
+                        partWhere = PrilatixRepository.Or(partWhere, string.Format(field.Value, escaped));
+                    }
+                }
+                if (!string.IsNullOrEmpty(partWhere))
+                {
+                    where = PrilatixRepository.And(where, partWhere);
+                }
+            }
+            return string.IsNullOrEmpty(where) ? "" : "( " + where + " )";
+        }
+
+        /// <summary>
+        /// ORDER BY from the stored direction and column (created with the defaults when
+        /// missing), new records first or last, and the page when a limit is used.
+        /// </summary>
+        protected string StoredSortCondition(int orderSettingId, int columnSettingId, string defaultColumn, string defaultOrder = "desc", bool ignoreLimit = false)
+        {
+            var order = PrilatixRepository.GetItem<DbSetting>(orderSettingId);
+            if (order == null)
+            {
+                order = new DbSetting() { id = orderSettingId, value = defaultOrder };
+                PrilatixRepository.SaveItem(order, false, true);
+            }
+            var column = PrilatixRepository.GetItem<DbSetting>(columnSettingId);
+            if (column == null)
+            {
+                column = new DbSetting() { id = columnSettingId, value = defaultColumn };
+                PrilatixRepository.SaveItem(column, false, true);
+            }
+
+            string limitString = " ";
+            if (UseLimit && !ignoreLimit)
+            {
+                limitString = " LIMIT " + limit + " OFFSET " + LimitOffset + " ";
+            }
+            return " ORDER BY " + NewRecordsSort() + column.value + " " + order.value + limitString;
+        }
+
+        /// <summary>
+        /// The number of distinct records of TableName that the joins and conditions give.
+        /// </summary>
+        protected int CountRecords(string join, params string[] conditions)
+        {
+            var result = PrilatixRepository.Query<ObjectId>("SELECT COUNT(DISTINCT " + TableName + ".id) as id FROM " + TableName + " " + join + PrilatixRepository.Where(conditions, ForceNewRecords)).FirstOrDefault();
+            return result == null ? 0 : result.id;
+        }
+
+        /// <summary>
+        /// A stored setting as a number; the fallback when it is missing or not a number.
+        /// </summary>
+        protected static int SettingInt(int settingId, int fallback)
+        {
+            var setting = PrilatixRepository.GetItem<DbSetting>(settingId);
+            int value;
+            return setting != null && int.TryParse(setting.value, out value) ? value : fallback;
+        }
+
         public virtual List<T> SearchDB<T>(string table, string fields, string join, string whereCon) where T : class, IDatabaseObject, IOfflineObject, new()
         {
             var idsContainer = PrilatixRepository.Query<ObjectId>("SELECT " + table + ".id FROM " + table + join + whereCon).Select(arg => arg.id);

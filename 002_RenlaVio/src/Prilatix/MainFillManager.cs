@@ -9,7 +9,7 @@ namespace Prilatix
 {
     public class MainFillManager : MainContentManager
     {
-        public override int? ColumnsConfigId => (int)ClientColumnsConfigID.ListOfFulfillments;
+        public override int? ColumnsConfigId => (int)DbSetting.Id.FillSelectedCols;
 
         public new class Summary
         {

@@ -215,7 +215,7 @@ namespace Prilatix
                 {
                     // The count is the number of fulfilments linked to the task id. A failed
                     // lookup shows 0 instead of breaking the menu.
-                    secs.Add(new MenuSection(TaskSection.Fill, Language.Translate("req_fulfillments_section")) { GetCount = new Func<IDatabaseObject, int>(obj => { try { return Models.BaseFill.GetTaskFills(obj.id).Count; } catch { return 0; } }), ImageResource = "main_menu/ic_main_ff.png" });
+                    secs.Add(new MenuSection(TaskSection.Fill, Language.Translate("req_fulfillments_section")) { GetCount = new Func<IDatabaseObject, int>(obj => { try { return BaseFill.GetTaskFills(obj.id).Count; } catch { return 0; } }), ImageResource = "main_menu/ic_main_ff.png" });
                 }
 
                 // Each service-report tab needs the connector enabled plus its own billing or
@@ -305,13 +305,13 @@ namespace Prilatix
                 }
                 if (Acl.Access(Acl.Modules.request_workorder_record_tab_fill, Acl.Action.Read))
                 {
-                    secs.Add(new MenuSection(WorkOrderSection.Fill, Language.Translate("req_fulfillments_section")) { GetCount = new Func<IDatabaseObject, int>(obj => { try { return Models.BaseFill.GetWorkOrderFills(obj.id).Count; } catch { return 0; } }), ImageResource = "main_menu/ic_main_ff.png" });
+                    secs.Add(new MenuSection(WorkOrderSection.Fill, Language.Translate("req_fulfillments_section")) { GetCount = new Func<IDatabaseObject, int>(obj => { try { return BaseFill.GetWorkOrderFills(obj.id).Count; } catch { return 0; } }), ImageResource = "main_menu/ic_main_ff.png" });
                 }
                 if (Acl.Access(Acl.Modules.request_workorder_record_tab_relatedworkorders, Acl.Action.Read))
                 {
                     // Counts the distinct work orders that share this work order's request, so the
                     // count includes the current work order itself.
-                    secs.Add(new MenuSection(WorkOrderSection.WorkOrders, Language.Translate("wo_relative_wo")) { GetCount = new Func<IDatabaseObject, int>(obj => { var wo = obj as Models.WorkOrder; if (wo != null) { try { return PrilatixRepository.Query<Models.WorkOrder>("SELECT DISTINCT WorkOrder.id FROM WorkOrder WHERE WorkOrder.request_id = ?", new object[] { wo.request_id }).Count; } catch { return 0; } } return 0; }), ImageResource = "main_menu/ic_main_wo.png" });
+                    secs.Add(new MenuSection(WorkOrderSection.WorkOrders, Language.Translate("wo_relative_wo")) { GetCount = new Func<IDatabaseObject, int>(obj => { var wo = obj as WorkOrder; if (wo != null) { try { return PrilatixRepository.Query<WorkOrder>("SELECT DISTINCT WorkOrder.id FROM WorkOrder WHERE WorkOrder.request_id = ?", new object[] { wo.request_id }).Count; } catch { return 0; } } return 0; }), ImageResource = "main_menu/ic_main_wo.png" });
                 }
                 if (Acl.Access(Acl.Modules.request_workorder_record_tab_history, Acl.Action.Read))
                 {
@@ -334,18 +334,18 @@ namespace Prilatix
                 {
                     // Counts fulfilments of the contract including its child records, as the
                     // method name says.
-                    secs.Add(new MenuSection(ContractSection.Fill, Language.Translate("req_fulfillments_section")) { GetCount = new Func<IDatabaseObject, int>(obj => { try { return Models.BaseFill.GetContractFillsWithChilds(obj.id).Count; } catch { return 0; } }), ImageResource = "main_menu/ic_main_ff.png" });
+                    secs.Add(new MenuSection(ContractSection.Fill, Language.Translate("req_fulfillments_section")) { GetCount = new Func<IDatabaseObject, int>(obj => { try { return BaseFill.GetContractFillsWithChilds(obj.id).Count; } catch { return 0; } }), ImageResource = "main_menu/ic_main_ff.png" });
                 }
                 if (Acl.Access(Acl.Modules.deal_tab_task, Acl.Action.Read))
                 {
                     // Distinct task ids for the contract. DISTINCT keeps a task that appears in
                     // several joined rows from being counted twice.
-                    secs.Add(new MenuSection(ContractSection.Tasks, Language.Translate("prilatix_task_lbl")) { GetCount = new Func<IDatabaseObject, int>(obj => { var contract = obj as Models.Contract; if (contract != null) { try { return PrilatixRepository.Query<Models.Task>("SELECT DISTINCT Task.id FROM Task WHERE Task.contract_id = ?", new object[] { contract.id }).Count; } catch { return 0; } } return 0; }), ImageResource = "main_menu/ic_main_task.png" });
+                    secs.Add(new MenuSection(ContractSection.Tasks, Language.Translate("prilatix_task_lbl")) { GetCount = new Func<IDatabaseObject, int>(obj => { var contract = obj as Contract; if (contract != null) { try { return PrilatixRepository.Query<Task>("SELECT DISTINCT Task.id FROM Task WHERE Task.contract_id = ?", new object[] { contract.id }).Count; } catch { return 0; } } return 0; }), ImageResource = "main_menu/ic_main_task.png" });
                 }
                 if (Acl.Access(Acl.Modules.deal_tab_request, Acl.Action.Read))
                 {
                     // Counts distinct requests whose id_rc equals the contract id.
-                    secs.Add(new MenuSection(ContractSection.Request, Language.Translate("prilatix_request_lbl")) { GetCount = new Func<IDatabaseObject, int>(obj => { var contract = obj as Models.Contract; if (contract != null) { try { return PrilatixRepository.Query<Models.Task>("SELECT DISTINCT Request.id FROM Request WHERE Request.id_rc = ?", new object[] { contract.id }).Count; } catch { return 0; } } return 0; }), ImageResource = "main_menu/ic_main_request.png" });
+                    secs.Add(new MenuSection(ContractSection.Request, Language.Translate("prilatix_request_lbl")) { GetCount = new Func<IDatabaseObject, int>(obj => { var contract = obj as Contract; if (contract != null) { try { return PrilatixRepository.Query<Task>("SELECT DISTINCT Request.id FROM Request WHERE Request.id_rc = ?", new object[] { contract.id }).Count; } catch { return 0; } } return 0; }), ImageResource = "main_menu/ic_main_request.png" });
                 }
                 if (Acl.Access(Acl.Modules.deal_tab_history, Acl.Action.Read))
                 {
@@ -369,27 +369,27 @@ namespace Prilatix
                     // The device count is devices plus supplies. If either list is null, the
                     // exception is caught and the whole count becomes 0, not just the missing
                     // part.
-                    secs.Add(new MenuSection(RequestSection.Devices, PrilatixApp.Config.CiList_title) { GetCount = new Func<IDatabaseObject, int>(obj => { var req = obj as Models.Request; if (req != null) { try { return req.devices_id.Count + req.supplies_id.Count; } catch { return 0; } } return 0; }), ImageResource = "main_menu/ic_main_devices.png" });
+                    secs.Add(new MenuSection(RequestSection.Devices, PrilatixApp.Config.CiList_title) { GetCount = new Func<IDatabaseObject, int>(obj => { var req = obj as Request; if (req != null) { try { return req.devices_id.Count + req.supplies_id.Count; } catch { return 0; } } return 0; }), ImageResource = "main_menu/ic_main_devices.png" });
                 }
                 if (Acl.Access(Acl.Modules.task, Acl.Action.Read) && PrilatixApp.Config.GlobalSettings.task.enabled)
                 {
                     // Task and work-order tabs on a request use the same permission and feature
                     // checks as their main sections, so the tabs never link to an area the user
                     // cannot open.
-                    secs.Add(new MenuSection(RequestSection.Tasks, Language.Translate("prilatix_task_lbl")) { GetCount = new Func<IDatabaseObject, int>(obj => { var req = obj as Models.Request; if (req != null) { try { return PrilatixRepository.Query<Models.Task>("SELECT DISTINCT Task.id FROM Task WHERE Task.request_id = ?", new object[] { req.id }).Count; } catch { return 0; } } return 0; }), ImageResource = "main_menu/ic_main_task.png" });
+                    secs.Add(new MenuSection(RequestSection.Tasks, Language.Translate("prilatix_task_lbl")) { GetCount = new Func<IDatabaseObject, int>(obj => { var req = obj as Request; if (req != null) { try { return PrilatixRepository.Query<Task>("SELECT DISTINCT Task.id FROM Task WHERE Task.request_id = ?", new object[] { req.id }).Count; } catch { return 0; } } return 0; }), ImageResource = "main_menu/ic_main_task.png" });
                 }
                 if (Acl.Access(Acl.Modules.request_workorder, Acl.Action.Read) && PrilatixApp.Config.GlobalSettings.workorder.enabled)
                 {
-                    secs.Add(new MenuSection(RequestSection.WorkOrder, Language.Translate("prilatix_work_orders_lbl")) { GetCount = new Func<IDatabaseObject, int>(obj => { var wo = obj as Models.Request; if (wo != null) { try { return PrilatixRepository.Query<Models.WorkOrder>("SELECT DISTINCT WorkOrder.id FROM WorkOrder WHERE WorkOrder.request_id = ?", new object[] { wo.id }).Count; } catch { return 0; } } return 0; }), ImageResource = "main_menu/ic_main_wo.png" });
+                    secs.Add(new MenuSection(RequestSection.WorkOrder, Language.Translate("prilatix_work_orders_lbl")) { GetCount = new Func<IDatabaseObject, int>(obj => { var wo = obj as Request; if (wo != null) { try { return PrilatixRepository.Query<WorkOrder>("SELECT DISTINCT WorkOrder.id FROM WorkOrder WHERE WorkOrder.request_id = ?", new object[] { wo.id }).Count; } catch { return 0; } } return 0; }), ImageResource = "main_menu/ic_main_wo.png" });
                 }
                 if (Acl.Access(Acl.Modules.fulfillment, Acl.Action.Read) && PrilatixApp.Config.GlobalSettings.fill.enabled)
                 {
-                    secs.Add(new MenuSection(RequestSection.Fulfillments, Language.Translate("req_fulfillments_section")) { GetCount = new Func<IDatabaseObject, int>(obj => { try { return Models.BaseFill.GetRequestFillsWithChilds(obj.id).Count; } catch { return 0; } }), ImageResource = "main_menu/ic_main_ff.png" });
+                    secs.Add(new MenuSection(RequestSection.Fulfillments, Language.Translate("req_fulfillments_section")) { GetCount = new Func<IDatabaseObject, int>(obj => { try { return BaseFill.GetRequestFillsWithChilds(obj.id).Count; } catch { return 0; } }), ImageResource = "main_menu/ic_main_ff.png" });
                 }
                 // The attachment count is the request's own files plus the files of every
                 // discussion on it. The two parts are caught separately, so a failure in one still
                 // keeps the other's total.
-                secs.Add(new MenuSection(RequestSection.Attachment, Language.Translate("prilatix_req_all_attachments")) { GetCount = new Func<IDatabaseObject, int>(obj => { int res = 0; var req = obj as Models.Request; if (req != null) { try { res += req.files.Count; } catch { } try { foreach (Models.Discussion d in DiscussionManager.Get((int)req.id)) { res += d.files.Count; } } catch { } } return res; }), ImageResource = "main_menu/ic_main_files.png" });
+                secs.Add(new MenuSection(RequestSection.Attachment, Language.Translate("prilatix_req_all_attachments")) { GetCount = new Func<IDatabaseObject, int>(obj => { int res = 0; var req = obj as Request; if (req != null) { try { res += req.files.Count; } catch { } try { foreach (Discussion d in DiscussionManager.Get((int)req.id)) { res += d.files.Count; } } catch { } } return res; }), ImageResource = "main_menu/ic_main_files.png" });
                 // Attachments and history are added without any check, so a request record always
                 // has these two tabs.
                 secs.Add(new MenuSection(RequestSection.History, Language.Translate("req_history_section")) { ImageResource = "main_menu/ic_main_history.png" });

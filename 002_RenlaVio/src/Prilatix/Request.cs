@@ -1003,7 +1003,7 @@ namespace Prilatix
         /// Only open requests count here. 80 is STATUS_COMPLETED, so completed, realized, accepted
         /// and refused requests are excluded.
         /// </summary>
-        public static string MyOpenCondition(string whereCon, bool includeSolverGroups)
+        public static string MyOpenCondition(string whereCon = "", bool includeSolverGroups = true)
         {
             whereCon = "( " + MyCondition(whereCon, includeSolverGroups) + ")";
             // Open states

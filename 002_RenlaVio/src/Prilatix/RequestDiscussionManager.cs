@@ -320,7 +320,7 @@ namespace Prilatix
                 }
                 else
                 {
-                    var user = PrilatixRepository.GetItem<Models.User>(discussion.insertedby);
+                    var user = PrilatixRepository.GetItem<User>(discussion.insertedby);
                     str_from += user.name;
                     email = user.email;
                 }
@@ -418,7 +418,7 @@ namespace Prilatix
 
         private static string GetImage(string name, int userId)
         {
-            var user = PrilatixRepository.GetItem<Models.User>(userId);
+            var user = PrilatixRepository.GetItem<User>(userId);
             if (user != null && !string.IsNullOrEmpty(user.avatar) && InternetAccess.HasInternetAccess)
             {
                 switch (name)

@@ -84,7 +84,7 @@ namespace RenlaVio
                     
                     // The check box starts from the saved setting; a missing row or any value
                     // other than "true" leaves it unchecked.
-                    var setting = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.DiscussionGroupByLastPost);
+                    var setting = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.DiscussionGroupByLast);
                     if (setting != null && setting.value == "true")
                     {
                         _tabCheckBox.Checked = true;
@@ -101,13 +101,13 @@ namespace RenlaVio
                     {
                         PrilatixRepository.SaveItem(new DbSetting
                         {
-                            id = (int)DbSetting.Id.DiscussionGroupByLastPost,
+                            id = (int)DbSetting.Id.DiscussionGroupByLast,
                             value = _tabCheckBox.Checked.ToString().ToLower()
                         });
                         
                         PrilatixRepository.SaveItem(new DbSetting
                         {
-                            id = (int)DbSetting.Id.DiscussionTypeTab, 
+                            id = (int)DbSetting.Id.DiscussionFilterType, 
                             value = "_all"
                         });
                         
@@ -328,7 +328,7 @@ namespace RenlaVio
             _allItems.Icon = "RenlaVio.Resources.filter.inbox.png";
             _allItems.Action = () =>
             {
-                PrilatixRepository.SaveItem(new DbSetting{id = (int)DbSetting.Id.DiscussionTypeTab, value = "_all"});
+                PrilatixRepository.SaveItem(new DbSetting{id = (int)DbSetting.Id.DiscussionFilterType, value = "_all"});
                 ChangeType();
             };
 
@@ -336,7 +336,7 @@ namespace RenlaVio
             _receivedItems.Icon = "RenlaVio.Resources.filter.envelope-square.png";
             _receivedItems.Action = () =>
             {
-                PrilatixRepository.SaveItem(new DbSetting{id = (int)DbSetting.Id.DiscussionTypeTab, value = "_received"});
+                PrilatixRepository.SaveItem(new DbSetting{id = (int)DbSetting.Id.DiscussionFilterType, value = "_received"});
                 ChangeType();
             };
 
@@ -344,24 +344,24 @@ namespace RenlaVio
             _sentItems.Icon = "RenlaVio.Resources.filter.paper-plane.png";
             _sentItems.Action = () =>
             {
-                PrilatixRepository.SaveItem(new DbSetting{id = (int)DbSetting.Id.DiscussionTypeTab, value = "_sent"});
+                PrilatixRepository.SaveItem(new DbSetting{id = (int)DbSetting.Id.DiscussionFilterType, value = "_sent"});
                 ChangeType();
             };
             
             // The sent sub-rows have no icons; they show as SubItems under the sent row.
             _sentItems1.Action = () =>
             {
-                PrilatixRepository.SaveItem(new DbSetting{id = (int)DbSetting.Id.DiscussionTypeTab, value = "_sent1"});
+                PrilatixRepository.SaveItem(new DbSetting{id = (int)DbSetting.Id.DiscussionFilterType, value = "_sent1"});
                 ChangeType();
             };
             _sentItems2.Action = () =>
             {
-                PrilatixRepository.SaveItem(new DbSetting{id = (int)DbSetting.Id.DiscussionTypeTab, value = "_sent2"});
+                PrilatixRepository.SaveItem(new DbSetting{id = (int)DbSetting.Id.DiscussionFilterType, value = "_sent2"});
                 ChangeType();
             };
             _sentItems3.Action = () =>
             {
-                PrilatixRepository.SaveItem(new DbSetting{id = (int)DbSetting.Id.DiscussionTypeTab, value = "_sent3"});
+                PrilatixRepository.SaveItem(new DbSetting{id = (int)DbSetting.Id.DiscussionFilterType, value = "_sent3"});
                 ChangeType();
             };
             
@@ -374,7 +374,7 @@ namespace RenlaVio
             _internalItems.Icon = "RenlaVio.Resources.filter.eye-slash.png";
             _internalItems.Action = () =>
             {
-                PrilatixRepository.SaveItem(new DbSetting{id = (int)DbSetting.Id.DiscussionTypeTab, value = "_internal"});
+                PrilatixRepository.SaveItem(new DbSetting{id = (int)DbSetting.Id.DiscussionFilterType, value = "_internal"});
                 ChangeType();
             };
             
@@ -393,7 +393,7 @@ namespace RenlaVio
             myOpenItems.Icon = "RenlaVio.Resources.filter.user-clock.png";
             myOpenItems.Action = () =>
             {
-                PrilatixRepository.SaveItem(new DbSetting{id = (int)DbSetting.Id.DiscussionRequestsStateTab, value = "my_open"});
+                PrilatixRepository.SaveItem(new DbSetting{id = (int)DbSetting.Id.DiscussionFilterReqState, value = "my_open"});
                 Manager.RequestFilter = Request.MyOpenCondition();
                 FilterRefresh(false, false);
             };
@@ -402,7 +402,7 @@ namespace RenlaVio
             openItems.Icon = "RenlaVio.Resources.filter.check-circle.png";
             openItems.Action = () =>
             {
-                PrilatixRepository.SaveItem(new DbSetting{id = (int)DbSetting.Id.DiscussionRequestsStateTab, value = "open"});
+                PrilatixRepository.SaveItem(new DbSetting{id = (int)DbSetting.Id.DiscussionFilterReqState, value = "open"});
                 // "Open" means a request status below 80.
                 Manager.RequestFilter = " Request.req_status < 80 ";
                 FilterRefresh(false, false);
@@ -412,7 +412,7 @@ namespace RenlaVio
             allItems.Icon = "RenlaVio.Resources.filter.align-justify.png";
             allItems.Action = () =>
             {
-                PrilatixRepository.SaveItem(new DbSetting{id = (int)DbSetting.Id.DiscussionRequestsStateTab, value = "all"});
+                PrilatixRepository.SaveItem(new DbSetting{id = (int)DbSetting.Id.DiscussionFilterReqState, value = "all"});
                 Manager.RequestFilter = "";
                 FilterRefresh(false, false);
             };
@@ -422,12 +422,12 @@ namespace RenlaVio
             requestState.AddTabItem(allItems);
             
             // Tags section
-            var setting = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.DiscussionTagsTab);
+            var setting = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.DiscussionFilterTag);
             if (setting == null)
             {
                 // The missing tags setting is created with "0", the no-tags entry, so the lookup
                 // below always finds a row to select.
-                setting = new DbSetting { id = (int)DbSetting.Id.DiscussionTagsTab, value = "0" };
+                setting = new DbSetting { id = (int)DbSetting.Id.DiscussionFilterTag, value = "0" };
                 PrilatixRepository.SaveItem(setting);
             }
             
@@ -450,7 +450,7 @@ namespace RenlaVio
                     Icon = "RenlaVio.Resources.filter.tag.png",
                     Action = () =>
                     {
-                        PrilatixRepository.SaveItem(new DbSetting { id = (int)DbSetting.Id.DiscussionTagsTab, value = item.id.ToString() });
+                        PrilatixRepository.SaveItem(new DbSetting { id = (int)DbSetting.Id.DiscussionFilterTag, value = item.id.ToString() });
 
                         Manager.TagFilter = "";
                         // tag_ids is stored as a bracketed comma list such as "[4,17,9]". The four
@@ -579,7 +579,7 @@ namespace RenlaVio
             types.VerticalBar.Clear();
             types.AddTabItem(_allItems);
 
-            var setting = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.DiscussionGroupByLastPost);
+            var setting = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.DiscussionGroupByLast);
             // With grouping by last post on, only the all tab is offered.
             if (setting == null || setting.value != "true")
             {
@@ -593,12 +593,12 @@ namespace RenlaVio
         {
             tags.SelectItem(tagToSelectItem, false);
             
-            var setting = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.DiscussionRequestsStateTab);
+            var setting = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.DiscussionFilterReqState);
             if (setting == null)
             {
                 // The missing default is saved as "_all", which no case matches, so it takes the
                 // default branch and still selects the all row.
-                setting = new DbSetting { id = (int)DbSetting.Id.DiscussionRequestsStateTab, value = "_all" };
+                setting = new DbSetting { id = (int)DbSetting.Id.DiscussionFilterReqState, value = "_all" };
                 PrilatixRepository.SaveItem(setting);
             }
 
@@ -616,10 +616,10 @@ namespace RenlaVio
                     break;
             }
             
-            var setting2 = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.DiscussionTypeTab);
+            var setting2 = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.DiscussionFilterType);
             if (setting2 == null)
             {
-                setting2 = new DbSetting { id = (int)DbSetting.Id.DiscussionTypeTab, value = "_all" };
+                setting2 = new DbSetting { id = (int)DbSetting.Id.DiscussionFilterType, value = "_all" };
                 PrilatixRepository.SaveItem(setting2);
             }
 

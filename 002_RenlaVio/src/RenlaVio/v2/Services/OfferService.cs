@@ -38,7 +38,7 @@ namespace RenlaVio.v2.Services
                 // Rows count as not synced when the offer is New or its approval is Edited. Each
                 // status binds only to its own column, so a New approval or an Edited offer alone
                 // does not match.
-                var objects = PrilatixRepository.Query<Offer>("SELECT " + MainOfferManager.fields + " FROM Offer " + MainOfferManager.join + " WHERE Offer.mobile_sync = ? OR Approval.mobile_sync = ?", ObjectStatus.New, ObjectStatus.Edited);
+                var objects = PrilatixRepository.Query<Offer>("SELECT " + MainOfferManager.fields + " FROM Offer " + MainOfferManager.join + " WHERE Offer.mobile_sync = ? OR Offer.mobile_sync = ?", ObjectStatus.New, ObjectStatus.Edited);
                 return objects;
             });
         }

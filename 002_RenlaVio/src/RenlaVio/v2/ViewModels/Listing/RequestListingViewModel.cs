@@ -165,12 +165,12 @@ namespace RenlaVio.v2.ViewModels.Listing
                         {
                             // The setting is written and the list refreshed only when the stored
                             // text differs, so clicking an unchanged state causes no reload.
-                            if (PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.RequestFilterPrioritizeMy)
+                            if (PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.RequestPrioritizeMine)
                                 ?.value != value.ToString().ToLower())
                             {
                                 PrilatixRepository.SaveItem(new DbSetting
                                 {
-                                    id = (int)DbSetting.Id.RequestFilterPrioritizeMy,
+                                    id = (int)DbSetting.Id.RequestPrioritizeMine,
                                     value = value.ToString().ToLower()
                                 });
                                 await Refresh(false);
@@ -313,7 +313,7 @@ namespace RenlaVio.v2.ViewModels.Listing
             if (!Model.PreferentialPrioritizeMy.Hidden)
             {
                 Model.PreferentialPrioritizeMy.Selected = PrilatixRepository
-                        .GetItem<DbSetting>((int) DbSetting.Id.RequestFilterPrioritizeMy)?.value == "true";
+                        .GetItem<DbSetting>((int) DbSetting.Id.RequestPrioritizeMine)?.value == "true";
             }
             
             foreach (var item in Model.PreferentialSections.Items)

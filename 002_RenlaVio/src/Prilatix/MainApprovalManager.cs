@@ -1,0 +1,184 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using ValroRo;
+
+namespace Prilatix
+{
+    /// <summary>
+    /// List of approvals. Sort and search choices persist as DbSetting rows 20000 to 20005.
+    /// </summary>
+    public class MainApprovalManager : MainContentManager
+    {
+        private int currentTab = 0;
+
+        public MainApprovalManager() : base("")
+        {
+        }
+
+        public override int? ColumnsConfigId => (int)DbSetting.Id.ApprovalSelectedCols;
+        public override bool UseLimit => true;
+        public override string TableName => "Approval";
+        public override string ForceNewRecords => TableName;
+        public override string Title => Language.Translate("approvals");
+        public override IList DataSet => SearchItems;
+        public override MenuManager.Section Section => MenuManager.Section.Approvals;
+
+        public List<Approval> Items { get; protected set; }
+        public List<Approval> SearchItems { get; protected set; }
+        public List<Approval> SearchResult { get; protected set; }
+        public override object LastSearchResult => SearchResult;
+
+        public static string fields => "Approval.*";
+
+        public static string join => "";
+
+        public override List<InovaObject> SearchFields => new List<InovaObject>
+        {
+            new InovaObject { id = (int)DbSetting.Id.ApprovalSearchRule, value = Language.Translate("cdesk_approval_rule") },
+            new InovaObject { id = (int)DbSetting.Id.ApprovalSearchLink, value = Language.Translate("cdesk_fill_link_to") }
+        };
+
+        public override List<InovaObject> FilterFields => new List<InovaObject>();
+
+        private List<KeyValuePair<int, string>> SearchConditions => new List<KeyValuePair<int, string>>
+        {
+            new KeyValuePair<int, string>((int)DbSetting.Id.ApprovalSearchRule, "Approval.name LIKE '%{0}%'"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.ApprovalSearchLink, "Approval.header LIKE '%{0}%'")
+        };
+
+        /// <summary>
+        /// The stored scope (DbSetting 20005) keeps the approvals of one state; empty or "all" keeps all.
+        /// </summary>
+        private string TabCondition(int tab)
+        {
+            var scope = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.ApprovalFilterScope)?.value;
+            int state;
+            if (!string.IsNullOrEmpty(scope) && int.TryParse(scope, out state))
+            {
+                return "Approval.state = " + state;
+            }
+            return "";
+        }
+
+
+        private string[] Conditions(int tab, string search = null)
+        {
+            return new string[] { TabCondition(tab), UserFilters, QuickFilter, search, FilterOnlyNotSyncedQuery };
+        }
+
+        private string Sort(bool ignoreLimit = false)
+        {
+            return StoredSortCondition((int)DbSetting.Id.ApprovalSortOrder, (int)DbSetting.Id.ApprovalSortBy, "Approval.created_at", "desc", ignoreLimit);
+        }
+
+        /// <summary>
+        /// Searches the loaded tab; without text the loaded records stay and their count is
+        /// returned. The parts of the text must all match one of the fields switched on.
+        /// </summary>
+        public override int PerformSearch(string searchFor, int tagId, bool ignoreFilter = false, bool isExport = false)
+        {
+            if (!isExport)
+            {
+                SelectedTab(string.IsNullOrEmpty(searchFor) ? tagId : -1);
+            }
+            else
+            {
+                lastSearchQuery = searchFor;
+            }
+
+            if (string.IsNullOrEmpty(searchFor) && !isExport)
+            {
+                return GetCount(currentTab);
+            }
+
+            if (UseLimit && lastSearchQuery != searchFor)
+            {
+                LimitOffset = 0;
+            }
+
+            var where = TextSearchCondition(searchFor, SearchConditions);
+            if (string.IsNullOrEmpty(where) && !isExport)
+            {
+                SearchResult = new List<Approval>();
+                return 0;
+            }
+
+            var conditions = ignoreFilter ? new string[] { where } : Conditions(currentTab, where);
+            SearchResult = PrilatixRepository.Query<Approval>("SELECT DISTINCT " + fields + " FROM Approval " + join + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort());
+            return CountRecords(join, conditions);
+        }
+
+        public override IEnumerable<T> ReloadItems<T>(IEnumerable<IDatabaseObject> objs)
+        {
+            return PrilatixRepository.Query<T>("SELECT " + fields + " FROM Approval " + join + " WHERE Approval.id IN (" + string.Join(",", objs.Select(arg => arg.id)) + ")");
+        }
+
+        /// <summary>
+        /// A new or empty search, no limit or paging replace the shown records; the next page of
+        /// the same search is added to them.
+        /// </summary>
+        public override void SetSearchResult(string searchFor)
+        {
+            if (string.IsNullOrEmpty(searchFor) || lastSearchQuery != searchFor || !UseLimit || Paging)
+            {
+                SearchItems = SearchResult;
+            }
+            else
+            {
+                if (SearchItems == null)
+                {
+                    SearchItems = new List<Approval>();
+                }
+                SearchItems.AddRange(SearchResult.Where(arg => !SearchItems.Select(arg2 => arg2.id).Contains(arg.id)));
+            }
+            SetVirtualFields();
+            lastSearchQuery = searchFor;
+        }
+
+        /// <summary>
+        /// Loads the current page of the selected tab.
+        /// </summary>
+        public override void Refresh()
+        {
+            var items = PrilatixRepository.Query<Approval>("SELECT DISTINCT " + fields + " FROM Approval " + join + PrilatixRepository.Where(Conditions(currentTab), ForceNewRecords) + Sort());
+            if (LimitOffset == 0 || !UseLimit || Paging)
+            {
+                Items = items;
+            }
+            else
+            {
+                if (Items == null)
+                {
+                    Items = new List<Approval>();
+                }
+                Items.AddRange(items.Where(arg => !Items.Select(arg2 => arg2.id).Contains(arg.id)));
+            }
+            SetVirtualFields();
+        }
+
+        protected override void SetVirtualFields(IList items = null)
+        {
+        }
+
+        /// <summary>
+        /// A tab id of 0 or more selects that tab and loads it when it changed; -1 keeps the tab.
+        /// </summary>
+        public override void SelectedTab(int tagId)
+        {
+            if (tagId >= 0 && tagId != currentTab)
+            {
+                currentTab = tagId;
+                LimitOffset = 0;
+                Refresh();
+            }
+            SearchResult = Items;
+        }
+
+        public override int GetCount(int tabId)
+        {
+            return CountRecords(join, Conditions(tabId));
+        }
+    }
+}

@@ -1,0 +1,213 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using ValroRo;
+
+namespace Prilatix
+{
+    /// <summary>
+    /// List of work orders with the company of their request. Tabs: 0 all, 1 not assigned, 2 mine, 3 assigned to others. Sort and search choices persist as DbSetting rows 11000 to 11008.
+    /// </summary>
+    public class MainWorkOrderManager : MainContentManager
+    {
+        private int currentTab = 0;
+
+        public MainWorkOrderManager() : base("")
+        {
+        }
+
+        public override int? ColumnsConfigId => (int)DbSetting.Id.WorkOrderSelectedCols;
+        public override bool UseLimit => true;
+        public override string TableName => "WorkOrder";
+        public override string ForceNewRecords => TableName;
+        public override string Title => Language.Translate("prilatix_work_orders_lbl");
+        public override IList DataSet => SearchItems;
+        public override MenuManager.Section Section => MenuManager.Section.WorkOrder;
+
+        public List<WorkOrder> Items { get; protected set; }
+        public List<WorkOrder> SearchItems { get; protected set; }
+        public List<WorkOrder> SearchResult { get; protected set; }
+        public override object LastSearchResult => SearchResult;
+
+        public static string selectFields => "WorkOrder.*, Company.name as company_name, User.name as solver_name, Creator.name as created_by_name, Updater.name as updated_by_name, Enterer.name as entered_by_name";
+
+        public static string joinUserAndCompany => " LEFT JOIN Request ON Request.id = WorkOrder.request_id LEFT JOIN Company ON Company.id = Request.id_company LEFT JOIN User ON User.id = WorkOrder.solver_id LEFT JOIN User as Creator ON Creator.id = WorkOrder.created_by LEFT JOIN User as Updater ON Updater.id = WorkOrder.updated_by LEFT JOIN User as Enterer ON Enterer.id = WorkOrder.entered_by ";
+
+        public int AllCount => GetCount(0);
+        public int NotAssignedCount => GetCount(1);
+        public int MyCount => GetCount(2);
+        public int OtherCount => GetCount(3);
+
+        public override List<InovaObject> SearchFields => new List<InovaObject>
+        {
+            new InovaObject { id = (int)DbSetting.Id.WorkOrderSearchName, value = Language.Translate("cdkes_default_title") },
+            new InovaObject { id = (int)DbSetting.Id.WorkOrderSearchNum, value = "ID" },
+            new InovaObject { id = (int)DbSetting.Id.WorkOrderSearchCompany, value = Language.Translate("task_company_lbl") },
+            new InovaObject { id = (int)DbSetting.Id.WorkOrderSearchSolver, value = Language.Translate("task_solver_lbl") },
+            new InovaObject { id = (int)DbSetting.Id.WorkOrderSearchRequestName, value = Language.Translate("task_request_lbl") },
+            new InovaObject { id = (int)DbSetting.Id.WorkOrderSearchRequestNum, value = Language.Translate("task_request_lbl") + " ID" }
+        };
+
+        public override List<InovaObject> FilterFields => new List<InovaObject>();
+
+        private List<KeyValuePair<int, string>> SearchConditions => new List<KeyValuePair<int, string>>
+        {
+            new KeyValuePair<int, string>((int)DbSetting.Id.WorkOrderSearchName, "WorkOrder.name_nd LIKE '%{0}%'"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.WorkOrderSearchNum, "WorkOrder.number LIKE '%{0}%'"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.WorkOrderSearchCompany, "Company.name_nd LIKE '%{0}%'"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.WorkOrderSearchSolver, "User.name_nd LIKE '%{0}%'"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.WorkOrderSearchRequestName, "Request.req_title_nd LIKE '%{0}%'"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.WorkOrderSearchRequestNum, "(Request.req_num LIKE '%{0}%' OR Request.req_year_num LIKE '%{0}%')")
+        };
+
+        /// <summary>
+        /// 0 all, 1 with neither solver nor solver group, 2 solved by the user or the user groups, 3 assigned to someone else. Deleted ones are left out.
+        /// </summary>
+        private string TabCondition(int tab)
+        {
+            string where = "datetime(WorkOrder.deleted_at) = datetime('0001-01-01 00:00:00') OR WorkOrder.deleted_at IS NULL";
+            var mine = MyIds();
+            switch (tab)
+            {
+                case 1:
+                    return PrilatixRepository.And(where, "WorkOrder.solver_id = 0 AND WorkOrder.solver_group_id = 0");
+                case 2:
+                    return PrilatixRepository.And(where, "WorkOrder.solver_id IN (" + mine + ") OR (WorkOrder.solver_id = 0 AND WorkOrder.solver_group_id IN (" + mine + "))");
+                case 3:
+                    return PrilatixRepository.And(where, "(WorkOrder.solver_id != 0 AND WorkOrder.solver_id NOT IN (" + mine + ")) OR (WorkOrder.solver_id = 0 AND WorkOrder.solver_group_id != 0 AND WorkOrder.solver_group_id NOT IN (" + mine + "))");
+                default:
+                    return where;
+            }
+        }
+
+        /// <summary>
+        /// The ids of the user and of the user's groups, as a list for IN.
+        /// </summary>
+        private static string MyIds()
+        {
+            var ids = new List<int> { PrilatixApp.Config.User.id };
+            ids.AddRange(User.GetUserGroups(PrilatixApp.Config.User.id).Select(arg => arg.id));
+            return string.Join(",", ids);
+        }
+
+
+        private string[] Conditions(int tab, string search = null)
+        {
+            return new string[] { TabCondition(tab), UserFilters, QuickFilter, search, FilterOnlyNotSyncedQuery };
+        }
+
+        private string Sort(bool ignoreLimit = false)
+        {
+            return StoredSortCondition((int)DbSetting.Id.WorkOrderSortOrder, (int)DbSetting.Id.WorkOrderSortBy, "WorkOrder.created_at", "desc", ignoreLimit);
+        }
+
+        /// <summary>
+        /// Searches the loaded tab; without text the loaded records stay and their count is
+        /// returned. The parts of the text must all match one of the fields switched on.
+        /// </summary>
+        public override int PerformSearch(string searchFor, int tagId, bool ignoreFilter = false, bool isExport = false)
+        {
+            if (!isExport)
+            {
+                SelectedTab(string.IsNullOrEmpty(searchFor) ? tagId : -1);
+            }
+            else
+            {
+                lastSearchQuery = searchFor;
+            }
+
+            if (string.IsNullOrEmpty(searchFor) && !isExport)
+            {
+                return GetCount(currentTab);
+            }
+
+            if (UseLimit && lastSearchQuery != searchFor)
+            {
+                LimitOffset = 0;
+            }
+
+            var where = TextSearchCondition(searchFor, SearchConditions);
+            if (string.IsNullOrEmpty(where) && !isExport)
+            {
+                SearchResult = new List<WorkOrder>();
+                return 0;
+            }
+
+            var conditions = ignoreFilter ? new string[] { where } : Conditions(currentTab, where);
+            SearchResult = PrilatixRepository.Query<WorkOrder>("SELECT DISTINCT " + selectFields + " FROM WorkOrder " + joinUserAndCompany + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort());
+            return CountRecords(joinUserAndCompany, conditions);
+        }
+
+        public override IEnumerable<T> ReloadItems<T>(IEnumerable<IDatabaseObject> objs)
+        {
+            return PrilatixRepository.Query<T>("SELECT " + selectFields + " FROM WorkOrder " + joinUserAndCompany + " WHERE WorkOrder.id IN (" + string.Join(",", objs.Select(arg => arg.id)) + ")");
+        }
+
+        /// <summary>
+        /// A new or empty search, no limit or paging replace the shown records; the next page of
+        /// the same search is added to them.
+        /// </summary>
+        public override void SetSearchResult(string searchFor)
+        {
+            if (string.IsNullOrEmpty(searchFor) || lastSearchQuery != searchFor || !UseLimit || Paging)
+            {
+                SearchItems = SearchResult;
+            }
+            else
+            {
+                if (SearchItems == null)
+                {
+                    SearchItems = new List<WorkOrder>();
+                }
+                SearchItems.AddRange(SearchResult.Where(arg => !SearchItems.Select(arg2 => arg2.id).Contains(arg.id)));
+            }
+            SetVirtualFields();
+            lastSearchQuery = searchFor;
+        }
+
+        /// <summary>
+        /// Loads the current page of the selected tab.
+        /// </summary>
+        public override void Refresh()
+        {
+            var items = PrilatixRepository.Query<WorkOrder>("SELECT DISTINCT " + selectFields + " FROM WorkOrder " + joinUserAndCompany + PrilatixRepository.Where(Conditions(currentTab), ForceNewRecords) + Sort());
+            if (LimitOffset == 0 || !UseLimit || Paging)
+            {
+                Items = items;
+            }
+            else
+            {
+                if (Items == null)
+                {
+                    Items = new List<WorkOrder>();
+                }
+                Items.AddRange(items.Where(arg => !Items.Select(arg2 => arg2.id).Contains(arg.id)));
+            }
+            SetVirtualFields();
+        }
+
+        protected override void SetVirtualFields(IList items = null)
+        {
+        }
+
+        /// <summary>
+        /// A tab id of 0 or more selects that tab and loads it when it changed; -1 keeps the tab.
+        /// </summary>
+        public override void SelectedTab(int tagId)
+        {
+            if (tagId >= 0 && tagId != currentTab)
+            {
+                currentTab = tagId;
+                LimitOffset = 0;
+                Refresh();
+            }
+            SearchResult = Items;
+        }
+
+        public override int GetCount(int tabId)
+        {
+            return CountRecords(joinUserAndCompany, Conditions(tabId));
+        }
+    }
+}
