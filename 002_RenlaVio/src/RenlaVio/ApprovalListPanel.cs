@@ -62,7 +62,7 @@ namespace RenlaVio
                 // with no match, throws and is ignored by the empty catch.
                 Approval sender = ((IEnumerable<Approval>) this.Manager.SearchItems).Where<Approval>((Func<Approval, bool>) (arg => requestId == arg.id)).ToList<Approval>()[0];
                 if (this.ValueChanged == null) return;
-                this.ValueChanged((object) doubleClick, (System.EventArgs) new Prilatix.EventArgs.Object((object) sender));
+                this.ValueChanged((object) doubleClick, new Prilatix.EventArgs.Object((object) sender));
             }
             catch
             {

@@ -100,13 +100,15 @@ namespace RenlaVio
         public void ShowEditCell(Control relativeTo, FormCell formCell)
         {
             ClosePopup();
-            if (!(formCell?.View is Control view))
+            var view = formCell?.View == null ? null : FormHelper.ViewControl(formCell.View);
+            if (view == null)
                 return;
             editPopup = new Popup
             {
                 Content = view,
                 PlacementTarget = relativeTo
             };
+            formCell.Reload();
             editPopup.IsOpen = true;
         }
 

@@ -220,7 +220,7 @@ namespace RenlaVio
             {
             }
 
-            ValueView.Text = HtmlConverter.ConvertHtml(discussion.post_text);
+            ValueView.Text = StringUtils.HtmlConvert(discussion.post_text);
             ValueView.TextColor = ColorHelper.White;
             ValueView.Style = "whitetext";
             // The tooltip of Layout builds up across recipients, while the bubble's tooltip keeps

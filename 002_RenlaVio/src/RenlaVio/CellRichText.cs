@@ -336,7 +336,7 @@ namespace RenlaVio
                     m.Items.Add(com_req_title, 0);
                     Command com_req_text = new Command((sender2, e2) =>
                     {
-                        var val = Language.Translate("task_request_lbl").Substring(0, 3) + ". " + req.Header + " / " + HtmlConverter.ConvertHtml(req.req_text);
+                        var val = Language.Translate("task_request_lbl").Substring(0, 3) + ". " + req.Header + " / " + StringUtils.HtmlConvert(req.req_text);
                         (_value as RichTextArea).Append(val, false);
                         Data = _value.Text;
                         AfterValueTextChanged();
@@ -348,7 +348,7 @@ namespace RenlaVio
                 {
                     Command com_wo_name = new Command((sender2, e2) =>
                     {
-                        var val = "CDWO-" + wo.number + " / " + HtmlConverter.ConvertHtml(wo.name);
+                        var val = "CDWO-" + wo.number + " / " + StringUtils.HtmlConvert(wo.name);
                         (_value as RichTextArea).Append(val, false);
                         Data = _value.Text;
                         AfterValueTextChanged();
@@ -357,7 +357,7 @@ namespace RenlaVio
                     m.Items.Add(com_wo_name, 0);
                     Command com_wo_desc = new Command((sender2, e2) =>
                     {
-                        var val = "CDWO-" + wo.number + " / " + HtmlConverter.ConvertHtml(wo.description);
+                        var val = "CDWO-" + wo.number + " / " + StringUtils.HtmlConvert(wo.description);
                         (_value as RichTextArea).Append(val, false);
                         Data = _value.Text;
                         AfterValueTextChanged();

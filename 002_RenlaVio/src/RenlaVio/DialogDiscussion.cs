@@ -195,7 +195,7 @@ namespace RenlaVio
                 // The HTML is converted to text and line breaks are stripped before the emptiness
                 // check. A body made only of markup or blank lines, such as "<p><br></p>", counts
                 // as empty and is refused.
-                if (String.IsNullOrWhiteSpace(HtmlConverter.ConvertHtml(text).Replace("\r", "").Replace("\n", "")))
+                if (String.IsNullOrWhiteSpace(StringUtils.HtmlConvert(text).Replace("\r", "").Replace("\n", "")))
                 {
                     MessageBox.Show(Language.Translate("cdesk_fill_required_fields_lbl"), MessageBoxType.Error);
                     return;

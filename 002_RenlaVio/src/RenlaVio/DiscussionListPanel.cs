@@ -394,7 +394,7 @@ namespace RenlaVio
             myOpenItems.Action = () =>
             {
                 PrilatixRepository.SaveItem(new DbSetting{id = (int)DbSetting.Id.DiscussionRequestsStateTab, value = "my_open"});
-                Manager.RequestFilter = Request.MyOpenCondition();
+                Manager.RequestFilter = Request.MyOpenCondition("", false);
                 FilterRefresh(false, false);
             };
             

@@ -157,14 +157,14 @@ namespace RenlaVio
                         // so the general tab still shows.
                         Eto.Forms.Application.Instance.Invoke(() =>
                         {
-                            if (Object.mobile_sync!=ObjectStatus.New && PrilatixApp.Config.GlobalSettings.fill._internal.enabled && Acl.Access(Acl.Modules.fulfillment_record_internal))
+                            if (Object.mobile_sync!=ObjectStatus.New && PrilatixApp.Config.GlobalSettings.fill._internal.enabled && Acl.Access(Acl.Modules.fulfillment_record_internal, Acl.Action.Read))
                             {
                                 _subLayouts.Add(InternalFillsTab);
                             }
 
                             // Null checks guard the fill and warehouse settings here, unlike the
                             // internal-fill check above.
-                            if (Object.mobile_sync!=ObjectStatus.New && PrilatixApp.Config.GlobalSettings.fill != null && PrilatixApp.Config.GlobalSettings.fill.usedMaterialDocs && PrilatixApp.Config.GlobalSettings.warehouse != null && PrilatixApp.Config.GlobalSettings.warehouse.enabled && Acl.Access(Acl.Modules.warehouse_warehouseDocument_record))
+                            if (Object.mobile_sync!=ObjectStatus.New && PrilatixApp.Config.GlobalSettings.fill != null && PrilatixApp.Config.GlobalSettings.fill.usedMaterialDocs && PrilatixApp.Config.GlobalSettings.warehouse != null && PrilatixApp.Config.GlobalSettings.warehouse.enabled && Acl.Access(Acl.Modules.warehouse_warehouseDocument_record, Acl.Action.Read))
                             {
                                 _subLayouts.Add(UsedMaterialDocumentTab);
                             }

@@ -110,6 +110,40 @@ namespace RenlaVio
         }
 
         /// <summary>
+        /// The control that shows a form cell's view outside its form: a control view as it is, a
+        /// classic cell by its layout, and a form field by its title, editor and icon.
+        /// </summary>
+        public static Control ViewControl(FormCell.IView view)
+        {
+            switch (view)
+            {
+                case Control control:
+                    return control;
+                case Cell cell:
+                    cell.Layout.Detach();
+                    return cell.Layout;
+                case v2.Views.FormField.FieldBase field:
+                    field.Init();
+                    var layout = new StackLayout
+                    {
+                        Orientation = Orientation.Vertical,
+                        HorizontalContentAlignment = HorizontalAlignment.Stretch,
+                        Spacing = 5
+                    };
+                    foreach (var control in field.Controls ?? new Control[0])
+                    {
+                        if (control == null)
+                            continue;
+                        control.Detach();
+                        layout.Items.Add(control);
+                    }
+                    return layout;
+                default:
+                    return null;
+            }
+        }
+
+        /// <summary>
         /// Runs the paste action for Ctrl+V (Cmd+V on a Mac) and marks the key as handled.
         /// </summary>
         public static void PasteCommand(KeyEventArgs e, Action paste)

@@ -105,7 +105,7 @@ namespace RenlaVio
 
                 Command template7 = new Command((sender, e) =>
                  {
-                     string text = Language.Translate("task_request_lbl").Substring(0, 3) + ". " + req.Header + " / " + HtmlConverter.ConvertHtml(req.req_text);
+                     string text = Language.Translate("task_request_lbl").Substring(0, 3) + ". " + req.Header + " / " + StringUtils.HtmlConvert(req.req_text);
                      Handler.InsertText(text);
                  }) { MenuText = Language.Translate("task_request_lbl") + " - " + Language.Translate("task_text_lbl").Replace(":", "").ToLower() };
                 menu.Items.Add(template7, 0);
@@ -117,14 +117,14 @@ namespace RenlaVio
                 {
                     // Example: work order number 42 inserts "CDWO-42 / " followed by the name
                     // converted from HTML.
-                    string text = "CDWO-" + wo.number.ToString() + " / " + HtmlConverter.ConvertHtml(wo.name);
+                    string text = "CDWO-" + wo.number.ToString() + " / " + StringUtils.HtmlConvert(wo.name);
                     Handler.InsertText(text);
                 }) { MenuText = Language.Translate("prilatix_work_order") + " - " + Language.Translate("cdkes_default_title").Replace(":", "").ToLower() };
                 menu.Items.Add(template2, 0);
 
                 Command template3 = new Command((sender, e) =>
                 {
-                    string text = "CDWO-" + wo.number.ToString() + " / " + HtmlConverter.ConvertHtml(wo.description);
+                    string text = "CDWO-" + wo.number.ToString() + " / " + StringUtils.HtmlConvert(wo.description);
                     Handler.InsertText(text);
                 }) { MenuText = Language.Translate("prilatix_work_order") + " - " + Language.Translate("task_text_lbl").Replace(":", "").ToLower() };
                 menu.Items.Add(template3, 0);

@@ -13,6 +13,7 @@ namespace RenlaVio
     {
         private readonly MainDetailPanel<Request> panel;
         private readonly FormCell cell;
+        private readonly Control fieldControl;
 
         public RequestChangeFieldDialog(MainDetailPanel<Request> panel, FormCell cell)
         {
@@ -32,11 +33,9 @@ namespace RenlaVio
                 Padding = new Padding(10),
                 Spacing = 10
             };
-            if (cell.View is Control view)
-            {
-                view.Detach();
-                layout.Items.Add(new StackLayoutItem(view, true));
-            }
+            fieldControl = cell.View == null ? null : FormHelper.ViewControl(cell.View);
+            if (fieldControl != null)
+                layout.Items.Add(new StackLayoutItem(fieldControl, true));
             Content = layout;
 
             PositiveButtons.Add(new Button((sender, e) => Save())
@@ -65,8 +64,7 @@ namespace RenlaVio
 
         private void Save()
         {
-            if (cell.View is Control view)
-                view.Detach();
+            fieldControl?.Detach();
             Close();
             panel.SaveObject();
         }
@@ -76,8 +74,7 @@ namespace RenlaVio
         /// </summary>
         private void Cancel()
         {
-            if (cell.View is Control view)
-                view.Detach();
+            fieldControl?.Detach();
             Close();
             panel.SyncObject();
         }

@@ -241,7 +241,7 @@ namespace RenlaVio
             if (detailPanel == null)
                 return;
 
-            if (!Acl.Access(detailPanel.AclModule, Acl.Action.Create, show_message: false))
+            if (!Acl.Access(detailPanel.AclModule, Acl.Action.Create))
             {
                 MessageBox.Show(Language.Translate("prilatix_default_perm_denied"), MessageBoxType.Information);
                 return;

@@ -141,8 +141,8 @@ namespace RenlaVio
 
         /// <summary>
         /// The first row is "all", followed by one row per configured user folder. Each row resets
-        /// setting 13005 to "0" before refreshing, so the folder choice is stored locally only
-        /// (cloud: false) and is re-read by SetSelectedFilters.
+        /// setting 13005 to "0" before refreshing; the folder choice is stored locally and is
+        /// re-read by SetSelectedFilters.
         /// </summary>
         public override void GenerateTabs()
         {
@@ -153,7 +153,7 @@ namespace RenlaVio
                 row.Title = Language.Translate("prilatix_task_all_lbl");
                 row.Action = (() =>
                 {
-                    PrilatixRepository.SaveItem( new DbSetting() { id = 13005, value = "0" }, cloud: false, refresh: true);
+                    PrilatixRepository.SaveItem( new DbSetting() { id = 13005, value = "0" }, false, true);
                     this.FilterRefresh(false);
                 });
                 foreach (var folder in PrilatixApp.Config.UserFolders)
@@ -162,7 +162,7 @@ namespace RenlaVio
                     row.Title = folder.name;
                     row.Action = (() =>
                     {
-                        PrilatixRepository.SaveItem( new DbSetting() { id = 13005, value = "0" }, cloud: false, refresh: true);
+                        PrilatixRepository.SaveItem( new DbSetting() { id = 13005, value = "0" }, false, true);
                         this.FilterRefresh(false);
                     });
                 }

@@ -145,7 +145,7 @@ namespace RenlaVio.Preview
                 timeLabel.Text = DateTimeHelper.OnlyTime(discussion.insert_date);
 
                 cancellationToken.ThrowIfCancellationRequested();
-                string fullText = HtmlConverter.ConvertHtml(discussion.post_text);
+                string fullText = StringUtils.HtmlConvert(discussion.post_text);
                 // Line breaks, including the "\n\r" pairs, become single spaces so the preview
                 // stays on one line. Only one pass of double-space collapsing runs, so a run of
                 // three or more spaces still leaves doubles behind.

@@ -38,7 +38,7 @@ namespace RenlaVio.v2.Controls.Listing
         public MainDetailPage(T obj)
         {
             this.obj = obj;
-            detailView = NavigationService.CreateContent(obj);
+            detailView = Services.NavigationService.CreateContent(obj);
             Text = obj.GetObjectTitle();
             Content = detailView;
         }

@@ -13,7 +13,7 @@ namespace RenlaVio.v2.Controls.Listing
     public class ToolbarButton : ButtonToolItem
     {
         private MenuManager.MenuSection selectedToolbarSection;
-        private readonly INavigationService navigationService;
+        private readonly Services.INavigationService navigationService;
 
         public MenuManager.MenuSection Section { get; }
 
@@ -34,7 +34,7 @@ namespace RenlaVio.v2.Controls.Listing
         public ToolbarButton(MenuManager.MenuSection section)
         {
             Section = section;
-            navigationService = new NavigationService();
+            navigationService = new Services.NavigationService();
             Text = section.Title;
             ToolTip = section.Title;
             SetSelected(false);
