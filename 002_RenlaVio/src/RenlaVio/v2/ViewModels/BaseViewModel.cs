@@ -1,7 +1,8 @@
-using RenlaVio.v2.Control;
+using Prilatix;
 using Plugin.Connectivity;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.v2.ViewModels
 {
