@@ -9,7 +9,7 @@ namespace Prilatix
 {
     /// <summary>
     /// An approval process started by an approval rule for a request (assign_id 1) or a work
-    /// order (assign_id 3). Its steps are shown from the server.
+    /// order (assign_id 3), with the steps its approvers go through.
     /// </summary>
     public class Approval : IDatabaseObject, IOfflineObject, IListItem
     {
@@ -128,6 +128,20 @@ namespace Prilatix
         {
             get { return FromBlob(work_order_entered_by_blob); }
             set { work_order_entered_by_blob = ToBlob(value); }
+        }
+
+        /// <summary>
+        /// The approval's steps as the server sends them; kept as JSON in steps_blob so a stored
+        /// approval still shows its steps offline.
+        /// </summary>
+        [JsonIgnore]
+        public string steps_blob { get; set; }
+
+        [Ignore]
+        public List<ApprovalStep> steps
+        {
+            get { return string.IsNullOrEmpty(steps_blob) ? null : JsonConvert.DeserializeObject<List<ApprovalStep>>(steps_blob); }
+            set { steps_blob = value == null ? null : JsonConvert.SerializeObject(value); }
         }
 
         private static Person FromBlob(string blob)

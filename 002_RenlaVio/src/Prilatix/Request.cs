@@ -930,15 +930,15 @@ namespace Prilatix
         /// <summary>
         /// Checks create rights for the request kind. On refusal it calls action, for example to
         /// show a message, and returns false. "catalog" is checked against the catalog module, and
-        /// every other type against helpdesk.
+        /// every other type against helpdesk. Without an action a refusal only returns false.
         /// </summary>
-        public static bool CanCreate(string type, Action action)
+        public static bool CanCreate(string type, Action action = null)
         {
             if (type == "catalog")
             {
                 if (Acl.Access(Acl.Modules.request_reqCatalog, Acl.Action.Create, false) == false)
                 {
-                    action();
+                    action?.Invoke();
                     return false;
                 }
                 else
@@ -950,7 +950,7 @@ namespace Prilatix
 
             if (Acl.Access(Acl.Modules.request_helpdesk, Acl.Action.Create, false) == false)
             {
-                action();
+                action?.Invoke();
                 return false;
             }
 
