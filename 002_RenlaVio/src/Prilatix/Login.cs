@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RestSharp;
@@ -251,6 +253,136 @@ namespace Prilatix
             if (Connection.Client != null)
             {
                 Connection.Client.AccessToken = "";
+            }
+        }
+
+        /// <summary>
+        /// Restores the sign-in that the login form stored (server, user name, password,
+        /// connector and refresh token) into PrilatixApp.Config, unless the current configuration
+        /// already holds it. True when a user is signed in; false after Logout or before the
+        /// first sign-in. No request is sent: the client renews its access token from the
+        /// refresh token on its first call.
+        /// </summary>
+        public static bool LogIn()
+        {
+            try
+            {
+                var refreshToken = Decrypt2(Preferences.GetString("", "refreshToken"));
+                var server = Preferences.GetString("", "server");
+                var username = Preferences.GetString("", "username");
+                if (string.IsNullOrEmpty(refreshToken) || string.IsNullOrEmpty(server) || string.IsNullOrEmpty(username))
+                {
+                    return false;
+                }
+
+                var config = PrilatixApp.Config;
+                if (config != null && config.RefreshToken == refreshToken
+                    && string.Equals(Strip(config.Server), server, StringComparison.OrdinalIgnoreCase)
+                    && string.Equals(config.Username, username, StringComparison.OrdinalIgnoreCase))
+                {
+                    return true;
+                }
+
+                int? connector = int.TryParse(Preferences.GetString("", "connector"), out var id) ? id : (int?)null;
+                PrilatixApp.Config = new DbConfig(server, username, Decrypt(Preferences.GetString("", "password")), connector, refreshToken);
+                return true;
+            }
+            catch (Exception e)
+            {
+                PrilatixLogger.Log(MethodBase.GetCurrentMethod().DeclaringType + "/" + MethodBase.GetCurrentMethod().Name, e, "", false);
+                return false;
+            }
+        }
+
+        private static string Strip(string server)
+        {
+            return (server ?? "").ToLower().Replace(" ", "").Replace("https://", "").Replace("http://", "");
+        }
+
+        /// <summary>
+        /// Encrypts the password for the preferences file (AES, a key bound to this user and
+        /// machine); LogIn reads it back.
+        /// </summary>
+        public static string Encrypt(string text)
+        {
+            return Protect(text, "password");
+        }
+
+        /// <summary>
+        /// Encrypts the refresh token for the preferences file, under a key of its own.
+        /// </summary>
+        public static string Encrypt2(string text)
+        {
+            return Protect(text, "refreshToken");
+        }
+
+        private static string Decrypt(string text)
+        {
+            return Unprotect(text, "password");
+        }
+
+        private static string Decrypt2(string text)
+        {
+            return Unprotect(text, "refreshToken");
+        }
+
+        private static byte[] Key(string purpose)
+        {
+            var salt = Encoding.UTF8.GetBytes("Prilatix." + purpose + "." + Environment.MachineName);
+            return Rfc2898DeriveBytes.Pbkdf2(Environment.UserName ?? "", salt, 10000, HashAlgorithmName.SHA256, 32);
+        }
+
+        /// <summary>
+        /// Base64 of a random IV followed by the AES-CBC cipher text; "" for an empty text.
+        /// </summary>
+        private static string Protect(string text, string purpose)
+        {
+            if (string.IsNullOrEmpty(text))
+            {
+                return "";
+            }
+            using (var aes = Aes.Create())
+            {
+                aes.Key = Key(purpose);
+                aes.GenerateIV();
+                var cipher = aes.EncryptCbc(Encoding.UTF8.GetBytes(text), aes.IV);
+                var result = new byte[aes.IV.Length + cipher.Length];
+                Buffer.BlockCopy(aes.IV, 0, result, 0, aes.IV.Length);
+                Buffer.BlockCopy(cipher, 0, result, aes.IV.Length, cipher.Length);
+                return Convert.ToBase64String(result);
+            }
+        }
+
+        /// <summary>
+        /// The text Protect encrypted; "" when the value is empty or was written elsewhere (other
+        /// user, other machine) and cannot be read, so a new sign-in is asked for.
+        /// </summary>
+        private static string Unprotect(string value, string purpose)
+        {
+            if (string.IsNullOrEmpty(value))
+            {
+                return "";
+            }
+            try
+            {
+                var data = Convert.FromBase64String(value);
+                using (var aes = Aes.Create())
+                {
+                    aes.Key = Key(purpose);
+                    var iv = new byte[aes.BlockSize / 8];
+                    if (data.Length <= iv.Length)
+                    {
+                        return "";
+                    }
+                    Buffer.BlockCopy(data, 0, iv, 0, iv.Length);
+                    var cipher = new byte[data.Length - iv.Length];
+                    Buffer.BlockCopy(data, iv.Length, cipher, 0, cipher.Length);
+                    return Encoding.UTF8.GetString(aes.DecryptCbc(cipher, iv));
+                }
+            }
+            catch (Exception)
+            {
+                return "";
             }
         }
     }
