@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using WebSocket4Net;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using SuperSocket.ClientEngine;
 using Eto.Forms;
 using System.Net;

@@ -5,6 +5,7 @@ using Grpc.Core;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.gRPC
 {

@@ -12,6 +12,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using static Cdesk.GRPC.Form;
 using Boolean = Cdesk.GRPC.Boolean;
 

@@ -6,6 +6,7 @@ using Grpc.Core;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using static Cdesk.GRPC.Tray;
 
 namespace RenlaVio.gRPC
