@@ -148,7 +148,7 @@ namespace Prilatix
                         FieldValue = () => true,
                         LoadAction = (obj) => { },
                         SaveAction = (obj) => { },
-                        View = new CellButton(controller, layout)
+                        View = new CompanyTags(controller, layout)
                     };
                 }
 

@@ -379,7 +379,7 @@ namespace Prilatix
                             (obj as FormCell.IView).Data = do_something;
                         },
                         SaveAction = (obj) => { },
-                        View = new RenlaVio.CellButton(controller, layout)
+                        View = new RenlaVio.CompanyTags(controller, layout)
                     };
                 }
                 return _changePass;
@@ -490,7 +490,7 @@ namespace Prilatix
                             (obj as FormCell.IView).Data = action;
                         },
                         SaveAction = (obj) => { },
-                        View = new RenlaVio.CellButton(controller, layout)
+                        View = new RenlaVio.CompanyTags(controller, layout)
                     };
                 }
                 return _signFile;

@@ -3939,7 +3939,7 @@ namespace Prilatix
             SaveAction = (obj) =>
             {
             },
-            View = new CellButton(controller, layout)
+            View = new CompanyTags(controller, layout)
           };
         }
         return _fillsList;

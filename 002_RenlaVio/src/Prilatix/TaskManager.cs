@@ -1492,7 +1492,7 @@ namespace Prilatix
                         SaveAction = (obj) =>
                         {
                         },
-                        View = new RenlaVio.CellButton(controller, layout)
+                        View = new RenlaVio.CompanyTags(controller, layout)
                     };
                 }
                 return _fillsList;

@@ -37,6 +37,21 @@ namespace RenlaVio
 
         public abstract ApiSelectBase ValueView { get; }
 
+        /// <summary>
+        /// Columns of the list the select offers its records in.
+        /// </summary>
+        public Prilatix.ColumnsConfig ColumnsConfig
+        {
+            get => ValueView.CdeskListBox.ColumnsConfig;
+            set => ValueView.CdeskListBox.ColumnsConfig = value;
+        }
+
+        public CellStyle CellStyle
+        {
+            get => ValueView.CellStyle;
+            set => ValueView.CellStyle = value;
+        }
+
         public override string ViewTitle
         {
             set

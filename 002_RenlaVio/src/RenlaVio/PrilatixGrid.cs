@@ -250,6 +250,11 @@ namespace RenlaVio
         }
 
         public bool UsingBindings { get; set; }
+
+        /// <summary>
+        /// Asks the platform grid to build the columns again when it is invalidated.
+        /// </summary>
+        public bool RebulidColsOnInvalidate { get; set; }
         /// <summary>
         /// Edits are grouped per item key, and each group collects the uuids of its changed cells.
         /// The first uuid for a key creates the entry.

@@ -8,7 +8,7 @@ namespace RenlaVio
     /// <summary>
     /// ย่อยลงไปอีกนิดนึง สำหรับ Cell ที่แสดงให้ใช้งานแค่ Button 
     /// </summary>
-    public class CellButton : Cell
+    public class CompanyTags : Cell
     {
         #region Data
         /// <summary>
@@ -60,7 +60,7 @@ namespace RenlaVio
         #endregion
 
         #region Contructor
-        public CellButton(Panel context, StackLayout parent) : base(context, parent)
+        public CompanyTags(Panel context, StackLayout parent) : base(context, parent)
         {
         }
         #endregion
