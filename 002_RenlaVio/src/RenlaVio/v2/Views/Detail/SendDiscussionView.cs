@@ -226,7 +226,7 @@ namespace RenlaVio.v2.Views.Detail
         {
             var discussion = Discussion;
             var text = htmlEditor.Html;
-            if (discussion == null || sending || string.IsNullOrWhiteSpace(HtmlConverter.ConvertHtml(text)))
+            if (discussion == null || sending || string.IsNullOrWhiteSpace(StringUtils.HtmlConvert(text)))
             {
                 return;
             }

@@ -149,7 +149,7 @@ namespace RenlaVio.v2.Views.FormField
                 {
                     // ConvertHtml yields plain text. Leading line breaks are trimmed so the body
                     // joins straight onto existing text. A null result appends nothing.
-                    string insertText = HtmlConverter.ConvertHtml(req.req_text)?.TrimStart('\n', '\r') ;
+                    string insertText = Prilatix.StringUtils.HtmlConvert(req.req_text)?.TrimStart('\n', '\r') ;
                     this.Data = this.Data?.ToString() + insertText;
                     OnDataChanged();
                 }))
@@ -163,7 +163,7 @@ namespace RenlaVio.v2.Views.FormField
             {
                 Eto.Forms.Command wo_title = new Eto.Forms.Command(new EventHandler<EventArgs>((object sender, EventArgs e) =>
                 {
-                    string insertText = "CDWO-" + wo.number.ToString() + " / " + HtmlConverter.ConvertHtml(wo.name);
+                    string insertText = "CDWO-" + wo.number.ToString() + " / " + Prilatix.StringUtils.HtmlConvert(wo.name);
                     this.Data = this.Data?.ToString() + insertText;
                     OnDataChanged();
                 }))
@@ -174,7 +174,7 @@ namespace RenlaVio.v2.Views.FormField
 
                 Eto.Forms.Command wo_text = new Eto.Forms.Command(new EventHandler<EventArgs>((object sender, EventArgs e) =>
                 {
-                    string insertText = HtmlConverter.ConvertHtml(wo.description)?.TrimStart('\n', '\r');
+                    string insertText = Prilatix.StringUtils.HtmlConvert(wo.description)?.TrimStart('\n', '\r');
                     this.Data = this.Data?.ToString() + insertText;
                     OnDataChanged();
                 }))

@@ -290,7 +290,7 @@ namespace RenlaVio.v2.Views.FormField
         /// </summary>
         private void ShowPreview()
         {
-            var text = string.IsNullOrEmpty(_html) ? null : HtmlConverter.ConvertHtml(_html)?.Trim();
+            var text = string.IsNullOrEmpty(_html) ? null : StringUtils.HtmlConvert(_html)?.Trim();
             Application.Instance.AsyncInvoke(() =>
             {
                 preview.Text = string.IsNullOrEmpty(text) ? Placeholder : text;

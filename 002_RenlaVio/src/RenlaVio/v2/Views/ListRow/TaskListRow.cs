@@ -53,7 +53,7 @@ namespace RenlaVio.v2.Views.ListRow
                 titleSubPanel.BackgroundColor = Colors.Transparent;
             }
             this.status.TextColor = GetForeground(titleSubPanel.BackgroundColor);
-            description.Text = HtmlConverter.ConvertHtml(item.description).Trim().Trim('\n');
+            description.Text = StringUtils.HtmlConvert(item.description).Trim().Trim('\n');
             datetime1.Text = item.valid_from.Year != 1 ? DateTimeHelper.DateWithTime(item.valid_from) : "";
             datetime2.Text = item.valid_to.Year != 1 ? DateTimeHelper.DateWithTime(item.valid_to) : "";
             datetime1.TextColor = item.valid_from < DateTime.Now && status < 80 ? Colors.Red : PrilatixColors.DefaultForeground;

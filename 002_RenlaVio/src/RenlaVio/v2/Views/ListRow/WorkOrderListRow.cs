@@ -28,7 +28,7 @@ namespace RenlaVio.v2.Views.ListRow
             this.item = item;
 
             title.Text = item.number + ": " + item.name;
-            description.Text = HtmlConverter.ConvertHtml(item.description).Trim().Trim('\n');
+            description.Text = StringUtils.HtmlConvert(item.description).Trim().Trim('\n');
 
             company.Text = item.company_name;
             user.Text = item.solver_name;
