@@ -36,7 +36,7 @@ namespace RenlaVio.v2.Services
         /// Devices on this version or later save items one by one, load properties through
         /// ObjectProperties and skip the follow-up sync in AfterSaveSync.
         /// </summary>
-        private Version deviceVersionFrom = new Version("3.1.360");
+        private System.Version deviceVersionFrom = new System.Version("3.1.360");
         protected override bool MultSaveSerial => PrilatixApp.Config.MdeviceVersion >= deviceVersionFrom;
         public Task<CmdbCi> Create(int typeId)
         {
