@@ -3937,7 +3937,7 @@ namespace Prilatix
             SaveAction = (obj) =>
             {
             },
-            View = new CellButton(controller, layout)
+            View = new CompanyTags(controller, layout)
           };
         }
         return _fillsList;
