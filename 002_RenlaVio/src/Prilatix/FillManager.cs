@@ -11,6 +11,7 @@ using Newtonsoft.Json;
 using RenlaVio.Controls;
 using static Prilatix.BaseFillManager;
 using RenlaVio.v2.Controls;
+using RenlaVio.v2.IStyle;
 using RenlaVio;
 
 namespace Prilatix

@@ -294,6 +294,12 @@ namespace Prilatix
                     return StrValue(View);
                 }
 
+                // A v2 field knows the text it shows, such as the name of the selected item.
+                if (View is RenlaVio.v2.Views.FormField.FieldBase fieldView && fieldView.StringValue != null)
+                {
+                    return fieldView.StringValue;
+                }
+
                 return ValueToText(View != null ? View.Data : FieldValue?.Invoke());
             }
         }

@@ -1,5 +1,6 @@
 using RenlaVio;
 using RenlaVio.v2.Controls;
+using RenlaVio.v2.IStyle;
 using RenlaVio.v2.Views.FormField;
 using Eto.Forms;
 using ValroRo;
