@@ -13,8 +13,7 @@ using Eto.Drawing;
 using Eto.Forms;
 using TextArea = Eto.Forms.TextArea;
 using Newtonsoft.Json;
-using WebSocket;
-using WebSocket.WebSocketJson;
+using static RenlaVio.WebSocket;
 
 namespace RenlaVio.v2.Views
 {
