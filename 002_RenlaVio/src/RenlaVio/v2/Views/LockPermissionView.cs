@@ -14,6 +14,7 @@ using Eto.Forms;
 using TextArea = Eto.Forms.TextArea;
 using Newtonsoft.Json;
 using static RenlaVio.WebSocket;
+using static RenlaVio.WebSocket.WebSocketJson;
 
 namespace RenlaVio.v2.Views
 {
