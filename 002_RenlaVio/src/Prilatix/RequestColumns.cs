@@ -85,7 +85,7 @@ namespace Prilatix
             
             // These services and the icon cache are captured by the column delegates below, so
             // they live as long as the cached layout does.
-            INavigationService navigationService = new NavigationService();
+            RenlaVio.v2.Services.INavigationService navigationService = new RenlaVio.v2.Services.NavigationService();
             ICmdbService cmdbService = new CmdbService();
             // Keyed by image path, so each priority icon is loaded from resources at most once per
             // layout.

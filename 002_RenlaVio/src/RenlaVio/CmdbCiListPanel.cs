@@ -358,7 +358,7 @@ namespace RenlaVio
                             // including when the type or main group is missing.
                             if (col.CM_IT_MONITORING)
                             {
-                                if (maingroup != null && maingroup.category_id == (int)InfrastructureCategory.It)
+                                if (maingroup != null && maingroup.category_id == CmdbCi.IT)
                                 {
                                     col.Enabled = true;
                                     col.Order = i++;

@@ -297,11 +297,11 @@ namespace RenlaVio
                         }
                     };
 
-                    // The collapse button is only offered for Home and CmdbCi sections and sits
+                    // The collapse button is only offered for Request and CmdbCi sections and sits
                     // left of the fullscreen button.
                     if (this.section != null)
                     {
-                        if (this.section.SectionId == MenuManager.Section.Home || this.section.SectionId == MenuManager.Section.CmdbCi)
+                        if (this.section.SectionId == MenuManager.Section.Request || this.section.SectionId == MenuManager.Section.CmdbCi)
                         {
                             this._navBar.Items.Insert(0, ColapseBtn);
                         }

@@ -127,7 +127,7 @@ namespace RenlaVio
             _discussion = new Discussion
             {
                 id = Id_obj,
-                type = status == (int)DiscussionType.Internal ? "I" : "T",
+                type = status == (int)DiscussionType.Note ? "I" : "T",
                 insertedby = PrilatixApp.Config.User.id,
                 insert_date = DateTime.Now,
                 id_req = this.request.id,

@@ -214,7 +214,7 @@ namespace RenlaVio
 					// error is what gets shown.
 					try
 					{
-						Account.LogOut();
+						Login.Logout();
 					}
 					catch
 					{
@@ -260,8 +260,8 @@ namespace RenlaVio
 			server = server.ToLower();
 			Preferences.SetString("", "server", server.ToLower().Replace(" ", "").Replace("https://", "").Replace("http://", ""));
 			Preferences.SetString("", "username", username.ToLower());
-			Preferences.SetString("", "password", Account.Encrypt(password));
-			Preferences.SetString("", "refreshToken", Account.Encrypt2(refreshToken));
+			Preferences.SetString("", "password", Login.Encrypt(password));
+			Preferences.SetString("", "refreshToken", Login.Encrypt2(refreshToken));
 
 			if(connId != null)
 				Preferences.SetString("", "connector", connId.ToString());

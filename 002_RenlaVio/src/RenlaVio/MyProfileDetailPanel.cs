@@ -164,7 +164,7 @@ namespace RenlaVio
             response = PostObject<bool>("api/user/profile", Object);
             if (response.Data && Object.changePassword)
             {
-                Preferences.SetString("cdesk", "password", Account.Encrypt(Object.password));
+                Preferences.SetString("cdesk", "password", Login.Encrypt(Object.password));
             }
             return response.Msg;
         }

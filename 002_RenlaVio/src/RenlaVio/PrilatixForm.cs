@@ -561,7 +561,7 @@ namespace RenlaVio
             {
                 // This section gets a button that is kept so its count label can be updated later.
                 // The count saved in setting 21000 is shown as soon as the button is built.
-                if (item.Id == (int)MenuManager.Section.Messages2017)
+                if (item.Id == (int)MenuManager.Section.MsgProccesing)
                 {
                     msgProcessingBtn = GenerateToolbarItem(item);
                     DbSetting pocetZprav = PrilatixRepository.GetItem<DbSetting>(21000);

@@ -113,7 +113,7 @@ namespace RenlaVio
                             // WhenAll; it never blocks at this point.
                             if (formClientLogoutTask.Result)
                             {
-                                Account.LogOut();
+                                Login.Logout();
                                 SetMenu();
                             }
                         }
@@ -631,7 +631,7 @@ namespace RenlaVio
             {
                 Eto.Forms.Application.Instance.Invoke(() =>
                 {
-                    Account.LogOut();
+                    Login.Logout();
                     SetMenu();
 
                     if (CdeskSyncDialog != null)
@@ -866,7 +866,7 @@ namespace RenlaVio
             // full menu.
             Application.Instance.Invoke(() =>
             {
-                var logged = Account.LogIn();
+                var logged = Login.LogIn();
 
                 //set top menu title 
                 try

@@ -523,7 +523,7 @@ namespace RenlaVio
 								formObjectModal.Show();
 								return;
 							}
-							FormObjectModal<Fill> formObjectModal2 = new FormObjectModal<Fill>(new FillDetailPanel(id, fff.fill_action, fff.ref_id, fff.id_company));
+							FormObjectModal<Fill> formObjectModal2 = new FormObjectModal<Fill>(new FillDetailPanel(id, fff.assign_id, fff.request_id, fff.company_id));
 							formObjectModal2.Closed += delegate (object s, EventArgs e)
 							{
 								this.RefreshLists();

@@ -25,7 +25,7 @@ namespace RenlaVio.gRPC
 
         public void Debug()
         {
-            Account.LogIn();
+            Prilatix.Login.LogIn();
             Application.Instance.Invoke(async () =>
             {
                 await InternetAccess.CheckConnection();

@@ -315,8 +315,8 @@ namespace RenlaVio.Cells.Grid
 
 		private string GetBufferdText(PropertyDataType type, string text)
 		{
-			// Numeric types keep digits only: "-1.5a" becomes "15".
-			if (type == PropertyDataType.Numeric || type == PropertyDataType.MediaViewCount)
+			// Int keeps digits only: "-1.5a" becomes "15".
+			if (type == PropertyDataType.Int)
 			{
 				return Regex.Replace(text, "[^0-9]", "");
 			}

@@ -281,9 +281,9 @@ namespace RenlaVio.Cells.Grid
             var gridColumn = args.GridColumn as PrilatixGridColumn;
             if (gridColumn != null)
             {
-                // A string column with a number filter is edited as Int, so only digits can be
-                // typed.
-                if (gridColumn.ColumnConfig.FilterType == FilterType.Number && gridColumn.ColumnConfig.BasePropertyDataType == PropertyDataType.String)
+                // A number filter on a column without a base data type is edited as Int, so only
+                // digits can be typed.
+                if (gridColumn.ColumnConfig.FilterType == FilterType.Number && gridColumn.ColumnConfig.BasePropertyDataType == PropertyDataType.None)
                 { textBox.PropertyDataType = PropertyDataType.Int; }
                 else textBox.PropertyDataType = gridColumn.ColumnConfig.BasePropertyDataType;
             }
