@@ -2047,7 +2047,7 @@ namespace Prilatix
 						if (setting != null)
 						{
 							PrilatixRepository.SaveItem(setting);
-							if (setting.id == (int)DbSetting.Id.CmdbCiSelectedType)
+							if (setting.id == (int)DbSetting.Id.CmdbCiFilterType)
 							{
 								// Quick fix, not able to discover ciTypeFilter[0] and ciTypeFilter[1] with syncing
 								// API/web ust be corrected to send keys ci[0] and ci[1] or 0 and 1 for compatible keys with MDevice

@@ -49,7 +49,7 @@ namespace RenlaVio
                     // matches the filtered list.
                     LoadCiTypes();
 
-                    var item = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.CmdbCiSelectedType);
+                    var item = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.CmdbCiFilterType);
 
                     // A missing or invalid saved setting leaves the selection empty instead of
                     // failing construction.
@@ -77,7 +77,7 @@ namespace RenlaVio
 
                         PrilatixRepository.SaveItem(new DbSetting()
                         {
-                            id = (int)DbSetting.Id.CmdbCiSelectedType,
+                            id = (int)DbSetting.Id.CmdbCiFilterType,
                             value = val
                         });
 
@@ -133,7 +133,7 @@ namespace RenlaVio
                     _maingroupSelect.SelectedItems = new List<InovaObject>();
 
 
-                    var item = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.CmdbMainGroupCiType);
+                    var item = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.CmdbCiFilterMaingroup);
 
                     try
                     {
@@ -160,7 +160,7 @@ namespace RenlaVio
 
                         PrilatixRepository.SaveItem(new DbSetting()
                         {
-                            id = (int)DbSetting.Id.CmdbMainGroupCiType,
+                            id = (int)DbSetting.Id.CmdbCiFilterMaingroup,
                             value = val
                         });
 
@@ -423,7 +423,7 @@ namespace RenlaVio
                 {
                     // The layout is saved under the currently stored type id, 0 when none is
                     // stored or it cannot be parsed, matching the key read when columns load.
-                    var setting = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.CmdbCiSelectedType);
+                    var setting = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.CmdbCiFilterType);
                     int type_id = 0;
                     try { type_id = Convert.ToInt32(setting.value); }
                     catch { }
@@ -462,7 +462,7 @@ namespace RenlaVio
 
             // On startup the stored type is checked against the local database; an unknown or
             // unset type falls back to 0.
-            DbSetting item = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.CmdbCiSelectedType);
+            DbSetting item = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.CmdbCiFilterType);
             int type_id = 0;
             try
             {
@@ -670,7 +670,7 @@ namespace RenlaVio
             try
             {
                 //load maingroup
-                var item = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.CmdbMainGroupCiType);
+                var item = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.CmdbCiFilterMaingroup);
                 maingroup_id = Convert.ToInt32(item.value);
             }
             catch

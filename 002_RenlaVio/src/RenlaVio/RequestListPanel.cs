@@ -95,7 +95,7 @@ namespace RenlaVio
 
 				// The stored value is the lowercase text "true" or "false", as written by the
 				// handler below.
-				var prioritizeMine = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.RequestFilterPrioritizeMy);
+				var prioritizeMine = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.RequestPrioritizeMine);
 				if (prioritizeMine != null && prioritizeMine.value == "true")
 					_tabCheckBox.Checked = true;
 				else
@@ -112,7 +112,7 @@ namespace RenlaVio
 				{
 					// The whole setting is overwritten as a new record, so no prior row has to
 					// exist.
-					var setting = new DbSetting { id = (int)DbSetting.Id.RequestFilterPrioritizeMy, value = _tabCheckBox.Checked.ToString().ToLower() };
+					var setting = new DbSetting { id = (int)DbSetting.Id.RequestPrioritizeMine, value = _tabCheckBox.Checked.ToString().ToLower() };
 					PrilatixRepository.SaveItem(setting, false, true);
 					// Tab counts stay as they are because the checkbox only changes ordering.
 					FilterRefresh(false);
@@ -253,7 +253,7 @@ namespace RenlaVio
 
 		protected override bool CheckFilterClick(int id, bool isChecked)
 		{
-			// Settings RequestFilterWTasks and RequestFilterWOTasks may not both be enabled; turning one on while the
+			// Settings Filter1012 and Filter1013 may not both be enabled; turning one on while the
 			// other is "true" is rejected.
 			if (id == (int)DbSetting.Id.RequestFilterWTasks && PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.RequestFilterWOTasks)?.value == "true" && isChecked)
 			{

@@ -11,7 +11,7 @@ namespace RenlaVio.v2.Models
         public override string[] PrilatixSyncKey { get; protected set; } = new[] { "disc" };
         public override MenuManager.Section SectionId { get { return MenuManager.Section.Discussion; } }
         public override DbSetting.Id ColumnsConfigId { get { return DbSetting.Id.DiscussionSelectedCols; } }
-        public override DbSetting.Id? FilterScope { get { return DbSetting.Id.DiscussionRequestsStateTab; } }
+        public override DbSetting.Id? FilterScope { get { return DbSetting.Id.DiscussionFilterReqState; } }
 
         public override List<BaseToolGroup> FilterItems { get; set; }
 
