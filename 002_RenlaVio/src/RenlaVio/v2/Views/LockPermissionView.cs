@@ -13,8 +13,8 @@ using Eto.Drawing;
 using Eto.Forms;
 using TextArea = Eto.Forms.TextArea;
 using Newtonsoft.Json;
-using WebSocket;
-using WebSocket.WebSocketJson;
+using static RenlaVio.WebSocket;
+using static RenlaVio.WebSocket.WebSocketJson;
 
 namespace RenlaVio.v2.Views
 {

@@ -6,7 +6,7 @@ using Eto.Drawing;
 using Eto.Forms;
 using TextArea = Eto.Forms.TextArea;
 using System;
-using WebSocket;
+using static RenlaVio.WebSocket;
 
 namespace RenlaVio.v2.Views
 {
