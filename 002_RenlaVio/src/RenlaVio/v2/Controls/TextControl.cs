@@ -113,6 +113,11 @@ namespace RenlaVio.v2.Controls
         }
 
         /// <summary>
+        /// Colour of the border that SetDefaultBorder draws.
+        /// </summary>
+        public Color DefaultBorderColor { get; set; }
+
+        /// <summary>
         /// True while the text box has the keyboard focus.
         /// </summary>
         public bool ValueHasFocus
@@ -139,6 +144,14 @@ namespace RenlaVio.v2.Controls
         }
 
         protected abstract Eto.Forms.TextControl CreateControl();
+
+        /// <summary>
+        /// Draws a one-pixel border in DefaultBorderColor with the control's corner radius.
+        /// </summary>
+        public void SetDefaultBorder()
+        {
+            this.SetBorder(DefaultBorderColor, 1, CornerRadius);
+        }
 
         public override void Focus()
         {

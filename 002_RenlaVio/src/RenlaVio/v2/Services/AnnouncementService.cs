@@ -60,7 +60,7 @@ namespace RenlaVio.v2.Services
             {
                 // The server copy is saved with its sync mark kept, then re-read so the joined
                 // fields are filled in; null if the row is not found.
-                PrilatixRepository.SaveItem(item, syncMark: MobileSync.LeaveOld);
+                PrilatixRepository.SaveItem(item);
                 var query =
                     $"SELECT {MainAnnouncementManager.fields} FROM Announcement " +
                     $"{MainAnnouncementManager.join} " +

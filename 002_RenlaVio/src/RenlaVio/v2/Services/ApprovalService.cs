@@ -71,7 +71,7 @@ namespace RenlaVio.v2.Services
                 }
                 // On failure the given object is saved locally with its sync mark kept, and the
                 // error is returned.
-                PrilatixRepository.SaveItem(obj, syncMark: MobileSync.LeaveOld);
+                PrilatixRepository.SaveItem(obj);
                 return new SaveReponse<Approval>(false, err);
             });
         }
@@ -81,7 +81,7 @@ namespace RenlaVio.v2.Services
             {
                 // Saves with the sync mark kept, then re-reads with joined fields; null if the row
                 // is not found.
-                PrilatixRepository.SaveItem(obj, syncMark: MobileSync.LeaveOld);
+                PrilatixRepository.SaveItem(obj);
                 var query =
                     $"SELECT {MainApprovalManager.fields} FROM Approval " +
                     $"{MainApprovalManager.join} " +

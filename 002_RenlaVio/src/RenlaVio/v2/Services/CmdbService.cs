@@ -21,8 +21,8 @@ namespace RenlaVio.v2.Services
 
         public SaveReponse(bool success,
                            string message,
-                           T item,
-                           bool saveToServer)
+                           T item = default,
+                           bool saveToServer = false)
         {
             Success = success;
             Message = message;

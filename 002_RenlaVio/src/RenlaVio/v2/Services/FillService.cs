@@ -12,7 +12,7 @@ namespace RenlaVio.v2.Services
     {
         public Task<BaseFill> CreateInternal(FillLink link, int invoiceFillId, int companyId = 0, int linkValue = 0)
         {
-            return Task.Run(() =>
+            return Task.Run<BaseFill>(() =>
             {
                 // The offset lands in 100000..999999, so with a local maximum of 5000 the new id
                 // falls between 105000 and 1004999. It is a temporary local id that sits above
@@ -116,7 +116,7 @@ namespace RenlaVio.v2.Services
 
         public Task<BaseFill> CreateInvoice(FillLink link, int companyId = 0, int linkValue = 0)
         {
-            return Task.Run(() =>
+            return Task.Run<BaseFill>(() =>
             {
                 int idAdd = new System.Random().Next(100000, 1000000);
                 var fill = new Fill()

@@ -44,7 +44,7 @@ namespace RenlaVio.v2.Services
                 /// </summary>
                 /// <param name="obj"></param>
                 /// <returns></returns>
-                Task Resync(T obj, CancellationTokenSource tokenSource);
+                Task Resync(T obj, CancellationTokenSource tokenSource = null);
 
                 /// <summary>
                 /// Save item

@@ -436,8 +436,8 @@ namespace RenlaVio.v2.Services
                 ObjectSavedEventArgs res = null;
                 Request.RequestClaimStatus req = new Request.RequestClaimStatus();
                 req.note = note;
-                // Any result other than Implement is sent as a decline.
-                string sec = result_id == Request.RequestClaimStatus.Result.Implement
+                // Any result other than Accept is sent as a decline.
+                string sec = result_id == Request.RequestClaimStatus.Result.Accept
                     ? $"api/request/{request.id}/claim/accept"
                     : $"api/request/{request.id}/claim/decline";
 

@@ -63,13 +63,13 @@ namespace RenlaVio.v2.Services
 
         /// <summary>
         /// The item is saved first so that the query below reads it back with the user and company
-        /// joins filled in. Saving with sync: false keeps its mobile_sync state as it is.
+        /// joins filled in. The save keeps its mobile_sync state as it is.
         /// </summary>
         public async override Task<WorkOrder> ReloadFromLocalDB(WorkOrder item)
         {
             return await Task.Run(() =>
             {
-                PrilatixRepository.SaveItem(item, sync: false);
+                PrilatixRepository.SaveItem(item);
                 // Returns null if no row with this id is found after the save.
                 item = PrilatixRepository.Query<WorkOrder>("SELECT " + MainWorkOrderManager.selectFields + " FROM WorkOrder " + MainWorkOrderManager.joinUserAndCompany +
                                                     " WHERE WorkOrder.id = ?", item.id).FirstOrDefault();

@@ -292,7 +292,7 @@ namespace RenlaVio.v2.ViewModels
             // selects the internal kind, any other value the normal kind.
             if(offlineObject is Prilatix.Discussion discussion && discussion.Request != null)
             {
-                navigationService.AddDiscussion(discussion.Request, discussion.type == "I" ? Prilatix.DiscussionType.Internal : Prilatix.DiscussionType.Normal);
+                navigationService.AddDiscussion(discussion.Request, discussion.type == "I" ? Prilatix.DiscussionType.Note : Prilatix.DiscussionType.Discussion);
             } else
             {
                 navigationService.OpenObject(offlineObject, true);

@@ -262,7 +262,7 @@ namespace RenlaVio.v2.Controls.Detail
                         foreach (var req in firstReqs)
                         {
                             if (req.ReqToReqRelations != null)
-                                relatedRequestIdLst.AddRange(req.ReqToReqRelations.Select(arg => arg.id));
+                                relatedRequestIdLst.AddRange(req.ReqToReqRelations.Select(arg => (int)arg.id));
                         }
 
                         // Two first-level requests can point at the same related request. Removing

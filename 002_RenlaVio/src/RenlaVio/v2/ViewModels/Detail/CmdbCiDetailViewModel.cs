@@ -175,7 +175,7 @@ namespace RenlaVio.v2.ViewModels.Detail
 
                 if (Object.mobile_sync == Enums.ObjectStatus.Unmodified)
                 {
-                    getCmdbCi = service.Get(Object.id, token: linkedTokenSource);
+                    getCmdbCi = service.Get(Object.id, tokenSource: linkedTokenSource);
                 }
                 // WhenAll is wrapped so that a failure or a cancellation in any task ends the load
                 // quietly instead of throwing. IsLoading then stays true.

@@ -220,7 +220,7 @@ namespace RenlaVio.v2.ViewModels.Detail
 
                 if (Object.mobile_sync == Enums.ObjectStatus.Unmodified)
                 {
-                    getCompany = service.Get(Object.id, token: linkedTokenSource);
+                    getCompany = service.Get(Object.id, tokenSource: linkedTokenSource);
                 }
 
                 Task<ObjectBaseManager> primaryTab = GetManager("");

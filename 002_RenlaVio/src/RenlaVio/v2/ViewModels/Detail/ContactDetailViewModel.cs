@@ -121,7 +121,7 @@ namespace RenlaVio.v2.ViewModels.Detail
                 Task<Contact> getContact = Task.FromResult<Contact>(null);
                 if (Object.mobile_sync == Enums.ObjectStatus.Unmodified)
                 {
-                    getContact = service.Get(Object.id, token: linkedTokenSource);
+                    getContact = service.Get(Object.id, tokenSource: linkedTokenSource);
                 }
 
                 Task<ObjectBaseManager> primaryTab = GetManager("");

@@ -815,7 +815,7 @@ namespace RenlaVio.v2.ViewModels.Detail
                 else if (Object.mobile_sync == Enums.ObjectStatus.New)
                 {
                     // Check permissions only if creating a new request.
-                    if (!Request.CanCreate(Object.catalog_id > 0 ? "catalog" : Object.type))
+                    if (!Request.CanCreate(Object.catalog_id > 0 ? "catalog" : Object.type, () => { }))
                     {
                         return false;
                     }

@@ -128,7 +128,7 @@ namespace RenlaVio.v2.ViewModels.Listing
                 return;
             }
 
-            if (KeyValueDb.NewRecordsPosition(ColumnsConfigId) == KeyValueDb.NewRecordPosition.End)
+            if (KeyValueDb.NewRecordsPosition((int)ColumnsConfigId) == KeyValueDb.NewRecordPosition.End)
             {
                 // Jumps to the start of the last page so a record added at the end is visible.
                 // Example: 47 records with 20 per page gives offset 40.
@@ -273,7 +273,7 @@ namespace RenlaVio.v2.ViewModels.Listing
             // Timestamps are reset so the record counts as freshly created before the list is
             // refreshed and the new row is looked up.
             await Task.Run(async () => { await SaveLocal(item, true, true); });
-            if (KeyValueDb.NewRecordsPosition(ColumnsConfigId) == KeyValueDb.NewRecordPosition.End)
+            if (KeyValueDb.NewRecordsPosition((int)ColumnsConfigId) == KeyValueDb.NewRecordPosition.End)
             {
                 // Same last-page offset rule as in item creation.
                 this.manager.LimitOffset = TotalRecords - (TotalRecords % PerPage);
@@ -771,7 +771,7 @@ namespace RenlaVio.v2.ViewModels.Listing
             bool refreshNeeded = false;
             // In bulk edit, rows are not replaced under the user unless auto refresh is enabled
             // for this column set.
-            if (BulkEdit && !KeyValueDb.AutoRefreshBulkEdit(ColumnsConfigId))
+            if (BulkEdit && !KeyValueDb.AutoRefreshBulkEdit((int)ColumnsConfigId))
             {
                 return refreshNeeded;
             }
@@ -1052,7 +1052,7 @@ namespace RenlaVio.v2.ViewModels.Listing
                 {
                     if (RowHeight == 0)
                     {
-                        RowHeight = KeyValueDb.RowHeight(ColumnsConfigId);
+                        RowHeight = KeyValueDb.RowHeight((int)ColumnsConfigId);
                     }
                 }
 

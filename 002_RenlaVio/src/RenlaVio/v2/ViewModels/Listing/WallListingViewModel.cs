@@ -71,7 +71,7 @@ namespace RenlaVio.v2.ViewModels.Listing
             // Folder id 0 is the "all" entry; it is stored as an empty string in
             // CreateFolderFilterItem.
             Model.Folders.Items.Add(CreateFolderFilterItem(0, "prilatix_request_all_lbl", "ico-filter-folder"));
-            foreach (DbConfig.UserFolder folder in PrilatixApp.Config.UserFolders)
+            foreach (UserFolder folder in PrilatixApp.Config.UserFolders)
             {
                 // The folder name is passed to Language.Translate like any string key.
                 Model.Folders.Items.Add(CreateFolderFilterItem(folder.id, folder.name, "ico-filter-folder"));

@@ -1,11 +1,12 @@
 using Eto.Forms;
 using Prilatix;
+using RenlaVio.v2.Controls.Listing;
 using RenlaVio.v2.Models;
 using RenlaVio.v2.Services;
 using RenlaVio.v2.Views.Detail;
 using System;
 
-namespace RenlaVio.v2.Controls.Listing
+namespace RenlaVio.v2.Controls
 {
     /// <summary>
     /// Tab of the main window that shows one record in its detail view.
