@@ -33,7 +33,7 @@ namespace RenlaVio.Cells.Grid
 
         protected IListItem _value;
         protected int customHeight;
-        protected CellPopup popup;
+        protected Views.CellPopup popup;
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -332,7 +332,7 @@ namespace RenlaVio.Cells.Grid
             if (e.Buttons != MouseButtons.Alternate || viewType == ViewType.Filter || Enabled || Label == null)
                 return;
             if (popup == null)
-                popup = new CellPopup();
+                popup = new Views.CellPopup();
             SetPopupExtras();
             popup.Show(this, Width, Label.Text);
             e.Handled = true;

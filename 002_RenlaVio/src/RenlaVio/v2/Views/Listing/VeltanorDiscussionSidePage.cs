@@ -84,7 +84,7 @@ namespace RenlaVio.v2.Views.Listing
                 var val = requestList.SelectedValue;
                 if (val is VeltanorReqDiscussion req)
                 {
-                    var cellPopup = new CellPopup();
+                    var cellPopup = new Cells.Grid.Views.CellPopup();
                     // Mark-as-read is offered only while the request has unanswered posts.
                     if (req.chat_unanswered_count > 0)
                     {
