@@ -8,7 +8,6 @@ using Eto.Drawing;
 using Eto.Forms;
 using Newtonsoft.Json;
 using Prilatix;
-using Prilatix.Utils;
 using RenlaVio.Controls;
 using RenlaVio.Utils;
 using RenlaVio.v2.Controls;
