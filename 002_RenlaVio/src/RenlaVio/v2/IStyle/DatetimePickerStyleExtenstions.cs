@@ -17,5 +17,12 @@ namespace RenlaVio.v2.IStyle {
 		public static void SetTempDate(this DateTimePicker picker, DateTime date) {
 			(picker.Handler as IDatetimePickerStyle)?.SetTempDate(date);
 		}
+
+		/// <summary>
+		/// Puts text into the picker's text field; append adds it to the text already there.
+		/// </summary>
+		public static void SetText(this DateTimePicker picker, string text, bool append) {
+			(picker.Handler as IDatetimePickerStyle)?.SetText(text, append);
+		}
 	}
 }
