@@ -21,7 +21,7 @@ namespace RenlaVio.Win
                     {
                         case "id": return op.id;
                         case "header": return op.title;
-                        case "title": return HtmlConverter.ConvertHtml(op.description);
+                        case "title": return Prilatix.StringUtils.HtmlConvert(op.description);
                         // This column is always empty for announcements.
                         case "data1": return "";
                         case "data2": return op.user_name;

@@ -113,7 +113,7 @@ namespace RenlaVio.Win
             Eto.Style.Add<Controls.GridLabelHandler>("cellSelected", h =>
             {
                 var rowHeight = h.Widget.DefaultHeight;
-                h.Widget.Font = PrilatixApplication.IsV2 ? FormHelper.PoppinsBold : FormHelper.SansProBold;
+                h.Widget.Font = RenlaVio.PrilatixApplication.IsV2 ? FormHelper.PoppinsBold : FormHelper.SansProBold;
                 h.Widget.TextColor = Eto.Drawing.Colors.White;
                 h.Widget.SingleLine = false;
 
@@ -141,7 +141,7 @@ namespace RenlaVio.Win
             // Same growth as cellSelected, but the text is blue to mark the cell as edited.
             Eto.Style.Add<Controls.GridLabelHandler>("cellSelectedEdited", h =>
             {
-                h.Widget.Font = PrilatixApplication.IsV2 ? FormHelper.PoppinsBold : FormHelper.SansProBold;
+                h.Widget.Font = RenlaVio.PrilatixApplication.IsV2 ? FormHelper.PoppinsBold : FormHelper.SansProBold;
                 h.Widget.TextColor = Eto.Drawing.Colors.MediumBlue;
                 h.Widget.SingleLine = false;
                 var rowHeight = h.Widget.DefaultHeight;
@@ -167,7 +167,7 @@ namespace RenlaVio.Win
             // the 30-high default row.
             Eto.Style.Add<Controls.GridLabelHandler>("cellUnselected", h =>
             {
-                h.Widget.Font = PrilatixApplication.IsV2 ? FormHelper.PoppinsRegular : FormHelper.SansProRegular;
+                h.Widget.Font = RenlaVio.PrilatixApplication.IsV2 ? FormHelper.PoppinsRegular : FormHelper.SansProRegular;
                 h.Widget.TextColor = ColorHelper.CdeskDark;
                 var rowHeight = h.Widget.DefaultHeight;
                 h.Widget.SingleLine = rowHeight == 30;
@@ -200,7 +200,7 @@ namespace RenlaVio.Win
             Eto.Style.Add<Controls.GridLabelHandler>("cellUnselectedEdited", h =>
             {
                 var rowHeight = h.Widget.DefaultHeight;
-                h.Widget.Font = PrilatixApplication.IsV2 ? FormHelper.PoppinsRegular : FormHelper.SansProRegular;
+                h.Widget.Font = RenlaVio.PrilatixApplication.IsV2 ? FormHelper.PoppinsRegular : FormHelper.SansProRegular;
                 h.Widget.TextColor = Eto.Drawing.Colors.MediumBlue;
                 h.Widget.SingleLine = rowHeight == 30;
                 if (rowHeight == h.Control.MaxHeight)

@@ -14,7 +14,6 @@ using Microsoft.Toolkit.Uwp.Notifications;
 using Eto.Wpf.Forms;
 using Eto.Wpf.Forms.Controls;
 using System.Net;
-using RenlaVio.Services;
 using RenlaVio.Win.Controls;
 
 namespace RenlaVio.Win
@@ -243,7 +242,7 @@ namespace RenlaVio.Win
             {
                 // The splash delay runs on a worker thread so the tray can be set up meanwhile.
                 // Both UI calls are marshalled with Invoke.
-                Task.Factory.StartNew(() =>
+                System.Threading.Tasks.Task.Factory.StartNew(() =>
                 {
                     DialogSplashScreen dialog = null;
                     etoApp.Invoke(() => {
@@ -460,10 +459,10 @@ namespace RenlaVio.Win
             }
         }
 
-        private static async Task CheckForUpdatesSilent()
+        private static async System.Threading.Tasks.Task CheckForUpdatesSilent()
         {
             // Waits 30 s after resume before launching the updater. Launch errors are ignored.
-            await Task.Delay(30 * 1000);
+            await System.Threading.Tasks.Task.Delay(30 * 1000);
             try
             {
                 Process.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cdeskupdater.exe"), "/silent -url " + UpdaterHelper.GetChannelUrl());

@@ -405,7 +405,7 @@ namespace RenlaVio.Win
                     case "header": return request.Header + ": " + request.req_title;
                     // The request text is passed through the HTML converter, so the plain result
                     // is shown in place of the raw markup.
-                    case "title": return HtmlConverter.ConvertHtml(request.req_text);
+                    case "title": return Prilatix.StringUtils.HtmlConvert(request.req_text);
                     case "data1": return request.company_name;
                     case "data2": return request.solver_name;
                     case "name": return request.Text;

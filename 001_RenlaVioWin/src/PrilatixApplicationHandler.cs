@@ -191,7 +191,7 @@ namespace RenlaVio.Win
                     return;
                 }
 
-                await Task.Delay(HtmlEditFocusCleadDelay);
+                await System.Threading.Tasks.Task.Delay(HtmlEditFocusCleadDelay);
 
                 // Checked again after the await, because another press may already have closed and
                 // cleared the popup.

@@ -251,7 +251,7 @@ namespace RenlaVio.Win {
                     case "title":
                         // The post body is stored as HTML and is converted for display before it
                         // is bound.
-                        return HtmlConverter.ConvertHtml(wall.text);
+                        return Prilatix.StringUtils.HtmlConvert(wall.text);
                     case "data1":
                         // Kept as an empty string rather than null so the shared ObjectCell layout
                         // receives text in this slot.
@@ -330,7 +330,7 @@ namespace RenlaVio.Win {
                         // Example: number 42 with NormalizedName "Printer" gives "42: Printer".
                         return $"{wo.number}: {wo.NormalizedName}";
                     case "title":
-                        return HtmlConverter.ConvertHtml(wo.description);
+                        return Prilatix.StringUtils.HtmlConvert(wo.description);
                     case "data1":
                         return wo.company_name;
                     case "data2":

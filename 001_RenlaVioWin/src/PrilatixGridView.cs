@@ -1,7 +1,6 @@
 using RenlaVio.Cells.Grid;
 using RenlaVio.v2.Controls.Detail;
 using RenlaVio.v2.IStyle;
-using PrilatixGrid;
 using Eto.Forms;
 using Eto.Wpf.Forms.Controls;
 using MaterialDesignThemes.Wpf;

@@ -681,5 +681,9 @@ namespace RenlaVio.Win
         public Eto.Forms.IIndirectBinding<string> ItemTextBinding { get; set; }
 
         public Eto.Forms.IIndirectBinding<string> ItemKeyBinding { get; set; }
+
+        public Eto.Forms.IIndirectBinding<Eto.Drawing.Image> ItemImageBinding { get; set; }
+
+        public Eto.Forms.BorderType Border { get; set; }
     }
 }

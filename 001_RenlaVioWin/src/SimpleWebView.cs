@@ -1,5 +1,5 @@
 using Prilatix;
-using Prilatix.Login;
+using static Prilatix.Login;
 using RenlaVio;
 using RenlaVio.Win.Controls;
 using Eto.Drawing;
@@ -85,7 +85,7 @@ namespace RenlaVio.Win
             webBrowser.Navigate("about:blank");
             webBrowser.Dispose();
             (Control as System.Windows.Forms.Integration.WindowsFormsHost).Dispose();
-            PrilatixApplication.PrilatixInstance.FreeUnmanagedMemory(false);
+            RenlaVio.PrilatixApplication.PrilatixInstance.FreeUnmanagedMemory(false);
             base.Dispose(disposing);
         }
 
@@ -127,7 +127,7 @@ namespace RenlaVio.Win
         /// </summary>
         public void NavigateTo(string address)
         {
-            Task.Factory.StartNew(() =>
+            System.Threading.Tasks.Task.Factory.StartNew(() =>
             {
                 resetEvent.WaitOne();
 
@@ -268,7 +268,7 @@ namespace RenlaVio.Win
             Control.Navigated -= WebBrowser_Navigated;
             Control.Navigate("about:blank");
             Control.Dispose();
-            PrilatixApplication.PrilatixInstance.FreeUnmanagedMemory(false);
+            RenlaVio.PrilatixApplication.PrilatixInstance.FreeUnmanagedMemory(false);
             base.Dispose(disposing);
         }
 
@@ -292,7 +292,7 @@ namespace RenlaVio.Win
 
         public void NavigateTo(string address)
         {
-            Task.Factory.StartNew(() =>
+            System.Threading.Tasks.Task.Factory.StartNew(() =>
             {
                 resetEvent.WaitOne();
 

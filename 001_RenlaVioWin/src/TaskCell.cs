@@ -32,7 +32,7 @@ namespace RenlaVio.Win
 						case "name":
 							return dataview.name;
 						case "title":
-							return HtmlConverter.ConvertHtml(dataview.description);
+							return Prilatix.StringUtils.HtmlConvert(dataview.description);
 						case "header":
 							return dataview.num + ": " + dataview.name;
 						case "id":

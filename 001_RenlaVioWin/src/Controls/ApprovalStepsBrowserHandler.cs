@@ -115,7 +115,7 @@ namespace RenlaVio.Win.Controls
 
             // The template is built off the UI thread; a failure leaves html empty and the view
             // shows a blank page.
-            await Task.Run(() =>
+            await System.Threading.Tasks.Task.Run(() =>
             {
                 try
                 {

@@ -2,7 +2,6 @@ using Eto.Forms;
 using Eto.Wpf.Forms.Menu;
 using Prilatix;
 using RenlaVio;
-using RenlaVio.v2.Extensions;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using System;
@@ -301,7 +300,7 @@ namespace RenlaVio.Win.Controls
 			string html = "";
 			// HTML is built off the UI thread; navigation must stay on the UI thread, so it
 			// happens after the await.
-			await Task.Run(() => {
+			await System.Threading.Tasks.Task.Run(() => {
 				html = DiscussionManager.GenerateHtml(Discussions, ShowLinks);
 			});
 
@@ -383,7 +382,7 @@ namespace RenlaVio.Win.Controls
 				{
 					// Short delay that gives the page time to lay out before its height is
 					// measured.
-					await Task.Delay(50);
+					await System.Threading.Tasks.Task.Delay(50);
 
 					await Control.EnsureCoreWebView2Async(_enviroment);
 					string? docheight = await Control.ExecuteScriptAsync("scrollbarVisible();");
@@ -412,7 +411,7 @@ namespace RenlaVio.Win.Controls
 				{
 					// Waits 500 ms so the page can render before scrolling to the highlighted
 					// entry; an id of 0 means no highlight.
-					await Task.Delay(500);
+					await System.Threading.Tasks.Task.Delay(500);
 
 					try
 					{
@@ -495,7 +494,7 @@ namespace RenlaVio.Win.Controls
 			}
 			else if (e.Uri.StartsWith("http"))
 			{
-				((Eto.Forms.Application)PrilatixApplication.PrilatixInstance).Open(e.Uri);
+				((Eto.Forms.Application)RenlaVio.PrilatixApplication.PrilatixInstance).Open(e.Uri);
 				e.Cancel = true;
 			}
 
@@ -593,7 +592,7 @@ namespace RenlaVio.Win.Controls
 			// hash could change if the download takes long and the user already opened a second diskussion
 			if (fileBits != null && hash == attachment.hash)
 			{
-				PrilatixApplication.PrilatixInstance.OpenFile(attachment.downloadPath);
+				RenlaVio.PrilatixApplication.PrilatixInstance.OpenFile(attachment.downloadPath);
 			}
 		}
 
@@ -613,7 +612,7 @@ namespace RenlaVio.Win.Controls
 					File.WriteAllBytes(attachment.downloadPath, fileBits);
 				}
 
-				PrilatixApplication.PrilatixInstance.ShowFile(attachment.downloadPath);
+				RenlaVio.PrilatixApplication.PrilatixInstance.ShowFile(attachment.downloadPath);
 			}
 		}
 

@@ -14,7 +14,7 @@ namespace RenlaVio.Win.Controls
 	/// Grid cell label whose text sits in an AccessText, so it can trim with an ellipsis and be
 	/// decorated.
 	/// </summary>
-	public class GridLabelHandler : WpfControl<System.Windows.Controls.Label, RenlaVio.Controls.GridLabel, Eto.Forms.TextControl.ICallback>, RenlaVio.Controls.GridLabel.IHandler, IStyle.IGridLabelStyle
+	public class GridLabelHandler : WpfControl<System.Windows.Controls.Label, RenlaVio.Controls.GridLabel, Eto.Forms.TextControl.ICallback>, RenlaVio.Controls.GridLabel.IHandler, v2.IStyle.IGridLabelStyle
 	{
 		public GridLabelHandler()
 		{

@@ -21,7 +21,7 @@ using System.Windows;
 
 namespace RenlaVio.Win.Controls
 {
-    public class HtmlEditor2Handler : Eto.Wpf.Forms.WpfFrameworkElement<HtmlEditorWebView, HtmlEditor, Eto.Forms.Control.ICallback>, HtmlEditor.IHandler
+    public class HtmlEditor2Handler : Eto.Wpf.Forms.WpfFrameworkElement<HtmlEditorWebView, v2.Controls.HtmlEditor, Eto.Forms.Control.ICallback>, v2.Controls.HtmlEditor.IHandler
     {
         private CoreWebView2Environment _enviroment;
         private ObjectForScriptingHelper objectForScripting;
@@ -266,7 +266,7 @@ namespace RenlaVio.Win.Controls
             if (e.Uri != Prilatix.PrilatixApp.Config.FrolaServer.Url + "froala_v4.html")
             {
                 e.Cancel = true;
-                PrilatixApplication.PrilatixInstance.Open(e.Uri);
+                RenlaVio.PrilatixApplication.PrilatixInstance.Open(e.Uri);
             }
         }
         private void ObjectForScripting_ImageUploaded(object sender, string e)
@@ -415,7 +415,7 @@ namespace RenlaVio.Win.Controls
             {
                 string key = "FROALA_LICENSE_KEY";
                 await Control.ExecuteScriptAsync("initialize('"+key+"');");
-                await Task.Delay(250);
+                await System.Threading.Tasks.Task.Delay(250);
                 LoadHtml(this.Html);
                 this.Height = this.Height;
 
@@ -484,7 +484,7 @@ namespace RenlaVio.Win.Controls
             req.Method = Method.GET;
             req.Resource = e.Request.Uri.Substring(e.Request.Uri.IndexOf("api/filemanager"));
 
-            await Task.Run(() =>
+            await System.Threading.Tasks.Task.Run(() =>
             {
                 res = Prilatix.Connection.Client.Execute(req, true);
                 responseStream = new MemoryStream(res.RawBytes);

@@ -98,7 +98,7 @@ namespace RenlaVio.Win.Controls
                     // With no selection, the whole document is converted and copied.
                     if (string.IsNullOrEmpty(selectedText))
                     {
-                        Eto.Forms.Clipboard.Instance.Text = HtmlConverter.ConvertHtml(this.Text);
+                        Eto.Forms.Clipboard.Instance.Text = Prilatix.StringUtils.HtmlConvert(this.Text);
                     }
                     else
                     {

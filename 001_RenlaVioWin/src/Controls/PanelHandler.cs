@@ -212,7 +212,7 @@ namespace RenlaVio.Win.Controls
 		/// earlier caller returns. FillBehavior.Stop restores the original values after the
 		/// animation, so the control is visible again unless the caller hides it.
 		/// </summary>
-		public async Task FadeAway()
+		public async System.Threading.Tasks.Task FadeAway()
 		{
 			Storyboard storyboard = new Storyboard();
 			DoubleAnimation animation = new DoubleAnimation
@@ -351,7 +351,7 @@ namespace RenlaVio.Win.Controls
 				eboarder.Child = null;
 			}
 
-			if (grid is CustomCellHandler.TestColumn.CellBorder cellBorder)
+			if (grid is Eto.Wpf.Forms.Cells.CustomCellHandler.TestColumn.CellBorder cellBorder)
 			{
 				cellBorder.Children.Remove(Control);
 			}
@@ -401,7 +401,7 @@ namespace RenlaVio.Win.Controls
 				case v2.IStyle.MoveFocus.Next:
 					Control.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
 					break;
-				case v2.IStyle.MoveFocus.Previous:
+				case v2.IStyle.MoveFocus.Prev:
 					Control.MoveFocus(new TraversalRequest(FocusNavigationDirection.Previous));
 					break;
 				default:

@@ -1,4 +1,3 @@
-using Prilatix.Helpers;
 using RenlaVio.v2;
 using RenlaVio.v2.Controls;
 using Eto.Drawing;

@@ -13,7 +13,7 @@ namespace RenlaVio.Win.Controls
     {
         public TransparentDialogHandler()
         {
-            Control.WindowStyle = WindowStyle.None;
+            Control.WindowStyle = System.Windows.WindowStyle.None;
             Control.AllowsTransparency = true;
             Control.Background = Brushes.Transparent;
             Control.ResizeMode = ResizeMode.NoResize;

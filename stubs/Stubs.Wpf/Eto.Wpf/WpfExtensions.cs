@@ -31,5 +31,19 @@ namespace Eto.Wpf
 			control.FontStyle = font.Italic ? sw.FontStyles.Italic : sw.FontStyles.Normal;
 		}
 
+		/// <summary>
+		/// The Eto font that a WPF control draws with: family, size (device-independent units to
+		/// points), bold and italic.
+		/// </summary>
+		public static Font GetEtoFont(this swc.Control control)
+		{
+			var style = FontStyle.None;
+			if (control.FontWeight.ToOpenTypeWeight() >= sw.FontWeights.Bold.ToOpenTypeWeight())
+				style |= FontStyle.Bold;
+			if (control.FontStyle == sw.FontStyles.Italic || control.FontStyle == sw.FontStyles.Oblique)
+				style |= FontStyle.Italic;
+			return new Font(control.FontFamily.Source, (float)(control.FontSize * 72.0 / 96.0), style);
+		}
+
 	}
 }

@@ -10,6 +10,11 @@ namespace Eto.Wpf.Forms
 		/// </summary>
 		public static IWpfFrameworkElement GetWpfFrameworkElement(this Eto.Forms.Control control) => control?.Handler as IWpfFrameworkElement;
 
+		/// <summary>
+		/// The outermost WPF element of an Eto control, the one its parent holds.
+		/// </summary>
+		public static sw.FrameworkElement GetContainerControl(this Eto.Forms.Control control) => control.GetWpfFrameworkElement()?.ContainerControl;
+
 		public static sw.Size GetMaxSize(this sw.FrameworkElement element) => new sw.Size(element.MaxWidth, element.MaxHeight);
 	}
 }
