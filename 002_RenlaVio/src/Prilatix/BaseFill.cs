@@ -650,7 +650,7 @@ namespace Prilatix
         public string billing_jaltavo { set; get; }
 
         public bool ShouldSerializebilling_jaltavo_id() { return billing_jaltavo_id != 0; }
-        public bool ShouldSerializekopfis_vyk_id() { return jaltavo_vyk_id != 0; }
+        public bool ShouldSerializejaltavo_vyk_id() { return jaltavo_vyk_id != 0; }
         /// <summary>
         /// billing_jaltavo is never sent; it is only read, and the converter turns the incoming
         /// object into a string.

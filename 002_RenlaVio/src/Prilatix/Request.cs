@@ -629,7 +629,7 @@ namespace Prilatix
         public bool ShouldSerializereq_due_date_sla() { return false; }
 
         public bool SetUdatetime { get; set; }
-        public bool ShouldSerializeset_udatetime() { return false; }
+        public bool ShouldSerializeSetUdatetime() { return false; }
 
         /// <summary>
         /// For a request created offline, the due dates go out only when they differ from the

@@ -86,11 +86,7 @@ namespace Prilatix
             return false;
         }
 
-        /// <summary>
-        /// Json.NET matches ShouldSerialize by exact member name, and no member is named
-        /// udeleted_at, so deleted_at is still serialized.
-        /// </summary>
-        public bool ShouldSerializeudeleted_at()
+        public bool ShouldSerializedeleted_at()
         {
             return false;
         }
