@@ -370,9 +370,8 @@ namespace RenlaVio.Win.Controls
 
 		private async void Control_NavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)
 		{
-			// Returns early whenever discussions are loaded, so the scrollbar check below runs
-			// only for the progress page.
-			if (Discussions != null && Discussions.Count > 0) return;
+			// The progress page has nothing to highlight or scroll.
+			if (Discussions == null || Discussions.Count == 0) return;
 
 			HighlightDiscussion();
 
