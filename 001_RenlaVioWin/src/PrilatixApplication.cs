@@ -489,7 +489,7 @@ namespace RenlaVio.Win
                     return;
                 if (lastStart != null && (DateTime.Now - lastStart.Value).TotalHours >= 1)
                     startCount = 0;
-                Process.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PrilatixService.exe"));
+                Process.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CdeskService.exe"));
                 // The time and count are updated only after Process.Start succeeds.
                 lastStart = DateTime.Now;
                 startCount++;

@@ -141,13 +141,39 @@ namespace RenlaVio.gRPC
                 }
                 catch (RpcException)
                 {
-                    Application.Instance.Invoke(() =>
+                    // The window ends with the tray; the background service has no application
+                    // to quit and watches IsConnected instead.
+                    Application.Instance?.Invoke(() =>
                     {
                         Application.Instance.Quit();
                         Process.GetCurrentProcess().Kill();
                     });
                 }
             }
+        }
+
+        public async Task SetSyncInfo(SyncInfo data)
+        {
+            if (channel.State == ChannelState.Ready)
+                await client.SetSyncInfoAsync(data);
+        }
+
+        public async Task SyncStateChanged(StateReply data)
+        {
+            if (channel.State == ChannelState.Ready)
+                await client.SyncStateChangedAsync(data);
+        }
+
+        public async Task WebSocketMessage(RawData data)
+        {
+            if (channel.State == ChannelState.Ready)
+                await client.WebSocketMessageAsync(data);
+        }
+
+        public async Task WebSocketState(WebSocketStatusData data)
+        {
+            if (channel.State == ChannelState.Ready)
+                await client.WebSocketStateAsync(data);
         }
 
         public async Task GlobalSettingsChanged(Empty msg)
