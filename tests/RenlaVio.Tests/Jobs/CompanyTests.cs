@@ -1,0 +1,29 @@
+using Prilatix;
+using RenlaVio.v2.Services;
+using Xunit;
+using Task = System.Threading.Tasks.Task;
+
+namespace RenlaVio.Tests
+{
+    public class CompanyTests
+    {
+        [Fact]
+        public async Task NewCompanyIsSavedOnTheServerAndFoundByCity()
+        {
+            Env.Start(Env.SavingServer("api/customer", "api/customer/mdevice/", 901, answersRecord: true));
+            Env.SignIn();
+            var service = new CompanyService();
+            var company = await service.Create();
+            company.NormalizedName = "Pekárna Novák";
+            company.NormalizedCity = "Brno";
+
+            var result = await service.Save(company);
+
+            Assert.True(result.Success, result.Message);
+            var manager = new MainCompanyManager();
+            manager.PerformSearch("brno", 0);
+            manager.SetSearchResult("brno");
+            Assert.Equal(901, Assert.Single(manager.SearchItems).id);
+        }
+    }
+}

@@ -1,0 +1,41 @@
+using System;
+using Prilatix;
+using RenlaVio.v2.Services;
+using Xunit;
+using Task = System.Threading.Tasks.Task;
+
+namespace RenlaVio.Tests
+{
+    public class DiscussionTests
+    {
+        [Fact]
+        public async Task ReplyToARequestIsPostedToItsDiscussionAndListedAsSent()
+        {
+            Env.Start(Env.SavingServer("api/request/501/discussion", "api/request/discussion/mdevice/", 1401, answersRecord: true));
+            Env.SignIn();
+            var request = new Request { id = 501, NormalizedReqTitle = "Broken pump" };
+            PrilatixRepository.SaveItem(request);
+            var reply = new Discussion
+            {
+                type = "T",
+                status = "1",
+                insertedby = Env.UserId,
+                insert_date = DateTime.Now,
+                id_req = request.id,
+                Request = request,
+                mobile_sync = Enums.ObjectStatus.New,
+                NormalizedPostText = "<p>Technik dorazí zítra</p>"
+            };
+
+            var result = await new DiscussionService().Save(reply);
+
+            Assert.True(result.Success, result.Message);
+            var manager = new MainDiscussionManager();
+            manager.PerformSearch("dorazi", 2);
+            manager.SetSearchResult("dorazi");
+            var listed = Assert.Single(manager.SearchItems);
+            Assert.Equal(1401, listed.id);
+            Assert.Equal(501, listed.id_req);
+        }
+    }
+}

@@ -1,0 +1,31 @@
+using System.Linq;
+using Prilatix;
+using Xunit;
+
+namespace RenlaVio.Tests
+{
+    public class SettingsTests
+    {
+        [Fact]
+        public void PersonalSettingsAreStoredAndSentAndComeBackOnAnotherMachinesFirstSync()
+        {
+            Env.Start(r => r.Method == "POST" && r.Path == "api/user/mdevice/settings" ? HttpResp.Data("true") : null);
+            Env.SignIn();
+            PrilatixRepository.SaveItem(new DbSetting { id = (int)DbSetting.Id.GlobalPerPage, value = "50" });
+            PrilatixRepository.SaveItem(new DbSetting { id = (int)DbSetting.Id.RequestSortBy, value = "Request.req_num" });
+
+            Assert.True(Env.WaitFor(() => Env.Server.Calls.Any(r => r.Path == "api/user/mdevice/settings")));
+            var sent = Env.Server.Calls.First(r => r.Path == "api/user/mdevice/settings").Body;
+            var stored = new SettingsService().LoadSettings().Result;
+            Assert.Equal("Request.req_num", stored.DbSettings.Single(s => s.id == (int)DbSetting.Id.RequestSortBy).value);
+            Assert.DoesNotContain(stored.DbSettings, s => s.id == (int)DbSetting.Id.GlobalPerPage);
+
+            Env.Start(r => r.Method == "GET" && r.Path == "api/user/mdevice/settings" ? HttpResp.Data(sent) : null);
+            Env.SignIn();
+            Env.Sync(r => HttpResp.Data("{}"));
+
+            Assert.True(Env.WaitFor(() => PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.RequestSortBy) != null));
+            Assert.Equal("Request.req_num", PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.RequestSortBy).value);
+        }
+    }
+}

@@ -1,0 +1,31 @@
+using System.Linq;
+using Prilatix;
+using Xunit;
+
+namespace RenlaVio.Tests
+{
+    public class SyncTests
+    {
+        const string FirstPage = "{\"req\":[{\"id\":501,\"req_title\":\"Čerpadlo teče\",\"id_solver\":7,\"req_status\":10,\"id_company\":40}]," +
+            "\"cus\":[{\"id\":40,\"name\":\"Acme Ltd\"}],\"lang\":[{\"id\":1,\"string_ref\":\"phase\",\"en_text\":\"Phase\"}],\"version\":\"3.2.0\"}";
+
+        [Fact]
+        public void FirstSyncPullsTheRecordsIntoTheCacheWhereTheListsFindThem()
+        {
+            Env.Start();
+            Env.SignIn();
+
+            Env.Sync(r => HttpResp.Data(FirstPage));
+
+            Assert.Equal("", CdeskSync.SyncError);
+            var page = Env.Server.Calls.First(r => r.Path == "api/mdevice/pg:1/pp:2000");
+            Assert.DoesNotContain(page.Query.Split('&'), p => p.StartsWith("ts="));
+            Assert.False(string.IsNullOrEmpty(PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalSyncTime)?.value));
+            Assert.Equal("3.2.0", PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalFullSyncVersion).value);
+            var manager = new MainRequestManager();
+            manager.PerformSearch("acme", 0);
+            manager.SetSearchResult("acme");
+            Assert.Equal("Čerpadlo teče", Assert.Single(manager.SearchItems).req_title);
+        }
+    }
+}
