@@ -53,7 +53,7 @@ namespace Prilatix
         {
             var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             var active = "(Announcement.start_date <= '" + now + "' OR Announcement.start_date <= '0001-01-01 23:59:59') AND (Announcement.end_date >= '" + now + "' OR Announcement.end_date <= '0001-01-01 23:59:59')";
-            string where = "datetime(Announcement.deleted_at) = datetime('0001-01-01 00:00:00') OR Announcement.deleted_at IS NULL";
+            string where = "(datetime(Announcement.deleted_at) = datetime('0001-01-01 00:00:00') OR Announcement.deleted_at IS NULL)";
             if (tab == 0)
             {
                 where = PrilatixRepository.And(where, active);

@@ -72,7 +72,7 @@ namespace Prilatix
         /// </summary>
         private string TabCondition(int tab)
         {
-            string where = "datetime(CmdbCi.deleted_at) = datetime('0001-01-01 00:00:00') OR CmdbCi.deleted_at IS NULL";
+            string where = "(datetime(CmdbCi.deleted_at) = datetime('0001-01-01 00:00:00') OR CmdbCi.deleted_at IS NULL)";
             var maingroup = SettingInt((int)DbSetting.Id.CmdbCiFilterMaingroup, 0);
             if (maingroup > 0)
             {

@@ -75,7 +75,7 @@ namespace Prilatix
                 case 1:
                     return "Discussion.insertedby != " + me;
                 case 2:
-                    return "Discussion.insertedby = " + me + " OR Discussion.id_req = 0";
+                    return "(Discussion.insertedby = " + me + " OR Discussion.id_req = 0)";
                 case 21:
                     return "Discussion.insertedby = " + me;
                 case 22:
@@ -100,7 +100,7 @@ namespace Prilatix
                 var setting = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.DiscussionGroupByLast);
                 if (setting != null && setting.value == "true")
                 {
-                    return "Discussion.id_req = 0 OR Discussion.id IN (SELECT MAX(Last.id) FROM Discussion as Last GROUP BY Last.id_req)";
+                    return "(Discussion.id_req = 0 OR Discussion.id IN (SELECT MAX(Last.id) FROM Discussion as Last GROUP BY Last.id_req))";
                 }
                 return "";
             }

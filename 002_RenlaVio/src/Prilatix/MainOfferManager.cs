@@ -55,7 +55,7 @@ namespace Prilatix
         /// </summary>
         private string TabCondition(int tab)
         {
-            return "datetime(Offer.deleted_at) = datetime('0001-01-01 00:00:00') OR Offer.deleted_at IS NULL";
+            return "(datetime(Offer.deleted_at) = datetime('0001-01-01 00:00:00') OR Offer.deleted_at IS NULL)";
         }
 
 

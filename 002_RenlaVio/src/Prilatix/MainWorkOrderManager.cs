@@ -66,7 +66,7 @@ namespace Prilatix
         /// </summary>
         private string TabCondition(int tab)
         {
-            string where = "datetime(WorkOrder.deleted_at) = datetime('0001-01-01 00:00:00') OR WorkOrder.deleted_at IS NULL";
+            string where = "(datetime(WorkOrder.deleted_at) = datetime('0001-01-01 00:00:00') OR WorkOrder.deleted_at IS NULL)";
             var mine = MyIds();
             switch (tab)
             {
