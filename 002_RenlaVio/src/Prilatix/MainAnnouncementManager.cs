@@ -43,39 +43,44 @@ namespace Prilatix
 
         private List<KeyValuePair<int, string>> SearchConditions => new List<KeyValuePair<int, string>>
         {
-            new KeyValuePair<int, string>((int)DbSetting.Id.AnnoSearchName, "(Announcement.title LIKE '%{0}%' OR Announcement.description LIKE '%{0}%')")
+            new KeyValuePair<int, string>((int)DbSetting.Id.AnnoSearchName, "(Announcement.title LIKE ? OR Announcement.description LIKE ?)")
         };
 
         /// <summary>
         /// 0 active, 1 inactive, 2 all; a start or end left unset (year 1) does not limit. Deleted ones are left out, and the stored category scope applies.
         /// </summary>
-        private string TabCondition(int tab)
+        private string TabCondition(int tab, List<object> args)
         {
             var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            var active = "(Announcement.start_date <= '" + now + "' OR Announcement.start_date <= '0001-01-01 23:59:59') AND (Announcement.end_date >= '" + now + "' OR Announcement.end_date <= '0001-01-01 23:59:59')";
+            var active = "(Announcement.start_date <= ? OR Announcement.start_date <= '0001-01-01 23:59:59') AND (Announcement.end_date >= ? OR Announcement.end_date <= '0001-01-01 23:59:59')";
             string where = "datetime(Announcement.deleted_at) = datetime('0001-01-01 00:00:00') OR Announcement.deleted_at IS NULL";
             if (tab == 0)
             {
                 where = PrilatixRepository.And(where, active);
+                args.Add(now);
+                args.Add(now);
             }
             else if (tab == 1)
             {
                 where = PrilatixRepository.And(where, "NOT (" + active + ")");
+                args.Add(now);
+                args.Add(now);
             }
 
             var scope = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.AnnoFilterScope)?.value;
             int category;
             if (!string.IsNullOrEmpty(scope) && int.TryParse(scope, out category))
             {
-                where = PrilatixRepository.And(where, "Announcement.category_id = " + category);
+                where = PrilatixRepository.And(where, "Announcement.category_id = ?");
+                args.Add(category);
             }
             return where;
         }
 
 
-        private string[] Conditions(int tab, string search = null)
+        private string[] Conditions(int tab, List<object> args, string search = null)
         {
-            return new string[] { TabCondition(tab), UserFilters, QuickFilter, search, FilterOnlyNotSyncedQuery };
+            return new string[] { TabCondition(tab, args), UserFilters, QuickFilter, search, FilterOnlyNotSyncedQuery };
         }
 
         private string Sort(bool ignoreLimit = false)
@@ -108,21 +113,25 @@ namespace Prilatix
                 LimitOffset = 0;
             }
 
-            var where = TextSearchCondition(searchFor, SearchConditions);
+            var searchArgs = new List<object>();
+            var where = TextSearchCondition(searchFor, SearchConditions, searchArgs);
             if (string.IsNullOrEmpty(where) && !isExport)
             {
                 SearchResult = new List<Announcement>();
                 return 0;
             }
 
-            var conditions = ignoreFilter ? new string[] { where } : Conditions(currentTab, where);
-            SearchResult = PrilatixRepository.Query<Announcement>("SELECT DISTINCT " + fields + " FROM Announcement " + join + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort());
-            return CountRecords(join, conditions);
+            var args = new List<object>();
+            var conditions = ignoreFilter ? new string[] { where } : Conditions(currentTab, args, where);
+            args.AddRange(searchArgs);
+            SearchResult = PrilatixRepository.Query<Announcement>("SELECT DISTINCT " + fields + " FROM Announcement " + join + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort(), args.ToArray());
+            return CountRecords(join, conditions, args.ToArray());
         }
 
         public override IEnumerable<T> ReloadItems<T>(IEnumerable<IDatabaseObject> objs)
         {
-            return PrilatixRepository.Query<T>("SELECT " + fields + " FROM Announcement " + join + " WHERE Announcement.id IN (" + string.Join(",", objs.Select(arg => arg.id)) + ")");
+            var ids = objs.Select(arg => (object)arg.id).ToArray();
+            return PrilatixRepository.Query<T>("SELECT " + fields + " FROM Announcement " + join + " WHERE Announcement.id IN (" + string.Join(",", ids.Select(arg => "?")) + ")", ids);
         }
 
         /// <summary>
@@ -152,7 +161,9 @@ namespace Prilatix
         /// </summary>
         public override void Refresh()
         {
-            var items = PrilatixRepository.Query<Announcement>("SELECT DISTINCT " + fields + " FROM Announcement " + join + PrilatixRepository.Where(Conditions(currentTab), ForceNewRecords) + Sort());
+            var args = new List<object>();
+            var conditions = Conditions(currentTab, args);
+            var items = PrilatixRepository.Query<Announcement>("SELECT DISTINCT " + fields + " FROM Announcement " + join + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort(), args.ToArray());
             if (LimitOffset == 0 || !UseLimit || Paging)
             {
                 Items = items;
@@ -188,7 +199,9 @@ namespace Prilatix
 
         public override int GetCount(int tabId)
         {
-            return CountRecords(join, Conditions(tabId));
+            var args = new List<object>();
+            var conditions = Conditions(tabId, args);
+            return CountRecords(join, conditions, args.ToArray());
         }
     }
 }

@@ -44,28 +44,29 @@ namespace Prilatix
 
         private List<KeyValuePair<int, string>> SearchConditions => new List<KeyValuePair<int, string>>
         {
-            new KeyValuePair<int, string>((int)DbSetting.Id.ApprovalSearchRule, "Approval.name LIKE '%{0}%'"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.ApprovalSearchLink, "Approval.header LIKE '%{0}%'")
+            new KeyValuePair<int, string>((int)DbSetting.Id.ApprovalSearchRule, "Approval.name LIKE ?"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.ApprovalSearchLink, "Approval.header LIKE ?")
         };
 
         /// <summary>
         /// The stored scope (DbSetting 20005) keeps the approvals of one state; empty or "all" keeps all.
         /// </summary>
-        private string TabCondition(int tab)
+        private string TabCondition(int tab, List<object> args)
         {
             var scope = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.ApprovalFilterScope)?.value;
             int state;
             if (!string.IsNullOrEmpty(scope) && int.TryParse(scope, out state))
             {
-                return "Approval.state = " + state;
+                args.Add(state);
+                return "Approval.state = ?";
             }
             return "";
         }
 
 
-        private string[] Conditions(int tab, string search = null)
+        private string[] Conditions(int tab, List<object> args, string search = null)
         {
-            return new string[] { TabCondition(tab), UserFilters, QuickFilter, search, FilterOnlyNotSyncedQuery };
+            return new string[] { TabCondition(tab, args), UserFilters, QuickFilter, search, FilterOnlyNotSyncedQuery };
         }
 
         private string Sort(bool ignoreLimit = false)
@@ -98,21 +99,25 @@ namespace Prilatix
                 LimitOffset = 0;
             }
 
-            var where = TextSearchCondition(searchFor, SearchConditions);
+            var searchArgs = new List<object>();
+            var where = TextSearchCondition(searchFor, SearchConditions, searchArgs);
             if (string.IsNullOrEmpty(where) && !isExport)
             {
                 SearchResult = new List<Approval>();
                 return 0;
             }
 
-            var conditions = ignoreFilter ? new string[] { where } : Conditions(currentTab, where);
-            SearchResult = PrilatixRepository.Query<Approval>("SELECT DISTINCT " + fields + " FROM Approval " + join + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort());
-            return CountRecords(join, conditions);
+            var args = new List<object>();
+            var conditions = ignoreFilter ? new string[] { where } : Conditions(currentTab, args, where);
+            args.AddRange(searchArgs);
+            SearchResult = PrilatixRepository.Query<Approval>("SELECT DISTINCT " + fields + " FROM Approval " + join + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort(), args.ToArray());
+            return CountRecords(join, conditions, args.ToArray());
         }
 
         public override IEnumerable<T> ReloadItems<T>(IEnumerable<IDatabaseObject> objs)
         {
-            return PrilatixRepository.Query<T>("SELECT " + fields + " FROM Approval " + join + " WHERE Approval.id IN (" + string.Join(",", objs.Select(arg => arg.id)) + ")");
+            var ids = objs.Select(arg => (object)arg.id).ToArray();
+            return PrilatixRepository.Query<T>("SELECT " + fields + " FROM Approval " + join + " WHERE Approval.id IN (" + string.Join(",", ids.Select(arg => "?")) + ")", ids);
         }
 
         /// <summary>
@@ -142,7 +147,9 @@ namespace Prilatix
         /// </summary>
         public override void Refresh()
         {
-            var items = PrilatixRepository.Query<Approval>("SELECT DISTINCT " + fields + " FROM Approval " + join + PrilatixRepository.Where(Conditions(currentTab), ForceNewRecords) + Sort());
+            var args = new List<object>();
+            var conditions = Conditions(currentTab, args);
+            var items = PrilatixRepository.Query<Approval>("SELECT DISTINCT " + fields + " FROM Approval " + join + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort(), args.ToArray());
             if (LimitOffset == 0 || !UseLimit || Paging)
             {
                 Items = items;
@@ -178,7 +185,9 @@ namespace Prilatix
 
         public override int GetCount(int tabId)
         {
-            return CountRecords(join, Conditions(tabId));
+            var args = new List<object>();
+            var conditions = Conditions(tabId, args);
+            return CountRecords(join, conditions, args.ToArray());
         }
     }
 }

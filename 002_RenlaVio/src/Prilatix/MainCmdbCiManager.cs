@@ -47,8 +47,12 @@ namespace Prilatix
         /// </summary>
         public List<CmdbCi> GetSelectedAll()
         {
-            var search = string.IsNullOrEmpty(lastSearchQuery) ? "" : TextSearchCondition(lastSearchQuery, SearchConditions);
-            return PrilatixRepository.Query<CmdbCi>("SELECT DISTINCT " + selectFields + " FROM CmdbCi " + join + PrilatixRepository.Where(Conditions(currentTab, search), ForceNewRecords) + Sort(true));
+            var searchArgs = new List<object>();
+            var search = string.IsNullOrEmpty(lastSearchQuery) ? "" : TextSearchCondition(lastSearchQuery, SearchConditions, searchArgs);
+            var args = new List<object>();
+            var conditions = Conditions(currentTab, args, search);
+            args.AddRange(searchArgs);
+            return PrilatixRepository.Query<CmdbCi>("SELECT DISTINCT " + selectFields + " FROM CmdbCi " + join + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort(true), args.ToArray());
         }
 
         public override List<InovaObject> SearchFields => new List<InovaObject>
@@ -62,34 +66,36 @@ namespace Prilatix
 
         private List<KeyValuePair<int, string>> SearchConditions => new List<KeyValuePair<int, string>>
         {
-            new KeyValuePair<int, string>((int)DbSetting.Id.CmdbCiSearchName, "CmdbCi.name LIKE '%{0}%'"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.CmdbCiSearchId, "CmdbCi.id LIKE '%{0}%'"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.CmdbCiSearchCustomer, "Company.name_nd LIKE '%{0}%'")
+            new KeyValuePair<int, string>((int)DbSetting.Id.CmdbCiSearchName, "CmdbCi.name LIKE ?"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.CmdbCiSearchId, "CmdbCi.id LIKE ?"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.CmdbCiSearchCustomer, "Company.name_nd LIKE ?")
         };
 
         /// <summary>
         /// No tabs; deleted items are left out and the stored main group and type filters apply.
         /// </summary>
-        private string TabCondition(int tab)
+        private string TabCondition(int tab, List<object> args)
         {
             string where = "datetime(CmdbCi.deleted_at) = datetime('0001-01-01 00:00:00') OR CmdbCi.deleted_at IS NULL";
             var maingroup = SettingInt((int)DbSetting.Id.CmdbCiFilterMaingroup, 0);
             if (maingroup > 0)
             {
-                where = PrilatixRepository.And(where, "CmdbCi.maingroup_id = " + maingroup);
+                where = PrilatixRepository.And(where, "CmdbCi.maingroup_id = ?");
+                args.Add(maingroup);
             }
             var type = SettingInt((int)DbSetting.Id.CmdbCiFilterType, 0);
             if (type > 0)
             {
-                where = PrilatixRepository.And(where, "CmdbCi.type_id = " + type);
+                where = PrilatixRepository.And(where, "CmdbCi.type_id = ?");
+                args.Add(type);
             }
             return where;
         }
 
 
-        private string[] Conditions(int tab, string search = null)
+        private string[] Conditions(int tab, List<object> args, string search = null)
         {
-            return new string[] { TabCondition(tab), UserFilters, QuickFilter, search, FilterOnlyNotSyncedQuery };
+            return new string[] { TabCondition(tab, args), UserFilters, QuickFilter, search, FilterOnlyNotSyncedQuery };
         }
 
         private string Sort(bool ignoreLimit = false)
@@ -122,21 +128,25 @@ namespace Prilatix
                 LimitOffset = 0;
             }
 
-            var where = TextSearchCondition(searchFor, SearchConditions);
+            var searchArgs = new List<object>();
+            var where = TextSearchCondition(searchFor, SearchConditions, searchArgs);
             if (string.IsNullOrEmpty(where) && !isExport)
             {
                 SearchResult = new List<CmdbCi>();
                 return 0;
             }
 
-            var conditions = ignoreFilter ? new string[] { where } : Conditions(currentTab, where);
-            SearchResult = PrilatixRepository.Query<CmdbCi>("SELECT DISTINCT " + selectFields + " FROM CmdbCi " + join + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort());
-            return CountRecords(join, conditions);
+            var args = new List<object>();
+            var conditions = ignoreFilter ? new string[] { where } : Conditions(currentTab, args, where);
+            args.AddRange(searchArgs);
+            SearchResult = PrilatixRepository.Query<CmdbCi>("SELECT DISTINCT " + selectFields + " FROM CmdbCi " + join + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort(), args.ToArray());
+            return CountRecords(join, conditions, args.ToArray());
         }
 
         public override IEnumerable<T> ReloadItems<T>(IEnumerable<IDatabaseObject> objs)
         {
-            return PrilatixRepository.Query<T>("SELECT " + selectFields + " FROM CmdbCi " + join + " WHERE CmdbCi.id IN (" + string.Join(",", objs.Select(arg => arg.id)) + ")");
+            var ids = objs.Select(arg => (object)arg.id).ToArray();
+            return PrilatixRepository.Query<T>("SELECT " + selectFields + " FROM CmdbCi " + join + " WHERE CmdbCi.id IN (" + string.Join(",", ids.Select(arg => "?")) + ")", ids);
         }
 
         /// <summary>
@@ -166,7 +176,9 @@ namespace Prilatix
         /// </summary>
         public override void Refresh()
         {
-            var items = PrilatixRepository.Query<CmdbCi>("SELECT DISTINCT " + selectFields + " FROM CmdbCi " + join + PrilatixRepository.Where(Conditions(currentTab), ForceNewRecords) + Sort());
+            var args = new List<object>();
+            var conditions = Conditions(currentTab, args);
+            var items = PrilatixRepository.Query<CmdbCi>("SELECT DISTINCT " + selectFields + " FROM CmdbCi " + join + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort(), args.ToArray());
             if (LimitOffset == 0 || !UseLimit || Paging)
             {
                 Items = items;
@@ -202,7 +214,9 @@ namespace Prilatix
 
         public override int GetCount(int tabId)
         {
-            return CountRecords(join, Conditions(tabId));
+            var args = new List<object>();
+            var conditions = Conditions(tabId, args);
+            return CountRecords(join, conditions, args.ToArray());
         }
     }
 }

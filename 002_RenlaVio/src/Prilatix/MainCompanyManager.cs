@@ -50,14 +50,14 @@ namespace Prilatix
 
         private List<KeyValuePair<int, string>> SearchConditions => new List<KeyValuePair<int, string>>
         {
-            new KeyValuePair<int, string>((int)DbSetting.Id.CompanySearchName, "Company.name_nd LIKE '%{0}%'"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.CompanySearchCustomer, "Company.customer LIKE '%{0}%'"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.CompanySearchAlias, "Company.alias LIKE '%{0}%'"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.CompanySearchCity, "Company.city_nd LIKE '%{0}%'"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.CompanySearchStreet, "Company.street LIKE '%{0}%'"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.CompanySearchPsc, "Company.zip LIKE '%{0}%'"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.CompanySearchCountry, "Company.country LIKE '%{0}%'"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.CompanySearchTel, "(Company.phone_general LIKE '%{0}%' OR Company.mobile_general LIKE '%{0}%' OR Company.email_general LIKE '%{0}%')")
+            new KeyValuePair<int, string>((int)DbSetting.Id.CompanySearchName, "Company.name_nd LIKE ?"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.CompanySearchCustomer, "Company.customer LIKE ?"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.CompanySearchAlias, "Company.alias LIKE ?"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.CompanySearchCity, "Company.city_nd LIKE ?"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.CompanySearchStreet, "Company.street LIKE ?"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.CompanySearchPsc, "Company.zip LIKE ?"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.CompanySearchCountry, "Company.country LIKE ?"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.CompanySearchTel, "(Company.phone_general LIKE ? OR Company.mobile_general LIKE ? OR Company.email_general LIKE ?)")
         };
 
         /// <summary>
@@ -104,7 +104,8 @@ namespace Prilatix
                 LimitOffset = 0;
             }
 
-            var where = TextSearchCondition(searchFor, SearchConditions);
+            var args = new List<object>();
+            var where = TextSearchCondition(searchFor, SearchConditions, args);
             if (string.IsNullOrEmpty(where) && !isExport)
             {
                 SearchResult = new List<Company>();
@@ -112,13 +113,14 @@ namespace Prilatix
             }
 
             var conditions = ignoreFilter ? new string[] { where } : Conditions(currentTab, where);
-            SearchResult = PrilatixRepository.Query<Company>("SELECT DISTINCT " + fields + " FROM Company " + join + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort());
-            return CountRecords(join, conditions);
+            SearchResult = PrilatixRepository.Query<Company>("SELECT DISTINCT " + fields + " FROM Company " + join + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort(), args.ToArray());
+            return CountRecords(join, conditions, args.ToArray());
         }
 
         public override IEnumerable<T> ReloadItems<T>(IEnumerable<IDatabaseObject> objs)
         {
-            return PrilatixRepository.Query<T>("SELECT " + fields + " FROM Company " + join + " WHERE Company.id IN (" + string.Join(",", objs.Select(arg => arg.id)) + ")");
+            var ids = objs.Select(arg => (object)arg.id).ToArray();
+            return PrilatixRepository.Query<T>("SELECT " + fields + " FROM Company " + join + " WHERE Company.id IN (" + string.Join(",", ids.Select(arg => "?")) + ")", ids);
         }
 
         /// <summary>

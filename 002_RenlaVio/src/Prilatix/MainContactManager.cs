@@ -44,8 +44,8 @@ namespace Prilatix
 
         private List<KeyValuePair<int, string>> SearchConditions => new List<KeyValuePair<int, string>>
         {
-            new KeyValuePair<int, string>((int)DbSetting.Id.ContactSearchName, "Contact.fullname_nd LIKE '%{0}%'"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.ContactSearchCompany, "Company.name_nd LIKE '%{0}%'")
+            new KeyValuePair<int, string>((int)DbSetting.Id.ContactSearchName, "Contact.fullname_nd LIKE ?"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.ContactSearchCompany, "Company.name_nd LIKE ?")
         };
 
         /// <summary>
@@ -92,7 +92,8 @@ namespace Prilatix
                 LimitOffset = 0;
             }
 
-            var where = TextSearchCondition(searchFor, SearchConditions);
+            var args = new List<object>();
+            var where = TextSearchCondition(searchFor, SearchConditions, args);
             if (string.IsNullOrEmpty(where) && !isExport)
             {
                 SearchResult = new List<Contact>();
@@ -100,13 +101,14 @@ namespace Prilatix
             }
 
             var conditions = ignoreFilter ? new string[] { where } : Conditions(currentTab, where);
-            SearchResult = PrilatixRepository.Query<Contact>("SELECT DISTINCT " + selectFields + " FROM Contact " + joinCompany + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort());
-            return CountRecords(joinCompany, conditions);
+            SearchResult = PrilatixRepository.Query<Contact>("SELECT DISTINCT " + selectFields + " FROM Contact " + joinCompany + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort(), args.ToArray());
+            return CountRecords(joinCompany, conditions, args.ToArray());
         }
 
         public override IEnumerable<T> ReloadItems<T>(IEnumerable<IDatabaseObject> objs)
         {
-            return PrilatixRepository.Query<T>("SELECT " + selectFields + " FROM Contact " + joinCompany + " WHERE Contact.id IN (" + string.Join(",", objs.Select(arg => arg.id)) + ")");
+            var ids = objs.Select(arg => (object)arg.id).ToArray();
+            return PrilatixRepository.Query<T>("SELECT " + selectFields + " FROM Contact " + joinCompany + " WHERE Contact.id IN (" + string.Join(",", ids.Select(arg => "?")) + ")", ids);
         }
 
         /// <summary>

@@ -121,10 +121,11 @@ namespace Prilatix
         /// <summary>
         /// The condition of a text search: the text is split at spaces (a quoted part stays
         /// whole), and every part must match one of the fields whose setting is on. A field is
-        /// a setting id with a condition in which {0} stands for the part; a missing setting is
-        /// created as "true". Empty when nothing is searched.
+        /// a setting id with a condition in which each ? stands for the pattern %part%; the
+        /// patterns are added to args in that order. A missing setting is created as "true".
+        /// Empty when nothing is searched.
         /// </summary>
-        protected string TextSearchCondition(string searchFor, List<KeyValuePair<int, string>> fields)
+        protected string TextSearchCondition(string searchFor, List<KeyValuePair<int, string>> fields, List<object> args)
         {
             var parts = new List<string>();
             searchFor = StringUtils.RemoveDiacritics((searchFor ?? "").ToLower());
@@ -141,7 +142,6 @@ namespace Prilatix
             foreach (var part in parts)
             {
                 string partWhere = "";
-                var escaped = part.Replace("'", "''");
                 foreach (var field in fields)
                 {
                     var setting = PrilatixRepository.GetItem<DbSetting>(field.Key);
@@ -152,7 +152,8 @@ namespace Prilatix
                     }
                     if (setting.value == "true")
                     {
-                        partWhere = PrilatixRepository.Or(partWhere, string.Format(field.Value, escaped));
+                        partWhere = PrilatixRepository.Or(partWhere, field.Value);
+                        args.AddRange(Enumerable.Repeat<object>("%" + part + "%", field.Value.Count(c => c == '?')));
                     }
                 }
                 if (!string.IsNullOrEmpty(partWhere))
@@ -191,11 +192,12 @@ namespace Prilatix
         }
 
         /// <summary>
-        /// The number of distinct records of TableName that the joins and conditions give.
+        /// The number of distinct records of TableName that the joins and conditions give; args
+        /// are the arguments of the conditions in their order.
         /// </summary>
-        protected int CountRecords(string join, params string[] conditions)
+        protected int CountRecords(string join, string[] conditions, params object[] args)
         {
-            var result = PrilatixRepository.Query<ObjectId>("SELECT COUNT(DISTINCT " + TableName + ".id) as id FROM " + TableName + " " + join + PrilatixRepository.Where(conditions, ForceNewRecords)).FirstOrDefault();
+            var result = PrilatixRepository.Query<ObjectId>("SELECT COUNT(DISTINCT " + TableName + ".id) as id FROM " + TableName + " " + join + PrilatixRepository.Where(conditions, ForceNewRecords), args).FirstOrDefault();
             return result == null ? 0 : result.id;
         }
 

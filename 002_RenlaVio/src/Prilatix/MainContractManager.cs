@@ -45,9 +45,9 @@ namespace Prilatix
 
         private List<KeyValuePair<int, string>> SearchConditions => new List<KeyValuePair<int, string>>
         {
-            new KeyValuePair<int, string>((int)DbSetting.Id.ContractSearchName, "Contract.rc_title_nd LIKE '%{0}%'"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.ContractSearchNum, "(Contract.rc_num LIKE '%{0}%' OR Contract.rc_code LIKE '%{0}%')"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.ContractSearchCompany, "Company.name_nd LIKE '%{0}%'")
+            new KeyValuePair<int, string>((int)DbSetting.Id.ContractSearchName, "Contract.rc_title_nd LIKE ?"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.ContractSearchNum, "(Contract.rc_num LIKE ? OR Contract.rc_code LIKE ?)"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.ContractSearchCompany, "Company.name_nd LIKE ?")
         };
 
         /// <summary>
@@ -94,7 +94,8 @@ namespace Prilatix
                 LimitOffset = 0;
             }
 
-            var where = TextSearchCondition(searchFor, SearchConditions);
+            var args = new List<object>();
+            var where = TextSearchCondition(searchFor, SearchConditions, args);
             if (string.IsNullOrEmpty(where) && !isExport)
             {
                 SearchResult = new List<Contract>();
@@ -102,13 +103,14 @@ namespace Prilatix
             }
 
             var conditions = ignoreFilter ? new string[] { where } : Conditions(currentTab, where);
-            SearchResult = PrilatixRepository.Query<Contract>("SELECT DISTINCT " + selectFields + " FROM Contract " + joinCompany + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort());
-            return CountRecords(joinCompany, conditions);
+            SearchResult = PrilatixRepository.Query<Contract>("SELECT DISTINCT " + selectFields + " FROM Contract " + joinCompany + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort(), args.ToArray());
+            return CountRecords(joinCompany, conditions, args.ToArray());
         }
 
         public override IEnumerable<T> ReloadItems<T>(IEnumerable<IDatabaseObject> objs)
         {
-            return PrilatixRepository.Query<T>("SELECT " + selectFields + " FROM Contract " + joinCompany + " WHERE Contract.id IN (" + string.Join(",", objs.Select(arg => arg.id)) + ")");
+            var ids = objs.Select(arg => (object)arg.id).ToArray();
+            return PrilatixRepository.Query<T>("SELECT " + selectFields + " FROM Contract " + joinCompany + " WHERE Contract.id IN (" + string.Join(",", ids.Select(arg => "?")) + ")", ids);
         }
 
         /// <summary>

@@ -57,29 +57,33 @@ namespace Prilatix
 
         private List<KeyValuePair<int, string>> SearchConditions => new List<KeyValuePair<int, string>>
         {
-            new KeyValuePair<int, string>((int)DbSetting.Id.DiscussionSearchText, "Discussion.post_text_nd LIKE '%{0}%'"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.DiscussionSearchTo, "(Discussion.user_email_to LIKE '%{0}%' OR Discussion.user_name LIKE '%{0}%')"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.DiscussionSearchReqID, "(Request.req_num LIKE '%{0}%' OR Request.req_year_num LIKE '%{0}%')"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.DiscussionSearchReqTitle, "Request.req_title_nd LIKE '%{0}%'"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.DiscussionSearchCustomer, "Company.name_nd LIKE '%{0}%'")
+            new KeyValuePair<int, string>((int)DbSetting.Id.DiscussionSearchText, "Discussion.post_text_nd LIKE ?"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.DiscussionSearchTo, "(Discussion.user_email_to LIKE ? OR Discussion.user_name LIKE ?)"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.DiscussionSearchReqID, "(Request.req_num LIKE ? OR Request.req_year_num LIKE ?)"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.DiscussionSearchReqTitle, "Request.req_title_nd LIKE ?"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.DiscussionSearchCustomer, "Company.name_nd LIKE ?")
         };
 
         /// <summary>
         /// 0 all, 1 received (written by others), 2 sent (written by the user or without a request), 21 written by the user, 22 written by the user without a request, 23 without a request, 3 internal notes.
         /// </summary>
-        private string TabCondition(int tab)
+        private string TabCondition(int tab, List<object> args)
         {
             var me = PrilatixApp.Config.User.id;
             switch (tab)
             {
                 case 1:
-                    return "Discussion.insertedby != " + me;
+                    args.Add(me);
+                    return "Discussion.insertedby != ?";
                 case 2:
-                    return "Discussion.insertedby = " + me + " OR Discussion.id_req = 0";
+                    args.Add(me);
+                    return "Discussion.insertedby = ? OR Discussion.id_req = 0";
                 case 21:
-                    return "Discussion.insertedby = " + me;
+                    args.Add(me);
+                    return "Discussion.insertedby = ?";
                 case 22:
-                    return "Discussion.insertedby = " + me + " AND Discussion.id_req = 0";
+                    args.Add(me);
+                    return "Discussion.insertedby = ? AND Discussion.id_req = 0";
                 case 23:
                     return "Discussion.id_req = 0";
                 case 3:
@@ -107,9 +111,9 @@ namespace Prilatix
         }
 
 
-        private string[] Conditions(int tab, string search = null)
+        private string[] Conditions(int tab, List<object> args, string search = null)
         {
-            return new string[] { TabCondition(tab), RequestFilter, TagFilter, GroupByLastCondition, UserFilters, QuickFilter, search, FilterOnlyNotSyncedQuery };
+            return new string[] { TabCondition(tab, args), RequestFilter, TagFilter, GroupByLastCondition, UserFilters, QuickFilter, search, FilterOnlyNotSyncedQuery };
         }
 
         private string Sort(bool ignoreLimit = false)
@@ -142,21 +146,25 @@ namespace Prilatix
                 LimitOffset = 0;
             }
 
-            var where = TextSearchCondition(searchFor, SearchConditions);
+            var searchArgs = new List<object>();
+            var where = TextSearchCondition(searchFor, SearchConditions, searchArgs);
             if (string.IsNullOrEmpty(where) && !isExport)
             {
                 SearchResult = new List<Discussion>();
                 return 0;
             }
 
-            var conditions = ignoreFilter ? new string[] { where } : Conditions(currentTab, where);
-            SearchResult = PrilatixRepository.Query<Discussion>("SELECT DISTINCT " + fields + " FROM Discussion " + join + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort());
-            return CountRecords(join, conditions);
+            var args = new List<object>();
+            var conditions = ignoreFilter ? new string[] { where } : Conditions(currentTab, args, where);
+            args.AddRange(searchArgs);
+            SearchResult = PrilatixRepository.Query<Discussion>("SELECT DISTINCT " + fields + " FROM Discussion " + join + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort(), args.ToArray());
+            return CountRecords(join, conditions, args.ToArray());
         }
 
         public override IEnumerable<T> ReloadItems<T>(IEnumerable<IDatabaseObject> objs)
         {
-            return PrilatixRepository.Query<T>("SELECT " + fields + " FROM Discussion " + join + " WHERE Discussion.id IN (" + string.Join(",", objs.Select(arg => arg.id)) + ")");
+            var ids = objs.Select(arg => (object)arg.id).ToArray();
+            return PrilatixRepository.Query<T>("SELECT " + fields + " FROM Discussion " + join + " WHERE Discussion.id IN (" + string.Join(",", ids.Select(arg => "?")) + ")", ids);
         }
 
         /// <summary>
@@ -186,7 +194,9 @@ namespace Prilatix
         /// </summary>
         public override void Refresh()
         {
-            var items = PrilatixRepository.Query<Discussion>("SELECT DISTINCT " + fields + " FROM Discussion " + join + PrilatixRepository.Where(Conditions(currentTab), ForceNewRecords) + Sort());
+            var args = new List<object>();
+            var conditions = Conditions(currentTab, args);
+            var items = PrilatixRepository.Query<Discussion>("SELECT DISTINCT " + fields + " FROM Discussion " + join + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort(), args.ToArray());
             if (LimitOffset == 0 || !UseLimit || Paging)
             {
                 Items = items;
@@ -222,7 +232,9 @@ namespace Prilatix
 
         public override int GetCount(int tabId)
         {
-            return CountRecords(join, Conditions(tabId));
+            var args = new List<object>();
+            var conditions = Conditions(tabId, args);
+            return CountRecords(join, conditions, args.ToArray());
         }
     }
 }

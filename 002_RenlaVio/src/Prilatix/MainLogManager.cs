@@ -43,7 +43,7 @@ namespace Prilatix
 
         private List<KeyValuePair<int, string>> SearchConditions => new List<KeyValuePair<int, string>>
         {
-            new KeyValuePair<int, string>((int)DbSetting.Id.LogSearchText, "(PrilatixLog.message LIKE '%{0}%' OR PrilatixLog.text LIKE '%{0}%')")
+            new KeyValuePair<int, string>((int)DbSetting.Id.LogSearchText, "(PrilatixLog.message LIKE ? OR PrilatixLog.text LIKE ?)")
         };
 
         /// <summary>
@@ -98,7 +98,8 @@ namespace Prilatix
                 LimitOffset = 0;
             }
 
-            var where = TextSearchCondition(searchFor, SearchConditions);
+            var args = new List<object>();
+            var where = TextSearchCondition(searchFor, SearchConditions, args);
             if (string.IsNullOrEmpty(where) && !isExport)
             {
                 SearchResult = new List<PrilatixLog>();
@@ -106,13 +107,14 @@ namespace Prilatix
             }
 
             var conditions = ignoreFilter ? new string[] { where } : Conditions(currentTab, where);
-            SearchResult = PrilatixRepository.Query<PrilatixLog>("SELECT DISTINCT " + fields + " FROM PrilatixLog " + join + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort());
-            return CountRecords(join, conditions);
+            SearchResult = PrilatixRepository.Query<PrilatixLog>("SELECT DISTINCT " + fields + " FROM PrilatixLog " + join + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort(), args.ToArray());
+            return CountRecords(join, conditions, args.ToArray());
         }
 
         public override IEnumerable<T> ReloadItems<T>(IEnumerable<IDatabaseObject> objs)
         {
-            return PrilatixRepository.Query<T>("SELECT " + fields + " FROM PrilatixLog " + join + " WHERE PrilatixLog.id IN (" + string.Join(",", objs.Select(arg => arg.id)) + ")");
+            var ids = objs.Select(arg => (object)arg.id).ToArray();
+            return PrilatixRepository.Query<T>("SELECT " + fields + " FROM PrilatixLog " + join + " WHERE PrilatixLog.id IN (" + string.Join(",", ids.Select(arg => "?")) + ")", ids);
         }
 
         /// <summary>

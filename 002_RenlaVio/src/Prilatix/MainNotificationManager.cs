@@ -43,7 +43,7 @@ namespace Prilatix
 
         private List<KeyValuePair<int, string>> SearchConditions => new List<KeyValuePair<int, string>>
         {
-            new KeyValuePair<int, string>((int)DbSetting.Id.PushSearchCompany, "(Company.name_nd LIKE '%{0}%' OR PushNotification.title LIKE '%{0}%' OR PushNotification.content LIKE '%{0}%')")
+            new KeyValuePair<int, string>((int)DbSetting.Id.PushSearchCompany, "(Company.name_nd LIKE ? OR PushNotification.title LIKE ? OR PushNotification.content LIKE ?)")
         };
 
         /// <summary>
@@ -108,7 +108,8 @@ namespace Prilatix
                 LimitOffset = 0;
             }
 
-            var where = TextSearchCondition(searchFor, SearchConditions);
+            var args = new List<object>();
+            var where = TextSearchCondition(searchFor, SearchConditions, args);
             if (string.IsNullOrEmpty(where) && !isExport)
             {
                 SearchResult = new List<PushNotification>();
@@ -116,13 +117,14 @@ namespace Prilatix
             }
 
             var conditions = ignoreFilter ? new string[] { where } : Conditions(currentTab, where);
-            SearchResult = PrilatixRepository.Query<PushNotification>("SELECT DISTINCT " + fields + " FROM PushNotification " + join + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort());
-            return CountRecords(join, conditions);
+            SearchResult = PrilatixRepository.Query<PushNotification>("SELECT DISTINCT " + fields + " FROM PushNotification " + join + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort(), args.ToArray());
+            return CountRecords(join, conditions, args.ToArray());
         }
 
         public override IEnumerable<T> ReloadItems<T>(IEnumerable<IDatabaseObject> objs)
         {
-            return PrilatixRepository.Query<T>("SELECT " + fields + " FROM PushNotification " + join + " WHERE PushNotification.id IN (" + string.Join(",", objs.Select(arg => arg.id)) + ")");
+            var ids = objs.Select(arg => (object)arg.id).ToArray();
+            return PrilatixRepository.Query<T>("SELECT " + fields + " FROM PushNotification " + join + " WHERE PushNotification.id IN (" + string.Join(",", ids.Select(arg => "?")) + ")", ids);
         }
 
         /// <summary>

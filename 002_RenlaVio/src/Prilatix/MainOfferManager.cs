@@ -45,9 +45,9 @@ namespace Prilatix
 
         private List<KeyValuePair<int, string>> SearchConditions => new List<KeyValuePair<int, string>>
         {
-            new KeyValuePair<int, string>((int)DbSetting.Id.OfferSearchName, "Offer.title LIKE '%{0}%'"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.OfferSearchCode, "Offer.code LIKE '%{0}%'"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.OfferSearchCompany, "Company.name_nd LIKE '%{0}%'")
+            new KeyValuePair<int, string>((int)DbSetting.Id.OfferSearchName, "Offer.title LIKE ?"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.OfferSearchCode, "Offer.code LIKE ?"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.OfferSearchCompany, "Company.name_nd LIKE ?")
         };
 
         /// <summary>
@@ -94,7 +94,8 @@ namespace Prilatix
                 LimitOffset = 0;
             }
 
-            var where = TextSearchCondition(searchFor, SearchConditions);
+            var args = new List<object>();
+            var where = TextSearchCondition(searchFor, SearchConditions, args);
             if (string.IsNullOrEmpty(where) && !isExport)
             {
                 SearchResult = new List<Offer>();
@@ -102,13 +103,14 @@ namespace Prilatix
             }
 
             var conditions = ignoreFilter ? new string[] { where } : Conditions(currentTab, where);
-            SearchResult = PrilatixRepository.Query<Offer>("SELECT DISTINCT " + fields + " FROM Offer " + join + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort());
-            return CountRecords(join, conditions);
+            SearchResult = PrilatixRepository.Query<Offer>("SELECT DISTINCT " + fields + " FROM Offer " + join + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort(), args.ToArray());
+            return CountRecords(join, conditions, args.ToArray());
         }
 
         public override IEnumerable<T> ReloadItems<T>(IEnumerable<IDatabaseObject> objs)
         {
-            return PrilatixRepository.Query<T>("SELECT " + fields + " FROM Offer " + join + " WHERE Offer.id IN (" + string.Join(",", objs.Select(arg => arg.id)) + ")");
+            var ids = objs.Select(arg => (object)arg.id).ToArray();
+            return PrilatixRepository.Query<T>("SELECT " + fields + " FROM Offer " + join + " WHERE Offer.id IN (" + string.Join(",", ids.Select(arg => "?")) + ")", ids);
         }
 
         /// <summary>

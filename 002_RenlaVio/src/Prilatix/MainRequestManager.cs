@@ -55,9 +55,16 @@ namespace Prilatix
         public int FILTER_MISSED_REACTION_COUNT => GetCount(12);
         public int FILTER_TODO_COUNT => GetCount(13);
 
-        public int FILTER_MY_ALL_COUNT => CountRecords(joinUserAndCompany, MyCondition(MyFilterAll), CheckFilters, UserFilters, QuickFilter, FilterOnlyNotSyncedQuery);
-        public int FILTER_MY_SOLVER_COUNT => CountRecords(joinUserAndCompany, MyCondition(MyFilterSolver), CheckFilters, UserFilters, QuickFilter, FilterOnlyNotSyncedQuery);
-        public int FILTER_MY_OTHER_COUNT => CountRecords(joinUserAndCompany, MyCondition(MyFilterOther), CheckFilters, UserFilters, QuickFilter, FilterOnlyNotSyncedQuery);
+        public int FILTER_MY_ALL_COUNT => MyCount(MyFilterAll);
+        public int FILTER_MY_SOLVER_COUNT => MyCount(MyFilterSolver);
+        public int FILTER_MY_OTHER_COUNT => MyCount(MyFilterOther);
+
+        private int MyCount(int myScope)
+        {
+            var args = new List<object>();
+            var conditions = new string[] { MyCondition(myScope, args), CheckFilters(args), UserFilters, QuickFilter, FilterOnlyNotSyncedQuery };
+            return CountRecords(joinUserAndCompany, conditions, args.ToArray());
+        }
 
         public override List<InovaObject> SearchFields => new List<InovaObject>
         {
@@ -73,23 +80,23 @@ namespace Prilatix
 
         private List<KeyValuePair<int, string>> SearchConditions => new List<KeyValuePair<int, string>>
         {
-            new KeyValuePair<int, string>((int)DbSetting.Id.RequestSearchTitle, "Request.req_title_nd LIKE '%{0}%'"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.RequestSearchNum, "(Request.req_num LIKE '%{0}%' OR Request.req_year_num LIKE '%{0}%')"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.RequestSearchDesc, "Request.req_text_nd LIKE '%{0}%'"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.RequestSearchCompany, "Company.name_nd LIKE '%{0}%'"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.RequestSearchCustomer, "Company.customer LIKE '%{0}%'"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.RequestSearchSolver, "User.name_nd LIKE '%{0}%'")
+            new KeyValuePair<int, string>((int)DbSetting.Id.RequestSearchTitle, "Request.req_title_nd LIKE ?"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.RequestSearchNum, "(Request.req_num LIKE ? OR Request.req_year_num LIKE ?)"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.RequestSearchDesc, "Request.req_text_nd LIKE ?"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.RequestSearchCompany, "Company.name_nd LIKE ?"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.RequestSearchCustomer, "Company.customer LIKE ?"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.RequestSearchSolver, "User.name_nd LIKE ?")
         };
 
         /// <summary>
         /// The scope with the tab: 0 all, 1 or 10 awaiting a response, 2 or 11 completion missed, 12 reaction missed, 13 to complete today or tomorrow, 3 others, 4 drafts (new, not sent).
         /// </summary>
-        private string TabCondition(int tab)
+        private string TabCondition(int tab, List<object> args)
         {
-            var now = "datetime('" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "')";
+            var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             var unset = "datetime('0001-01-01 00:00:00')";
             var open = "Request.req_status < " + Request.STATUS_COMPLETED;
-            string where = ScopeCondition(tab);
+            string where = ScopeCondition(tab, args);
             switch (tab)
             {
                 case 1:
@@ -97,13 +104,17 @@ namespace Prilatix
                     return PrilatixRepository.And(where, open + " AND ((datetime(Request.reaction_datetime) = " + unset + " AND datetime(Request.reaction_due_date) != " + unset + ") OR Request.chat_unanswered_count > 0 OR Request.reaction_changed_solver = 1 OR Request.waiting_for_response = 'Y')");
                 case 2:
                 case 11:
-                    return PrilatixRepository.And(where, open + " AND datetime(Request.req_due_date) != " + unset + " AND datetime(Request.req_due_date) < " + now);
+                    args.Add(now);
+                    return PrilatixRepository.And(where, open + " AND datetime(Request.req_due_date) != " + unset + " AND datetime(Request.req_due_date) < datetime(?)");
                 case 12:
-                    return PrilatixRepository.And(where, open + " AND datetime(Request.reaction_datetime) = " + unset + " AND datetime(Request.reaction_due_date) != " + unset + " AND datetime(Request.reaction_due_date) < " + now);
+                    args.Add(now);
+                    return PrilatixRepository.And(where, open + " AND datetime(Request.reaction_datetime) = " + unset + " AND datetime(Request.reaction_due_date) != " + unset + " AND datetime(Request.reaction_due_date) < datetime(?)");
                 case 13:
                     var from = DateTime.Now.Date.ToString("yyyy-MM-dd HH:mm:ss");
                     var to = DateTime.Now.Date.AddDays(2).AddSeconds(-1).ToString("yyyy-MM-dd HH:mm:ss");
-                    return PrilatixRepository.And(where, open + " AND datetime(Request.req_due_date) BETWEEN datetime('" + from + "') AND datetime('" + to + "')");
+                    args.Add(from);
+                    args.Add(to);
+                    return PrilatixRepository.And(where, open + " AND datetime(Request.req_due_date) BETWEEN datetime(?) AND datetime(?)");
                 case 3:
                     return PrilatixRepository.And(where, "NOT (" + Request.MyCondition("", true) + ")");
                 case 4:
@@ -117,14 +128,14 @@ namespace Prilatix
         /// The stored scope: "my" the user's open requests (narrowed by MyFilterScope), "open",
         /// "completed" or "all".
         /// </summary>
-        private string ScopeCondition(int tab)
+        private string ScopeCondition(int tab, List<object> args)
         {
             var scope = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.RequestFilterScope)?.value ?? "my";
             switch (scope)
             {
                 case "my":
                     // The "others" tab looks beyond the user's own requests.
-                    return tab == 3 ? "Request.req_status < " + Request.STATUS_COMPLETED : MyCondition(MyFilterScope);
+                    return tab == 3 ? "Request.req_status < " + Request.STATUS_COMPLETED : MyCondition(MyFilterScope, args);
                 case "open":
                     return "Request.req_status < " + Request.STATUS_COMPLETED;
                 case "completed":
@@ -137,17 +148,19 @@ namespace Prilatix
         /// <summary>
         /// The user's open requests: all of them, those the user solves, or the others.
         /// </summary>
-        private static string MyCondition(int myScope)
+        private static string MyCondition(int myScope, List<object> args)
         {
             var mine = Request.MyOpenCondition("", true);
-            var ids = new List<int> { PrilatixApp.Config.User.id };
-            ids.AddRange(User.GetUserGroups(PrilatixApp.Config.User.id).Select(arg => arg.id));
-            var solver = "Request.id_solver IN (" + string.Join(",", ids) + ")";
+            var ids = new List<object> { PrilatixApp.Config.User.id };
+            ids.AddRange(User.GetUserGroups(PrilatixApp.Config.User.id).Select(arg => (object)arg.id));
+            var solver = "Request.id_solver IN (" + string.Join(",", ids.Select(arg => "?")) + ")";
             switch (myScope)
             {
                 case MyFilterSolver:
+                    args.AddRange(ids);
                     return PrilatixRepository.And(mine, solver);
                 case MyFilterOther:
+                    args.AddRange(ids);
                     return PrilatixRepository.And(mine, "NOT (" + solver + ")");
                 default:
                     return mine;
@@ -163,35 +176,33 @@ namespace Prilatix
         /// The check filters: entered by the user, without a completion date, with tasks,
         /// without tasks.
         /// </summary>
-        private static string CheckFilters
+        private static string CheckFilters(List<object> args)
         {
-            get
+            string where = "";
+            if (IsOn(DbSetting.Id.RequestFilterEnteredByMe))
             {
-                string where = "";
-                if (IsOn(DbSetting.Id.RequestFilterEnteredByMe))
-                {
-                    where = PrilatixRepository.And(where, "Request.insertedby = " + PrilatixApp.Config.User.id);
-                }
-                if (IsOn(DbSetting.Id.RequestFilterNoCompletionDate))
-                {
-                    where = PrilatixRepository.And(where, "datetime(Request.req_due_date) = datetime('0001-01-01 00:00:00')");
-                }
-                if (IsOn(DbSetting.Id.RequestFilterWTasks))
-                {
-                    where = PrilatixRepository.And(where, "EXISTS (SELECT 1 FROM Task WHERE Task.request_id = Request.id)");
-                }
-                if (IsOn(DbSetting.Id.RequestFilterWOTasks))
-                {
-                    where = PrilatixRepository.And(where, "NOT EXISTS (SELECT 1 FROM Task WHERE Task.request_id = Request.id)");
-                }
-                return where;
+                where = PrilatixRepository.And(where, "Request.insertedby = ?");
+                args.Add(PrilatixApp.Config.User.id);
             }
+            if (IsOn(DbSetting.Id.RequestFilterNoCompletionDate))
+            {
+                where = PrilatixRepository.And(where, "datetime(Request.req_due_date) = datetime('0001-01-01 00:00:00')");
+            }
+            if (IsOn(DbSetting.Id.RequestFilterWTasks))
+            {
+                where = PrilatixRepository.And(where, "EXISTS (SELECT 1 FROM Task WHERE Task.request_id = Request.id)");
+            }
+            if (IsOn(DbSetting.Id.RequestFilterWOTasks))
+            {
+                where = PrilatixRepository.And(where, "NOT EXISTS (SELECT 1 FROM Task WHERE Task.request_id = Request.id)");
+            }
+            return where;
         }
 
 
-        private string[] Conditions(int tab, string search = null)
+        private string[] Conditions(int tab, List<object> args, string search = null)
         {
-            return new string[] { TabCondition(tab), CheckFilters, UserFilters, QuickFilter, search, FilterOnlyNotSyncedQuery };
+            return new string[] { TabCondition(tab, args), CheckFilters(args), UserFilters, QuickFilter, search, FilterOnlyNotSyncedQuery };
         }
 
         /// <summary>
@@ -232,21 +243,25 @@ namespace Prilatix
                 LimitOffset = 0;
             }
 
-            var where = TextSearchCondition(searchFor, SearchConditions);
+            var searchArgs = new List<object>();
+            var where = TextSearchCondition(searchFor, SearchConditions, searchArgs);
             if (string.IsNullOrEmpty(where) && !isExport)
             {
                 SearchResult = new List<Request>();
                 return 0;
             }
 
-            var conditions = ignoreFilter ? new string[] { where } : Conditions(currentTab, where);
-            SearchResult = PrilatixRepository.Query<Request>("SELECT DISTINCT " + selectFields + " FROM Request " + joinUserAndCompany + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort());
-            return CountRecords(joinUserAndCompany, conditions);
+            var args = new List<object>();
+            var conditions = ignoreFilter ? new string[] { where } : Conditions(currentTab, args, where);
+            args.AddRange(searchArgs);
+            SearchResult = PrilatixRepository.Query<Request>("SELECT DISTINCT " + selectFields + " FROM Request " + joinUserAndCompany + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort(), args.ToArray());
+            return CountRecords(joinUserAndCompany, conditions, args.ToArray());
         }
 
         public override IEnumerable<T> ReloadItems<T>(IEnumerable<IDatabaseObject> objs)
         {
-            return PrilatixRepository.Query<T>("SELECT " + selectFields + " FROM Request " + joinUserAndCompany + " WHERE Request.id IN (" + string.Join(",", objs.Select(arg => arg.id)) + ")");
+            var ids = objs.Select(arg => (object)arg.id).ToArray();
+            return PrilatixRepository.Query<T>("SELECT " + selectFields + " FROM Request " + joinUserAndCompany + " WHERE Request.id IN (" + string.Join(",", ids.Select(arg => "?")) + ")", ids);
         }
 
         /// <summary>
@@ -276,7 +291,9 @@ namespace Prilatix
         /// </summary>
         public override void Refresh()
         {
-            var items = PrilatixRepository.Query<Request>("SELECT DISTINCT " + selectFields + " FROM Request " + joinUserAndCompany + PrilatixRepository.Where(Conditions(currentTab), ForceNewRecords) + Sort());
+            var args = new List<object>();
+            var conditions = Conditions(currentTab, args);
+            var items = PrilatixRepository.Query<Request>("SELECT DISTINCT " + selectFields + " FROM Request " + joinUserAndCompany + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort(), args.ToArray());
             if (LimitOffset == 0 || !UseLimit || Paging)
             {
                 Items = items;
@@ -312,7 +329,9 @@ namespace Prilatix
 
         public override int GetCount(int tabId)
         {
-            return CountRecords(joinUserAndCompany, Conditions(tabId));
+            var args = new List<object>();
+            var conditions = Conditions(tabId, args);
+            return CountRecords(joinUserAndCompany, conditions, args.ToArray());
         }
     }
 }

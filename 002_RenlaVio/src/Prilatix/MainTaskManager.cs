@@ -50,31 +50,32 @@ namespace Prilatix
 
         private List<KeyValuePair<int, string>> SearchConditions => new List<KeyValuePair<int, string>>
         {
-            new KeyValuePair<int, string>((int)DbSetting.Id.TaskSearchName, "Task.name_nd LIKE '%{0}%'"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.TaskSearchNumber, "Task.num LIKE '%{0}%'"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.TaskSearchCompany, "Company.name_nd LIKE '%{0}%'")
+            new KeyValuePair<int, string>((int)DbSetting.Id.TaskSearchName, "Task.name_nd LIKE ?"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.TaskSearchNumber, "Task.num LIKE ?"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.TaskSearchCompany, "Company.name_nd LIKE ?")
         };
 
         /// <summary>
         /// 0 my open tasks, 1 open tasks, 2 all.
         /// </summary>
-        private string TabCondition(int tab)
+        private string TabCondition(int tab, List<object> args)
         {
             switch (tab)
             {
                 case 0:
                     return Task.MyOpenCondition("");
                 case 1:
-                    return "Task.status != " + ClosedTaskId;
+                    args.Add(ClosedTaskId);
+                    return "Task.status != ?";
                 default:
                     return "";
             }
         }
 
 
-        private string[] Conditions(int tab, string search = null)
+        private string[] Conditions(int tab, List<object> args, string search = null)
         {
-            return new string[] { TabCondition(tab), UserFilters, QuickFilter, search, FilterOnlyNotSyncedQuery };
+            return new string[] { TabCondition(tab, args), UserFilters, QuickFilter, search, FilterOnlyNotSyncedQuery };
         }
 
         private string Sort(bool ignoreLimit = false)
@@ -107,21 +108,25 @@ namespace Prilatix
                 LimitOffset = 0;
             }
 
-            var where = TextSearchCondition(searchFor, SearchConditions);
+            var searchArgs = new List<object>();
+            var where = TextSearchCondition(searchFor, SearchConditions, searchArgs);
             if (string.IsNullOrEmpty(where) && !isExport)
             {
                 SearchResult = new List<Task>();
                 return 0;
             }
 
-            var conditions = ignoreFilter ? new string[] { where } : Conditions(currentTab, where);
-            SearchResult = PrilatixRepository.Query<Task>("SELECT DISTINCT " + selectFields + " FROM Task " + joinCompany + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort());
-            return CountRecords(joinCompany, conditions);
+            var args = new List<object>();
+            var conditions = ignoreFilter ? new string[] { where } : Conditions(currentTab, args, where);
+            args.AddRange(searchArgs);
+            SearchResult = PrilatixRepository.Query<Task>("SELECT DISTINCT " + selectFields + " FROM Task " + joinCompany + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort(), args.ToArray());
+            return CountRecords(joinCompany, conditions, args.ToArray());
         }
 
         public override IEnumerable<T> ReloadItems<T>(IEnumerable<IDatabaseObject> objs)
         {
-            return PrilatixRepository.Query<T>("SELECT " + selectFields + " FROM Task " + joinCompany + " WHERE Task.id IN (" + string.Join(",", objs.Select(arg => arg.id)) + ")");
+            var ids = objs.Select(arg => (object)arg.id).ToArray();
+            return PrilatixRepository.Query<T>("SELECT " + selectFields + " FROM Task " + joinCompany + " WHERE Task.id IN (" + string.Join(",", ids.Select(arg => "?")) + ")", ids);
         }
 
         /// <summary>
@@ -151,7 +156,9 @@ namespace Prilatix
         /// </summary>
         public override void Refresh()
         {
-            var items = PrilatixRepository.Query<Task>("SELECT DISTINCT " + selectFields + " FROM Task " + joinCompany + PrilatixRepository.Where(Conditions(currentTab), ForceNewRecords) + Sort());
+            var args = new List<object>();
+            var conditions = Conditions(currentTab, args);
+            var items = PrilatixRepository.Query<Task>("SELECT DISTINCT " + selectFields + " FROM Task " + joinCompany + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort(), args.ToArray());
             if (LimitOffset == 0 || !UseLimit || Paging)
             {
                 Items = items;
@@ -187,7 +194,9 @@ namespace Prilatix
 
         public override int GetCount(int tabId)
         {
-            return CountRecords(joinCompany, Conditions(tabId));
+            var args = new List<object>();
+            var conditions = Conditions(tabId, args);
+            return CountRecords(joinCompany, conditions, args.ToArray());
         }
     }
 }

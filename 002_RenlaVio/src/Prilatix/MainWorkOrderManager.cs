@@ -53,28 +53,33 @@ namespace Prilatix
 
         private List<KeyValuePair<int, string>> SearchConditions => new List<KeyValuePair<int, string>>
         {
-            new KeyValuePair<int, string>((int)DbSetting.Id.WorkOrderSearchName, "WorkOrder.name_nd LIKE '%{0}%'"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.WorkOrderSearchNum, "WorkOrder.number LIKE '%{0}%'"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.WorkOrderSearchCompany, "Company.name_nd LIKE '%{0}%'"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.WorkOrderSearchSolver, "User.name_nd LIKE '%{0}%'"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.WorkOrderSearchRequestName, "Request.req_title_nd LIKE '%{0}%'"),
-            new KeyValuePair<int, string>((int)DbSetting.Id.WorkOrderSearchRequestNum, "(Request.req_num LIKE '%{0}%' OR Request.req_year_num LIKE '%{0}%')")
+            new KeyValuePair<int, string>((int)DbSetting.Id.WorkOrderSearchName, "WorkOrder.name_nd LIKE ?"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.WorkOrderSearchNum, "WorkOrder.number LIKE ?"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.WorkOrderSearchCompany, "Company.name_nd LIKE ?"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.WorkOrderSearchSolver, "User.name_nd LIKE ?"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.WorkOrderSearchRequestName, "Request.req_title_nd LIKE ?"),
+            new KeyValuePair<int, string>((int)DbSetting.Id.WorkOrderSearchRequestNum, "(Request.req_num LIKE ? OR Request.req_year_num LIKE ?)")
         };
 
         /// <summary>
         /// 0 all, 1 with neither solver nor solver group, 2 solved by the user or the user groups, 3 assigned to someone else. Deleted ones are left out.
         /// </summary>
-        private string TabCondition(int tab)
+        private string TabCondition(int tab, List<object> args)
         {
             string where = "datetime(WorkOrder.deleted_at) = datetime('0001-01-01 00:00:00') OR WorkOrder.deleted_at IS NULL";
-            var mine = MyIds();
+            var ids = MyIds();
+            var mine = string.Join(",", ids.Select(arg => "?"));
             switch (tab)
             {
                 case 1:
                     return PrilatixRepository.And(where, "WorkOrder.solver_id = 0 AND WorkOrder.solver_group_id = 0");
                 case 2:
+                    args.AddRange(ids);
+                    args.AddRange(ids);
                     return PrilatixRepository.And(where, "WorkOrder.solver_id IN (" + mine + ") OR (WorkOrder.solver_id = 0 AND WorkOrder.solver_group_id IN (" + mine + "))");
                 case 3:
+                    args.AddRange(ids);
+                    args.AddRange(ids);
                     return PrilatixRepository.And(where, "(WorkOrder.solver_id != 0 AND WorkOrder.solver_id NOT IN (" + mine + ")) OR (WorkOrder.solver_id = 0 AND WorkOrder.solver_group_id != 0 AND WorkOrder.solver_group_id NOT IN (" + mine + "))");
                 default:
                     return where;
@@ -82,19 +87,19 @@ namespace Prilatix
         }
 
         /// <summary>
-        /// The ids of the user and of the user's groups, as a list for IN.
+        /// The ids of the user and of the user's groups.
         /// </summary>
-        private static string MyIds()
+        private static List<object> MyIds()
         {
-            var ids = new List<int> { PrilatixApp.Config.User.id };
-            ids.AddRange(User.GetUserGroups(PrilatixApp.Config.User.id).Select(arg => arg.id));
-            return string.Join(",", ids);
+            var ids = new List<object> { PrilatixApp.Config.User.id };
+            ids.AddRange(User.GetUserGroups(PrilatixApp.Config.User.id).Select(arg => (object)arg.id));
+            return ids;
         }
 
 
-        private string[] Conditions(int tab, string search = null)
+        private string[] Conditions(int tab, List<object> args, string search = null)
         {
-            return new string[] { TabCondition(tab), UserFilters, QuickFilter, search, FilterOnlyNotSyncedQuery };
+            return new string[] { TabCondition(tab, args), UserFilters, QuickFilter, search, FilterOnlyNotSyncedQuery };
         }
 
         private string Sort(bool ignoreLimit = false)
@@ -127,21 +132,25 @@ namespace Prilatix
                 LimitOffset = 0;
             }
 
-            var where = TextSearchCondition(searchFor, SearchConditions);
+            var searchArgs = new List<object>();
+            var where = TextSearchCondition(searchFor, SearchConditions, searchArgs);
             if (string.IsNullOrEmpty(where) && !isExport)
             {
                 SearchResult = new List<WorkOrder>();
                 return 0;
             }
 
-            var conditions = ignoreFilter ? new string[] { where } : Conditions(currentTab, where);
-            SearchResult = PrilatixRepository.Query<WorkOrder>("SELECT DISTINCT " + selectFields + " FROM WorkOrder " + joinUserAndCompany + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort());
-            return CountRecords(joinUserAndCompany, conditions);
+            var args = new List<object>();
+            var conditions = ignoreFilter ? new string[] { where } : Conditions(currentTab, args, where);
+            args.AddRange(searchArgs);
+            SearchResult = PrilatixRepository.Query<WorkOrder>("SELECT DISTINCT " + selectFields + " FROM WorkOrder " + joinUserAndCompany + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort(), args.ToArray());
+            return CountRecords(joinUserAndCompany, conditions, args.ToArray());
         }
 
         public override IEnumerable<T> ReloadItems<T>(IEnumerable<IDatabaseObject> objs)
         {
-            return PrilatixRepository.Query<T>("SELECT " + selectFields + " FROM WorkOrder " + joinUserAndCompany + " WHERE WorkOrder.id IN (" + string.Join(",", objs.Select(arg => arg.id)) + ")");
+            var ids = objs.Select(arg => (object)arg.id).ToArray();
+            return PrilatixRepository.Query<T>("SELECT " + selectFields + " FROM WorkOrder " + joinUserAndCompany + " WHERE WorkOrder.id IN (" + string.Join(",", ids.Select(arg => "?")) + ")", ids);
         }
 
         /// <summary>
@@ -171,7 +180,9 @@ namespace Prilatix
         /// </summary>
         public override void Refresh()
         {
-            var items = PrilatixRepository.Query<WorkOrder>("SELECT DISTINCT " + selectFields + " FROM WorkOrder " + joinUserAndCompany + PrilatixRepository.Where(Conditions(currentTab), ForceNewRecords) + Sort());
+            var args = new List<object>();
+            var conditions = Conditions(currentTab, args);
+            var items = PrilatixRepository.Query<WorkOrder>("SELECT DISTINCT " + selectFields + " FROM WorkOrder " + joinUserAndCompany + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort(), args.ToArray());
             if (LimitOffset == 0 || !UseLimit || Paging)
             {
                 Items = items;
@@ -207,7 +218,9 @@ namespace Prilatix
 
         public override int GetCount(int tabId)
         {
-            return CountRecords(joinUserAndCompany, Conditions(tabId));
+            var args = new List<object>();
+            var conditions = Conditions(tabId, args);
+            return CountRecords(joinUserAndCompany, conditions, args.ToArray());
         }
     }
 }
