@@ -95,7 +95,7 @@ namespace RenlaVio.Win.Controls
         /// </summary>
         public static void HideScriptErrors(System.Windows.Controls.WebBrowser wb, bool hide)
         {
-            var fiComWebBrowser = typeof(System.Windows.Forms.WebBrowser).GetField(
+            var fiComWebBrowser = typeof(System.Windows.Controls.WebBrowser).GetField(
                 "_axIWebBrowser2", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
 
             if (fiComWebBrowser == null) return;

@@ -42,7 +42,7 @@ namespace Prilatix
                     else
                         SetString(section, key, value);
                     break;
-                case "font_family":
+                case "fontFamily":
                     var item = PrilatixRepository.GetItem<DbSetting>(23000);
                     if (item != null)
                         return item.value;
@@ -73,7 +73,7 @@ namespace Prilatix
                 case "default_section":
                     PrilatixRepository.SaveItem<DbSetting>(new DbSetting { id = 23001, value = value },false,true);
                     break;
-                case "font_family":
+                case "fontFamily":
                     PrilatixRepository.SaveItem<DbSetting>(new DbSetting { id = 23000, value = value },false,true);
                     break;
             }           
