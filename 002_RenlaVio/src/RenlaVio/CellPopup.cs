@@ -11,29 +11,15 @@ namespace RenlaVio
     [Handler(typeof(ICellPopupHandler))]
     public class CellPopup : Control
     {
-        new ICellPopupHandler Handler => (ICellPopupHandler)base.Handler;
-
         /// <summary>
-        /// The content of the drop-down; set it before ShowDropDown.
+        /// The content of the drop-down; set it before the handler shows the drop-down.
         /// </summary>
         public Control DropDownLayout { get; set; }
-
-        public bool IsDropDownOpen => Handler.IsDropDownOpen;
 
         /// <summary>
         /// Raised after the drop-down has been hidden.
         /// </summary>
         public event EventHandler<EventArgs> DropDownClosed;
-
-        public void ShowDropDown()
-        {
-            Handler.ShowDropDown();
-        }
-
-        public void HideDropDown()
-        {
-            Handler.HideDropDown();
-        }
 
         /// <summary>
         /// Called by the handler once it has hidden the drop-down.
@@ -45,15 +31,6 @@ namespace RenlaVio
 
         public interface ICellPopupHandler : Control.IHandler
         {
-            Control DropDownLayout { get; }
-
-            bool IsDropDownOpen { get; }
-
-            void ShowDropDown();
-
-            void HideDropDown();
-
-            void DisposeDropDown();
         }
     }
 }

@@ -1,5 +1,4 @@
 using Eto;
-using Eto.Drawing;
 using Eto.Forms;
 using Prilatix;
 using System;
@@ -27,17 +26,6 @@ namespace RenlaVio.v2.Controls
         {
             get => Handler.Html;
             set => Handler.Html = value;
-        }
-
-        public bool ShowFullscreenBtn
-        {
-            get => Handler.ShowFullscreenBtn;
-            set => Handler.ShowFullscreenBtn = value;
-        }
-
-        public Color SetToolbarColor
-        {
-            set => Handler.SetToolbarColor = value;
         }
 
         public void ClearFocus()
@@ -101,8 +89,6 @@ namespace RenlaVio.v2.Controls
         public new interface IHandler : Control.IHandler
         {
             string Html { get; set; }
-            bool ShowFullscreenBtn { get; set; }
-            Color SetToolbarColor { set; }
             void ClearFocus();
         }
     }

@@ -49,12 +49,6 @@ namespace RenlaVio.v2.Controls
             set => Handler.HorizontalOffset = value;
         }
 
-        public bool StaysOpen
-        {
-            get => Handler.StaysOpen;
-            set => Handler.StaysOpen = value;
-        }
-
         /// <summary>
         /// Opens the popup at the mouse position from now on. Does nothing on a handler without
         /// IPopupStyle.
@@ -75,7 +69,6 @@ namespace RenlaVio.v2.Controls
             bool IsOpen { get; set; }
             double VerticalOffset { get; set; }
             double HorizontalOffset { get; set; }
-            bool StaysOpen { get; set; }
         }
     }
 }

@@ -14,8 +14,6 @@ namespace RenlaVio.v2.Controls
     {
         public event EventHandler<EventArgs> Deactivated;
 
-        public new IHandler Handler => (IHandler)base.Handler;
-
         /// <summary>
         /// When set, the dialog closes as soon as another window is activated.
         /// </summary>

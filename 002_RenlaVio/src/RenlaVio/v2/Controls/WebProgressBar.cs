@@ -10,8 +10,6 @@ namespace RenlaVio.v2.Controls
     [Handler(typeof(IHandler))]
     public class WebProgressBar : Control
     {
-        public new IHandler Handler => (IHandler)base.Handler;
-
         public new interface IHandler : Control.IHandler
         {
         }
