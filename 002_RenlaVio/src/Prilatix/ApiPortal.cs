@@ -39,10 +39,6 @@ namespace Prilatix
         /// </summary>
         public class ApiWrapper<T> : RestResponse<ApiResponse<T>>
         {
-            public InovaMsg Msg
-            {
-                get { return Data?.Msg; }
-            }
         }
 
         /// <summary>

@@ -26,10 +26,8 @@ namespace Prilatix
             string ViewTitle { set; }
             bool Enabled { get; set; }
             string prependValue { get; set; }
-            bool IsDisposed { get; }
             EventHandler<Prilatix.EventArgs.Object> ValueChanged { get; set; }
             EventHandler<Prilatix.EventArgs.Object> InitFinnished { get; set; }
-            Action RefreshCellAction { get; set; }
             void Init(int index = -1);
             void BulkInit();
             void LoadData();
