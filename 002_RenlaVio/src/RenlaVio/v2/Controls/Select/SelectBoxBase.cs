@@ -229,14 +229,6 @@ namespace RenlaVio.v2.Controls.Select
         /// </summary>
         protected abstract string DisplayText { get; }
 
-        /// <summary>
-        /// Opens the drop-down.
-        /// </summary>
-        public void Open()
-        {
-            IsDropDownOpen = true;
-        }
-
         public void UnbindTempBindings()
         {
             foreach (var binding in TempBindings.ToList())

@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.Linq;
 using System.Runtime.CompilerServices;
 using Eto.Drawing;
 using Eto.Forms;
@@ -128,16 +127,6 @@ namespace RenlaVio.v2.Views.FormField
         /// takes the box over.
         /// </summary>
         public BindingCollection TempBindings { get; } = new BindingCollection();
-
-        public void UnbindTempBindings()
-        {
-            foreach (var binding in TempBindings.ToList())
-            {
-                binding.Unbind();
-                Bindings.Remove(binding);
-            }
-            TempBindings.Clear();
-        }
 
         /// <summary>
         /// Opens the calendar of the picker.

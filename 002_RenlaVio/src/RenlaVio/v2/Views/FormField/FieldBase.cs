@@ -247,11 +247,6 @@ namespace RenlaVio.v2.Views.FormField
             InitFinnished?.Invoke(this, new Prilatix.EventArgs.Object(""));
         }
 
-        public void InitView()
-        {
-            Init();
-        }
-
         /// <summary>
         /// The form sets the field up with all others at once; the controls follow when it is
         /// laid out.
