@@ -10,8 +10,6 @@ namespace Microsoft.Xaml.Behaviors
 {
 	public interface IAttachedObject
 	{
-		sw.DependencyObject AssociatedObject { get; }
-
 		void Attach(sw.DependencyObject dependencyObject);
 
 		void Detach();

@@ -45,8 +45,6 @@ namespace Eto.Wpf
 
 		public static Padding ToEto(this sw.Thickness value) => new Padding((int)value.Left, (int)value.Top, (int)value.Right, (int)value.Bottom);
 
-		public static sw.Size ToWpf(this Size value) => new sw.Size(value.Width, value.Height);
-
 		public static Size ToEtoSize(this sw.Size value) =>
 			new Size(double.IsInfinity(value.Width) ? int.MaxValue : (int)value.Width, double.IsInfinity(value.Height) ? int.MaxValue : (int)value.Height);
 

@@ -20,8 +20,6 @@ namespace TheArtOfDev.HtmlRenderer.Core.Entities
 
 		public string Src { get; }
 
-		public bool Handled { get; set; }
-
 		public void Callback(object image) => callback?.Invoke(image);
 	}
 
