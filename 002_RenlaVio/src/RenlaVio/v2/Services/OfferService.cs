@@ -35,9 +35,7 @@ namespace RenlaVio.v2.Services
         {
             return Task.Run(() =>
             {
-                // Rows count as not synced when the offer is New or its approval is Edited. Each
-                // status binds only to its own column, so a New approval or an Edited offer alone
-                // does not match.
+                // Rows count as not synced when the offer is New or Edited.
                 var objects = PrilatixRepository.Query<Offer>("SELECT " + MainOfferManager.fields + " FROM Offer " + MainOfferManager.join + " WHERE Offer.mobile_sync = ? OR Offer.mobile_sync = ?", ObjectStatus.New, ObjectStatus.Edited);
                 return objects;
             });
