@@ -394,7 +394,7 @@ namespace RenlaVio
             myOpenItems.Action = () =>
             {
                 PrilatixRepository.SaveItem(new DbSetting{id = (int)DbSetting.Id.DiscussionFilterReqState, value = "my_open"});
-                Manager.RequestFilter = Request.MyOpenCondition("", false);
+                Manager.RequestFilter = Request.MyOpenCondition();
                 FilterRefresh(false, false);
             };
             
