@@ -8,7 +8,7 @@ using HtmlAgilityPack;
 namespace Prilatix
 {
     /// <summary>
-    /// Text helpers for search keys, lists and file sizes.
+    /// Text functions for search keys, lists and file sizes.
     /// </summary>
     public static class StringUtils
     {

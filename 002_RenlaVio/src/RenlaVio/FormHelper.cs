@@ -7,7 +7,7 @@ using System.Collections.Generic;
 namespace RenlaVio
 {
     /// <summary>
-    /// Fonts of the forms, sized by the user's font-size offset, and small helpers shared by the
+    /// Fonts of the forms, sized by the user's font-size offset, and small functions shared by the
     /// forms and dialogs.
     /// </summary>
     public static class FormHelper

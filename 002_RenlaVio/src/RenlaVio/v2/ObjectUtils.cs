@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 namespace RenlaVio.v2
 {
     /// <summary>
-    /// Helpers for copies of records made by a JSON round trip.
+    /// Copies of records made by a JSON round trip.
     /// </summary>
     public static class ObjectUtils
     {
