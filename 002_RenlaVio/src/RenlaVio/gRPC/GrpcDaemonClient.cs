@@ -55,8 +55,17 @@ namespace RenlaVio.gRPC
         /// </summary>
         public Task Login()
         {
+            var data = LoginData();
+            return Call(async () => await client.LoginAsync(data), new Empty());
+        }
+
+        /// <summary>
+        /// The current login as the service and the window take it.
+        /// </summary>
+        internal static CredData LoginData()
+        {
             var config = PrilatixApp.Config;
-            var data = new CredData
+            return new CredData
             {
                 Server = config?.Server ?? "",
                 User = config?.Username ?? "",
@@ -65,7 +74,6 @@ namespace RenlaVio.gRPC
                 RefreshToken = config?.RefreshToken ?? "",
                 Token = Connection.Client?.AccessToken ?? "",
             };
-            return Call(async () => await client.LoginAsync(data), new Empty());
         }
 
         public Task<bool> Logout()

@@ -68,16 +68,7 @@ namespace RenlaVio.gRPC
 
         public Task Login()
         {
-            var config = PrilatixApp.Config;
-            var data = new CredData
-            {
-                Server = config?.Server ?? "",
-                User = config?.Username ?? "",
-                Pass = config?.Password ?? "",
-                ConnId = config?.ConnectorId,
-                RefreshToken = config?.RefreshToken ?? "",
-                Token = Connection.Client?.AccessToken ?? "",
-            };
+            var data = GrpcDaemonClient.LoginData();
             return Call(async () => await client.LoginAsync(data), new Empty());
         }
 
