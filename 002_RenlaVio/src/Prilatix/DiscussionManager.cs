@@ -414,8 +414,8 @@ namespace Prilatix
                 discussionParsed = discussionParsed.Replace("$replaceEmail", WebUtility.HtmlEncode(discussion.FormatSenderMail()));
                 discussionParsed = discussionParsed.Replace("$replaceDate", discussion.insert_date.Year != 1 ? DateTimeHelper.OnlyDate(discussion.insert_date) : "");
                 discussionParsed = discussionParsed.Replace("$replaceTime", discussion.insert_date.Year != 1 ? DateTimeHelper.OnlyTime(discussion.insert_date) : "");
-                discussionParsed = discussionParsed.Replace("$replaceAddress", WebUtility.HtmlEncode(discussion.FormatReceiverMail()));
                 discussionParsed = discussionParsed.Replace("$replaceAddressColor", "#000000");
+                discussionParsed = discussionParsed.Replace("$replaceAddress", WebUtility.HtmlEncode(discussion.FormatReceiverMail()));
                 discussionParsed = discussionParsed.Replace("$postTextColorReplace", "#000000");
 
                 if (discussion.files != null && discussion.files.Count > 0)
