@@ -14,8 +14,9 @@ namespace RenlaVio.Tests
             PrilatixRepository.SaveItem(new DbSetting { id = (int)DbSetting.Id.GlobalPerPage, value = "50" });
             PrilatixRepository.SaveItem(new DbSetting { id = (int)DbSetting.Id.RequestSortBy, value = "Request.req_num" });
 
-            Assert.True(Env.WaitFor(() => Env.Server.Calls.Any(r => r.Path == "api/user/mdevice/settings")));
-            var sent = Env.Server.Calls.First(r => r.Path == "api/user/mdevice/settings").Body;
+            bool Sent(HttpReq r) => r.Path == "api/user/mdevice/settings" && r.Body.Contains("Request.req_num");
+            Assert.True(Env.WaitFor(() => Env.Server.Requests.Any(Sent)));
+            var sent = Env.Server.Requests.First(Sent).Body;
             var stored = new SettingsService().LoadSettings().Result;
             Assert.Equal("Request.req_num", stored.DbSettings.Single(s => s.id == (int)DbSetting.Id.RequestSortBy).value);
             Assert.DoesNotContain(stored.DbSettings, s => s.id == (int)DbSetting.Id.GlobalPerPage);

@@ -21,7 +21,9 @@ namespace RenlaVio.Tests
         {
             CdeskSync.Stop();
             CdeskSync.Join();
-            PrilatixRepository.DbStatic?.Close();
+            // Work that the last test's calls left running in the background ends before the
+            // cache and the server are switched under it.
+            WaitFor(() => DateTime.Now - Server.LastRequest > TimeSpan.FromMilliseconds(300));
             PrilatixApp.AppDataPath = Path.Combine(TestHome.Root, "app" + (++run));
             Server.Reset(handler);
             Connection.Client = null;
@@ -39,7 +41,6 @@ namespace RenlaVio.Tests
         /// </summary>
         public static void Reopen()
         {
-            PrilatixRepository.DbStatic?.Close();
             PrilatixApp.Config = new DbConfig(Server.Host, "tester", "secret", null, "refresh-1");
         }
 
@@ -59,12 +60,13 @@ namespace RenlaVio.Tests
 
         /// <summary>
         /// One sync as the tray starts it, signed in; waits for it and for the check of deleted
-        /// records that it starts afterwards. page answers the pages of changes.
+        /// records that it starts afterwards. page answers the pages of changes, deleted the
+        /// check.
         /// </summary>
-        public static void Sync(Func<HttpReq, HttpResp> page)
+        public static void Sync(Func<HttpReq, HttpResp> page, string deleted = "null")
         {
             var handler = Server.Handler;
-            Server.Handler = r => r.Path.StartsWith("api/mdevice/pg:") && r.Query.Contains("fieldset=") ? HttpResp.Data("null")
+            Server.Handler = r => r.Path.StartsWith("api/mdevice/pg:") && r.Query.Contains("fieldset=") ? HttpResp.Data(deleted)
                 : r.Path.StartsWith("api/mdevice/pg:") ? page(r) : handler?.Invoke(r);
             Preferences.SetBoolean("prilatix", "logged", true);
             CdeskSync.Start();

@@ -58,8 +58,14 @@ namespace RenlaVio.Tests
             System.Threading.Tasks.Task.Run(AcceptLoop);
         }
 
-        /// <summary>The requests other than the availability checks (HEAD).</summary>
-        public List<HttpReq> Calls => Requests.Where(r => r.Method != "HEAD").ToList();
+        /// <summary>
+        /// The requests other than the availability checks (HEAD) and the settings that the
+        /// program sends on its own a moment after a setting changes.
+        /// </summary>
+        public List<HttpReq> Calls => Requests.Where(r => r.Method != "HEAD" && r.Path != "api/user/mdevice/settings").ToList();
+
+        /// <summary>When the last request came in.</summary>
+        public DateTime LastRequest { get; private set; } = DateTime.Now;
 
         public void Reset(Func<HttpReq, HttpResp> handler = null)
         {
@@ -94,6 +100,7 @@ namespace RenlaVio.Tests
                     client.SendTimeout = 10000;
                     using var ssl = new SslStream(client.GetStream());
                     ssl.AuthenticateAsServer(Cert);
+                    LastRequest = DateTime.Now;
                     var req = ReadRequest(ssl);
                     if (req == null)
                     {

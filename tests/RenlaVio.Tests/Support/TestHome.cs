@@ -21,6 +21,14 @@ namespace RenlaVio.Tests
         [ModuleInitializer]
         internal static void Init()
         {
+            foreach (var old in Directory.GetDirectories(Path.GetTempPath(), "renlavio-tests-*"))
+            {
+                // Folders of earlier runs that ended without cleaning up.
+                if (Directory.GetLastWriteTimeUtc(old) < DateTime.UtcNow.AddHours(-1))
+                {
+                    try { Directory.Delete(old, true); } catch { }
+                }
+            }
             Root = Path.Combine(Path.GetTempPath(), "renlavio-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("HOME", Root);
