@@ -1,0 +1,50 @@
+using System.Linq;
+using Grpc.Core;
+using Prilatix;
+using RenlaVio.gRPC;
+using Xunit;
+using Task = System.Threading.Tasks.Task;
+
+namespace RenlaVio.Tests
+{
+    public class ServiceTests
+    {
+        [Fact]
+        public async Task TrayHandsItsLoginToTheServiceWhichSyncsForIt()
+        {
+            Env.Start(r => r.Path.StartsWith("api/mdevice/pg:") && !r.Query.Contains("fieldset=")
+                ? HttpResp.Data("{\"req\":[{\"id\":501,\"req_title\":\"From the service\"}]}") : HttpResp.Data("null"));
+            Env.SignIn();
+            Preferences.SetBoolean("prilatix", "logged", false);
+            GrpcUtils.WritePorts();
+            GrpcUtils.ReadPorts();
+
+            // As CdeskService.exe serves it.
+            var server = new Server
+            {
+                Services = { Cdesk.GRPC.Daemon.BindService(new GrpcDaemonServer()) },
+                Ports = { new ServerPort("localhost", GrpcUtils.DaemonPort, GrpcCredentials.CreateSslServerCredentials()) }
+            };
+            server.Start();
+            var tray = new GrpcDaemonClient();
+            tray.RunWorkerAsync();
+            try
+            {
+                Assert.True(Env.WaitFor(() => tray.IsConnected));
+                Connection.Client.AccessToken = "t1";
+
+                await tray.Login();
+
+                Assert.True(Env.WaitFor(() => PrilatixRepository.GetItem<Request>(501) != null));
+                Assert.Equal("apitoken t1", Env.Server.Calls.First(r => r.Path.StartsWith("api/mdevice/pg:1")).Headers["authorization"]);
+                Assert.True(await tray.Logout());
+                Assert.False(Preferences.GetBoolean("prilatix", "logged"));
+            }
+            finally
+            {
+                tray.CancelAsync();
+                await server.KillAsync();
+            }
+        }
+    }
+}
