@@ -157,16 +157,7 @@ namespace RenlaVio.v2.Controls.Detail
             {
                 var files = Object?.GetType().GetProperty("files")?.GetValue(Object) as List<Attachment>;
                 var count = files?.Count(arg => !arg.delete && (string.IsNullOrEmpty(arg.filehash) || arg.filesize > PrilatixApp.Config.MinAttachmentSize)) ?? 0;
-                if (IsSelected || !TrimTabHeader)
-                {
-                    Text = Language.Translate("attachments") + " (" + count + ")";
-                    ToolTip = null;
-                }
-                else
-                {
-                    Text = "(" + count + ")";
-                    ToolTip = Language.Translate("attachments");
-                }
+                ShowHeader(Language.Translate("attachments"), count);
             });
         }
 

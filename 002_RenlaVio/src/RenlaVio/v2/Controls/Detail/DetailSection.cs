@@ -9,6 +9,7 @@ namespace RenlaVio.v2.Controls.Detail
     public abstract class DetailSection : PrilatixTabPage, INotifyPropertyChanged
     {
         bool _secondaryTabAvailable;
+        private string headerText;
 
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -74,5 +75,38 @@ namespace RenlaVio.v2.Controls.Detail
         /// Called when the tab is selected and whenever SecondaryTabAvailable changes.
         /// </summary>
         protected abstract void SetTitle();
+
+        /// <summary>
+        /// The first text the tab was given, kept because a trimmed header replaces the text.
+        /// </summary>
+        protected string HeaderText
+        {
+            get
+            {
+                if (headerText == null && !string.IsNullOrEmpty(Text))
+                {
+                    headerText = Text;
+                }
+                return headerText;
+            }
+        }
+
+        /// <summary>
+        /// Shows title, and count when given, while the tab is selected or headers are not trimmed;
+        /// otherwise only the count, with title as tooltip.
+        /// </summary>
+        protected void ShowHeader(string title, int? count = null)
+        {
+            if (IsSelected || !TrimTabHeader)
+            {
+                Text = count.HasValue ? title + " (" + count + ")" : title;
+                ToolTip = null;
+            }
+            else
+            {
+                Text = count.HasValue ? "(" + count + ")" : "";
+                ToolTip = title;
+            }
+        }
     }
 }

@@ -29,7 +29,6 @@ namespace RenlaVio.v2.Controls.Detail
         private int shownColumns;
         private bool _isLoading;
         private ObjectBaseManager _manager;
-        private string headerText;
 
         public FormSection()
         {
@@ -144,20 +143,7 @@ namespace RenlaVio.v2.Controls.Detail
 
         protected override void SetTitle()
         {
-            if (headerText == null && !string.IsNullOrEmpty(Text))
-            {
-                headerText = Text;
-            }
-            if (IsSelected || !TrimTabHeader)
-            {
-                Text = headerText;
-                ToolTip = null;
-            }
-            else
-            {
-                Text = "";
-                ToolTip = headerText;
-            }
+            ShowHeader(HeaderText);
         }
 
         protected override void OnSizeChanged(EventArgs e)

@@ -108,17 +108,7 @@ namespace RenlaVio.v2.Controls.Detail
 
         protected override void SetTitle()
         {
-            var text = Language.Translate("req_history_section");
-            if (IsSelected || !TrimTabHeader)
-            {
-                Text = text;
-                ToolTip = null;
-            }
-            else
-            {
-                Text = "";
-                ToolTip = text;
-            }
+            ShowHeader(Language.Translate("req_history_section"));
         }
 
         /// <summary>

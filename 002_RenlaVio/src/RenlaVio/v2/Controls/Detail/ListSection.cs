@@ -22,7 +22,6 @@ namespace RenlaVio.v2.Controls.Detail
         private int _count;
         private bool _canCreateRecord;
         private FilterCollection<IListItem> _items;
-        private string headerText;
 
         public event EventHandler AddClicked;
 
@@ -154,23 +153,7 @@ namespace RenlaVio.v2.Controls.Detail
 
         protected override void SetTitle()
         {
-            Application.Instance.AsyncInvoke(() =>
-            {
-                if (headerText == null && !string.IsNullOrEmpty(Text))
-                {
-                    headerText = Text;
-                }
-                if (IsSelected || !TrimTabHeader)
-                {
-                    Text = headerText + " (" + Count + ")";
-                    ToolTip = null;
-                }
-                else
-                {
-                    Text = "(" + Count + ")";
-                    ToolTip = headerText;
-                }
-            });
+            Application.Instance.AsyncInvoke(() => ShowHeader(HeaderText, Count));
         }
 
         private void AddButton_Clicked(object sender, EventArgs e)

@@ -14,7 +14,6 @@ namespace RenlaVio.v2.Views.Detail
     {
         private readonly ApprovalStepsBrowser browser;
         private Approval _approval;
-        private string headerText;
 
         public event EventHandler<string> ProcessStep;
 
@@ -52,20 +51,7 @@ namespace RenlaVio.v2.Views.Detail
 
         protected override void SetTitle()
         {
-            if (headerText == null && !string.IsNullOrEmpty(Text))
-            {
-                headerText = Text;
-            }
-            if (IsSelected || !TrimTabHeader)
-            {
-                Text = headerText;
-                ToolTip = null;
-            }
-            else
-            {
-                Text = "";
-                ToolTip = headerText;
-            }
+            ShowHeader(HeaderText);
         }
 
         private void Browser_JSMessageReceived(object sender, string e)
