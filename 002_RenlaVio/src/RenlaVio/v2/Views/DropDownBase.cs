@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Eto.Forms;
 using RenlaVio.v2.Controls;
+using RenlaVio.v2.IStyle;
 
 namespace RenlaVio.v2.Views
 {
@@ -73,6 +74,34 @@ namespace RenlaVio.v2.Views
 
         protected virtual void InitLayout()
         {
+        }
+
+        /// <summary>
+        /// The popup's content on the drop-down panel, which draws its frame.
+        /// </summary>
+        protected static GridPanel CreatePopupPanel(Control content)
+        {
+            Panel panel1 = new Panel { Style = "DropDownPanel", BackgroundColor = PrilatixColors.DefaultBackground };
+            panel1.Margin(2, 2, 2, 2);
+            return new GridPanel
+            {
+                Panel1 = panel1,
+                Panel2 = content
+            };
+        }
+
+        /// <summary>
+        /// Opens the popup, unless it has just closed; otherwise closes it.
+        /// </summary>
+        protected void ToggleDropDown()
+        {
+            if (CanOpenDropDown && !IsDropDownOpen)
+            {
+                IsDropDownOpen = true;
+                return;
+            }
+
+            IsDropDownOpen = false;
         }
 
         protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)

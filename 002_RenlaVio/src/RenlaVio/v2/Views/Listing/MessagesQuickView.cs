@@ -3,7 +3,6 @@ using Eto.Drawing;
 using Eto.Forms;
 using Prilatix;
 using RenlaVio.v2.Controls;
-using RenlaVio.v2.IStyle;
 
 namespace RenlaVio.v2.Views.Listing
 {
@@ -37,17 +36,10 @@ namespace RenlaVio.v2.Views.Listing
 
         protected override void InitDropDownLayout()
         {
-            Panel panel1 = new Panel { Style = "DropDownPanel", BackgroundColor = PrilatixColors.DefaultBackground };
-            panel1.Margin(2, 2, 2, 2);
-
             messagesView = new MessagesView { Width = DropDownWidth };
             messagesView.ItemOpened += MessagesView_ItemOpened;
 
-            gridPanel = new GridPanel
-            {
-                Panel1 = panel1,
-                Panel2 = messagesView
-            };
+            gridPanel = CreatePopupPanel(messagesView);
 
             base.InitDropDownLayout();
 
@@ -93,14 +85,7 @@ namespace RenlaVio.v2.Views.Listing
         protected override void OnMouseUp(MouseEventArgs e)
         {
             e.Handled = true;
-
-            if (CanOpenDropDown && !IsDropDownOpen)
-            {
-                IsDropDownOpen = true;
-                return;
-            }
-
-            IsDropDownOpen = false;
+            ToggleDropDown();
         }
 
         protected override void OnSizeChanged(EventArgs e)

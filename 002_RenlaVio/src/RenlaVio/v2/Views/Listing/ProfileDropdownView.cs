@@ -3,7 +3,6 @@ using Eto.Drawing;
 using Eto.Forms;
 using Prilatix;
 using RenlaVio.v2.Controls;
-using RenlaVio.v2.IStyle;
 
 namespace RenlaVio.v2.Views.Listing
 {
@@ -61,9 +60,6 @@ namespace RenlaVio.v2.Views.Listing
 
         protected override void InitDropDownLayout()
         {
-            Panel panel1 = new Panel { Style = "DropDownPanel", BackgroundColor = PrilatixColors.DefaultBackground };
-            panel1.Margin(2, 2, 2, 2);
-
             nameLbl.Text = PrilatixApp.Config?.User?.name;
             serverLbl.Text = PrilatixApp.Config?.Server;
 
@@ -80,11 +76,7 @@ namespace RenlaVio.v2.Views.Listing
             layout.Add(profileItem, true, false);
             layout.Add(settingsItem, true, false);
 
-            gridPanel = new GridPanel
-            {
-                Panel1 = panel1,
-                Panel2 = layout
-            };
+            gridPanel = CreatePopupPanel(layout);
 
             base.InitDropDownLayout();
 
@@ -147,14 +139,7 @@ namespace RenlaVio.v2.Views.Listing
         protected override void OnMouseUp(MouseEventArgs e)
         {
             e.Handled = true;
-
-            if (CanOpenDropDown && !IsDropDownOpen)
-            {
-                IsDropDownOpen = true;
-                return;
-            }
-
-            IsDropDownOpen = false;
+            ToggleDropDown();
         }
 
         protected override void OnSizeChanged(EventArgs e)
