@@ -8,7 +8,6 @@ using Newtonsoft.Json;
 using Prilatix;
 using RenlaVio.Controls;
 using RenlaVio.v2.Controls;
-using RenlaVio.v2.IStyle;
 using RenlaVio.v2.Services;
 using Task = System.Threading.Tasks.Task;
 
@@ -25,7 +24,6 @@ namespace RenlaVio.v2.Dialogs
         private readonly List<Conflict> conflicts = new List<Conflict>();
         private readonly CmdbCi local;
         private readonly CmdbService service = new CmdbService();
-        private RoundedImageButton cancelButton;
         private GridView gridView;
         private CmdbCiManager managerServer;
         private Label messageLbl;
@@ -92,42 +90,9 @@ namespace RenlaVio.v2.Dialogs
                 Cursor = Cursors.Pointer,
                 Enabled = false
             };
-            cancelButton = new RoundedImageButton(4, false)
-            {
-                BackgroundColor = PrilatixColors.ButtonBackground1,
-                TextColor = PrilatixColors.DefaultForeground,
-                Text = Language.Translate("prilatix_default_cancel_lbl"),
-                Height = 30,
-                Cursor = Cursors.Pointer
-            };
             resolveButton.Clicked += ResolveButton_Clicked;
-            cancelButton.Clicked += (s, e) => Close();
 
-            var layout = new DynamicLayout
-            {
-                Padding = new Padding(20),
-                Spacing = new Size(10, 10),
-                BackgroundColor = PrilatixColors.DefaultBackground
-            };
-            layout.Add(new Label
-            {
-                Font = FormHelper.PoppinsSemiBold,
-                TextColor = PrilatixColors.Text1,
-                Text = Language.Translate("resolve_conflict") + " - " + local.Text
-            });
-            layout.Add(gridView, true, true);
-            layout.Add(messageLbl);
-            layout.BeginVertical(spacing: new Size(10, 0));
-            layout.BeginHorizontal();
-            layout.Add(null, true);
-            layout.Add(cancelButton);
-            layout.Add(resolveButton);
-            layout.EndHorizontal();
-            layout.EndVertical();
-
-            var panel = new Panel { Style = "DropDownPanel", Content = layout };
-            panel.Margin(2, 2, 2, 2);
-            Content = panel;
+            SetDialogContent(Language.Translate("resolve_conflict") + " - " + local.Text, gridView, messageLbl, resolveButton);
         }
 
         /// <summary>

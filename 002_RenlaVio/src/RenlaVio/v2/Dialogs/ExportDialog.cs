@@ -11,7 +11,6 @@ using OfficeOpenXml.Style;
 using Prilatix;
 using RenlaVio.Controls;
 using RenlaVio.v2.Controls;
-using RenlaVio.v2.IStyle;
 
 namespace RenlaVio.v2.Dialogs
 {
@@ -27,7 +26,6 @@ namespace RenlaVio.v2.Dialogs
         private readonly List<CheckBox> checkBoxes = new List<CheckBox>();
         private readonly Func<int, int, Task<IList>> loadRows;
         private readonly int totalRecords;
-        private RoundedImageButton cancelButton;
         private RoundedImageButton exportButton;
         private Label progressLbl;
 
@@ -70,42 +68,9 @@ namespace RenlaVio.v2.Dialogs
                 Height = 30,
                 Cursor = Cursors.Pointer
             };
-            cancelButton = new RoundedImageButton(4, false)
-            {
-                BackgroundColor = PrilatixColors.ButtonBackground1,
-                TextColor = PrilatixColors.DefaultForeground,
-                Text = Language.Translate("prilatix_default_cancel_lbl"),
-                Height = 30,
-                Cursor = Cursors.Pointer
-            };
             exportButton.Clicked += ExportButton_Clicked;
-            cancelButton.Clicked += (s, e) => Close();
 
-            var layout = new DynamicLayout
-            {
-                Padding = new Padding(20),
-                Spacing = new Size(10, 10),
-                BackgroundColor = PrilatixColors.DefaultBackground
-            };
-            layout.Add(new Label
-            {
-                Font = FormHelper.PoppinsSemiBold,
-                TextColor = PrilatixColors.Text1,
-                Text = Language.Translate("prilatix_export_xls")
-            });
-            layout.Add(new Scrollable { Border = BorderType.None, Content = columnsLayout, Height = 300 }, true, true);
-            layout.Add(progressLbl);
-            layout.BeginVertical(spacing: new Size(10, 0));
-            layout.BeginHorizontal();
-            layout.Add(null, true);
-            layout.Add(cancelButton);
-            layout.Add(exportButton);
-            layout.EndHorizontal();
-            layout.EndVertical();
-
-            var panel = new Panel { Style = "DropDownPanel", Content = layout };
-            panel.Margin(2, 2, 2, 2);
-            Content = panel;
+            SetDialogContent(Language.Translate("prilatix_export_xls"), new Scrollable { Border = BorderType.None, Content = columnsLayout, Height = 300 }, progressLbl, exportButton);
             ClientSize = new Size(300, 420);
         }
 
