@@ -39,18 +39,9 @@ namespace RenlaVio.gRPC
                 StartWork();
         }
 
-        public override async Task Subscribe(Empty request, IServerStreamWriter<Empty> responseStream, ServerCallContext context)
+        public override Task Subscribe(Empty request, IServerStreamWriter<Empty> responseStream, ServerCallContext context)
         {
-            // As the tray's own: the first message tells the tray the service is up, and the
-            // stream stays open until the tray goes away or this process ends.
-            await responseStream.WriteAsync(new Empty());
-            try
-            {
-                await Task.Delay(Timeout.Infinite, context.CancellationToken);
-            }
-            catch (TaskCanceledException)
-            {
-            }
+            return GrpcUtils.HoldSubscription(responseStream, context);
         }
 
         /// <summary>

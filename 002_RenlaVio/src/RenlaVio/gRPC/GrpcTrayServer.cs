@@ -30,18 +30,9 @@ namespace RenlaVio.gRPC
                 Application.Instance?.Invoke(() => action(tray));
         }
 
-        public override async Task Subscribe(Empty request, IServerStreamWriter<Empty> responseStream, ServerCallContext context)
+        public override Task Subscribe(Empty request, IServerStreamWriter<Empty> responseStream, ServerCallContext context)
         {
-            // The first message tells the caller the tray is up; the stream then stays open until
-            // the caller goes away or this process ends.
-            await responseStream.WriteAsync(new Empty());
-            try
-            {
-                await Task.Delay(Timeout.Infinite, context.CancellationToken);
-            }
-            catch (TaskCanceledException)
-            {
-            }
+            return GrpcUtils.HoldSubscription(responseStream, context);
         }
 
         public override async Task<Cdesk.GRPC.Boolean> FullSync(Empty request, ServerCallContext context)

@@ -1,6 +1,10 @@
+using Google.Protobuf.WellKnownTypes;
+using Grpc.Core;
 using System;
 using System.IO;
 using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace RenlaVio.gRPC
 {
@@ -28,6 +32,23 @@ namespace RenlaVio.gRPC
                 {
                     return true;
                 }
+            }
+        }
+
+        /// <summary>
+        /// A subscription that only tells the caller this process is up: the first message goes
+        /// out at once, and the stream then stays open until the caller goes away or this process
+        /// ends.
+        /// </summary>
+        public static async Task HoldSubscription(IServerStreamWriter<Empty> responseStream, ServerCallContext context)
+        {
+            await responseStream.WriteAsync(new Empty());
+            try
+            {
+                await Task.Delay(Timeout.Infinite, context.CancellationToken);
+            }
+            catch (TaskCanceledException)
+            {
             }
         }
 
