@@ -14,40 +14,21 @@ namespace RenlaVio.gRPC
     /// socket. IsConnected is true while the service's subscription stream is open; each change
     /// rebuilds the tray menu, which offers to start the service while it is down.
     /// </summary>
-    public class GrpcDaemonClient : System.ComponentModel.BackgroundWorker
+    public class GrpcDaemonClient : GrpcReconnectingClient
     {
         Cdesk.GRPC.Daemon.DaemonClient client;
-        Channel channel;
-
-        public bool IsConnected { get; private set; }
 
         public GrpcDaemonClient()
+            : base(GrpcUtils.DaemonPort, 1000, new ChannelOption("grpc.max_reconnect_backoff_ms", 5000))
         {
-            var options = new List<ChannelOption>()
-            {
-                new ChannelOption("grpc.ssl_target_name_override", GrpcCredentials.HostName),
-                new ChannelOption("grpc.max_reconnect_backoff_ms", 5000),
-            };
-            channel = new Channel($"127.0.0.1:{GrpcUtils.DaemonPort}", GrpcCredentials.CreateSslCredentials(), options);
             client = new Cdesk.GRPC.Daemon.DaemonClient(channel);
-            WorkerSupportsCancellation = true;
         }
 
-        bool Ready => IsConnected && channel.State == ChannelState.Ready;
+        protected override AsyncServerStreamingCall<Empty> Subscribe() => client.Subscribe(new Empty());
 
-        async Task<T> Call<T>(Func<Task<T>> call, T fallback)
+        protected override void OnConnectedChanged()
         {
-            if (!Ready)
-                return fallback;
-
-            try
-            {
-                return await call();
-            }
-            catch (RpcException)
-            {
-                return fallback;
-            }
+            PrilatixTray.Static?.SetMenu();
         }
 
         /// <summary>
@@ -104,52 +85,6 @@ namespace RenlaVio.gRPC
         public Task WebSocketTakeWithPerm(RawData data)
         {
             return Call(async () => await client.WebSocketTakeWithPermAsync(data), new Empty());
-        }
-
-        void SetConnected(bool connected)
-        {
-            if (IsConnected == connected)
-                return;
-
-            IsConnected = connected;
-            PrilatixTray.Static?.SetMenu();
-        }
-
-        /// <summary>
-        /// async void, as in GrpcTrayClient: the loop outlives the BackgroundWorker's own run.
-        /// </summary>
-        protected async override void OnDoWork(System.ComponentModel.DoWorkEventArgs e)
-        {
-            while (!CancellationPending)
-            {
-                try
-                {
-                    await channel.ConnectAsync();
-                    while (channel.State != ChannelState.Ready)
-                        await channel.WaitForStateChangedAsync(channel.State);
-                }
-                catch (TaskCanceledException)
-                {
-                    continue;
-                }
-
-                try
-                {
-                    using (var call = client.Subscribe(new Empty()))
-                    {
-                        while (await call.ResponseStream.MoveNext())
-                        {
-                            SetConnected(true);
-                        }
-                    }
-                }
-                catch (RpcException)
-                {
-                }
-                SetConnected(false);
-
-                await Task.Delay(1000);
-            }
         }
     }
 }

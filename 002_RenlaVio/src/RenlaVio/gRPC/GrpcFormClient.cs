@@ -13,12 +13,9 @@ namespace RenlaVio.gRPC
     /// The tray's link to the main window process. The window may come and go, so the worker
     /// keeps reconnecting; IsConnected is true while the window's subscription stream is open.
     /// </summary>
-    public class GrpcFormClient : System.ComponentModel.BackgroundWorker
+    public class GrpcFormClient : GrpcReconnectingClient
     {
         Cdesk.GRPC.Form.FormClient client;
-        Channel channel;
-
-        public bool IsConnected { get; private set; }
 
         /// <summary>
         /// The last sync state sent to the window, kept for the tray icon.
@@ -30,41 +27,17 @@ namespace RenlaVio.gRPC
         /// </summary>
         public WebSocketStatusData WebSocketStatusData { get; private set; }
 
+        // The window is started on demand and the tray waits only a second for it, so the
+        // channel retries at most every half second instead of backing off further.
         public GrpcFormClient()
-        {
-            // The window is started on demand and the tray waits only a second for it, so the
-            // channel retries at most every half second instead of backing off further.
-            var options = new List<ChannelOption>()
-            {
-                new ChannelOption("grpc.ssl_target_name_override", GrpcCredentials.HostName),
+            : base(GrpcUtils.FormPort, 250,
                 new ChannelOption("grpc.initial_reconnect_backoff_ms", 250),
-                new ChannelOption("grpc.max_reconnect_backoff_ms", 500),
-            };
-            channel = new Channel($"127.0.0.1:{GrpcUtils.FormPort}", GrpcCredentials.CreateSslCredentials(), options);
-            client = new Cdesk.GRPC.Form.FormClient(channel);
-            WorkerSupportsCancellation = true;
-        }
-
-        bool Ready => IsConnected && channel.State == ChannelState.Ready;
-
-        /// <summary>
-        /// Runs a call when the window is connected; a window that goes away during the call
-        /// counts as not connected.
-        /// </summary>
-        async Task<T> Call<T>(Func<Task<T>> call, T fallback)
+                new ChannelOption("grpc.max_reconnect_backoff_ms", 500))
         {
-            if (!Ready)
-                return fallback;
-
-            try
-            {
-                return await call();
-            }
-            catch (RpcException)
-            {
-                return fallback;
-            }
+            client = new Cdesk.GRPC.Form.FormClient(channel);
         }
+
+        protected override AsyncServerStreamingCall<Empty> Subscribe() => client.Subscribe(new Empty());
 
         public Task Login()
         {
@@ -121,47 +94,6 @@ namespace RenlaVio.gRPC
         public Task GlobalVisibilityChanged()
         {
             return Call(async () => await client.GlobalVisibilityChangedAsync(new Empty()), new Empty());
-        }
-
-        /// <summary>
-        /// async void, as in GrpcTrayClient: the loop outlives the BackgroundWorker's own run.
-        /// </summary>
-        protected async override void OnDoWork(System.ComponentModel.DoWorkEventArgs e)
-        {
-            while (!CancellationPending)
-            {
-                IsConnected = false;
-                try
-                {
-                    await channel.ConnectAsync();
-                    while (channel.State != ChannelState.Ready)
-                        await channel.WaitForStateChangedAsync(channel.State);
-                }
-                catch (TaskCanceledException)
-                {
-                    continue;
-                }
-
-                // Connected from the window's first message on until its stream ends, which
-                // happens when the window closes or its process goes away.
-                try
-                {
-                    using (var call = client.Subscribe(new Empty()))
-                    {
-                        while (await call.ResponseStream.MoveNext())
-                        {
-                            IsConnected = true;
-                        }
-                    }
-                }
-                catch (RpcException)
-                {
-                }
-                IsConnected = false;
-
-                // A window that failed at once is not retried in a tight loop.
-                await Task.Delay(250);
-            }
         }
     }
 }
