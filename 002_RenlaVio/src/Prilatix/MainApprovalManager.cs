@@ -126,18 +126,7 @@ namespace Prilatix
         /// </summary>
         public override void SetSearchResult(string searchFor)
         {
-            if (string.IsNullOrEmpty(searchFor) || lastSearchQuery != searchFor || !UseLimit || Paging)
-            {
-                SearchItems = SearchResult;
-            }
-            else
-            {
-                if (SearchItems == null)
-                {
-                    SearchItems = new List<Approval>();
-                }
-                SearchItems.AddRange(SearchResult.Where(arg => !SearchItems.Select(arg2 => arg2.id).Contains(arg.id)));
-            }
+            SearchItems = ShownWithPage(SearchItems, SearchResult, string.IsNullOrEmpty(searchFor) || lastSearchQuery != searchFor || !UseLimit || Paging);
             SetVirtualFields();
             lastSearchQuery = searchFor;
         }
@@ -150,18 +139,7 @@ namespace Prilatix
             var args = new List<object>();
             var conditions = Conditions(currentTab, args);
             var items = PrilatixRepository.Query<Approval>("SELECT DISTINCT " + fields + " FROM Approval " + join + PrilatixRepository.Where(conditions, ForceNewRecords) + Sort(), args.ToArray());
-            if (LimitOffset == 0 || !UseLimit || Paging)
-            {
-                Items = items;
-            }
-            else
-            {
-                if (Items == null)
-                {
-                    Items = new List<Approval>();
-                }
-                Items.AddRange(items.Where(arg => !Items.Select(arg2 => arg2.id).Contains(arg.id)));
-            }
+            Items = ShownWithPage(Items, items, LimitOffset == 0 || !UseLimit || Paging);
             SetVirtualFields();
         }
 

@@ -211,6 +211,25 @@ namespace Prilatix
             return setting != null && int.TryParse(setting.value, out value) ? value : fallback;
         }
 
+        /// <summary>
+        /// The records to show after a page is loaded: the page itself when it replaces them;
+        /// otherwise the shown records (a new list when there are none) with the records of the
+        /// page whose ids are not shown yet added.
+        /// </summary>
+        protected static List<T> ShownWithPage<T>(List<T> shown, List<T> page, bool replace) where T : IDatabaseObject
+        {
+            if (replace)
+            {
+                return page;
+            }
+            if (shown == null)
+            {
+                shown = new List<T>();
+            }
+            shown.AddRange(page.Where(arg => !shown.Select(arg2 => arg2.id).Contains(arg.id)));
+            return shown;
+        }
+
         public virtual List<T> SearchDB<T>(string table, string fields, string join, string whereCon) where T : class, IDatabaseObject, IOfflineObject, new()
         {
             var idsContainer = PrilatixRepository.Query<ObjectId>("SELECT " + table + ".id FROM " + table + join + whereCon).Select(arg => arg.id);

@@ -123,18 +123,7 @@ namespace Prilatix
         /// </summary>
         public override void SetSearchResult(string searchFor)
         {
-            if (string.IsNullOrEmpty(searchFor) || lastSearchQuery != searchFor || !UseLimit || Paging)
-            {
-                SearchItems = SearchResult;
-            }
-            else
-            {
-                if (SearchItems == null)
-                {
-                    SearchItems = new List<PrilatixLog>();
-                }
-                SearchItems.AddRange(SearchResult.Where(arg => !SearchItems.Select(arg2 => arg2.id).Contains(arg.id)));
-            }
+            SearchItems = ShownWithPage(SearchItems, SearchResult, string.IsNullOrEmpty(searchFor) || lastSearchQuery != searchFor || !UseLimit || Paging);
             SetVirtualFields();
             lastSearchQuery = searchFor;
         }
@@ -145,18 +134,7 @@ namespace Prilatix
         public override void Refresh()
         {
             var items = PrilatixRepository.Query<PrilatixLog>("SELECT DISTINCT " + fields + " FROM PrilatixLog " + join + PrilatixRepository.Where(Conditions(currentTab), ForceNewRecords) + Sort());
-            if (LimitOffset == 0 || !UseLimit || Paging)
-            {
-                Items = items;
-            }
-            else
-            {
-                if (Items == null)
-                {
-                    Items = new List<PrilatixLog>();
-                }
-                Items.AddRange(items.Where(arg => !Items.Select(arg2 => arg2.id).Contains(arg.id)));
-            }
+            Items = ShownWithPage(Items, items, LimitOffset == 0 || !UseLimit || Paging);
             SetVirtualFields();
         }
 

@@ -119,18 +119,7 @@ namespace Prilatix
         /// </summary>
         public override void SetSearchResult(string searchFor)
         {
-            if (string.IsNullOrEmpty(searchFor) || lastSearchQuery != searchFor || !UseLimit || Paging)
-            {
-                SearchItems = SearchResult;
-            }
-            else
-            {
-                if (SearchItems == null)
-                {
-                    SearchItems = new List<Offer>();
-                }
-                SearchItems.AddRange(SearchResult.Where(arg => !SearchItems.Select(arg2 => arg2.id).Contains(arg.id)));
-            }
+            SearchItems = ShownWithPage(SearchItems, SearchResult, string.IsNullOrEmpty(searchFor) || lastSearchQuery != searchFor || !UseLimit || Paging);
             SetVirtualFields();
             lastSearchQuery = searchFor;
         }
@@ -141,18 +130,7 @@ namespace Prilatix
         public override void Refresh()
         {
             var items = PrilatixRepository.Query<Offer>("SELECT DISTINCT " + fields + " FROM Offer " + join + PrilatixRepository.Where(Conditions(currentTab), ForceNewRecords) + Sort());
-            if (LimitOffset == 0 || !UseLimit || Paging)
-            {
-                Items = items;
-            }
-            else
-            {
-                if (Items == null)
-                {
-                    Items = new List<Offer>();
-                }
-                Items.AddRange(items.Where(arg => !Items.Select(arg2 => arg2.id).Contains(arg.id)));
-            }
+            Items = ShownWithPage(Items, items, LimitOffset == 0 || !UseLimit || Paging);
             SetVirtualFields();
         }
 
