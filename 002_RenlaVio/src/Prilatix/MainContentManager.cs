@@ -212,6 +212,34 @@ namespace Prilatix
         }
 
         /// <summary>
+        /// The start of a search: outside an export the tab is selected when there is no text
+        /// and kept when there is; an export remembers the text. False when there is no text
+        /// outside an export, so the loaded records stay; a new text starts at the first page.
+        /// </summary>
+        protected bool BeginSearch(string searchFor, int tagId, bool isExport)
+        {
+            if (!isExport)
+            {
+                SelectedTab(string.IsNullOrEmpty(searchFor) ? tagId : -1);
+            }
+            else
+            {
+                lastSearchQuery = searchFor;
+            }
+
+            if (string.IsNullOrEmpty(searchFor) && !isExport)
+            {
+                return false;
+            }
+
+            if (UseLimit && lastSearchQuery != searchFor)
+            {
+                LimitOffset = 0;
+            }
+            return true;
+        }
+
+        /// <summary>
         /// The records to show after a page is loaded: the page itself when it replaces them;
         /// otherwise the shown records (a new list when there are none) with the records of the
         /// page whose ids are not shown yet added.

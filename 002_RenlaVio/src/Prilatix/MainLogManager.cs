@@ -79,23 +79,9 @@ namespace Prilatix
         /// </summary>
         public override int PerformSearch(string searchFor, int tagId, bool ignoreFilter = false, bool isExport = false)
         {
-            if (!isExport)
-            {
-                SelectedTab(string.IsNullOrEmpty(searchFor) ? tagId : -1);
-            }
-            else
-            {
-                lastSearchQuery = searchFor;
-            }
-
-            if (string.IsNullOrEmpty(searchFor) && !isExport)
+            if (!BeginSearch(searchFor, tagId, isExport))
             {
                 return GetCount(currentTab);
-            }
-
-            if (UseLimit && lastSearchQuery != searchFor)
-            {
-                LimitOffset = 0;
             }
 
             var args = new List<object>();
