@@ -247,7 +247,7 @@ namespace Prilatix
             }
             else if (reader.TokenType == JsonToken.Integer)
             {
-                result = DateTimeOffset.FromUnixTimeSeconds(Convert.ToInt64(reader.Value)).LocalDateTime;
+                result = Convert.ToInt64(reader.Value).UnixTimeStampToDateTime();
             }
 
             if (result == null && !nullable)
