@@ -202,26 +202,13 @@ namespace RenlaVio
         {
             get
             {
-                return _senderLayout ?? (_senderLayout = new StackLayout
-                {
-                    Orientation = Orientation.Horizontal,
-                    VerticalContentAlignment = VerticalAlignment.Center,
-                    HorizontalContentAlignment = HorizontalAlignment.Left,
-                    Padding = new Padding(0, 5),
-                    Spacing = 10,
-                    MinimumSize = new Size(0, 30),
-                    BackgroundColor = backgroundColor,
-                    Items =
+                return _senderLayout ?? (_senderLayout = Row("cdesk_default_from",
+                    new StackLayoutItem(new Label
                     {
-                        HintLabel(Language.Translate("cdesk_default_from") + ": "),
-                        new StackLayoutItem(new Label
-                        {
-                            Text = PrilatixApp.Config.User?.email,
-                            TextColor = ColorHelper.AdamS_HintColor,
-                            VerticalAlignment = VerticalAlignment.Center
-                        }, true)
-                    }
-                });
+                        Text = PrilatixApp.Config.User?.email,
+                        TextColor = ColorHelper.AdamS_HintColor,
+                        VerticalAlignment = VerticalAlignment.Center
+                    }, true)));
             }
         }
 
@@ -229,21 +216,8 @@ namespace RenlaVio
         {
             get
             {
-                return _recepientLayout ?? (_recepientLayout = new StackLayout
-                {
-                    Orientation = Orientation.Horizontal,
-                    VerticalContentAlignment = VerticalAlignment.Center,
-                    HorizontalContentAlignment = HorizontalAlignment.Left,
-                    Padding = new Padding(0, 5),
-                    Spacing = 10,
-                    MinimumSize = new Size(0, 30),
-                    BackgroundColor = backgroundColor,
-                    Items =
-                    {
-                        HintLabel(Language.Translate("cdesk_default_recipients") + ": "),
-                        new StackLayoutItem(RecepientSelect.ControlLayout, true)
-                    }
-                });
+                return _recepientLayout ?? (_recepientLayout = Row("cdesk_default_recipients",
+                    new StackLayoutItem(RecepientSelect.ControlLayout, true)));
             }
         }
 
@@ -267,22 +241,9 @@ namespace RenlaVio
                             AddFile(fileDialog.FileName);
                     };
                     _filesSelect = new WrapPanel { BackgroundColor = backgroundColor };
-                    _filesLayout = new StackLayout
-                    {
-                        Orientation = Orientation.Horizontal,
-                        VerticalContentAlignment = VerticalAlignment.Center,
-                        HorizontalContentAlignment = HorizontalAlignment.Left,
-                        Padding = new Padding(0, 5),
-                        Spacing = 10,
-                        MinimumSize = new Size(0, 30),
-                        BackgroundColor = backgroundColor,
-                        Items =
-                        {
-                            HintLabel(Language.Translate("fileselecter_title") + ": "),
-                            new Panel { Content = addFile, Style = "rounded", BackgroundColor = accentColor },
-                            new StackLayoutItem(_filesSelect, true)
-                        }
-                    };
+                    _filesLayout = Row("fileselecter_title",
+                        new Panel { Content = addFile, Style = "rounded", BackgroundColor = accentColor },
+                        new StackLayoutItem(_filesSelect, true));
                 }
                 return _filesLayout;
             }
@@ -305,21 +266,7 @@ namespace RenlaVio
                         if (_signatureSelect.SelectedValue is ListItem item && item.Tag is string html)
                             HtmlEditor.GetContent(text => Application.Instance.Invoke(() => HtmlEditor.Content = text + html));
                     };
-                    _signatureLayout = new StackLayout
-                    {
-                        Orientation = Orientation.Horizontal,
-                        VerticalContentAlignment = VerticalAlignment.Center,
-                        HorizontalContentAlignment = HorizontalAlignment.Left,
-                        Padding = new Padding(0, 5),
-                        Spacing = 10,
-                        MinimumSize = new Size(0, 30),
-                        BackgroundColor = backgroundColor,
-                        Items =
-                        {
-                            HintLabel(Language.Translate("signature") + ": "),
-                            _signatureSelect
-                        }
-                    };
+                    _signatureLayout = Row("signature", _signatureSelect);
                 }
                 return _signatureLayout;
             }
@@ -329,21 +276,8 @@ namespace RenlaVio
         {
             get
             {
-                return _subjectLayout ?? (_subjectLayout = new StackLayout
-                {
-                    Orientation = Orientation.Horizontal,
-                    VerticalContentAlignment = VerticalAlignment.Center,
-                    HorizontalContentAlignment = HorizontalAlignment.Left,
-                    Padding = new Padding(0, 5),
-                    Spacing = 10,
-                    MinimumSize = new Size(0, 30),
-                    BackgroundColor = backgroundColor,
-                    Items =
-                    {
-                        HintLabel(Language.Translate("cdkes_default_title") + ": "),
-                        new StackLayoutItem(SubjectTextBox, true)
-                    }
-                });
+                return _subjectLayout ?? (_subjectLayout = Row("cdkes_default_title",
+                    new StackLayoutItem(SubjectTextBox, true)));
             }
         }
 
@@ -393,16 +327,35 @@ namespace RenlaVio
             AddFiles(e.Data.Uris);
         }
 
-        private Label HintLabel(string text)
+        /// <summary>
+        /// A row of the dialog: the translated hint before the given items.
+        /// </summary>
+        private StackLayout Row(string hintKey, params StackLayoutItem[] items)
         {
-            return new Label
+            var row = new StackLayout
             {
-                Text = text,
-                Font = FormHelper.SansProRegular,
-                VerticalAlignment = VerticalAlignment.Center,
-                TextAlignment = TextAlignment.Center,
-                TextColor = ColorHelper.AdamS_HintColor
+                Orientation = Orientation.Horizontal,
+                VerticalContentAlignment = VerticalAlignment.Center,
+                HorizontalContentAlignment = HorizontalAlignment.Left,
+                Padding = new Padding(0, 5),
+                Spacing = 10,
+                MinimumSize = new Size(0, 30),
+                BackgroundColor = backgroundColor,
+                Items =
+                {
+                    new Label
+                    {
+                        Text = Language.Translate(hintKey) + ": ",
+                        Font = FormHelper.SansProRegular,
+                        VerticalAlignment = VerticalAlignment.Center,
+                        TextAlignment = TextAlignment.Center,
+                        TextColor = ColorHelper.AdamS_HintColor
+                    }
+                }
             };
+            foreach (var item in items)
+                row.Items.Add(item);
+            return row;
         }
 
         private StackLayoutItem Separator()
