@@ -144,6 +144,29 @@ namespace RenlaVio
         }
 
         /// <summary>
+        /// Gives a dialog its orange button that confirms and its white cancel button.
+        /// </summary>
+        public static void AddDialogButtons(Dialog dialog, string positiveText, Action positive, Action negative)
+        {
+            dialog.PositiveButtons.Add(new Button((sender, e) => positive())
+            {
+                Text = positiveText,
+                BackgroundColor = ColorHelper.CdeskOrange,
+                TextColor = ColorHelper.White,
+                Style = "orange",
+                Font = SansProRegular
+            });
+            dialog.NegativeButtons.Add(new Button((sender, e) => negative())
+            {
+                Text = Language.Translate("prilatix_default_cancel_lbl"),
+                BackgroundColor = ColorHelper.White,
+                TextColor = ColorHelper.CdeskDark,
+                Style = "orange",
+                Font = SansProRegular
+            });
+        }
+
+        /// <summary>
         /// Runs the paste action for Ctrl+V (Cmd+V on a Mac) and marks the key as handled.
         /// </summary>
         public static void PasteCommand(KeyEventArgs e, Action paste)

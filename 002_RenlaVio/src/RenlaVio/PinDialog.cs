@@ -47,22 +47,7 @@ namespace RenlaVio
                 }
             };
 
-            PositiveButtons.Add(new Button((sender, e) => Confirm())
-            {
-                Text = "OK",
-                BackgroundColor = ColorHelper.CdeskOrange,
-                TextColor = ColorHelper.White,
-                Style = "orange",
-                Font = FormHelper.SansProRegular
-            });
-            NegativeButtons.Add(new Button((sender, e) => Close())
-            {
-                Text = Language.Translate("prilatix_default_cancel_lbl"),
-                BackgroundColor = ColorHelper.White,
-                TextColor = ColorHelper.CdeskDark,
-                Style = "orange",
-                Font = FormHelper.SansProRegular
-            });
+            FormHelper.AddDialogButtons(this, "OK", Confirm, Close);
         }
 
         protected override void OnShown(System.EventArgs e)

@@ -71,22 +71,7 @@ namespace RenlaVio
             layout.Items.Add(new StackLayoutItem(note, true));
             Content = layout;
 
-            PositiveButtons.Add(new Button((sender, e) => Send())
-            {
-                Text = Title,
-                BackgroundColor = ColorHelper.CdeskOrange,
-                TextColor = ColorHelper.White,
-                Style = "orange",
-                Font = FormHelper.SansProRegular
-            });
-            NegativeButtons.Add(new Button((sender, e) => Close())
-            {
-                Text = Language.Translate("prilatix_default_cancel_lbl"),
-                BackgroundColor = ColorHelper.White,
-                TextColor = ColorHelper.CdeskDark,
-                Style = "orange",
-                Font = FormHelper.SansProRegular
-            });
+            FormHelper.AddDialogButtons(this, Title, Send, Close);
         }
 
         private void Send()

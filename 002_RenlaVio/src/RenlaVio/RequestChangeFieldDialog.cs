@@ -38,22 +38,7 @@ namespace RenlaVio
                 layout.Items.Add(new StackLayoutItem(fieldControl, true));
             Content = layout;
 
-            PositiveButtons.Add(new Button((sender, e) => Save())
-            {
-                Text = Language.Translate("save"),
-                BackgroundColor = ColorHelper.CdeskOrange,
-                TextColor = ColorHelper.White,
-                Style = "orange",
-                Font = FormHelper.SansProRegular
-            });
-            NegativeButtons.Add(new Button((sender, e) => Cancel())
-            {
-                Text = Language.Translate("prilatix_default_cancel_lbl"),
-                BackgroundColor = ColorHelper.White,
-                TextColor = ColorHelper.CdeskDark,
-                Style = "orange",
-                Font = FormHelper.SansProRegular
-            });
+            FormHelper.AddDialogButtons(this, Language.Translate("save"), Save, Cancel);
         }
 
         protected override void OnShown(System.EventArgs e)
