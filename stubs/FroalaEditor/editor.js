@@ -1,6 +1,7 @@
-// The editor of froala.html and froala_v4.html: a contenteditable area with a small toolbar. The
-// host drives it through the global functions below, and it reports to the host with text
-// messages: window.external.notify in the WPF browser, the "mdevice" host object in WebView2.
+// Stands in for the Froala editor, which froala.html and froala_v4.html load: a contenteditable
+// area with a small toolbar. The host drives it through the global functions below, and it
+// reports to the host with text messages: window.external.notify in the WPF browser, the
+// "mdevice" host object in WebView2.
 var editor = document.getElementById('editor');
 var toolbar = document.getElementById('toolbar');
 var extended = false;
