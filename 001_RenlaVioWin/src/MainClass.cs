@@ -54,7 +54,7 @@ namespace RenlaVio.Win
             try
             {
                 // With no arguments, args[0] throws. The empty catch swallows it, so the mode
-                // stays "PrilatixTray". The same applies to the next two checks.
+                // stays "CdeskTray". The same applies to the next two checks.
                 if (args[0] == "open") run = "CdeskForm";
             }
             catch { }

@@ -1,8 +1,8 @@
-// Stands in for CDESK Service (CdeskService.exe), the background program that the tray starts
-// from its own folder: a plain console host for RenlaVio.gRPC.GrpcDaemonServer, which syncs the
-// signed-in user's data and holds the push-notification socket. It writes the loopback ports of
-// the three processes (grpc.ini), serves the Daemon service on its own port and ends when the
-// tray it reports to goes away.
+// CDESK Service (CdeskService.exe), the background program that the tray starts from its own
+// folder: a console host for RenlaVio.gRPC.GrpcDaemonServer, which syncs the signed-in user's data
+// and holds the push-notification socket. It writes the loopback ports of the three processes
+// (grpc.ini), serves the Daemon service on its own port and ends when the tray it reports to goes
+// away.
 using System.IO;
 using System.Threading;
 using Grpc.Core;
