@@ -26,7 +26,10 @@ namespace CdeskService
             CdeskSync.IsService = true;
             PrilatixTray.DebugMode = false;
 
-            GrpcUtils.WritePorts();
+            // A grpc.ini that an unclean end left behind is what the tray reads as soon as it has
+            // started this service, so its ports are kept; fresh ones are drawn only without one.
+            if (!GrpcUtils.ReadPorts())
+                GrpcUtils.WritePorts();
             GrpcUtils.ReadPorts();
 
             var daemon = new GrpcDaemonServer();
