@@ -46,5 +46,45 @@ namespace RenlaVio.Tests
                 await server.KillAsync();
             }
         }
+
+        [Fact]
+        public async Task TrayHandsItsSignInToAWindowThatConnects()
+        {
+            Env.Start();
+            // Signed in as the login form leaves it.
+            Preferences.SetString("", "server", Env.Server.Host);
+            Preferences.SetString("", "username", "tester");
+            Preferences.SetString("", "password", Login.Encrypt("secret"));
+            Preferences.SetString("", "refreshToken", Login.Encrypt2("refresh-1"));
+            var trayConfig = PrilatixApp.Config;
+            GrpcUtils.WritePorts();
+            GrpcUtils.ReadPorts();
+
+            // As the window (Cdesk3.exe open) serves it.
+            var window = new GrpcFormServer();
+            var server = new Server
+            {
+                Services = { Cdesk.GRPC.Form.BindService(window) },
+                Ports = { new ServerPort("localhost", GrpcUtils.FormPort, GrpcCredentials.CreateSslServerCredentials()) }
+            };
+            server.Start();
+            var tray = new GrpcFormClient();
+            tray.RunWorkerAsync();
+            try
+            {
+                // Both sides share this process's configuration: the window's Login replaces it.
+                Assert.True(Env.WaitFor(() => PrilatixApp.Config != trayConfig));
+                Assert.Equal(trayConfig.Server, PrilatixApp.Config.Server);
+                Assert.Equal("tester", PrilatixApp.Config.Username);
+                Assert.Equal("secret", PrilatixApp.Config.Password);
+                Assert.Equal("refresh-1", PrilatixApp.Config.RefreshToken);
+            }
+            finally
+            {
+                tray.CancelAsync();
+                window.Close();
+                await server.KillAsync();
+            }
+        }
     }
 }

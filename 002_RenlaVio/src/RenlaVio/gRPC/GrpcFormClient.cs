@@ -39,6 +39,16 @@ namespace RenlaVio.gRPC
 
         protected override AsyncServerStreamingCall<Empty> Subscribe() => client.Subscribe(new Empty());
 
+        /// <summary>
+        /// A window that connects while the tray is signed in is handed that sign-in, which it
+        /// needs to open anything; a fresh sign-in reaches a running window through LoginForm.
+        /// </summary>
+        protected override void OnConnectedChanged()
+        {
+            if (IsConnected && Prilatix.Login.LogIn())
+                Login();
+        }
+
         public Task Login()
         {
             var data = GrpcDaemonClient.LoginData();
