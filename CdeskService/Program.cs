@@ -1,8 +1,8 @@
-// Stands in for CDESK Service (CdeskService.exe), the background program that the tray starts
-// from its own folder: a plain console host for RenlaVio.gRPC.GrpcDaemonServer, which syncs the
-// signed-in user's data and holds the push-notification socket. It writes the loopback ports of
-// the three processes (grpc.ini), serves the Daemon service on its own port and ends when the
-// tray it reports to goes away.
+// CDESK Service (CdeskService.exe), the background program that the tray starts from its own
+// folder: a console host for RenlaVio.gRPC.GrpcDaemonServer, which syncs the signed-in user's data
+// and holds the push-notification socket. It writes the loopback ports of the three processes
+// (grpc.ini), serves the Daemon service on its own port and ends when the tray it reports to goes
+// away.
 using System.IO;
 using System.Threading;
 using Grpc.Core;
@@ -26,7 +26,10 @@ namespace CdeskService
             CdeskSync.IsService = true;
             PrilatixTray.DebugMode = false;
 
-            GrpcUtils.WritePorts();
+            // A grpc.ini that an unclean end left behind is what the tray reads as soon as it has
+            // started this service, so its ports are kept; fresh ones are drawn only without one.
+            if (!GrpcUtils.ReadPorts())
+                GrpcUtils.WritePorts();
             GrpcUtils.ReadPorts();
 
             var daemon = new GrpcDaemonServer();
