@@ -151,6 +151,26 @@ namespace RenlaVio.Tests
             Assert.Equal(0, new MainCompanyManager().PerformSearch("brno", 0));
         }
 
+        [Theory]
+        [InlineData("ZAMEK", new[] { 1 })]
+        [InlineData("tiskárn", new[] { 2, 3 })]
+        public void WallSearchFindsTheTextInTitleOrPostWhateverItsCaseAndAccents(string text, int[] ids)
+        {
+            Env.Start();
+            Env.SignIn();
+            PrilatixRepository.SaveItem(new Wall { id = 1, insertedby = 8, title = "Zámek v kanceláři opraven", text = "Klíče na recepci" });
+            PrilatixRepository.SaveItem(new Wall { id = 2, insertedby = 8, title = "Nová Tiskárna", text = "Ve druhém patře" });
+            PrilatixRepository.SaveItem(new Wall { id = 3, insertedby = 8, title = "Porucha", text = "TISKÁRNA v přízemí nejde" });
+            foreach (var id in new[] { 1, 2, 3 })
+            {
+                PrilatixRepository.SaveItem(new WallUser { id = id, id_wall = id, id_user = Env.UserId });
+            }
+            var manager = new MainWallManager();
+
+            Assert.Equal(ids.Length, manager.PerformSearch(text, 0));
+            Assert.Equal(ids, manager.SearchResult.Select(w => w.id).OrderBy(i => i));
+        }
+
         [Fact]
         public void TaskTabsAreMyOpenOpenAndAll()
         {
