@@ -163,7 +163,10 @@ namespace RenlaVio.v2.Views
             }
             PushNotification.SetRead(item.id, true);
             ItemOpened?.Invoke(this, EventArgs.Empty);
+            // In the tray the record is handed to the window; in the window the navigation opens
+            // it in a tab. Each of the two does nothing in the other process.
             PrilatixApplication.PrilatixInstance.OpenPrilatix(section, item.ref_id, null);
+            _ = new Services.NavigationService().OpenModule(section, item.ref_id);
         }
 
         private void PushNotification_OnChange(object sender, EventArgs e)
