@@ -401,6 +401,12 @@ namespace Prilatix
         public async System.Threading.Tasks.Task ValueHasChanged(object sender, object value)
         {
             await SaveValue(value);
+            // A v2 field takes the entered value as the cell's own once it is saved, unless
+            // another one has been entered meanwhile.
+            if (_view is RenlaVio.v2.Views.FormField.FieldBase field && Equals(field.Data, value))
+            {
+                _view.Data = value;
+            }
             ViewHasChangedValue = true;
             ValueChangedAction?.Invoke();
         }

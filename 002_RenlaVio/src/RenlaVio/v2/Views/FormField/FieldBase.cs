@@ -23,6 +23,7 @@ namespace RenlaVio.v2.Views.FormField
         public static Padding FieldPadding = new Padding(0, 0, 0, 10);
 
         protected object _data;
+        private object _cellData;
         protected FormLabel titleLbl;
         protected ImageView icon;
 
@@ -51,6 +52,21 @@ namespace RenlaVio.v2.Views.FormField
                     _data = value;
                     OnPropertyChanged(nameof(Data));
                 }
+            }
+        }
+
+        /// <summary>
+        /// The value of the form cell: what its LoadAction or code put into the view, and what the
+        /// user entered once the cell has saved it. A SaveAction thus finds the value from before
+        /// the change here, while Data already holds the new one.
+        /// </summary>
+        object FormCell.IView.Data
+        {
+            get => _cellData;
+            set
+            {
+                _cellData = value;
+                Data = value;
             }
         }
 
