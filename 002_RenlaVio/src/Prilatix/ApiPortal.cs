@@ -339,9 +339,12 @@ namespace Prilatix
 
         /// <summary>
         /// GETs the payload of url. On failure the default value comes back, or the exception
-        /// when throwException is set; handler gets the error text.
+        /// when throwException is set; handler gets the error text. With throwHttpError a failed
+        /// call throws as well: an HTTP error as "HttpError: " and its status name
+        /// ("HttpError: Unauthorized", "HttpError: GatewayTimeout"), a call that did not reach
+        /// the server as "HttpError: 0".
         /// </summary>
-        public static T Get<T>(string url, string ts = "", string query = "", EventHandler<string> handler = null, bool throwException = false, CancellationTokenSource cancelationToken = null)
+        public static T Get<T>(string url, string ts = "", string query = "", EventHandler<string> handler = null, bool throwException = false, CancellationTokenSource cancelationToken = null, bool throwHttpError = false)
         {
             IRestResponse response = null;
             try
@@ -350,6 +353,10 @@ namespace Prilatix
                 if (response == null)
                 {
                     return default(T);
+                }
+                if (throwHttpError && !response.IsSuccessful)
+                {
+                    throw new Exception("HttpError: " + response.StatusCode);
                 }
                 var result = Parse<T>(response);
                 if (result == null)
@@ -360,6 +367,11 @@ namespace Prilatix
                 if (!string.IsNullOrEmpty(err))
                 {
                     handler?.Invoke(url, err);
+                    // Connection answers a call that never got through with code -100.
+                    if (throwHttpError && result.Msg.error != null && result.Msg.error.Exists(e => e.code == -100))
+                    {
+                        throw new Exception("HttpError: 0");
+                    }
                 }
                 return result.Data;
             }
@@ -367,7 +379,7 @@ namespace Prilatix
             {
                 LogFailure(nameof(Get), e, response, url);
                 handler?.Invoke(url, e.Message);
-                if (throwException)
+                if (throwException || throwHttpError)
                 {
                     throw;
                 }

@@ -1240,7 +1240,7 @@ namespace Prilatix
 			var lastReceived = PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalSyncReceived);
 			var receivedSum = lastReceived != null ? lastReceived.value : "";
 			var sGlobalSettingsHash = string.IsNullOrEmpty(timefrom) || timefrom == "0" ? "" : receivedSum;
-			var sync = ApiPortal.Get<ApiPortal.MdeviceSync>($"api/mdevice/pg:{pages}/pp:{perpage}", timefrom, $"objects={objects}&globalSettingsHash={sGlobalSettingsHash}", handler, cancelationToken: cancelationToken);
+			var sync = ApiPortal.Get<ApiPortal.MdeviceSync>($"api/mdevice/pg:{pages}/pp:{perpage}", timefrom, $"objects={objects}&globalSettingsHash={sGlobalSettingsHash}", handler, cancelationToken: cancelationToken, throwHttpError: true);
 
 			//Prevent overwriting modified objects that are waiting for next upload by storing modified id's and ignore saving them from sync objects
 			object[] prs = new object[] { Enums.ObjectStatus.Edited };
@@ -2071,7 +2071,7 @@ namespace Prilatix
 				return;
 
 			sync = null;
-			sync = ApiPortal.Get<ApiPortal.MdeviceSync>($"api/mdevice/pg:{pages}/pp:{perpage}", timefrom, $"objects={objects}&globalSettingsHash={receivedSum}", handler, cancelationToken: cancelationToken);
+			sync = ApiPortal.Get<ApiPortal.MdeviceSync>($"api/mdevice/pg:{pages}/pp:{perpage}", timefrom, $"objects={objects}&globalSettingsHash={receivedSum}", handler, cancelationToken: cancelationToken, throwHttpError: true);
 			}
 		}
 

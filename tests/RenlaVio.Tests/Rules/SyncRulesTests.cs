@@ -57,6 +57,27 @@ namespace RenlaVio.Tests
         }
 
         [Fact]
+        public void PageThatTimesOutIsAskedForAgainInHalvesFromTheSameTime()
+        {
+            Env.Start();
+            Env.SignIn();
+            Env.Setting(DbSetting.Id.GlobalSyncTime, "1700000000");
+            try
+            {
+                Env.Sync(r => r.Path == "api/mdevice/pg:1/pp:2000" ? new HttpResp { Status = 504 } : HttpResp.Data("{\"req\":[{\"id\":501}]}"));
+                Assert.True(Env.WaitFor(() => PrilatixRepository.GetItem<Request>(501) != null
+                    && Env.Server.Calls.Exists(r => r.Query.Contains("fieldset=deleted"))));
+            }
+            finally
+            {
+                CdeskSync.PerPage = 2000;
+            }
+
+            var retry = Env.Server.Calls.Single(r => r.Path == "api/mdevice/pg:1/pp:1000");
+            Assert.Contains("ts=1700000000", retry.Query.Split('&'));
+        }
+
+        [Fact]
         public void RecordsTheServerReportsDeletedLeaveTheCacheAndFirstSyncNoticesAreRead()
         {
             Env.Start();
