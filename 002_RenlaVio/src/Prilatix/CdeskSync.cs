@@ -41,6 +41,11 @@ namespace Prilatix
 			var runtime = DateTime.UtcNow.AddSeconds(-10);
 			try
 			{
+				// Until the first availability check has answered (just after a start or a new
+				// sign-in) the server counts as unreachable, so the sync asks for itself.
+				if (!InternetAccess.HasInternetAccess)
+					InternetAccess.CheckConnection().Wait();
+
 				if (InternetAccess.HasInternetAccess)
 				{
 					if (Preferences.GetBoolean("prilatix", "logged") && PrilatixApp.Config != null)

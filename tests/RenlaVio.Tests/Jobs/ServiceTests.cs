@@ -31,6 +31,11 @@ namespace RenlaVio.Tests
             try
             {
                 Assert.True(Env.WaitFor(() => tray.IsConnected));
+                // As just after the service's start: the server has not answered an availability
+                // check yet.
+                PrilatixApp.Config = new DbConfig("127.0.0.1:1", "tester", "secret", null, "refresh-1");
+                Assert.False(InternetAccess.CheckConnection().Result);
+                Env.Reopen();
                 Connection.Client.AccessToken = "t1";
 
                 await tray.Login();
