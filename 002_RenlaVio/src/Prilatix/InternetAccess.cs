@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 using Prilatix.Services;
 
@@ -12,6 +13,11 @@ namespace Prilatix
         private static readonly ServerAvailabilityService service;
         private static bool offlineMode;
 
+        /// <summary>
+        /// The server became reachable (true) or unreachable (false).
+        /// </summary>
+        public static event EventHandler<bool> ConnectionChanged;
+
         static InternetAccess()
         {
             service = new ServerAvailabilityService();
@@ -22,6 +28,7 @@ namespace Prilatix
                 {
                     offlineMode = false;
                 }
+                ConnectionChanged?.Invoke(null, connected);
             };
             _ = service.CheckConnection();
         }

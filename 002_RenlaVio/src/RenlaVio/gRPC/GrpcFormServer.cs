@@ -321,7 +321,7 @@ namespace RenlaVio.gRPC
                 if (Cdesk2?.DataContext is MainViewModel mainViewModel1)
                 {
                     if (mainViewModel1.IsConnected != mainViewModel1.WebSocketState)
-                        await InternetAccess.CheckConnection();
+                        Cdesk2?.SetConnected(await InternetAccess.CheckConnection());
                 }
             }
             catch
@@ -365,7 +365,7 @@ namespace RenlaVio.gRPC
                     // Like the websocket handler, a disagreement between sync state and connection
                     // state triggers a recheck.
                     if (mainViewModel.IsConnected != mainViewModel.SyncState)
-                        await InternetAccess.CheckConnection();
+                        Cdesk2?.SetConnected(await InternetAccess.CheckConnection());
                 }
 
                 CdeskSync.SyncInfo = request.Info;
@@ -396,7 +396,7 @@ namespace RenlaVio.gRPC
                 // The connection is rechecked first so IsSyncing is set only when the connection
                 // is confirmed.
                 if (!mainViewModel.IsConnected)
-                    await InternetAccess.CheckConnection();
+                    Cdesk2?.SetConnected(await InternetAccess.CheckConnection());
 
                 Application.Instance.Invoke(() =>
                 {

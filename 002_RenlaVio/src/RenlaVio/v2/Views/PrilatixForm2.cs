@@ -96,6 +96,7 @@ namespace RenlaVio.v2.Views
 			WindowState = WindowState.Maximized;
 			Icon = new Icon(1, FormIcon);
 			DataContext = new v2.ViewModels.MainViewModel();
+			Prilatix.InternetAccess.ConnectionChanged += (sender, connected) => SetConnected(connected);
 			// Thread checks are turned off, so the handlers above that run off the UI thread do
 			// not throw when they touch controls.
 			Application.Instance.UIThreadCheckMode = UIThreadCheckMode.None;
@@ -357,6 +358,23 @@ namespace RenlaVio.v2.Views
 				});
 			}
 		}
+		/// <summary>
+		/// Shows whether the server can be reached: the state of the view model, and the offline
+		/// message while it cannot. The message comes up on a change only, so one closed to
+		/// continue offline stays closed until the server has answered again.
+		/// </summary>
+		public void SetConnected(bool connected) {
+			Application.Instance.Invoke(() => {
+				if (DataContext is v2.ViewModels.MainViewModel viewModel && viewModel.IsConnected != connected) {
+					viewModel.IsConnected = connected;
+					if (connected) {
+						HideOfflineMsg();
+					} else {
+						ShowOfflineMsg();
+					}
+				}
+			});
+		}
 		public void HideOfflineMsg() {
 			if (offlineMsg.Visible) {
 				Application.Instance.AsyncInvoke(() => {
@@ -616,6 +634,9 @@ namespace RenlaVio.v2.Views
 				if (DataContext is v2.ViewModels.MainViewModel viewModel) {
 					viewModel.IsConnected = await Prilatix.InternetAccess.CheckConnection();
 					Prilatix.InternetAccess.SetClientMode(viewModel.IsConnected);
+					if (!viewModel.IsConnected) {
+						ShowOfflineMsg();
+					}
 				}
 			});
 		}
