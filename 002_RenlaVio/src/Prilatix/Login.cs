@@ -170,6 +170,7 @@ namespace Prilatix
                 }
 
                 ResetConfig();
+                NotificationManager.GlobalSettingsChanged?.Invoke(null, System.EventArgs.Empty);
 
                 if (updateBackendSync)
                 {

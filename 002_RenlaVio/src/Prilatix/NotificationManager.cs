@@ -43,6 +43,11 @@ namespace Prilatix
         /// </summary>
         public static EventHandler GlobalVisibilityChanged;
 
+        /// <summary>
+        /// The user's configuration (settings, user, code lists, rights) was downloaded again.
+        /// </summary>
+        public static EventHandler GlobalSettingsChanged;
+
         public static EventHandler SyncStarted;
         public static EventHandler SyncFailed;
         public static EventHandler SyncAborted;

@@ -51,5 +51,52 @@ namespace RenlaVio.Tests
                 await server.KillAsync();
             }
         }
+
+        /// <summary>The tray's server, counting the settings changes it is told of.</summary>
+        class CountingTray : GrpcTrayServer
+        {
+            public int SettingsChanged;
+
+            public override System.Threading.Tasks.Task<Google.Protobuf.WellKnownTypes.Empty> GlobalSettingsChanged(Google.Protobuf.WellKnownTypes.Empty request, ServerCallContext context)
+            {
+                SettingsChanged++;
+                return base.GlobalSettingsChanged(request, context);
+            }
+        }
+
+        [Fact]
+        public async Task SettingsThatTheServiceDownloadsAgainReachTheTray()
+        {
+            Env.Start(r => r.Path == "api/user/setting/mdevice" ? HttpResp.Data("{\"adminId\":9}") : HttpResp.Data("null"));
+            Env.SignIn();
+            Preferences.SetBoolean("prilatix", "logged", true);
+            GrpcUtils.WritePorts();
+            GrpcUtils.ReadPorts();
+
+            // As the tray serves it.
+            var tray = new CountingTray();
+            var server = new Server
+            {
+                Services = { Cdesk.GRPC.Tray.BindService(tray) },
+                Ports = { new ServerPort("localhost", GrpcUtils.TrayPort, GrpcCredentials.CreateSslServerCredentials()) }
+            };
+            server.Start();
+            var service = new GrpcDaemonServer();
+            service.TrayClient.RunWorkerAsync();
+            try
+            {
+                Assert.True(Env.WaitFor(() => service.TrayClient.IsConnected));
+
+                WebSocket.MessageReceived("{\"type\":\"mdeviceSync/settings\"}");
+
+                Assert.True(Env.WaitFor(() => tray.SettingsChanged > 0));
+                Assert.Equal("9", PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.GlobalAdminId).value);
+            }
+            finally
+            {
+                service.TrayClient.CancelAsync();
+                await server.KillAsync();
+            }
+        }
     }
 }

@@ -32,6 +32,10 @@ namespace RenlaVio.gRPC
             CdeskSync.serviceHandler += CdeskSync_ServiceHandler;
             WebSocket.OnMessageReceived += WebSocket_OnMessageReceived;
             WebSocket.StateChanged += WebSocket_StateChanged;
+            // Settings that this service downloads again (on a changed hash in a response, or
+            // when the socket asks for it) reach the tray, which hands them on to the window.
+            NotificationManager.GlobalSettingsChanged += (sender, e) => Report(() => TrayClient.GlobalSettingsChanged(new Empty()));
+            NotificationManager.GlobalVisibilityChanged += (sender, e) => Report(() => TrayClient.GlobalVisibilityChanged(new Empty()));
 
             // A login stored before this service started (the tray only hands one over when the
             // user signs in) is taken up again, so the service syncs after a restart too.
