@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using ValroRo;
 
@@ -15,6 +16,7 @@ namespace Prilatix
     public static class Language
     {
         private static string current;
+        private static DateTime storedAt;
 
         /// <summary>
         /// Text keys that code refers to by name.
@@ -30,12 +32,15 @@ namespace Prilatix
 
         /// <summary>
         /// The current language; without a stored one, the system language when it is one of the
-        /// supported ones, else English.
+        /// supported ones, else English. The stored one is read again once the settings file has
+        /// changed, so a language chosen in another process of the client takes effect here too.
         /// </summary>
         public static string Get()
         {
-            if (string.IsNullOrEmpty(current))
+            var written = SettingsWritten();
+            if (string.IsNullOrEmpty(current) || written != storedAt)
             {
+                storedAt = written;
                 string stored = null;
                 try
                 {
@@ -58,6 +63,18 @@ namespace Prilatix
             }
             current = lang;
             Preferences.SetString("cdesk", "language", lang);
+        }
+
+        private static DateTime SettingsWritten()
+        {
+            try
+            {
+                return File.GetLastWriteTimeUtc(Preferences.FilePath);
+            }
+            catch
+            {
+                return storedAt;
+            }
         }
 
         private static string SystemLanguage()

@@ -27,6 +27,19 @@ namespace RenlaVio.Tests
         }
 
         [Fact]
+        public void LanguageChosenInAnotherProcessGoesWithTheNextCall()
+        {
+            Env.Start(r => HttpResp.Data("1"));
+            ApiPortal.Get<int>("api/thing");
+
+            // The window stores the choice; this process reads it again.
+            Preferences.SetString("cdesk", "language", "cz");
+            ApiPortal.Get<int>("api/thing");
+
+            Assert.Equal(new[] { "en", "cz" }, Env.Server.Calls.Select(r => r.Headers["language"]));
+        }
+
+        [Fact]
         public void EnabledLanguagesFollowTheServersOrderAndDefault()
         {
             Env.Start();
