@@ -442,14 +442,14 @@ namespace RenlaVio.gRPC
                 PrilatixApp.Config.User = null;
             }
 
-            return base.GlobalSettingsChanged(request, context);
+            return Task.FromResult(new Empty());
         }
 
         public override Task<Empty> GlobalVisibilityChanged(Empty request, ServerCallContext context)
         {
             NotificationManager.GlobalVisibilityChanged?.Invoke(this, new EventArgs());
 
-            return base.GlobalVisibilityChanged(request, context);
+            return Task.FromResult(new Empty());
         }
     }
 }
