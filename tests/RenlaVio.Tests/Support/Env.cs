@@ -8,11 +8,12 @@ namespace RenlaVio.Tests
 {
     /// <summary>
     /// Sets the program up as after a sign-in: a fresh cache folder, the configuration pointing
-    /// at the loopback server, English, online.
+    /// at the service-desk server with the session the server's store holds for it, English,
+    /// online.
     /// </summary>
     static class Env
     {
-        public static readonly LoopbackServer Server = new LoopbackServer();
+        public static readonly TestServer Server = new TestServer();
         public const int UserId = 7;
         public const int GroupId = 70;
         static int run;
@@ -28,6 +29,7 @@ namespace RenlaVio.Tests
             Server.Reset(handler);
             Connection.Client = null;
             Reopen();
+            Connection.Client.AccessToken = "t1";
             Language.Set("en");
             InternetAccess.SetClientMode(true);
             for (int i = 0; i < 3 && !InternetAccess.CheckConnection().Result; i++)
