@@ -162,7 +162,6 @@ namespace ServiceDeskServer
                 case "GET api/user/setting/mdevice":
                     var settings = (JObject)store.Value("settings");
                     settings["user"] = store.Get("usr", user);
-                    settings["connectors"] = store.Value("connectors");
                     settings["version"] = store.Value("version");
                     settings["websocketServer"] = socketAddress();
                     return Data(settings);

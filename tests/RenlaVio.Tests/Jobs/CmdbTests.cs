@@ -10,7 +10,7 @@ namespace RenlaVio.Tests
         [Fact]
         public async Task NewDeviceIsSavedThroughItsCategoryAndListedInItsMainGroup()
         {
-            Env.Start(Env.SavingServer("api/cmdb/cidevice", "api/cmdb/mdevice/ci/", 1101, answersRecord: true));
+            Env.Start();
             Env.SignIn();
             PrilatixRepository.SaveItem(new CmdbCategory { id = 3, code = "device", name = "Devices" });
             PrilatixRepository.SaveItem(new CmdbMaingroup { id = 30, category_id = 3 });

@@ -10,7 +10,7 @@ namespace RenlaVio.Tests
         [Fact]
         public async Task NewCompanyIsSavedOnTheServerAndFoundByCity()
         {
-            Env.Start(Env.SavingServer("api/customer", "api/customer/mdevice/", 901, answersRecord: true));
+            Env.Start();
             Env.SignIn();
             var service = new CompanyService();
             var company = await service.Create();

@@ -10,7 +10,7 @@ namespace RenlaVio.Tests
         [Fact]
         public async Task NewContactOfACompanyIsSavedOnTheServerAndFoundByCompany()
         {
-            Env.Start(Env.SavingServer("api/contact", "api/contact/mdevice/", 801, answersRecord: true));
+            Env.Start();
             Env.SignIn();
             PrilatixRepository.SaveItem(new Company { id = 40, NormalizedName = "Acme Ltd" });
             var service = new ContactService();

@@ -10,7 +10,7 @@ namespace RenlaVio.Tests
         [Fact]
         public async Task NewContractIsSavedOnTheServerWithTheSolverAsLeaderAndListed()
         {
-            Env.Start(Env.SavingServer("api/contract", "api/contract/mdevice/", 1001));
+            Env.Start();
             Env.SignIn();
             var service = new ContractService();
             var contract = await service.Create();

@@ -11,7 +11,7 @@ namespace RenlaVio.Tests
         [Fact]
         public async Task ReplyToARequestIsPostedToItsDiscussionAndListedAsSent()
         {
-            Env.Start(Env.SavingServer("api/request/501/discussion", "api/request/discussion/mdevice/", 1401, answersRecord: true));
+            Env.Start();
             Env.SignIn();
             var request = new Request { id = 501, NormalizedReqTitle = "Broken pump" };
             PrilatixRepository.SaveItem(request);

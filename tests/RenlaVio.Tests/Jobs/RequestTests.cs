@@ -11,7 +11,7 @@ namespace RenlaVio.Tests
         [Fact]
         public async Task NewRequestIsSavedOnTheServerAndListedUnderMyRequests()
         {
-            Env.Start(Env.SavingServer("api/request", "api/request/mdevice/", 501));
+            Env.Start();
             Env.SignIn();
             var service = new RequestService();
             var request = await service.Create();

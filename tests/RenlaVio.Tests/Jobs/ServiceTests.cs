@@ -12,8 +12,7 @@ namespace RenlaVio.Tests
         [Fact]
         public async Task TrayHandsItsLoginToTheServiceWhichSyncsForIt()
         {
-            Env.Start(r => r.Path.StartsWith("api/mdevice/pg:") && !r.Query.Contains("fieldset=")
-                ? HttpResp.Data("{\"req\":[{\"id\":501,\"req_title\":\"From the service\"}]}") : HttpResp.Data("null"));
+            Env.Start();
             Env.SignIn();
             Preferences.SetBoolean("prilatix", "logged", false);
             GrpcUtils.WritePorts();
@@ -35,7 +34,10 @@ namespace RenlaVio.Tests
 
                 await tray.Login();
 
-                Assert.True(Env.WaitFor(() => PrilatixRepository.GetItem<Request>(501) != null));
+                // The records of the server's data file.
+                Assert.True(Env.WaitFor(() => PrilatixRepository.GetItem<Request>(500) != null && PrilatixRepository.GetItem<Company>(40) != null));
+                Assert.Equal("Pump 3 leaks", PrilatixRepository.GetItem<Request>(500).req_title);
+                Assert.Equal("Acme Ltd", PrilatixRepository.GetItem<Company>(40).name);
                 Assert.Equal("apitoken t1", Env.Server.Calls.First(r => r.Path.StartsWith("api/mdevice/pg:1")).Headers["authorization"]);
                 Assert.True(await tray.Logout());
                 Assert.False(Preferences.GetBoolean("prilatix", "logged"));

@@ -9,7 +9,7 @@ namespace RenlaVio.Tests
         [Fact]
         public void PersonalSettingsAreStoredAndSentAndComeBackOnAnotherMachinesFirstSync()
         {
-            Env.Start(r => r.Method == "POST" && r.Path == "api/user/mdevice/settings" ? HttpResp.Data("true") : null);
+            Env.Start();
             Env.SignIn();
             PrilatixRepository.SaveItem(new DbSetting { id = (int)DbSetting.Id.GlobalPerPage, value = "50" });
             PrilatixRepository.SaveItem(new DbSetting { id = (int)DbSetting.Id.RequestSortBy, value = "Request.req_num" });

@@ -10,12 +10,7 @@ namespace RenlaVio.Tests
         [Fact]
         public async Task SignInDownloadsTheConfigurationUnderTheTokenAndIsRestoredOnTheNextStart()
         {
-            Env.Start(r =>
-                r.Path == "api/auth/login" && r.Body.Contains("\"login\":\"tess\"") && r.Body.Contains("\"password\":\"s3cret\"")
-                    ? HttpResp.Data("{\"accessToken\":\"a1\",\"refreshToken\":\"r1\",\"token\":\"t1\",\"user_id\":7}") :
-                r.Path == "api/user/setting/mdevice" ? HttpResp.Data("{\"adminId\":3,\"user\":{\"id\":7,\"name\":\"Tess Tester\"},\"version\":\"3.2.0\"}") :
-                r.Path == "api/user/enum" ? HttpResp.Data("{\"currency\":[{\"id\":1,\"char_code\":\"EUR\",\"symbol\":\"€\"}]}") :
-                r.Path == "api/acl/tree" ? HttpResp.Data("[{\"key\":\"request/record\",\"value\":85}]") : null);
+            Env.Start();
             var server = Env.Server.Host;
             PrilatixApp.Config = null;
 
@@ -33,11 +28,11 @@ namespace RenlaVio.Tests
             Assert.Equal(3, PrilatixApp.Config.AdminId);
             Assert.Equal("€", PrilatixApp.Config.CurrencyById(1));
             Assert.All(Env.Server.Calls.Where(r => r.Path.StartsWith("api/user") || r.Path.StartsWith("api/acl")),
-                r => Assert.Equal("apitoken t1", r.Headers["authorization"]));
+                r => Assert.Equal("apitoken " + tokens.token, r.Headers["authorization"]));
 
             PrilatixApp.Config = null;
             Assert.True(Login.LogIn());
-            Assert.Equal("r1", PrilatixApp.Config.RefreshToken);
+            Assert.Equal(tokens.refreshToken, PrilatixApp.Config.RefreshToken);
             Assert.Equal("s3cret", PrilatixApp.Config.Password);
             Assert.Equal("Tess Tester", PrilatixApp.Config.User.name);
         }

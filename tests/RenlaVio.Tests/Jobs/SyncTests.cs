@@ -1,6 +1,10 @@
+using System;
+using System.IO;
 using System.Linq;
 using Prilatix;
+using RenlaVio.v2.Services;
 using Xunit;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.Tests
 {
@@ -26,6 +30,31 @@ namespace RenlaVio.Tests
             manager.PerformSearch("acme", 0);
             manager.SetSearchResult("acme");
             Assert.Equal("Čerpadlo teče", Assert.Single(manager.SearchItems).req_title);
+        }
+
+        [Fact]
+        public async Task RequestSavedThroughTheServiceComesWithTheNextSyncOfAnotherCacheAndOlderOnesDoNot()
+        {
+            Env.Start();
+            Env.SignIn();
+            System.Threading.Thread.Sleep(1100);
+            var since = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
+            var service = new RequestService();
+            var request = await service.Create();
+            request.NormalizedReqTitle = "Klimatizace kape";
+            var saved = await service.Save(request);
+            Assert.True(saved.Success, saved.Message);
+
+            // The same user on another machine, which last synced before the save.
+            PrilatixApp.AppDataPath = Path.Combine(TestHome.Root, "other-" + Guid.NewGuid().ToString("N"));
+            Env.Reopen();
+            Env.SignIn();
+            Env.Setting(DbSetting.Id.GlobalSyncTime, since);
+            Env.Sync(r => null);
+
+            Assert.Equal("", CdeskSync.SyncError);
+            Assert.Equal("Klimatizace kape", PrilatixRepository.GetItem<Request>(saved.Item.id)?.req_title);
+            Assert.Null(PrilatixRepository.GetItem<Request>(499));
         }
     }
 }

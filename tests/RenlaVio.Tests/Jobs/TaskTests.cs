@@ -10,7 +10,7 @@ namespace RenlaVio.Tests
         [Fact]
         public async Task NewTaskOfARequestIsSavedOnTheServerAndListedUnderMyTasks()
         {
-            Env.Start(Env.SavingServer("api/task", "api/task/mdevice/", 601));
+            Env.Start();
             Env.SignIn();
             var service = new TaskService();
             var task = await service.Create(TaskLink.Request, 501);

@@ -10,7 +10,7 @@ namespace RenlaVio.Tests
         [Fact]
         public async Task WorkOrderMadeFromARequestIsSavedOnTheServerAndListed()
         {
-            Env.Start(Env.SavingServer("api/workorder", "api/workorder/mdevice/", 701));
+            Env.Start();
             Env.SignIn();
             PrilatixRepository.SaveItem(new Request { id = 501, NormalizedReqTitle = "Broken pump", req_text = "Pump 3 leaks" });
             var service = new WorkOrderService();

@@ -15,7 +15,7 @@ namespace RenlaVio.Tests
         [Fact]
         public async Task OfflineSaveKeepsTheDraftLocallyUntilThePendingOnesAreSent()
         {
-            Env.Start(Env.SavingServer("api/request", "api/request/mdevice/", 501));
+            Env.Start();
             Env.SignIn();
             var service = new RequestService();
             var draft = await service.Create();
@@ -60,7 +60,7 @@ namespace RenlaVio.Tests
         [Fact]
         public async Task ConfigurationItemWithoutACategoryIsNotSent()
         {
-            Env.Start(r => HttpResp.Data("{\"id\":5}"));
+            Env.Start();
             Env.SignIn();
             var service = new CmdbService();
             var ci = await service.Create(999);
@@ -74,7 +74,7 @@ namespace RenlaVio.Tests
         [Fact]
         public async Task ApprovalStepNeedsANoteUnlessRevoked()
         {
-            Env.Start(r => r.Method == "PUT" ? HttpResp.Data("true") : HttpResp.Data("{\"id\":31,\"state\":1}"));
+            Env.Start();
             Env.SignIn();
             var approval = new Approval { id = 31 };
             var service = new ApprovalService();
@@ -133,7 +133,7 @@ namespace RenlaVio.Tests
         [Fact]
         public async Task NewPersonCustomerIsNamedLastFirstAndSentWithItsPersonDetails()
         {
-            Env.Start(Env.SavingServer("api/customer", "api/customer/mdevice/", 902, answersRecord: true));
+            Env.Start();
             Env.SignIn();
             var service = new CompanyService();
             var company = await service.Create();

@@ -27,17 +27,15 @@ namespace RenlaVio.Tests
         [Fact]
         public async Task SecondFactorCodeGoesToTheRedirectTargetWithItsCookie()
         {
-            Env.Start(r =>
-                r.Path == "api/auth/login" ? new HttpResp { Status = 302, Headers = { ["Location"] = "/api/auth/tfa/77", ["Set-Cookie"] = "tfa=abc; Path=/" } } :
-                r.Path == "api/auth/tfa/77" && r.Body.Contains("\"code\":\"123456\"") && r.Headers.GetValueOrDefault("Cookie", "").Contains("tfa=abc")
-                    ? HttpResp.Data("{\"accessToken\":\"a2\",\"refreshToken\":\"r2\",\"token\":\"t2\"}") : new HttpResp { Status = 403 });
+            Env.Start();
             var auth = new AuthenticationService();
 
-            var tfa = Assert.Throws<AuthenticationService.TFAException>(() => auth.Authenticate(Env.Server.Host, "tess", "pw", null));
+            var tfa = Assert.Throws<AuthenticationService.TFAException>(() => auth.Authenticate(Env.Server.Host, "mark", "m4rk", null));
+            await Assert.ThrowsAsync<UnauthorizedAccessException>(() => auth.PostTwoFactorCode(tfa.Response, Env.Server.Host, "000000"));
             var tokens = await auth.PostTwoFactorCode(tfa.Response, Env.Server.Host, "123456");
 
-            Assert.Equal(("a2", "r2", "t2"), tokens);
-            await Assert.ThrowsAsync<UnauthorizedAccessException>(() => auth.PostTwoFactorCode(tfa.Response, Env.Server.Host, "000000"));
+            Assert.Equal(8, Env.Server.Store.UserOf(tokens.apiToken));
+            Assert.Contains(Env.Server.Calls, r => r.Path == "api/auth/login/tfa" && r.Headers["Cookie"].Contains("tfa="));
         }
 
         [Fact]
@@ -80,7 +78,7 @@ namespace RenlaVio.Tests
         [Fact]
         public void ServerIsValidOnlyWhenItAnswersTheVersionCheck()
         {
-            Env.Start(r => r.Path == "mdevice.php" && r.Query == "command=getdeviceversion" ? HttpResp.Json("3.2.0") : null);
+            Env.Start();
 
             Assert.True(Connection.ValidateServer(Env.Server.Host));
             Env.Server.Handler = r => HttpResp.Json("");

@@ -73,7 +73,7 @@ namespace RenlaVio.Tests
         [Fact]
         public void NoSyncRunsWhenSignedOut()
         {
-            Env.Start(r => HttpResp.Data("{}"));
+            Env.Start();
             Env.SignIn();
             Preferences.SetBoolean("prilatix", "logged", false);
 
