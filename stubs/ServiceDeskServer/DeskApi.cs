@@ -234,6 +234,13 @@ namespace ServiceDeskServer
             foreach (var kind in Kinds.Where(k => k.GetPath != null && path.StartsWith(k.GetPath + "/") && call.Method == "GET"))
             {
                 var ids = path.Substring(kind.GetPath.Length + 1).Split(',').Select(int.Parse).ToList();
+                // The discussion of a request and the contacts of a company are fetched by their owner's id.
+                var owner = call.QueryValue("fieldset") == "request" && kind.Key == "disc" ? "id_req"
+                    : call.QueryValue("fieldset") == "company" && kind.Key == "cnt" ? "id_company" : null;
+                if (owner != null)
+                {
+                    return Data(new JArray(store.Where(kind.Key, owner, ids[0])));
+                }
                 if (ids.Count > 1)
                 {
                     return Data(new JArray(ids.Select(id => store.Get(kind.Key, id)).Where(r => r != null)));

@@ -21,6 +21,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 
@@ -234,6 +235,12 @@ namespace ServiceDeskServer
                 store.Add(X509CertificateLoader.LoadCertificate(cert.Export(X509ContentType.Cert)));
             }
             return X509CertificateLoader.LoadPkcs12(cert.Export(X509ContentType.Pfx), null);
+        }
+
+        /// <summary>Returns when the process is asked to end (Ctrl+C, SIGTERM).</summary>
+        public void WaitForShutdown()
+        {
+            app.WaitForShutdownAsync().GetAwaiter().GetResult();
         }
 
         public void Dispose()

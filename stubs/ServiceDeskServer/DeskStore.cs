@@ -190,6 +190,17 @@ namespace ServiceDeskServer
             }
         }
 
+        /// <summary>The records whose field holds the value.</summary>
+        public List<JObject> Where(string key, string field, int value)
+        {
+            lock (gate)
+            {
+                return records.TryGetValue(key, out var list)
+                    ? list.Values.Where(r => !r.Deleted && (int?)r.Data[field] == value).Select(r => (JObject)r.Data.DeepClone()).ToList()
+                    : new List<JObject>();
+            }
+        }
+
         public JObject Create(string key, JObject body, int userId, string token)
         {
             JObject saved;

@@ -3,7 +3,6 @@
 // Start: ServiceDeskServer [port] (8443 if none); sign in from the program with 127.0.0.1:port.
 using System;
 using System.IO;
-using System.Threading;
 
 namespace ServiceDeskServer
 {
@@ -16,13 +15,7 @@ namespace ServiceDeskServer
             using var server = new DeskServer(data);
             server.Start(port);
             Console.WriteLine("Service-desk server on https://127.0.0.1:" + server.Port + " (data: " + data + "); Ctrl+C ends it.");
-            var stop = new ManualResetEventSlim();
-            Console.CancelKeyPress += (s, e) =>
-            {
-                e.Cancel = true;
-                stop.Set();
-            };
-            stop.Wait();
+            server.WaitForShutdown();
         }
     }
 }
