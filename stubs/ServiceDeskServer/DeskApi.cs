@@ -1,3 +1,4 @@
+// Part of the stand-in for the service-desk server (see Program.cs).
 // The service-desk server's REST API over DeskStore: sign-in and tokens, the configuration
 // handed at sign-in, the sync, saves, history, files and the calls that act on a record. Every
 // call but the sign-in ones needs a known token ("authorization: apitoken …"), else 401.

@@ -1,3 +1,4 @@
+// Part of the stand-in for the service-desk server (see Program.cs).
 // A call to the service-desk server and its answer, as the server's REST API takes and gives
 // them: the path without the leading slash, the query without the '?', the body as text.
 using System;

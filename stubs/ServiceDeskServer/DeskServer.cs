@@ -1,3 +1,4 @@
+// Part of the stand-in for the service-desk server (see Program.cs).
 // The service-desk server's listener: HTTPS on 127.0.0.1 only, with a self-signed certificate
 // made at start and trusted in the current user's store, the REST API (DeskApi over DeskStore)
 // and the push socket (wss on the same port), which tells the other signed-in clients that a

@@ -1,3 +1,4 @@
+// Part of the stand-in for the service-desk server (see Program.cs).
 // The service-desk server's data, held in memory: loaded from the data file (users and their
 // passwords, server settings, enums, ACL tree, connectors, the records of each kind that the
 // sync brings) and changed by the calls. Every record keeps the time of its last change, which
