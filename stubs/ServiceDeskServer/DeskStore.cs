@@ -128,7 +128,11 @@ namespace ServiceDeskServer
             }
         }
 
-        /// <summary>New tokens for a known refresh token (the old ones end), or null.</summary>
+        /// <summary>
+        /// A new token for a known refresh token, or null. The refresh token lasts as long as the
+        /// sign-in, since each process of the client renews with the one the sign-in stored, and
+        /// the tokens renewed before last until they expire.
+        /// </summary>
         public Session Renew(string refreshToken)
         {
             Session old;
@@ -139,16 +143,17 @@ namespace ServiceDeskServer
                 {
                     return null;
                 }
-                sessions.Remove(old);
             }
-            return OpenSession(old.UserId);
+            return OpenSession(old.UserId, null, refreshToken);
         }
 
+        /// <summary>Ends the sign-in of the token: every token renewed with its refresh token.</summary>
         public void CloseSession(string token)
         {
             lock (gate)
             {
-                sessions.RemoveAll(s => s.Token == token);
+                var refreshToken = sessions.FirstOrDefault(s => s.Token == token)?.RefreshToken;
+                sessions.RemoveAll(s => s.Token == token || s.RefreshToken == refreshToken);
             }
         }
 
