@@ -19,6 +19,7 @@ namespace RenlaVio.Win.Controls
     public class ApprovalStepsBrowserHandler : Eto.Wpf.Forms.WpfFrameworkElement<WebView2, ApprovalStepsBrowser, Eto.Forms.Control.ICallback>, ApprovalStepsBrowser.IHandler
     {
         private CoreWebView2Environment _enviroment;
+        private Task<CoreWebView2Environment> _enviromentTask;
         private ObjectForScriptingHelper objectForScripting;
         private IAuthenticationService authenticationService;
 
@@ -68,7 +69,8 @@ namespace RenlaVio.Win.Controls
             // create environments with matching options.
             var userDataFolder = System.IO.Path.Combine(System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "PRILATIX Desktop client"), "WpfWebView2");
             var webViewOptions = new CoreWebView2EnvironmentOptions("–incognito ");
-            _enviroment = await CoreWebView2Environment.CreateAsync(userDataFolder: userDataFolder, options: webViewOptions);
+            _enviromentTask = CoreWebView2Environment.CreateAsync(userDataFolder: userDataFolder, options: webViewOptions);
+            _enviroment = await _enviromentTask;
             await Control.EnsureCoreWebView2Async(_enviroment);
         }
 
@@ -78,7 +80,7 @@ namespace RenlaVio.Win.Controls
             Control.CoreWebView2InitializationCompleted += Control_CoreWebView2InitializationCompleted;
             // Waits for the core so CoreWebView2 is not null when host objects and filters are
             // added.
-            await Control.EnsureCoreWebView2Async(_enviroment);
+            await Control.EnsureCoreWebView2Async(await _enviromentTask);
             // Page script reaches objectForScripting under the name "mdevice"; Notify calls from
             // script are forwarded as messages to the widget.
             Control.CoreWebView2.AddHostObjectToScript("mdevice", objectForScripting);
@@ -103,7 +105,7 @@ namespace RenlaVio.Win.Controls
         private async void LoadContent()
         {
 
-            await Control.EnsureCoreWebView2Async(_enviroment);
+            await Control.EnsureCoreWebView2Async(await _enviromentTask);
 
             // A null approval clears the view with an empty page.
             if (Approval == null)
@@ -139,8 +141,10 @@ namespace RenlaVio.Win.Controls
 
         private async void CoreWebView2_WebResourceRequested(object sender, CoreWebView2WebResourceRequestedEventArgs e)
         {
-            // The handler is async void, so WebView2 may send the request before the header is set
-            // once an await actually yields.
+            // The handler is async void, so a deferral holds the request until the header is set.
+            var deferral = e.GetDeferral();
+            try
+            {
             if (!await authenticationService.CheckApiToken(Prilatix.Connection.Client.AccessToken))
             {
                 try
@@ -158,6 +162,11 @@ namespace RenlaVio.Win.Controls
                 }
             }
             e.Request.Headers.SetHeader("Authorization", "apitoken " + Prilatix.Connection.Client.AccessToken);
+            }
+            finally
+            {
+                deferral.Complete();
+            }
         }
 
         private void ObjectForScripting_MessageReceived(object sender, string e)
