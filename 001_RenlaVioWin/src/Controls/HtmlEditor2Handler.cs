@@ -24,6 +24,7 @@ namespace RenlaVio.Win.Controls
     public class HtmlEditor2Handler : Eto.Wpf.Forms.WpfFrameworkElement<HtmlEditorWebView, v2.Controls.HtmlEditor, Eto.Forms.Control.ICallback>, v2.Controls.HtmlEditor.IHandler
     {
         private CoreWebView2Environment _enviroment;
+        private Task<CoreWebView2Environment> _enviromentTask;
         private ObjectForScriptingHelper objectForScripting;
         private ScrollTrigger scrollTrigger;
         private IAuthenticationService authenticationService;
@@ -123,7 +124,8 @@ namespace RenlaVio.Win.Controls
 
             string path = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PRILATIX Desktop client"), "WpfWebView2");
             var option = new CoreWebView2EnvironmentOptions("–incognito ");
-            _enviroment = await CoreWebView2Environment.CreateAsync(null, path, option);
+            _enviromentTask = CoreWebView2Environment.CreateAsync(null, path, option);
+            _enviroment = await _enviromentTask;
             try
             {
                 await Control.EnsureCoreWebView2Async(_enviroment);
@@ -169,6 +171,8 @@ namespace RenlaVio.Win.Controls
 
             try
             {
+                if (_enviromentTask != null)
+                    _enviroment = await _enviromentTask;
                 await Control.EnsureCoreWebView2Async(_enviroment);
                 if (Control.CoreWebView2 != null)
                 {
@@ -364,25 +368,28 @@ namespace RenlaVio.Win.Controls
             }
             else if (IsServerRequest(e.Request.Uri))
             {
-                var apiTokenExtendedIsOk = await authenticationService.CheckApiToken(Prilatix.Connection.Client.AccessToken);
-                if (!apiTokenExtendedIsOk)
+                using (e.GetDeferral())
                 {
-                    try
+                    var apiTokenExtendedIsOk = await authenticationService.CheckApiToken(Prilatix.Connection.Client.AccessToken);
+                    if (!apiTokenExtendedIsOk)
                     {
-                        var tokens = authenticationService.RenewTokenAsync(PrilatixApp.Config.RefreshToken);
-                        Prilatix.Connection.Client.AccessToken = tokens.Item3;
+                        try
+                        {
+                            var tokens = authenticationService.RenewTokenAsync(PrilatixApp.Config.RefreshToken);
+                            Prilatix.Connection.Client.AccessToken = tokens.Item3;
+                        }
+                        catch (UnauthorizedAccessException)
+                        {
+                            Prilatix.Login.Logout();
+                        }
+                        catch (Exception ex)
+                        {
+                            PrilatixLogger.Log(nameof(HtmlEditor2Handler), $"Login failed ({ex.Message})");
+                        }
                     }
-                    catch (UnauthorizedAccessException)
-                    {
-                        Prilatix.Login.Logout();
-                    }
-                    catch (Exception ex)
-                    {
-                        PrilatixLogger.Log(nameof(HtmlEditor2Handler), $"Login failed ({ex.Message})");
-                    }
-                }
 
-                e.Request.Headers.SetHeader("Authorization", $"apitoken {Prilatix.Connection.Client.AccessToken}");
+                    e.Request.Headers.SetHeader("Authorization", $"apitoken {Prilatix.Connection.Client.AccessToken}");
+                }
             }
         }
 
