@@ -72,7 +72,15 @@ namespace RenlaVio.Win.Controls
         {
             // Blocks on the script result; ExecuteScriptAsync returns the value JSON-encoded, so a
             // string comes back quoted.
-            return Control.ExecuteScriptAsync("getSelectedHtml();").Result;
+            return WaitForScript(Control.ExecuteScriptAsync("getSelectedHtml();"));
+        }
+
+        private static string WaitForScript(Task<string> task)
+        {
+            var frame = new System.Windows.Threading.DispatcherFrame();
+            task.ContinueWith(t => frame.Continue = false, TaskScheduler.Default);
+            System.Windows.Threading.Dispatcher.PushFrame(frame);
+            return task.Result;
         }
 
         private async void CoreWebView2_NavigationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)
@@ -182,11 +190,10 @@ namespace RenlaVio.Win.Controls
             get
             {
                 string res = "";
-                // Invoke returns at the first await of the async lambda, so the script result may
-                // not yet be in res when the getter returns.
-                Eto.Forms.Application.Instance.Invoke(async () =>
+                // Invoke waits on the UI thread, pumping messages, until the script result is in res.
+                Eto.Forms.Application.Instance.Invoke(() =>
                 {
-                    res = await Control.ExecuteScriptAsync("getHtml();");
+                    res = WaitForScript(Control.ExecuteScriptAsync("getHtml();"));
                 });
                 return res;
             }
@@ -206,11 +213,11 @@ namespace RenlaVio.Win.Controls
         public void ExecuteScriptWithResult(string script, Action<string> action)
         {
             string res = "";
-            // Runs getHtml regardless of the script argument, with the same early-return timing as
-            // the Content getter.
-            Eto.Forms.Application.Instance.Invoke(async () =>
+            // Runs getHtml regardless of the script argument, and waits for its result as the
+            // Content getter does.
+            Eto.Forms.Application.Instance.Invoke(() =>
             {
-                res = await Control.ExecuteScriptAsync("getHtml();");
+                res = WaitForScript(Control.ExecuteScriptAsync("getHtml();"));
             });
             action?.Invoke(res);
         }
