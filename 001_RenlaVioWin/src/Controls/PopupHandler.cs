@@ -122,13 +122,11 @@ namespace RenlaVio.Win.Controls
 
                 if (Eto.Forms.Application.Instance.Handler is PrilatixApplicationHandler h)
                 {
-                    // Clears the app-wide popup on any close, even when the stored popup is a
-                    // different one.
-                    if (h.Popup != null)
+                    // Clears the app-wide popup only when the stored popup is this one.
+                    if (h.Popup == this)
                     {
-                        h.Popup.IsOpen = false;
+                        h.Popup = null;
                     }
-                    h.Popup = null;
                 }
 
                 if (Handler is PopupHandler wpfpopuphandler)
@@ -153,9 +151,13 @@ namespace RenlaVio.Win.Controls
                     // detection and placement start from the outermost WPF element of the Eto
                     // control.
                     var fe = ef.ContainerControl;
+                    if (Control.PlacementTarget != null)
+                    {
+                        Interaction.GetTriggers(Control.PlacementTarget).Remove(this.trigger);
+                    }
                     Control.PlacementTarget = fe;
-                    // Each assignment adds the same trigger to the new target. Earlier targets
-                    // keep it attached.
+                    // Each assignment moves the same trigger to the new target. The previous
+                    // target no longer keeps it.
                     Interaction.GetTriggers(fe).Add(this.trigger);
                 }
 
