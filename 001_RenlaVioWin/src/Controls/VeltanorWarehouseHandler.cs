@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using Prilatix;
 using Control = System.Windows.Controls.Control;
 
@@ -20,6 +21,7 @@ namespace RenlaVio.Win.Controls
         public override Eto.Drawing.Color BackgroundColor { get; set; }
         protected override bool DisposeControl => true;
         private CoreWebView2Environment _enviroment;
+        private Task<CoreWebView2Environment> _enviromentTask;
         private MemoryStream postDataStream;
 
         /// <summary>
@@ -40,7 +42,8 @@ namespace RenlaVio.Win.Controls
 
             var userDataFolder = System.IO.Path.Combine(System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "PRILATIX Desktop client"), "WpfWebView2");
             var webViewOptions = new CoreWebView2EnvironmentOptions("–incognito ");
-            _enviroment = await CoreWebView2Environment.CreateAsync(userDataFolder: userDataFolder, options: webViewOptions);
+            _enviromentTask = CoreWebView2Environment.CreateAsync(userDataFolder: userDataFolder, options: webViewOptions);
+            _enviroment = await _enviromentTask;
             await Control.EnsureCoreWebView2Async(_enviroment);
         }
 
@@ -48,7 +51,7 @@ namespace RenlaVio.Win.Controls
         {
             base.OnLoad(e);
             Control.CoreWebView2InitializationCompleted += Control_CoreWebView2InitializationCompleted;
-            await Control.EnsureCoreWebView2Async(_enviroment);
+            await Control.EnsureCoreWebView2Async(await _enviromentTask);
             Control.CoreWebView2.AddWebResourceRequestedFilter(Connection.GetServerProtocol(PrilatixApp.Config.Server, false) + "*", CoreWebView2WebResourceContext.All);
             Control.CoreWebView2.WebResourceRequested += CoreWebView2_WebResourceRequested;
             Control.CoreWebView2.NavigationStarting += Control_NavigationStarting;
