@@ -24,7 +24,7 @@ namespace RenlaVio.Win
                 // other's cell style.
                 Style cellStyle = new Style(typeof(DataGridCell));
                 cellStyle.Setters.Add(new Setter(Control.BackgroundProperty, new SolidColorBrush(Color.FromRgb(255, 255, 255))));
-                cellStyle.Setters.Add(new Setter(Control.ForegroundProperty, new SolidColorBrush(Color.FromRgb(255, 255, 255))));
+                cellStyle.Setters.Add(new Setter(Control.ForegroundProperty, new SolidColorBrush(Color.FromRgb(58, 58, 58))));
                 cellStyle.Setters.Add(new Setter(Control.BorderThicknessProperty, new Thickness(1)));
                 cellStyle.Setters.Add(new Setter(Control.BorderBrushProperty, Brushes.WhiteSmoke));
                 // Replaces any cell style the column had, so combining this with another
