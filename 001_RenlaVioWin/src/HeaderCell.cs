@@ -17,6 +17,8 @@ namespace RenlaVio.Win
 
         private FrameworkElementFactory image;
         private FrameworkElementFactory text;
+        // Holds the current sort icon; the header image binds to it so it can change after sealing.
+        private readonly Image iconSource = new Image();
 
 
         public HeaderCell(CdeskListBox listBoxWidget, PrilatixColumn column) : base(typeof(StackPanel))
@@ -41,6 +43,7 @@ namespace RenlaVio.Win
             text.SetValue(TextBlock.HorizontalAlignmentProperty, HorizontalAlignment.Stretch);
 
             image = new FrameworkElementFactory(typeof(Image));
+            image.SetBinding(Image.SourceProperty, new System.Windows.Data.Binding("Source") { Source = iconSource });
             AppendChild(text);
             AppendChild(image);
 
@@ -66,16 +69,16 @@ namespace RenlaVio.Win
                 {
                     if (listBoxWidget.SortOrder.value == "asc")
                     {
-                        image.SetValue(Image.SourceProperty, PrilatixForm.Main.SortUpIcon.ToWpf());
+                        iconSource.Source = PrilatixForm.Main.SortUpIcon.ToWpf();
                     }
                     else
                     {
-                        image.SetValue(Image.SourceProperty, PrilatixForm.Main.SortDownIcon.ToWpf());
+                        iconSource.Source = PrilatixForm.Main.SortDownIcon.ToWpf();
                     }
                 }
                 else
                 {
-                    image.SetValue(Image.SourceProperty, null);
+                    iconSource.Source = null;
                 }
             }
             catch
