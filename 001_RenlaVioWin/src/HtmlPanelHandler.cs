@@ -47,8 +47,7 @@ namespace RenlaVio.Win
 
         private void ChangeTextColor()
         {         
-            Stylesheet = Stylesheet.Replace("#color#", TextColor.ToHex(true));
-            Control.BaseStylesheet = Stylesheet;                    
+            Control.BaseStylesheet = Stylesheet.Replace("#color#", TextColor.ToHex(true));
         }
 
         protected override void Initialize()
