@@ -25,11 +25,12 @@ namespace RenlaVio.Win
             {
                 PrilatixGrid? grid = handler.Widget as PrilatixGrid;
                 // Comparing to true also treats a null flag as not reloading.
-                if (grid != null && grid.IsDataSetReloading == true)
+                if (grid != null && grid.IsDataSetReloading == true
+                    && !double.IsInfinity(constraint.Width) && !double.IsInfinity(constraint.Height))
                 {
                     // While the data set reloads, report the offered size without measuring
                     // children, so each reload step avoids a full measure pass; an infinite
-                    // constraint would be returned unchanged.
+                    // constraint falls through to a full measure instead.
                     return constraint;
                 }
             }
