@@ -49,6 +49,7 @@ namespace RenlaVio.Win
             this.AppendChild(cdef1);
             this.AppendChild(cdef2);
             this.AppendChild(cdef3);
+            this.AppendChild(cdef4);
 
             FrameworkElementFactory rdef1 = new FrameworkElementFactory(typeof(RowDefinition));
             this.AppendChild(rdef1);
