@@ -310,9 +310,11 @@ namespace RenlaVio.Win
         public void TakeScreenshot(Eto.Forms.Control control, string path)
         {
             var desktopSource = control.ToNative();
-            // Renders at 96 DPI from the element's Width and Height. The PNG therefore has
-            // device-independent size, whatever the screen scaling.
-            RenderTargetBitmap rtb = new RenderTargetBitmap((int)desktopSource.Width, (int)desktopSource.Height, 96d, 96d, System.Windows.Media.PixelFormats.Pbgra32);
+            // Renders at 96 DPI from the element's Width and Height, or its actual size when they
+            // are auto. The PNG therefore has device-independent size, whatever the screen scaling.
+            double renderWidth = double.IsNaN(desktopSource.Width) ? desktopSource.ActualWidth : desktopSource.Width;
+            double renderHeight = double.IsNaN(desktopSource.Height) ? desktopSource.ActualHeight : desktopSource.Height;
+            RenderTargetBitmap rtb = new RenderTargetBitmap((int)renderWidth, (int)renderHeight, 96d, 96d, System.Windows.Media.PixelFormats.Pbgra32);
             rtb.Render(desktopSource);
             PngBitmapEncoder encoder = new PngBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(rtb));
