@@ -193,6 +193,11 @@ namespace RenlaVio.Win
             this.Control.Columns.CollectionChanged += Columns_CollectionChanged;
             this.Control.IsKeyboardFocusWithinChanged += Control_IsKeyboardFocusWithinChanged;
             this.Control.IsVisibleChanged += Control_IsVisibleChanged;
+            if (_scrollView != null)
+            {
+                _scrollView.ScrollChanged -= ScrollView_ScrollChanged;
+                _scrollView.ScrollChanged += ScrollView_ScrollChanged;
+            }
 
         }
 
@@ -302,7 +307,7 @@ namespace RenlaVio.Win
                     {
                         if (bgrid.LastFocus == PrilatixGridBase.FocusedGrid.ContentCellGrid)
                         {
-                            if (gridView.ScrollView != null && gridView.ScrollView.HorizontalOffset != e.HorizontalChange)
+                            if (gridView.ScrollView != null && gridView.ScrollView.HorizontalOffset != e.HorizontalOffset)
                             {
                                 gridView.ScrollView.ScrollToHorizontalOffset(e.HorizontalOffset);
                             }                            
@@ -332,7 +337,7 @@ namespace RenlaVio.Win
                     {
                         if (hgrid1.ContentGrid.LastFocus == PrilatixGridBase.FocusedGrid.HeaderCellGrid)
                         {
-                            if (gridView.ScrollView != null && gridView.ScrollView.HorizontalOffset != e.HorizontalChange)
+                            if (gridView.ScrollView != null && gridView.ScrollView.HorizontalOffset != e.HorizontalOffset)
                             {
                                 gridView.ScrollView.ScrollToHorizontalOffset(e.HorizontalOffset);
                             }
@@ -431,7 +436,7 @@ namespace RenlaVio.Win
                     {
                         var index = this.Control.Columns.IndexOf(header.Column);
 
-                        if (Widget.Columns[index] is PrilatixGridColumn det)
+                        if (index >= 0 && Widget.Columns[index] is PrilatixGridColumn det)
                         {
                             cGrid.ColumnHeaderRighClick(det);
                         }
@@ -556,7 +561,7 @@ namespace RenlaVio.Win
                     {
                         var index = this.Control.Columns.IndexOf(header.Column);
 
-                        if (Widget.Columns[index] is PrilatixGridColumn cCol)
+                        if (index >= 0 && Widget.Columns[index] is PrilatixGridColumn cCol)
                         {
                             // inWidthChange is set by the ActualWidth listener, so a release after
                             // any width change counts as a resize. Both branches clear the flag
@@ -571,7 +576,8 @@ namespace RenlaVio.Win
                                     header.Column.Width = 50;
                                 }
 
-                                cCol.ColumnConfig.Width = (int)header.Column.ActualWidth;
+                                if (cCol.ColumnConfig != null)
+                                    cCol.ColumnConfig.Width = (int)header.Column.ActualWidth;
                                 
                                 ((prilatixGrid.Handler as PrilatixGridView).Control.Columns.FirstOrDefault(arg => arg.DisplayIndex == header.DisplayIndex)).Width = header.Column.ActualWidth;
 
