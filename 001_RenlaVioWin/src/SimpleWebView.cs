@@ -74,8 +74,8 @@ namespace RenlaVio.Win
         private void WebBrowser_Navigated(object sender, WebBrowserNavigatedEventArgs e)
         {
             // Releases any NavigateTo calls waiting on the login navigation. resetEvent is created
-            // only in Login, so a navigation before Login finds it null.
-            resetEvent.Set();
+            // only in Login, so a navigation before Login finds it null and releases nothing.
+            resetEvent?.Set();
             HideScriptErrors(webBrowser, true);
         }
         protected override void Dispose(bool disposing)
@@ -254,7 +254,7 @@ namespace RenlaVio.Win
 
         private void WebBrowser_Navigated(object sender, System.Windows.Navigation.NavigationEventArgs e)
         {
-            resetEvent.Set();
+            resetEvent?.Set();
             HtmlEditorWebBrowser.HideScriptErrors(Control, true);
             InitScripting();
         }
