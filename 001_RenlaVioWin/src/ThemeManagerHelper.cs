@@ -20,7 +20,9 @@ namespace RenlaVio.Win
             String output = "";
             var overrides = new ResourceDictionary();
             var checkboxforeground_override = new List<String>();
-            foreach (var k in darkTheme.Keys)
+            var keys = new object[darkTheme.Keys.Count];
+            darkTheme.Keys.CopyTo(keys, 0);
+            foreach (var k in keys)
             {
                 output += k.ToString() + ": " + darkTheme[k] + "\r";
                 // Brush values compare by their "#AARRGGBB" text, so only fully opaque #252525
