@@ -24,9 +24,9 @@ namespace RenlaVio.Win
 			{
 				System.Windows.Style s = new System.Windows.Style(typeof(DataGridCell));
 				s.Setters.Add(new Setter(System.Windows.Controls.Control.BackgroundProperty, new SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 255, 255))));
-				// Foreground is white on a white background, so unselected cell text does not show
-				// unless a template overrides it.
-				s.Setters.Add(new Setter(System.Windows.Controls.Control.ForegroundProperty, new SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 255, 255))));
+				// Foreground uses the same dark grey as the header text, so unselected cell text
+				// shows on the white background.
+				s.Setters.Add(new Setter(System.Windows.Controls.Control.ForegroundProperty, new SolidColorBrush(System.Windows.Media.Color.FromRgb(58, 58, 58))));
 				s.Setters.Add(new Setter(System.Windows.Controls.Control.BorderThicknessProperty, new Thickness(0)));
 				s.Setters.Add(new Setter(System.Windows.Controls.Control.BorderBrushProperty, Brushes.WhiteSmoke));
 				// Selection trigger: a selected cell switches to orange with white text, which
