@@ -865,7 +865,7 @@ namespace Prilatix
         public static bool Access(int rights, Action action, bool overrideAdmin = false) {
             // This check runs before the switch, so for an administrator without the override the
             // rights value is never looked at.
-            if(PrilatixApp.Config.User.Is_admin && !overrideAdmin) {
+            if(PrilatixApp.Config?.User != null && PrilatixApp.Config.User.Is_admin && !overrideAdmin) {
                 return true;
             }
             switch (action) {
@@ -911,9 +911,9 @@ namespace Prilatix
                 return false;
 
             // If several entries share the key, only the first one in stored order counts.
-            // overrideAdmin is passed as false, which is harmless here because the administrator
-            // case has already returned above.
-            return Access(acls.First().value, action, false);
+            // overrideAdmin is passed on, so an administrator who set it is decided from the bits
+            // alone.
+            return Access(acls.First().value, action, overrideAdmin);
         }
 
         /// <summary>
