@@ -321,7 +321,7 @@ namespace Prilatix
         private static TextColumn GenerateItMonitoringColumn(string key, Func<object, object> getVal)
         {
             return new TextColumn("CmdbCi." + key, Language.Translate(key), getVal, true)
-            { ServerColKey = "cm_email", Enabled = false, FilterType = FilterType.String, DataType = DataType.String, CM_IT_MONITORING = true };
+            { ServerColKey = key, Enabled = false, FilterType = FilterType.String, DataType = DataType.String, CM_IT_MONITORING = true };
         }
         /// <summary>
         /// Builds the plain-text preview for a discussion tooltip. Any failure gives an empty
