@@ -247,6 +247,7 @@ namespace Prilatix
             /// {"params":{"where_id":"1"},"path":"customer"}
             /// </summary>
             [JsonProperty("params")]
+            [JsonConverter(typeof(JsonConverterObjectToString))]
             public string _params { get; set; }
 
             public int module_id { get; set; }
@@ -408,7 +409,7 @@ namespace Prilatix
                 if (item != null)
                 {
                     apipath_id = item.apipath_id;
-                    apipath = item.apipath_custom;
+                    apipath = item.apipath_custom ?? "";
                     apipath_params = item.apipath_params;
                 }
             }
@@ -561,7 +562,7 @@ namespace Prilatix
                             showobj = false;
                         break;
                     case "OR":
-                        if (!showobj)
+                        if (showobj)
                             showobj = CheckConditionGroup(condition.query, valueMap);
                         else
                             showobj = true;
@@ -654,8 +655,7 @@ namespace Prilatix
                         {
                             foreach (var item in arr)
                             {
-                                showobj = ParseInt(item) == ParseInt(condition.q);
-                                if (showobj)
+                                if (ParseInt(item) == ParseInt(condition.q))
                                 {
                                     showobj = false; break;
                                 }
@@ -860,13 +860,13 @@ namespace Prilatix
 
             if (!String.IsNullOrEmpty(apipath_custom))
             {
-                if (Regex.IsMatch(apipath_custom, "/^customer(\\/.*)?$/"))
+                if (Regex.IsMatch(apipath_custom, "^customer(\\/.*)?$"))
                     return IDX_COMPANY;
-                if (Regex.IsMatch(apipath_custom, "/^cmdb\\/(.*\\/)?ci$/"))
+                if (Regex.IsMatch(apipath_custom, "^cmdb\\/(.*\\/)?ci$"))
                     return IDX_CMDB_CI;
-                if (Regex.IsMatch(apipath_custom, "/^user(\\/.*)?$/"))
+                if (Regex.IsMatch(apipath_custom, "^user(\\/.*)?$"))
                     return IDX_USER;
-                if (Regex.IsMatch(apipath_custom, "'/^contact(\\/.*)?$/"))
+                if (Regex.IsMatch(apipath_custom, "^contact(\\/.*)?$"))
                     return IDX_CONTACT;
             }
 
