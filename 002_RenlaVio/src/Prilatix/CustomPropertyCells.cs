@@ -840,7 +840,7 @@ namespace Prilatix {
                 StrValue = view => view.Data?.ToString(),
                 LoadAction = (obj) => {
                     (obj as FormCell.IView).Data =
-                        baseProperty.value == null ? "" : baseProperty.value.ToString();
+                        baseProperty.value == null ? "" : baseProperty.value.ToString().ToLower();
                     (obj as FormCell.IView).DataSet = TristateItems;
                 },
                 SaveAction = obj => {
