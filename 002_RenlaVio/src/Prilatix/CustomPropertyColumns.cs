@@ -216,7 +216,7 @@ namespace Prilatix
                     // An API value stored as text is split on commas into ids, e.g. "4,9" gives
                     // [4, 9]; a non-numeric part throws FormatException, which is not caught here.
                     if (basePropertyColumn.basetype_id == (int)CustomProperty.PropertyTypes.API && value is string text)
-                        return text.Split(",").Select(int.Parse).ToList();
+                        return text.Split(",", StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList();
                     if (basePropertyColumn.basetype_id == (int)CustomProperty.PropertyTypes.API && value is IEnumerable<int> ids)
                         return ids;
                 }
