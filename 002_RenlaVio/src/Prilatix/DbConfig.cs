@@ -88,8 +88,9 @@ namespace Prilatix
                     catch
                     {
                         // This fallback depends on User, which is itself null when the user row
-                        // cannot be read. The resulting exception is not caught here.
-                        _adminCompanyId = PrilatixRepository.GetItem<User>(User.id_parent).id_company;
+                        // cannot be read. In that case the value stays unloaded.
+                        if (User != null)
+                            _adminCompanyId = PrilatixRepository.GetItem<User>(User.id_parent).id_company;
                     }
                 }
                 return _adminCompanyId;
@@ -130,7 +131,7 @@ namespace Prilatix
                     }
                     catch
                     {
-                        _adminId = User.id_parent;
+                        _adminId = User?.id_parent ?? -1;
                     }
                 }
                 return _adminId;
@@ -610,8 +611,8 @@ namespace Prilatix
                         }
 
                         // This runs whether or not the fetch returned anything, so a null result
-                        // throws here instead of producing a cached value.
-                        _globalSettings = newSett.globalSettings;
+                        // leaves the settings null and the next read tries again.
+                        _globalSettings = newSett?.globalSettings;
 
 
                     }
