@@ -21,6 +21,8 @@ namespace Prilatix
                 bool write = Acl.Access(Acl.Modules.request_discussion_internal, Acl.Action.Read, false);
                 bool read = Acl.Access(Acl.Modules.request_discussion_customer, Acl.Action.Read, false);
 
+                if (!read && !write)
+                    return new List<Discussion>();
                 if (read && !write)
                 {
                     return PrilatixRepository.Query<Discussion>("SELECT * FROM Discussion WHERE id_req = ? AND type != ?  ORDER BY insert_date DESC", id_req, "I").ToList();
@@ -164,7 +166,7 @@ namespace Prilatix
         private static void LoadUser(Action<ValroRo.InovaObject> addTokenAct, int user_id, bool locked)
         {
             var user = PrilatixRepository.GetItem<User>(user_id);
-            if (String.IsNullOrEmpty(user.email))
+            if (user == null || String.IsNullOrEmpty(user.email))
                 return;
             var token = new ValroRo.InovaObject
             {
@@ -246,8 +248,10 @@ namespace Prilatix
                     try
                     {
                         if ((bool)token.customFields["deleted"])
+                        {
                             discussion.send_to.deleted.Add(item);
-                        continue;
+                            continue;
+                        }
                     }
                     catch
                     {
