@@ -117,7 +117,7 @@ namespace Prilatix
             var items = GetByEnumNameId(10, false, inUse, null, "char_code");
             if (inUse && items.Where(arg => (string)arg.id == current).ToList().Count == 0)
             {
-                items.AddRange(GetByEnumNameId(10, false, false, current, "char_code"));
+                items.AddRange(GetByEnumNameId(10, false, false, current ?? "", "char_code"));
             }
             return items;
         }
