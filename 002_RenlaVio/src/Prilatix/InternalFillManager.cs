@@ -589,8 +589,8 @@ namespace Prilatix
 			return PrilatixRepository.Query<CalendarEvent>
 				($"SELECT DISTINCT Task.id, Task.name, Task.num, Task.fullday, Task.valid_from as start_date, Task.valid_to as end_date, Company.customer as company, 'T' as type " +
 				$" FROM Task LEFT JOIN Company ON Task.company_id = Company.id " +
-				$"WHERE {statusCond} {meCondition} ( strftime('%Y-%m-%d',datetime('"+ (new DateTime(mYear, m, d, 0, 0, 0).ToString("yyyy-MM-dd HH:mm:ss")) +"'))  BETWEEN strftime('%Y-%m-%d',Task.valid_from) AND strftime('%Y-%m-%d',Task.valid_to) ) OR " +
-				$" (  strftime('%Y-%m-%d',datetime('" + (new DateTime(mYear, m, d, 0, 0, 0).ToString("yyyy-MM-dd HH:mm:ss")) + "')) =  strftime('%Y-%m-%d',Task.valid_from) )"+
+				$"WHERE {statusCond} {meCondition} ( ( strftime('%Y-%m-%d',datetime('"+ (new DateTime(mYear, m, d, 0, 0, 0).ToString("yyyy-MM-dd HH:mm:ss")) +"'))  BETWEEN strftime('%Y-%m-%d',Task.valid_from) AND strftime('%Y-%m-%d',Task.valid_to) ) OR " +
+				$" (  strftime('%Y-%m-%d',datetime('" + (new DateTime(mYear, m, d, 0, 0, 0).ToString("yyyy-MM-dd HH:mm:ss")) + "')) =  strftime('%Y-%m-%d',Task.valid_from) ) )"+
 				$" ",
 				mYear.ToString(), month, day);
 		}
@@ -610,17 +610,17 @@ namespace Prilatix
 			{
 				meCondition = " AND ( solver_id = " + PrilatixApp.Config.User.id + " OR other_solvers_blob LIKE '%" + PrilatixApp.Config.User.id + "%') ";
 			}
-			// The two ? placeholders are bound to the year and the two-digit month. Year and month
-			// are each checked against their own range, and full-day tasks that start in the month
-			// are also returned.
+			// The ? placeholder is bound to the year and the two-digit month as "yyyy-MM", which is
+			// checked against the range of valid_from and valid_to months, and full-day tasks that
+			// start in the month are also returned.
 			return PrilatixRepository.Query<CalendarEvent>
 				($"SELECT DISTINCT Task.id, Task.name, Task.num, Task.fullday, Task.valid_from as start_date, Task.valid_to as end_date, Company.customer as company, 'T' as type " +
 				$" FROM Task LEFT JOIN Company ON Task.company_id = Company.id " +
 				$"WHERE Task.status != {closedStatus}" +
-				$" {meCondition} AND ( (? BETWEEN strftime('%Y', Task.valid_from) AND strftime('%Y', Task.valid_to))  AND (? BETWEEN strftime('%m', Task.valid_from) AND strftime('%m', Task.valid_to)) ) OR " +
-				$" ( (strftime('%Y', Task.valid_from) = '{mYear}' AND strftime('%m', Task.valid_from) = '{month}') AND Task.fullday=1  )" +
+				$" {meCondition} AND ( (? BETWEEN strftime('%Y-%m', Task.valid_from) AND strftime('%Y-%m', Task.valid_to)) OR " +
+				$" ( (strftime('%Y', Task.valid_from) = '{mYear}' AND strftime('%m', Task.valid_from) = '{month}') AND Task.fullday=1  ) )" +
 				$" ",
-				mYear.ToString(), month);
+				mYear.ToString() + "-" + month);
 		}
 
 	}
