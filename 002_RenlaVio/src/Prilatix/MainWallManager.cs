@@ -112,7 +112,7 @@ namespace Prilatix
             Dictionary<string, List<string>> clauses = new Dictionary<string, List<string>>();
             // Lowercasing and removing diacritics before the split make terms that differ only in
             // case or accents land on the same clause key.
-            searchFor = searchFor.ToLower();
+            searchFor = (searchFor ?? "").ToLower();
             searchFor = StringUtils.RemoveDiacritics(searchFor);
 
             //SPLIT STRING - izdvajanje "ovako napisanih" cijelih stringova
