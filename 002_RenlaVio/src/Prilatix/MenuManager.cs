@@ -111,10 +111,8 @@ namespace Prilatix
                     // Activity.
                     switch (Convert.ToInt32(setting))
                     {
-                        // Activity, Notification, Stopwatch, Discussion and CmdbCi are returned
-                        // without any check. Sections adds Discussion and CmdbCi only under
-                        // permission checks, so these two can be restored even when the menu does
-                        // not list them.
+                        // Activity, Notification and Stopwatch are returned without any check.
+                        // Discussion and CmdbCi use the same permission checks as Sections.
                         case (int)Section.Activity: return Section.Activity;
 
                         case (int)Section.Calendar:
@@ -167,10 +165,12 @@ namespace Prilatix
                             break;
                         
                             case (int)Section.Discussion:
-                            return Section.Discussion;
+                            if (Acl.Access(Acl.Modules.request, Acl.Action.Read) && PrilatixApp.Config.GlobalSettings.request.enabled && Acl.Access(Acl.Modules.request_tab_discussion, Acl.Action.Read)) { return Section.Discussion; }
+                            break;
                            
                         case (int)Section.CmdbCi:
-                            return Section.CmdbCi;
+                            if (Acl.Access(Acl.Modules.cmdb_ci, Acl.Action.Read)) { return Section.CmdbCi; }
+                            break;
                     }
                     // Any saved section that is not listed above, or whose permission or feature
                     // check fails, falls back to Activity. Activity needs no permission check, so
