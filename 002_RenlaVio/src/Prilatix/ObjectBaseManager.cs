@@ -246,6 +246,11 @@ namespace Prilatix
 
         private List<KeyValuePair<FormCell.Section, List<FormCell>>> getDicAsList(Dictionary<FormCell.Section, List<FormCell>> dic)
         {
+            if (dic == null)
+            {
+                return new List<KeyValuePair<FormCell.Section, List<FormCell>>>();
+            }
+
             try
             {
                 return dic.ToList();
