@@ -116,6 +116,8 @@ namespace Prilatix
                     {
                         foreach (var customPropertyValue in customProperty.values)
                         {
+                            if (customPropertyValue.baseproperties == null)
+                                continue;
                             foreach (var customPropertyBaseProperty in customPropertyValue.baseproperties)
                             {
                                 itemProperty.id = objId;
@@ -532,7 +534,7 @@ namespace Prilatix
                                 // Relation values stored as text such as "3,7" give [3, 7]. A part
                                 // that is not an integer throws out of GetId, because nothing here
                                 // catches it.
-                                return strVar.Split(",").Select(int.Parse).ToList();
+                                return strVar.Split(",", StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList();
                             }
                         }
 
