@@ -729,7 +729,7 @@ namespace Prilatix
                 // one. Any failure is silently ignored.
                 if (!DbStatic.IsInTransaction)
                 {
-                    DbStatic.Execute("BEGIN CONCURENT;");
+                    DbStatic.BeginTransaction();
                 }
             }
             catch { }
