@@ -104,7 +104,7 @@ namespace Prilatix {
         [JsonProperty("name"), Ignore, DeserializeAs(Name = "name")]
         public string NormalizedName
         {
-            get { return this.name_nd; }
+            get { return this.name; }
             set
             {
                 this.name_nd = StringUtils.RemoveDiacritics(value);
