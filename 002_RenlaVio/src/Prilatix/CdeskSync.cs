@@ -930,7 +930,7 @@ namespace Prilatix
 
 				// Call next page
 				pages++;
-				sync = ApiPortal.Get<ApiPortal.MdeviceSyncRighs>($"api/mdevice/pg:{pages}/pp:{perpage}", "", "fieldset=visible");
+				sync = ApiPortal.Get<ApiPortal.MdeviceSyncRighs>($"api/mdevice/pg:{pages}/pp:{perpage}", deletedOnly ? timefrom : "", $"fieldset={sFieldset}", cancelationToken: cancelationToken);
 			}
 
 			if (isAbortRequested)
