@@ -188,7 +188,7 @@ namespace Prilatix
                         View = new MultiEntryField()
                         {
                             ReturnFullObject = true,
-                            AddNewRecordFunc = (value) => new InovaObject() { id = request.selectedTags?.Count > 0 ? request.selectedTags.Count * -1 : -100, value = value }
+                            AddNewRecordFunc = (value) => new InovaObject() { id = Math.Min(-100, (request.selectedTags?.Select(arg => ConvertToInt(arg.id)).DefaultIfEmpty(0).Min() ?? 0) - 1), value = value }
                         }
                     };
                 }
