@@ -525,8 +525,8 @@ namespace Prilatix
         if (request.CatalogData != null)
         {
           var catAreaToken = request.CatalogData.GetValue("cat_area_id");
-          RequestCatalog.BaseParams data = JsonConvert.DeserializeObject<RequestCatalog.BaseParams>(catAreaToken.ToString());
-          if (data.restrict == "limited")
+          RequestCatalog.BaseParams data = catAreaToken == null ? null : JsonConvert.DeserializeObject<RequestCatalog.BaseParams>(catAreaToken.ToString());
+          if (data != null && data.restrict == "limited")
           {
             var allowedList = data.allowed;
             useEnum = catData.enumList.enums.Where(arg => allowedList.Contains(arg.id)).ToList();
@@ -2001,10 +2001,6 @@ namespace Prilatix
               return false;
             },
             ReadOnly = (bool formReadOnly) => {
-              if (PrilatixApp.Config.GlobalSettings.request.use_solver_group && request.id_solver == 0)
-              {
-                return false;
-              }
               if (formReadOnly) return true;
               if (IsDisabledByCatalog(request, Solver)) return true;
               if (request.req_status == 12) return true;
