@@ -1393,11 +1393,11 @@ namespace Prilatix
                 CustomTooltip = (arg) => {
                     if (arg is Request request && request.LastAction != null) {
                         // Fill details are shown as they are, without HTML conversion, only
-                        // shortened to 400 characters plus five dots. A null detail throws here,
-                        // outside the try block.
+                        // shortened to 400 characters plus five dots. A null detail is returned
+                        // as it is.
                         if (request.LastAction.type == Request.LastActions.Type.Fill) {
                             var detail = request.LastAction.detail;
-                            if (detail.Length > 405)
+                            if (detail != null && detail.Length > 405)
                             {
                                 detail = detail.Substring(0, 400) + ".....";
                             }
