@@ -219,7 +219,7 @@ namespace Prilatix
                     {
                         id = arg.id,
                         name = string.IsNullOrEmpty(arg.pn) ? arg.name : arg.pn + ", " + arg.name,
-                        quantity = (int)arg.quantity,
+                        quantity = (double)arg.quantity,
                         unit = unit(arg)
                     }).ToList()
                 };
@@ -270,6 +270,13 @@ namespace Prilatix
                 var method = type == ServiceReport.Type.Invoice ? "billing" : "internal";
                 serviceReport = ApiPortal.Get<ServiceReportApiObj>("api/task/servicereport/" + method + "/" + taskId, "");
                 var unsynced = fills.Where(arg => arg.mobile_sync == Enums.ObjectStatus.New).ToList();
+                if (unsynced.Count > 0)
+                {
+                    serviceReport = serviceReport ?? new ServiceReportApiObj();
+                    serviceReport.fulfillments = serviceReport.fulfillments ?? new List<Fulfillment>();
+                    serviceReport.footer = serviceReport.footer ?? new Footer();
+                    serviceReport.footer.materials = serviceReport.footer.materials ?? new List<Material>();
+                }
                 foreach (var fill in unsynced)
                 {
                     addFill(fill);
