@@ -33,7 +33,12 @@ namespace Prilatix.Services
 				// last check said.
 				if (PrilatixApplication.PrilatixInstance != null && !PrilatixApplication.PrilatixInstance.HasInternetConnection)
 				{
-					return _hasConnection = false;
+					if (_hasConnection)
+					{
+						_hasConnection = false;
+						ConnectionChanged?.Invoke(this, false);
+					}
+					return false;
 				}
 				return _hasConnection;
 			}
