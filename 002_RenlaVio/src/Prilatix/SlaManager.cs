@@ -145,7 +145,7 @@ namespace Prilatix
             // A category with no defined values inherits the SLA's base list.
             if (priority_values == null || priority_values.Count == 0)
             {
-                return SlaManager.BasePriorities(sla_id);
+                return cat_type + cat_area > 0 ? SlaManager.BasePriorities(sla_id) : values;
             }
 
             // Names and settings come from the global enum. Only the priorities that have values
@@ -338,9 +338,9 @@ namespace Prilatix
             var days_enabled = new List<int>() { 0, 1, 2, 3, 4, 5, 6 };
 
             int first;
-            // business_days is ordered Sunday first. The walk starts at list position DayOfWeek -
-            // 1, and -1 (Sunday) starts at the first entry.
-            int j = (int)datetime.DayOfWeek - 1;
+            // business_days is ordered Sunday first. The walk starts at list position DayOfWeek,
+            // so Sunday starts at the first entry.
+            int j = (int)datetime.DayOfWeek;
 
             double startTime_sek, dif_startTime_sek;
             long datetime_milisek;
@@ -375,9 +375,10 @@ namespace Prilatix
                                 j = -1;
 
                                 bool holiday = false;
-                                string _date1 = datetime.ToString("d.M");
-                                string _date2 = datetime.ToString("d.M.");
-                                string _date3 = datetime.ToString("d.M.yyyy");
+                                DateTime _day = datetime.AddSeconds(dif_startTime_sek + datetime.TimeOfDay.TotalSeconds - datetime_milisek);
+                                string _date1 = _day.ToString("d.M");
+                                string _date2 = _day.ToString("d.M.");
+                                string _date3 = _day.ToString("d.M.yyyy");
                                 if (holidays != null)
                                 {
                                     foreach (string hol in holidays)
@@ -498,9 +499,10 @@ namespace Prilatix
                                 if (worked)
                                 {
                                     bool holiday = false;
-                                    string _date1 = datetime.ToString("d.M");
-                                    string _date2 = datetime.ToString("d.M.");
-                                    string _date3 = datetime.ToString("d.M.yyyy");
+                                    DateTime _day = datetime.AddSeconds(dif_startTime_sek2 + datetime.TimeOfDay.TotalSeconds - datetime_milisek);
+                                    string _date1 = _day.ToString("d.M");
+                                    string _date2 = _day.ToString("d.M.");
+                                    string _date3 = _day.ToString("d.M.yyyy");
                                     if (holidays != null)
                                     {
                                         foreach (string hol in holidays)
@@ -587,9 +589,10 @@ namespace Prilatix
 
                                 if (worked)
                                 {
-                                    string _date1 = datetime.ToString("d.M");
-                                    string _date2 = datetime.ToString("d.M.");
-                                    string _date3 = datetime.ToString("d.M.yyyy");
+                                    DateTime _day = datetime.AddSeconds(startTime_sek3 + datetime.TimeOfDay.TotalSeconds - datetime_milisek);
+                                    string _date1 = _day.ToString("d.M");
+                                    string _date2 = _day.ToString("d.M.");
+                                    string _date3 = _day.ToString("d.M.yyyy");
                                     if (holidays != null)
                                     {
                                         foreach (string hol in holidays)
@@ -673,9 +676,10 @@ namespace Prilatix
 
                                 if (worked)
                                 {
-                                    string _date1 = datetime.ToString("d.M");
-                                    string _date2 = datetime.ToString("d.M.");
-                                    string _date3 = datetime.ToString("d.M.yyyy");
+                                    DateTime _day = datetime.AddSeconds(startTime_sek4 + datetime.TimeOfDay.TotalSeconds - datetime_milisek);
+                                    string _date1 = _day.ToString("d.M");
+                                    string _date2 = _day.ToString("d.M.");
+                                    string _date3 = _day.ToString("d.M.yyyy");
                                     if (holidays != null)
                                     {
                                         foreach (string hol in holidays)
