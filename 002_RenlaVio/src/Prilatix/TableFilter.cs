@@ -1,5 +1,8 @@
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 using SQLite;
+using System;
+using System.Linq;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 
@@ -51,7 +54,25 @@ namespace Prilatix
 
         public string config_json { get; set; }
 
-        private static JsonSerializerSettings JsonSerializerSettings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects };
+        private static JsonSerializerSettings JsonSerializerSettings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects, SerializationBinder = new ConfigTypeBinder() };
+
+        private class ConfigTypeBinder : DefaultSerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = base.BindToType(assemblyName, typeName);
+                if (!IsAllowed(type))
+                    throw new JsonSerializationException("Type not allowed: " + typeName);
+                return type;
+            }
+
+            private static bool IsAllowed(Type type)
+            {
+                if (type.Assembly == typeof(ColumnsConfig).Assembly || type.Assembly == typeof(TableFilter).Assembly || type.IsPrimitive || type == typeof(string))
+                    return true;
+                return type.IsGenericType && type.Namespace == "System.Collections.Generic" && type.GetGenericArguments().All(IsAllowed);
+            }
+        }
 
         public void SetConfig(ColumnsConfig value)
         {
