@@ -129,15 +129,15 @@ namespace Prilatix
         [Ignore]
         public List<Attachment> files
         {
-            // Cached after the first read; a blob that fails to parse gives an empty list instead
-            // of an exception.
+            // Cached after the first read; an empty blob, the JSON null literal or a blob that fails
+            // to parse gives an empty list.
             get
             {
                 if (_files == null)
                 {
                     try
                     {
-                        _files = JsonConvert.DeserializeObject<List<Attachment>>(files_blob);
+                        _files = JsonConvert.DeserializeObject<List<Attachment>>(files_blob) ?? new List<Attachment>();
                     }
                     catch
                     {
@@ -290,6 +290,7 @@ namespace Prilatix
         public void UploadFiles()
         {
             FileManager.UploadFiles(files);
+            files = files;
             // The blob is written with a direct UPDATE so that only this column changes; the table
             // name comes from the runtime type.
             PrilatixRepository.Execute(@"UPDATE " + GetType().Name + " SET files_blob = ? WHERE id = ?", files_blob, id);
