@@ -1048,13 +1048,13 @@ namespace Prilatix
 
                                 if (task.contract_id > 0)
                                 {
-                                    var contractLNk = PrilatixRepository.GetItem<Contact>(task.contract_id);
+                                    var contractLNk = PrilatixRepository.GetItem<Contract>(task.contract_id);
                                     if (contractLNk == null)
                                     {
-                                        contractLNk = ApiPortal.Get<Contact>("api/contact/mdevice/" + task.contract_id.ToString());
+                                        contractLNk = ApiPortal.Get<Contract>("api/contract/mdevice/" + task.contract_id.ToString());
                                         if (contractLNk != null)
                                         {
-                                            PrilatixRepository.SaveItem<Contact>(contractLNk);
+                                            PrilatixRepository.SaveItem<Contract>(contractLNk);
                                         }
                                     }
                                 }
