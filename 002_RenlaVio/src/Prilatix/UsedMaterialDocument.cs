@@ -73,14 +73,23 @@ namespace Prilatix
                         {
                             // Server values replace local ones, including an id that was temporary
                             // for a New document.
+                            if (mobile_sync == Enums.ObjectStatus.New)
+                            {
+                                UpdateEntriesID(id, response.Data.id);
+                                PrilatixRepository.DeleteItem<UsedMaterialDocument>(id);
+                            }
                             id = response.Data.id;
                             fill_id = response.Data.fill_id;
-                            mobile_sync = Enums.ObjectStatus.Unmodified;
+                            mobile_sync = Enums.ObjectStatus.Edited;
                             AfterSave();
+                            mobile_sync = Enums.ObjectStatus.Unmodified;
                         }
                     }
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    post_error = ex.Message;
+                }
                 finally
                 {
                     PrilatixRepository.SaveItem(this, false, true);
