@@ -10,10 +10,11 @@ namespace Prilatix
         {
             get
             {
-                if (_columns == null)
+                if (_columns != null)
                 {
-                    _columns = new ColumnsConfig() { SortBy = 19001, SortOrder = 19000, ColsId = 19002 };
+                    return _columns;
                 }
+                _columns = new ColumnsConfig() { SortBy = 19001, SortOrder = 19000, ColsId = 19002 };
 
                 // Getters here return an empty string for rows that are not a
                 // UsedMaterialDocumentEntry, or when reading the value throws.
