@@ -345,9 +345,17 @@ namespace Prilatix
 						},
 						SaveAction = (obj) =>
 						{
-							// Non-numeric text throws from Convert.ToInt32, because nothing here
-							// catches it.
-							this.entry.warranty = Convert.ToInt32(obj);
+							// Non-numeric text throws from Convert.ToInt32. Empty text keeps the
+							// current warranty; any other unparsable text raises an alert.
+							try
+							{
+								this.entry.warranty = Convert.ToInt32(obj);
+							}
+							catch
+							{
+								if (!string.IsNullOrEmpty(obj as string))
+									UIThread(() => ShowAlertMsg(Language.Translate("prilatix_wrong_format"), ""));
+							}
 						},
 						View = new RenlaVio.CellEditText(controller, layout)
 					};
