@@ -85,7 +85,7 @@ namespace Prilatix
 			int _category = -1;
 			try
 			{
-				Convert.ToInt32(wall.category);
+				_category = Convert.ToInt32(wall.category);
 			}
 			catch { }
 
@@ -100,7 +100,7 @@ namespace Prilatix
 			int _type = -1;
 			try
 			{
-				Convert.ToInt32(wall.type);
+				_type = Convert.ToInt32(wall.type);
 			}
 			catch { }
 			types = EnumManager.WallTypes(_type, true);
