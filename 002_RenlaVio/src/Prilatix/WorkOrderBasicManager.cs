@@ -638,7 +638,7 @@ namespace Prilatix
                                     // applicant. The view is reloaded on the UI thread.
                                     InitApplicants();
                                     Applicant.View.DataSet = applicants;
-                                    request.applicant = "";
+                                    workOrder.applicant = "";
                                     Applicant.View.Data = 0;
                                     UIThread(Applicant.View.LoadData);
                                 }
