@@ -726,6 +726,11 @@ namespace RenlaVio
                 if (SelectedItems.Count > 0)
                 {
                     RemoveItem("placeholder");
+                    var placeholderPanel = Placeholder.Parent as Panel;
+                    if (placeholderPanel != null)
+                    {
+                        placeholderPanel.Content = null;
+                    }
                 }
                 else
                 {
