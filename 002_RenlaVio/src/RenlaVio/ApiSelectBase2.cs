@@ -285,7 +285,7 @@ namespace RenlaVio
                     {
                         PrilatixApplication.PrilatixInstance.OpenDropdown(comboBox);
                     }
-                    comboBox.SelectedIndex++;
+                    if (comboBox.SelectedIndex < comboBox.Items.Count - 1) { comboBox.SelectedIndex++; }
                     return;
                 case Keys.Enter:
                 case Keys.Tab:
