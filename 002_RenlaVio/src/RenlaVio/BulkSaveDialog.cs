@@ -167,7 +167,7 @@ namespace RenlaVio
                             // Copies a value only where property, value and base property ids all
                             // match; if any lookup finds nothing, the null dereference is caught
                             // and bp keeps the fetched value.
-                            bp.value = cmdbCi.Properties?.Where(arg => arg.id == prop.id).Select(arg => arg.values).FirstOrDefault()
+                            bp.value = cmdbCi.Properties.Where(arg => arg.id == prop.id).Select(arg => arg.values).FirstOrDefault()
                                     .Where(arg => arg.id == val.id).SelectMany(arg => arg.baseproperties)
                                     .FirstOrDefault(arg => arg.id == bp.id)
                                     .value;
