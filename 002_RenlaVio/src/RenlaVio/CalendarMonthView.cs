@@ -177,7 +177,7 @@ namespace RenlaVio
                 {
                     try
                     {
-                        data.Mon = new WeekData.Details { DateTime = data.Sun.DateTime.AddDays(-7) };
+                        data.Mon = new WeekData.Details { DateTime = data.Sun.DateTime.AddDays(-6) };
                     }
                     catch
                     {
