@@ -40,10 +40,12 @@ namespace RenlaVio
             this.tag = tag;
 
             color = ColorHelper.CdeskDark;
-            // TryGetValue leaves color at its default when the key is missing, not at CdeskDark.
+            // color stays at CdeskDark when the key is missing.
             // The catch covers a null color_class key.
             try {
-                ColorHelper.BackgroundColors.TryGetValue(tag.color_class, out color);
+                Color mapped;
+                if (ColorHelper.BackgroundColors.TryGetValue(tag.color_class, out mapped))
+                    color = mapped;
             } catch {
             }
             // Perceived brightness using the 0.299/0.587/0.114 luma weights on 0–255 channels.
