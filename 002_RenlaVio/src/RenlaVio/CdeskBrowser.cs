@@ -90,7 +90,8 @@ namespace RenlaVio
             // Reading WebView here creates and wires the view once; later reads reuse the same
             // instance.
             Content = WebView;
-            ToolBar.Style = "unified";
+            if (ToolBar != null)
+                ToolBar.Style = "unified";
 
             // The resource name must match the embedded resource, otherwise construction fails.
             Icon = new Icon(100f, Bitmap.FromResource("RenlaVio.Resources.Icon-76.png"));
