@@ -36,7 +36,7 @@ namespace RenlaVio
         /// </summary>
         public async Task InitAsync()
         {
-            await Application.Instance.InvokeAsync(async () =>
+            await await Application.Instance.InvokeAsync<Task>(async () =>
             {
                 if (Content == null)
                 {
