@@ -153,7 +153,7 @@ namespace RenlaVio
         /// </summary>
         void CdeskForm_KeyDown(object sender, KeyEventArgs e)
         {
-            if (CdeskTabLayout.SelectedPage.Content is ISectionActions actions)
+            if (CdeskTabLayout.SelectedPage?.Content is ISectionActions actions)
             {
                 try
                 {
@@ -739,7 +739,7 @@ namespace RenlaVio
         {
             Application.Instance.Invoke(() =>
             {
-                if (CdeskTabLayout.SelectedPage.Content is ISectionActions actions)
+                if (CdeskTabLayout.SelectedPage?.Content is ISectionActions actions)
                 {
                     actions.Refresh();
                 }
