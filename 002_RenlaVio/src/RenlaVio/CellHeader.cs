@@ -97,6 +97,7 @@ namespace RenlaVio
                         refreshAction();
                     }
                 };
+                Layout.Add(button, false, false);
             }
             else
             {
