@@ -122,7 +122,7 @@ namespace RenlaVio.Cells.Grid
                         {
                             // For Decimal columns, the row's value is rewritten with '.' in place
                             // of ','. For example, "3,5" becomes "3.5".
-                            row.Value = strValue.Replace(',','.');
+                            row.Value = value = strValue.Replace(',','.');
                         }
                         items.Add(row);
                         prilatixGridColumn.ColumnConfig.QuickFilterRecords.Add(new GridColumnFilterRecord { Operand = row.Operand, Value = value, Operator = row.Operator });
@@ -181,7 +181,7 @@ namespace RenlaVio.Cells.Grid
                     {
                         if (prilatixGridColumn.ColumnConfig.BasePropertyDataType == CustomProperty.PropertyDataType.Decimal)
                         {
-                            row.Value = strValue.Replace(',', '.');
+                            row.Value = value = strValue.Replace(',', '.');
                         }
                         prilatixGridColumn.ColumnConfig.QuickFilterRecords.Add(new GridColumnFilterRecord { Operand = row.Operand, Value = value, Operator = row.Operator });
                         continue;
