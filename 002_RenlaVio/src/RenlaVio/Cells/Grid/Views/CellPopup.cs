@@ -71,7 +71,8 @@ namespace RenlaVio.Cells.Grid.Views
 
             // The popup is at least 250 wide, even for narrow cells.
             Content.Width = Math.Max(250, width);
-            textBox.SelectedText = content;
+            textBox.Text = content;
+            textBox.SelectAll();
             // The placement target is set only once; later calls keep the first target.
             if (PlacementTarget == null)
                 PlacementTarget = relativeTo;
@@ -91,7 +92,8 @@ namespace RenlaVio.Cells.Grid.Views
             PrilatixColumn = RootView?.PrilatixColumn;
             filterBy.Visible = PrilatixColumn != null && PrilatixColumn.DisabledInFilter == false;
             Content.Width = Math.Max(250, width);
-            textBox.SelectedText = content;
+            textBox.Text = content;
+            textBox.SelectAll();
             VerticalOffset = -2;
             IsOpen = true;
             textBox.Focus();
@@ -183,7 +185,7 @@ namespace RenlaVio.Cells.Grid.Views
                 case Prilatix.FilterType.Date:
                     // The date is round-tripped through its string form; text that does not parse
                     // leaves the value null, so no filter is added.
-                    if (DateTime.TryParse(PrilatixColumn.GetData(RootView.Value).ToString(), out DateTime date))
+                    if (DateTime.TryParse(PrilatixColumn.GetData(RootView.Value)?.ToString(), out DateTime date))
                         value = date;
                     break;
                 case Prilatix.FilterType.Object:
