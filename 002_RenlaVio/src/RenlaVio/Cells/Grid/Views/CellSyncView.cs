@@ -317,7 +317,7 @@ namespace RenlaVio.Cells.Grid.Views
             {
                 Enabled = false,
                 MenuText = name,
-                Image = imageView.Image != null ? imageView.Image : offlineObject.GetIcon("s16."),
+                Image = imageView.Image != null ? imageView.Image : offlineObject?.GetIcon("s16."),
             };
 
             var save = new Command((s, w) =>
