@@ -195,6 +195,7 @@ namespace RenlaVio
             try
             {
                 Id_obj               = response.Data.id;
+                Object.id            = response.Data.id;
                 Object.mobile_sync   = Enums.ObjectStatus.Unmodified;
                 Object.PostSave();
 
