@@ -37,6 +37,7 @@ namespace RenlaVio
             }
         }
         private ColumnsConfig ColumnsConfig { get; set; }
+        private List<KeyValuePair<PrilatixColumn, bool>> initialEnabled;
         private string SelectedCols
         {
             get
@@ -75,6 +76,7 @@ namespace RenlaVio
         public ColumnConfigDialog(PrilatixGridBase prilatixGrid)
         {
             ColumnsConfig = prilatixGrid.ColumnsConfig;
+            initialEnabled = ColumnsConfig.Columns.Select(arg => new KeyValuePair<PrilatixColumn, bool>(arg, arg.Enabled)).ToList();
 
             BackgroundColor = ColorHelper.WelvaVik_BackgorundColor;
             ClientSize = new Size(800, 600);
@@ -207,7 +209,9 @@ namespace RenlaVio
                                                         // that ends up in neither list keeps that value and
                                                         // sorts after all numbered columns. This happens
                                                         // when a search filter hides it from the visible
-                                                        // data stores.
+                                                        // data stores, so both search texts are cleared first.
+                                                        enabledSearch.Text = "";
+                                                        disabledSearch.Text = "";
                                                         foreach (var prilatixColumn in ColumnsConfig.Columns)
                                                         {
                                                             prilatixColumn.Order = int.MaxValue;
@@ -261,6 +265,10 @@ namespace RenlaVio
                                                     },
                                                     new Button((s, e) =>
                                                     {
+                                                        foreach (var pair in initialEnabled)
+                                                        {
+                                                            pair.Key.Enabled = pair.Value;
+                                                        }
                                                         Close();
                                                     })
                                                     {Text = Language.Translate("prilatix_default_cancel_lbl"),
