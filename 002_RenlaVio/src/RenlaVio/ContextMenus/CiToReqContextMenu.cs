@@ -91,9 +91,9 @@ namespace RenlaVio.ContextMenus
                             Text = subItem.ReqName,
                             Command = new Command((sender, e) =>
                             {
-                                // Always opens related_request_id, even when the current request
-                                // is on the related side of the relation.
-                                NavigateToRequest(subItem.related_request_id);
+                                // Opens the request on the other side of the relation from the
+                                // current request.
+                                NavigateToRequest(subItem.related_request_id == item.request_id ? subItem.request_id : subItem.related_request_id);
                             })
                         };
                         req.Items.Add(requestRelation);
