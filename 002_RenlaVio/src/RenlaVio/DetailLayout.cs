@@ -153,7 +153,7 @@ namespace RenlaVio
                         Size = new Size(0,0),
                         ShowBorder = false,
                         BackgroundColor = ColorHelper.White,
-                        Enabled = false
+                        ReadOnly = true
                     };
                 }
                 return this._textBox;
