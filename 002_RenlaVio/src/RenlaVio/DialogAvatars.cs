@@ -95,7 +95,13 @@ namespace RenlaVio
 					
 					if (data != null)
 					{
-						var request1 = new RestSharp.RestRequest(ApiPortal.PostObject<Avatar>("api/user/avatar/selectavatar", data).Data.file_path, RestSharp.Method.GET);
+						var selected = ApiPortal.PostObject<Avatar>("api/user/avatar/selectavatar", data).Data;
+						if (selected == null)
+						{
+							HideProgressBar();
+							return;
+						}
+						var request1 = new RestSharp.RestRequest(selected.file_path, RestSharp.Method.GET);
 
 						// The shared client base URL is switched for the file download and then
 						// set back; other requests on that client during this window use the
@@ -103,6 +109,11 @@ namespace RenlaVio
 						Connection.Client.BaseUrl = new System.Uri(Connection.GetServerProtocol(PrilatixApp.Config.Server));
 						var result = Connection.Client.Execute(request1);
 						Connection.Client.BaseUrl = new System.Uri(Connection.GetServerProtocol(PrilatixApp.Config.Server, false));
+						if (result.RawBytes == null)
+						{
+							HideProgressBar();
+							return;
+						}
 
 						PrilatixApp.Config.User.avatarBase64 = System.Convert.ToBase64String(result.RawBytes);
 						var jsonSettings = JsonConvert.SerializeObject(PrilatixApp.Config.User);
@@ -201,11 +212,22 @@ namespace RenlaVio
 										this.ShowProgressBar("");
 										System.Threading.Tasks.Task.Factory.StartNew(() =>
 										{
-											var request = new RestSharp.RestRequest(ApiPortal.PostObject<Avatar>("api/user/avatar/selectavatar", item).Data.file_path, RestSharp.Method.GET);
+											var selected = ApiPortal.PostObject<Avatar>("api/user/avatar/selectavatar", item).Data;
+											if (selected == null)
+											{
+												HideProgressBar();
+												return;
+											}
+											var request = new RestSharp.RestRequest(selected.file_path, RestSharp.Method.GET);
 
 											Connection.Client.BaseUrl = new System.Uri(Connection.GetServerProtocol(PrilatixApp.Config.Server));
 											var result = Connection.Client.Execute(request);
 											Connection.Client.BaseUrl = new System.Uri(Connection.GetServerProtocol(PrilatixApp.Config.Server, false));
+											if (result.RawBytes == null)
+											{
+												HideProgressBar();
+												return;
+											}
 
 											PrilatixApp.Config.User.avatarBase64 = System.Convert.ToBase64String(result.RawBytes);
 											var jsonSettings = JsonConvert.SerializeObject(PrilatixApp.Config.User);
