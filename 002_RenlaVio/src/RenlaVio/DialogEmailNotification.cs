@@ -284,6 +284,8 @@ namespace RenlaVio
                 // pick arrives on its own.
                 ValroRo.InovaObject item = emailSelect.SelectedItems[0];
 
+                emailSelect.SelectedItems.Clear();
+
                 Prilatix.User user = PrilatixRepository.GetItem<Prilatix.User>((int)item.id);
 
                 //  добавляем сотрудника как ручной нотификатор, если он есть
