@@ -207,8 +207,12 @@ namespace RenlaVio.Dialogs
         /// </summary>
         private void RefreshHttp_Click(object sender, EventArgs e)
         {
-            DebugItem[] items = HttpStack.ToArray();
-            HttpStack.Clear();
+            DebugItem[] items;
+            lock (HttpStack)
+            {
+                items = HttpStack.ToArray();
+                HttpStack.Clear();
+            }
             foreach (DebugItem item in items)
             {
                 httpCollection.Add(item);
@@ -226,8 +230,12 @@ namespace RenlaVio.Dialogs
 
         private void RefreshSql_Click(object sender, EventArgs e)
         {
-            DebugItem[] items = SqlStack.ToArray();
-            SqlStack.Clear();
+            DebugItem[] items;
+            lock (SqlStack)
+            {
+                items = SqlStack.ToArray();
+                SqlStack.Clear();
+            }
             foreach (DebugItem item in items)
             {
                 sqlCollection.Add(item);
@@ -241,8 +249,12 @@ namespace RenlaVio.Dialogs
 
         private void RefreshFcSave_Click(object sender, EventArgs e)
         {
-            DebugItem[] items = FcSaveStack.ToArray();
-            FcSaveStack.Clear();
+            DebugItem[] items;
+            lock (FcSaveStack)
+            {
+                items = FcSaveStack.ToArray();
+                FcSaveStack.Clear();
+            }
             foreach (DebugItem item in items)
             {
                 fcSavelCollection.Add(item);
@@ -256,8 +268,12 @@ namespace RenlaVio.Dialogs
 
         private void RefreshFcLoad_Click(object sender, EventArgs e)
         {
-            DebugItem[] items = FcLoadStack.ToArray();
-            FcLoadStack.Clear();
+            DebugItem[] items;
+            lock (FcLoadStack)
+            {
+                items = FcLoadStack.ToArray();
+                FcLoadStack.Clear();
+            }
             foreach (DebugItem item in items)
             {
                 fcLoadCollection.Add(item);
@@ -305,9 +321,10 @@ namespace RenlaVio.Dialogs
             tabControl.SelectedIndexChanged += TabControl_SelectedIndexChanged;
             checkToolItem.CheckedChanged += CheckToolItem_CheckedChanged;
 
-            // Selecting the HTTP page after the handler is attached fires it, so the grid starts
-            // bound to the HTTP records.
+            // Selecting an already selected page raises no event, so the handler is also called
+            // directly and the grid starts bound to the HTTP records.
             tabControl.SelectedPage = httpPage;
+            TabControl_SelectedIndexChanged(tabControl, EventArgs.Empty);
         }
 
         private void CheckToolItem_CheckedChanged(object sender, EventArgs e)
@@ -339,7 +356,7 @@ namespace RenlaVio.Dialogs
             }
             else
             {
-                HttpStack.Add(item);
+                lock (HttpStack) { HttpStack.Add(item); }
             }
         }
 
@@ -355,7 +372,7 @@ namespace RenlaVio.Dialogs
             }
             else
             {
-                SqlStack.Add(item);
+                lock (SqlStack) { SqlStack.Add(item); }
             }
         }
 
@@ -370,7 +387,7 @@ namespace RenlaVio.Dialogs
             }
             else
             {
-                FcSaveStack.Add(item);
+                lock (FcSaveStack) { FcSaveStack.Add(item); }
             }
         }
 
@@ -385,7 +402,7 @@ namespace RenlaVio.Dialogs
             }
             else
             {
-                FcLoadStack.Add(item);
+                lock (FcLoadStack) { FcLoadStack.Add(item); }
             }
         }
     }
