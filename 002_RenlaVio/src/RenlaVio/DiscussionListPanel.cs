@@ -606,9 +606,11 @@ namespace RenlaVio
             {
                 case "my_open":
                     requestState.SelectItem(myOpenItems, false);
+                    Manager.RequestFilter = Request.MyOpenCondition();
                     break;
                 case "open":
                     requestState.SelectItem(openItems, false);
+                    Manager.RequestFilter = " Request.req_status < 80 ";
                     break;
                 case "all":
                 default:
