@@ -46,14 +46,14 @@ namespace RenlaVio
 					_exportButton = new Eto.Forms.Button((s, e) => {
 						var dialog = new Eto.Forms.SaveFileDialog();
 						// The name is section plus date and time parts without zero padding.
-						// Example: orders_2024_3_5_9_7_2.xls.
+						// Example: orders_2024_3_5_9_7_2.xlsx.
 						dialog.FileName = this.section.ToString().ToLower() + "_" + DateTime.Now.Year 
 							+ "_" + DateTime.Now.Month
 							+ "_" + DateTime.Now.Day
 							+ "_" + DateTime.Now.Hour
 							+ "_" + DateTime.Now.Minute
 							+ "_" + DateTime.Now.Second
-							+ ".xls";
+							+ ".xlsx";
 						DialogResult result = dialog.ShowDialog(this);
 						if (result == Eto.Forms.DialogResult.Ok || result == Eto.Forms.DialogResult.Yes) {
 							// Only Ok or Yes writes the file; any other result leaves the dialog
