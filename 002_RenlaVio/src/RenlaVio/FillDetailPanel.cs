@@ -384,6 +384,7 @@ namespace RenlaVio
                 // The server id replaces the temporary local id before the sync, so the sync
                 // fetches the stored record.
                 Id_obj = response.Data.id;
+                Object.id = response.Data.id;
                 Object.mobile_sync = ObjectStatus.Unmodified;
                 ShouldInitDataset = true;
                 forceRefreshContent = true;
