@@ -617,7 +617,10 @@ namespace RenlaVio
                         {
                             if (item is MultiCondition bm)
                             {
-                                return CheckErrorCon(bm);
+                                if (!CheckErrorCon(bm))
+                                {
+                                    return false;
+                                }
                             }
                         }
                     }
