@@ -217,9 +217,9 @@ namespace RenlaVio
                 return "ERROR: Unrecognized html header";
             }
             endHTML = Int32.Parse(htmlDataString.Substring(endHTML + "EndFragment:".Length, 10));
-            if (endHTML > htmlDataString.Length)
+            if (endHTML > System.Text.Encoding.UTF8.GetByteCount(htmlDataString))
             {
-                endHTML = htmlDataString.Length;
+                endHTML = System.Text.Encoding.UTF8.GetByteCount(htmlDataString);
             }
             // The offsets are applied to the UTF-8 bytes, so they count bytes, not chars.
             byte[] htmlBytes = System.Text.Encoding.UTF8.GetBytes(htmlDataString);
