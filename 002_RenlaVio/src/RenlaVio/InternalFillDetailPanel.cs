@@ -345,6 +345,7 @@ namespace RenlaVio
                 // The server id replaces the temporary local id. The status is set to Unmodified
                 // before SyncObject, so the next Post uses the update endpoint.
                 Id_obj = response.Data.id;
+                Object.id = response.Data.id;
                 Object.mobile_sync = Prilatix.Enums.ObjectStatus.Unmodified;
                 SyncObject();
                 InitTitle();
