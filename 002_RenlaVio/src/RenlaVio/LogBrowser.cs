@@ -27,7 +27,10 @@ namespace RenlaVio
 
         public void Recreate()
         {
+            FormHelper.DetachAndDispose(this.panel, false);
             this.panel = new LogListPanel();
+            this.panel.InitAsync();
+            this.Content = this.panel;
         }
 
         protected override void OnClosed(EventArgs e)
