@@ -364,7 +364,7 @@ namespace RenlaVio
                 var subLayout = detailSubLayout as CellSubLayout;
                 if (subLayout != null)
                 {
-                    if (subLayout.CellManager?.Cells == null) return;
+                    if (subLayout.CellManager?.Cells == null) continue;
                     foreach (var section in subLayout.CellManager.Cells)
                     {
                         foreach (var cell in section.Value)
