@@ -214,6 +214,8 @@ namespace RenlaVio
                 // the user was on after the export load.
                 var prevlimit = BaseManager.limit;
                 var prevOffset = BaseManager.LimitOffset;
+                try
+                {
                 // A window of 10000 from offset 0: a section with more matching rows exports only
                 // the first 10000.
                 BaseManager.limit = 10000;
@@ -236,6 +238,14 @@ namespace RenlaVio
                 if (BaseManager.LastSearchResult is IList result)
                 {
                     exportDialog.Items = result;
+                }
+                }
+                catch
+                {
+                    BaseManager.limit = prevlimit;
+                    BaseManager.LimitOffset = prevOffset;
+                    Application.Instance.Invoke(() => dialog.Close());
+                    throw;
                 }
                 
 
@@ -3353,7 +3363,7 @@ namespace RenlaVio
                 var item = PrilatixRepository.GetItem<DbSetting>(ObjectFilterScope);
                 foreach (var item2 in localFilter.VerticalBar.controls)
                 {
-                    if (item2.Id is String k && k == (item.value))
+                    if (item2.Id is String k && k == (item?.value))
                     {
                         localFilter.SelectItem(item2, true);
                     }
@@ -3640,7 +3650,7 @@ namespace RenlaVio
 
             public void Notify()
             {
-                CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, (IList)this));
+                CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, (IList)this, (IList)this));
             }
         }
         
