@@ -73,7 +73,11 @@ namespace RenlaVio
 
         public void Recreate()
         {
+            PushListPanel oldPanel = panel;
             panel = new PushListPanel();
+            panel.InitAsync();
+            Content = panel;
+            FormHelper.DetachAndDispose(oldPanel);
         }
 
         /// <summary>
