@@ -349,8 +349,8 @@ namespace RenlaVio
                 }
             }
 
-            // Even a server copy just taken is marked Edited here, unless it is New.
-            if (originalObj.mobile_sync != Enums.ObjectStatus.New)
+            // A kept local copy is marked Edited here, unless it is New; a server copy is left as is.
+            if (originalObj.mobile_sync != Enums.ObjectStatus.New && !ReferenceEquals(originalObj, serverObject))
             {
                 originalObj.mobile_sync = Enums.ObjectStatus.Edited;
             }
