@@ -97,7 +97,13 @@ namespace RenlaVio.Preview
             List<InovaObject> dataSet = null;
 
             // A cached null list counts as a hit, so an offline API lookup is not retried.
-            if (!dataSetCache.TryGetValue(baseProperty.id, out dataSet))
+            bool cached;
+            lock (dataSetCache)
+            {
+                cached = dataSetCache.TryGetValue(baseProperty.id, out dataSet);
+            }
+
+            if (!cached)
             {
                 switch (baseProperty.type_id)
                 {
@@ -111,7 +117,10 @@ namespace RenlaVio.Preview
                                 dataSet = CustomProperty.GetApiDataSet(baseProperty.apipath_id, baseProperty.ApiPath, baseProperty.apipath_params);
                             }
 
-                            dataSetCache.Add(baseProperty.id, dataSet);
+                            lock (dataSetCache)
+                            {
+                                dataSetCache[baseProperty.id] = dataSet;
+                            }
                         });
                         break;
                     // Type 13 takes its options from a locally stored enumeration, with an empty
@@ -144,7 +153,10 @@ namespace RenlaVio.Preview
                                 dataSet.AddRange(results);
                             }
 
-                            dataSetCache.Add(baseProperty.id, dataSet);
+                            lock (dataSetCache)
+                            {
+                                dataSetCache[baseProperty.id] = dataSet;
+                            }
                         });
                         break;
                 }
