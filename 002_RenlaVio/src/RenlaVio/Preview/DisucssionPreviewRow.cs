@@ -254,7 +254,10 @@ namespace RenlaVio.Preview
             BeginVertical(new Padding(FooterLeftPadding, 0, FooterLeftPadding, 0), new Size(FooterSpacing, 0));
 
             BeginHorizontal();
+            Add(sendDiscussionButton);
+            Add(sendNoteButton);
             Add(markAsReadButton);
+            Add(showMoreButton);
             Add(openRequest, true);
             EndHorizontal();
         }
