@@ -111,7 +111,7 @@ namespace RenlaVio.Preview
                 // init stops before the slower panel load.
                 cts.Token.ThrowIfCancellationRequested();
 
-                await requestPreviewPanel.InitAsync(obj, cancelToken);
+                await requestPreviewPanel.InitAsync(obj, cts.Token);
             }
             catch (OperationCanceledException)
             {
