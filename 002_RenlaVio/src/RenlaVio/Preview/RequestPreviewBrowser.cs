@@ -163,21 +163,23 @@ namespace RenlaVio.Preview
 
             ApiPortal.ApiResponse<int> requestResponse = null;
 
+            Request request = SelectedRequest;
+
             // Saving and posting run off the UI thread. requestResponse is read only after the
             // await, once it has been assigned.
             await Task.Run(() =>
             {
-                SelectedRequest.Save();
+                request.Save();
 
                 // A New request is posted to the collection route. Any other status is posted to
                 // its own id route.
-                if (SelectedRequest.mobile_sync == Prilatix.Enums.ObjectStatus.New)
+                if (request.mobile_sync == Prilatix.Enums.ObjectStatus.New)
                 {
-                    requestResponse = ApiPortal.PostObject<int>("api/request", SelectedRequest, null, null);
+                    requestResponse = ApiPortal.PostObject<int>("api/request", request, null, null);
                 }
                 else
                 {
-                    requestResponse = ApiPortal.PostObject<int>("api/request/" + this.SelectedRequest.id.ToString(), SelectedRequest, null, null);
+                    requestResponse = ApiPortal.PostObject<int>("api/request/" + request.id.ToString(), request, null, null);
                 }
             });
 
@@ -191,13 +193,13 @@ namespace RenlaVio.Preview
             else
             {
                 // The server copy is fetched by the id the post returned, stored locally, then
-                // copied into SelectedRequest. The instance held in Requests is updated in place,
-                // not replaced.
+                // copied into the request that was saved. The instance held in Requests is
+                // updated in place, not replaced.
                 Request obj = ApiPortal.Get<Request>("api/request/mdevice/" + requestResponse.Data.ToString(), "", "", null, true, null);
 
                 PrilatixRepository.SaveItem<Request>(obj, false, true);
 
-                BulkSaveDialog<Request, int>.CopyValues<Request>(SelectedRequest, obj);
+                BulkSaveDialog<Request, int>.CopyValues<Request>(request, obj);
 
                 await InitReq(new CancellationTokenSource().Token);
             }
