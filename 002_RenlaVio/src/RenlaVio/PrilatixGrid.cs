@@ -796,7 +796,7 @@ namespace RenlaVio
         /// </summary>
         public void SetPreserverdCell()
         {
-            if (selectedContentRow >= 0 && DataStore.Count() >= selectedContentRow)
+            if (selectedContentRow >= 0 && DataStore.Count() > selectedContentRow)
                 SelectedRow = selectedContentRow;
             else
                 SelectedRow = -1;
@@ -804,7 +804,7 @@ namespace RenlaVio
                 SelectedColumn = selectedContentCol;
             else
                 SelectedColumn = -1;
-            if (selectedHeaderRow >= 0 && HeaderGrid.DataStore.Count() >= selectedHeaderRow)
+            if (selectedHeaderRow >= 0 && HeaderGrid.DataStore.Count() > selectedHeaderRow)
                 HeaderGrid.SelectedRow = selectedHeaderRow;
             else
                 HeaderGrid.SelectedRow = -1;
