@@ -305,15 +305,12 @@ namespace RenlaVio
 		{
 			var dialog = new DialogOkCancel(Language.Translate("prilatix_lbl_warning"), Language.Translate("prilatix_messages_readAll"), positiveButtonLbl: Language.Translate("yes"), negativeButtonLbl: Language.Translate("no"))
 			{
-				PositiveAction = () =>
+				PositiveAction = async () =>
 				{
 					// Marking all as read runs off the UI thread, and the refresh follows only
 					// after it has finished.
-					System.Threading.Tasks.Task.Factory.StartNew(() =>
-					{
-						PushNotification.SetReadAll(true);
-						Refresh();
-					});
+					await System.Threading.Tasks.Task.Run(() => PushNotification.SetReadAll(true));
+					await Application.Instance.Invoke(() => Refresh());
 				},
 				ShowNeutralButton = false
 			};
@@ -329,7 +326,7 @@ namespace RenlaVio
 				Table.CustomRowHeight = 200;
 				await Table.BuildColumns(true);
 			}
-			else if (Table.CustomRowHeight != 30)
+			else if (RadioGroup.SelectedKey != "0" && Table.CustomRowHeight != 30)
 			{
 				Table.CustomRowHeight = 30;
 				await Table.BuildColumns(true);
