@@ -175,8 +175,8 @@ namespace RenlaVio
                     Splitter.Panel2.Visible = true;
                 }
 
-                // Each call uses a new token that is never cancelled, so an earlier load is not
-                // stopped by a newer one.
+                // Each call uses a new token that is never cancelled; the preview itself stops an
+                // earlier load when a newer one starts.
                 await previewPanel.InitAsync(cmdbci, new CancellationTokenSource().Token);
             }
         }
