@@ -150,7 +150,7 @@ namespace RenlaVio
                 if (Splitter == null || Splitter.IsDisposed || Splitter.Panel2 == null)
                     return true;
                 else
-                    return Splitter.Panel1 as IMainDetailPanel == null ? true : !Splitter.Panel2.Visible;
+                    return Splitter.Panel2 as IMainDetailPanel == null ? true : !Splitter.Panel2.Visible;
             }
         }
 
@@ -418,6 +418,7 @@ namespace RenlaVio
                 case MainListPanel.SizeMode.DetailClosed:
                 case MainListPanel.SizeMode.Small:
                 case MainListPanel.SizeMode.Medium:
+                case MainListPanel.SizeMode.Large:
                     prevFullscreen = ListPanel.ListingMode;
                     ListPanel.ListingMode = MainListPanel.SizeMode.Fullscreen;
                     SetLayoutMode(ListPanel.ListingMode);
@@ -582,7 +583,7 @@ namespace RenlaVio
             int currentObjectId = detailPanel.Id_obj;
 
             await Task.Delay(1000);
-            if (!detailPanel.Closed && currentObjectId == detailPanel.Id_obj)
+            if (detailPanel != null && !detailPanel.Closed && currentObjectId == detailPanel.Id_obj)
                 detailPanel.RefreshContent();
         }
 
