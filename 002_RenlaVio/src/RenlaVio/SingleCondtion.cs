@@ -235,7 +235,9 @@ namespace RenlaVio
 			// operands and selects the first one, which overwrites Operand through the change
 			// handler.
 			string operand = this.Operand;
-			ColumnField.SelectedKey = this.Column;
+			// Custom property columns hold a row's Uid in their aliases, a stored filter the Uid of the
+			// row that saved it; the dropdown key has none.
+			ColumnField.SelectedKey = this.Column == null ? null : System.Text.RegularExpressions.Regex.Replace(this.Column, @"t_\d+_(b?p_)", "$1");
 
 			OperandField.SelectedKey = operand;
 			OperatorField.SelectedKey = this.LogOperator;
