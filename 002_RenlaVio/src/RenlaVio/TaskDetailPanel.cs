@@ -376,6 +376,7 @@ namespace RenlaVio
                 // Replaces the local placeholder id with the server id before syncing, so
                 // SyncObject fetches the right record.
                 Id_obj = response.Data;
+                Object.id = response.Data;
                 Object.mobile_sync = Prilatix.Enums.ObjectStatus.Unmodified;
                 ShouldInitDataset = true;
                 forceRefreshContent = true;
