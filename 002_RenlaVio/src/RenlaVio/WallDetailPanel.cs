@@ -284,6 +284,7 @@ namespace RenlaVio
                 // The server's id takes the place of the local one, and the post is marked
                 // Unmodified before syncing, so the sync and title treat it as an existing post.
                 Id_obj = response.Data.id;
+                Object.id = response.Data.id;
                 Object.mobile_sync = Enums.ObjectStatus.Unmodified;
                 SyncObject();
                 InitTitle();
