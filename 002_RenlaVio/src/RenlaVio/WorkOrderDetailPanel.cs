@@ -458,6 +458,7 @@ namespace RenlaVio
             {
                 // Unlike the post, the work order endpoint returns just the new id.
                 Id_obj = response.Data;
+                Object.id = Id_obj;
                 Object.mobile_sync = Enums.ObjectStatus.Unmodified;
                 SyncObject();
                 InitTitle();
