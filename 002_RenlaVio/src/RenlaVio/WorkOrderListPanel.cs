@@ -115,6 +115,7 @@ namespace RenlaVio
                     {
                         this.FilterRefresh(false, true);
                     };
+                    this.tabFilter.VerticalBar.controls.Add(row);
                     counter++;
                 }
                 this.tabFilter.Refresh();
