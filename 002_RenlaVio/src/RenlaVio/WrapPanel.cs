@@ -67,6 +67,7 @@ namespace RenlaVio {
             foreach(Control control in Items.Controls) {
                 // A Divider, or any control whose ID is "div", occupies a row of its own.
                 if(control is Divider || control.ID == "div") {
+                    control.Detach();
                     wrapNext = true;
                     Layout.Items.Add(control);
                     wrapNext = true;
