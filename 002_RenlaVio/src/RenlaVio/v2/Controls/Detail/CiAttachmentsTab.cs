@@ -20,6 +20,8 @@ namespace RenlaVio.v2.Controls.Detail
         private CheckBox relatedRequestCheckBox;
         private CheckBox propertiesRequestCheckBox;
 
+        private readonly System.Threading.SemaphoreSlim reloadLock = new System.Threading.SemaphoreSlim(1, 1);
+
         public List<Attachment> PropertyFiles { get; private set; } = new List<Attachment>();
         public List<Attachment> RequestFiles { get; private set; } = new List<Attachment>();
         public List<Attachment> RelatedRequestFiles { get; private set; } = new List<Attachment>();
@@ -121,6 +123,9 @@ namespace RenlaVio.v2.Controls.Detail
         /// </summary>
         public override async void OnObjectChanged()
         {
+            await reloadLock.WaitAsync();
+            try
+            {
             // The browsers are detached before the reload so they do not show the old lists while
             // new ones are being built.
             attachmentBrowser.Unbind();
@@ -177,7 +182,7 @@ namespace RenlaVio.v2.Controls.Detail
                         // passes regardless of size, and a hashed file must be larger than the
                         // configured minimum. This matters mainly for lists that were filled
                         // without a size check.
-                        PropertyFiles = PropertyFiles?.DistinctBy(arg => arg.filehash)
+                        PropertyFiles = PropertyFiles?.DistinctBy(arg => string.IsNullOrEmpty(arg.filehash) ? (object)arg : arg.filehash)
                             .Where(arg => string.IsNullOrEmpty(arg.filehash) ||
                                           !string.IsNullOrEmpty(arg.filehash) &&
                                           arg.filesize > PrilatixApp.Config.MinAttachmentSize)
@@ -230,7 +235,7 @@ namespace RenlaVio.v2.Controls.Detail
                             }
                         }
 
-                        RequestFiles = RequestFiles?.DistinctBy(arg => arg.filehash)
+                        RequestFiles = RequestFiles?.DistinctBy(arg => string.IsNullOrEmpty(arg.filehash) ? (object)arg : arg.filehash)
                             .Where(arg => string.IsNullOrEmpty(arg.filehash) ||
                                           !string.IsNullOrEmpty(arg.filehash) &&
                                           arg.filesize > PrilatixApp.Config.MinAttachmentSize)
@@ -304,7 +309,7 @@ namespace RenlaVio.v2.Controls.Detail
 
                         // Same rule as the other lists: one file per hash, and hashed files must
                         // be larger than the minimum size.
-                        RelatedRequestFiles = RelatedRequestFiles?.DistinctBy(arg => arg.filehash)
+                        RelatedRequestFiles = RelatedRequestFiles?.DistinctBy(arg => string.IsNullOrEmpty(arg.filehash) ? (object)arg : arg.filehash)
                             .Where(arg => string.IsNullOrEmpty(arg.filehash) ||
                                           !string.IsNullOrEmpty(arg.filehash) &&
                                           arg.filesize > PrilatixApp.Config.MinAttachmentSize)
@@ -361,6 +366,11 @@ namespace RenlaVio.v2.Controls.Detail
                 {
                     Render();
                 }
+            }
+            }
+            finally
+            {
+                reloadLock.Release();
             }
         }
 
