@@ -460,12 +460,12 @@ namespace RenlaVio.v2.Dialogs
         // A new recipient counts as a duplicate if an entry has the same id, or if that entry has
         // no id and the same notify address. Typed e-mail entries have no id, so they are told
         // apart by address.
-        if ((data.manual == null || data.manual.FirstOrDefault(arg => arg.id == notifyItem.id || (!arg.id.HasValue && arg.notify == notifyItem.notify)) == null))
+        if ((data.manual == null || data.manual.FirstOrDefault(arg => (arg.id.HasValue && arg.id == notifyItem.id) || (!arg.id.HasValue && arg.notify == notifyItem.notify)) == null))
         {
           // Someone already in the removed list is not added again from the search box; they have
           // to be restored from that list instead.
           if (data.deleted == null ||
-              data.deleted.FirstOrDefault(arg => arg.id == notifyItem.id || (!arg.id.HasValue && arg.notify == notifyItem.notify)) == null)
+              data.deleted.FirstOrDefault(arg => (arg.id.HasValue && arg.id == notifyItem.id) || (!arg.id.HasValue && arg.notify == notifyItem.notify)) == null)
           {
             AddManual(notifyItem);
             Refresh();
