@@ -274,7 +274,15 @@ namespace RenlaVio.v2.Services
                     // in the local database.
                     if (!g.SavedToServer)
                     {
-                        await SaveLocal(t.Key, false, false);
+                        try
+                        {
+                            await SaveLocal(t.Key, false, false);
+                        }
+                        catch (Exception) when (!g.Success)
+                        {
+                            // The object's own Save rejected it; the result already carries that
+                            // message, so the batch goes on with the remaining objects.
+                        }
                     }
                     // One notification is sent per object, including failures, because Save
                     // skipped notifying in batch mode.
