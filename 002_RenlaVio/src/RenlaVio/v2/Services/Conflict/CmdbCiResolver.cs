@@ -72,9 +72,9 @@ namespace RenlaVio.v2.Services.Conflict
                     FormCell _cell = _cell1 ?? _cell2;
 
                     // Quotes are stripped so that a string and its JSON form compare equal. A null
-                    // value serializes to the text null, which is not empty.
-                    string serverStr = JsonConvert.SerializeObject(prop.GetValue(managerServer.ci))?.Replace("\"", "");
-                    string localStr = JsonConvert.SerializeObject(prop.GetValue(managerLocal.ci))?.Replace("\"", "");
+                    // value is kept as null, so it counts as empty.
+                    string serverStr = prop.GetValue(managerServer.ci) == null ? null : JsonConvert.SerializeObject(prop.GetValue(managerServer.ci))?.Replace("\"", "");
+                    string localStr = prop.GetValue(managerLocal.ci) == null ? null : JsonConvert.SerializeObject(prop.GetValue(managerLocal.ci))?.Replace("\"", "");
 
                     if (_cell != null)
                     {
@@ -130,15 +130,15 @@ namespace RenlaVio.v2.Services.Conflict
                         // Doubles are compared as text so that both sides serialize the same way.
                         if (nvValue is double)
                         {
-                            ovValue = ovValue.ToString(); nvValue = nvValue.ToString();
+                            ovValue = ovValue?.ToString(); nvValue = nvValue.ToString();
                         }
 
                         FormCell _cell = _cell1 ?? _cell2;
 
                         // The cell's own display string is used when there is one. Otherwise the
                         // raw value is serialized.
-                        string serverStr = _cell1 != null && _cell1.StrValue != null ? _cell1.StrValue(_cell1.View) : (JsonConvert.SerializeObject(ovValue));
-                        string localStr = _cell2 != null && _cell2.StrValue != null ? _cell2.StrValue(_cell2.View) : (JsonConvert.SerializeObject(nvValue));
+                        string serverStr = _cell1 != null && _cell1.StrValue != null ? _cell1.StrValue(_cell1.View) : (ovValue == null ? null : JsonConvert.SerializeObject(ovValue));
+                        string localStr = _cell2 != null && _cell2.StrValue != null ? _cell2.StrValue(_cell2.View) : (nvValue == null ? null : JsonConvert.SerializeObject(nvValue));
 
                         if (_cell != null && serverStr != localStr)
                         {
