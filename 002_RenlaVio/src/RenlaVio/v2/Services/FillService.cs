@@ -285,7 +285,7 @@ namespace RenlaVio.v2.Services
         {
             if (obj == null || obj.mobile_sync == ObjectStatus.New)
             {
-                return null;
+                return Task.CompletedTask;
             }
             return Task.Run(async () =>
             {
