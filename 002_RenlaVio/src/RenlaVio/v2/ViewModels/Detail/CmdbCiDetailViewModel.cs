@@ -226,6 +226,16 @@ namespace RenlaVio.v2.ViewModels.Detail
                 linkedTokenSource.Token.ThrowIfCancellationRequested();
 
                 IsLoading = false;
+
+                // The server copy replaces the local one only when its UPDATED_AT differs.
+                CmdbCi serverCi = await getCmdbCi;
+                linkedTokenSource.Token.ThrowIfCancellationRequested();
+                if (serverCi != null && Object.UPDATED_AT != serverCi.UPDATED_AT)
+                {
+                    serverCi = await service.ReloadFromLocalDB(serverCi);
+                    PrimaryTabManager?.SetObject(serverCi, false);
+                    Object = serverCi;
+                }
             }
             catch (OperationCanceledException)
             {
