@@ -248,7 +248,18 @@ namespace RenlaVio.v2.ViewModels.Detail
 
                 // A failure in any of the five tasks skips every assignment below, and the header
                 // stays as it was set above.
-                if (!success) return;
+                if (!success)
+                {
+                    linkedTokenSource.Token.ThrowIfCancellationRequested();
+                    PrimaryTabManager = null;
+                    SecondaryTabManger = null;
+                    Places?.Clear();
+                    PlacesCount = 0;
+                    Contacts?.Clear();
+                    ContactsCount = 0;
+                    IsLoading = false;
+                    return;
+                }
 
                 EditInfo = editInfo.Result;
                 PrimaryTabManager = primaryTab.Result as CompanyManager;
