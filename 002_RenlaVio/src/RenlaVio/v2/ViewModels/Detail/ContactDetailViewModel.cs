@@ -145,9 +145,14 @@ namespace RenlaVio.v2.ViewModels.Detail
                     }
                 }, linkedTokenSource.Token);
 
-                // If any task fails or the load is cancelled, the load stops here and IsLoading is
-                // left true.
-                if (!success) return;
+                // If the load is cancelled, it stops here and IsLoading is left true. If any task
+                // fails, IsLoading is cleared.
+                if (!success)
+                {
+                    linkedTokenSource.Token.ThrowIfCancellationRequested();
+                    IsLoading = false;
+                    return;
+                }
 
                 EditInfo = editInfo.Result;
                 PrimaryTabManager = primaryTab.Result as ContactManager;
