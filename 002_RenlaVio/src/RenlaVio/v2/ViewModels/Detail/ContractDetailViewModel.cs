@@ -334,6 +334,8 @@ namespace RenlaVio.v2.ViewModels.Detail
 
                 if (!results)
                 {
+                    linkedTokenSource.Token.ThrowIfCancellationRequested();
+                    IsLoading = false;
                     return;
                 }
 
