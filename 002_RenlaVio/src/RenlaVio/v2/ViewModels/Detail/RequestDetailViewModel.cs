@@ -695,8 +695,8 @@ namespace RenlaVio.v2.ViewModels.Detail
         }
 
         /// <summary>
-        /// The busy flags are set on the UI thread around the service call. If the call throws, the
-        /// reset never runs and the panel stays busy. The same pattern is used by the three actions
+        /// The busy flags are set on the UI thread around the service call. The reset also runs if
+        /// the call throws. The same pattern is used by the three actions
         /// below.
         /// </summary>
         public Task<ObjectSavedEventArgs> AcceptDenyCompletion(RequestBasicManager.RequestCompletionArgs args)
@@ -708,13 +708,18 @@ namespace RenlaVio.v2.ViewModels.Detail
                     IsBusy = true;
                     IsLoading = true;
                 });
-                ObjectSavedEventArgs completionResult = await service.AcceptCompletion(args.Request, args);
-                Application.Instance.Invoke(delegate
+                try
                 {
-                    IsBusy = false;
-                    IsLoading = false;
-                });
-                return completionResult;
+                    return await service.AcceptCompletion(args.Request, args);
+                }
+                finally
+                {
+                    Application.Instance.Invoke(delegate
+                    {
+                        IsBusy = false;
+                        IsLoading = false;
+                    });
+                }
             });
         }
 
@@ -727,13 +732,18 @@ namespace RenlaVio.v2.ViewModels.Detail
                     IsBusy = true;
                     IsLoading = true;
                 });
-                ObjectSavedEventArgs completionResult = await service.TestResult(item, testResult, note);
-                Application.Instance.Invoke(delegate
+                try
                 {
-                    IsBusy = false;
-                    IsLoading = false;
-                });
-                return completionResult;
+                    return await service.TestResult(item, testResult, note);
+                }
+                finally
+                {
+                    Application.Instance.Invoke(delegate
+                    {
+                        IsBusy = false;
+                        IsLoading = false;
+                    });
+                }
             });
         }
 
@@ -746,13 +756,18 @@ namespace RenlaVio.v2.ViewModels.Detail
                     IsBusy = true;
                     IsLoading = true;
                 });
-                ObjectSavedEventArgs completionResult = await service.ClaimResult(item, claimResult, note);
-                Application.Instance.Invoke(delegate
+                try
                 {
-                    IsBusy = false;
-                    IsLoading = false;
-                });
-                return completionResult;
+                    return await service.ClaimResult(item, claimResult, note);
+                }
+                finally
+                {
+                    Application.Instance.Invoke(delegate
+                    {
+                        IsBusy = false;
+                        IsLoading = false;
+                    });
+                }
             });
         }
 
@@ -765,13 +780,18 @@ namespace RenlaVio.v2.ViewModels.Detail
                     IsBusy = true;
                     IsLoading = true;
                 });
-                SaveReponse<Request> completionResult = await service.FastComplete(item, blockNotify, false);
-                Application.Instance.Invoke(delegate
+                try
                 {
-                    IsBusy = false;
-                    IsLoading = false;
-                });
-                return completionResult;
+                    return await service.FastComplete(item, blockNotify, false);
+                }
+                finally
+                {
+                    Application.Instance.Invoke(delegate
+                    {
+                        IsBusy = false;
+                        IsLoading = false;
+                    });
+                }
             });
         }
 
@@ -920,6 +940,8 @@ namespace RenlaVio.v2.ViewModels.Detail
                      }
                  }, linkedTokenSource.Token))
                 {
+                    linkedTokenSource.Token.ThrowIfCancellationRequested();
+                    IsLoading = false;
                     return;
                 }
                 EditInfo = editInfo.Result;
