@@ -265,10 +265,10 @@ namespace RenlaVio.v2.ViewModels.Detail
         /// <param name="item"></param>
         private void CheckMdeviceReceiver(InovaObject item, ReceiverType type)
         {
-            // The type check runs on item, not arg, so every base entry with a matching id is
-            // tested against item's own type.
-            InovaObject foundItem = BaseReceivers.FirstOrDefault(arg => arg.id == item.id && CheckReceiverType(item, type));
-            if (foundItem != null)
+            // The type check runs on each base entry with a matching id, so only an entry of the
+            // requested type is found.
+            InovaObject foundItem = BaseReceivers.FirstOrDefault(arg => arg.id == item.id && CheckReceiverType(arg, type));
+            if (foundItem != null && !ResultReceivers.Any(arg => arg != null && arg.value == foundItem.value))
                 ResultReceivers.Add(foundItem);
         }
 
