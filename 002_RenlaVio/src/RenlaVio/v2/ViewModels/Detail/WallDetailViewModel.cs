@@ -163,8 +163,8 @@ namespace RenlaVio.v2.ViewModels.Detail
                 {
                     getWall = service.Get(Object.id, linkedTokenSource);
                 }
-                // Any failure or cancellation gives false, and the view keeps its previous data
-                // with IsLoading still set.
+                // Any failure or cancellation gives false, and the view keeps its previous data;
+                // IsLoading stays set only when the load was cancelled.
                 bool allTasksFinished = await Task.Run(async () =>
                 {
                     //try await for all
@@ -181,7 +181,11 @@ namespace RenlaVio.v2.ViewModels.Detail
                 }, linkedTokenSource.Token);
 
                 if (!allTasksFinished)
+                {
+                    if (!linkedTokenSource.Token.IsCancellationRequested)
+                        IsLoading = false;
                     return;
+                }
 
                 EditInfo = editInfo.Result;
                 PrimaryTabManager = (WallManager)primaryTab.Result;
