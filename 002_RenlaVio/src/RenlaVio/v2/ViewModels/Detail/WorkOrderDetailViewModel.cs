@@ -206,6 +206,10 @@ namespace RenlaVio.v2.ViewModels.Detail
                     }
                 }, linkedTokenSource.Token))
                 {
+                    if (!linkedTokenSource.Token.IsCancellationRequested)
+                    {
+                        IsLoading = false;
+                    }
                     return;
                 }
 
@@ -297,7 +301,7 @@ namespace RenlaVio.v2.ViewModels.Detail
                 if (arg.Refresh)
                 {
                     PrimaryTabManager?.SetObject(wo, true);
-                    PrimaryTabManager.lastState = wo.status_id;
+                    if (PrimaryTabManager != null) PrimaryTabManager.lastState = wo.status_id;
                     SecondaryTabManger?.SetObject(wo, true);
                 }
             }
@@ -332,13 +336,13 @@ namespace RenlaVio.v2.ViewModels.Detail
         }
         protected override void SetTabVisibility()
         {
-            // Both lists are hidden for New orders; the second also needs fills enabled in global
+            // Both lists are hidden for New orders; the fill list also needs fills enabled in global
             // settings.
             IsFillListVisible = Object != null && Object.mobile_sync != ObjectStatus.New &&
-                Acl.Access(Acl.Modules.request_workorder_record_tab_relatedworkorders, Acl.Action.Read, false);
-            IsWorkOrderListVisible = Object != null && Object.mobile_sync != ObjectStatus.New &&
                 PrilatixApp.Config.GlobalSettings.fill != null && PrilatixApp.Config.GlobalSettings.fill.enabled &&
                 Acl.Access(Acl.Modules.request_workorder_record_tab_fill, Acl.Action.Read, false);
+            IsWorkOrderListVisible = Object != null && Object.mobile_sync != ObjectStatus.New &&
+                Acl.Access(Acl.Modules.request_workorder_record_tab_relatedworkorders, Acl.Action.Read, false);
         }
         /// <summary>
         /// An empty sync name refreshes both lists; otherwise only the lists whose name occurs in
