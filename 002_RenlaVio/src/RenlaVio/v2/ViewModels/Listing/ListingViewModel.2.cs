@@ -1315,6 +1315,7 @@ namespace RenlaVio.v2.ViewModels.Listing
                         manager.QuickFilterJoinClause = "";
                         manager.LimitOffset = 0;
                     }
+                    await Refresh();
                     break;
                 case nameof(QuickFilter):
                     await OnQuickFilterChanged();
