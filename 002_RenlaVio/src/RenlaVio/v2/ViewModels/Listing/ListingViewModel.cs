@@ -94,7 +94,7 @@ namespace RenlaVio.v2.ViewModels.Listing
         /// </summary>
         public override Task CreateItemFromFilter()
         {
-            return null;
+            return Task.CompletedTask;
         }
 
         /// <summary>
