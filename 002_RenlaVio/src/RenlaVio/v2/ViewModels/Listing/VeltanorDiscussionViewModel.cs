@@ -159,7 +159,7 @@ namespace RenlaVio.v2.ViewModels.Listing
                             " ORDER BY id DESC"
                         );
 
-                    RequestCiRelations = new Dictionary<VeltanorReqDiscussion, List<int>>();
+                    var relations = new Dictionary<VeltanorReqDiscussion, List<int>>();
                     foreach (var item in reqs)
                     {
                         if (token.IsCancellationRequested)
@@ -173,15 +173,16 @@ namespace RenlaVio.v2.ViewModels.Listing
                                 (reqOppositeRelsDict.TryGetValue(item.id, out var reqOppoRelsIds) && reqOppoRelsIds.FirstOrDefault(arg2 => arg2 == arg.request_id) != 0));
                         if (items != null && items.Count() > 0)
                         {
-                            if (!RequestCiRelations.ContainsKey(item))
-                                RequestCiRelations.Add(item, items.Select(arg => arg.device_id).ToList());
-                            else RequestCiRelations[item].AddRange(items.Select(arg => arg.device_id).ToList());
+                            if (!relations.ContainsKey(item))
+                                relations.Add(item, items.Select(arg => arg.device_id).ToList());
+                            else relations[item].AddRange(items.Select(arg => arg.device_id).ToList());
                             // Distinct keeps each device once when several related requests share
                             // it.
-                            RequestCiRelations[item] = RequestCiRelations[item].Distinct().ToList();
+                            relations[item] = relations[item].Distinct().ToList();
                         }
                     }
 
+                    RequestCiRelations = relations;
                     return true;
                 }
                 catch (Exception e)
@@ -212,6 +213,7 @@ namespace RenlaVio.v2.ViewModels.Listing
                         if (Requests.Any(arg => arg.Key == temp))
                             SelectedRequestKey = temp;
                     });
+                    IsLoading = false;
                 }
             });
         }
