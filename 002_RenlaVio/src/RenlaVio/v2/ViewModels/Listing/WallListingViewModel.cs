@@ -79,9 +79,9 @@ namespace RenlaVio.v2.ViewModels.Listing
             Model.FilterItems.Add(Model.Folders);
             try
             {
-                // Reads the same setting as SelectedScope; an empty string or a non-numeric value
+                // Reads the folder setting saved in CreateFolderFilterItem; an empty string or a non-numeric value
                 // makes Convert throw, and the catch falls back to 0, the "all" folder.
-                FilterTagId = Convert.ToInt32(PrilatixRepository.GetItem<DbSetting>((int)FilterScope.Value)?.value);
+                FilterTagId = Convert.ToInt32(PrilatixRepository.GetItem<DbSetting>(13005)?.value);
             }
             catch
             {
