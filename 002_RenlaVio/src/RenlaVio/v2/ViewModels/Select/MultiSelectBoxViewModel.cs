@@ -31,6 +31,7 @@ namespace RenlaVio.v2.ViewModels.Select
                 {
                     _itemSource = value;
                     OnPropertyChanged();
+                    LoadSelectedValue();
                 }
             }
         }
