@@ -102,7 +102,7 @@ namespace RenlaVio.v2.ViewModels.Select
                 {
                     // Duplicate keys are dropped on the page, so a page can show fewer than ten
                     // rows.
-                    temp = temp.DistinctBy(arg => arg.Key).ToList();
+                    temp = temp.Where(arg => arg != null).DistinctBy(arg => arg.Key).ToList();
                     var tmpIndex = temp.FindIndex(arg => arg != null && arg.Key == SelectedKey);
                     if (tmpIndex >= 0)
                     {
