@@ -455,7 +455,7 @@ namespace RenlaVio.v2.Views
 				if (collateralTimer == null) {
 					collateralTimer = new Timer(30000) { AutoReset = true };
 					collateralTimer.Elapsed += CollateralTimer_Elapsed;
-					SetCollateral();
+					Task.Run(() => SetCollateral());
 				}
 				if (collateralLayout == null) {
 					collateralLayout = new StackLayout() {
@@ -481,7 +481,7 @@ namespace RenlaVio.v2.Views
 		}
 
 		private void CollateralLayout_MouseEnter(object sender, MouseEventArgs e) {
-			SetCollateral();
+			Task.Run(() => SetCollateral());
 		}
 
 		private void CollateralTimer_Elapsed(object sender, ElapsedEventArgs e) {
