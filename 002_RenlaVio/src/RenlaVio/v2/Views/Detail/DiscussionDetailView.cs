@@ -186,9 +186,8 @@ namespace RenlaVio.v2.Views.Detail
                 if (request != null)
                 {
                     request = await requestService.ReloadFromLocalDB(request);
-                    // The request passed on is the one held by the discussion, not the reloaded
-                    // instance assigned above.
-                    navigationService.OpenObject(discusion.Request, true);
+                    // The request passed on is the reloaded instance assigned above.
+                    navigationService.OpenObject(request, true);
                 }
             }
         }
