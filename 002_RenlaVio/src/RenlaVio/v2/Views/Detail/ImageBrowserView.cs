@@ -324,6 +324,22 @@ namespace RenlaVio.v2.Views.Detail
 
                     await Task.Delay(200);
 
+                    // The panel may have been closed during the delay; restore the row and stop.
+                    if (Attachments == null)
+                    {
+                        if (showProgressBar)
+                        {
+                            loadingLbl.Detach();
+                            stackLayoutBorder.Content = stackLayout;
+                        }
+                        return;
+                    }
+
+                    // Thumbnails from an earlier list are removed before the row is rebuilt.
+                    stackLayout.Items.Clear();
+                    imageView.Image = null;
+                    subTitleLbl.Text = "";
+
                     // This counts all attachments, not only images. Arrows can therefore show even
                     // when just one thumbnail appears.
                     NavigationVisible = (Attachments.Count > 1);
@@ -414,8 +430,8 @@ namespace RenlaVio.v2.Views.Detail
                     }
                 }
             }
-            // LoadData only appends, so the row and preview are cleared first to avoid duplicate
-            // thumbnails. Passing false rebuilds in place without the loading label.
+            // The row and preview are cleared at once; passing false rebuilds in place without the
+            // loading label.
             Application.Instance.Invoke(() =>
             {
                 stackLayout.Items.Clear();
