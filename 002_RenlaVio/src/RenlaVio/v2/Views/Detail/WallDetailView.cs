@@ -146,7 +146,7 @@ namespace RenlaVio.v2.Views.Detail
 				// These bindings go into TempBindings so UnbindQuickFields can drop them when the
 				// manager changes; the focus binding is TwoWay so focus follows the field inside
 				// the form.
-				subTitle.TempBindings.Add(subTitle.Bind(c => c.Text, wallManager.Title.View, m => m.Data, DualBindingMode.OneWay));
+				subTitle.TempBindings.Add(subTitle.Bind(c => c.Text, wallManager.Title.View, m => m.Data, DualBindingMode.TwoWay));
 				subTitle.TempBindings.Add(subTitle.Bind(c => c.Enabled, wallManager.Title, m => m.ViewEnabled, DualBindingMode.OneWay));
 				if(wallManager.Title.View is Views.FormField.FieldBase fieldBase) {
 					subTitle.TempBindings.Add(subTitle.Bind(c => c.ValueHasFocus, fieldBase, m => m.ValueHasFocus, DualBindingMode.TwoWay));
