@@ -193,11 +193,10 @@ namespace RenlaVio.v2.Views
         }
 
         /// <summary>
-        /// This method is private and has the same name as the base method, so it hides it. The
-        /// calls in this class reach this version, and the base ShowImageBrowser still calls the
-        /// empty base method.
+        /// Overrides the base method, so the calls in this class and the base ShowImageBrowser
+        /// both reach this version.
         /// </summary>
-        private void PositionImageBrowser()
+        protected override void PositionImageBrowser()
         {
             // With an offset of 200, a 1000×800 content area gives an 800×600 viewer placed at
             // (100,100). Math.Max keeps the size from going below zero when the window is small.
