@@ -97,6 +97,7 @@ namespace RenlaVio.v2.Views
             // Tabs are matched by GetObjectId, so for a Discussion a second record with the same
             // id_req goes to the tab that is already open.
             var page = Pages.FirstOrDefault(arg => arg is DetailTabPage<T> dtp && GetObjectId(dtp.Object) == GetObjectId(obj));
+            var alreadySelected = page != null && tabControl.SelectedPage == page;
             if (page == null)
             {
                 page = new DetailTabPage<T>(obj);
@@ -108,6 +109,8 @@ namespace RenlaVio.v2.Views
                     detailTabPage.Object = obj;
             }
             tabControl.SelectedPage = page;
+            if (alreadySelected)
+                TabControl_SelectedIndexChanged(tabControl, EventArgs.Empty);
             if (!Visible)
             {
                 Visible = true;
@@ -231,6 +234,8 @@ namespace RenlaVio.v2.Views
             pixelLayout.SizeChanged += PixelLayout_SizeChanged;
             if (detailView != null)
             {
+                detailView.CloseClicked -= DetailView_CloseClicked;
+                detailView.DeleteClicked -= DetailView_DeleteClicked;
                 detailView.CloseClicked += DetailView_CloseClicked;
                 detailView.DeleteClicked += DetailView_DeleteClicked;
             }
