@@ -58,6 +58,8 @@ namespace RenlaVio.v2.Views.FormField
                 titleLbl?.Unbind();
                 titleLayout?.Unbind();
                 Controls = controls;
+                if (addBorder != null)
+                    addBorder.MouseUp += AddBorder_MouseUp;
             }
             else
             {
@@ -113,6 +115,9 @@ namespace RenlaVio.v2.Views.FormField
                 Controls = new Control[] { addIcon, addBorder, titleLbl, titleLayout, layout };
             }
 
+            // The add button answers only the field that set it up last; a field whose controls
+            // were taken over from the cache keeps its handler but no longer adds rows.
+            addBorder.Tag = this;
             titleLbl.Bind(c => c.Text, this, m => m.ViewTitle, DualBindingMode.OneWay);
             titleLayout.Bind(c => c.Visible, this, m => m.Visible);
             layout.Bind(c => c.Enabled, this, m => m.Enabled);
@@ -129,7 +134,7 @@ namespace RenlaVio.v2.Views.FormField
 
         private void AddBorder_MouseUp(object sender, MouseEventArgs e)
         {
-            if (layout != null)
+            if (layout != null && addBorder.Tag == this)
             {
                 // Data is the shared list of all values of the contact; this field only shows and
                 // adds entries whose type matches Type.
@@ -199,10 +204,10 @@ namespace RenlaVio.v2.Views.FormField
             {
                 contactValue = _contactValue;
                 this.value.PlaceholderText = placeholder;
-                // Bindings are one-way from the value to the boxes, so text typed here is not
-                // written back to the entry through these bindings.
-                this.value.Bind(c => c.Text, contactValue, m => m.value, DualBindingMode.OneWay);
-                this.note.Bind(c => c.Text, contactValue, m => m.note, DualBindingMode.OneWay);
+                // Bindings are two-way, so text typed here is written back to the entry through
+                // these bindings.
+                this.value.Bind(c => c.Text, contactValue, m => m.value, DualBindingMode.TwoWay);
+                this.note.Bind(c => c.Text, contactValue, m => m.note, DualBindingMode.TwoWay);
                 // The font is set again after binding because filled text then shows in the
                 // regular style instead of the placeholder italic.
                 SetFont(this.value);
