@@ -105,7 +105,7 @@ namespace RenlaVio.v2.Views.FormField
             formField.Init(-1);
 
             // 如果title label已被應用到其他layoout則無須在加入到指定容器
-            if (formField.TitleLbl.Parent != layout)
+            if (!formField.TitleLbl.Parents.Contains(layout))
             {
                 if (newRow)
                 {
