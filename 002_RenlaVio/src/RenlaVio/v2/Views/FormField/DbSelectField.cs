@@ -107,7 +107,7 @@ namespace RenlaVio.v2.Views.FormField
             selectBox.TempBindings.Add(selectBox.Bind(c => c.Enabled, this, m => m.Enabled, DualBindingMode.OneWay));
             selectBox.TempBindings.Add(selectBox.Bind(c => c.ValueHasFocus, this, m => m.ValueHasFocus, DualBindingMode.OneWayToSource));
 
-            Task.Run(() =>
+            Application.Instance.Invoke(() =>
             {
                 selectBox.TempBindings.Add(selectBox.Bind(c => c.DbParams, this, m => m.DataSet));
                 selectBox.TempBindings.Add(selectBox.Bind(c => c.StringValue, this, m => m.StringValue));
