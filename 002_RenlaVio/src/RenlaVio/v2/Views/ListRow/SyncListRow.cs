@@ -97,7 +97,7 @@ namespace RenlaVio.v2.Views.ListRow
                 row.UnbindTempBindings();
             }
 
-            row.Bind(c => c.Value, args.Item as ObjectReference, m => m.Value, DualBindingMode.OneWay);
+            row.TempBindings.Add(row.Bind(c => c.Value, args.Item as ObjectReference, m => m.Value, DualBindingMode.OneWay));
 
             return row;
         }
