@@ -242,9 +242,13 @@ namespace RenlaVio.v2.Views.Listing
 
         private void RequestList_MouseDoubleClick(object sender, MouseEventArgs e)
         {
-            if (requestList.SelectedValue is Prilatix.Request request)
+            if (requestList.SelectedValue is VeltanorReqDiscussion req)
             {
-                navigationService.OpenObject(request, true);
+                var request = PrilatixRepository.GetItem<Prilatix.Request>(req.id);
+                if (request != null)
+                {
+                    navigationService.OpenObject(request, true);
+                }
             }
         }
     }
