@@ -37,6 +37,7 @@ namespace RenlaVio.v2.Views
     private Label subTitle;
     private TextArea textArea;
     private Label userMsg;
+    private int showCount;
 
     /// <summary>
     /// Hiding is deferred when the handler can fade out, so the control stays visible until the
@@ -49,12 +50,15 @@ namespace RenlaVio.v2.Views
       {
         // Compares against the getter, so repeated hides while a fade is running never start a
         // second fade.
+        if (value)
+          showCount++;
         if (Visible != value)
         {
           if (!value)
           {
             if (Handler is v2.Views.FormField.IFadeAwayControl awayControl)
             {
+              int shownAtStart = showCount;
               // The fade runs on the UI thread and this setter returns before it completes, so
               // Visible still reads true until the fade ends.
               Eto.Forms.Application.Instance.Invoke<Task>(async () =>
@@ -62,11 +66,13 @@ namespace RenlaVio.v2.Views
                 try
                 {
                   await awayControl.FadeAway();
-                  base.Visible = value;
+                  if (shownAtStart == showCount)
+                    base.Visible = value;
                 }
                 catch
                 {
-                  base.Visible = value;
+                  if (shownAtStart == showCount)
+                    base.Visible = value;
                 }
               });
               return;
