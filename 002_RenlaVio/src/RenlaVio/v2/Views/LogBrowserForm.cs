@@ -42,6 +42,7 @@ namespace RenlaVio.v2.Views
     private Panel spinnerPanel;
     private Label title;
     private Size ProgressBarSize = new Size(20, 20);
+    private readonly System.Threading.SemaphoreSlim refreshLock = new System.Threading.SemaphoreSlim(1, 1);
     private int FromRecords { get; set; }
 
     private bool Loading
@@ -277,19 +278,23 @@ namespace RenlaVio.v2.Views
     {
       return Task.Run(async () =>
       {
+        await refreshLock.WaitAsync();
+        try
+        {
         var searchFor = "";
+        var segment = 0;
         await Application.Instance.InvokeAsync(() =>
         {
           Loading = true;
           searchFor = searchBox.TextBox.Text;
+          segment = segmentedControl.SelectedSegment;
         });
         // Fixed half-second pause before querying, so the spinner is visible even for fast
         // searches.
         await Task.Delay(500);
         manager.Refresh();
-        // segmentedControl.SelectedSegment is read here on the worker thread, not inside the UI
-        // invoke above.
-        TotalRecords = manager.PerformSearch(searchFor, segmentedControl.SelectedSegment, false, false);
+        // segmentedControl.SelectedSegment is read inside the UI invoke above.
+        TotalRecords = manager.PerformSearch(searchFor, segment, false, false);
         FromRecords = manager.LimitOffset;
         // Clamped to the total, so the last page reads, for example, From 100 To 120 with a total
         // of 120 and a limit of 50.
@@ -309,6 +314,11 @@ namespace RenlaVio.v2.Views
                                Language.Translate("prilatix_default_total") + ": " + TotalRecords;
           Loading = false;
         });
+        }
+        finally
+        {
+          refreshLock.Release();
+        }
       });
     }
 
@@ -318,6 +328,7 @@ namespace RenlaVio.v2.Views
     /// </summary>
     private async void SearchTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
     {
+      manager.LimitOffset = 0;
       await Refresh();
     }
 
