@@ -51,6 +51,11 @@ namespace RenlaVio.v2.Views
 					Content = new MessagesView();
 				}
 			}
+
+			if (Content is DetailView detailView)
+			{
+				detailView.CloseClicked += DetailView_CloseClicked;
+			}
 		}
 
 		protected override void OnShown(EventArgs e)
