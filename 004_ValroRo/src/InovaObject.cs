@@ -53,15 +53,14 @@ namespace ValroRo
         }
 
         /// <summary>
-        /// Hashes both value and id, while Equals ignores value when ids are set, so equal items
-        /// with different values can hash differently.
+        /// Hashes the id when set and the display value otherwise, matching how Equals compares items.
         /// </summary>
         public override int GetHashCode()
         {
             var hashVal = value == null ? 0 : value.GetHashCode();
             var hashId = id == null ? 0 : id.GetHashCode();
 
-            return hashVal ^ hashId;
+            return id == null ? hashVal : hashId;
         }
     }
 }
