@@ -28,6 +28,7 @@ namespace RenlaVio.Win.Controls
 	{
 		ObjectForScriptingHelper? objectForScripting = null;
 		CoreWebView2Environment _enviroment;
+		Task<CoreWebView2Environment> _enviromentTask;
 		private CoreWebView2ContextMenuItem? selectAllMenuItem = null;
 
 		private IAuthenticationService authenticationService;
@@ -97,7 +98,8 @@ namespace RenlaVio.Win.Controls
 			// The environment is created only once here and reused by every
 			// EnsureCoreWebView2Async call below.
 			CoreWebView2EnvironmentOptions options = new("–incognito ", null, null, false);
-			_enviroment = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, userDataFolder, options);
+			_enviromentTask = Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, userDataFolder, options);
+			_enviroment = await _enviromentTask;
 
 			try
 			{
@@ -132,7 +134,7 @@ namespace RenlaVio.Win.Controls
 			{
 				// Host object and filters can only be registered once the core exists, so this
 				// waits for the same environment again.
-				await Control.EnsureCoreWebView2Async(_enviroment);
+				await Control.EnsureCoreWebView2Async(await _enviromentTask);
 
 				if (Control.CoreWebView2 != null)
 				{
@@ -254,7 +256,7 @@ namespace RenlaVio.Win.Controls
 			try
 			{
 				ScrollbarVisible = false;
-				await Control.EnsureCoreWebView2Async(_enviroment);
+				await Control.EnsureCoreWebView2Async(await _enviromentTask);
 
 				// An empty or null list shows the progress page instead and deletes the last
 				// temporary HTML file.

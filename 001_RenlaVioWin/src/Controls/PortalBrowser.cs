@@ -39,6 +39,7 @@ namespace RenlaVio.Win.Controls
         }
 
         private CoreWebView2Environment _enviroment;
+        private System.Threading.Tasks.Task<CoreWebView2Environment> _enviromentTask;
         private string url;
 
         public override Color BackgroundColor { get; set; }
@@ -72,7 +73,8 @@ namespace RenlaVio.Win.Controls
                 "WpfWebView2");
 
             var environmentOptions = new CoreWebView2EnvironmentOptions("–incognito ");
-            _enviroment = await CoreWebView2Environment.CreateAsync(null, t, environmentOptions);
+            _enviromentTask = CoreWebView2Environment.CreateAsync(null, t, environmentOptions);
+            _enviroment = await _enviromentTask;
 
             try
             {
@@ -94,7 +96,7 @@ namespace RenlaVio.Win.Controls
             Control.CoreWebView2InitializationCompleted += Control_CoreWebView2InitializationCompleted;
             try
             {
-                await Control.EnsureCoreWebView2Async(_enviroment);
+                await Control.EnsureCoreWebView2Async(await _enviromentTask);
                 if (Control.CoreWebView2 != null)
                 {
                     // Only requests whose URL starts with the server protocol prefix raise
