@@ -454,11 +454,11 @@ namespace RenlaVio.Win.Controls
 		}
 
 		/// <summary>
-		/// Async void: the header is set only after the await, so any token renewal delays the
-		/// request.
+		/// Async void: a deferral holds the request until the header is set after the await.
 		/// </summary>
 		private async void CoreWebView2_WebResourceRequested(object? sender, CoreWebView2WebResourceRequestedEventArgs e)
 		{
+			using var deferral = e.GetDeferral();
 			bool isApiTokenValid = await authenticationService.CheckApiToken(Connection.Client.AccessToken);
 
 			if (!isApiTokenValid)

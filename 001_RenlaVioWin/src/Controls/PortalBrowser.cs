@@ -195,6 +195,7 @@ namespace RenlaVio.Win.Controls
                 return;
             }
 
+            using var deferral = e.GetDeferral();
             // Every server request checks the token and may renew it. Renewal replaces the shared
             // client token for the whole app.
             if (await this.authenticationService.CheckApiToken(Connection.Client.AccessToken) == false)
