@@ -55,6 +55,23 @@ namespace RenlaVio.Tests
         }
 
         [Fact]
+        public void RightsAreDecodedWhenTheAdministratorOverridesOrNoUserIsSignedIn()
+        {
+            Env.Start();
+            Env.Setting(DbSetting.Id.GlobalAcl, "[{\"key\":\"deal/record\",\"value\":1}]");
+            Assert.True(Acl.Access(Acl.Modules.deal_record, Acl.Action.Read));
+            Assert.False(Acl.Access(Acl.Modules.deal_record, Acl.Action.Edit));
+
+            Env.SignIn();
+            PrilatixRepository.SaveItem(new User { id = Env.GroupId, type = "G", status = "A", is_admin = true });
+            PrilatixApp.Config.User = null;
+            PrilatixApp.Config.Acl = null;
+            Assert.True(Acl.Access(Acl.Modules.deal_record, Acl.Action.Edit));
+            Assert.True(Acl.Access(Acl.Modules.deal_record, Acl.Action.Read, true));
+            Assert.False(Acl.Access(Acl.Modules.deal_record, Acl.Action.Edit, true));
+        }
+
+        [Fact]
         public void FillsAreListedOnlyWithReadRightOnTheirKind()
         {
             Env.Start();
