@@ -37,5 +37,19 @@ namespace RenlaVio.Tests
             Assert.Equal(1401, listed.id);
             Assert.Equal(501, listed.id_req);
         }
+
+        [Fact]
+        public void DiscussionsOfARequestAreListedOnlyWithReadRightOnTheirKind()
+        {
+            Env.Start();
+            Env.SignIn();
+            PrilatixRepository.SaveItem(new Discussion { id = 1, id_req = 501, type = "I", insert_date = DateTime.Now, NormalizedPostText = "internal note" });
+            PrilatixRepository.SaveItem(new Discussion { id = 2, id_req = 501, type = "T", insert_date = DateTime.Now, NormalizedPostText = "reply" });
+
+            Assert.Empty(DiscussionManager.Get(501));
+            Env.Setting(DbSetting.Id.GlobalAcl, "[{\"key\":\"request/discussion/customer\",\"value\":1}]");
+            PrilatixApp.Config.Acl = null;
+            Assert.Equal(new[] { 2 }, DiscussionManager.Get(501).ConvertAll(d => d.id));
+        }
     }
 }
