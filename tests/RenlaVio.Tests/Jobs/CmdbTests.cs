@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Prilatix;
 using RenlaVio.v2.Services;
 using Xunit;
@@ -29,6 +30,43 @@ namespace RenlaVio.Tests
             var listed = Assert.Single(manager.SearchItems);
             Assert.Equal(1101, listed.id);
             Assert.Equal(300, listed.type_id);
+        }
+
+        [Fact]
+        public void PropertyIsShownByItsOrGroupAndByANotEqualOnEveryChosenValue()
+        {
+            var values = new Dictionary<int, object> { { 1, 5 }, { 2, new List<object> { 3, 4 } } };
+            var either = new CustomProperty.Query
+            {
+                group = true,
+                o = "OR",
+                query = new List<CustomProperty.Query>
+                {
+                    new CustomProperty.Query { o = "AND", c = "=", col = 1, q = 6 },
+                    new CustomProperty.Query { o = "OR", c = "=", col = 1, q = 7 }
+                }
+            };
+            Assert.False(CustomProperty.CheckConditionGroup(either, values));
+            values[1] = 7;
+            Assert.True(CustomProperty.CheckConditionGroup(either, values));
+
+            var notChosen = new CustomProperty.Query { c = "!=", col = 2, q = 9 };
+            Assert.True(CustomProperty.CheckConditionGroup(notChosen, values));
+            notChosen.q = 4;
+            Assert.False(CustomProperty.CheckConditionGroup(notChosen, values));
+        }
+
+        [Fact]
+        public void OptionsOfAServerOnlyPathAreFetchedWithTheParamsItsDescriptionGives()
+        {
+            Env.Start(r => r.Path == "api/mdevice/apipath/5" ? HttpResp.Data("{\"params\":{\"where_id\":\"1\"},\"path\":\"customer\",\"module_id\":2}")
+                : r.Path == "api/customer" && r.Query.Contains("where_id=1") ? HttpResp.Data("[{\"id\":4,\"name\":\"Acme\"}]") : null);
+            Env.SignIn();
+
+            var options = CustomProperty.GetApiDataSet(5, "", null);
+
+            Assert.Equal(new object[] { 0, 4 }, options.ConvertAll(o => o.id));
+            Assert.Equal("Acme", options[1].value);
         }
     }
 }
