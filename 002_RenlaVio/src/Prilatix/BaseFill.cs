@@ -471,10 +471,9 @@ namespace Prilatix
                 {
                     try
                     {
-                        // A null or empty blob makes DeserializeObject return null, so _files can
-                        // still be null after this; only malformed JSON falls back to an empty
-                        // list.
-                        _files = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Attachment>>(files_blob);
+                        // An empty blob or the JSON null literal makes DeserializeObject return
+                        // null, which becomes an empty list too.
+                        _files = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Attachment>>(files_blob) ?? new List<Attachment>();
                     }
                     catch
                     {

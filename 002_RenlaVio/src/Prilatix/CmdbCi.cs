@@ -1013,7 +1013,7 @@ namespace Prilatix
                     {
                         // A null or malformed blob throws during parsing, and the catch leaves an
                         // empty list.
-                        _files = JsonConvert.DeserializeObject<List<Attachment>>(files_blob);
+                        _files = JsonConvert.DeserializeObject<List<Attachment>>(files_blob) ?? new List<Attachment>();
                     }
                     catch
                     {

@@ -172,7 +172,7 @@ namespace Prilatix
                 {
                     try
                     {
-                        _files = JsonConvert.DeserializeObject<List<Attachment>>(files_blob);
+                        _files = JsonConvert.DeserializeObject<List<Attachment>>(files_blob) ?? new List<Attachment>();
                     }
                     catch
                     {
