@@ -25,5 +25,17 @@ namespace RenlaVio.Tests
             manager.SetSearchResult("vymenit");
             Assert.Equal(601, Assert.Single(manager.SearchItems).id);
         }
+
+        [Fact]
+        public void DayCalendarListsOnlyTheUsersOwnTasksThatStartThatDay()
+        {
+            Env.Start();
+            Env.SignIn("{\"task\":{\"enabled\":true}}");
+            var start = new System.DateTime(2026, 3, 12, 9, 0, 0);
+            PrilatixRepository.SaveItem(new Prilatix.Task { id = 1, solver_id = Env.UserId, valid_from = start, valid_to = start.AddHours(2), NormalizedName = "mine" });
+            PrilatixRepository.SaveItem(new Prilatix.Task { id = 2, solver_id = 99, valid_from = start, valid_to = start.AddHours(2), NormalizedName = "theirs" });
+
+            Assert.Equal(new[] { 1 }, CalendarManager.GetTasks(2026, 3, 12).ConvertAll(e => e.id));
+        }
     }
 }
