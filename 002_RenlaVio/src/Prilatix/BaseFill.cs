@@ -276,6 +276,7 @@ namespace Prilatix
         public void UploadFiles()
         {
             FileManager.UploadFiles(files, Properties);
+            files = files;
             // The table name comes from the runtime type, so a Fill updates the Fill table and an
             // InteralFill the InteralFill table.
             PrilatixRepository.Execute("UPDATE " + GetType().Name + " SET files_blob = ? WHERE id = ?", files_blob, id);

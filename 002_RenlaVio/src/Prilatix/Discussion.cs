@@ -361,6 +361,7 @@ namespace Prilatix
         public void UploadFiles()
         {
             FileManager.UploadFiles(files);
+            files = files;
             PrilatixRepository.Execute("UPDATE " + GetType().Name + " SET files_blob = ? WHERE id = ?", files_blob, id);
         }
 

@@ -200,6 +200,7 @@ namespace Prilatix
         public void UploadFiles()
         {
             Prilatix.FileManager.UploadFiles(files, null);
+            this.files = files;
             // The table name comes from the runtime type, so a subclass updates its own table;
             // only files_blob and id are touched.
             Prilatix.PrilatixRepository.Execute("UPDATE " + this.GetType().Name + " SET files_blob = ? WHERE id = ?", this.files_blob, this.id);
