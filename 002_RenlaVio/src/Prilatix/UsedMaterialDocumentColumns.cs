@@ -10,12 +10,13 @@ namespace Prilatix
         {
             get
             {
-                if (_columns == null)
+                if (_columns != null)
                 {
-                    // Each list keeps its own SortBy, SortOrder and ColsId numbers (18000–18002
-                    // here), distinct from the entry list's 19000–19002.
-                    _columns = new ColumnsConfig() { SortBy = 18001, SortOrder = 18000, ColsId = 18002 };
+                    return _columns;
                 }
+                // Each list keeps its own SortBy, SortOrder and ColsId numbers (18000–18002
+                // here), distinct from the entry list's 19000–19002.
+                _columns = new ColumnsConfig() { SortBy = 18001, SortOrder = 18000, ColsId = 18002 };
 
                 // Every getter returns an empty string for rows that are not a
                 // UsedMaterialDocument, or when reading the value throws.
