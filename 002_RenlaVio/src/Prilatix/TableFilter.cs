@@ -56,7 +56,7 @@ namespace Prilatix
 
         private static JsonSerializerSettings JsonSerializerSettings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects, SerializationBinder = new ConfigTypeBinder() };
 
-        private class ConfigTypeBinder : DefaultSerializationBinder
+        internal class ConfigTypeBinder : DefaultSerializationBinder
         {
             public override Type BindToType(string assemblyName, string typeName)
             {

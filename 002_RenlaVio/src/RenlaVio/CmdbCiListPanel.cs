@@ -294,7 +294,8 @@ namespace RenlaVio
                 ColumnsConfig selectedColumnsConf = null;
                 var settings = new JsonSerializerSettings
                 {
-                    TypeNameHandling = TypeNameHandling.Objects
+                    TypeNameHandling = TypeNameHandling.Objects,
+                    SerializationBinder = new TableFilter.ConfigTypeBinder()
                 };
                 try
                 { selectedColumnsConf = JsonConvert.DeserializeObject<ColumnsConfig>(data, settings); }

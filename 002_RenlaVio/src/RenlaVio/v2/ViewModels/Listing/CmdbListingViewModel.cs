@@ -357,7 +357,8 @@ namespace RenlaVio.v2.ViewModels.Listing
                 {
                     var _serializeSettings = new JsonSerializerSettings
                     {
-                        TypeNameHandling = TypeNameHandling.Objects
+                        TypeNameHandling = TypeNameHandling.Objects,
+                        SerializationBinder = new TableFilter.ConfigTypeBinder()
                     };
                     try
                     {
