@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Prilatix;
 using RenlaVio.v2.Services;
 using Xunit;
@@ -36,6 +37,21 @@ namespace RenlaVio.Tests
             PrilatixRepository.SaveItem(new Prilatix.Task { id = 2, solver_id = 99, valid_from = start, valid_to = start.AddHours(2), NormalizedName = "theirs" });
 
             Assert.Equal(new[] { 1 }, CalendarManager.GetTasks(2026, 3, 12).ConvertAll(e => e.id));
+        }
+
+        [Fact]
+        public void SavedTaskKeepsTheHashOfItsUploadedFileAfterAReload()
+        {
+            Env.Start();
+            Env.SignIn();
+            var path = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllText(path, "report");
+            var task = new Prilatix.Task { id = 77, files = new List<Attachment> { new Attachment { filename = path } } };
+            PrilatixRepository.SaveItem(task);
+
+            task.Save();
+
+            Assert.False(string.IsNullOrEmpty(PrilatixRepository.GetItem<Prilatix.Task>(77).files[0].filehash));
         }
     }
 }
