@@ -135,6 +135,7 @@ namespace RenlaVio {
             try {
                 // Takes the server id, then clears New so the next save updates the record.
                 Id_obj = response.Data.id;
+                Object.id = response.Data.id;
                 Object.mobile_sync = ObjectStatus.Unmodified;
                 SyncObject();
                 InitTitle();

@@ -206,6 +206,7 @@ namespace RenlaVio
                 // The server id replaces the temporary local id so the following sync fetches the
                 // server record.
                 Id_obj = response.Data.id;
+                Object.id = response.Data.id;
                 Object.mobile_sync = Enums.ObjectStatus.Unmodified;
 
                 SyncObject();
