@@ -88,7 +88,7 @@ namespace RenlaVio.Preview
                 saveBtnItem.Expand = saveBtn.Visible;
                 cancelBtnItem.Expand = cancelBtn.Visible;
 
-                await InitSelectedPage(cancelToken);
+                await InitSelectedPage(linkedCts.Token);
             }
             catch (OperationCanceledException)
             { /* ignored */ }

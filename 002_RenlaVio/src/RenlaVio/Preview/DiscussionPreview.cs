@@ -68,7 +68,7 @@ namespace RenlaVio.Preview
                     });
                     requestTab.Visible = true;
                     // Refreshes the request tab only if it is the one currently selected.
-                    await InitSelectedPage(cancelToken);   
+                    await InitSelectedPage(linkedCts.Token);   
                 }
                 else
                 {
