@@ -56,5 +56,34 @@ namespace RenlaVio.Tests
             Assert.Equal("Klimatizace kape", PrilatixRepository.GetItem<Request>(saved.Item.id)?.req_title);
             Assert.Null(PrilatixRepository.GetItem<Request>(499));
         }
+
+        [Fact]
+        public void RecordOpenedUnchangedTakesTheServerCopyAndStaysUnmodified()
+        {
+            Env.Start(r => r.Method == "GET" && r.Path == "api/customer/mdevice/40"
+                ? HttpResp.Data("{\"id\":40,\"name\":\"Acme Ltd\",\"updated_at\":\"2026-03-04T10:00:00\"}") : null);
+            Env.SignIn();
+            var local = new Company { id = 40, NormalizedName = "Acme", mobile_sync = Enums.ObjectStatus.Unmodified };
+            PrilatixRepository.SaveItem(local);
+
+            var synced = new PostManager(new Opened { Id_obj = 40 }).SyncObject(local, "api/customer/mdevice/", "");
+
+            Assert.Equal("Acme Ltd", synced.NormalizedName);
+            Assert.Equal(Enums.ObjectStatus.Unmodified, synced.mobile_sync);
+        }
+
+        /// <summary>A screen that has record 40 open.</summary>
+        class Opened : ValroRo.IObjectController
+        {
+            public int Id_obj { get; set; }
+            public void SyncObject() { }
+            public void SaveObject() { }
+            public void ShowProgressBar(string title) { }
+            public void HideProgressBar() { }
+            public ValroRo.InovaMsg Post() => null;
+            public void PostSuccess() { }
+            public void PostError() { }
+            public void SaveOffline() { }
+        }
     }
 }
