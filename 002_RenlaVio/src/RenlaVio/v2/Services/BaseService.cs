@@ -41,15 +41,14 @@ namespace RenlaVio.v2.Services
 
         public virtual Task Resync(T obj, CancellationTokenSource tokenSource)
         {
-            // Returns a null Task rather than a completed one, so a caller that awaits this
-            // directly needs to check for null first.
-            if (obj == null) return null;
+            // Returns a completed Task, so a caller can await this directly.
+            if (obj == null) return Task.CompletedTask;
             // A New object has no server copy to fetch, so it is reported as saved without a
             // refresh and no task is started.
             if (obj.mobile_sync == ObjectStatus.New)
             {
                 NotificationManager.ObjectSaved?.Invoke(this, new ObjectSavedEventArgs { Success = true, OriginalId = obj.id, Object = obj, Refresh = false });
-                return null;
+                return Task.CompletedTask;
             }
             return Task.Run(async () =>
             {
