@@ -95,8 +95,8 @@ namespace RenlaVio.v2.ViewModels.Detail
                     getAnno = service.Get(Object.id, linkedTokenSource);
                 }
 
-                // Any failure or cancellation during the parallel loads ends Init quietly, leaving
-                // IsLoading set.
+                // Any failure or cancellation during the parallel loads ends Init quietly; IsLoading
+                // stays set only on cancellation.
                 if (!await Task.Run(async () =>
                 {
                     try
@@ -106,7 +106,12 @@ namespace RenlaVio.v2.ViewModels.Detail
                         return true;
                     }
                     catch { return false; }
-                }, linkedTokenSource.Token)) return;
+                }, linkedTokenSource.Token))
+                {
+                    linkedTokenSource.Token.ThrowIfCancellationRequested();
+                    IsLoading = false;
+                    return;
+                }
 
                 EditInfo = editInfo.Result;
                 PrimaryTabManager = primaryTab.Result as AnnouncementManager;

@@ -128,7 +128,12 @@ namespace RenlaVio.v2.ViewModels.Detail
                         return true;
                     }
                     catch { return false; }
-                }, linkedTokenSource.Token)) return;
+                }, linkedTokenSource.Token))
+                {
+                    linkedTokenSource.Token.ThrowIfCancellationRequested();
+                    IsLoading = false;
+                    return;
+                }
 
                 EditInfo = editInfo.Result;
                 Prilatix.ApprovalManager primaryTabObj = primaryTab.Result as Prilatix.ApprovalManager;

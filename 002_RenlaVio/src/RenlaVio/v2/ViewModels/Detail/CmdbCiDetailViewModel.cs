@@ -178,7 +178,7 @@ namespace RenlaVio.v2.ViewModels.Detail
                     getCmdbCi = service.Get(Object.id, tokenSource: linkedTokenSource);
                 }
                 // WhenAll is wrapped so that a failure or a cancellation in any task ends the load
-                // quietly instead of throwing. IsLoading then stays true.
+                // quietly instead of throwing. IsLoading then stays true only on cancellation.
                 Boolean success = await Task.Run(async () =>
                 {
                     try
@@ -199,7 +199,12 @@ namespace RenlaVio.v2.ViewModels.Detail
 
                 // On failure the method returns before the managers and the list are assigned, so
                 // whatever was shown before stays on screen.
-                if (!success) return;
+                if (!success)
+                {
+                    linkedTokenSource.Token.ThrowIfCancellationRequested();
+                    IsLoading = false;
+                    return;
+                }
 
                 EditInfo = editInfo.Result;
                 PrimaryTabManager = primaryTab.Result as CmdbCiManager;

@@ -228,7 +228,7 @@ namespace RenlaVio.v2.ViewModels.Detail
 
 
                 // Failures and cancellation inside the wait collapse to false, and the method then
-                // returns with IsLoading still true.
+                // returns; IsLoading stays true only on cancellation.
                 var tasks = await Task.Run(async () =>
                 {
                     try
@@ -242,6 +242,8 @@ namespace RenlaVio.v2.ViewModels.Detail
                 }, linkedTokenSource.Token);
                 if (!tasks)
                 {
+                    linkedTokenSource.Token.ThrowIfCancellationRequested();
+                    IsLoading = false;
                     return;
                 }
 

@@ -301,9 +301,11 @@ namespace RenlaVio.v2.ViewModels.Detail
                     catch { return false; }
                 }, linkedTokenSource.Token);
                 // If any of the parallel loads fails or is cancelled, return without touching the
-                // tabs, leaving IsLoading true.
+                // tabs; IsLoading stays true only on cancellation.
                 if (!tasks)
                 {
+                    linkedTokenSource.Token.ThrowIfCancellationRequested();
+                    IsLoading = false;
                     return;
                 }
                 EditInfo = editInfo.Result;

@@ -164,7 +164,7 @@ namespace RenlaVio.v2.ViewModels.Detail
                 }
 
                 // Any failure or cancellation in the parallel loads turns into false, and the view
-                // is then left unchanged with IsLoading still set.
+                // is then left unchanged; IsLoading stays set only on cancellation.
                 bool allTasksFinished = await Task.Run(async () =>
                 {
                     //try await for all
@@ -181,7 +181,11 @@ namespace RenlaVio.v2.ViewModels.Detail
                 }, linkedTokenSource.Token);
 
                 if (!allTasksFinished)
+                {
+                    linkedTokenSource.Token.ThrowIfCancellationRequested();
+                    IsLoading = false;
                     return;
+                }
 
                 EditInfo = editInfo.Result;
                 PrimaryTabManager = (TaskManager)primaryTab.Result;
