@@ -146,13 +146,21 @@ namespace RenlaVio.v2.ViewModels.Detail
                     IsBusy = true; 
                     IsLoading = true;
                 });
-                var rs = await requestService.FastComplete(item, blockNotify, false);
-                Application.Instance.Invoke(() => 
-                { 
-                    IsBusy = false; 
-                    IsLoading = false; 
-                    Notification = rs.Message;
-                });
+                SaveReponse<Request> rs = null;
+                try
+                {
+                    rs = await requestService.FastComplete(item, blockNotify, false);
+                }
+                finally
+                {
+                    Application.Instance.Invoke(() => 
+                    { 
+                        IsBusy = false; 
+                        IsLoading = false; 
+                        if (rs != null)
+                            Notification = rs.Message;
+                    });
+                }
                 return rs;
             });
         }

@@ -182,13 +182,18 @@ namespace RenlaVio.v2.ViewModels.Detail
                     IsBusy = true;
                     IsLoading = true; 
                 });
-                var rs = await new RenlaVio.v2.Services.RequestService().FastComplete(item, blockNotify, false);
-                Application.Instance.Invoke(() => 
+                try
                 {
-                    IsBusy = false; 
-                    IsLoading = false; 
-                });
-                return rs;
+                    return await new RenlaVio.v2.Services.RequestService().FastComplete(item, blockNotify, false);
+                }
+                finally
+                {
+                    Application.Instance.Invoke(() => 
+                    {
+                        IsBusy = false; 
+                        IsLoading = false; 
+                    });
+                }
             });
         }
         /// <summary>
