@@ -212,9 +212,9 @@ namespace RenlaVio.v2.Controls.Detail
                     // no hash is kept whatever its size. A hashed file must be strictly larger
                     // than MinAttachmentSize, so with a minimum of 1024 a 1024-byte file is
                     // dropped and a 1025-byte one is kept.
-                    DiscussionFiles = DiscussionFiles.DistinctBy(arg => arg.filehash).Where(arg => string.IsNullOrEmpty(arg.filehash) || !string.IsNullOrEmpty(arg.filehash) && arg.filesize > PrilatixApp.Config.MinAttachmentSize).ToList();
-                    RelatedDiscussionFiles = RelatedDiscussionFiles.DistinctBy(arg => arg.filehash).Where(arg => string.IsNullOrEmpty(arg.filehash) || !string.IsNullOrEmpty(arg.filehash) && arg.filesize > PrilatixApp.Config.MinAttachmentSize).ToList();
-                    RelatedRequestFiles = RelatedRequestFiles.DistinctBy(arg => arg.filehash).Where(arg => string.IsNullOrEmpty(arg.filehash) || !string.IsNullOrEmpty(arg.filehash) && arg.filesize > PrilatixApp.Config.MinAttachmentSize).ToList();
+                    DiscussionFiles = DiscussionFiles.DistinctBy(arg => string.IsNullOrEmpty(arg.filehash) ? (object)arg : arg.filehash).Where(arg => string.IsNullOrEmpty(arg.filehash) || !string.IsNullOrEmpty(arg.filehash) && arg.filesize > PrilatixApp.Config.MinAttachmentSize).ToList();
+                    RelatedDiscussionFiles = RelatedDiscussionFiles.DistinctBy(arg => string.IsNullOrEmpty(arg.filehash) ? (object)arg : arg.filehash).Where(arg => string.IsNullOrEmpty(arg.filehash) || !string.IsNullOrEmpty(arg.filehash) && arg.filesize > PrilatixApp.Config.MinAttachmentSize).ToList();
+                    RelatedRequestFiles = RelatedRequestFiles.DistinctBy(arg => string.IsNullOrEmpty(arg.filehash) ? (object)arg : arg.filehash).Where(arg => string.IsNullOrEmpty(arg.filehash) || !string.IsNullOrEmpty(arg.filehash) && arg.filesize > PrilatixApp.Config.MinAttachmentSize).ToList();
 
                     // Sorting on a bool with descending order puts files whose name contains any
                     // collected request title first. ThenBy on the original index keeps the
@@ -350,7 +350,7 @@ namespace RenlaVio.v2.Controls.Detail
                     }
 
 
-                    FillFiles = FillFiles.DistinctBy(arg => arg.filehash).Where(arg => string.IsNullOrEmpty(arg.filehash) || !string.IsNullOrEmpty(arg.filehash) && arg.filesize > PrilatixApp.Config.MinAttachmentSize).ToList();
+                    FillFiles = FillFiles.DistinctBy(arg => string.IsNullOrEmpty(arg.filehash) ? (object)arg : arg.filehash).Where(arg => string.IsNullOrEmpty(arg.filehash) || !string.IsNullOrEmpty(arg.filehash) && arg.filesize > PrilatixApp.Config.MinAttachmentSize).ToList();
                 }
 
             });
