@@ -22,6 +22,8 @@ namespace RenlaVio.v2.Controls.Detail
         public List<Attachment> RelatedRequestFiles { get; private set; } = new List<Attachment>();
         public List<Attachment> FillFiles { get; private set; } = new List<Attachment>();
 
+        private readonly System.Threading.SemaphoreSlim reloadLock = new System.Threading.SemaphoreSlim(1, 1);
+
         public ReqAttachmentsTab(bool isReadOnly = false) : base(isReadOnly)
         {
         }
@@ -129,6 +131,9 @@ namespace RenlaVio.v2.Controls.Detail
 
         public override async void OnObjectChanged()
         {
+            await reloadLock.WaitAsync();
+            try
+            {
             attachmentBrowser.Unbind();
             discussionAttachmentBrowser.Attachments = null;
             if (Object is Discussion discussion)
@@ -281,6 +286,11 @@ namespace RenlaVio.v2.Controls.Detail
                 {
                     Render();
                 }
+            }
+            }
+            finally
+            {
+                reloadLock.Release();
             }
         }
 
