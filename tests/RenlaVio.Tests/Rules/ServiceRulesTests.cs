@@ -72,6 +72,19 @@ namespace RenlaVio.Tests
         }
 
         [Fact]
+        public async Task ResyncOfADraftOrOfNothingCompletes()
+        {
+            Env.Start();
+            Env.SignIn();
+            var draft = await new RequestService().Create();
+
+            await new RequestService().Resync(draft, null);
+            await new FillService().Resync(null, null);
+
+            Assert.Empty(Env.Server.Calls);
+        }
+
+        [Fact]
         public async Task ApprovalStepNeedsANoteUnlessRevoked()
         {
             Env.Start();
