@@ -90,9 +90,9 @@ namespace RenlaVio.v2.Views.FormField
 
             selectBox.TempBindings.Add(selectBox.Bind(c => c.ValueHasFocus, this, m => m.ValueHasFocus, DualBindingMode.TwoWay));
 
-            // These data bindings are added on a worker thread, so InitControls returns before
-            // they exist and a value read straight after may still be missing.
-            _ = Task.Run(() =>
+            // These data bindings are added on the UI thread before InitControls returns, so a
+            // box reused from the cache is unbound from them by the next owner.
+            Application.Instance.Invoke(() =>
             {
                 selectBox.TempBindings.Add(selectBox.Bind(c => c.InovaSource, this, m => m.DataSet, DualBindingMode.TwoWay));
                 selectBox.TempBindings.Add(selectBox.Bind(c => c.StringValue, this, m => m.StringValue, DualBindingMode.TwoWay));
@@ -104,7 +104,7 @@ namespace RenlaVio.v2.Views.FormField
             });
         }
         /// <summary>
-        /// Same data bindings as the background step in InitControls, but added on the calling
+        /// Same data bindings as the UI-thread step in InitControls, but added on the calling
         /// thread.
         /// </summary>
         private void AddDataBindings()
