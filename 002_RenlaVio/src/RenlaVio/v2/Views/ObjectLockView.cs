@@ -20,6 +20,7 @@ namespace RenlaVio.v2.Views
 		private ImageView lockIcon;
 		private RoundedImageButton unlockBtn;
 		private Label userLabel;
+		private int showCount;
 		public event EventHandler UnlockClicked;
 
 		/// <summary>
@@ -31,10 +32,13 @@ namespace RenlaVio.v2.Views
 			get { return base.Visible; }
 			set
 			{
+				if (value)
+					showCount++;
 				if (base.Visible != value)
 				{
 					if (!value && this.Handler is IFadeAwayControl awayControl)
 					{
+						int shownAtStart = showCount;
 						// The fade runs asynchronously, so Visible still reads true until the fade
 						// completes.
 						UI.Async(async () =>
@@ -42,11 +46,13 @@ namespace RenlaVio.v2.Views
 							try
 							{
 								await awayControl.FadeAway();
-								base.Visible = value;
+								if (shownAtStart == showCount)
+									base.Visible = value;
 							}
 							catch
 							{
-								base.Visible = value;
+								if (shownAtStart == showCount)
+									base.Visible = value;
 							}
 						});
 					}

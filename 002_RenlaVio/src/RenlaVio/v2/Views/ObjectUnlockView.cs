@@ -31,6 +31,7 @@ namespace RenlaVio.v2.Views
 		private Label subTitle;
 		private RoundedImageButton takeLockBtn;
 		private TextArea textArea;
+		private int showCount;
 
 		/// <summary>
 		/// Hiding fades out first when the handler supports it, and still hides if the fade throws;
@@ -41,20 +42,25 @@ namespace RenlaVio.v2.Views
 			get { return base.Visible; }
 			set
 			{
+				if (value)
+					showCount++;
 				if (base.Visible != value)
 				{
 					if (!value && this.Handler is IFadeAwayControl awayControl)
 					{
+						int shownAtStart = showCount;
 						UI.Async(async () =>
 						{
 							try
 							{
 								await awayControl.FadeAway();
-								base.Visible = value;
+								if (shownAtStart == showCount)
+									base.Visible = value;
 							}
 							catch
 							{
-								base.Visible = value;
+								if (shownAtStart == showCount)
+									base.Visible = value;
 							}
 						});
 					}
