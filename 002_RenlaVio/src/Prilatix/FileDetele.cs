@@ -60,6 +60,7 @@ namespace Prilatix
 		public void UploadFiles()
 		{
             FileManager.UploadFiles(files, Properties);
+            files = files;
             if (this is IDatabaseObject obj)
             {
                 PrilatixRepository.Execute($"UPDATE {GetType().Name} SET files_blob = ? WHERE id = ?", files_blob, obj.id);
