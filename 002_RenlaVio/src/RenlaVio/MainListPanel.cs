@@ -773,12 +773,13 @@ namespace RenlaVio
             var configDB = PrilatixRepository.GetItem<DbSetting>((int)SelectedColsId);
 
             // TypeNameHandling.Auto lets the saved JSON name concrete column types, which the
-            // deserializer then creates.
+            // deserializer then creates when they are column types.
             if (configDB != null && !string.IsNullOrEmpty(configDB.value))
             {
                 var deserializeSetting = new Newtonsoft.Json.JsonSerializerSettings
                                          {
-                                             TypeNameHandling = Newtonsoft.Json.TypeNameHandling.Auto
+                                             TypeNameHandling = Newtonsoft.Json.TypeNameHandling.Auto,
+                                             SerializationBinder = new TableFilter.ConfigTypeBinder()
                                          };
 
                 try
