@@ -4231,8 +4231,8 @@ namespace Prilatix
               AddNewRecordFunc = (obj) =>
               {
                 // New free-text tags get negative ids, so they never collide with stored tag ids.
-                // With 3 selected tags the new one gets -3, and with none it gets -100.
-                return new InovaObject() { id = (request.selectedTags?.Count > 0) ? request.selectedTags.Count * -1 : -100, value = obj };
+                // Each new one goes below the lowest id selected, and never above -100.
+                return new InovaObject() { id = Math.Min(-100, (request.selectedTags?.Select(arg => ConvertToInt(arg.id)).DefaultIfEmpty(0).Min() ?? 0) - 1), value = obj };
               }
             }
           };
