@@ -92,6 +92,49 @@ namespace RenlaVio.Tests
         }
 
         [Fact]
+        public void FirstSyncThatFailsLeavesNoneOfItsPagesInTheCache()
+        {
+            Env.Start();
+            Env.SignIn();
+            CdeskSync.PerPage = 2;
+            try
+            {
+                Env.Sync(r => r.Path == "api/mdevice/pg:1/pp:2"
+                    ? HttpResp.Data("{\"req\":[{\"id\":1},{\"id\":2}]}")
+                    : new HttpResp { Status = 500 });
+            }
+            finally
+            {
+                CdeskSync.PerPage = 2000;
+            }
+
+            Assert.NotEqual("", CdeskSync.SyncError);
+            Assert.Equal(0, PrilatixRepository.Count<Request>());
+        }
+
+        [Fact]
+        public void LaterPagesOfTheDeletedCheckAskForDeletedRecordsToo()
+        {
+            Env.Start();
+            Env.SignIn();
+            Env.Setting(DbSetting.Id.GlobalSyncTime, "1700000000");
+            PrilatixRepository.SaveItem(new Request { id = 501 });
+            PrilatixRepository.SaveItem(new Request { id = 100001 });
+            var fullPage = "{\"req\":[" + string.Join(",", Enumerable.Range(100001, 10000).Select(i => "{\"id\":" + i + "}")) + "]}";
+            Env.Server.Handler = r => !r.Path.StartsWith("api/mdevice/pg:") ? null
+                : !r.Query.Contains("fieldset=") ? HttpResp.Data("{}")
+                : r.Path.StartsWith("api/mdevice/pg:1/") ? HttpResp.Data(fullPage)
+                : HttpResp.Data(r.Query.Contains("fieldset=deleted") ? "{}" : "{\"req\":[{\"id\":501}]}");
+            Preferences.SetBoolean("prilatix", "logged", true);
+            CdeskSync.Start();
+            CdeskSync.Join();
+
+            Assert.True(Env.WaitFor(() => PrilatixRepository.GetItem<Request>(100001) == null));
+            Assert.NotNull(PrilatixRepository.GetItem<Request>(501));
+            Assert.Contains("ts=1700000000", Env.Server.Calls.Single(r => r.Path.StartsWith("api/mdevice/pg:2/")).Query.Split('&'));
+        }
+
+        [Fact]
         public void NoSyncRunsWhenSignedOut()
         {
             Env.Start();
