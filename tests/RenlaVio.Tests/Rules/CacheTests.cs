@@ -45,6 +45,23 @@ namespace RenlaVio.Tests
         }
 
         [Fact]
+        public void CustomValuesAreStoredWhenAnotherValueHasNoBaseProperties()
+        {
+            Env.Start();
+            var company = new Company { id = 40 };
+            company.Properties = new List<CustomProperty>
+            {
+                new CustomProperty { id = 1, values = new List<CustomProperty.Value> { new CustomProperty.Value { id = 10 } } },
+                new CustomProperty { id = 2, values = new List<CustomProperty.Value> { new CustomProperty.Value { id = 20,
+                    baseproperties = new List<CustomProperty.BaseProperty> { new CustomProperty.BaseProperty { id = 5, type_id = CustomProperty.VARCHAR, value = "Brno" } } } } }
+            };
+
+            PrilatixRepository.SaveItem(company);
+
+            Assert.Equal("Brno", Assert.Single(PrilatixRepository.Query<CompanyProperties>("SELECT * FROM CompanyProperties WHERE id = ?", 40)).value);
+        }
+
+        [Fact]
         public void CleanupByVisibleIdsKeepsUnsentNewRecords()
         {
             Env.Start();
