@@ -1,6 +1,9 @@
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using Prilatix;
+using RenlaVio.v2.Services;
 using Xunit;
+using Task = System.Threading.Tasks.Task;
 
 namespace RenlaVio.Tests
 {
@@ -27,6 +30,18 @@ namespace RenlaVio.Tests
 
             Assert.True(Env.WaitFor(() => PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.RequestSortBy) != null));
             Assert.Equal("Request.req_num", PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.RequestSortBy).value);
+        }
+
+        [Fact]
+        public async Task ProfileNameGoesToTheServerWithItsAccents()
+        {
+            Env.Start(r => r.Method == "POST" && r.Path == "api/user/profile" ? HttpResp.Data("true") : null);
+            Env.SignIn();
+
+            await new UserService().SaveProfile(new User { id = Env.UserId, NormalizedName = "Tereza Nováková", status = "A" });
+
+            var sent = Env.Server.Calls.Single(r => r.Path == "api/user/profile");
+            Assert.Equal("Tereza Nováková", (string)JObject.Parse(sent.Body)["name"]);
         }
     }
 }
