@@ -223,6 +223,8 @@ namespace Prilatix
             config.WebsocketServer = null;
         }
 
+        private static bool loggingOut;
+
         /// <summary>
         /// Ends the session: the sync stops, the server is told, and the stored sign-in is
         /// forgotten, so the next start asks for it again.
@@ -239,9 +241,18 @@ namespace Prilatix
 
             try
             {
-                if (PrilatixApp.Config != null && Connection.Client != null && InternetAccess.HasInternetAccess)
+                // A 401 to this call logs out again; that inner logout sends nothing.
+                if (!loggingOut && PrilatixApp.Config != null && Connection.Client != null && InternetAccess.HasInternetAccess)
                 {
-                    Connection.Client.Execute(new RestRequest("api/auth/logout", Method.POST), false);
+                    loggingOut = true;
+                    try
+                    {
+                        Connection.Client.Execute(new RestRequest("api/auth/logout", Method.POST), false);
+                    }
+                    finally
+                    {
+                        loggingOut = false;
+                    }
                 }
             }
             catch (Exception e)

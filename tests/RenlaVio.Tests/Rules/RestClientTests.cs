@@ -82,6 +82,18 @@ namespace RenlaVio.Tests
         }
 
         [Fact]
+        public void RefusedLogoutOfARejectedSessionIsSentOnce()
+        {
+            Env.Start(r => r.Path == "api/auth/token/refresh" || r.Path == "api/thing" || r.Path == "api/auth/logout" ? new HttpResp { Status = 401 } : HttpResp.Data("true"));
+            Preferences.SetBoolean("prilatix", "logged", true);
+
+            Assert.Null(ApiPortal.Get<string>("api/thing"));
+
+            Assert.False(Preferences.GetBoolean("prilatix", "logged"));
+            Assert.Single(Env.Server.Calls, r => r.Path == "api/auth/logout");
+        }
+
+        [Fact]
         public void ChangedSettingsOrVisibilityHashIsStoredAndReloadsTheConfiguration()
         {
             var hash = "h1";
