@@ -276,6 +276,7 @@ namespace Prilatix
         public void UploadFiles()
         {
             FileManager.UploadFiles(files, Properties);
+            files = files;
             // The table name comes from the runtime type, so a Fill updates the Fill table and an
             // InteralFill the InteralFill table.
             PrilatixRepository.Execute("UPDATE " + GetType().Name + " SET files_blob = ? WHERE id = ?", files_blob, id);
@@ -471,10 +472,9 @@ namespace Prilatix
                 {
                     try
                     {
-                        // A null or empty blob makes DeserializeObject return null, so _files can
-                        // still be null after this; only malformed JSON falls back to an empty
-                        // list.
-                        _files = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Attachment>>(files_blob);
+                        // An empty blob or the JSON null literal makes DeserializeObject return
+                        // null, which becomes an empty list too.
+                        _files = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Attachment>>(files_blob) ?? new List<Attachment>();
                     }
                     catch
                     {

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Prilatix;
 using RenlaVio.v2.Services;
 using Xunit;
@@ -24,6 +25,33 @@ namespace RenlaVio.Tests
             manager.PerformSearch("vymenit", 0);
             manager.SetSearchResult("vymenit");
             Assert.Equal(601, Assert.Single(manager.SearchItems).id);
+        }
+
+        [Fact]
+        public void DayCalendarListsOnlyTheUsersOwnTasksThatStartThatDay()
+        {
+            Env.Start();
+            Env.SignIn("{\"task\":{\"enabled\":true}}");
+            var start = new System.DateTime(2026, 3, 12, 9, 0, 0);
+            PrilatixRepository.SaveItem(new Prilatix.Task { id = 1, solver_id = Env.UserId, valid_from = start, valid_to = start.AddHours(2), NormalizedName = "mine" });
+            PrilatixRepository.SaveItem(new Prilatix.Task { id = 2, solver_id = 99, valid_from = start, valid_to = start.AddHours(2), NormalizedName = "theirs" });
+
+            Assert.Equal(new[] { 1 }, CalendarManager.GetTasks(2026, 3, 12).ConvertAll(e => e.id));
+        }
+
+        [Fact]
+        public void SavedTaskKeepsTheHashOfItsUploadedFileAfterAReload()
+        {
+            Env.Start();
+            Env.SignIn();
+            var path = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllText(path, "report");
+            var task = new Prilatix.Task { id = 77, files = new List<Attachment> { new Attachment { filename = path } } };
+            PrilatixRepository.SaveItem(task);
+
+            task.Save();
+
+            Assert.False(string.IsNullOrEmpty(PrilatixRepository.GetItem<Prilatix.Task>(77).files[0].filehash));
         }
     }
 }

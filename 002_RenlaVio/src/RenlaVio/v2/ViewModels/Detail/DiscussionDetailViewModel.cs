@@ -146,13 +146,21 @@ namespace RenlaVio.v2.ViewModels.Detail
                     IsBusy = true; 
                     IsLoading = true;
                 });
-                var rs = await requestService.FastComplete(item, blockNotify, false);
-                Application.Instance.Invoke(() => 
-                { 
-                    IsBusy = false; 
-                    IsLoading = false; 
-                    Notification = rs.Message;
-                });
+                SaveReponse<Request> rs = null;
+                try
+                {
+                    rs = await requestService.FastComplete(item, blockNotify, false);
+                }
+                finally
+                {
+                    Application.Instance.Invoke(() => 
+                    { 
+                        IsBusy = false; 
+                        IsLoading = false; 
+                        if (rs != null)
+                            Notification = rs.Message;
+                    });
+                }
                 return rs;
             });
         }
@@ -228,7 +236,7 @@ namespace RenlaVio.v2.ViewModels.Detail
 
 
                 // Failures and cancellation inside the wait collapse to false, and the method then
-                // returns with IsLoading still true.
+                // returns; IsLoading stays true only on cancellation.
                 var tasks = await Task.Run(async () =>
                 {
                     try
@@ -242,6 +250,8 @@ namespace RenlaVio.v2.ViewModels.Detail
                 }, linkedTokenSource.Token);
                 if (!tasks)
                 {
+                    linkedTokenSource.Token.ThrowIfCancellationRequested();
+                    IsLoading = false;
                     return;
                 }
 

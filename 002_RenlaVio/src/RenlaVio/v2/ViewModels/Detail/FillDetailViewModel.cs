@@ -182,13 +182,18 @@ namespace RenlaVio.v2.ViewModels.Detail
                     IsBusy = true;
                     IsLoading = true; 
                 });
-                var rs = await new RenlaVio.v2.Services.RequestService().FastComplete(item, blockNotify, false);
-                Application.Instance.Invoke(() => 
+                try
                 {
-                    IsBusy = false; 
-                    IsLoading = false; 
-                });
-                return rs;
+                    return await new RenlaVio.v2.Services.RequestService().FastComplete(item, blockNotify, false);
+                }
+                finally
+                {
+                    Application.Instance.Invoke(() => 
+                    {
+                        IsBusy = false; 
+                        IsLoading = false; 
+                    });
+                }
             });
         }
         /// <summary>
@@ -301,9 +306,11 @@ namespace RenlaVio.v2.ViewModels.Detail
                     catch { return false; }
                 }, linkedTokenSource.Token);
                 // If any of the parallel loads fails or is cancelled, return without touching the
-                // tabs, leaving IsLoading true.
+                // tabs; IsLoading stays true only on cancellation.
                 if (!tasks)
                 {
+                    linkedTokenSource.Token.ThrowIfCancellationRequested();
+                    IsLoading = false;
                     return;
                 }
                 EditInfo = editInfo.Result;
