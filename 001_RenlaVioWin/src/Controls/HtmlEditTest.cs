@@ -100,7 +100,7 @@ namespace RenlaVio.Win.Controls
             // next; nothing below runs for the login page.
             if (e.Uri.AbsoluteUri.Contains("api/auth/login?cookie=true&nojson=true"))
             {
-                Control.Navigate(PrilatixApp.Config.FrolaServer.Url + "froala.html");
+                Control.Navigate(PrilatixApp.Config.FroalaServer.Url + "froala.html");
                 return;
             }
 

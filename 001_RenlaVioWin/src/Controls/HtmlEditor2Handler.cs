@@ -267,7 +267,7 @@ namespace RenlaVio.Win.Controls
 
         private void CoreWebView2_NavigationStarting(object sender, CoreWebView2NavigationStartingEventArgs e)
         {
-            if (e.Uri != Prilatix.PrilatixApp.Config.FrolaServer.Url + "froala_v4.html")
+            if (e.Uri != Prilatix.PrilatixApp.Config.FroalaServer.Url + "froala_v4.html")
             {
                 e.Cancel = true;
                 RenlaVio.PrilatixApplication.PrilatixInstance.Open(e.Uri);
@@ -347,7 +347,7 @@ namespace RenlaVio.Win.Controls
         {
             this.Control.CoreWebView2.Settings.AreDefaultContextMenusEnabled = true;
             this.Control.CoreWebView2.Settings.AreDevToolsEnabled = false;
-            this.Control.CoreWebView2.Navigate(Prilatix.PrilatixApp.Config.FrolaServer.Url + "froala_v4.html");
+            this.Control.CoreWebView2.Navigate(Prilatix.PrilatixApp.Config.FroalaServer.Url + "froala_v4.html");
         }
 
         private async void CoreWebView2_WebResourceRequested(object sender, CoreWebView2WebResourceRequestedEventArgs e)

@@ -136,7 +136,7 @@ namespace RenlaVio.Win.Controls
             // used in Init.
             if(e.Uri.AbsoluteUri.Contains("api/auth/login?cookie=true&nojson=true"))
             {
-                webBrowser.Navigate(PrilatixApp.Config.FrolaServer.Url + "froala.html");
+                webBrowser.Navigate(PrilatixApp.Config.FroalaServer.Url + "froala.html");
                 return;
             }
 

@@ -92,7 +92,7 @@ namespace RenlaVio.Win.Controls
             // and DocumentLoaded is not raised for it.
             if (Control.Source.AbsoluteUri.Contains("api/auth/login?cookie=true"))
             {
-                Control.Source = new Uri(Prilatix.PrilatixApp.Config.FrolaServer.Url + "froala.html");
+                Control.Source = new Uri(Prilatix.PrilatixApp.Config.FroalaServer.Url + "froala.html");
                 return;
             }
             else

@@ -146,11 +146,11 @@ namespace Prilatix
             {
                 return css;
             }
-            string t = File.ReadAllText(Path.Combine(FrolaWebServer.GetPath(), "Template/styles/theme.css"));
-            string g = File.ReadAllText(Path.Combine(FrolaWebServer.GetPath(), "Template/styles/guest.css"));
-            string d = File.ReadAllText(Path.Combine(FrolaWebServer.GetPath(), "Template/styles/core.css"));
-            string a = File.ReadAllText(Path.Combine(FrolaWebServer.GetPath(), "Template/styles/acceptanceSteps.css"));
-            string b = File.ReadAllText(Path.Combine(FrolaWebServer.GetPath(), "Template/styles/bootstrap.css"));
+            string t = File.ReadAllText(Path.Combine(FroalaWebServer.GetPath(), "Template/styles/theme.css"));
+            string g = File.ReadAllText(Path.Combine(FroalaWebServer.GetPath(), "Template/styles/guest.css"));
+            string d = File.ReadAllText(Path.Combine(FroalaWebServer.GetPath(), "Template/styles/core.css"));
+            string a = File.ReadAllText(Path.Combine(FroalaWebServer.GetPath(), "Template/styles/acceptanceSteps.css"));
+            string b = File.ReadAllText(Path.Combine(FroalaWebServer.GetPath(), "Template/styles/bootstrap.css"));
             css = b + "\n" + g + "\n" + d + "\n" + t + "\n" + a;
             return css;
         }

@@ -32,7 +32,7 @@ namespace Prilatix
         private User _user;
         private List<UserFolder> _userFolders;
         private string _websocketServer;
-        private FrolaWebServer frolaServer;
+        private FroalaWebServer froalaServer;
         private List<int> assignedCompanies;
 
         private System.Version _mdeviceVersion;
@@ -531,14 +531,14 @@ namespace Prilatix
         /// read starts one on a free port. Later reads probe it and replace it if the connection
         /// fails.
         /// </summary>
-        public FrolaWebServer FrolaServer
+        public FroalaWebServer FroalaServer
         {
             get
             {
-                if (frolaServer == null)
+                if (froalaServer == null)
                 {
-                    var port = FrolaWebServer.FreeTcpPort();
-                    frolaServer = new FrolaWebServer(FrolaWebServer.InitUrl(port), port);
+                    var port = FroalaWebServer.FreeTcpPort();
+                    froalaServer = new FroalaWebServer(FroalaWebServer.InitUrl(port), port);
                 }
                 else
                 {
@@ -548,7 +548,7 @@ namespace Prilatix
                     {
                         try
                         {
-                            client.Connect("127.0.0.1", frolaServer.Port);
+                            client.Connect("127.0.0.1", froalaServer.Port);
                         }
                         catch (Exception ex)
                         {
@@ -556,19 +556,19 @@ namespace Prilatix
                             // cannot stop its replacement from being created.
                             try
                             {
-                                frolaServer.Dispose();
+                                froalaServer.Dispose();
                             }
                             catch { };
                             // The replacement gets a newly chosen free port, so its URL can differ
                             // from the previous one. Callers should read the URL again after this
                             // getter rather than keep an old one.
-                            var port = FrolaWebServer.FreeTcpPort();
-                            frolaServer = new FrolaWebServer(FrolaWebServer.InitUrl(port), port);
+                            var port = FroalaWebServer.FreeTcpPort();
+                            froalaServer = new FroalaWebServer(FroalaWebServer.InitUrl(port), port);
                         }
                     }
 
                 }
-                return frolaServer;
+                return froalaServer;
             }
         }
 

@@ -325,7 +325,7 @@ namespace Prilatix
         {
             // The template is read from the local web server folder. A missing file throws, and
             // the report is not built.
-            return File.ReadAllText(Path.Combine(FrolaWebServer.GetPath(), name)); 
+            return File.ReadAllText(Path.Combine(FroalaWebServer.GetPath(), name)); 
         }
 
         private static string GetImage(string name)
@@ -341,7 +341,7 @@ namespace Prilatix
         /// </summary>
         public static byte[] LoadFileByte(string name)
         {
-            return File.ReadAllBytes(Path.Combine(FrolaWebServer.GetPath(), name));
+            return File.ReadAllBytes(Path.Combine(FroalaWebServer.GetPath(), name));
         }
     }
 }

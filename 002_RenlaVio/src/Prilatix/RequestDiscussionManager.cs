@@ -297,12 +297,12 @@ namespace Prilatix
 
         public static string LoadFileContent(string name)
         {
-            return File.ReadAllText(Path.Combine(FrolaWebServer.GetPath(), name));
+            return File.ReadAllText(Path.Combine(FroalaWebServer.GetPath(), name));
         }
 
         public static byte[] LoadFileByte(string name)
         {
-            return File.ReadAllBytes(Path.Combine(FrolaWebServer.GetPath(), name));
+            return File.ReadAllBytes(Path.Combine(FroalaWebServer.GetPath(), name));
         }
 
         static string GenerateMessage(string style, string aling, string image, Discussion discussion, bool highlight = false, bool shrinkImg = true)

@@ -10,7 +10,7 @@ namespace Prilatix
     /// Serves the files of the application's html folder (the editor pages, templates and their
     /// styles) to the embedded browsers on a loopback port.
     /// </summary>
-    public class FrolaWebServer : IDisposable
+    public class FroalaWebServer : IDisposable
     {
         private readonly WebServer server;
 
@@ -21,7 +21,7 @@ namespace Prilatix
         /// </summary>
         public string Url { get; }
 
-        public FrolaWebServer(string url, int port)
+        public FroalaWebServer(string url, int port)
         {
             Url = url;
             Port = port;
