@@ -219,7 +219,7 @@ namespace Prilatix
                     {
                         id = arg.id,
                         name = string.IsNullOrEmpty(arg.pn) ? arg.name : arg.pn + ", " + arg.name,
-                        quantity = (double)arg.quantity,
+                        quantity = arg.quantity,
                         unit = unit(arg)
                     }).ToList()
                 };
