@@ -81,7 +81,7 @@ namespace RenlaVio.v2.ViewModels.Listing
             {
                 // Reads the folder setting saved in CreateFolderFilterItem; an empty string or a non-numeric value
                 // makes Convert throw, and the catch falls back to 0, the "all" folder.
-                FilterTagId = Convert.ToInt32(PrilatixRepository.GetItem<DbSetting>(13005)?.value);
+                FilterTagId = Convert.ToInt32(PrilatixRepository.GetItem<DbSetting>((int)DbSetting.Id.WallFilterFolderScope)?.value);
             }
             catch
             {
