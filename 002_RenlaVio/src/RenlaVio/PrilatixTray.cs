@@ -739,8 +739,8 @@ namespace RenlaVio
                 {
                     /// client is zombie and is not connected to by Client
                     MessageBox.Show("Cannot connect to Cdesk3 IPC. Restarting IPC client...", MessageBoxType.Error);
-                    Quit();
                     StartTrayProcess();
+                    Quit();
                     Process.GetCurrentProcess().Kill();
                 }
             }
