@@ -23,6 +23,7 @@ namespace RenlaVio
         protected string fromEmail = "";
 		private PostManager _postManager;
         private List<InovaObject> baseReceivers = null;
+        private Task recipientsLoad;
         private bool closeAnimationStarted;
         private RequestDiscussionManager manager;
         private ApiPortal.ApiResponse<Discussion> response;
@@ -266,11 +267,12 @@ namespace RenlaVio
         /// <summary>
         /// Runs on a background task. The selection is cleared and refilled from the discussion and
         /// request, then copied into baseReceivers as the reference that SetRecipients compares
-        /// against. Control updates are pushed to the UI thread.
+        /// against. Control updates are queued to the UI thread without waiting, so SetRecipients
+        /// can wait for the task on the UI thread.
         /// </summary>
         protected virtual void InitRecipients()
         {
-            Task.Factory.StartNew(() =>
+            this.recipientsLoad = Task.Factory.StartNew(() =>
             {
                 this.RecepientSelect.SelectedItems = new List<InovaObject>();
 
@@ -278,7 +280,7 @@ namespace RenlaVio
 
                 this.baseReceivers = this.RecepientSelect.SelectedItems.ToList();
 
-                Application.Instance.Invoke(() =>
+                Application.Instance.AsyncInvoke(() =>
                 {
                     this.RecepientSelect.Init();
                     this.spinner.Detach();
@@ -638,12 +640,14 @@ namespace RenlaVio
 
 		/// <summary>
 		/// Reconciles the current selection with baseReceivers, the recipients loaded at start.
-		/// baseReceivers is set only by InitRecipients and is null until that has run. A base
+		/// baseReceivers is set only by InitRecipients, so its load is waited for first. A base
 		/// recipient the user removed is added back with a "deleted" custom field, so the server
 		/// receives the removal instead of the recipient silently disappearing.
 		/// </summary>
 		private void SetRecipients()
 		{
+			this.recipientsLoad.Wait();
+
 			foreach (var baseItem in this.baseReceivers)
 			{
 				bool check = false;
