@@ -812,16 +812,17 @@ namespace RenlaVio.v2.Controls.Detail
                     // Both lists are compared as JSON, so the browser is replaced only when the
                     // content differs. This avoids a redraw and keeps the highlight when a sync
                     // brings nothing new. If serialization throws, both strings stay empty and
-                    // nothing is updated.
+                    // the browser is not updated.
                     if (serializedbrowser != serialized)
                     {
                         discussionBrowser.Discussions = discussions;
-                        // The tab count leaves out entries of type "info", so it can be lower than
-                        // the number of shown items.
-                        Count = discussions?.Count(arg => arg.type != "info")?? 0;
-                        SetTitle();
-                        discussions = null;
                     }
+                    // The count is set even when the lists match, as the browser was cleared
+                    // above and an empty result matches it. The tab count leaves out entries of
+                    // type "info", so it can be lower than the number of shown items.
+                    Count = discussions?.Count(arg => arg.type != "info")?? 0;
+                    SetTitle();
+                    discussions = null;
                     return true;
                 });
                 
