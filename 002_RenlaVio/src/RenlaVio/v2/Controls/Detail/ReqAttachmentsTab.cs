@@ -452,7 +452,7 @@ namespace RenlaVio.v2.Controls.Detail
             if (!synced)
                 if (String.IsNullOrEmpty(arg) || (arg.Contains("fill") || arg.Contains("i_fill")))
                 {
-                    RefreshFillFiles();
+                    await RefreshFillFiles();
                     Application.Instance.Invoke(() =>
                     {
                         if (fillAttachmentBrowser != null)
@@ -469,11 +469,11 @@ namespace RenlaVio.v2.Controls.Detail
         /// <summary>
         /// Only a saved fulfillment belonging to the shown request refreshes the fulfillment list.
         /// </summary>
-        private void LocalDbItemSaved(object sender, IDatabaseObject arg)
+        private async void LocalDbItemSaved(object sender, IDatabaseObject arg)
         {
             if (Object != null && arg is BaseFill fill && fill.request_id == Object.id)
             {
-                RefreshFillFiles();
+                await RefreshFillFiles();
                 Application.Instance.Invoke(() =>
                 {
                     if (fillAttachmentBrowser != null)
