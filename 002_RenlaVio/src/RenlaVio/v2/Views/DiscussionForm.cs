@@ -104,17 +104,16 @@ namespace RenlaVio.v2.Views
             // The editor pane is sized to the splitter height so it fills the left panel.
             sendDiscussionView.Layout.Height = splitter.Height;
 
-            // The editor height is applied again after 1.5 seconds. The form may have been closed
-            // in that time, hence the disposal check.
+            // The editor height is applied and the recipients reloaded after 1.5 seconds. The form
+            // may have been closed in that time, hence the disposal check.
             await Task.Delay(1500);
 
             if(!sendDiscussionView.IsDisposed)
             {
                 sendDiscussionView.HtmlEditor.Height = sendDiscussionView.HtmlBorder.Height;
                 sendDiscussionView.HtmlEditor.Focus();
+                sendDiscussionView.RecipientsSelect.ReloadItems();
             }
-
-            sendDiscussionView.RecipientsSelect.ReloadItems();
         }
 
         /// <summary>
