@@ -96,9 +96,9 @@ namespace RenlaVio
                      
                         if (PrilatixApp.Config.Tags != null && PrilatixApp.Config.Tags.Count > 0)
                         {
-                            // ToList()[0] throws if no main "customer-type" tag exists while other
-                            // tags are loaded.
-                            var nodes = PrilatixApp.Config.Tags.Where(arg => arg.slug == "customer-type" && arg.main_tag == 1).ToList()[0].nodes;
+                            // Without a main "customer-type" tag there are no nodes and the new
+                            // company starts untagged.
+                            var nodes = PrilatixApp.Config.Tags.Where(arg => arg.slug == "customer-type" && arg.main_tag == 1).FirstOrDefault()?.nodes;
                             if (nodes != null)
                             {
                                 // A new company starts tagged with every "supplier" or "customer"

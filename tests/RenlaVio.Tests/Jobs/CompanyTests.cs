@@ -25,5 +25,18 @@ namespace RenlaVio.Tests
             manager.SetSearchResult("brno");
             Assert.Equal(901, Assert.Single(manager.SearchItems).id);
         }
+
+        [Fact]
+        public async Task NewCompanyStartsUntaggedWhenNoTagIsTheMainCustomerType()
+        {
+            Env.Start();
+            Env.SignIn();
+            PrilatixApp.Config.Tags = new System.Collections.Generic.List<Tag> { new Tag { id = 5, slug = "customer-category", main_tag = 1 } };
+
+            var company = await new CompanyService().Create();
+
+            Assert.Equal(Enums.ObjectStatus.New, company.mobile_sync);
+            Assert.Empty(company.tag_id);
+        }
     }
 }

@@ -34,10 +34,9 @@ namespace RenlaVio.v2.Services
                 PrilatixApp.Config.CustomFieldsCus = null;
                 if (PrilatixApp.Config.Tags != null && PrilatixApp.Config.Tags.Count > 0)
                 {
-                    // ToList()[0] throws when tags exist but none is the main "customer-type" tag;
-                    // only an empty or null tag list is skipped.
-                    var customerTag = PrilatixApp.Config.Tags.Where(arg => arg.slug == "customer-type" && arg.main_tag == 1).ToList()[0];
-                    if (customerTag.nodes != null)
+                    // Without a main "customer-type" tag the draft starts untagged.
+                    var customerTag = PrilatixApp.Config.Tags.Where(arg => arg.slug == "customer-type" && arg.main_tag == 1).FirstOrDefault();
+                    if (customerTag?.nodes != null)
                         model.tag_id = customerTag.nodes.Where(arg => arg.slug == "supplier" || arg.slug == "customer").Select(arg => arg.id).ToList();
                 }
 
