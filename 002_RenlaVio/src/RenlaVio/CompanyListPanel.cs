@@ -107,10 +107,10 @@ namespace RenlaVio
                 company.Properties = new List<CustomProperty>(PrilatixApp.Config.CustomFieldsCus);
                 if (PrilatixApp.Config.Tags != null && PrilatixApp.Config.Tags.Count > 0)
                 {
-                    // Takes the first main "customer-type" tag; ToList()[0] throws when Tags is
-                    // non-empty but holds no such tag.
-                    var custType = PrilatixApp.Config.Tags.Where(arg => arg.slug == "customer-type" && arg.main_tag == 1).ToList()[0];
-                    var vals = custType.nodes;
+                    // Takes the first main "customer-type" tag; without one the row starts
+                    // untagged.
+                    var custType = PrilatixApp.Config.Tags.Where(arg => arg.slug == "customer-type" && arg.main_tag == 1).FirstOrDefault();
+                    var vals = custType?.nodes;
                     if (vals != null)
                         company.tag_id = vals.Where(arg => arg.slug == "supplier" || arg.slug == "customer").Select(arg => { return arg.id; }).ToList(); 
                 }
