@@ -47,7 +47,7 @@ namespace RenlaVio
             {
                 filterData = new SectionFilter()
                 {
-                    id = (int)PrilatixRepository.Count<SectionFilter>() + 1,
+                    id = PrilatixRepository.MaxId<SectionFilter>() + 1,
                     section = (int)listPanel.Section
                 };
             }
