@@ -1222,11 +1222,10 @@ namespace RenlaVio
 				{
 					this.Id_obj = this.response.Data;
 					this.Object.id = this.response.Data;
-					// This saves before setting mobile_sync to Unmodified, so the stored copy
-					// keeps its earlier status until SyncObject saves again. PostSuccess uses the
-					// opposite order.
-					PrilatixRepository.SaveItem<Request>(this.Object, false, true);
+					// Marked Unmodified before the save, as in PostSuccess, so the stored copy is
+					// not posted again as new when the following sync cannot run.
 					Object.mobile_sync = Enums.ObjectStatus.Unmodified;
+					PrilatixRepository.SaveItem<Request>(this.Object, false, true);
 					this.SyncObject();
 					this.InitTitle();
 				}));
