@@ -1644,9 +1644,9 @@ namespace Prilatix
               if (PrilatixApp.Config.Tags != null && PrilatixApp.Config.Tags.Count > 0)
               {
                 // The customer list is limited to companies tagged with a customer-type group
-                // allowed for requests, including nested nodes. First() throws when no such main
-                // tag exists.
-                foreach (var customerGroup in PrilatixApp.Config.Tags.Where(arg => arg.slug == "customer-type" && arg.main_tag == 1).ToList().First().nodes.Where(arg => arg.request_add == "true").ToList())
+                // allowed for requests, including nested nodes. Without such a main tag the list
+                // is not limited.
+                foreach (var customerGroup in (PrilatixApp.Config.Tags.Where(arg => arg.slug == "customer-type" && arg.main_tag == 1).FirstOrDefault()?.nodes ?? new List<Tag>()).Where(arg => arg.request_add == "true").ToList())
                 {
                   taggs.Add(customerGroup.id);
                   taggs.AddRange(Tag.GetAllNodes(customerGroup.nodes));
