@@ -265,7 +265,7 @@ namespace Prilatix
                         FieldValue = () => contract.cat_type_id,
                         LoadAction = (obj) =>
                         {
-                            (obj as FormCell.IView).DataSet = EnumManager.ContractTypes(contract.rc_status_id, true);
+                            (obj as FormCell.IView).DataSet = EnumManager.ContractTypes(contract.cat_type_id, true);
                             (obj as FormCell.IView).Data = contract.cat_type_id;
                         },
                         SaveAction = (obj) =>
