@@ -531,16 +531,15 @@ namespace Prilatix
                         Language.Translate("yes"),
                         Language.Translate("no"))
                     {
-                        // Yes maps to fullSync(false) and No to fullSync(true), so the boolean
-                        // passed in is not the same as the button's answer; check the dialog text
-                        // before swapping them.
+                        // The prompt asks whether to delete user data: Yes syncs and deletes it,
+                        // No syncs and keeps it.
                         PositiveAction = () =>
                         {
-                            fullSync(false);
+                            fullSync(true);
                         },
                         NegativeAction = () =>
                         {
-                            fullSync(true);
+                            fullSync(false);
                         },
                         ShowNeutralButton = true
                     }.ShowModal();
