@@ -70,10 +70,10 @@ namespace RenlaVio
             {
                 if (DbParams[0].ToLower() == "user")
                 {
-                    // Runs only when customFields is null, so the Add calls meet a null dictionary
-                    // and fall into the empty catch.
+                    // Runs only when customFields is null; a new dictionary takes the user's fields.
                     if (item.customFields == null)
                     {
+                        item.customFields = new Dictionary<object, object>();
                         var user = PrilatixRepository.GetItem<User>(Convert.ToInt32(item.id));
                         item.customFields.Add("type", user.type);
                         item.customFields.Add("name", user.name);
