@@ -482,7 +482,7 @@ namespace Prilatix
                 // loaded only while they have no properties, so local unsent edits are not
                 // overwritten.
                 cis = cis.Where(arg => arg.mobile_sync == Enums.ObjectStatus.Unmodified
-                       || (arg.mobile_sync != Enums.ObjectStatus.Unmodified && (arg.Properties == null || arg.Properties.Count == 0)));
+                       || (arg.mobile_sync != Enums.ObjectStatus.Unmodified && (arg.Properties == null || arg.Properties.Count == 0))).ToList();
 
                 if (cis == null || cis.Count() == 0)
                 {

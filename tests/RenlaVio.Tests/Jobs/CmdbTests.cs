@@ -33,6 +33,24 @@ namespace RenlaVio.Tests
         }
 
         [Fact]
+        public void EditedDeviceWithoutPropertiesGetsItsStoredValues()
+        {
+            Env.Start();
+            Env.SignIn();
+            PrilatixRepository.SaveItem(new CmdbProperty { id = 50, name = "Identity" });
+            PrilatixRepository.SaveItem(new CmdbBaseProperty { id = 60, name = "Serial", basetype_id = 8 });
+            PrilatixRepository.SaveItem(new CmdbTypeProperties { id = 1, type_id = 300, property_id = 50 });
+            PrilatixRepository.SaveItem(new CmdbPropertyRelation { id = 1, property_id = 50, baseproperty_id = 60 });
+            PrilatixRepository.SaveItem(new CmdbCiProperty { id = 500, ci_id = 9, property_id = 50 });
+            PrilatixRepository.SaveItem(new CmdbCiBaseProperty { id = 600, ci_property_id = 500, baseproperty_id = 60, type_of = "text", value_text = "SN-1" });
+            var ci = new CmdbCi { id = 9, type_id = 300, mobile_sync = Enums.ObjectStatus.Edited };
+
+            CmdbCi.LoadProperties(ci);
+
+            Assert.Equal("SN-1", ci.Properties[0].values[0].baseproperties[0].value);
+        }
+
+        [Fact]
         public void PropertyIsShownByItsOrGroupAndByANotEqualOnEveryChosenValue()
         {
             var values = new Dictionary<int, object> { { 1, 5 }, { 2, new List<object> { 3, 4 } } };
