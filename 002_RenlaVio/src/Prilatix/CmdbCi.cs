@@ -622,7 +622,8 @@ namespace Prilatix
         /// <summary>
         /// The order of these steps matters. Reassigning Properties re-serializes the cached list
         /// and adds the placeholder values for new items. File uploads then run on that list, and
-        /// only afterwards are file lists turned into hash values.
+        /// only afterwards are file lists turned into hash values, which the last reassignment
+        /// writes into the stored properties string.
         /// </summary>
         public void Save()
         {
@@ -631,6 +632,8 @@ namespace Prilatix
             FileManager.UploadFiles(new List<Attachment>(), Properties);
 
             ProcessFileBaseProperties();
+
+            Properties = Properties;
         }
 
         protected void ProcessFileBaseProperties()

@@ -51,6 +51,24 @@ namespace RenlaVio.Tests
         }
 
         [Fact]
+        public void SavedDeviceCarriesTheHashOfItsUploadedPropertyFile()
+        {
+            Env.Start();
+            Env.SignIn();
+            var path = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllText(path, "manual");
+            var file = new CustomProperty.BaseProperty { id = 60, type_id = CmdbCi.SUPPLIES, file_list = new List<Attachment> { new Attachment { filename = path } } };
+            var ci = new CmdbCi { id = 9, type_id = 300, mobile_sync = Enums.ObjectStatus.Edited };
+            ci.Properties = new List<CustomProperty> { new CustomProperty { id = 50, values = new List<CustomProperty.Value> { new CustomProperty.Value { id = 500, baseproperties = new List<CustomProperty.BaseProperty> { file } } } } };
+
+            ci.Save();
+
+            var hash = file.file_list[0].filehash;
+            Assert.False(string.IsNullOrEmpty(hash));
+            Assert.Contains("\"value\":[\"" + hash + "\"]", ci.properties);
+        }
+
+        [Fact]
         public void PropertyIsShownByItsOrGroupAndByANotEqualOnEveryChosenValue()
         {
             var values = new Dictionary<int, object> { { 1, 5 }, { 2, new List<object> { 3, 4 } } };
