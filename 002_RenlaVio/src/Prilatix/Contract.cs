@@ -167,7 +167,7 @@ namespace Prilatix
                 {
                     // Internal fills are found through their parent Fill's contract_id, and the
                     // result is cached like Fills.
-                    _interalFill = PrilatixRepository.Query<InteralFill>("SELECT * FROM InteralFill LEFT JOIN Fill ON Fill.id = InteralFill.fill_id WHERE Fill.contract_id=?", new object[] { id });
+                    _interalFill = PrilatixRepository.Query<InteralFill>("SELECT InteralFill.* FROM InteralFill LEFT JOIN Fill ON Fill.id = InteralFill.fill_id WHERE Fill.contract_id=?", new object[] { id });
                 }
                 return _interalFill;
             }

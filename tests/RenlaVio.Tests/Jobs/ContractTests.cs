@@ -26,5 +26,19 @@ namespace RenlaVio.Tests
             Assert.Equal(1001, listed.id);
             Assert.Equal(Env.UserId, listed.id_leader);
         }
+
+        [Fact]
+        public void InternalFillsOfAContractKeepTheirOwnIdAndDuration()
+        {
+            Env.Start();
+            Env.SignIn();
+            PrilatixRepository.SaveItem(new Fill { id = 1, contract_id = 5, duration = 3600 });
+            PrilatixRepository.SaveItem(new InteralFill { id = 2, fill_id = 1, duration = 600 });
+
+            var fill = Assert.Single(new Contract { id = 5 }.InteralFills);
+
+            Assert.Equal(2, fill.id);
+            Assert.Equal(600, fill.duration);
+        }
     }
 }
