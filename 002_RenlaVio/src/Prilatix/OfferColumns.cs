@@ -88,7 +88,7 @@ namespace Prilatix
                 DataQuery = new string[] { "Company", "id, name as value", "status='A' and id", "status='A' AND name_nd", "ORDER BY name ASC" },
                 altKey = "Company.id",
                 DataType = DataType.Number,
-                GetId = delegate (object arg) { var task = arg as Prilatix.Task; return (task != null) ? task.company_id : (long?) null; },
+                GetId = delegate (object arg) { var task = arg as Offer; return (task != null) ? task.company_id : (long?) null; },
             });
 
             // The status text is found by matching offer_status against the ids in the status list
@@ -99,7 +99,7 @@ namespace Prilatix
                 FilterType = FilterType.Object,
                 DataSet = tstatus,
                 DataType = DataType.Number,
-                GetId = delegate (object arg) { var task = arg as Prilatix.Task; return (task != null) ? task.status : (long?) null; },
+                GetId = delegate (object arg) { var task = arg as Offer; return (task != null) ? task.offer_status : (long?) null; },
             });
 
             // This column and the other user columns share the one users list for their filter
@@ -124,7 +124,7 @@ namespace Prilatix
                 DataSet = users,
                 altKey = "Creator.id",
                 DataType = DataType.Number,
-                GetId = delegate (object arg) { var task = arg as Prilatix.Task; return (task != null) ? task.created_by : (long?)null; },
+                GetId = delegate (object arg) { var task = arg as Offer; return (task != null) ? task.created_by : (long?)null; },
             });
 
             columns.Columns.Add(new TextColumn("Updater.name", Language.Translate("updatedby_lbl"), delegate (object arg) { var e = arg as Offer; try { return e.updater_name; } catch { return ""; } }, true)
@@ -134,7 +134,7 @@ namespace Prilatix
                 DataSet = users,
                 altKey = "Updater.id",
                 DataType = DataType.Number,
-                GetId = delegate (object arg) { var task = arg as Prilatix.Task; return (task != null) ? task.updated_by : (long?)null; },
+                GetId = delegate (object arg) { var task = arg as Offer; return (task != null) ? task.updated_by : (long?)null; },
             });
 
 
@@ -201,7 +201,7 @@ namespace Prilatix
                 DataSet = users,
                 altKey = "Approver.id",
                 DataType = DataType.Number,
-                GetId = delegate (object arg) { var task = arg as Prilatix.Task; return (task != null) ? task.updated_by : (long?)null; },
+                GetId = delegate (object arg) { var task = arg as Offer; return (task != null) ? task.approved_by : (long?)null; },
             });
 
             // Prices are returned without any formatting. The column is right-aligned and filtered

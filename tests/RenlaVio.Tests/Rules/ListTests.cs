@@ -185,6 +185,38 @@ namespace RenlaVio.Tests
             Assert.Equal(new[] { 1, 2, 3 }, new[] { manager.GetCount(0), manager.GetCount(1), manager.GetCount(2) });
         }
 
+        [Theory]
+        [InlineData("Company.customer")]
+        [InlineData("Creator.name")]
+        [InlineData("Updater.name")]
+        [InlineData("Approver.name")]
+        public void OfferListIsFilteredByTheValueOfAnOfferCell(string key)
+        {
+            Env.Start();
+            Env.SignIn();
+            PrilatixRepository.SaveItem(new User { id = Env.UserId, NormalizedName = "Tess Tester", type = "T", status = "A" });
+            PrilatixRepository.SaveItem(new User { id = 8, NormalizedName = "Other", type = "T", status = "A" });
+            PrilatixRepository.SaveItem(new Company { id = 4, NormalizedName = "Acme" });
+            PrilatixRepository.SaveItem(new Company { id = 5, NormalizedName = "Bolt" });
+            PrilatixRepository.SaveItem(new Offer { id = 1, company_id = 4, offer_status = 2, created_by = Env.UserId, updated_by = Env.UserId, approved_by = 8 });
+            PrilatixRepository.SaveItem(new Offer { id = 2, company_id = 5, offer_status = 3, created_by = 8, updated_by = 8, approved_by = Env.UserId });
+            var manager = new MainOfferManager();
+            manager.Refresh();
+            var column = OfferColumns.Create().Columns.Single(c => c.key == key);
+
+            // As the cell's filter popup does it with the offer of the row.
+            column.QuickFilterRecords = new System.Collections.Generic.List<GridColumnFilterRecord>();
+            var value = column.GetId(manager.Items.First(o => o.id == 1));
+            if (value != null)
+            {
+                column.QuickFilterRecords.Add(new GridColumnFilterRecord { Operator = new OperatorItem(Operator.AND, "AND"), Value = value, Operand = OperandItem.GetOperands(column.FilterType).First() });
+            }
+            manager.QuickFilter = column.SerializeQuickFilter().Item1;
+            manager.Refresh();
+
+            Assert.Equal(new[] { 1 }, manager.Items.Select(o => o.id));
+        }
+
         [Fact]
         public void NotificationKindsSwitchedOffAreNotListed()
         {
