@@ -98,6 +98,7 @@ namespace Prilatix
                 Enabled = true,
                 FilterType = FilterType.Object,
                 DataSet = tstatus,
+                altKey = "Offer.offer_status",
                 DataType = DataType.Number,
                 GetId = delegate (object arg) { var task = arg as Offer; return (task != null) ? task.offer_status : (long?) null; },
             });
@@ -152,7 +153,7 @@ namespace Prilatix
                 Enabled = true,
                 FilterType = FilterType.ObjectQuery,
                 DataQuery = new string[] { "Contract", "id, rc_num || ': ' || rc_title as value", "id", "rc_title_nd", "ORDER BY rc_num DESC" },
-                altKey = "Company.id",
+                altKey = "Contract.id",
                 DataType = DataType.Number,
                 GetId = delegate (object arg) { var task = arg as Offer; return (task != null) ? task.contract_id : (long?)null; },
             });
@@ -166,7 +167,7 @@ namespace Prilatix
                 Enabled = true,
                 FilterType = FilterType.ObjectQuery,
                 DataQuery = new string[] { "REQUEST", "DISTINCT id, CASE WHEN (req_num > 0) THEN 'CDR-' || req_num || ': '|| req_title  ELSE 'CDR-' || req_year || '-' || req_year_num || ': ' || req_title END as value ", "req_status < 80 and id", "req_status < 80 AND req_title_nd", "ORDER BY idatetime DESC" },
-                altKey = "Company.id",
+                altKey = "Request.id",
                 DataType = DataType.Number,
                 GetId = delegate (object arg) { var task = arg as Offer; return (task != null) ? task.request_id : (long?) null; },
             });

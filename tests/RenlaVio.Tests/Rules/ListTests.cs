@@ -187,9 +187,12 @@ namespace RenlaVio.Tests
 
         [Theory]
         [InlineData("Company.customer")]
+        [InlineData("Offer.title")]
         [InlineData("Creator.name")]
         [InlineData("Updater.name")]
         [InlineData("Approver.name")]
+        [InlineData("Contract.id")]
+        [InlineData("Request.id")]
         public void OfferListIsFilteredByTheValueOfAnOfferCell(string key)
         {
             Env.Start();
@@ -198,11 +201,16 @@ namespace RenlaVio.Tests
             PrilatixRepository.SaveItem(new User { id = 8, NormalizedName = "Other", type = "T", status = "A" });
             PrilatixRepository.SaveItem(new Company { id = 4, NormalizedName = "Acme" });
             PrilatixRepository.SaveItem(new Company { id = 5, NormalizedName = "Bolt" });
-            PrilatixRepository.SaveItem(new Offer { id = 1, company_id = 4, offer_status = 2, created_by = Env.UserId, updated_by = Env.UserId, approved_by = 8 });
-            PrilatixRepository.SaveItem(new Offer { id = 2, company_id = 5, offer_status = 3, created_by = 8, updated_by = 8, approved_by = Env.UserId });
+            PrilatixRepository.SaveItem(new Contract { id = 11 });
+            PrilatixRepository.SaveItem(new Contract { id = 12 });
+            PrilatixRepository.SaveItem(new Request { id = 21 });
+            PrilatixRepository.SaveItem(new Request { id = 22 });
+            PrilatixRepository.SaveItem(new Offer { id = 1, company_id = 4, offer_status = 2, created_by = Env.UserId, updated_by = Env.UserId, approved_by = 8, contract_id = 11, request_id = 21 });
+            PrilatixRepository.SaveItem(new Offer { id = 2, company_id = 5, offer_status = 3, created_by = 8, updated_by = 8, approved_by = Env.UserId, contract_id = 12, request_id = 22 });
             var manager = new MainOfferManager();
             manager.Refresh();
-            var column = OfferColumns.Create().Columns.Single(c => c.key == key);
+            // The status column shares its key with the title column and comes after it.
+            var column = OfferColumns.Create().Columns.Last(c => c.key == key);
 
             // As the cell's filter popup does it with the offer of the row.
             column.QuickFilterRecords = new System.Collections.Generic.List<GridColumnFilterRecord>();
