@@ -88,7 +88,7 @@ namespace Prilatix
                 DataQuery = new string[] { "Company", "id, name as value", "status='A' and id", "status='A' AND name_nd", "ORDER BY name ASC" },
                 altKey = "Company.id",
                 DataType = DataType.Number,
-                GetId = delegate (object arg) { var task = arg as Prilatix.Task; return (task != null) ? task.company_id : (long?) null; },
+                GetId = delegate (object arg) { var task = arg as Offer; return (task != null) ? task.company_id : (long?) null; },
             });
 
             // The status text is found by matching offer_status against the ids in the status list
@@ -98,8 +98,9 @@ namespace Prilatix
                 Enabled = true,
                 FilterType = FilterType.Object,
                 DataSet = tstatus,
+                altKey = "Offer.offer_status",
                 DataType = DataType.Number,
-                GetId = delegate (object arg) { var task = arg as Prilatix.Task; return (task != null) ? task.status : (long?) null; },
+                GetId = delegate (object arg) { var task = arg as Offer; return (task != null) ? task.offer_status : (long?) null; },
             });
 
             // This column and the other user columns share the one users list for their filter
@@ -124,7 +125,7 @@ namespace Prilatix
                 DataSet = users,
                 altKey = "Creator.id",
                 DataType = DataType.Number,
-                GetId = delegate (object arg) { var task = arg as Prilatix.Task; return (task != null) ? task.created_by : (long?)null; },
+                GetId = delegate (object arg) { var task = arg as Offer; return (task != null) ? task.created_by : (long?)null; },
             });
 
             columns.Columns.Add(new TextColumn("Updater.name", Language.Translate("updatedby_lbl"), delegate (object arg) { var e = arg as Offer; try { return e.updater_name; } catch { return ""; } }, true)
@@ -134,7 +135,7 @@ namespace Prilatix
                 DataSet = users,
                 altKey = "Updater.id",
                 DataType = DataType.Number,
-                GetId = delegate (object arg) { var task = arg as Prilatix.Task; return (task != null) ? task.updated_by : (long?)null; },
+                GetId = delegate (object arg) { var task = arg as Offer; return (task != null) ? task.updated_by : (long?)null; },
             });
 
 
@@ -152,7 +153,7 @@ namespace Prilatix
                 Enabled = true,
                 FilterType = FilterType.ObjectQuery,
                 DataQuery = new string[] { "Contract", "id, rc_num || ': ' || rc_title as value", "id", "rc_title_nd", "ORDER BY rc_num DESC" },
-                altKey = "Company.id",
+                altKey = "Contract.id",
                 DataType = DataType.Number,
                 GetId = delegate (object arg) { var task = arg as Offer; return (task != null) ? task.contract_id : (long?)null; },
             });
@@ -166,7 +167,7 @@ namespace Prilatix
                 Enabled = true,
                 FilterType = FilterType.ObjectQuery,
                 DataQuery = new string[] { "REQUEST", "DISTINCT id, CASE WHEN (req_num > 0) THEN 'CDR-' || req_num || ': '|| req_title  ELSE 'CDR-' || req_year || '-' || req_year_num || ': ' || req_title END as value ", "req_status < 80 and id", "req_status < 80 AND req_title_nd", "ORDER BY idatetime DESC" },
-                altKey = "Company.id",
+                altKey = "Request.id",
                 DataType = DataType.Number,
                 GetId = delegate (object arg) { var task = arg as Offer; return (task != null) ? task.request_id : (long?) null; },
             });
@@ -201,7 +202,7 @@ namespace Prilatix
                 DataSet = users,
                 altKey = "Approver.id",
                 DataType = DataType.Number,
-                GetId = delegate (object arg) { var task = arg as Prilatix.Task; return (task != null) ? task.updated_by : (long?)null; },
+                GetId = delegate (object arg) { var task = arg as Offer; return (task != null) ? task.approved_by : (long?)null; },
             });
 
             // Prices are returned without any formatting. The column is right-aligned and filtered
