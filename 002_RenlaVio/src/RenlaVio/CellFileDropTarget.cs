@@ -225,18 +225,26 @@ namespace RenlaVio
                 {
                     if (!string.IsNullOrEmpty(uri.LocalPath))
                     {
-                        string text = PrilatixApplication.PrilatixInstance.ConvertUrlFromPasteboard(uri.LocalPath);
-                        // Throws if the path does not exist.
-                        System.IO.FileAttributes attributes = File.GetAttributes(text);
-                        // Reaching a folder stops the whole paste, so any files after it in the
-                        // list are not added.
-                        if (attributes.HasFlag(System.IO.FileAttributes.Directory))
+                        try
                         {
-                            return;
+                            string text = PrilatixApplication.PrilatixInstance.ConvertUrlFromPasteboard(uri.LocalPath);
+                            // Throws if the path does not exist; such an entry is logged and
+                            // skipped.
+                            System.IO.FileAttributes attributes = File.GetAttributes(text);
+                            // Reaching a folder stops the whole paste, so any files after it in the
+                            // list are not added.
+                            if (attributes.HasFlag(System.IO.FileAttributes.Directory))
+                            {
+                                return;
+                            }
+                            if (text != Path.GetDirectoryName(text) && addFileAction != null)
+                            {
+                                addFileAction(text);
+                            }
                         }
-                        if (text != Path.GetDirectoryName(text) && addFileAction != null)
+                        catch (System.Exception ex)
                         {
-                            addFileAction(text);
+                            PrilatixLogger.Log("", ex);
                         }
                     }
                 }

@@ -897,20 +897,27 @@ namespace RenlaVio
                 {
                     if (!string.IsNullOrEmpty(file.LocalPath))
                     {
-                        string url = PrilatixApplication.PrilatixInstance.ConvertUrlFromPasteboard(file.LocalPath);
-                        // The path comes from the platform-converted pasteboard form, not the raw
-                        // URI.
-                        FileAttributes attr = File.GetAttributes(url);
-                        if (attr.HasFlag(FileAttributes.Directory))
+                        try
                         {
-                            return;
-                        }
-                        if (url != Path.GetDirectoryName(url))
-                        {
-                            if (this.AddFileAction != null)
+                            string url = PrilatixApplication.PrilatixInstance.ConvertUrlFromPasteboard(file.LocalPath);
+                            // The path comes from the platform-converted pasteboard form, not the raw
+                            // URI. A path that does not exist throws; it is logged and skipped.
+                            FileAttributes attr = File.GetAttributes(url);
+                            if (attr.HasFlag(FileAttributes.Directory))
                             {
-                                this.AddFileAction(url);
+                                return;
                             }
+                            if (url != Path.GetDirectoryName(url))
+                            {
+                                if (this.AddFileAction != null)
+                                {
+                                    this.AddFileAction(url);
+                                }
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            PrilatixLogger.Log("", ex);
                         }
                     }
                 }

@@ -375,9 +375,16 @@ namespace RenlaVio
             {
                 if (string.IsNullOrEmpty(uri.LocalPath))
                     continue;
-                string file = PrilatixApplication.PrilatixInstance.ConvertUrlFromPasteboard(uri.LocalPath);
-                if (!File.GetAttributes(file).HasFlag(FileAttributes.Directory))
-                    AddFile(file);
+                try
+                {
+                    string file = PrilatixApplication.PrilatixInstance.ConvertUrlFromPasteboard(uri.LocalPath);
+                    if (!File.GetAttributes(file).HasFlag(FileAttributes.Directory))
+                        AddFile(file);
+                }
+                catch (Exception ex)
+                {
+                    PrilatixLogger.Log("", ex);
+                }
             }
         }
 

@@ -153,8 +153,8 @@ namespace RenlaVio
         }
         /// <summary>
         /// Each clipboard file is read, base64-encoded and pasted as an image blob. The first
-        /// directory ends the whole loop, so later files are not pasted. File.GetAttributes throws
-        /// if the path does not exist.
+        /// directory ends the whole loop, so later files are not pasted. A file that does not exist
+        /// or cannot be read is logged and skipped.
         /// </summary>
         public new void Paste()
         {
@@ -169,18 +169,25 @@ namespace RenlaVio
                 {
                     if (!string.IsNullOrEmpty(file.LocalPath))
                     {
-                        string path = PrilatixApplication.PrilatixInstance.ConvertUrlFromPasteboard(file.LocalPath);
-                        System.IO.FileAttributes fileAttributes = System.IO.File.GetAttributes(path);
-                        if (fileAttributes.HasFlag(System.IO.FileAttributes.Directory))
+                        try
                         {
-                            return;
-                        }
-                        else if (path != System.IO.Path.GetDirectoryName(path))
-                        {
+                            string path = PrilatixApplication.PrilatixInstance.ConvertUrlFromPasteboard(file.LocalPath);
+                            System.IO.FileAttributes fileAttributes = System.IO.File.GetAttributes(path);
+                            if (fileAttributes.HasFlag(System.IO.FileAttributes.Directory))
+                            {
+                                return;
+                            }
+                            else if (path != System.IO.Path.GetDirectoryName(path))
+                            {
 
-                            byte[] byteData = System.IO.File.ReadAllBytes(path);
-                            var base64 = Convert.ToBase64String(byteData);
-                            Handler.PasteImageBlob(base64);
+                                byte[] byteData = System.IO.File.ReadAllBytes(path);
+                                var base64 = Convert.ToBase64String(byteData);
+                                Handler.PasteImageBlob(base64);
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            PrilatixLogger.Log("", ex);
                         }
                     }
                 }
