@@ -488,7 +488,7 @@ namespace RenlaVio
 
 		/// <summary>
 		/// Each URI's local path goes through the pasteboard conversion. A directory ends the loop,
-		/// and files are added as attachments.
+		/// and files are added as attachments; the chips are refreshed either way.
 		/// </summary>
 		private void PasteFiles(Uri[] uris)
 		{
@@ -499,25 +499,33 @@ namespace RenlaVio
 			{
 				if (!string.IsNullOrEmpty(uri.LocalPath))
 				{
-					string file = PrilatixApplication.PrilatixInstance.ConvertUrlFromPasteboard(uri.LocalPath);
-
-					var attributes = File.GetAttributes(file);
-
-					// If directory do nothing
-					if (attributes.HasFlag(FileAttributes.Directory))
+					try
 					{
-						return;
-					}
+						string file = PrilatixApplication.PrilatixInstance.ConvertUrlFromPasteboard(uri.LocalPath);
 
-					// Only correct paths are allowed, so check if it's not directory
-					if (file != Path.GetDirectoryName(file))
-					{						
-						var attachment = new Attachment()
+						// Throws if the path does not exist; such an entry is logged and skipped.
+						var attributes = File.GetAttributes(file);
+
+						// If directory do nothing
+						if (attributes.HasFlag(FileAttributes.Directory))
 						{
-							filename = PrilatixApplication.PrilatixInstance.ConvertUrlFromPasteboard(uri.LocalPath),
-						};
+							break;
+						}
 
-						this.Discussion.files.Add(attachment);					
+						// Only correct paths are allowed, so check if it's not directory
+						if (file != Path.GetDirectoryName(file))
+						{						
+							var attachment = new Attachment()
+							{
+								filename = PrilatixApplication.PrilatixInstance.ConvertUrlFromPasteboard(uri.LocalPath),
+							};
+
+							this.Discussion.files.Add(attachment);					
+						}
+					}
+					catch (Exception ex)
+					{
+						PrilatixLogger.Log("", ex);
 					}
 				}
 			}
@@ -570,11 +578,11 @@ namespace RenlaVio
 					Style = "rounded",
 				};
 
-				// A click opens the file menu; its remove action uses the panel ID to find the
-				// chip again.
+				// A click opens the file menu; its remove action is given the panel to find the
+				// chip again, since local files have no id.
 				panel.MouseUp += (sender, e) =>
 				{
-					CellFile.FileMenu(item, () => this.RemoveFile(item, panel.ID));
+					CellFile.FileMenu(item, () => this.RemoveFile(item, panel));
 
 					e.Handled = true;
 				};
@@ -584,10 +592,10 @@ namespace RenlaVio
 		}
 
 		/// <summary>
-		/// Removes the attachment and the first chip whose ID matches. The counter i tracks that
-		/// chip's index, because removal is done by position.
+		/// Removes the attachment and its chip. The counter i tracks that chip's index, because
+		/// removal is done by position.
 		/// </summary>
-		private void RemoveFile(Attachment item, string tokenID)
+		private void RemoveFile(Attachment item, Control token)
 		{
             this.Discussion.files.Remove(item);
 
@@ -595,7 +603,7 @@ namespace RenlaVio
 
 			foreach (var ctrl in this.FilesSelect.Items.Controls)
 			{
-				if (ctrl.ID == tokenID)
+				if (ctrl == token)
 				{
 					this.FilesSelect.Items.Controls.RemoveAt(i);
 					this.FilesSelect.Init();
