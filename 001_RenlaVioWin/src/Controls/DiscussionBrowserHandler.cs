@@ -436,8 +436,7 @@ namespace RenlaVio.Win.Controls
 				Control.CoreWebView2.Settings.AreDefaultContextMenusEnabled = true;
 				Control.CoreWebView2.Settings.AreDevToolsEnabled = false;
 
-				// Registering the handler, even an empty one, intercepts popup requests so no new
-				// window opens.
+				// The handler marks popup requests handled so no new window opens.
 				Control.CoreWebView2.NewWindowRequested += CoreWebView2_NewWindowRequested;
 
 				LoadContent();
@@ -451,6 +450,7 @@ namespace RenlaVio.Win.Controls
 
 		private void CoreWebView2_NewWindowRequested(object? sender, CoreWebView2NewWindowRequestedEventArgs e)
 		{
+			e.Handled = true;
 		}
 
 		/// <summary>
