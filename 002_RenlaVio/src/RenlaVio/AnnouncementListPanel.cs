@@ -156,9 +156,9 @@ namespace RenlaVio
                     .Select(arg => arg.Value.Item as Announcement).OrderByDescending(arg => arg.id).FirstOrDefault();
                 // Temporary ids for unsaved rows step by 2 from the highest id already given to a
                 // new row, so new rows in one session never share an id. With no new rows yet, the
-                // first id is the stored announcement count plus 123456; with 10 stored rows that
+                // first id is the highest stored announcement id plus 123456; with 10 as that id it
                 // gives 123466, then 123468, 123470.
-                announcement.id = lastNew != null ? lastNew.id + 2 : PrilatixRepository.Count<Announcement>() + 123456;
+                announcement.id = lastNew != null ? lastNew.id + 2 : PrilatixRepository.MaxId<Announcement>() + 123456;
                 announcement.mobile_sync = ObjectStatus.New;
                 return (OBJECT) obj1;
             }

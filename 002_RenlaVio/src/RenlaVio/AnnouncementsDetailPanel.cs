@@ -23,12 +23,12 @@ namespace RenlaVio {
         public override Announcement Object {
             get {
                 if(_object == null) {
-                    // A negative id means a new record; it gets the local id count + 123456 (e.g.
-                    // 4 stored gives 123460) and is marked New so Post creates it instead of
+                    // A negative id means a new record; it gets the highest local id + 123456 (e.g.
+                    // 4 as that id gives 123460) and is marked New so Post creates it instead of
                     // updating.
                     if(Id_obj < 0) {
                         _object = new Announcement {
-                            id = PrilatixRepository.Count<Announcement>() + 123456,
+                            id = PrilatixRepository.MaxId<Announcement>() + 123456,
                             mobile_sync = ObjectStatus.New,
                         };
                         Id_obj = _object.id;

@@ -32,10 +32,10 @@ namespace RenlaVio {
         public override Approval Object {
             get {
                 if(_object == null) {
-                    // A negative id gets a local id of record count + 123456.
+                    // A negative id gets a local id of the highest record id + 123456.
                     if(Id_obj < 0) {
                         _object = new Approval {
-                            id = PrilatixRepository.Count<Approval>() + 123456,
+                            id = PrilatixRepository.MaxId<Approval>() + 123456,
                         };
                         Id_obj = Object.id;
                     } else {

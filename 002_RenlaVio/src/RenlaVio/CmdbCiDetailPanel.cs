@@ -25,13 +25,13 @@ namespace RenlaVio
             {
                 if (_object == null)
                 {
-                    // A negative id means a new item; it gets a local id of the repository count
+                    // A negative id means a new item; it gets a local id of the highest stored id
                     // plus 123456 and New status until the server assigns one.
                     if (Id_obj < 0)
                     {
                         _object = new CmdbCi
                                   {
-                                      id = PrilatixRepository.Count<CmdbCi>() + 123456,
+                                      id = PrilatixRepository.MaxId<CmdbCi>() + 123456,
                                       mobile_sync = Enums.ObjectStatus.New
                                   };
                         Id_obj = _object.id;

@@ -513,10 +513,10 @@ namespace RenlaVio
                 }
 
                 // Temporary ids for unsaved records are the highest new id in the edit buffer plus
-                // 2, or the local CI count plus 123456 for the first one, so they differ from each
-                // other within the buffer.
+                // 2, or the highest local CI id plus 123456 for the first one, so they differ from
+                // each other within the buffer and from the stored ones.
                 CmdbCi temp = Table.EditedCells.Select(arg => arg.Value.Item as CmdbCi).Where(arg => arg != null && arg.mobile_sync == ObjectStatus.New).OrderByDescending(arg => arg.id).FirstOrDefault();
-                cmdb.id = temp == null ? (PrilatixRepository.Count<CmdbCi>() + 123456) : (temp.id + 2);
+                cmdb.id = temp == null ? (PrilatixRepository.MaxId<CmdbCi>() + 123456) : (temp.id + 2);
 
                 cmdb.mobile_sync = ObjectStatus.New;
                 cmdb.type_id = type_id;
@@ -633,7 +633,7 @@ namespace RenlaVio
             // new status.
             BulkSaveDialog<CmdbCi, CmdbCi>.CopyValues(ci, cmdbCi);
 
-            ci.id = temp == null ? (PrilatixRepository.Count<CmdbCi>() + 123456) : (temp.id + 2);
+            ci.id = temp == null ? (PrilatixRepository.MaxId<CmdbCi>() + 123456) : (temp.id + 2);
             ci.mobile_sync = ObjectStatus.New;
 
             // Property value ids are cleared so saving the duplicate creates new values instead of

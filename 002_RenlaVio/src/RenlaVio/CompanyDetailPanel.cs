@@ -81,7 +81,7 @@ namespace RenlaVio
                     {
                         _object = new Company()
                         {
-                            id = PrilatixRepository.Count<Company>() + 123456,
+                            id = PrilatixRepository.MaxId<Company>() + 123456,
                             status = "A",
                             mobile_sync = Enums.ObjectStatus.New,
                             Properties = new List<CustomProperty>(PrilatixApp.Config.CustomFieldsCus),

@@ -97,9 +97,9 @@ namespace RenlaVio
                     .OrderByDescending(arg => arg.id)
                     .FirstOrDefault();
                 // Temporary id for a new row: two above the highest id among new companies already
-                // in the edit buffer, otherwise the stored company count plus 123456. With 40
-                // stored companies the first new row gets 123496, the next 123498.
-                company.id = last != null ? last.id + 2 : PrilatixRepository.Count<Company>() + 123456;
+                // in the edit buffer, otherwise the highest stored company id plus 123456. With 40
+                // as the highest stored id the first new row gets 123496, the next 123498.
+                company.id = last != null ? last.id + 2 : PrilatixRepository.MaxId<Company>() + 123456;
                 company.mobile_sync = ObjectStatus.New;
                 company.status = "A";
                 // Copies the configured custom fields into a new list, so adding or removing

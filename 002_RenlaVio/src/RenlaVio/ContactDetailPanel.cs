@@ -37,7 +37,7 @@ namespace RenlaVio
                     {
                         _object = new Contact()
                         {
-                            id = PrilatixRepository.Count<Contact>() + 123456,
+                            id = PrilatixRepository.MaxId<Contact>() + 123456,
                             mobile_sync = Enums.ObjectStatus.New,
                             id_company = company_id,
                             type = "G",

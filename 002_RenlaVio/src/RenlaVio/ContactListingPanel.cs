@@ -117,9 +117,9 @@ namespace RenlaVio
                     .OrderByDescending(arg => arg.id)
                     .FirstOrDefault();
                 // Temporary id: two above the highest id among new contacts in the edit buffer,
-                // otherwise the stored contact count plus 123456. With 10 stored contacts the
+                // otherwise the highest stored contact id plus 123456. With 10 as that id the
                 // first new row gets 123466, the next 123468.
-                contact.id = last != null ? last.id + 2 : PrilatixRepository.Count<Contact>() + 123456;
+                contact.id = last != null ? last.id + 2 : PrilatixRepository.MaxId<Contact>() + 123456;
                 contact.mobile_sync = ObjectStatus.New;
                 // New contacts start with type "G".
                 contact.type = "G";

@@ -36,7 +36,7 @@ namespace RenlaVio
                 if(_object == null) {
                     if (Id_obj < 0) // new Instance
                     {
-                        _object = new Contract() { id = PrilatixRepository.Count<Contract>() + 123456, mobile_sync = Enums.ObjectStatus.New, id_leader = PrilatixApp.Config.User.Is_solver ? PrilatixApp.Config.User.id : 0, files = new List<Attachment>(), Properties = new List<CustomProperty>(PrilatixApp.Config.CustomFieldsCtr) };
+                        _object = new Contract() { id = PrilatixRepository.MaxId<Contract>() + 123456, mobile_sync = Enums.ObjectStatus.New, id_leader = PrilatixApp.Config.User.Is_solver ? PrilatixApp.Config.User.id : 0, files = new List<Attachment>(), Properties = new List<CustomProperty>(PrilatixApp.Config.CustomFieldsCtr) };
                         PrilatixApp.Config.CustomFieldsCtr = null;
                         Id_obj = _object.id;
                     } else {

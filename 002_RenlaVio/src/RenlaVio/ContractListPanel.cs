@@ -97,9 +97,9 @@ namespace RenlaVio
                     .OrderByDescending(arg => arg.id)
                     .FirstOrDefault();
                 // Temporary id: two above the highest id among new contracts in the edit buffer,
-                // otherwise the stored contract count plus 123456. With 5 stored contracts the
+                // otherwise the highest stored contract id plus 123456. With 5 as that id the
                 // first new row gets 123461.
-                contract.id = last != null ? last.id + 2 : PrilatixRepository.Count<Contract>() + 123456;
+                contract.id = last != null ? last.id + 2 : PrilatixRepository.MaxId<Contract>() + 123456;
                 contract.mobile_sync = ObjectStatus.New;
                 // When the user is not a solver, id_leader is set to 0.
                 contract.id_leader = PrilatixApp.Config.User.Is_solver ? PrilatixApp.Config.User.id : 0;

@@ -69,11 +69,11 @@ namespace RenlaVio
                     // here and Id_obj is replaced with its temporary id.
                     if (Id_obj < 0)
                     {
-                        // The temporary id is the local Fill count plus 123456, e.g. 10 stored
-                        // fills give 123466; the server id replaces it after a successful post.
+                        // The temporary id is the highest local Fill id plus 123456, e.g. 10 as
+                        // that id gives 123466; the server id replaces it after a successful post.
                         _object = new Fill
                         {
-                            id = PrilatixRepository.Count<Fill>() + 123456,
+                            id = PrilatixRepository.MaxId<Fill>() + 123456,
                             assign_id = assign_id,
                             company_id = 0,
                             contract_id = 0,

@@ -35,12 +35,12 @@ namespace RenlaVio
                 if (_object == null)
                     if (Id_obj < 0)
                     {
-                        // The temporary local id is the stored record count plus 123456; with 10
-                        // stored records it is 123466. After a successful post, PostSuccess swaps
+                        // The temporary local id is the highest stored record id plus 123456; with
+                        // 10 as that id it is 123466. After a successful post, PostSuccess swaps
                         // it for the server id.
                         _object = new Prilatix.InteralFill()
                         {
-                            id = Prilatix.PrilatixRepository.Count<Prilatix.InteralFill>() + 123456,
+                            id = Prilatix.PrilatixRepository.MaxId<Prilatix.InteralFill>() + 123456,
                             fill_id = fill_id,
                             assign_id = assign_id,
                             solver_id = PrilatixApp.Config.User.Is_solver ? PrilatixApp.Config.User.id : 0,

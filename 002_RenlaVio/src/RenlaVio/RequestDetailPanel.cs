@@ -140,10 +140,10 @@ namespace RenlaVio
 							{
 								this._object.Properties = new List<CustomProperty>(PrilatixApp.Config.CustomFieldsReq);
 							}
-							// The placeholder id is the local row count plus 123456. It is
+							// The placeholder id is the highest local row id plus 123456. It is
 							// replaced with the server id in PostSuccess. Two new requests created
-							// while the count is unchanged would get the same id.
-							this._object.id = PrilatixRepository.Count<Request>() + 123456;
+							// while that id is unchanged would get the same id.
+							this._object.id = PrilatixRepository.MaxId<Request>() + 123456;
 						}
 						else
 						{
@@ -163,7 +163,7 @@ namespace RenlaVio
                             }
 							this._object = new Request()
 							{
-								id = PrilatixRepository.Count<Request>() + 123456,
+								id = PrilatixRepository.MaxId<Request>() + 123456,
 								mobile_sync = Enums.ObjectStatus.New,
 								id_solver = PrilatixApp.Config.User.Is_solver ? PrilatixApp.Config.User.id : 0,
 								req_status = 10,

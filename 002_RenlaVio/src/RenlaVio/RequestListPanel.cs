@@ -280,9 +280,9 @@ namespace RenlaVio
 					.Select(arg => arg.Value.Item as Request).OrderByDescending(arg => arg.id).FirstOrDefault();
 
 				// Ids step by 2 from the last new request, for example 123460 gives 123462; with
-				// none yet, the start is the local request count plus 123456, for example 5 rows
-				// give 123461.
-				request.id = lastItem?.id + 2 ?? PrilatixRepository.Count<Request>() + 123456;
+				// none yet, the start is the highest local request id plus 123456, for example 5
+				// gives 123461.
+				request.id = lastItem?.id + 2 ?? PrilatixRepository.MaxId<Request>() + 123456;
 				request.mobile_sync = ObjectStatus.New;
 				// Non-solver users leave the solver unset as 0.
 				request.id_solver = PrilatixApp.Config.User.Is_solver ? PrilatixApp.Config.User.id : 0;

@@ -197,12 +197,12 @@ namespace RenlaVio
                 if (_object == null)
                 {
                     // A negative id means a new, unsaved task; a local placeholder id is made from
-                    // the repository count plus 123456.
+                    // the highest stored task id plus 123456.
                     if (Id_obj < 0)
                     {
                         _object = new Prilatix.Task()
                         {
-                            id = PrilatixRepository.Count<Prilatix.Task>() + 123456,
+                            id = PrilatixRepository.MaxId<Prilatix.Task>() + 123456,
                             mobile_sync = ObjectStatus.New,
                             solver_id = PrilatixApp.Config.User.Is_solver ? PrilatixApp.Config.User.id : 0,
                             status = 10

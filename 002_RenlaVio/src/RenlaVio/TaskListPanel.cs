@@ -128,10 +128,10 @@ namespace RenlaVio
                 var filteredTasks = Table.EditedCells.Where(arg => (arg.Value.Item as Prilatix.Task)?.mobile_sync == Enums.ObjectStatus.New).Select(arg => arg.Value.Item as Prilatix.Task);
                 var orderedTasks = filteredTasks.OrderByDescending(arg => arg.id);
                 // Each further temporary id is the highest pending id plus 2. With no pending
-                // tasks it is the stored task count plus 123456, so with 10 stored tasks the ids
-                // are 123466, 123468, and so on.
+                // tasks it is the highest stored task id plus 123456, so with 10 as that id the
+                // ids are 123466, 123468, and so on.
                 var lastTask = orderedTasks.FirstOrDefault();
-                (item as Prilatix.Task).id = lastTask != null ? lastTask.id + 2 : PrilatixRepository.Count<Prilatix.Task>() + 123456;
+                (item as Prilatix.Task).id = lastTask != null ? lastTask.id + 2 : PrilatixRepository.MaxId<Prilatix.Task>() + 123456;
                 (item as Prilatix.Task).mobile_sync = Enums.ObjectStatus.New;
                 (item as Prilatix.Task).solver_id = PrilatixApp.Config.User.Is_solver ? PrilatixApp.Config.User.id : 0;
                 (item as Prilatix.Task).status = 10;

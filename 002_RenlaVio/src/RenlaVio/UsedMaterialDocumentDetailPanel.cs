@@ -34,7 +34,7 @@ namespace RenlaVio
                     {
                         _object = new Prilatix.UsedMaterialDocument()
                         {
-                            id = PrilatixRepository.Count<Prilatix.UsedMaterialDocument>() + 123456,
+                            id = PrilatixRepository.MaxId<Prilatix.UsedMaterialDocument>() + 123456,
                             fill_id = fill != null ? fill.id : 0,
                             doc_type = 1, //=Выдача
                             mobile_sync = ObjectStatus.New,

@@ -33,7 +33,7 @@ namespace RenlaVio
                     {
                         _object = new Prilatix.UsedMaterialDocumentEntry()
                         {
-                            id = PrilatixRepository.Count<Prilatix.UsedMaterialDocumentEntry>() + 123456,
+                            id = PrilatixRepository.MaxId<Prilatix.UsedMaterialDocumentEntry>() + 123456,
                             usedmaterial_doc_id = document.id,
                             mobile_sync = ObjectStatus.New
                         };

@@ -36,13 +36,13 @@ namespace RenlaVio
                 if (_object == null)
                 {
                     // A negative id means a post not yet saved anywhere. A local id is made from
-                    // the row count plus a fixed offset, e.g. 10 stored posts give 123466, and is
-                    // marked New so Post() creates it instead of updating.
+                    // the highest stored id plus a fixed offset, e.g. 10 as that id gives 123466,
+                    // and is marked New so Post() creates it instead of updating.
                     if (Id_obj < 0)
                     {
                         _object = new Wall()
                         {
-                            id = PrilatixRepository.Count<Wall>() + 123456,
+                            id = PrilatixRepository.MaxId<Wall>() + 123456,
                             mobile_sync = Enums.ObjectStatus.New,
                         };
 

@@ -209,8 +209,8 @@ namespace RenlaVio
 
         /// <summary>
         /// Returns null for any type other than Wall. New posts get a temporary id and are marked
-        /// New, with the same id scheme as tasks: the highest pending id plus 2, or the stored
-        /// count plus 123456.
+        /// New, with the same id scheme as tasks: the highest pending id plus 2, or the highest
+        /// stored id plus 123456.
         /// </summary>
         protected override OBJECT NewItem<OBJECT>()
         {
@@ -220,7 +220,7 @@ namespace RenlaVio
                 var filteredTasks = Table.EditedCells.Where(arg => (arg.Value.Item as Wall)?.mobile_sync == Enums.ObjectStatus.New).Select(arg => arg.Value.Item as Wall);
                 var orderedTasks = filteredTasks.OrderByDescending(arg => arg.id);
                 var lastTask = orderedTasks.FirstOrDefault();
-                (item as Wall).id = lastTask != null ? lastTask.id + 2 : PrilatixRepository.Count<Prilatix.Wall>() + 123456;
+                (item as Wall).id = lastTask != null ? lastTask.id + 2 : PrilatixRepository.MaxId<Prilatix.Wall>() + 123456;
                 (item as Wall).mobile_sync = Enums.ObjectStatus.New;
                 return item;
             }

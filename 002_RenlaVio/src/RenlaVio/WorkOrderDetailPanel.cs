@@ -63,14 +63,14 @@ namespace RenlaVio
             {
                 if (_object == null)
                 {
-                    // A negative id means a new order. It takes the same count-plus-offset local
+                    // A negative id means a new order. It takes the same highest-id-plus-offset local
                     // id, status 1, and, when opened from a request, that request's applicant,
                     // text and dates.
                     if (Id_obj < 0)
                     {
                         _object = new WorkOrder()
                         {
-                            id = PrilatixRepository.Count<WorkOrder>() + 123456,
+                            id = PrilatixRepository.MaxId<WorkOrder>() + 123456,
                             mobile_sync = Enums.ObjectStatus.New,
                             status_id = 1,
                             solver_id = PrilatixApp.Config.User.Is_solver ? PrilatixApp.Config.User.id : 0,

@@ -211,10 +211,10 @@ namespace RenlaVio
                 // highest id among unsaved new work orders plus 2.
                 var lastWo = Table.EditedCells.Where(arg => arg.Value.Item as WorkOrder != null && (arg.Value.Item as WorkOrder).mobile_sync == Prilatix.Enums.ObjectStatus.New).Select(arg => arg.Value.Item as WorkOrder).OrderByDescending(arg => arg.id).FirstOrDefault();
                 var newWorkOrder = (newItem as WorkOrder);
-                // With no unsaved new work order yet, the id starts at the stored count plus
-                // 123456. For example, 10 stored orders give 123466, and the next new row then
+                // With no unsaved new work order yet, the id starts at the highest stored id plus
+                // 123456. For example, 10 as that id gives 123466, and the next new row then
                 // gets 123468.
-                newWorkOrder.id = lastWo != null ? lastWo.id + 2 : PrilatixRepository.Count<WorkOrder>() + 123456;
+                newWorkOrder.id = lastWo != null ? lastWo.id + 2 : PrilatixRepository.MaxId<WorkOrder>() + 123456;
                 newWorkOrder.mobile_sync = Prilatix.Enums.ObjectStatus.New;
                 newWorkOrder.status_id = 1;
                 // A user who is a solver becomes the solver of new orders. Otherwise 0 leaves the
