@@ -63,7 +63,6 @@ namespace Prilatix
         public DateTime update_date { get; set; }
         public string rc_code { get; set; }
         public int id_leader { get; set; }
-        [JsonIgnore]
         public int coordinator_contact_id { get; set; }
         public DateTime est_opening_date { get; set; }
         public DateTime opening_date { get; set; }

@@ -281,7 +281,7 @@ namespace Prilatix
                     ? _phases = new FormCell(controller)
                     {
                         key = "rc_phase_id",
-                        Enabled = () => (PrilatixApp.Config.GlobalSettings.contract.phases != null) && PrilatixApp.Config.GlobalSettings.contract.phases.enabled,
+                        Enabled = () => (PrilatixApp.Config.GlobalSettings.contract?.phases != null) && PrilatixApp.Config.GlobalSettings.contract.phases.enabled,
                         Required = true,
                         Title = Language.Translate("rc_phase"),
                         FieldValue = () => contract.rc_phase_id,

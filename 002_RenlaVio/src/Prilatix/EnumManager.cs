@@ -59,7 +59,7 @@ namespace Prilatix
                 }
                 if (Acl.Access(Acl.Modules.deal, Acl.Action.Read))
                 {
-                    if (PrilatixApp.Config.GlobalSettings.contract.enabled)
+                    if (PrilatixApp.Config.GlobalSettings.contract?.enabled == true)
                     {
                         list.Add(new InovaObject { id = 4, value = Language.Translate("prilatix_deals_lbl") });
                     }

@@ -486,7 +486,7 @@ namespace Prilatix
 		/// </summary>
 		public static List<CalendarEvent> GetContracts(int mYear, int m, int d)
 		{
-			if (!PrilatixApp.Config.GlobalSettings.contract.enabled) return new List<CalendarEvent>();
+			if (PrilatixApp.Config.GlobalSettings.contract?.enabled != true) return new List<CalendarEvent>();
 			var month = m.ToString("D2");
 			var day = d.ToString("D2");
 			var meCondition = "";
@@ -508,7 +508,7 @@ namespace Prilatix
 		/// </summary>
 		public static List<CalendarEvent> GetContracts(int mYear, int m)
 		{
-			if (!PrilatixApp.Config.GlobalSettings.contract.enabled) return new List<CalendarEvent>();
+			if (PrilatixApp.Config.GlobalSettings.contract?.enabled != true) return new List<CalendarEvent>();
 			var meCondition = "";
 			var responsible = PrilatixRepository.GetItem<DbSetting>(ResponsibleViewSettingId);
 			if (responsible == null || responsible.value != "all")
@@ -580,8 +580,8 @@ namespace Prilatix
 			var responsible = PrilatixRepository.GetItem<DbSetting>(ResponsibleViewSettingId);
 			if (responsible == null || responsible.value != "all")
 			{
-				// The user id is matched as a substring of other_solvers_blob.
-				meCondition = " ( solver_id = " + PrilatixApp.Config.User.id + " OR other_solvers_blob LIKE '%" + PrilatixApp.Config.User.id + "%') AND ";
+				// The user id is matched as a whole element of the other_solvers_blob array.
+				meCondition = " ( solver_id = " + PrilatixApp.Config.User.id + " OR ',' || trim(other_solvers_blob, '[]') || ',' LIKE '%," + PrilatixApp.Config.User.id + ",%') AND ";
 			}
 			// A task matches when the given day lies between the dates of valid_from and valid_to,
 			// or equals the date of valid_from. The date is formatted as "yyyy-MM-dd HH:mm:ss" so
@@ -608,7 +608,7 @@ namespace Prilatix
 			var responsible = PrilatixRepository.GetItem<DbSetting>(ResponsibleViewSettingId);
 			if (responsible == null || responsible.value != "all")
 			{
-				meCondition = " AND ( solver_id = " + PrilatixApp.Config.User.id + " OR other_solvers_blob LIKE '%" + PrilatixApp.Config.User.id + "%') ";
+				meCondition = " AND ( solver_id = " + PrilatixApp.Config.User.id + " OR ',' || trim(other_solvers_blob, '[]') || ',' LIKE '%," + PrilatixApp.Config.User.id + ",%') ";
 			}
 			// The ? placeholder is bound to the year and the two-digit month as "yyyy-MM", which is
 			// checked against the range of valid_from and valid_to months, and full-day tasks that

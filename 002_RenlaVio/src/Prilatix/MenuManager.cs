@@ -137,7 +137,7 @@ namespace Prilatix
                             // Each gated case repeats the permission and feature checks used in
                             // Sections. A section restored here must also appear in the main menu
                             // built from the same conditions.
-                            if (Acl.Access(Acl.Modules.deal, Acl.Action.Read) && PrilatixApp.Config.GlobalSettings.contract.enabled) { return Section.Contract; }
+                            if (Acl.Access(Acl.Modules.deal, Acl.Action.Read) && PrilatixApp.Config.GlobalSettings.contract?.enabled == true) { return Section.Contract; }
                             break;
 
                         case (int)Section.Customer:
@@ -326,7 +326,7 @@ namespace Prilatix
             get
             {
                 List<MenuSection> secs = new List<MenuSection>();
-                if (PrilatixApp.Config.GlobalSettings.contract.device != null && PrilatixApp.Config.GlobalSettings.contract.device.enabled && Acl.Access(Acl.Modules.cmdb, Acl.Action.Read))
+                if (PrilatixApp.Config.GlobalSettings.contract?.device != null && PrilatixApp.Config.GlobalSettings.contract.device.enabled && Acl.Access(Acl.Modules.cmdb, Acl.Action.Read))
                 {
                     secs.Add(new MenuSection(ContractSection.Devices, PrilatixApp.Config.CiList_title) { ImageResource = "main_menu/ic_main_devices.png" });
                 }
@@ -505,7 +505,7 @@ namespace Prilatix
                         secs.Add(new MenuSection(Section.Contact, Language.Translate("prilatix_contact_lbl")) { ImageResource = "RenlaVio.Resources.fa.small22.phone.png", ToolbarImage1 = "menu_contact1", ToolbarImage2 = "menu_contact2" });
                     }
                 }
-                if (Acl.Access(Acl.Modules.deal, Acl.Action.Read) && PrilatixApp.Config.GlobalSettings.contract.enabled)
+                if (Acl.Access(Acl.Modules.deal, Acl.Action.Read) && PrilatixApp.Config.GlobalSettings.contract?.enabled == true)
                 {
                     secs.Add(new MenuSection(Section.Contract, Language.Translate("prilatix_deals_lbl")) { ImageResource = "RenlaVio.Resources.fa.small22.suitcase.png", ToolbarImage1 = "menu_contract1", ToolbarImage2 = "menu_contract2" });
                 }

@@ -1685,7 +1685,7 @@ namespace Prilatix
 
                 if (request.mobile_sync == Enums.ObjectStatus.New)
                 {
-                  if (PrilatixApp.Config.GlobalSettings.contract.enabled)
+                  if (PrilatixApp.Config.GlobalSettings.contract?.enabled == true)
                   {
                     if (PrilatixApp.Config.GlobalSettings.request.automatic_select_contract && PrilatixApp.Config.GlobalSettings.contract.enabled)
                     {
@@ -2678,7 +2678,7 @@ namespace Prilatix
             key = "id_rc",
             Enabled = () =>
             {
-              return PrilatixApp.Config.GlobalSettings.contract.enabled && 
+              return PrilatixApp.Config.GlobalSettings.contract?.enabled == true && 
                       Acl.Access(Acl.Modules.deal, Acl.Action.Read, false) && 
                       Acl.Access(Acl.Modules.request_fields_contractId, Acl.Action.Read, false);
             },

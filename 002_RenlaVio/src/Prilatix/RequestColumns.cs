@@ -1259,7 +1259,7 @@ namespace Prilatix
                 return "";
             }, true) {
                 Enabled = true,
-                DisabledByAcl = PrilatixApp.Config.GlobalSettings.contract.types == null || PrilatixApp.Config.GlobalSettings.contract.types.status == 0,
+                DisabledByAcl = PrilatixApp.Config.GlobalSettings.contract?.types == null || PrilatixApp.Config.GlobalSettings.contract.types.status == 0,
                 FilterType = FilterType.Object,
                 DataType = DataType.Number,
                 DataSet = contractTypes,

@@ -102,7 +102,7 @@ namespace RenlaVio
                             if (Acl.Access(Modules.task, Acl.Action.Read, false) && PrilatixApp.Config.GlobalSettings.task.enabled) {
                                 _subLayouts.Add(TasksTab);
                             }
-                            if (PrilatixApp.Config.GlobalSettings.contract.device != null && PrilatixApp.Config.GlobalSettings.contract.device.enabled && Acl.Access(Modules.cmdb, Acl.Action.Read, false)) {
+                            if (PrilatixApp.Config.GlobalSettings.contract?.device != null && PrilatixApp.Config.GlobalSettings.contract.device.enabled && Acl.Access(Modules.cmdb, Acl.Action.Read, false)) {
                                 _subLayouts.Add(Objects);
                             }
                         }

@@ -40,5 +40,31 @@ namespace RenlaVio.Tests
             Assert.Equal(2, fill.id);
             Assert.Equal(600, fill.duration);
         }
+
+        [Fact]
+        public async Task CoordinatorOfASavedContractReachesTheServerAndComesBack()
+        {
+            Env.Start();
+            Env.SignIn();
+            var service = new ContractService();
+            var contract = await service.Create();
+            contract.NormalizedRcTitle = "Servis";
+            contract.coordinator_contact_id = 12;
+
+            var result = await service.Save(contract);
+
+            Assert.True(result.Success, result.Message);
+            Assert.Equal(12, PrilatixRepository.GetItem<Contract>(1001).coordinator_contact_id);
+        }
+
+        [Fact]
+        public void DayCalendarHasNoContractsWhenTheSettingsHaveNoContractSection()
+        {
+            Env.Start();
+            Env.SignIn();
+            PrilatixRepository.SaveItem(new Contract { id = 5, id_leader = Env.UserId, due_date = new System.DateTime(2026, 3, 12, 9, 0, 0) });
+
+            Assert.Empty(CalendarManager.GetContracts(2026, 3, 12));
+        }
     }
 }
