@@ -977,7 +977,7 @@ namespace Prilatix
 			SyncRights<CmdbPropertyRelation>(all.cmdb_prop_rel, "api/cmdb/mdevice/propertyrelation", deletedOnly);
 			SyncRights<CmdbType>(all.cmdb_type, "api/cmdb/mdevice/type", deletedOnly);
 			SyncRights<CmdbMaingroup>(all.cmdb_maingroup, "api/cmdb/mdevice/maingroup", deletedOnly);
-			SyncRights<CmdbCategory>(all.cmdb_category, "api/cmdb/mdevice/maingroup", deletedOnly);
+			SyncRights<CmdbCategory>(all.cmdb_category, "api/cmdb/mdevice/category", deletedOnly);
 			SyncRights<WarehouseCard>(all.war_card, "api/warehouse/mdevice/card", deletedOnly);
 			SyncRights<UsedMaterialDocument>(all.mat_doc, "api/warehouse/mdevice/materialdoc", deletedOnly);
 			SyncRights<UsedMaterialDocumentEntry>(all.mat_doc_entry, "api/warehouse/mdevice/materialdocentry", deletedOnly);
@@ -1071,7 +1071,7 @@ namespace Prilatix
 			Upload<Task>("api/task", "SELECT * FROM Task WHERE (mobile_sync = ? OR mobile_sync = ?) AND auto_sync_failed = ? ", prs);
 			Upload<Contract>("api/contract", "SELECT * FROM Contract WHERE (mobile_sync = ? OR mobile_sync = ?) AND auto_sync_failed = ? ", prs);
 			Upload<Contact>("api/contact", "SELECT * FROM Contact WHERE (mobile_sync = ? OR mobile_sync = ?) AND auto_sync_failed = ? ", prs);
-			Upload<ContactValue>("api/request", "SELECT * FROM ContactValue WHERE (mobile_sync = ? OR mobile_sync = ?) AND auto_sync_failed = ? ", prs);
+			Upload<ContactValue>("api/contactvalue", "SELECT * FROM ContactValue WHERE (mobile_sync = ? OR mobile_sync = ?) AND auto_sync_failed = ? ", prs);
 			Upload<WorkOrder>("api/workorder", "SELECT * FROM WorkOrder WHERE (mobile_sync = ? OR mobile_sync = ?) AND auto_sync_failed = ? ", prs);
 
 			//Fills are not uploaded through IDatabaseObject interface thats why will need special handling

@@ -34,6 +34,20 @@ namespace RenlaVio.Tests
         }
 
         [Fact]
+        public void ContactValueChangedOfflineIsUploadedAsAContactValue()
+        {
+            Env.Start(r => r.Method == "POST" && r.Path == "api/contactvalue/805" ? HttpResp.Data("805") : null);
+            Env.SignIn();
+            Env.Setting(DbSetting.Id.GlobalSyncTime, "1700000000");
+            PrilatixRepository.SaveItem(new ContactValue { id = 805, id_company_contact = 801, type = "phone", value = "+420 600 100 200", mobile_sync = Enums.ObjectStatus.Edited });
+
+            Env.Sync(r => HttpResp.Data("{}"));
+
+            Assert.Equal("+420 600 100 200", (string)JObject.Parse(Env.Server.Calls.Single(r => r.Method == "POST" && r.Path.StartsWith("api/contactvalue")).Body)["value"]);
+            Assert.Equal(Enums.ObjectStatus.Unmodified, PrilatixRepository.GetItem<ContactValue>(805).mobile_sync);
+        }
+
+        [Fact]
         public void FullPageAsksForTheNextPageOfThatKindOnly()
         {
             Env.Start();
