@@ -83,9 +83,9 @@ namespace Prilatix
                     foreach (int dev in devices_id)
                     {
                         DeviceObject item = PrilatixRepository.Query<DeviceObject>("SELECT * FROM CmdbCi WHERE id = ? ", dev).FirstOrDefault();
-                        // Only ids not present in the stored copy are added, so unchanged links
+                        // Only ids not present in the original list are added, so unchanged links
                         // are not sent twice.
-                        if (item != null && !old.devices_id.Contains(dev))
+                        if (item != null && !oldDev.Contains(dev))
                         {
                             listDevices.Add(item);
                         }

@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json.Linq;
 using Prilatix;
 using RenlaVio.v2.Services;
 using Xunit;
@@ -33,6 +36,25 @@ namespace RenlaVio.Tests
             var listed = Assert.Single(manager.SearchItems);
             Assert.Equal(1201, listed.id);
             Assert.Equal(90, listed.duration);
+        }
+
+        [Fact]
+        public void DeviceAddedToAFillOfflineIsSentWithItsUpload()
+        {
+            Env.Start(r => r.Method == "POST" && r.Path == "api/fill/1202" ? HttpResp.Data("{\"id\":1202}") : null);
+            Env.SignIn();
+            Env.Setting(DbSetting.Id.GlobalSyncTime, "1700000000");
+            Env.Setting(DbSetting.Id.GlobalMdeviceVersion, "3.2.0");
+            PrilatixRepository.SaveItem(new CmdbCi { id = 31, name = "Pump" });
+            PrilatixRepository.SaveItem(new CmdbCi { id = 32, name = "Valve" });
+            var fill = new Fill { id = 1202, devices_id = new List<int> { 31 }, mobile_sync = Enums.ObjectStatus.Edited };
+            fill.devices_id = new List<int> { 31, 32 };
+            PrilatixRepository.SaveItem(fill);
+
+            Env.Sync(r => HttpResp.Data("{}"));
+
+            var sent = JObject.Parse(Env.Server.Calls.First(r => r.Method == "POST" && r.Path == "api/fill/1202").Body);
+            Assert.Contains(32, sent["devices"].Select(d => (int)d["id"]));
         }
     }
 }
