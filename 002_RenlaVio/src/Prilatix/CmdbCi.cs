@@ -198,9 +198,6 @@ namespace Prilatix
             set
             {
                 _properties = value;
-                // Keeps the stored string in step with the cached list. Nulls are kept so empty
-                // values still reach the server.
-                properties = JsonConvert.SerializeObject(value, new JsonSerializerSettings() { NullValueHandling = NullValueHandling.Include, });
 
                 // A new item needs at least one value slot with a null id per property. A property
                 // that has no values gets one, carrying the property's own base properties.
@@ -222,6 +219,9 @@ namespace Prilatix
                         }
                     }
                 }
+                // Keeps the stored string in step with the cached list, placeholders included.
+                // Nulls are kept so empty values still reach the server.
+                properties = JsonConvert.SerializeObject(value, new JsonSerializerSettings() { NullValueHandling = NullValueHandling.Include, });
             }
         }
 

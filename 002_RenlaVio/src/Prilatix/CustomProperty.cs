@@ -702,7 +702,7 @@ namespace Prilatix
                 case "BETWEEN":
                     try
                     {
-                        showobj = Convert.ToInt32(valueMap[condition.col.Value]) >= Convert.ToInt32(condition.q) && Convert.ToInt32(valueMap[condition.col.Value]) <= Convert.ToInt32(condition.q);
+                        showobj = Convert.ToInt32(valueMap[condition.col.Value]) >= Convert.ToInt32(((IList)condition.q)[0]) && Convert.ToInt32(valueMap[condition.col.Value]) <= Convert.ToInt32(((IList)condition.q)[1]);
                     }
                     catch (Exception ex)
                     {

@@ -875,10 +875,7 @@ namespace Prilatix {
                 }),
                 SaveAction = obj => { },
                 StrValue = view => "",
-                View = new DateTimeField {
-                    Mode = DateTimePickerMode.Date,
-                    SupportNullDatetime = true
-                }
+                View = new ButtonField()
             };
             return formCell;
         }

@@ -93,6 +93,15 @@ namespace RenlaVio.Tests
         }
 
         [Fact]
+        public void PropertyWithABetweenConditionIsShownOnlyForAValueInsideTheRange()
+        {
+            var between = Newtonsoft.Json.JsonConvert.DeserializeObject<CustomProperty.Query>("{\"c\":\"BETWEEN\",\"col\":1,\"q\":[1,10]}");
+
+            Assert.True(CustomProperty.CheckConditionGroup(between, new Dictionary<int, object> { { 1, 5 } }));
+            Assert.False(CustomProperty.CheckConditionGroup(between, new Dictionary<int, object> { { 1, 50 } }));
+        }
+
+        [Fact]
         public void OptionsOfAServerOnlyPathAreFetchedWithTheParamsItsDescriptionGives()
         {
             Env.Start(r => r.Path == "api/mdevice/apipath/5" ? HttpResp.Data("{\"params\":{\"where_id\":\"1\"},\"path\":\"customer\",\"module_id\":2}")
