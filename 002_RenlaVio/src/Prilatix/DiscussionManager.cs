@@ -242,7 +242,7 @@ namespace Prilatix
                 item.notify = token.value;
                 try
                 {
-                    item.name = token.customFields["name"];
+                    item.name = token.customFields.GetValueOrDefault("name");
                     if (item.name == null)
                         item.name = token.value;
                     try

@@ -676,6 +676,7 @@ namespace RenlaVio
 						// Add throws if the "deleted" key is already present, for example when
 						// this runs a second time after a preview. The catch keeps the existing
 						// flag.
+						baseItem.customFields ??= new Dictionary<object, object>();
 						baseItem.customFields.Add("deleted", true);
 					}
 					catch { }

@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using Prilatix;
 using RenlaVio.v2.Services;
+using RenlaVio.v2.ViewModels.Detail;
+using ValroRo;
 using Xunit;
 using Task = System.Threading.Tasks.Task;
 
@@ -50,6 +53,23 @@ namespace RenlaVio.Tests
             Env.Setting(DbSetting.Id.GlobalAcl, "[{\"key\":\"request/discussion/customer\",\"value\":1}]");
             PrilatixApp.Config.Acl = null;
             Assert.Equal(new[] { 2 }, DiscussionManager.Get(501).ConvertAll(d => d.id));
+        }
+
+        [Fact]
+        public void RecipientRemovedFromTheSelectionIsSentAsDeletedEvenWithoutFields()
+        {
+            Env.Start();
+            var viewModel = new SendDiscussionViewModel
+            {
+                Discussion = new Discussion(),
+                BaseReceivers = new List<InovaObject> { new InovaObject { id = 7, value = "jana@firma.sk" } },
+                SelectedReceivers = new List<Eto.Forms.IListItem>()
+            };
+
+            viewModel.SetRecipients();
+
+            Assert.Equal("jana@firma.sk", Assert.Single(viewModel.Discussion.send_to.deleted).notify);
+            Assert.Empty(viewModel.Discussion.send_to.manual);
         }
     }
 }

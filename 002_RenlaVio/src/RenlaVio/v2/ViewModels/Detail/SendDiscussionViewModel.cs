@@ -205,8 +205,9 @@ namespace RenlaVio.v2.ViewModels.Detail
                     //add missing
                     try
                     {
-                        // Add throws when customFields is null or already holds "deleted"; the
-                        // exception is swallowed so the item is still added below.
+                        // Add throws when customFields already holds "deleted"; the exception is
+                        // swallowed so the item is still added below.
+                        item.customFields ??= new Dictionary<object, object>();
                         item.customFields.Add("deleted", true);
                     }
                     catch { }
