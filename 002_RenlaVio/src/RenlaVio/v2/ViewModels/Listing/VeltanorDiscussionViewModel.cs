@@ -273,13 +273,15 @@ namespace RenlaVio.v2.ViewModels.Listing
             await Application.Instance.InvokeAsync(() =>
             {
                 var req = Requests.FirstOrDefault(arg => arg.Key == SelectedRequestKey);
+                Cis.Clear();
                 // A key that is no longer in the list, or a request without devices, clears
-                // SelectedRequest.
+                // SelectedRequest and leaves the device list empty.
                 if (req == null || !RequestCiRelations.TryGetValue(req, out var list))
                 {
                     SelectedRequest = null;
                     return;
                 }
+                Cis.AddRange(PrilatixRepository.Query<VeltanorDiscussionPanel.DiscussionCiEventArg>("SELECT id as CiId, name as CiName FROM CmdbCi WHERE id IN (" + string.Join(",", list.Select(arg => "?")) + ")", list.Cast<object>().ToArray()));
                 SelectedRequest = req;
             });
         }

@@ -227,6 +227,7 @@ namespace RenlaVio.v2.Views.Listing
             dynamicLayout.AddSpace(true, false);
             dynamicLayout.Add(this.closeIcon, false, false);
             dynamicLayout.EndHorizontal();
+            dynamicLayout.Add(ciList, true, false);
             dynamicLayout.Add(disucssionPreviewRow, true, false);
             dynamicLayout.EndVertical();
             dynamicLayout.EndGroup();
