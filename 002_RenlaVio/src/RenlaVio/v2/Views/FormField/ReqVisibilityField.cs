@@ -144,7 +144,7 @@ namespace RenlaVio.v2.Views.FormField
             }
 
             //BINDINGS
-            titleLbl.Bind(c => c.Text, this, m => m.ViewTitle, DualBindingMode.OneWayToSource);
+            titleLbl.Bind(c => c.Text, this, m => m.ViewTitle, DualBindingMode.TwoWay);
             titleLbl.Bind(c => c.Visible, this, m => m.Visible, DualBindingMode.OneWay);
             layout.Bind(c => c.Visible, this, m => m.Visible, DualBindingMode.OneWay);
             layout.Bind(c => c.Enabled, this, m => m.Enabled, DualBindingMode.OneWay);

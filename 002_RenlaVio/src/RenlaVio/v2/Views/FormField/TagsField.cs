@@ -42,10 +42,11 @@ namespace RenlaVio.v2.Views.FormField
             //*****************
             if (cc)
             {
-                // The cache holds label then tag control. Only the tag control is unbound, so
-                // bindings already on the reused label stay attached.
+                // The cache holds label then tag control. Both are unbound, so the reused label
+                // no longer follows the field that had it before.
                 label = c[0] as Label;
                 tagControl = c[1] as TagControl;
+                label.Unbind();
                 tagControl.Unbind();
                 Controls = c;
             }
