@@ -15,6 +15,7 @@ namespace RenlaVio.Tests
             var service = new ContractService();
             var contract = await service.Create();
             contract.NormalizedRcTitle = "Servisní smlouva";
+            contract.coordinator_contact_id = 12;
 
             var result = await service.Save(contract);
 
@@ -25,6 +26,7 @@ namespace RenlaVio.Tests
             var listed = Assert.Single(manager.SearchItems);
             Assert.Equal(1001, listed.id);
             Assert.Equal(Env.UserId, listed.id_leader);
+            Assert.Equal(12, listed.coordinator_contact_id);
         }
 
         [Fact]
@@ -39,22 +41,6 @@ namespace RenlaVio.Tests
 
             Assert.Equal(2, fill.id);
             Assert.Equal(600, fill.duration);
-        }
-
-        [Fact]
-        public async Task CoordinatorOfASavedContractReachesTheServerAndComesBack()
-        {
-            Env.Start();
-            Env.SignIn();
-            var service = new ContractService();
-            var contract = await service.Create();
-            contract.NormalizedRcTitle = "Servis";
-            contract.coordinator_contact_id = 12;
-
-            var result = await service.Save(contract);
-
-            Assert.True(result.Success, result.Message);
-            Assert.Equal(12, PrilatixRepository.GetItem<Contract>(1001).coordinator_contact_id);
         }
 
         [Fact]

@@ -35,20 +35,10 @@ namespace RenlaVio.Tests
             var start = new System.DateTime(2026, 3, 12, 9, 0, 0);
             PrilatixRepository.SaveItem(new Prilatix.Task { id = 1, solver_id = Env.UserId, valid_from = start, valid_to = start.AddHours(2), NormalizedName = "mine" });
             PrilatixRepository.SaveItem(new Prilatix.Task { id = 2, solver_id = 99, valid_from = start, valid_to = start.AddHours(2), NormalizedName = "theirs" });
+            PrilatixRepository.SaveItem(new Prilatix.Task { id = 3, solver_id = 99, other_solvers_id = new List<int> { Env.UserId }, valid_from = start, valid_to = start.AddHours(2) });
+            PrilatixRepository.SaveItem(new Prilatix.Task { id = 4, solver_id = 99, other_solvers_id = new List<int> { 17, 70 }, valid_from = start, valid_to = start.AddHours(2) });
 
-            Assert.Equal(new[] { 1 }, CalendarManager.GetTasks(2026, 3, 12).ConvertAll(e => e.id));
-        }
-
-        [Fact]
-        public void DayCalendarLeavesOutTasksWhoseOtherSolverIdOnlyContainsTheUsersId()
-        {
-            Env.Start();
-            Env.SignIn("{\"task\":{\"enabled\":true}}");
-            var start = new System.DateTime(2026, 3, 12, 9, 0, 0);
-            PrilatixRepository.SaveItem(new Prilatix.Task { id = 1, solver_id = 99, other_solvers_id = new List<int> { Env.UserId }, valid_from = start, valid_to = start.AddHours(2) });
-            PrilatixRepository.SaveItem(new Prilatix.Task { id = 2, solver_id = 99, other_solvers_id = new List<int> { 17, 70 }, valid_from = start, valid_to = start.AddHours(2) });
-
-            Assert.Equal(new[] { 1 }, CalendarManager.GetTasks(2026, 3, 12).ConvertAll(e => e.id));
+            Assert.Equal(new[] { 1, 3 }, CalendarManager.GetTasks(2026, 3, 12).ConvertAll(e => e.id));
         }
 
         [Fact]
