@@ -55,9 +55,9 @@ namespace RenlaVio
                                 // api/wall/4,9,12, so the server deletes them in a single call.
                                 IRestResponse<ApiPortal.ApiResponse<int>> response = ApiPortal.Delete<int>("api/wall/" + string.Join(',', toBeDeleted), new Dictionary<string, object>());
                                 // The local rows are removed only after the server reply contains
-                                // a message with no error text. If Msg is null, nothing is deleted
-                                // locally and the user sees no message.
-                                if (response.Data.Msg!=null)
+                                // a message with no error text. If the reply has no data or no Msg,
+                                // nothing is deleted locally and the user sees no message.
+                                if (response.Data?.Msg!=null)
                                 {
                                     string err = response.Data.Msg.GetErr();
                                     if (string.IsNullOrEmpty(err))

@@ -170,9 +170,9 @@ namespace RenlaVio.v2.Controls.Detail
                 // controls get them only later in Render.
                 await Task.Run(() =>
                 {
-                    DiscussionFiles.Clear();
-                    RelatedRequestFiles.Clear();
-                    RelatedDiscussionFiles.Clear();
+                    DiscussionFiles = new List<Attachment>();
+                    RelatedRequestFiles = new List<Attachment>();
+                    RelatedDiscussionFiles = new List<Attachment>();
                     List<string> reqNames = new List<string>();
                     reqNames.Add(req.title);
                     if (discussionFiles)
@@ -335,7 +335,7 @@ namespace RenlaVio.v2.Controls.Detail
             {
                 if (fillAttachmentBrowser != null && Object is Request req)
                 {
-                    FillFiles.Clear();
+                    FillFiles = new List<Attachment>();
                     // -1 is passed when no object is set.
                     var fillsWithChilds = BaseFill.GetRequestFillsWithChilds(Object == null ? -1 : Object.id);
                     if (fillsWithChilds != null)
@@ -452,7 +452,15 @@ namespace RenlaVio.v2.Controls.Detail
             if (!synced)
                 if (String.IsNullOrEmpty(arg) || (arg.Contains("fill") || arg.Contains("i_fill")))
                 {
-                    await RefreshFillFiles();
+                    await reloadLock.WaitAsync();
+                    try
+                    {
+                        await RefreshFillFiles();
+                    }
+                    finally
+                    {
+                        reloadLock.Release();
+                    }
                     Application.Instance.Invoke(() =>
                     {
                         if (fillAttachmentBrowser != null)
@@ -473,7 +481,15 @@ namespace RenlaVio.v2.Controls.Detail
         {
             if (Object != null && arg is BaseFill fill && fill.request_id == Object.id)
             {
-                await RefreshFillFiles();
+                await reloadLock.WaitAsync();
+                try
+                {
+                    await RefreshFillFiles();
+                }
+                finally
+                {
+                    reloadLock.Release();
+                }
                 Application.Instance.Invoke(() =>
                 {
                     if (fillAttachmentBrowser != null)
