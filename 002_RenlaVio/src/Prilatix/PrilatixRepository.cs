@@ -15,6 +15,7 @@ namespace Prilatix
         public static int NumRetries = 5;
         public static int Timeout = 10;
         static PrilatixDatabase _dbStatic = null;
+        static readonly object dbStaticLock = new object();
 
         // Holds the Db File path
         public static string DatabaseFilePath
@@ -66,14 +67,20 @@ namespace Prilatix
         {
             get
             {
-                if (_dbStatic == null)
+                // One thread at a time, so threads that find it unset (a new configuration sets it
+                // to null) share one connection: a transaction begun on a second one would lock
+                // the file against the other.
+                lock (dbStaticLock)
                 {
-                    // The path is computed twice here and is never empty as built above. The
-                    // connection is created once and reused until the setter replaces it.
-                    if (PrilatixRepository.DatabaseFilePath == "") return null;
-                    _dbStatic = new PrilatixDatabase(PrilatixRepository.DatabaseFilePath);
+                    if (_dbStatic == null)
+                    {
+                        // The path is computed twice here and is never empty as built above. The
+                        // connection is created once and reused until the setter replaces it.
+                        if (PrilatixRepository.DatabaseFilePath == "") return null;
+                        _dbStatic = new PrilatixDatabase(PrilatixRepository.DatabaseFilePath);
+                    }
+                    return _dbStatic;
                 }
-                return _dbStatic;
             }
             set
             {
